@@ -1,0 +1,13 @@
+using zentenix.lapsui.db.dto;
+
+namespace zentenix.lapsui.entra
+{
+    public class EntraUserItem : EntraEntity
+    {
+        public string UserPrincipalName { get; set; }
+
+        public EntraUserItem() : base()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace zentenix.lapsui.service.WebRequestHandler.Login
+{
+	/// <summary>
+	/// Has no members.
+	/// </summary>
+	internal class Saml2PostBindingEx
+	{
+	}
+}

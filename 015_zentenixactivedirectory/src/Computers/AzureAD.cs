@@ -1,0 +1,9 @@
+namespace zentenix.activedirectory.Computers
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    class AzureAD
+    {
+    }
+}

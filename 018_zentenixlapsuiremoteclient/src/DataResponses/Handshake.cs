@@ -1,0 +1,55 @@
+using zentenix.http.DResource;
+using zentenix.lapsui.remote.client.DataRequests;
+using zentenix.lapsui.remote.client.Endpoints;
+using zentenix.lapsui.remote.client.JSON;
+using zentenix.log;
+using zentenix.resourcemanager;
+using zentenix.system.Security;
+using zentenix.system.Web;
+using System;
+using System.Linq;
+using System.Net;
+using System.Security;
+using System.Runtime.Serialization;
+
+namespace zentenix.lapsui.remote.client.DataResponses
+{
+    [Obsolete]
+    [DResourceAttr("rm-init.json", -1, 1)]
+    [DataContract(Name = "Handshake")]
+    internal class Handshake : EncryptedJSONResource
+    {
+        public override void Initialize()
+        {
+            base.Initialize();
+        }
+
+        public override void ProcessPostAuthInputs()
+        {
+            base.ProcessPostAuthInputs();
+        }
+
+        protected override void LoadData()
+        {
+            if (!Builder.RequestData.ContainsKey("d"))
+            {
+                StatusCode = HttpStatusCode.BadRequest;
+                StatusMessage = "Bad Request";
+                return;
+            }
+
+            // De-serialize the encapsulated request object.
+            var encapsulatedData = Builder.RequestData.GetString("d");
+            var encapsulatedRequest = EncryptedJSONResource.Deserialize(encapsulatedData) as RequestNewSession;
+            if (encapsulatedRequest == null)
+            {
+                StatusCode = HttpStatusCode.BadRequest;
+                StatusMessage = "Bad Request";
+                return;
+            }
+
+            // Handle the response from the remote endpoint.
+            encapsulatedRequest.CreateResponseForRemoteEndpoint();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace zentenix.lapsui.remote.client.InnerPayloads
+{
+    [Obsolete]
+    public enum PayloadTypeValue
+    {
+        NotIdentified = 0,
+    }
+}

@@ -1,0 +1,7 @@
+namespace zentenix.lapsui.remote.common
+{
+    public class ResourceTypeEx
+    {
+        public const int ManagementJSON = 100;
+    }
+}
