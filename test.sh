@@ -1,0 +1,23 @@
+#!/usr/bin/env bash
+# Installs what is missing on a Debian machine, builds Security.sln, starts the stand-ins the tests
+# need (see README, "Stand-ins") and runs every test project in the solution.
+set -uo pipefail
+cd "$(dirname "$0")"
+root=$(pwd)
+
+packages=(mono-complete mono-4.0-service xvfb libsqlite3-0)
+missing=()
+for p in "${packages[@]}"; do dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p"); done
+if [ ${#missing[@]} -gt 0 ]; then
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null || exit 1
+fi
+
+export MONO_IOMAP=all
+dotnet build Security.sln -nologo -v:q || exit 1
+
+log=$(mktemp)
+dotnet test Security.sln --no-build -nologo -m:1 2>&1 | tee "$log"
+rc=${PIPESTATUS[0]}
+awk '/Failed: +[0-9]+, Passed: +[0-9]+/ { gsub(/,/, ""); for (i = 1; i < NF; i++) { if ($i == "Failed:") f += $(i+1); if ($i == "Passed:") p += $(i+1) } }
+     END { printf "tests: %d passed, %d failed\n", p, f }' "$log"
+exit $rc
