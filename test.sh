@@ -5,7 +5,7 @@ set -uo pipefail
 cd "$(dirname "$0")"
 root=$(pwd)
 
-packages=(mono-complete mono-4.0-service xvfb libsqlite3-0)
+packages=(mono-complete mono-4.0-service xvfb libsqlite3-0 openssl ca-certificates-mono)
 missing=()
 for p in "${packages[@]}"; do dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p"); done
 if [ ${#missing[@]} -gt 0 ]; then

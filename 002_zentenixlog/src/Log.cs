@@ -22,7 +22,24 @@ namespace zentenix.log
         Process = 3,
         Warning = 5,
         Critical = 6,
-        Error = 7
+        Error = 7,
+
+        // Other names callers use for the categories above.
+        NotSpecified = None,
+        Trace = Debug, DEBUG = Debug, debug = Debug, LogDebug = Debug, FULLDEBUG = Debug, EXTRA_VERBOSE = Debug, Diagnostic = Debug, SAML = Debug,
+        VERBOSE = Verbose, DETAIL = Verbose, Performance = Verbose,
+        Info = Information, INFO = Information, INFORMATION = Information, Informational = Information, INFORMATIONAL = Information,
+        Inform = Information, INFORM = Information, Information2 = Information, Information3 = Information, General = Information,
+        Log = Information, WRITE = Information, Output = Information, Message = Information, Notice = Information, Important = Information,
+        Operational = Information, OPERATION = Information, ACTION = Information, Activity = Information, Status = Information,
+        Success = Information, Update = Information, Internal = Information, SchemaChange = Information, EntraInfo = Information,
+        Login = Information, UserName = Information, View = Information, Security = Information, SECURITY = Information,
+        TaskStarting = Process, System = Process,
+        Warn = Warning, WARN = Warning, WARNING = Warning, TaskWarning = Warning, Attention = Warning, Alert = Warning, IMPORTANT = Warning,
+        USER_MSG = Warning, Networking = Warning, FILE = Warning, ActiveDirectory = Warning, Audit = Warning, AUDIT_FAILURE = Warning,
+        FlatAppend = Warning, controlFailure = Warning,
+        ErrorCritical = Critical,
+        ERROR = Error, Failure = Error, FAILURE = Error, TaskError = Error, TaskFailure = Error, EntraError = Error, Exception = Error, DATABASE = Error
     }
 
     /// <summary>
@@ -49,13 +66,13 @@ namespace zentenix.log
                 // Path.Combine return that path on its own.
                 _logDirectory = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                    "Int64 Software Ltd", "Logs");
+                    "Fabrikam Works", "Logs");
             }
             else
             {
                 _logDirectory = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                    "Int64 Software Ltd", logDirName);
+                    "Fabrikam Works", logDirName);
             }
 
             if (string.IsNullOrWhiteSpace(logFilename))
@@ -344,6 +361,18 @@ namespace zentenix.log
                 case LogCat.Error: return @"ERROR";
                 default: return @"UNKN";
             }
+        }
+
+        public const LogCat ERROR = LogCat.Error;
+
+        public static void Write(string message)
+        {
+            Write(message, LogCat.Information);
+        }
+
+        public static void Write(string message, params object[] p)
+        {
+            Write(message, LogCat.Information, p);
         }
 
         public static void Write(string message, LogCat category)

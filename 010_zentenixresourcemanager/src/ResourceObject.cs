@@ -103,7 +103,7 @@ namespace zentenix.resourcemanager
     {
       // check for overrides in the common application data directory
       // this path is used for development, but should stay working on release clients incase of non-client hotfixes
-      string localOverrideDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Contoso Apps", "OVERLAPS", "override");
+      string localOverrideDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Fabrikam Works", "OVERLAPS", "override");
       // Returns null when the folder is absent, and callers then skip the override step.
       if (Directory.Exists(localOverrideDir))
       {

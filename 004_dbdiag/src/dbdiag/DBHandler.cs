@@ -21,7 +21,7 @@ namespace dbdiag
 
 		private static string GetDatabaseFilename()
 		{
-			return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Northwind Labs", "OVERLAPS", "overlaps.sqlite");
+			return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Fabrikam Works", "OVERLAPS", "overlaps.sqlite");
 		}
 
 		/// <summary>

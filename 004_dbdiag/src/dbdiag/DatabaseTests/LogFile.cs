@@ -25,7 +25,7 @@ namespace dbdiag.DatabaseTests
 
 			// Used when no path argument is given or the given one is blank.
 			if (string.IsNullOrWhiteSpace(logFile))
-				logFile = @"C:\ProgramData\Northwind Labs\OVERLAPS\overlaps.log";
+				logFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Fabrikam Works", "OVERLAPS", "overlaps.log");
 		}
 
 		public override TestResult RunTest()

@@ -5,7 +5,7 @@ using System.IO;
 namespace dbdiag.DatabaseTests
 {
 	/// <summary>
-	/// Lists etilqs_* temporary files in the Windows Temp folder; any present makes the test fail.
+	/// Lists etilqs_* temporary files in the system temp folder; any present makes the test fail.
 	/// </summary>
 	class TransactionTempFiles : TestDefinitionBase
 	{
@@ -28,7 +28,7 @@ namespace dbdiag.DatabaseTests
 				Console.WriteLine("Scanning System Temp Directory:");
 				// ToList never returns null, so only the empty check has effect; a missing folder
 				// throws and is reported as Error.
-				var tempFiles = Directory.EnumerateFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Temp"), "etilqs_*").ToList();
+				var tempFiles = Directory.EnumerateFiles(Path.GetTempPath(), "etilqs_*").ToList();
 				if ((tempFiles == null) || (tempFiles.Count == 0))
 				{
 					Console.WriteLine("No temporary transaction files found.");
