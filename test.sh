@@ -5,7 +5,7 @@ set -uo pipefail
 cd "$(dirname "$0")"
 root=$(pwd)
 
-packages=(mono-complete mono-4.0-service xvfb libsqlite3-0 openssl ca-certificates-mono)
+packages=(mono-complete mono-4.0-service xvfb libsqlite3-0 openssl ca-certificates-mono gcc make)
 missing=()
 for p in "${packages[@]}"; do dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p"); done
 command -v npm >/dev/null || missing+=(nodejs npm)

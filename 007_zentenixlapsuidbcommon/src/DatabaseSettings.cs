@@ -36,7 +36,7 @@ namespace zentenix.lapsui.db.common
                 {
                     Log.Write("Database filename not yet initialised. Using default.", LogCat.WARNING);
                     Log.StackDump();
-                    _databaseFilename = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "Sample Vendor", "OVERLAPS", "overlaps.sqlite");
+                    _databaseFilename = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "Fabrikam Works", "OVERLAPS", "overlaps.sqlite");
                 }
                 return _databaseFilename;
             }
@@ -78,16 +78,20 @@ namespace zentenix.lapsui.db.common
 
         /// <summary>
         /// The connection string is built once and cached, so usePooling only takes effect on the
-        /// first call after SetDatabaseFilename.
+        /// first call after SetDatabaseFilename. readOnly opens this connection read-only;
+        /// allowTotalUpdates changes nothing here.
         /// </summary>
-        public static SQLiteConnection GetConnection(bool usePooling = false)
+        public static SQLiteConnection GetConnection(bool usePooling = false, bool readOnly = false, bool allowTotalUpdates = false)
         {
             if (String.IsNullOrWhiteSpace(_connectionString))
             {
                 _connectionString = GetConnectionString(usePooling);
             }
-            SQLiteConnection result = new SQLiteConnection(_connectionString);
+            SQLiteConnection result = new SQLiteConnection(readOnly ? _connectionString + ";Read Only=True" : _connectionString);
             result.Open();
+            // System.Data.SQLite 2 sends no pragma for "foreign keys=True", counting on its own
+            // build's default; the system libsqlite3 that serves it here defaults to off.
+            using (SQLiteCommand pragma = new SQLiteCommand("PRAGMA foreign_keys = ON", result)) pragma.ExecuteNonQuery();
             return result;
         }
 
@@ -198,6 +202,8 @@ namespace zentenix.lapsui.db.common
             Log.Write("Checking database tables for update operations...", LogCat.INFO);
 
             IOrderedEnumerable<Type> allDBTables = GetAllDatabaseTables(databaseAssemblyName);
+            // The table assembly also carries the SQL scripts its queries load by name.
+            LoadSQLRepository(databaseAssemblyName, databaseAssemblyName + ".SQLRepo.");
             try
             {
                 using (SQLiteConnection connection = GetConnection())

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using zentenix.log;
 
 namespace zentenix.lapsui.db.common
 {
@@ -75,7 +76,7 @@ namespace zentenix.lapsui.db.common
 
             return _innerReader.GetString(index);
         }
-        public string SafeGetString(string index, bool throwOnNotFound = true)
+        public string SafeGetString(string index, bool throwOnNotFound = true, bool logExceptions = false)
         {
             index = index.ToLowerInvariant();
 
@@ -89,6 +90,7 @@ namespace zentenix.lapsui.db.common
             {
                 if (throwOnNotFound)
                 {
+                    if (logExceptions) Log.Write("Column {0} not found.", LogCat.Error, index);
                     throw new IndexOutOfRangeException(index);
                 }
                 else
@@ -188,7 +190,7 @@ namespace zentenix.lapsui.db.common
             return _innerReader.GetInt64(index);
         }
 
-        public long SafeGetInt64(string index, bool throwOnNotFound = true)
+        public long SafeGetInt64(string index, bool throwOnNotFound = true, bool logExceptions = false)
         {
             index = index.ToLowerInvariant();
 
@@ -202,6 +204,7 @@ namespace zentenix.lapsui.db.common
             {
                 if (throwOnNotFound)
                 {
+                    if (logExceptions) Log.Write("Column {0} not found.", LogCat.Error, index);
                     throw new IndexOutOfRangeException(index);
                 }
                 else

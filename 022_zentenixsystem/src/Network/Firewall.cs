@@ -17,6 +17,7 @@ namespace zentenix.system.Network
             Error = 0,
             RuleEnabled = 1,
             RuleNotFound = 2,
+            NoMatch = RuleNotFound,
             RuleDisabled = 3,
             NotAllowed = 4
         };

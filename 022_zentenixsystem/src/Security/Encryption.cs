@@ -305,7 +305,7 @@ namespace zentenix.system.Security
         /// Produces a current-user DPAPI ciphertext with its entropy, plus a read-only SecureString
         /// copy of the plain text; returns false if the lock is not taken in time.
         /// </summary>
-        public static bool SecureString(string data, out byte[]? encryptedData, out byte[]? entropy, out System.Security.SecureString? originalData)
+        public static bool SecureString(string data, ref byte[]? encryptedData, ref byte[]? entropy, ref System.Security.SecureString? originalData)
         {
             encryptedData = null;
             entropy = null;
@@ -380,7 +380,9 @@ namespace zentenix.system.Security
             protectedData = null;
             if (string.IsNullOrWhiteSpace(data))
                 return false;
-            if (SecureString(data, out var encryptedData, out var entropy, out _))
+            byte[]? encryptedData = null, entropy = null;
+            System.Security.SecureString? copy = null;
+            if (SecureString(data, ref encryptedData, ref entropy, ref copy))
             {
                 if (encryptedData == null || entropy == null)
                     throw new NullReferenceException("Failed to encrypt string.");

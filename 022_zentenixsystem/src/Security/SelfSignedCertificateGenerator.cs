@@ -172,7 +172,7 @@ namespace zentenix.system.Security
             ReportProgress("Finished Generating Certificate. Prepping for use...");
 
             //Merge Into X509Certificate2
-            var x509 = new System.Security.Cryptography.X509Certificates.X509Certificate2(DotNetUtilities.ToX509Certificate(newCert).Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pfx));
+            var x509 = new System.Security.Cryptography.X509Certificates.X509Certificate2(DotNetUtilities.ToX509Certificate(newCert).Export(System.Security.Cryptography.X509Certificates.X509ContentType.Cert));
 
             var rsa = DotNetUtilities.ToRSA(issuerKeyPair.Private as RsaPrivateCrtKeyParameters);
             // Uses a named CSP key container, so the private key is kept in that container under
@@ -185,7 +185,7 @@ namespace zentenix.system.Security
             // The private parameters must be included, or the certificate gets only a public key.
             rsaCsp.ImportParameters(rsa.ExportParameters(includePrivateParameters: true));
 
-            x509.PrivateKey = rsaCsp;
+            x509 = x509.CopyWithPrivateKey(rsaCsp);
 
             return x509;
         }

@@ -112,7 +112,7 @@ namespace zentenix.system.Windows
             }
         }
 
-        public void AddParam(string key, string defaultValue, string altKey = null)
+        public void AddParam(string key, string defaultValue = null, string altKey = null)
         {
             if (String.IsNullOrWhiteSpace(key))
             {
@@ -132,7 +132,7 @@ namespace zentenix.system.Windows
             }
         }
 
-        public void AddArray(string key, string defaultValue, string altKey = null)
+        public void AddArray(string key, string defaultValue = null, string altKey = null)
         {
             if (String.IsNullOrWhiteSpace(key))
             {

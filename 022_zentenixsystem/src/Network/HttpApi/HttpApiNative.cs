@@ -20,6 +20,12 @@ namespace zentenix.system.Network.HttpApi
         internal static readonly HTTPAPI_VERSION httpApiVersion = new HTTPAPI_VERSION(2, 0);
 
         internal const uint HTTP_INITIALIZE_CONFIG = 0x00000002;
+
+        internal enum HTTP_FLAGS : uint
+        {
+            HTTP_INITIALIZE_SERVER = 0x00000001,
+            HTTP_INITIALIZE_CONFIG = 0x00000002
+        }
         internal const uint HTTP_SERVICE_CONFIG_SSL_FLAG_NONE = 0x00000000;
         internal const uint HTTP_SERVICE_CONFIG_SSL_FLAG_USE_DS_MAPPER = 0x00000001;
         internal const uint HTTP_SERVICE_CONFIG_SSL_FLAG_NEGOTIATE_CLIENT_CERT = 0x00000002;

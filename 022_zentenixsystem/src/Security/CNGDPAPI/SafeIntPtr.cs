@@ -2,7 +2,6 @@ using System;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Vanara.PInvoke;
 
 namespace zentenix.system.Security.CNGDPAPI
 {
