@@ -16,6 +16,10 @@ fi
 export MONO_IOMAP=all
 dotnet build Security.sln -nologo -v:q || exit 1
 
+# Stand-ins the tests talk to (README, "Stand-ins").
+make -s -C stubs/ncrypt || exit 1
+stubs/ad/testdomain.sh start "${TESTDOMAIN_DIR:-/tmp/testdomain}" || exit 1
+
 log=$(mktemp)
 dotnet test Security.sln --no-build -nologo -m:1 2>&1 | tee "$log"
 rc=${PIPESTATUS[0]}
