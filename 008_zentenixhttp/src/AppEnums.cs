@@ -6,7 +6,9 @@ namespace zentenix.http
     public enum RequestHandlerStatus
     {
         Continue,
-        EndRequestHandler
+        EndRequestHandler,
+        Unhandled = Continue, RequestNotHandled = Continue, OK = Continue,
+        Handled = EndRequestHandler, RequestHandled = EndRequestHandler, Abort = EndRequestHandler
     }
 
     public enum AuthenticationMethodTypes
@@ -16,6 +18,7 @@ namespace zentenix.http
         IntegratedAuthentication,
         SAML,
         OAUTH,
-        OpenID
+        OpenID,
+        FORMS = Form, WIA = IntegratedAuthentication, Impersonation = IntegratedAuthentication
     }
 }

@@ -407,7 +407,8 @@ namespace zentenix.http
     protected enum ContentTransferType
     {
       Binary,
-      Text
+      Text,
+      TextBased = Text
     }
 
     protected ContentTransferType TransferType = ContentTransferType.Text;
@@ -416,7 +417,8 @@ namespace zentenix.http
     {
       FileNotFound,
       NoAuthenticationRequired,
-      AuthenticationRequired
+      AuthenticationRequired,
+      Unknown = FileNotFound, Unauthenticated = NoAuthenticationRequired, Authenticated = AuthenticationRequired
     }
 
     protected void AddHeader(string name, string value)

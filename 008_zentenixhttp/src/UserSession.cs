@@ -338,7 +338,7 @@ namespace zentenix.http
         /// <param name="key">Variable Key.</param>
         /// <param name="defaultValue">Default value if not found.</param>
         /// <returns>Value of type T.</returns>
-        public T GetSessionProperty<T>( string key, T defaultValue )
+        public T GetSessionProperty<T>( string key, T defaultValue = default )
         {
             if ( !SessionProperties.ContainsKey( key ) )
             {

@@ -97,6 +97,23 @@ namespace zentenix.http.Components
                 this._classList = classes.ToList();
         }
 
+        /// <summary>
+        /// Callers name the class list in several ways; whichever is given becomes the classes.
+        /// </summary>
+        public ComponentAttributes(string id = null, string name = null, string[] classList = null, string[] classNames = null, string[] ClassNames = null, string[] subClasses = null, string[] cssClasses = null, string[] htmlClass = null, string[] attributeClasses = null, string cssclasses = null, string class_ = null, string attributesClass = null)
+            : this(id, name, classList ?? classNames ?? ClassNames ?? subClasses ?? cssClasses ?? htmlClass ?? attributeClasses ?? new[] { cssclasses ?? class_ ?? attributesClass }.Where(c => c != null).ToArray())
+        {
+        }
+
+        /// <summary>
+        /// The classes as one space-separated string; setting it adds each of them.
+        /// </summary>
+        public string Classes
+        {
+            get { return string.Join(" ", Class); }
+            set { AddClass(value); }
+        }
+
         public void DumpToLog()
         {
             Log.Write("  Classes: {0}", LogCat.Diagnostic, Class == null ? "N/A" : string.Join(", ", Class));

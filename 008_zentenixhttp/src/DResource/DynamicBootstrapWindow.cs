@@ -1,6 +1,7 @@
 using zentenix.http.Components;
 using zentenix.http.Components.Forms;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace zentenix.http.DResource
 {
@@ -27,13 +28,18 @@ namespace zentenix.http.DResource
             Custom1,
             Custom2,
             Custom3,
-            Close
+            Close,
+            SUBMIT = Submit, DefaultSubmit = Submit, SubmitPrimary = Submit, Primary = Submit, Positive = Submit, Save = Submit, acceptbutton = Submit, osaccept = Submit,
+            Slot1 = Submit, Option1 = Submit, ActionOne = Submit, Button1 = Submit, Left = Submit, Bottom_Left = Submit, CENTER_LEFT = Submit, FarLeft = Submit,
+            Button2 = Custom1, CENTER_RIGHT = Custom1,
+            Cancel = Close, CANCEL = Close, cancel = Close, RightMain = Close, ActionFive = Close
         }
 
         public enum Animation
         {
             None,
-            SlideInDown
+            SlideInDown,
+            Fade = None
         }
 
         public DynamicBootstrapWindow(string id, bool largeModal = false)
@@ -312,7 +318,7 @@ namespace zentenix.http.DResource
                                     // Enum order fixes the footer order (Submit, Custom1 to
                                     // Custom3, then Close), whatever order the buttons were added
                                     // in.
-                                    foreach (ButtonSlot slot in (ButtonSlot[])System.Enum.GetValues(typeof(ButtonSlot)))
+                                    foreach (ButtonSlot slot in ((ButtonSlot[])System.Enum.GetValues(typeof(ButtonSlot))).Distinct())
                                     {
                                         if (Buttons.ContainsKey(slot) && Buttons[slot] != null)
                                         {

@@ -1,6 +1,7 @@
 using System;
 using zentenix.http.Request;
 using zentenix.system;
+using ExtensionMethods = zentenix.system.ExtensionMethods;
 
 namespace zentenix.http.DResource
 {

@@ -64,9 +64,11 @@ namespace zentenix.http.DResource
         /// Without a session, or when forced, strings come from the language matching the machine's
         /// installed UI culture rather than the user's choice.
         /// </summary>
-        public string GetLanguageString(string name, bool forceSystemLanguage = false)
+        public string GetLanguageString(string name, bool forceSystemLanguage = false, bool isUserString = false, bool historyLog = false)
         {
-            if (forceSystemLanguage || this.Session == null)
+            // History log entries are written in the system language. isUserString: false marks
+            // name as a language key, which every name here is.
+            if (forceSystemLanguage || historyLog || this.Session == null)
             {
                 return new Language(Language.GetFirstLanguageFromTwoLetterName(CultureInfo.InstalledUICulture.TwoLetterISOLanguageName)).GetString(name);
             }

@@ -506,7 +506,7 @@ namespace zentenix.http.Request
         /// Tries to retrieve the POST data as a string.
         /// Uses default value if fails.
         ///</summary>
-        public string GetString(string key, string defaultValue, 
+        public string GetString(string key, string defaultValue = null, 
                                 PostDataType postMode = PostDataType.Any, 
                                 FilterType stringFilterType = FilterType.String,
                                 FilterFlags flags = FilterFlags.None)

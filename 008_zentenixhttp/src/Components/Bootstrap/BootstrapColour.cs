@@ -14,7 +14,10 @@ namespace zentenix.http.Components.Bootstrap
         Warning,
         Light,
         Dark,
-        White
+        White,
+        Muted,
+        NONE = None, Default = None, PRIMARY = Primary, primary = Primary, INFO = Info, Red = Danger, danger = Danger,
+        WARNING = Warning, RedOrange = Warning, WarningDark = Warning, WarningText = Warning, DARK = Dark
     }
 
 }

@@ -1,3 +1,5 @@
+using System.Linq;
+
 namespace zentenix.http.Components.Bootstrap
 {
     /// <summary>
@@ -15,7 +17,8 @@ namespace zentenix.http.Components.Bootstrap
 
             // Relies on the enum member name matching the class suffix, for example Primary
             // becomes "primary".
-            return colour.ToString().ToLower();
+            // Aliases share a value with the colour declared first, whose name is the suffix.
+            return typeof(BootstrapColour).GetFields().First(f => f.IsLiteral && colour.Equals(f.GetValue(null))).Name.ToLower();
         }
 
         public static string ColourToBackground(this BootstrapColour colour)

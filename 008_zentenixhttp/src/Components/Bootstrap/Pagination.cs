@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using zentenix.http;
 using zentenix.http.Components.Layout;
-using zentenix.system.ExtensionMethods.UriExtensions;
+using static zentenix.system.ExtensionMethods.UriExtensions;
 
 
 namespace zentenix.http.Components.Bootstrap

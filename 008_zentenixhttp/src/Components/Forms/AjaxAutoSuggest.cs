@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text;
 
 namespace zentenix.http.Components.Forms
@@ -104,7 +105,8 @@ namespace zentenix.http.Components.Forms
 
             if(Autocomplete != AutoCompleteValues.Unspecified)
             {
-                Attributes.AddCustomAttribute("autocomplete", this.Autocomplete.ToString().ToLower().Replace('_', '-'));
+                // Aliases share a value with the member declared first, whose name is the token.
+                Attributes.AddCustomAttribute("autocomplete", typeof(AutoCompleteValues).GetFields().First(f => f.IsLiteral && this.Autocomplete.Equals(f.GetValue(null))).Name.ToLower().Replace('_', '-'));
             }
         }
 

@@ -112,6 +112,8 @@ namespace zentenix.http.Components.Forms
         tel_local_suffix,
         [Description("tel-extension")]
         tel_extension,
-        impp
+        impp,
+        Unspecified = not_set, Yes = on, Off = off, Username = username, CurrentPassword = current_password, Email = email,
+        OneTimeCode = one_time_code, OTP = one_time_code, OTC = one_time_code
     }
 }

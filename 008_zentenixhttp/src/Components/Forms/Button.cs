@@ -20,7 +20,7 @@ namespace zentenix.http.Components.Forms
         /// </summary>
         /// <param name="stringBuilder">The StringBuilder used to add content.</param>
         /// <param name="attributes">Any attributes to apply to the component.</param>
-        public Button(StringBuilder stringBuilder, ComponentAttributes attributes = null) : base(stringBuilder, attributes)
+        public Button(StringBuilder stringBuilder = null, ComponentAttributes attributes = null) : base(stringBuilder, attributes)
         {
         }
 
@@ -231,7 +231,9 @@ namespace zentenix.http.Components.Forms
         public enum ButtonType
         {
             Submit = 0,
-            Button = 1
+            Button = 1,
+            SUBMIT = Submit, submit = Submit,
+            BUTTON = Button, button = Button, Clickable = Button, Link = Button, link = Button, Normal = Button, Small = Button, Swap = Button
         }
 
         public enum ButtonSize
@@ -258,7 +260,10 @@ namespace zentenix.http.Components.Forms
             Outline_Info = 12,
             Outline_Success = 13,
             Outline_Warning = 14,
-            Outline_Danger = 15
+            Outline_Danger = 15,
+            primary = Primary, btn_primary = Primary, Action = Primary, secondary = Secondary, DarkGray = Secondary, INFO = Info, SUCCESS = Success,
+            DANGER = Danger, danger = Danger, btn_danger = Danger, IconSmall = Link, SUBTLE = Light, PrimaryOutline = Outline_Primary,
+            SecondaryOutline = Outline_Secondary, Document = Outline_Secondary, Tertiary = Outline_Secondary, DangerOutline = Outline_Danger
         }
     }
 }

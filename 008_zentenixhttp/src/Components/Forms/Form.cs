@@ -8,7 +8,8 @@ namespace zentenix.http.Components.Forms
 		public enum PostMethod
         {
 			POST,
-			GET
+			GET,
+			Post = POST, Plain = POST, Ajax = POST, Get = GET
         }
 
 		public override string ComponentTag

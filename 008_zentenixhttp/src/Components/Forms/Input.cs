@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace zentenix.http.Components.Forms
 {
@@ -28,7 +29,9 @@ namespace zentenix.http.Components.Forms
 			Tel,
 			Time,
 			URL,
-			Week
+			Week,
+			TEXT = Text, text = Text, PASSWORD = Password, CRadioButton = Radio, DateTime = DateTimeLocal, DateTimeLocalInput = DateTimeLocal,
+			email = Email, HIDDEN = Hidden, hidden = Hidden, NUMBER = Number, search = Search, url = URL
 		}
 
 		public override string ComponentTag
@@ -146,7 +149,8 @@ namespace zentenix.http.Components.Forms
 				case InputType.Time:
 				case InputType.URL:
 				case InputType.Week:
-					Attributes.AddCustomAttribute("type", Type.ToString().ToLower());
+					// Aliases share a value with the member declared first, whose name is the type.
+					Attributes.AddCustomAttribute("type", typeof(InputType).GetFields().First(f => f.IsLiteral && Type.Equals(f.GetValue(null))).Name.ToLower());
 					break;
 				case InputType.Colour:
 					Attributes.AddCustomAttribute("type", "color");
@@ -173,7 +177,7 @@ namespace zentenix.http.Components.Forms
 			// The default enum member means no autocomplete; other names map underscores to
 			// hyphens, so one_time_code gives "one-time-code".
 			if (Autocomplete != default(AutoCompleteValues))
-				Attributes.AddCustomAttribute("autocomplete", Autocomplete.ToString().ToLower().Replace('_', '-'));
+				Attributes.AddCustomAttribute("autocomplete", typeof(AutoCompleteValues).GetFields().First(f => f.IsLiteral && Autocomplete.Equals(f.GetValue(null))).Name.ToLower().Replace('_', '-'));
 
 			base.SetProperties();
 		}

@@ -13,7 +13,8 @@ namespace zentenix.http.Components.Forms
         {
 			Normal,
 			Success,
-			Danger
+			Danger,
+			Default = Normal, On = Success, Off = Danger
         }
 
 		public string Label { get; set; }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using zentenix.http.Components.Bootstrap;
 using zentenix.system.ExtensionMethods;
 
@@ -129,7 +130,8 @@ namespace zentenix.http.Components.Icons
                 return string.Empty;
             }
 
-            return icon.ToString().Replace('_', '-');
+            // Aliases share their icon's value, so the name is taken from the la_ member.
+            return Enum.GetNames(typeof(LineAwesomeIcon)).First(n => n.StartsWith("la_") && (LineAwesomeIcon)Enum.Parse(typeof(LineAwesomeIcon), n) == icon).Replace('_', '-');
         }
 
         /// <summary>

@@ -6,6 +6,7 @@ namespace zentenix.http.Components.Icons
     public enum LineAwesomeBrand
     {
         none,
+        None = none,
         la_microsoft
     }
 }

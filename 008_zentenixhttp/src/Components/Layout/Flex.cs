@@ -18,6 +18,7 @@ namespace zentenix.http.Components.Layout
             Center,
             Between,
             Around,
+            Left = Start, Flex_Justify_End = End, Flex_Justify_Center = Center,
         }
         /// <summary>
         /// An enumerator that represents the available flexbox direction options.
@@ -45,6 +46,7 @@ namespace zentenix.http.Components.Layout
             ExtraLargeRowReverse,
             ExtraLargeColumn,
             ExtraLargeColumnReverse,
+            Flex_Column = Column,
         }
         /// <summary>
         /// An enumerator that represents the available item alignment options.
@@ -57,6 +59,7 @@ namespace zentenix.http.Components.Layout
             Center,
             Baseline,
             Stretch,
+            Flex_Align_Center = Center,
         }
 
         /// <summary>

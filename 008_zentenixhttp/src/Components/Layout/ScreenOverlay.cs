@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using zentenix.http.Components.DataTables;
+using zentenix.http.Components.Icons;
 
 namespace zentenix.http.Components.Layout
 {

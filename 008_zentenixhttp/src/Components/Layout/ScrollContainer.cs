@@ -70,7 +70,8 @@ namespace zentenix.http.Components.Layout
             NoScroll = 0,
             ScrollY_MaxHeight_200 = 1,
             ScrollY_MaxHeight_400 = 2,
-            ScrollY_MaxHeight_600 = 3
+            ScrollY_MaxHeight_600 = 3,
+            Horizontal = NoScroll, Vertical = ScrollY_MaxHeight_400, VERTICAL = ScrollY_MaxHeight_400, Y = ScrollY_MaxHeight_400
         }
     }
 }

@@ -18,7 +18,8 @@ namespace zentenix.http.Components.Bootstrap.Navbar
             NotApplicable = 0,
             Transparent,
             Light,
-            Dark
+            Dark,
+            Custom = NotApplicable
         }
 
         public enum NavbarPlacement
@@ -26,7 +27,8 @@ namespace zentenix.http.Components.Bootstrap.Navbar
             NotApplicable = 0,
             FixedTop,
             FixedBottom,
-            StickyTop
+            StickyTop,
+            Top = FixedTop, Default = NotApplicable, StaticToViewport = NotApplicable
         }
 
         public enum ResponsiveBehaviourType
@@ -35,7 +37,8 @@ namespace zentenix.http.Components.Bootstrap.Navbar
             Small,
             Medium,
             Large,
-            ExtraLarge
+            ExtraLarge,
+            AlwaysShown = Small, Yes = Medium, HideMenuOverMediumBreak = Medium
         }
 
         public override string ComponentTag => "nav";
