@@ -20,6 +20,7 @@ dotnet build Security.sln -nologo -v:q || exit 1
 make -s -C stubs/ncrypt || exit 1
 stubs/ad/testdomain.sh start "${TESTDOMAIN_DIR:-/tmp/testdomain}" || exit 1
 
+export LD_LIBRARY_PATH="$root/stubs/ncrypt${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 log=$(mktemp)
 dotnet test Security.sln --no-build -nologo -m:1 2>&1 | tee "$log"
 rc=${PIPESTATUS[0]}

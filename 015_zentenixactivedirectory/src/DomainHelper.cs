@@ -423,7 +423,7 @@ namespace zentenix.activedirectory
         /// Gets the distinguished name of the root domain of this server's forest.
         /// </summary>
         /// <returns>String domain name.</returns>
-        public static string GetRootDomainDistinguishedName(DomainQueryConfig config, bool includeTrustedForests)
+        public static string GetRootDomainDistinguishedName(DomainQueryConfig config, bool includeTrustedForests = false)
         {
             try
             {

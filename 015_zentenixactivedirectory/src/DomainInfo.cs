@@ -714,7 +714,7 @@ namespace zentenix.activedirectory
             string configContext = null;
             try
             {
-                using (LDAP connection = new LDAP(config, null, false, false))
+                using (Connections.LDAP connection = new Connections.LDAP(config, null, false, false))
                 {
                     // A base search with a null base DN reads the RootDSE of the server the
                     // connection points to.
@@ -739,7 +739,7 @@ namespace zentenix.activedirectory
                 }
 
                 // look for partition object using base dn
-                using (LDAP connection = new LDAP(config, null, false, false))
+                using (Connections.LDAP connection = new Connections.LDAP(config, null, false, false))
                 {
                     SearchRequest request = new SearchRequest("cn=Partitions," + configContext, "(&(objectcategory=Crossref)(nETBIOSName=" + escapeLdapFilterValue(netBiosName) + ")(netBIOSName=*))", System.DirectoryServices.Protocols.SearchScope.OneLevel, new[] { "dnsRoot" })
                     {

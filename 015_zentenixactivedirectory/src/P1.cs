@@ -54,7 +54,14 @@ namespace zentenix.activedirectory
         /// <summary>
         /// Default behavior for Computer retrieval.
         /// </summary>
-        ComputerDefault = 0x02
+        ComputerDefault = 0x02,
+
+        // names the service (011) and its configuration (021) use for the same options
+        Null = None, NONE = None, CLOSEST_DC = P1DirectorySearcher,
+        UseLDAP = P1LDAP, UseDirectorySearcher = P1DirectorySearcher, UsePrincipalSearcher = P1Principals,
+        FailUseLDAP = P2LDAP, FailUseDirectorySearcher = P2DirectorySearcher, FailUsePrincipalSearcher = P2Principals,
+        LDAP = P1LDAP, GC = P1DirectorySearcher, TokenGroup = P1Principals, NoLDAP = P2LDAP, NoGC = P2DirectorySearcher, NoTokenGroup = P2Principals,
+        DefaultRW = P1LDAP, DefaultRODC = P1DirectorySearcher, DefaultROOnly = P1Principals, OnlyWritable = P2LDAP, OnlyReferralDCs = P2DirectorySearcher, OnlyReadOnly = P2Principals
 
     }
 

@@ -334,6 +334,8 @@ namespace System.DirectoryServices
                 {
                     return "";
                 }
+                // As ADSI does, reading the name binds to the object and loads it.
+                var loaded = Properties;
                 string dn = DistinguishedName;
                 var parts = LdapSession.SplitDN(dn);
                 return parts.Count == 0 ? "" : parts[0];

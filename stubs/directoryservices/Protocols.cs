@@ -683,14 +683,6 @@ namespace System.DirectoryServices.Protocols
                 throw new ArgumentException("A value must be a string, a byte array or a Uri.");
             }
         }
-
-        public new IEnumerator GetEnumerator()
-        {
-            for (int i = 0; i < Count; i++)
-            {
-                yield return this[i];
-            }
-        }
     }
 
     public class DirectoryAttributeModification : DirectoryAttribute

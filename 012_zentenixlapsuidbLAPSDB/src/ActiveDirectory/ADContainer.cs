@@ -45,7 +45,8 @@ public class ADContainer : IDatabaseTable, IDatabaseCommon
         Normal = 0,
         ToBeRemoved = 1,
         Deleted = 2,
-        Disabled = 4
+        Disabled = 4,
+        ToBeDeleted = ToBeRemoved, ADDisabled = Disabled
     }
 
     /// <summary>
@@ -58,7 +59,8 @@ public class ADContainer : IDatabaseTable, IDatabaseCommon
         Virtual = 1,
         EntraGroup = 2,
         EntraAdministrativeUnit = 3,
-        EntraSelfService = 4
+        EntraSelfService = 4,
+        EntraAdminUnit = EntraAdministrativeUnit, EntraSecuredSecrets = EntraSelfService
     }
 
     public void CreateTable(SQLiteConnection connection)

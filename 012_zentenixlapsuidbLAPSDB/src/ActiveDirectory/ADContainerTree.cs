@@ -8,6 +8,8 @@ using zentenix.lapsui.db.common;
 using zentenix.lapsui.db.LAPSDB.Links;
 using zentenix.activedirectory;
 using zentenix.log;
+using SQLRepo = zentenix.lapsui.db.common.SQLRepo;
+using ADState = zentenix.lapsui.db.LAPSDB.ActiveDirectory.ADContainer.ContainerState;
 
 namespace zentenix.lapsui.db.LAPSDB.ActiveDirectory
 {
@@ -235,7 +237,7 @@ namespace zentenix.lapsui.db.LAPSDB.ActiveDirectory
                 // The three read flags are distinct bits, so their sum equals their bitwise OR.
                 // The query tests "(perm & $permread) > 0", so holding any one of the read levels
                 // is enough.
-                cmd.Parameters.AddWithValue("$permread", (int)((int)ContainerPermission.ReadBasic + (int)ContainerPermission.ReadAdaptive + (int)ContainerPermission.ReadPrivileged));
+                cmd.Parameters.AddWithValue("$permread", (int)ContainerPermission.Read);
 
                 // Read and output, and populate tree
                 using (SQLiteDataReader reader = cmd.ExecuteReader())
@@ -279,7 +281,7 @@ namespace zentenix.lapsui.db.LAPSDB.ActiveDirectory
                 DatabaseHelpers.AddNullableInt64(cmd.Parameters, "$userId", userId);
                 cmd.Parameters.AddWithValue("$stateDeleted", (int)ADState.Deleted);
                 cmd.Parameters.AddWithValue("$stateDisabled", (int)ADState.ADDisabled);
-                cmd.Parameters.AddWithValue("$permread", (int)((int)ContainerPermission.ReadBasic + (int)ContainerPermission.ReadAdaptive + (int)ContainerPermission.ReadPrivileged));
+                cmd.Parameters.AddWithValue("$permread", (int)ContainerPermission.Read);
                 cmd.Parameters.AddWithValue("$typeEntraSS", (int)ContainerTypeValue.EntraSecuredSecrets);
 
                 // Read and output, and populate tree
@@ -313,7 +315,7 @@ namespace zentenix.lapsui.db.LAPSDB.ActiveDirectory
                 cmd.Parameters.AddWithValue("$entryPoint", entryPoint);
                 cmd.Parameters.AddWithValue("$stateDeleted", (int)ADState.Deleted);
                 cmd.Parameters.AddWithValue("$stateDisabled", (int)ADState.ADDisabled);
-                cmd.Parameters.AddWithValue("$permread", (int)((int)ContainerPermission.ReadBasic + (int)ContainerPermission.ReadAdaptive + (int)ContainerPermission.ReadPrivileged));
+                cmd.Parameters.AddWithValue("$permread", (int)ContainerPermission.Read);
                 cmd.Parameters.AddWithValue("$typeEntraSS", (int)ContainerTypeValue.EntraSecuredSecrets);
 
                 // Read and output, and populate tree
@@ -507,7 +509,7 @@ WHERE
                                 allContainers.Add(container);
                             }
                             foreach (ADContainerWithPermission container in retval)
-                                container.Siblings = allContainers.Where(s => s.ParentID == container.ContainerID && !containerIndex.ContainsKey(s.ContainerID) && (userIsAdmin || ((s.UserPermission & (ContainerPermission.ReadAdaptive | ContainerPermission.ReadBasic | ContainerPermission.ReadPrivileged)) > 0))).OrderBy(s => s.DisplayName).ThenBy(s => s.Name).ToList();
+                                container.Siblings = allContainers.Where(s => s.ParentID == container.ContainerID && !containerIndex.ContainsKey(s.ContainerID) && (userIsAdmin || ((s.UserPermission & ContainerPermission.Read) > 0))).OrderBy(s => s.DisplayName).ThenBy(s => s.Name).ToList();
                         }
                     }
                 }
@@ -558,7 +560,7 @@ ORDER BY COALESCE(DisplayName, Name) COLLATE NOCASE ASC";
                 cmd.Parameters.AddWithValue("$parentId", parentId);
                 cmd.Parameters.AddWithValue("$userid", userId);
                 cmd.Parameters.AddWithValue("$admin", admin ? 1 : 0);
-                cmd.Parameters.AddWithValue("$permread", (int)((int)ContainerPermission.ReadBasic + (int)ContainerPermission.ReadAdaptive + (int)ContainerPermission.ReadPrivileged));
+                cmd.Parameters.AddWithValue("$permread", (int)ContainerPermission.Read);
                 cmd.Parameters.AddWithValue("$stateDeleted", (int)ADState.Deleted);
                 cmd.Parameters.AddWithValue("$stateDisabled", (int)ADState.ADDisabled);
                 cmd.Parameters.AddWithValue("$typeEntraSS", (int)ContainerTypeValue.EntraSecuredSecrets);
@@ -646,7 +648,7 @@ ORDER BY Level ASC";
                 // When the helper maps the value to NULL, "$userid IS NULL" turns off the
                 // permission filter.
                 DatabaseHelpers.AddNullableInt64(cmd.Parameters, "$userid", userId);
-                cmd.Parameters.AddWithValue("$permread", (int)((int)ContainerPermission.ReadBasic + (int)ContainerPermission.ReadAdaptive + (int)ContainerPermission.ReadPrivileged));
+                cmd.Parameters.AddWithValue("$permread", (int)ContainerPermission.Read);
                 cmd.Parameters.AddWithValue("$stateDeleted", (int)ADState.Deleted);
                 cmd.Parameters.AddWithValue("$stateDisabled", (int)ADState.ADDisabled);
                 cmd.Parameters.AddWithValue("$typeEntraSS", (int)ContainerTypeValue.EntraSecuredSecrets);

@@ -130,7 +130,7 @@ namespace zentenix.lapsui.db.LAPSDB.ActiveDirectory {
 				ADContainer container = new ADContainer();
 				// Containers already marked deleted are not matched, so a GUID that reappears
 				// after removal is inserted as a new row.
-				if( !container.LoadByGUID( domainContainer.GUID, allowAll: true, allowDeleted: false ) ) {
+				if( !container.LoadByGUID( domainContainer.GUID, includeDeleted: false, includeDisabled: true ) ) {
 					//### if GUID not exist: create it
 					Log.Write( "New container found at {0}", LogCat.Informational, domainContainer.DistinguishedName );
 					container = new ADContainer() {

@@ -409,7 +409,7 @@ namespace zentenix.lapsui.db.LAPSDB.ActiveDirectory
                     cmd.Parameters.AddWithValue("$limit", maxCount);
                     using (var reader = cmd.ExecuteReader())
                     {
-                        return ReadDBResults(reader);
+                        return ReadDBResults(reader, decryptPasswords);
                     }
                 }
             }

@@ -237,26 +237,30 @@ namespace zentenix.lapsui.db.LAPSDB.ActiveDirectory
             return (Settings & UserSetting.EditSettings) == UserSetting.EditSettings;
         }
 
+        /// <summary>
+        /// The queries select different subsets of the columns, so only the columns every query
+        /// selects are required; a column left out reads as null or 0.
+        /// </summary>
         private void ReadRow(SQLiteDataReaderEx reader)
         {
             UserID = reader.SafeGetInt32("UserID");
             Username = reader.SafeGetString("Username");
             Domain = reader.SafeGetString("Domain");
-            DisplayName = reader.SafeGetString("DisplayName");
-            Email = reader.SafeGetString("Email");
+            DisplayName = reader.SafeGetString("DisplayName", false);
+            Email = reader.SafeGetString("Email", false);
             GUID = reader.SafeGetString("GUID");
-            ObjectID = reader.SafeGetString("ObjectID");
+            ObjectID = reader.SafeGetString("ObjectID", false);
             DistinguishedName = reader.SafeGetString("DistinguishedName");
-            Settings = (UserSetting)reader.SafeGetInt64("Settings");
-            Created = DatabaseSettings.DBStringToDateTime(reader.SafeGetString("Created"));
-            LastLogin = DatabaseSettings.DBStringToDateTimeNull(reader.SafeGetString("LastLogin"));
-            LastIPAddress = reader.SafeGetString("LastIPAddr");
-            TwoFactorKey = reader.SafeGetBase64("TwoFactorKey");
-            TwoFactorAlgorithm = reader.SafeGetInt32("TwoFactorAlgo");
-            TwofactorDigits = reader.SafeGetInt32("TwoFactorDigits");
-            TwoFactorPeriod = reader.SafeGetInt32("TwoFactorPeriod");
-            LastContainerID = reader.SafeGetInt64("LastContainerID");
-            LanguageCode = reader.SafeGetString("LanguageCode");
+            Settings = (UserSetting)reader.SafeGetInt64("Settings", false);
+            Created = DatabaseSettings.DBStringToDateTime(reader.SafeGetString("Created", false));
+            LastLogin = DatabaseSettings.DBStringToDateTimeNull(reader.SafeGetString("LastLogin", false));
+            LastIPAddress = reader.SafeGetString("LastIPAddr", false);
+            TwoFactorKey = reader.SafeGetBase64("TwoFactorKey", false);
+            TwoFactorAlgorithm = reader.SafeGetInt32("TwoFactorAlgo", false);
+            TwofactorDigits = reader.SafeGetInt32("TwoFactorDigits", false);
+            TwoFactorPeriod = reader.SafeGetInt32("TwoFactorPeriod", false);
+            LastContainerID = reader.SafeGetInt64("LastContainerID", false);
+            LanguageCode = reader.SafeGetString("LanguageCode", false);
         }
 
         /// <summary>
@@ -624,6 +628,26 @@ namespace zentenix.lapsui.db.LAPSDB.ActiveDirectory
                         return false;
                     }
                 }
+            }
+        }
+
+        /// <summary>
+        /// Same update as UpdateUserDetails(), inside the caller's transaction on its connection.
+        /// </summary>
+        public bool UpdateUserDetails(SQLiteConnection conn, SQLiteTransaction transaction)
+        {
+            if (UserID == 0) throw new NullReferenceException("Cannot update unloaded User object.");
+
+            using (SQLiteCommand cmd = new SQLiteCommand("", conn, transaction))
+            {
+                cmd.CommandText = "UPDATE User SET Username = $username, DistinguishedName = $dn, Email = $email, DisplayName = $displayname WHERE UserID = $userid";
+                cmd.Parameters.AddWithValue("$userid", UserID);
+                cmd.Parameters.AddWithValue("$username", Username);
+                cmd.Parameters.AddWithValue("$dn", DistinguishedName);
+                cmd.Parameters.AddWithValue("$email", Email);
+                cmd.Parameters.AddWithValue("$displayname", DisplayName);
+
+                return cmd.ExecuteNonQuery() > 0;
             }
         }
 
@@ -1344,6 +1368,38 @@ namespace zentenix.lapsui.db.LAPSDB.ActiveDirectory
                             return users;
                         }
                     }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Users (explicit and added from groups) and/or groups read inside the caller's
+        /// transaction. onlyActive leaves out Entra ID users, which have no Active Directory
+        /// object to check against.
+        /// </summary>
+        public static IReadOnlyList<User> All(bool onlyActive, bool includeUsers, bool includeGroups, SQLiteConnection conn, SQLiteTransaction transaction)
+        {
+            using (SQLiteCommand cmd = new SQLiteCommand("", conn, transaction))
+            {
+                cmd.CommandText = "SELECT UserID, Username, Domain, DisplayName, Email, GUID, ObjectID, DistinguishedName, Settings, Created, LastLogin, LanguageCode FROM User WHERE " +
+                    "( ( $users = 1 AND (Settings & $isgroup) <> $isgroup ) OR ( $groups = 1 AND (Settings & $isgroup) = $isgroup ) ) " +
+                    "AND ( $onlyActive = 0 OR (Settings & $entrauser) <> $entrauser ) ORDER BY Domain, Username";
+                cmd.Parameters.AddWithValue("$users", includeUsers);
+                cmd.Parameters.AddWithValue("$groups", includeGroups);
+                cmd.Parameters.AddWithValue("$onlyActive", onlyActive);
+                cmd.Parameters.AddWithValue("$isgroup", (long)UserSetting.IsGroup);
+                cmd.Parameters.AddWithValue("$entrauser", (long)UserSetting.EntraUser);
+
+                using (var reader = new SQLiteDataReaderEx(cmd.ExecuteReader()))
+                {
+                    List<User> users = new List<User>();
+                    while (reader.Read())
+                    {
+                        User u = new User();
+                        u.ReadRow(reader);
+                        users.Add(u);
+                    }
+                    return users;
                 }
             }
         }

@@ -5,7 +5,7 @@ namespace zentenix.lapsui.db.LAPSDB.Entra {
 	/// <summary>
 	/// Represents a cached Entra device
 	/// </summary>
-	[DatabaseAttr(1, 3)]
+	[DatabaseAttr(1, 3, "EntraDeviceCache")]
 	class EntraDevice : IDatabaseTable {
 		/// <summary>
 		/// Device status

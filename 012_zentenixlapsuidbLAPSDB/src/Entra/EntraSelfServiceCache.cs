@@ -7,7 +7,7 @@ using System.Data.SQLite;
 
 namespace zentenix.lapsui.db.LAPSDB.Entra
 {
-    [DatabaseAttr(databaseId: 1, version: 3)]
+    [DatabaseAttr(Version: 3, Order: 1)]
     public class EntraSelfServiceCache : IDatabaseTable
     {
         /// <summary>

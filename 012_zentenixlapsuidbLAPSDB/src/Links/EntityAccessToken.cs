@@ -132,6 +132,11 @@ namespace zentenix.lapsui.db.LAPSDB.Links
         /// Worked value: 1|4 = 5. Testing for any read right means checking (value &amp;
         /// AnyReadPasswordPermission) != 0; HasFlag would require both bits.
         /// </summary>
-        AnyReadPasswordPermission       = ReadPasswordWithAuthorisation | ReadPasswords
+        AnyReadPasswordPermission       = ReadPasswordWithAuthorisation | ReadPasswords,
+
+        /// <summary>
+        /// Any of the three read levels: direct, with authorisation, with justification.
+        /// </summary>
+        Read = ReadPasswords | ReadPasswordWithAuthorisation | ReadPasswordWithJustification
     }
 }

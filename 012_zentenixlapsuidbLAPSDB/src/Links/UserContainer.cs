@@ -11,7 +11,7 @@ using zentenix.lapsui.db.LAPSDB.DatabaseConfig;
 namespace zentenix.lapsui.db.LAPSDB.Links
 {
     [DatabaseAttr(3, 2)]
-    public class UserContainer : IDatabaseTable, IDatabaseCommon
+    public class UserContainer : IDatabaseTable
     {
         public long UserContainerID;
         public long ContainerID;
@@ -38,7 +38,7 @@ namespace zentenix.lapsui.db.LAPSDB.Links
         /// </summary>
         public void UpdateTable(SQLiteConnection connection, long currentVersion, long newVersion)
         {
-            if (currentVersion < 2 && newVersion == 2)
+            if (currentVersion < 2)
             {
                 Log.Write("Updating UserContainer table to version 2.", LogCat.DETAIL);
                 using (var command = new SQLiteCommand(connection))
@@ -507,7 +507,7 @@ namespace zentenix.lapsui.db.LAPSDB.Links
         {
             long updateSetId;
 
-            uint targets = UpdateSet.CreateUpdateSet(entryPoint, includeChildren, connection, transaction, out updateSetId);
+            int targets = UpdateSet.CreateUpdateSet(entryPoint, includeChildren, connection, transaction, out updateSetId);
             if(targets == 0)
                 updateSetId = 0;
 

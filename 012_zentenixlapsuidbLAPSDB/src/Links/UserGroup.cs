@@ -156,8 +156,8 @@ namespace zentenix.lapsui.db.LAPSDB.Links
                     // Each flag is tested by masking Settings and comparing the result with the
                     // flag itself, so every bit of the flag value must be set for the row to
                     // match.
-                    cmd.Parameters.AddWithValue("$isGroup", Enums.UserSettings.IsGroup);
-                    cmd.Parameters.AddWithValue("$addedFromGroup", Enums.UserSettings.AddedFromGroup);
+                    cmd.Parameters.AddWithValue("$isGroup", ActiveDirectory.User.UserSetting.IsGroup);
+                    cmd.Parameters.AddWithValue("$addedFromGroup", ActiveDirectory.User.UserSetting.AddedFromGroup);
                     return cmd.ExecuteNonQuery();
                 }
             }

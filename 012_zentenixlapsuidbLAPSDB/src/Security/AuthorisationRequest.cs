@@ -14,7 +14,7 @@ namespace zentenix.lapsui.db.LAPSDB.Security
     /// This class holds request details for a password, self-service or reset request (i.e. requests that need authorisation before LAPS can authorise one user to access or perform an action on another object.
     /// </summary>
     [DatabaseAttr(3, 2)]
-    public class AuthorisationRequest : IDatabaseTable, IDatabaseCommon
+    public class AuthorisationRequest : IDatabaseTable
     {
         /// <summary>
         /// Flags that hold additional information about a request
@@ -41,6 +41,8 @@ namespace zentenix.lapsui.db.LAPSDB.Security
             /// This request comes from a user who is managedBy the computer
             /// </summary>
             RequestFromManagedByComputer = 1 << 2,
+
+            Pending = AuthorisationNotificationPending,
         }
 
         /// <summary>
@@ -67,6 +69,8 @@ namespace zentenix.lapsui.db.LAPSDB.Security
             /// The request has expired and can no longer be used
             /// </summary>
             Expired = 8,
+
+            Approved = Authorised,
         }
 
         /// <summary>
@@ -92,7 +96,9 @@ namespace zentenix.lapsui.db.LAPSDB.Security
             /// <summary>
             /// A request to perform self-service on an Entra ID computer
             /// </summary>
-            EntraSelfServiceRequest = 3
+            EntraSelfServiceRequest = 3,
+
+            Reset = ResetPasswordRequest
         }
 
         /// <summary>

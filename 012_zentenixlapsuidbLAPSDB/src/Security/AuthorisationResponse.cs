@@ -44,7 +44,9 @@ namespace zentenix.lapsui.db.LAPSDB.Security
             /// <summary>
             /// This response is denied and further responses should be initiated
             /// </summary>
-            Denied = 3
+            Denied = 3,
+
+            Sent = RequestSent
         }
 
         /// <summary>

@@ -50,7 +50,8 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
         public enum ActionType : int
         {
             ReadPassword = 0,
-            ResetPassword = 1
+            ResetPassword = 1,
+            Read = ReadPassword, Reset = ResetPassword
         }
 
         public static bool Read(long userId, long containerId, string hostname)

@@ -1,4 +1,5 @@
 using zentenix.lapsui.db.common;
+using zentenix.lapsui.db.LAPSDB.Links;
 using zentenix.log;
 using System;
 using System.Collections.Generic;
@@ -570,7 +571,7 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
                     command.Parameters.AddWithValue("$userid", userId);
                     command.Parameters.AddWithValue("$rootid", containerId);
                     command.Parameters.AddWithValue("$settings", (short)settings);
-                    command.Parameters.AddWithValue("$permread", (long)UserContainer.Permissions.Read);
+                    command.Parameters.AddWithValue("$permread", (long)ContainerPermission.Read);
                     command.Parameters.AddWithValue("$maxfreq", maxFreq.Ticks);
                     command.Parameters.AddWithValue("$addrecip", additionalRecipients);
 
@@ -638,7 +639,7 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
                     command.Parameters.AddWithValue("$userid", userId);
                     command.Parameters.AddWithValue("$rootid", containerId);
                     command.Parameters.AddWithValue("$settings", (short)settings);
-                    command.Parameters.AddWithValue("$permread", (long)UserContainer.Permissions.Read);
+                    command.Parameters.AddWithValue("$permread", (long)ContainerPermission.Read);
                     command.Parameters.AddWithValue("$maxfreq", maxFreq.Ticks);
                     command.Parameters.AddWithValue("$addrecip", additionalRecipients);
 

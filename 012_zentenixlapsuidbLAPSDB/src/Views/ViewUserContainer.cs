@@ -10,7 +10,7 @@ namespace zentenix.lapsui.db.LAPSDB.Views {
     //  -----------
     //  Version 100: Initial version.
 
-    [DatabaseAttr(versionNumber: 100, tableName: "v_UserContainer", type: DatabaseAttr.DatabaseObjectType.VIEW)]
+    [DatabaseAttr(100, 5, "v_UserContainer", DatabaseAttr.DatabaseObjectType.View)]
     class ViewUserContainer : IDatabaseTable {
 
         public void CreateTable(SQLiteConnection connection) {

@@ -13,10 +13,12 @@ namespace zentenix.activedirectory.Computers
         /// Computer results are ordered by container, then by name.
         /// </summary>
         ContainerThenName,
+        None = ContainerThenName,
         /// <summary>
         /// Computer results are in alphabetical order.
         /// </summary>
         Name,
+        ByComputerName = Name,
     }
 
 }

@@ -182,6 +182,21 @@ namespace zentenix.activedirectory.Connections
             }
         }
 
+        /// <summary>
+        /// Named-argument form used by the container queries. checkServer runs domain controller
+        /// discovery; serverBind marks the path as naming a server (a null path binds to the
+        /// discovered controller); bypassSSLCheck has nothing to bypass here, since a
+        /// DirectoryEntry leaves the certificate check to the system.
+        /// </summary>
+        public DirectoryEntryConnector(string ldapPath, DomainQueryConfig config, bool bypassSSLCheck, bool serverBind, bool checkServer, ConnectorOptions options = ConnectorOptions.Default)
+            : this(ldapPath, config, checkServer ? options : options | ConnectorOptions.DisableControllerDiscovery)
+        {
+            if (serverBind)
+            {
+                Entry.AuthenticationType |= DirectoryServices.AuthenticationTypes.ServerBind;
+            }
+        }
+
         public void SetPath(string ldapPath, DomainQueryConfig config, ConnectorOptions options)
         {
             LdapPath newPath = new LdapPath(ldapPath, LdapParseFlag.ReplaceDomainFromDistinguishedName);

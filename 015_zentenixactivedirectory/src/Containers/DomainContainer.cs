@@ -57,16 +57,19 @@ namespace zentenix.activedirectory.Containers
             /// Return the parent container first and leave the discarded domain in an OtherDomainObject extra entry
             /// </summary>
             RootFirst,
+            Default = RootFirst, DomainForestOrder = RootFirst, ForestRootOnly = RootFirst,
 
             /// <summary>
             /// Return only the parent 'owner' container and discard child domain entry with a log entry.
             /// </summary>
             SingleDomainOnly,
+            LogonDomain = SingleDomainOnly, CurrentDomainFirst = SingleDomainOnly,
 
             /// <summary>
             /// Return member container and leave owner in OtherDomainObject extra entry
             /// </summary>
-            MemberFirst
+            MemberFirst,
+            ComputerDomain = MemberFirst, CurrentDomainOnly = MemberFirst
         }
 
 

@@ -5,7 +5,6 @@ using System.DirectoryServices.ActiveDirectory;
 using System.Threading;
 
 using zentenix.activedirectory.LDAP;
-using zentenix.activedirectory.Extensions;
 using zentenix.log;
 
 

@@ -135,9 +135,9 @@ namespace zentenix.activedirectory.Groups {
         // The search root is always the forest root DN from a non-Global Catalog lookup, while the
         // connection itself defaults to the Global Catalog. This lets the subtree search find
         // members across the whole forest.
-        string searchRoot = DomainHelper.GetRootDomainDistinguishedName(config, useGlobalCatalog: false);
+        string searchRoot = DomainHelper.GetRootDomainDistinguishedName(config, includeTrustedForests: false);
 
-        using (Connections.LDAP conn = new Connections.LDAP(config, useGlobalCatalog: !tryLdapInsteadOfGc)) {
+        using (Connections.LDAP conn = new Connections.LDAP(config, connectToGC: !tryLdapInsteadOfGc)) {
           // The filter uses the in-chain matching rule OID 1.2.840.113556.1.4.1941, so users who
           // belong through nested groups match as well as direct members. The group DN goes
           // through LdapPath.ParseAndFormatDistinguishedName before being placed in the filter.

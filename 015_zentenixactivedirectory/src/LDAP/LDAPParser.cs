@@ -120,6 +120,7 @@ namespace zentenix.activedirectory.LDAP
         /// Standard Global Catalog port using SSL communication.
         /// </summary>
         GCSSL = 3269,               
+        LdapSsl = LDAPSSL, GlobalCatalog = GC, GlobalCatalogSsl = GCSSL,
     }
 
     /// <summary>
