@@ -1,0 +1,36 @@
+#!/bin/bash
+# Starts the SAML identity provider stand-in (server.py, settings in config.json) in the background.
+# Usage: start.sh [port] [config.json]   metadata at http://127.0.0.1:PORT/metadata (default port 8090)
+#        start.sh stop                  stop it (same as stop.sh)
+# Makes the IdP's signing key pair (run/idp.key, run/idp.crt) once and trusts the certificate in
+# Mono's machine Trust store (the service checks the IdP certificate with PeerOrChainTrust).
+set -e
+dir=$(cd "$(dirname "$0")" && pwd)
+run="$dir/run"
+if [ "$1" = "stop" ]; then exec "$dir/stop.sh"; fi
+port=${1:-8090}
+config=${2:-$dir/config.json}
+mkdir -p "$run"
+if ! /usr/bin/python3 -c 'import xmlsec, lxml, cryptography' 2>/dev/null; then
+    apt-get -o DPkg::Lock::Timeout=300 install -y python3-lxml python3-xmlsec python3-cryptography >/dev/null
+fi
+if [ -f "$run/idp.pid" ] && kill -0 "$(cat "$run/idp.pid")" 2>/dev/null; then
+    echo "SAML IdP stand-in already running (pid $(cat "$run/idp.pid"))"; exit 0
+fi
+if [ ! -f "$run/idp.crt" ]; then
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -sha256 -subj "/CN=SAML identity provider stand-in" \
+        -keyout "$run/idp.key" -out "$run/idp.crt" 2>/dev/null
+fi
+certmgr -add -c -m Trust "$run/idp.crt" >/dev/null 2>&1 || true
+nohup /usr/bin/python3 "$dir/server.py" --port "$port" --config "$config" --cert "$run/idp.crt" --key "$run/idp.key" \
+    >"$run/idp.log" 2>&1 &
+echo $! > "$run/idp.pid"
+for i in $(seq 1 50); do
+    if curl -s -o /dev/null "http://127.0.0.1:$port/metadata"; then
+        echo "SAML IdP stand-in running (pid $(cat "$run/idp.pid")), metadata http://127.0.0.1:$port/metadata"; exit 0
+    fi
+    sleep 0.2
+done
+echo "SAML IdP stand-in did not start; see $run/idp.log" >&2
+cat "$run/idp.log" >&2
+exit 1
