@@ -10,8 +10,8 @@ namespace zentenix.lapsui.email
   {
     void Dump();
 
-    bool Send(EmailAddress from, EmailAddress to, string subject, string messageContent, bool htmlContent = true, string[] ccAddressList = null);
+    bool Send(EmailAddress from, EmailAddress recipients, string subject, string messageBody, bool htmlMessage = true, string[] ccs = null);
 
-    bool Send(EmailAddress from, EmailAddress[] to, string subject, string messageContent, bool htmlContent = true, string[] ccAddressList = null);
+    bool Send(EmailAddress from, EmailAddress[] recipients, string subject, string messageBody, bool htmlMessage = true, string[] ccs = null);
   }  
 }

@@ -21,7 +21,8 @@ namespace zentenix.lapsui.email
       Auto,
       None,
       SSLOrTLS,
-      TLSOnly
+      TLSOnly,
+      none = None, auto = Auto, ssl = SSLOrTLS, tls = TLSOnly // the names the service uses
     }
 
     public SecureSocketConfig SocketConfig;

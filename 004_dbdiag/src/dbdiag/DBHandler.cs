@@ -56,6 +56,8 @@ namespace dbdiag
 		{
 			SQLiteConnection connection = new SQLiteConnection(GetConnectionString(filename));
 			connection.Open();
+			// System.Data.SQLite 2.x on the system's libsqlite3 ignores "Foreign Keys=true" in the string.
+			using (SQLiteCommand pragma = new SQLiteCommand("PRAGMA foreign_keys = ON", connection)) pragma.ExecuteNonQuery();
 			return connection;
 		}
 
