@@ -19,9 +19,24 @@ namespace zentenix.resourcemanager
       this.ProtocolVersion = 1;
     }
 
+    public DResourceAttr(string filename, double type, double protocolVersion) : this(filename, (int)type, (int)protocolVersion)
+    {
+    }
+
     public override string ToString()
     {
       return Filename;
+    }
+  }
+
+  /// <summary>
+  /// DResourceAttr written with the resource's MIME kind (a ResourceManager.ResourceMimeType value);
+  /// given only a filename it is a JSON resource.
+  /// </summary>
+  public class DResource : DResourceAttr
+  {
+    public DResource(string filename, int mime = ResourceManager.ResourceMimeType.json, int version = ResourceManager.ResourceVersion.v1_0) : base(filename, mime, version)
+    {
     }
   }
 }

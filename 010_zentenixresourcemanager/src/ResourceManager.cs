@@ -144,6 +144,13 @@ namespace zentenix.resourcemanager
 
     public class DynResource { public Type ObjectType; public int ResourceType; }
 
+    // Names the service gives the type masks and kinds, as zentenix.http's ResourceType values
+    // (HTML 1, JSON 2, API 4): a page or window is HTML, the web app's own calls JSON.
+    public static class ResourceRealm { public const int WebApp = 1 | 2; public const int API = 4; }
+    public static class DynResType { public const int UserPage = 1; public const int AdminPage = 1; public const int Json = 2; public const int WebApp = 2; }
+    public static class ResourceMimeType { public const int html = 1; public const int json = 2; }
+    public static class ResourceVersion { public const int v1_0 = 1; }
+
     /// <summary>
     /// Returns null when the name is unknown or when the entry's type has bits outside limitToType.
     /// For example, type 1 passes a mask of 3, but type 2 fails a mask of 1.
@@ -170,6 +177,14 @@ namespace zentenix.resourcemanager
       }
 
       return dynamicResourceCache[filename];
+    }
+
+    /// <summary>
+    /// Any resource type passes; the caller checks ResourceType itself.
+    /// </summary>
+    public static DynResource GetDynamicResource(string filename)
+    {
+      return GetDynamicResource(filename, -1);
     }
 
     /// <summary>

@@ -47,6 +47,14 @@ namespace zentenix.lapsui.remote.common
             }
         }
 
+        /// <summary>
+        /// Drops the keys held for the session, so the next message to that host starts with a handshake.
+        /// </summary>
+        public static void SetSessionData(string sessionId)
+        {
+            Sessions.TryRemove(sessionId, out _);
+        }
+
         public class SessionData
         {
             public byte[] MasterKey { get; set; }

@@ -60,7 +60,8 @@ namespace zentenix.lapsui.remote.common
         {
             Unrecognised,
             Expired,
-            Validated
+            Validated,
+            BadSource
         }
     }
 }

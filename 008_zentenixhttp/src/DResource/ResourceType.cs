@@ -8,5 +8,8 @@ namespace zentenix.http.DResource
         public const int HTML = 1;
         public const int JSON = 2;
         public const int API = 4;
+
+        public const int DynamicHTML = HTML;
+        public const int DynamicJSON = JSON;
     }
 }

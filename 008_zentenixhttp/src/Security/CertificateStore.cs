@@ -106,6 +106,18 @@ namespace zentenix.http.Security
                     // When reimport is on, the removal and this add are separate store changes, so
                     // a failed add leaves the old certificate removed.
                     store.Add(certificate);
+
+                    // Mono's X509Store keeps only the certificate, so its private key is kept in the
+                    // machine key store under the name Mono's own store import gives it (the
+                    // thumbprint), as Windows keeps the key with an imported certificate.
+                    if (certificate.HasPrivateKey && certificate.PrivateKey is System.Security.Cryptography.RSA rsa)
+                    {
+                        using (var csp = new System.Security.Cryptography.RSACryptoServiceProvider(new System.Security.Cryptography.CspParameters { KeyContainerName = certificate.Thumbprint, Flags = System.Security.Cryptography.CspProviderFlags.UseMachineKeyStore }))
+                        {
+                            csp.ImportParameters(rsa.ExportParameters(true));
+                            csp.PersistKeyInCsp = true;
+                        }
+                    }
                 }
                 catch (ArgumentException) { throw; }
                 catch (Exception ex)

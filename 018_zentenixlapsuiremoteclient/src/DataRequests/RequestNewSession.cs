@@ -80,10 +80,10 @@ namespace zentenix.lapsui.remote.client.DataRequests
                 }
 
                 //Store the remote endpoint's public key in the session.
-                Builder.Session.SetSessionProperty<string>("PublicKey", PublicKey);
+                Builder.Session.SetSessionProperty("PublicKey", PublicKey);
 
                 // Store the shared secret.
-                Builder.Session.SetSessionProperty<byte[]>("SharedSecret", SharedSecret);
+                Builder.Session.SetSessionProperty("SharedSecret", SharedSecret);
             }
             catch (System.Collections.Generic.KeyNotFoundException ex_notfound)
             {

@@ -5,7 +5,6 @@ using zentenix.lapsui.remote.client.JSON;
 using zentenix.log;
 using zentenix.resourcemanager;
 using zentenix.system.Security;
-using zentenix.system.Web;
 using System;
 using System.Linq;
 using System.Net;

@@ -3,7 +3,6 @@ using zentenix.lapsui.configuration;
 using zentenix.lapsui.remote.client.Endpoints;
 using zentenix.log;
 using zentenix.system;
-using zentenix.system.Web;
 using System;
 using System.IO;
 using System.Linq;

@@ -4,7 +4,7 @@ using zentenix.lapsui.configuration;
 using zentenix.lapsui.remote.client.JSON;
 using zentenix.system;
 using zentenix.system.Security;
-using zentenix.system.Web;
+using ExtensionMethods = zentenix.system.ExtensionMethods;
 using System;
 using System.Collections.Generic;
 using System.IO;

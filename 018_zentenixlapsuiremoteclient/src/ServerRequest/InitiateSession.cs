@@ -8,7 +8,6 @@ using zentenix.lapsui.remote.client.Endpoints;
 using zentenix.lapsui.remote.client.JSON;
 using zentenix.system;
 using zentenix.system.Security;
-using zentenix.system.Web;
 using System.Runtime.Serialization;
 using zentenix.system.Data;
 using zentenix.log;
@@ -48,7 +47,7 @@ namespace zentenix.lapsui.remote.client.ServerRequest
         {
             // Create a 256 byte key and store it in the session.
             var sharedKey = AESLib.RandomBytes(256);
-            Session.SetSessionProperty<byte[]>("sharedkey", sharedKey);
+            Session.SetSessionProperty("sharedkey", sharedKey);
 
             // Encrypt the shared key using the public key of the remote host.
             _sharedKey = PublicKeyInfrastructure.EncryptKey(sharedKey, RemoteManagementClient.HostPublicKey);
@@ -89,7 +88,7 @@ namespace zentenix.lapsui.remote.client.ServerRequest
             if (string.IsNullOrWhiteSpace(sharedKeySignature)) throw new NullReferenceException("sharedKeySignature");
 
             var sharedKey = Encryption.Base64StringToBytes(PublicKeyInfrastructure.DecryptKey(encryptedSharedKey, privateKey));
-            Session.SetSessionProperty<byte[]>("sharedkey", sharedKey);
+            Session.SetSessionProperty("sharedkey", sharedKey);
         }
 
         protected override void PostDeserialization(DataPackageHandler requestData, string privateKey)
@@ -99,7 +98,7 @@ namespace zentenix.lapsui.remote.client.ServerRequest
 
             // Only accept the public key of a known client.
             var remote = ClientManager.GetRemoteEndpointByPublicKey(initiatorRequest.ClientPublicKey);
-            Session.SetSessionProperty<string>("clientkey", remote.PublicKey);
+            Session.SetSessionProperty("clientkey", remote.PublicKey);
         }
 
         protected override void PrepareReponse(out EncryptedJSONResource response, string privateKey)

@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Http;
+using System.Runtime.Serialization;
 using System.Text;
 using System.Threading.Tasks;
 
@@ -8,6 +9,7 @@ using zentenix.log;
 
 namespace zentenix.lapsui.remote.common.DataTransfer
 {
+    [DataContract]
     public abstract class DataRequestBase : DataTransferBase
     {
         protected abstract string ResourceID { get; }
@@ -22,10 +24,13 @@ namespace zentenix.lapsui.remote.common.DataTransfer
         {
             BaseRequestURI = baseServerUri;
 
+            // A request built here for sending has no user session of its own.
+            InitializeBuilder(null, null);
+
             string requestData = Build();
             byte[] requestDataBytes = Encoding.ASCII.GetBytes(requestData);
 
-            StringContent content = new StringContent("d=" + Convert.ToBase64String(requestDataBytes));
+            StringContent content = new StringContent("d=" + Uri.EscapeDataString(Convert.ToBase64String(requestDataBytes)));
 
             string requestUriString = baseServerUri;
             if (!requestUriString.EndsWith("/"))
@@ -55,6 +60,12 @@ namespace zentenix.lapsui.remote.common.DataTransfer
             string message = await httpResponse.Content.ReadAsStringAsync();
 
             DataTransferBase response = Deserialize(message);
+
+            if (response != null)
+            {
+                // The status travels as the HTTP status, not in the serialized data.
+                response.StatusCode = httpResponse.StatusCode;
+            }
 
             return ProcessResponseFromRemoteEndpoint(response);
         }

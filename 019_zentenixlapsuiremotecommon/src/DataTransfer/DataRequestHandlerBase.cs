@@ -1,10 +1,13 @@
 using System;
 using System.Net;
+using System.Runtime.Serialization;
+using System.Text;
 
 using zentenix.log;
 
 namespace zentenix.lapsui.remote.common.DataTransfer
 {
+    [DataContract]
     public abstract class DataRequestHandlerBase : DataTransferBase
     {
         protected abstract void ProcessRequestPayload(DataRequestBase request);
@@ -74,7 +77,7 @@ namespace zentenix.lapsui.remote.common.DataTransfer
                 return;
             }
 
-            string json = Builder.RequestData.GetString("d");
+            string json = Encoding.ASCII.GetString(Convert.FromBase64String(Builder.RequestData.GetString("d")));
 
             try
             {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Text;
 
@@ -10,6 +11,7 @@ using zentenix.log;
 
 namespace zentenix.lapsui.remote.common.DataTransfer
 {
+    [DataContract]
     public abstract class DataTransferBase : DynamicJSONResource
     {
         public DataTransferBase() : base() { }
@@ -47,7 +49,7 @@ namespace zentenix.lapsui.remote.common.DataTransfer
             {
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
-                    DataContractJsonSerializer jsonSerializer = new DataContractJsonSerializer(this.GetType(), GetSubclasses());
+                    DataContractJsonSerializer jsonSerializer = new DataContractJsonSerializer(typeof(DataTransferBase), GetSubclasses());
                     jsonSerializer.WriteObject(memoryStream, this);
 
                     memoryStream.Position = 0;

@@ -6,6 +6,7 @@ using zentenix.http.DResource;
 using zentenix.lapsui.remote.common.Configuration;
 using zentenix.log;
 using zentenix.resourcemanager;
+using Http = zentenix.http.Http;
 
 namespace zentenix.lapsui.remote.common.WebRequestHandler
 {
@@ -113,14 +114,17 @@ namespace zentenix.lapsui.remote.common.WebRequestHandler
 
                 dresource.InitializeBuilder(Session, RequestData);
 
-                WriteTextResponse(dresource.StatusCode, dresource.StatusMessage, contentType, dresource.Build());
+                // Built first: the status is the one the resource set while building.
+                string content = dresource.Build();
+
+                WriteTextResponse(dresource.StatusCode, dresource.StatusMessage, contentType, content);
 
                 return RequestHandlerStatus.Abort;
             }
             catch (Http.TerminateSessionException te)
             {
                 Log.Write("Permission denied to resource {0} for user {1}. {2}. Clearing session.", LogCat.Exception, RequestedURL, Session.Username, te.Message);
-                SetCookie(RequestHandlerConfiguration.SessionCookieName, "", secureOnly: true);
+                SetCookie(RequestHandlerConfiguration.SessionCookieName, "", true, null);
 
                 if (requestedResource.ResourceType == ResourceType.DynamicHTML)
                 {

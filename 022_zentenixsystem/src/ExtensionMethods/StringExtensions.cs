@@ -285,6 +285,8 @@ namespace zentenix.system.ExtensionMethods
 
     public static class CollectionExtensions
     {
+        public static bool IsNullOrEmpty<T>(this T[] array) => array == null || array.Length == 0;
+
         /// <summary>
         /// Splits a sequence into lists of at most size items, in order.
         /// </summary>

@@ -30,9 +30,7 @@ namespace zentenix.lapsui.remote.common.DataTransfer.ClientRegistration
         [DataMember(Name = "OTPS", IsRequired = true)]
         public byte[] OTPSignature { get; set; }
 
-        /// <summary>
-        /// Not a data member, so it is not part of the serialized contract.
-        /// </summary>
+        [DataMember(Name = "CURI", IsRequired = true)]
         public byte[] ClientURI { get; set; }
 
         public RegisterClientRequest() { }
@@ -87,7 +85,7 @@ namespace zentenix.lapsui.remote.common.DataTransfer.ClientRegistration
             // Stores the ID the host issued for this client, which later handshake requests send
             // as the client ID.
             ClientConnectionInfo.UniqueID = PublicKeyInfrastructure.DecryptKey(responseData.UniqueClientID, EndPoint.PrivateKey);
-            ClientConnectionInfo.SetSessionData(Builder.Session.SessionID);
+            ClientConnectionInfo.SetSessionData(SessionID);
 
             // Records the host under its own unique ID with its public key and this request's base
             // address.
