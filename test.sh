@@ -19,6 +19,8 @@ dotnet build Security.sln -nologo -v:q || exit 1
 # Stand-ins the tests talk to (README, "Stand-ins").
 make -s -C stubs/ncrypt || exit 1
 stubs/ad/testdomain.sh start "${TESTDOMAIN_DIR:-/tmp/testdomain}" || exit 1
+stubs/graph/start.sh || exit 1
+trap 'stubs/graph/stop.sh >/dev/null 2>&1' EXIT
 
 export LD_LIBRARY_PATH="$root/stubs/ncrypt${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 log=$(mktemp)

@@ -2,7 +2,6 @@ using System;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
 using zentenix.log;
-using zentenix.lapsui.db.dto;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Security.Cryptography.X509Certificates;

@@ -1,4 +1,3 @@
-using zentenix.lapsui.db.dto;
 
 namespace zentenix.lapsui.entra
 {

@@ -179,9 +179,11 @@ namespace zentenix.lapsui.db.common
             foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
             {
                 Log.Write("Checking assembly {0} for database tables.", LogCat.DEBUG, a.FullName);
-                // GetTypes throws if any loaded assembly has types that cannot be loaded, which
-                // aborts the whole scan.
-                var matchingTypes = a.GetTypes().Where(t => t.GetCustomAttributes(typeof(DatabaseAttr), true).Length > 0);
+                // GetTypes throws if any loaded assembly has types that cannot be loaded; the types
+                // that did load are still scanned.
+                Type[] types;
+                try { types = a.GetTypes(); } catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
+                var matchingTypes = types.Where(t => t.GetCustomAttributes(typeof(DatabaseAttr), true).Length > 0);
                 foreach (Type t in matchingTypes)
                 {
                     Log.Write("Found database table {0}.", LogCat.DEBUG, t.Name);

@@ -66,7 +66,8 @@ namespace zentenix.lapsui.configuration
         {
             Disabled = 0,
             EnabledOnStartupOnly = 1,
-            Enabled = 2
+            Enabled = 2,
+            DCHealthCheck_Disabled = Disabled, DCHealthCheck_LogOnly = EnabledOnStartupOnly, DCHealthCheck_Enabled = Enabled, AlwaysOn = Enabled
         }
         #endregion
 

@@ -130,8 +130,8 @@ namespace zentenix.lapsui.configuration
 
     class Int32ConfigProperty : ConstrainedConfigProperty<int>
     {
-        public Int32ConfigProperty(int defaultValue, int minValue = int.MinValue, int maxValue = int.MaxValue) :
-            base(defaultValue, minValue, maxValue)
+        public Int32ConfigProperty(int defaultValue, int min = int.MinValue, int max = int.MaxValue) :
+            base(defaultValue, min, max)
         {
             // -1 is only a placeholder; HasValue, not this value, tells whether the value was
             // loaded.

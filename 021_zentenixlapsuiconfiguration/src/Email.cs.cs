@@ -16,7 +16,8 @@ namespace zentenix.lapsui.configuration
         {
             Disabled = 0,
             SMTP = 1,
-            PickupDropFolder = 2
+            PickupDropFolder = 2,
+            DISABLED = Disabled, None = Disabled, none = Disabled, smtp = SMTP, PUDF = PickupDropFolder, pudf = PickupDropFolder
         }
         #endregion
 

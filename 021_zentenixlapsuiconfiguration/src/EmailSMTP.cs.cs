@@ -19,7 +19,8 @@ namespace zentenix.lapsui.configuration
             Auto = 0,
             None = 1,
             SSLOrTLS = 2,
-            TLSOnly = 3
+            TLSOnly = 3,
+            AUTO = Auto, auto = Auto, UNENCRYPTED = None, Disabled = None, none = None, ENCRYPT = SSLOrTLS, Implicit = SSLOrTLS, ssl = SSLOrTLS, TLS = TLSOnly, StartTLS = TLSOnly, tls = TLSOnly
         }
         #endregion
 

@@ -37,7 +37,8 @@ namespace zentenix.lapsui.configuration
         {
             Disabled = 0,
             Optional,
-            Required
+            Required,
+            Closed = Required
         }
 
         public class IdentityProviderInfo

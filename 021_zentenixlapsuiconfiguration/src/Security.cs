@@ -681,7 +681,8 @@ namespace zentenix.lapsui.configuration
         public enum AuthorisationEmailFormatType
         {
             Summary,
-            Itemised
+            Itemised,
+            VanillaHTML = Summary
         }
 
         /// <summary>
@@ -692,7 +693,8 @@ namespace zentenix.lapsui.configuration
         {
             Sha1,
             Sha256,
-            Sha512
+            Sha512,
+            SHA1 = Sha1, SHA256 = Sha256, SHA512 = Sha512
         }
 
         /// <summary>
@@ -711,7 +713,8 @@ namespace zentenix.lapsui.configuration
             GoogleAuthenticator = 0x01,
             LastPassAuthenticator = 0x02,
             MicrosoftAuthenticator = 0x04,
-            SophosAuthenticator = 0x08
+            SophosAuthenticator = 0x08,
+            LastPass = LastPassAuthenticator, Microsoft = MicrosoftAuthenticator, Sophos = SophosAuthenticator
         }
     }
 }

@@ -12,7 +12,8 @@ namespace zentenix.lapsui.configuration
         {
             Disabled = 0,
             DeleteMoved = 1,
-            DeleteRenamed = 2
+            DeleteRenamed = 2,
+            None = Disabled, ComputerGroup_Moved = DeleteMoved, Moved = DeleteMoved, CheckIfDeviceRemovedFromDomain = DeleteMoved, ComputerGroup_Renamed = DeleteRenamed, Renamed = DeleteRenamed, CheckIfDeviceRenamed = DeleteRenamed
         }
 
         /// <summary>

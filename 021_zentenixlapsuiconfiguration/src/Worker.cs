@@ -44,7 +44,12 @@ namespace zentenix.lapsui.configuration
             /// <summary>
             /// All
             /// </summary>
-            All = ComputersWithExpiredPassword | ComputersWithNoPassword | Justifications | AuthorisationSystem
+            All = ComputersWithExpiredPassword | ComputersWithNoPassword | Justifications | AuthorisationSystem,
+            // caller spellings, by bit value (posted as 1, 2, 4, 8)
+            ExpiredLAPS = ComputersWithExpiredPassword, OnlyExpiredPasswords = ComputersWithExpiredPassword, Expiring = ComputersWithExpiredPassword,
+            NoLAPS = ComputersWithNoPassword, NoEmails = ComputersWithNoPassword, Expired = ComputersWithNoPassword,
+            UnreadJustifications = Justifications, AuthRequests = Justifications,
+            UnreadAuthorisationRequests = AuthorisationSystem, LAPSWANNY = AuthorisationSystem
         }
 
         /// <summary>

@@ -61,6 +61,13 @@ namespace zentenix.lapsui.db.LAPSDB.ActiveDirectory
             /// </summary>
             Default = RememberLastContainer,
             Administrator = EditSettings | ViewHistory | ViewReports,
+            DEVICES_OWNER_EXPLICIT = SelfServiceEntraOwnedWithAuth, DEVICES_OWNER_COMPUTEROBJECTS = SelfServiceEntraOwnedWithJustification, // 005's spellings
+            ManageSettings = EditSettings, SelfService = EditSelfService, ManageSelfService = EditSelfService, DisableBrowsing = DisallowBrowsing, LDAPSearchDisabled = DisallowBrowsing, // 011's spellings
+            AllowViewDeleted = ViewPasswordHistoryOfDeletedComputers, AllowExpireDateTime = AllowExpiryTime, ExpirePWDTs = AllowExpiryTime, AllowExpired = BypassAccountExpiredChecks,
+            UIModeLight = UILightMode, UIModeDark = UIDarkMode, UIModeHighContrast = UIHighContrastMode, RememberContainer = RememberLastContainer, SearchPrior = Default,
+            NotificationsMinor = PatchNotificationMinor, NotificationsMajor = PatchNotificationMajor, ReportAccess = ViewReports, History = ViewHistory,
+            IsAdministrator = Administrator, GroupMembersAreAdmins = Administrator, SelfServiceValidateJust = SelfServiceManagedByJustification, SelfServiceValidateAuth = SelfServiceManagedByWithAuth,
+            SelfServiceValidateEntraOwnedJust = SelfServiceEntraOwnedWithJustification, SelfServiceValidateEntraOwnedAuth = SelfServiceEntraOwnedWithAuth,
             /// <summary>
             /// Only the bits in Inherited are copied from groups onto members or stripped when they
             /// are recalculated; IsGroup, AddedFromGroup, TwoFactorConfigured, the patch

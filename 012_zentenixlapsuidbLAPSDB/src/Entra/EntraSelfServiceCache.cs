@@ -19,6 +19,7 @@ namespace zentenix.lapsui.db.LAPSDB.Entra
         {
             None = 0,
             Owned = 1,
+            OWNED = Owned, OWNED_EXPLICIT = AuthorisationRequired, OWNED_COMPUTERS = JustificationRequired, // 005's spellings
             JustificationRequired = 2,
             AuthorisationRequired = 4
         }

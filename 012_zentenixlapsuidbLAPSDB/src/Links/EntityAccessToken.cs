@@ -48,6 +48,7 @@ namespace zentenix.lapsui.db.LAPSDB.Links
         /// true for any value, so test with == None instead.
         /// </summary>
         None                            = 0,
+        Undefined = None, Clear = None, // 011's spellings
 
         [GroupedContainerPermission("containerUsers_Permission_ReadPasswords", PermissionGroup.ReadPasswords, 1, "la-eye", ContainerPermissionAttribute.PermissionFlags.None)]
         ReadPasswords                   = 1 << 0,
@@ -133,6 +134,19 @@ namespace zentenix.lapsui.db.LAPSDB.Links
         /// AnyReadPasswordPermission) != 0; HasFlag would require both bits.
         /// </summary>
         AnyReadPasswordPermission       = ReadPasswordWithAuthorisation | ReadPasswords,
+
+        // 011's spellings
+        PERM_READ = ReadPasswords, PERM_READ_WITHAUTH = ReadPasswordWithAuthorisation, PERM_READ_JUSTIFICATION = ReadPasswordWithJustification,
+        PERM_WRITE = ExpirePasswords, PERM_WRITE_WITHAUTH = ExpirePasswordWithAuthorisation, PERM_WRITE_JUSTIFICATION = ExpirePasswordWithJustification,
+        PERM_AUTH = AuthoriseRequests, PERM_AUTHSELFSERVICE = AuthoriseSelfServiceRequests, PERM_READINFO = ReadComputerInfo, PERM_WRITEINFO = WriteComputerInfo,
+        ReadPassword = ReadPasswords, PasswordRead = ReadPasswords, ViewPassword = ReadPasswords, ViewPasswords = ReadPasswords, ResetPassword = ExpirePasswords, MarkExpire = ExpirePasswords,
+        PasswordReadWithAuthorisation = ReadPasswordWithAuthorisation, ReadAuthorisedPasswords = ReadPasswordWithAuthorisation, SubmitAuthRequest = ReadPasswordWithAuthorisation,
+        AuthorisationForceReadPassword = ReadPasswordWithAuthorisation, AuthorisationForceResetPassword = ExpirePasswordWithAuthorisation,
+        Justification = ReadPasswordWithJustification, RequirePrivilegedJustification = ReadPasswordWithJustification,
+        JustificationForceReadPassword = ReadPasswordWithJustification, JustificationForceResetPassword = ExpirePasswordWithJustification,
+        Authorise = AuthoriseRequests, AUTHORISE = AuthoriseRequests, Authorise_Password = AuthoriseRequests, RequestAuthorise = AuthoriseRequests,
+        Self_Service_Authorise = AuthoriseSelfServiceRequests, RequestAutoApprove = AuthoriseSelfServiceRequests, AUTHORISE_ALL = AuthoriseRequests | AuthoriseSelfServiceRequests,
+        EditComputerInfo = WriteComputerInfo, Restart = RestartComputers, Shutdown = ShutdownComputers,
 
         /// <summary>
         /// Any of the three read levels: direct, with authorisation, with justification.

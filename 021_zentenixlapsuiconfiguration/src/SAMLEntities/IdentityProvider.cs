@@ -19,7 +19,8 @@ namespace zentenix.lapsui.configuration.SAMLEntities
     {
         Priority,
         Prompt,
-        Email
+        Email,
+        DefaultPriority = Priority, Auto = Priority, DirectLink = Priority, PromptUser = Prompt, Select = Prompt, ListSelection = Prompt, EmailAddress = Email, AppSelects = Email
     }
     public enum NameIdFormatValues
     {
