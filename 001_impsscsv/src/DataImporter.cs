@@ -369,7 +369,7 @@ namespace impsscsv
         {
             // The database must already exist under the common application data folder; this code
             // never creates it.
-            string dbPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Int64 Software Ltd\OVERLAPS\overlaps.sqlite");
+            string dbPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Fabrikam Works", "OVERLAPS", "overlaps.sqlite");
             if (!System.IO.File.Exists(dbPath))
             {
                 Log.Write("OVERLAPS database not found at: {0}", LogCat.Error, dbPath);

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using zentenix.lapsui.db.LAPSDB.History;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using zentenix.log;
 using zentenix.lapsui.service;
 using zentenix.lapsui.service.Utilities;
@@ -73,7 +73,7 @@ namespace historyreport
         {
             Table table = pageSection.AddTable();
             table.Style = "Table";
-            table.Borders.Color = MigraDoc.DocumentObjectModel.Color.FromArgb(255, 200, 200, 200);
+            table.Borders.Color = new MigraDocCore.DocumentObjectModel.Color(255, 200, 200, 200);
             table.Borders.Width = 0.25;
             // In landscape the usable width is taken from PageHeight, since the page size is
             // always stored in portrait and only Orientation is swapped.

@@ -4,9 +4,9 @@ using System.Drawing;
 using zentenix.lapsui.db.LAPSDB.History;
 using zentenix.lapsui.service;
 using zentenix.lapsui.service.Utilities;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.RtfRendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.RtfRendering;
 using ActionInfo = zentenix.lapsui.service.Utilities.HistoryLogFormatting.ActionInfo;
 
 namespace historyreport
@@ -94,7 +94,7 @@ namespace historyreport
         {
             Table table = pageSection.AddTable();
             table.Style = "Table";
-            table.Borders.Color = MigraDoc.DocumentObjectModel.Color.FromArgb(255, 200, 200, 200);
+            table.Borders.Color = new MigraDocCore.DocumentObjectModel.Color(255, 200, 200, 200);
             table.Borders.Width = 0.25;
             // Width between the margins in points; on A4 portrait, 595 - 2 x 42.5 gives about 510,
             // so the message column gets about 255.

@@ -20,9 +20,10 @@ namespace stubs.directoryservices
 
         // The identity the process "runs as": Windows binds with the logged-on account when no
         // credentials are given. Here it is the last explicit credential that bound successfully
-        // (the service's own directory account), else anonymous.
-        private static string currentUser;
-        private static string currentPassword;
+        // (the service's own directory account), else the account that LDAP_USER and LDAP_PASSWORD
+        // name (a tool's logged-on account), else anonymous.
+        private static string currentUser = Environment.GetEnvironmentVariable("LDAP_USER");
+        private static string currentPassword = Environment.GetEnvironmentVariable("LDAP_PASSWORD");
 
         public LdapConnection Connection { get; private set; }
         public string Server { get; private set; }
@@ -350,11 +351,15 @@ namespace stubs.directoryservices
             return result.Entries.FirstOrDefault();
         }
 
+        // Connections close one at a time: Mono 6.8 sometimes aborts the process when several
+        // Novell reader threads are torn down at once (seen with impsscsv's parallel lookups).
+        private static readonly object disconnectLock = new object();
+
         public void Dispose()
         {
             if (Connection != null)
             {
-                try { Connection.Disconnect(); } catch (Exception) { }
+                lock (disconnectLock) { try { Connection.Disconnect(); } catch (Exception) { } }
                 Connection = null;
             }
         }

@@ -60,7 +60,9 @@ public class ADContainer : IDatabaseTable, IDatabaseCommon
         EntraGroup = 2,
         EntraAdministrativeUnit = 3,
         EntraSelfService = 4,
-        EntraAdminUnit = EntraAdministrativeUnit, EntraSecuredSecrets = EntraSelfService
+        EntraAdminUnit = EntraAdministrativeUnit, EntraSecuredSecrets = EntraSelfService,
+        AD = ActiveDirectory, Org = ActiveDirectory, EntraDevices = EntraGroup, EntraUser = EntraAdministrativeUnit, // 011 Ajax spellings
+        Tenant = EntraGroup, EntraCollection = EntraAdministrativeUnit // 011 JSON spellings
     }
 
     public void CreateTable(SQLiteConnection connection)

@@ -55,6 +55,7 @@ namespace zentenix.lapsui.db.LAPSDB.ActiveDirectory
             SelfServiceEntraOwnedWithAuth = 0x00800000,
             SelfServiceEntraOwnedWithJustification = 0x01000000,
             EntraUser = 0x02000000,
+            AllPasswordRequestsRequireAuthorization = 0x04000000, // tested by 011's password history page; nothing sets it
             /// <summary>
             /// Default and Administrator are composite values rather than single flags, so testing
             /// them needs a full mask comparison and not a plain non-zero check.
@@ -66,8 +67,17 @@ namespace zentenix.lapsui.db.LAPSDB.ActiveDirectory
             AllowViewDeleted = ViewPasswordHistoryOfDeletedComputers, AllowExpireDateTime = AllowExpiryTime, ExpirePWDTs = AllowExpiryTime, AllowExpired = BypassAccountExpiredChecks,
             UIModeLight = UILightMode, UIModeDark = UIDarkMode, UIModeHighContrast = UIHighContrastMode, RememberContainer = RememberLastContainer, SearchPrior = Default,
             NotificationsMinor = PatchNotificationMinor, NotificationsMajor = PatchNotificationMajor, ReportAccess = ViewReports, History = ViewHistory,
-            IsAdministrator = Administrator, GroupMembersAreAdmins = Administrator, SelfServiceValidateJust = SelfServiceManagedByJustification, SelfServiceValidateAuth = SelfServiceManagedByWithAuth,
+            IsAdministrator = Administrator, GroupMembersAreAdmins = IsGroup, SelfServiceValidateJust = SelfServiceManagedByJustification, SelfServiceValidateAuth = SelfServiceManagedByWithAuth,
             SelfServiceValidateEntraOwnedJust = SelfServiceEntraOwnedWithJustification, SelfServiceValidateEntraOwnedAuth = SelfServiceEntraOwnedWithAuth,
+            SecurityAdministrator = Administrator, Administration = Administrator, // 011 JSON spellings
+            CanEditSettings = EditSettings, ModifyADSettings = EditSettings, Settings = EditSettings, SettingsHost = EditSettings, ViewSettings = EditSettings, Configuration = EditSettings, SelfService_Is_On = EditSettings, // 011 Ajax/Settings spellings
+            CanManageSelfService = EditSelfService, CanEditSelfService = EditSelfService, N_SelfService = EditSelfService, CanViewHistory = ViewHistory, CanViewReports = ViewReports, REPORT = ViewReports, Admin = Administrator, GROUP = IsGroup,
+            CanBypassExpiredAccount = BypassAccountExpiredChecks, NoADBrowse = DisallowBrowsing, AccessViewDeleted = ViewPasswordHistoryOfDeletedComputers, UseExpiryDateTime = AllowExpiryTime, IsSelfServiceAccount = SelfServiceManagedBy,
+            N_SelfServiceManagedByComputers = SelfServiceManagedBy, SelfServiceManagedByAuth = SelfServiceManagedByWithAuth, N_SelfServiceEntraOwnedComputers = SelfServiceEntraOwned, SelfServiceEntraOwnedAuth = SelfServiceEntraOwnedWithAuth, SelfServiceEntraOwnedJustification = SelfServiceEntraOwnedWithJustification,
+            AdminAccount = EditSettings, SystemAdministrator = EditSettings, AURole_SuperAdministrator = EditSettings, AdminPanelVisible = EditSettings, IsAdmin = EditSettings, Super = EditSettings, // 011 Ajax spellings
+            PermittedSelectionsOnly = EditSettings, ShowAllComputersInContainer = EditSettings, ReadBitlockerRecoveryKeys = EditSettings, AuditAdmin = EditSettings, Reporting = ViewReports, AuditUser = ViewReports,
+            ViewHistorical = ViewHistory, SetupComplete = ViewHistory, ViewPasswordHistory = ViewHistory, RestoreLastContainer = RememberLastContainer, ExpireLAPS = AllowExpiryTime,
+            LocalAdminAccessToOwnedDevices = SelfServiceManagedBy, WindowsLAPSEntraSelfService = SelfServiceEntraOwned, OpenLastContainer = RememberLastContainer, DisableDefaultContainerMostRecent = DisallowBrowsing,
             /// <summary>
             /// Only the bits in Inherited are copied from groups onto members or stripped when they
             /// are recalculated; IsGroup, AddedFromGroup, TwoFactorConfigured, the patch

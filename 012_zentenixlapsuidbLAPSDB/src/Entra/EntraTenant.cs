@@ -922,6 +922,7 @@ namespace zentenix.lapsui.db.LAPSDB.Entra
             None = 0,
             EnableDeviceCache = 1,
             DisableNewGroupsByDefault = 2,
+            DisableGroups = DisableNewGroupsByDefault, UseCache = EnableDeviceCache, // 011's spellings
         }
         #endregion
     }

@@ -48,7 +48,6 @@ namespace zentenix.lapsui.db.LAPSDB.Links
         /// true for any value, so test with == None instead.
         /// </summary>
         None                            = 0,
-        Undefined = None, Clear = None, // 011's spellings
 
         [GroupedContainerPermission("containerUsers_Permission_ReadPasswords", PermissionGroup.ReadPasswords, 1, "la-eye", ContainerPermissionAttribute.PermissionFlags.None)]
         ReadPasswords                   = 1 << 0,
@@ -147,6 +146,13 @@ namespace zentenix.lapsui.db.LAPSDB.Links
         Authorise = AuthoriseRequests, AUTHORISE = AuthoriseRequests, Authorise_Password = AuthoriseRequests, RequestAuthorise = AuthoriseRequests,
         Self_Service_Authorise = AuthoriseSelfServiceRequests, RequestAutoApprove = AuthoriseSelfServiceRequests, AUTHORISE_ALL = AuthoriseRequests | AuthoriseSelfServiceRequests,
         EditComputerInfo = WriteComputerInfo, Restart = RestartComputers, Shutdown = ShutdownComputers,
+        ReadContainer = ReadComputerInfo, ReleasePassword = ExpirePasswordWithAuthorisation, ShowExtraInformation = ReadComputerInfo, SelfMemberInfo = WriteComputerInfo, // 011 AdvancedPermissions
+        // 011 Ajax spellings (computer lists, info, authorisation views)
+        All = Administrator, View = ReadComputerInfo, ViewBitLocker = ReadComputerInfo, RetrieveBitLocker = ReadComputerInfo, BitLockerRecoveryKeys = ReadComputerInfo,
+        ViewLAPS = ReadPasswords, RetrieveLAPS = ReadPasswords, ListLAPS = ReadPasswords, AllLaps = Read, ViewAllLAPS = Read, OSRetrieval = Read, SharedRetrieval = Read,
+        ViewPasswordHistory = ReadPasswords, History = ReadPasswords, ViewRetrieveHistory = ReadPasswords, ViewRetrieveEvent = ReadPasswords, ViewLogs = ReadPasswords,
+        HistoryNotify = Read, Alert = Read, Delegation = Read, UnlockAccount = Read, Extend = ExpirePasswords, ManageSelfService = AuthoriseSelfServiceRequests,
+        Deployment = ToolPermissions, ComputerManage = ToolPermissions, Configure = PermissionsManager, Create = WriteComputerInfo, Delete = WriteComputerInfo,
 
         /// <summary>
         /// Any of the three read levels: direct, with authorisation, with justification.

@@ -179,6 +179,22 @@ namespace zentenix.lapsui.db.LAPSDB.Links
         }
 
         /// <summary>
+        /// The language key of a single permission: the NameKey of the member carrying its
+        /// GroupedContainerPermission attribute. The enum holds alias names for the same values,
+        /// so ToString() may give any of them; other values fall back to "containerUsers_Permission_" + ToString().
+        /// </summary>
+        public static string NameKey(this ContainerPermission permission)
+        {
+            foreach (FieldInfo field in typeof(ContainerPermission).GetFields(BindingFlags.Public | BindingFlags.Static))
+            {
+                GroupedContainerPermissionAttribute attribute = field.GetCustomAttribute<GroupedContainerPermissionAttribute>(false);
+                if (attribute != null && (ContainerPermission)field.GetValue(null) == permission)
+                    return attribute.NameKey;
+            }
+            return "containerUsers_Permission_" + permission.ToString();
+        }
+
+        /// <summary>
         /// True if the two values share any bit. Unlike IsGranted, a zero check value gives false.
         /// </summary>
         public static bool IsAtLeastOneGranted(this ContainerPermission userPermissions, ContainerPermission permissionToCheck)

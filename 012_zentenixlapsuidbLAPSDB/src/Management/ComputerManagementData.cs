@@ -78,7 +78,8 @@ namespace zentenix.lapsui.db.LAPSDB.Management
             None,
             Queued,
             InProgress,
-            Completed
+            Completed,
+            All = None, Success = Completed // 011 Ajax spellings
         }
 
         #region Fields/Properties

@@ -43,6 +43,8 @@ namespace zentenix.lapsui.db.LAPSDB.Security
             RequestFromManagedByComputer = 1 << 2,
 
             Pending = AuthorisationNotificationPending,
+            NotificationPending = AuthorisationNotificationPending, // 011's spelling
+            IsUserAuthorisationRequest = RequestFromManagedByComputer, SelfService_IncludeManagersAsAuthorisers = RequestFromManagedByComputer, // 011 Ajax spellings
         }
 
         /// <summary>
@@ -71,6 +73,7 @@ namespace zentenix.lapsui.db.LAPSDB.Security
             Expired = 8,
 
             Approved = Authorised,
+            PENDING = Pending, APPROVED = Authorised, REJECTED = Denied, EXPIRED = Expired, // 011 Ajax spellings
         }
 
         /// <summary>
@@ -98,7 +101,12 @@ namespace zentenix.lapsui.db.LAPSDB.Security
             /// </summary>
             EntraSelfServiceRequest = 3,
 
-            Reset = ResetPasswordRequest
+            Reset = ResetPasswordRequest,
+            // 011's spellings
+            ReadPassword = ReadPasswordRequest, UserRead = ReadPasswordRequest, Standard = ReadPasswordRequest, RequestAuthorisation = ReadPasswordRequest,
+            ExpirePassword = ResetPasswordRequest, UserReset = ResetPasswordRequest, SelfService = SelfServiceRequest, SelfServiceReadPassword = SelfServiceRequest,
+            RequestAuthorisationForScript = SelfServiceRequest, EntraSelfService = EntraSelfServiceRequest, SelfServiceReadPasswordEntra = EntraSelfServiceRequest,
+            RetrievePassword = ReadPasswordRequest, LAPS = ReadPasswordRequest, ExpireLAPSPassword = ResetPasswordRequest, SELF_SERVICE = SelfServiceRequest, ReadMSFT = EntraSelfServiceRequest // 011 Ajax spellings
         }
 
         /// <summary>

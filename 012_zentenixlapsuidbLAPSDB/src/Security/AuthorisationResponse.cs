@@ -46,7 +46,10 @@ namespace zentenix.lapsui.db.LAPSDB.Security
             /// </summary>
             Denied = 3,
 
-            Sent = RequestSent
+            Sent = RequestSent,
+            // 011's spellings
+            None = Pending, NotProcessed = Pending, Neutral = RequestSent, SentEmail = RequestSent, Notified = RequestSent,
+            Approved = Authorised, AuthorisedAllow = Authorised, Rejected = Denied, AuthorisedDeny = Denied
         }
 
         /// <summary>

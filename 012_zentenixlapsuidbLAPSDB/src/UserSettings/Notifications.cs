@@ -25,6 +25,8 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
             None = 0,
             OnRead = 1,
             OnReset = 2,
+            NotifyOnRead = OnRead, NotifyOnReset = OnReset, // 011 Ajax spellings
+            OnPasswordRead = OnRead, OnPasswordReset = OnReset, // 011 JSON spellings
         }
 
         public long NotificationID { get; set; }

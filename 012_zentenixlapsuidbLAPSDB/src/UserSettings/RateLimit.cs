@@ -17,7 +17,8 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
         public enum RateLimitType : int
         {
             PasswordRequest = 0,
-            PasswordReset = 1
+            PasswordReset = 1,
+            ReadPassword = PasswordRequest, GetPassword = PasswordRequest, Expire = PasswordReset, Requests = PasswordRequest, ResetPassword = PasswordReset // 011's spellings
         }
 
         /// <summary>
@@ -28,7 +29,8 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
         {
             Minutes = 0,
             Hours = 1,
-            Days = 2
+            Days = 2,
+            Minute = Minutes, Hour = Hours, Day = Days // 011's spellings
         }
 
         /// <summary>

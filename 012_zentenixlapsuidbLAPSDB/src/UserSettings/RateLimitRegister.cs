@@ -16,6 +16,7 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
             NotRateLimited = 0,
             LimitNotExceeded = 1,
             LimitExceeded = 2,
+            NotRegisteredLimitExceeded = LimitExceeded, RateLimitExceeded = LimitExceeded, // 011's spellings
         }
 
         public long RegisterID { get; set; }

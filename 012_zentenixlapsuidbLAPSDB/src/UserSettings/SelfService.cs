@@ -24,7 +24,9 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
       /// </summary>
       None = 0,
       RequiresAuthorisation = 1,
-      RequiresJustification = 2
+      RequiresJustification = 2,
+      AuthRequired = RequiresAuthorisation, JustificationRequired = RequiresJustification, // 011's spellings
+      AuthoriserValidated = RequiresAuthorisation, JustificationValidated = RequiresJustification
     }
 
     /// <summary>
@@ -77,7 +79,9 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
       /// <summary>
       /// Include entra-named devices (ie, cached from the entra library).
       /// </summary>
-      IncludeEntraNamedDevices = 1 << 2
+      IncludeEntraNamedDevices = 1 << 2,
+      OnlyActive = IncludeADComputers | IncludeEntraNamedDevices, OnlyEntra = IncludeEntraNamedDevices, // 011's spellings
+      OnlyManagedByADGroup = IncludeADComputers, OnlyOwnedByADUsers = IncludeEntraNamedDevices // 011 Ajax spellings
     }
 
     /// <summary>
