@@ -156,6 +156,7 @@ namespace zentenix.lapsui.service
                 // Session timeout is static on the http WebHost, so it applies to every host
                 // instance in the process.
                 zentenix.http.WebHost.SessionTimeoutMinutes = (uint)WebHost.SessionTimeoutMins;
+                zentenix.http.RequestHandler.SameSitePolicy = WebHost.SameSitePolicy;
 
                 // The management port is only added when enabled and positive; a port of zero
                 // leaves remote management off.

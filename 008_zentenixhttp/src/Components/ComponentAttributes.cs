@@ -43,6 +43,8 @@ namespace zentenix.http.Components
             }
         }
 
+        public string NAME { get { return Name; } set { Name = value; } }
+
         public string Title
         {
             get { return _title; }
@@ -100,10 +102,15 @@ namespace zentenix.http.Components
         /// <summary>
         /// Callers name the class list in several ways; whichever is given becomes the classes.
         /// </summary>
-        public ComponentAttributes(string id = null, string name = null, string[] classList = null, string[] classNames = null, string[] ClassNames = null, string[] subClasses = null, string[] cssClasses = null, string[] htmlClass = null, string[] attributeClasses = null, string cssclasses = null, string class_ = null, string attributesClass = null)
-            : this(id, name, classList ?? classNames ?? ClassNames ?? subClasses ?? cssClasses ?? htmlClass ?? attributeClasses ?? new[] { cssclasses ?? class_ ?? attributesClass }.Where(c => c != null).ToArray())
+        public ComponentAttributes(string id = null, string name = null, string[] classList = null, string[] classNames = null, string[] ClassNames = null, string[] subClasses = null, string[] cssClasses = null, string[] htmlClass = null, string[] attributeClasses = null, string cssclasses = null, string class_ = null, string attributesClass = null, string @class = null)
+            : this(id, name, classList ?? classNames ?? ClassNames ?? subClasses ?? cssClasses ?? htmlClass ?? attributeClasses ?? new[] { cssclasses ?? class_ ?? attributesClass ?? @class }.Where(c => c != null).ToArray())
         {
         }
+
+        /// <summary>
+        /// A plain string given where attributes are expected is the class list, e.g. "text-left".
+        /// </summary>
+        public static implicit operator ComponentAttributes(string classes) => new ComponentAttributes(null, null, classes);
 
         /// <summary>
         /// The classes as one space-separated string; setting it adds each of them.

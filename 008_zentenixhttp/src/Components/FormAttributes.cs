@@ -42,6 +42,11 @@ namespace zentenix.http.Components
             Action = action;
         }
 
+        public FormAttributes(string id = null, string name = null, string action = null, string[] classList = null, string[] classNames = null, string[] htmlClass = null)
+            : this(id, name, action, classList ?? classNames ?? htmlClass ?? new string[0])
+        {
+        }
+
         public FormAttributes(Form.PostMethod method, string id = null, string name = null, string action = null, params string[] classes)
             : base(id, name, classes)
         {

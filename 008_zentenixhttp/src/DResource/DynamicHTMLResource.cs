@@ -14,7 +14,7 @@ namespace zentenix.http.DResource
         /// to at least 0, and limit to the range 0 to maxLimit. Example: a limit of 500 gives 200,
         /// and -5 gives 0.
         /// </summary>
-        protected void GetFilters(out string filter, out long start, out long limit, long defaultLimit = 50, long maxLimit = 200)
+        protected void GetFilters(ref string filter, ref long start, ref long limit, long defaultLimit = 50, long maxLimit = 200)
         {
             if (Builder == null) { throw new NullReferenceException("Builder"); }
             if (Builder.RequestData == null) { throw new NullReferenceException("RequestData"); }

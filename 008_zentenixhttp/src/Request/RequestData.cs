@@ -180,7 +180,7 @@ namespace zentenix.http.Request
         /// <param name="mode">POST or GET</param>
         /// <param name="stringFilterType">Type of filter to apply to string values</param>
         /// <param name="flags">String filter flags</param>
-        public string[] GetArray(string key, PostDataType mode, FilterType stringFilterType, FilterFlags flags = FilterFlags.None)
+        public string[] GetArray(string key, PostDataType mode = PostDataType.Any, FilterType stringFilterType = FilterType.String, FilterFlags flags = FilterFlags.None)
         {
             // Missing keys and type mismatches return an empty array rather than null, so callers
             // can enumerate without checks.
@@ -258,7 +258,7 @@ namespace zentenix.http.Request
         /// </summary>
         /// <param name="key">Key to extract values from.</param>
         /// <param name="mode">POST or GET</param>
-        public long[] GetIntArray(string key, PostDataType mode, bool distinct = true)
+        public long[] GetIntArray(string key, PostDataType mode = PostDataType.Any, bool distinct = true)
         {
             var arrValues = GetArray(key, mode, FilterType.None);
             if (arrValues == null || arrValues.Length == 0) { return new long[0]; }
@@ -326,7 +326,7 @@ namespace zentenix.http.Request
         /// Tries to retrieve the value as a boolean. 
         /// Uses default value if fails.
         /// </summary>
-        public bool GetBoolean(string key, bool defaultValue, PostDataType postMode = PostDataType.Any)
+        public bool GetBoolean(string key, bool defaultValue = false, PostDataType postMode = PostDataType.Any)
         {
             if (!Data.ContainsKey(key) ||
                 (postMode != PostDataType.Any && Data[key].Type != postMode))
@@ -348,7 +348,7 @@ namespace zentenix.http.Request
         /// Tries to retrieve the value as a 16 bit integer.
         /// Uses default value if fails.
         /// </summary>
-        public short GetInt16(string key, short defaultValue, PostDataType postMode = PostDataType.Any)
+        public short GetInt16(string key, short defaultValue = 0, PostDataType postMode = PostDataType.Any)
         {
             if (!Data.ContainsKey(key) ||
                 (postMode != PostDataType.Any && Data[key].Type != postMode))
@@ -372,7 +372,7 @@ namespace zentenix.http.Request
         /// Tries to retrieve the value as a 32 bit integer.
         /// Uses default value if fails.
         /// </summary>
-        public int GetInt32(string key, int defaultValue, PostDataType postMode = PostDataType.Any, bool strict = false)
+        public int GetInt32(string key, int defaultValue = 0, PostDataType postMode = PostDataType.Any, bool strict = false, bool enforcePositive = false)
         {
             if (!Data.ContainsKey(key) ||
                 (postMode != PostDataType.Any && Data[key].Type != postMode))
@@ -390,7 +390,9 @@ namespace zentenix.http.Request
                     // the default.
                     value = Regex.Replace(value, @"[^0-9-]", string.Empty);
                 }
-                return Convert.ToInt32(value);
+                // With enforcePositive, zero or a negative number gives the default value.
+                int result = Convert.ToInt32(value);
+                return enforcePositive && result <= 0 ? defaultValue : result;
             }
             catch (Exception)
             {
@@ -402,7 +404,7 @@ namespace zentenix.http.Request
         /// Tries to retrieve the value as a 64 bit integer.
         /// Uses default value if fails.
         /// </summary>
-        public long GetInt64(string key, long defaultValue, PostDataType postMode = PostDataType.Any)
+        public long GetInt64(string key, long defaultValue = 0, PostDataType postMode = PostDataType.Any)
         {
             if (!Data.ContainsKey(key) ||
                 (postMode != PostDataType.Any && Data[key].Type != postMode))
@@ -501,6 +503,10 @@ namespace zentenix.http.Request
                 return null;
             }
         }
+
+        public string[] GetArray(string key, FilterType filterType, FilterFlags filterFlags = FilterFlags.None, PostDataType mode = PostDataType.Any) => GetArray(key, mode, filterType, filterFlags);
+
+        public string GetString(string key, FilterType filterType, FilterFlags filterFlags = FilterFlags.None, string defaultValue = null, PostDataType postMode = PostDataType.Any) => GetString(key, defaultValue, postMode, filterType, filterFlags);
 
         /// <summary>
         /// Tries to retrieve the POST data as a string.

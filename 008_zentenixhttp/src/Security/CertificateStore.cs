@@ -83,7 +83,8 @@ namespace zentenix.http.Security
                     store.Open(OpenFlags.ReadWrite);
 
                     // check to see is certificate already exists and remove reimport it if so
-                    var enumerator = store.Certificates.GetEnumerator();
+                    // (on a copy: Mono's store.Certificates is the store's own list, which Remove changes)
+                    var enumerator = new X509Certificate2Collection(store.Certificates).GetEnumerator();
                     while (enumerator.MoveNext())
                     {
                         var cert = enumerator.Current;

@@ -1,17 +1,13 @@
 using zentenix.http;
-using zentenix.http.Ajax;
 using zentenix.http.Components;
 using zentenix.http.Components.Bootstrap;
 using zentenix.http.Components.Forms;
-using zentenix.http.Components.Forms.Button;
+using static zentenix.http.Components.Forms.Button;
 using zentenix.http.Components.Icons;
 using zentenix.http.DResource;
-using zentenix.http.DResource.DynamicBootstrapWindow;
-using zentenix.http.Pages;
+using DynamicBootstrapWindow = zentenix.http.DResource.DynamicBootstrapWindow;
 using zentenix.http.Request;
-using zentenix.http.Response;
 using zentenix.lapsui.db;
-using zentenix.lapsui.db.LAPSConfiguration;
 using zentenix.system;
 using zentenix.system.ExtensionMethods;
 using zentenix.system.Localization;
@@ -19,6 +15,8 @@ using System;
 using System.Linq;
 using zentenix.resourcemanager;
 using System.Collections.Generic;
+using UserSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
+using zentenix.lapsui.service.Ajax.Reports;
 
 namespace zentenix.lapsui.service.Ajax
 {

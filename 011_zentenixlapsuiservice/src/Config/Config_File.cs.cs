@@ -167,7 +167,7 @@ namespace zentenix.lapsui.service.Config
                         system.Localization.Language.SetSystemLanguageCode(Customisation.Language);
 
                         Log.Write("Migrating Email settings.", LogCat.Log);
-                        configuration.Email.Service = Global.Email.Service;
+                        configuration.Email.Service = (configuration.Email.EmailServiceType)Global.Email.Service;
                         configuration.Email.WebsiteURL = Global.Email.WebsiteURL;
                         configuration.Email.FromEmail = Global.Email.FromEmail;
                         configuration.Email.FromName = Global.Email.FromName;
@@ -178,7 +178,7 @@ namespace zentenix.lapsui.service.Config
                         {
                             EmailSMTP.SMTPServer = Global.Email.SMTP.SMTPServer;
                             EmailSMTP.SMTPPort = Global.Email.SMTP.SMTPPort;
-                            EmailSMTP.ConnectionEncryption = Global.Email.SMTP.ConnectionEncryption;
+                            EmailSMTP.ConnectionEncryption = (EmailSMTP.EncryptionMethod)Global.Email.SMTP.ConnectionEncryption;
                             EmailSMTP.SetSMTPCredentials(Global.Email.SMTP.EncryptedSMTPUsername, Global.Email.SMTP.AdditionalData1, Global.Email.SMTP.EncryptedSMTPPassword, Global.Email.SMTP.AdditionalData2);
                         }
                         if (Global.Email.PickupDirectory != null)
@@ -471,7 +471,7 @@ namespace zentenix.lapsui.service.Config
         {
             // The completion flag makes this step run once. Later calls return true without
             // touching the cache file.
-            if (!db.LAPSDB.DatabaseConfig.TransitionStatus.GetCompletedStatus(db.LAPSDB.DatabaseConfig.TransitionStatus.TransitionItem.ActiveDirectoryStructure))
+            if (!db.LAPSDB.DatabaseConfig.TransitionStatus.GetCompletedStatus(db.LAPSDB.DatabaseConfig.TransitionStatus.TransitionItem.Containers))
             {
                 Log.Write("Transition AD Structure Cache...", LogCat.Log);
                 postEvent(eventHandler, 1, "Initiating Active Directory structure transition...");
@@ -515,7 +515,7 @@ namespace zentenix.lapsui.service.Config
                         // The reference is dropped before the status update so the large structure
                         // can be collected.
                         directoryStructure = null;
-                        db.LAPSDB.DatabaseConfig.TransitionStatus.UpdateStatus(db.LAPSDB.DatabaseConfig.TransitionStatus.TransitionItem.ActiveDirectoryStructure, true);
+                        db.LAPSDB.DatabaseConfig.TransitionStatus.UpdateStatus(db.LAPSDB.DatabaseConfig.TransitionStatus.TransitionItem.Containers, true);
                         return true;
                     }
                     else
@@ -537,7 +537,7 @@ namespace zentenix.lapsui.service.Config
             // failed.
             foreach (string guid in allowedGuids)
             {
-                if (!db.LAPSDB.Links.UserContainer.LinkByGUID(userId, guid, db.LAPSDB.Links.ContainerPermission.ContainerAndNested))
+                if (!db.LAPSDB.Links.UserContainer.LinkByGUID(userId, guid, db.LAPSDB.Links.ContainerPermission.Administrator))
                 {
                     Log.Write("Failed to link user {0} to container with GUID {1}.", LogCat.Warning, userId, guid);
                     anyFailed = true;

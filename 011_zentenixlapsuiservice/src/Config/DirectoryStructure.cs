@@ -10,7 +10,7 @@ using zentenix.log;
 using zentenix.activedirectory;
 using zentenix.activedirectory.Containers;
 using zentenix.lapsui.configuration;
-using zentenix.lapsui.service.Utilities.DatabaseEx;
+using static zentenix.lapsui.service.Utilities.DatabaseEx;
 
 namespace zentenix.lapsui.service.Config {
     [DataContract()]

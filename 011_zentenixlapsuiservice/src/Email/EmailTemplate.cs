@@ -108,7 +108,7 @@ namespace zentenix.lapsui.service.Email
 #pragma warning disable CS0618 // Type or member is obsolete
                 // Username and password may stay null; the handler is then built without
                 // credentials for servers that accept unauthenticated relay.
-                EmailSMTP.GetSMTPCredentials(ref username, ref password);
+                EmailSMTP.GetSMTPCredentials(out username, out password);
                 //LAPSUI-1320 - support outbound emails to DNS with no credentials specified.
                 handler = new MailkitEmailHandler(EmailSMTP.SMTPServer, EmailSMTP.SMTPPort, username, password);
                 // An encryption value not listed keeps the handler's default socket setting.

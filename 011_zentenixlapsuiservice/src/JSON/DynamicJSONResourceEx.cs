@@ -1,7 +1,5 @@
 using zentenix.http;
 using zentenix.http.DResource;
-using zentenix.http.Response;
-using zentenix.lapsui.configuration.Configurator;
 using zentenix.lapsui.db.LAPSDB;
 using zentenix.lapsui.entra;
 using System.DirectoryServices;

@@ -1,4 +1,5 @@
 using zentenix.lapsui.configuration;
+using Configuration = zentenix.lapsui.configuration;
 using zentenix.lapsui.db.LAPSDB.Management;
 using zentenix.lapsui.service.Management.ComputerManagement;
 using zentenix.log;
@@ -212,7 +213,7 @@ namespace zentenix.lapsui.service.Management
                                 }
 
                                 // Update the database with the task result
-                                if (!LAPSDB.Management.ComputerManagementData.UpdateTask(t.CMDID, LAPSDB.Management.ComputerManagementData.ComputerManagementTaskStatus.Complete, task.Serialize()))
+                                if (!LAPSDB.Management.ComputerManagementData.UpdateTask(t.CMDID, LAPSDB.Management.ComputerManagementData.ComputerManagementTaskStatus.Completed, task.Serialize()))
                                 {
                                     Log.Write("Failed to update database for task {0}.", LogCat.Error, t.CMDID);
                                 }
@@ -299,7 +300,7 @@ namespace zentenix.lapsui.service.Management
             // Remove aged items
             Log.Write("Removing aged computer management tasks (queued for longer than {0} mins, or completed more than {1} mins ago).", LogCat.Information, queuedMaxAge, completedMaxAge);
             long queuedRemoved = LAPSDB.Management.ComputerManagementData.RemoveAged(LAPSDB.Management.ComputerManagementData.ComputerManagementTaskStatus.Queued, queuedMaxAge);
-            long completedRemoved = LAPSDB.Management.ComputerManagementData.RemoveAged(LAPSDB.Management.ComputerManagementData.ComputerManagementTaskStatus.Complete, completedMaxAge);
+            long completedRemoved = LAPSDB.Management.ComputerManagementData.RemoveAged(LAPSDB.Management.ComputerManagementData.ComputerManagementTaskStatus.Completed, completedMaxAge);
             Log.Write("Removed {0} aged queued computer management tasks, and {1} aged completed tasks.", LogCat.Information, queuedRemoved, completedRemoved);
 
             // The next run uses the smaller of the two ages; for example, queued 10 and completed

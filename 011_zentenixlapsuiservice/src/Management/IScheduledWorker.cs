@@ -1,4 +1,4 @@
-using zentenix.lapsui.db.LAPSDB.Settings.WorkerScheduling;
+using static zentenix.lapsui.db.LAPSDB.Settings.WorkerScheduling;
 using System;
 using System.Linq;
 

@@ -2,13 +2,10 @@ using System.Linq;
 using System.Text;
 using zentenix.http.DResource;
 using zentenix.http.Components;
-using zentenix.http.Server;
 using System.Runtime.CompilerServices;
 using zentenix.system.Localization;
-using zentenix.http.Components.Tables;
 using zentenix.lapsui.service.SpecComponents;
 using zentenix.lapsui.db.LAPSDB.Security;
-using zentenix.lapsui.db.LAPSDB.EventLog;
 using zentenix.system;
 using zentenix.http.Request;
 using zentenix.http.Components.Bootstrap.Tabs;
@@ -48,7 +45,7 @@ namespace zentenix.lapsui.service.Pages
         {
             // Config access, being an authoriser on any request, or a self-service authoriser each
             // count as authoriser.
-            userIsAuthoriser = UserObject.Settings.HasFlag(db.LAPSDB.ActiveDirectory.User.LAPSUIUserPermissions.CONFIG_ACCESS) || db.LAPSDB.Security.AuthorisationRequest.UserIsAuthoriser(Builder.Session.UserID) || db.LAPSDB.UserSettings.SelfService.UserIsAuthoriser(Builder.Session.UserID);
+            userIsAuthoriser = UserObject.Settings.HasFlag(db.LAPSDB.ActiveDirectory.User.UserSetting.EditSettings) || db.LAPSDB.Security.AuthorisationRequest.UserIsAuthoriser(Builder.Session.UserID) || db.LAPSDB.UserSettings.SelfService.UserIsAuthoriser(Builder.Session.UserID);
             if (userIsAuthoriser)
             {
                 // Defaults to the pending list when the form field is absent; unknown values fall

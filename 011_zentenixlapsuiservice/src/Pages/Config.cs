@@ -59,7 +59,7 @@ namespace zentenix.lapsui.service.Pages
         {
             if (!base.Authorized()) { return false; }
 
-            return UserObject.Settings.HasFlag(UserSettingsFlag.AdminConfig) || UserObject.Settings.HasFlag(UserSettingsFlag.SelfConfig);
+            return UserObject.Settings.HasFlag(LAPSDB.ActiveDirectory.User.UserSetting.EditSettings) || UserObject.Settings.HasFlag(LAPSDB.ActiveDirectory.User.UserSetting.EditSelfService);
         }
 
         public override void Initialize()
@@ -80,7 +80,7 @@ namespace zentenix.lapsui.service.Pages
 
             // Users without AdminConfig are always forced to the users section, whatever they
             // request, so self-config users cannot reach admin sections by URL.
-            if (!UserObject.Settings.HasFlag(UserSettingsFlag.AdminConfig))
+            if (!UserObject.Settings.HasFlag(LAPSDB.ActiveDirectory.User.UserSetting.EditSettings))
             {
                 section = "users";
             }
@@ -123,7 +123,7 @@ namespace zentenix.lapsui.service.Pages
 
         public override void BuildHTML()
         {
-            bool adminConfigRights = UserObject.Settings.HasFlag(UserSettingsFlag.AdminConfig);
+            bool adminConfigRights = UserObject.Settings.HasFlag(LAPSDB.ActiveDirectory.User.UserSetting.EditSettings);
 
             using (var mainNav = new MainNavbar(base.Builder.HTMLContent, base.Builder.Session, UserObject, MainNavbar.Pages.Settings))
             {

@@ -9,13 +9,13 @@ using zentenix.http.Components.Forms;
 using zentenix.http.Components.Icons;
 using zentenix.http.Components.Layout;
 using zentenix.http.Components.Table;
-using zentenix.lapsui.db.AD.Users;
 using zentenix.lapsui.db.LAPSDB.History;
 using zentenix.lapsui.service.SpecComponents;
 using zentenix.lapsui.service.Utilities;
 using zentenix.log;
 using zentenix.resourcemanager;
 using zentenix.system;
+using zentenix.system.ExtensionMethods;
 
 namespace zentenix.lapsui.service.Pages
 {
@@ -51,7 +51,7 @@ namespace zentenix.lapsui.service.Pages
         public override bool Authorized()
         {
             if (!base.Authorized()) return false;
-            return (UserObject.Settings & LAPSUI_User.UserSettingsBits.VIEW_HISTORY) == LAPSUI_User.UserSettingsBits.VIEW_HISTORY;
+            return (UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.ViewHistory) == LAPSDB.ActiveDirectory.User.UserSetting.ViewHistory;
         }
 
         public override void Initialize()
@@ -185,7 +185,7 @@ namespace zentenix.lapsui.service.Pages
 
                     // Actions are grouped under one header per category, in the order ByCategory
                     // returns them.
-                    Dictionary<HistoryActionCategory, List<HistoryAction>> actions = HistoryActionHelper.ByCategory();
+                    IReadOnlyDictionary<HistoryActionCategory, List<HistoryAction>> actions = HistoryActionHelper.ByCategory();
                     foreach (KeyValuePair<HistoryActionCategory, List<HistoryAction>> pair in actions)
                     {
                         div.Append("<h6 class=\"dropdown-header\">" + Builder.GetLanguageString(HistoryActionHelper.CategoryLanguageString(pair.Key)) + "</h6>");

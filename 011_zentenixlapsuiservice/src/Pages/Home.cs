@@ -5,7 +5,6 @@ using zentenix.http.Components.Layout;
 using zentenix.http.Components.Bootstrap;
 using zentenix.resourcemanager;
 using zentenix.lapsui.db;
-using zentenix.lapsui.db.AD.Users;
 using zentenix.lapsui.service.Ajax.Computers.ComputerList;
 using zentenix.lapsui.service.SpecComponents;
 using zentenix.log;
@@ -91,7 +90,7 @@ namespace zentenix.lapsui.service.Pages
                         main.Append(list.Build());
                     }
                 }
-                else if ((UserObject.Settings & LAPSUI_User.UserSettingsBits.NO_BROWSE) == LAPSUI_User.UserSettingsBits.NO_BROWSE) // No access to Active Directory allowed
+                else if ((UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.DisallowBrowsing) == LAPSDB.ActiveDirectory.User.UserSetting.DisallowBrowsing) // No access to Active Directory allowed
                 {
                     Log.Write($"User {UserObject.Username} does not have permission to browse Active Directory within OVERLAPS as browsing is disabled on their account.");
                     ComponentAttributes mainContainerAttributes = new ComponentAttributes("computer-list", classList: new string?[] { "computer-list-container computer-list-paginated container selectable page-container box-shadow" });
@@ -103,10 +102,10 @@ namespace zentenix.lapsui.service.Pages
                         main.Append(list.Build());
                     }
                 }
-                else if ((UserObject.Settings & LAPSUI_User.UserSettingsBits.LIMITED_VIEW) == LAPSUI_User.UserSettingsBits.LIMITED_VIEW
-                      || (UserObject.Settings & LAPSUI_User.UserSettingsBits.VIEW_TPM) == LAPSUI_User.UserSettingsBits.VIEW_TPM
-                      || (UserObject.Settings & LAPSUI_User.UserSettingsBits.VIEW_BITLOCKER) == LAPSUI_User.UserSettingsBits.VIEW_BITLOCKER
-                      || (UserObject.Settings & LAPSUI_User.UserSettingsBits.VIEW_DEVICE_HEALTH_INFO) == LAPSUI_User.UserSettingsBits.VIEW_DEVICE_HEALTH_INFO
+                else if ((UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.SelfServiceManagedBy) == LAPSDB.ActiveDirectory.User.UserSetting.SelfServiceManagedBy
+                      || (UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.SelfServiceManagedByWithAuth) == LAPSDB.ActiveDirectory.User.UserSetting.SelfServiceManagedByWithAuth
+                      || (UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.SelfServiceManagedByJustification) == LAPSDB.ActiveDirectory.User.UserSetting.SelfServiceManagedByJustification
+                      || (UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.SelfServiceEntraOwned) == LAPSDB.ActiveDirectory.User.UserSetting.SelfServiceEntraOwned
                       || LAPSDB.UserSettings.SelfService.Count(UserObject.UserID) > 0)
                 {
                     Log.Write($"User {UserObject.Username} has access to Self-Service computers.");

@@ -33,7 +33,7 @@ namespace zentenix.lapsui.service.Pages
             }
 
             // Denied only when the user has neither config access nor any computer task.
-            if (!UserObject.Settings.HasFlag(db.LAPSDB.ActiveDirectory.User.LAPSUIUserPermissions.CONFIG_ACCESS) && (!UserObject.CanRunComputerTasks()))
+            if (!UserObject.Settings.HasFlag(db.LAPSDB.ActiveDirectory.User.UserSetting.EditSettings) && (!UserObject.CanRunComputerTasks()))
             {
                 Log.Write("Attempt to access Computer Management page, but user does not have permission to any management tasks.");
                 return false;

@@ -148,10 +148,10 @@ namespace zentenix.lapsui.service.Pages
             // This branch returns before the GUIDs are checked for blanks, and before
             // SelfServiceComputer or ManagedByAccess are set. Later steps therefore treat this
             // user as a regular-permission user with ReadAuthorisedPasswords.
-            if ((this.UserObject.Settings & Security.PrivilegedUserAccount.PrivilegedAccountSettings.AllPasswordRequestsRequireAuthorization) == Security.PrivilegedUserAccount.PrivilegedAccountSettings.AllPasswordRequestsRequireAuthorization)
+            if ((this.UserObject.Settings & User.UserSetting.AllPasswordRequestsRequireAuthorization) == User.UserSetting.AllPasswordRequestsRequireAuthorization)
             {
                 // A user with this setting must be able to access any container, so in this case the UserPermission is not read from the database, and access is always allowed.
-                this.UserPermission = ContainerPermission.ReadDevices | ContainerPermission.ReadAuthorisedPasswords | ContainerPermission.ReadDevicePasswordHistory | ContainerPermission.ReadDevicesInDeletedDevicesFolder | ContainerPermission.ReadPasswordsInDeletedDevicesFolder | ContainerPermission.ReadAuthorisedPasswordsInDeletedDevicesFolder | ContainerPermission.ReadDevicePasswordHistoryInDeletedDevicesFolder;
+                this.UserPermission = ContainerPermission.ReadComputerInfo | ContainerPermission.ReadAuthorisedPasswords;
                 return true;
             }
 
@@ -180,7 +180,7 @@ namespace zentenix.lapsui.service.Pages
             }
 
             // Thirdly, see if the computer is managed by this user, and if that user has Self Service computer access within their management (i.e. the device isn't in the deleted devices folder).
-            if ((this.UserObject.Settings & Security.PrivilegedUserAccount.PrivilegedAccountSettings.UseManagedByForSelfServiceComputers) == Security.PrivilegedUserAccount.PrivilegedAccountSettings.UseManagedByForSelfServiceComputers && DomainComputer.IsComputerManagedByUser(this.ComputerGuid, this.UserObject.DistinguishedName, ActiveDirectory.DomainComputerQueryConfig()))
+            if ((this.UserObject.Settings & User.UserSetting.SelfServiceManagedBy) == User.UserSetting.SelfServiceManagedBy && DomainComputer.IsComputerManagedByUser(this.ComputerGuid, this.UserObject.DistinguishedName, ActiveDirectory.DomainComputerQueryConfig()))
             {
                 Log.Write("User is listed as the manager of this computer in AD, and has the Self Service Managed By setting.");
                 // ManagedByAccess makes authorisationRequired() apply the
@@ -258,7 +258,7 @@ namespace zentenix.lapsui.service.Pages
 
             // Get the computer name.
             string justification = this.Builder.RequestData.GetString("clpw-cjr-j", null, Request.PostDataType.Form, FilterType.PrintableAsciiExtendedSafe, FilterFlags.Trim);
-            if (this.Container != null && this.Container.ContainerType == ADContainer.ContainerTypeValue.Domain)
+            if (this.Container != null && this.Container.ContainerType == ADContainer.ContainerTypeValue.ActiveDirectory)
             {
                 // Container is a domain - query active directory
                 DomainQueryConfig config = ActiveDirectory.DomainComputerQueryConfig();
@@ -301,9 +301,9 @@ namespace zentenix.lapsui.service.Pages
             // The history action records whether the request came through self-service or through
             // regular permissions.
             if (this.IsSelfServiceRequest)
-                HistoryLog.Insert(HistoryAction.ReadPasswordSelfServiceJustificationRequired, this.Builder.Session.UserID, this.Builder.GetLanguageString("readPasswordJustification_JSON_SelfService"), computerName, justification);
+                HistoryLog.Insert(HistoryAction.Justification, this.Builder.Session.UserID, this.Builder.GetLanguageString("readPasswordJustification_JSON_SelfService"), computerName, justification);
             else
-                HistoryLog.Insert(HistoryAction.ReadPasswordJustificationRequired, this.Builder.Session.UserID, this.Builder.GetLanguageString("readPasswordJustification_JSON_Regular"), computerName, justification);
+                HistoryLog.Insert(HistoryAction.Justification, this.Builder.Session.UserID, this.Builder.GetLanguageString("readPasswordJustification_JSON_Regular"), computerName, justification);
 
             // Record the justification as cache against the user for 60 seconds, so the ReadPassword page doesn't require the same justification.
             JustificationCache cache = this.Builder.Session.GetSessionProperty<JustificationCache>("justification-cache");
@@ -331,7 +331,7 @@ namespace zentenix.lapsui.service.Pages
             if (this.Container == null)
                 return false;
 
-            if (this.Container.ContainerType == ADContainer.ContainerTypeValue.Domain)
+            if (this.Container.ContainerType == ADContainer.ContainerTypeValue.ActiveDirectory)
             {
                 // Container is an AD domain container.
                 // Query Active Directory for the Computer, and the Container.
@@ -348,7 +348,7 @@ namespace zentenix.lapsui.service.Pages
                             // The computer object has been deleted.
                             // In this case the ReadPassword page will allow the user to request information about the deleted device.
                             // Check if the user has permission to get information about deleted devices.
-                            if ((this.UserObject.Settings & Security.PrivilegedUserAccount.PrivilegedAccountSettings.CanDisplayDeletedDevicesInformation) == Security.PrivilegedUserAccount.PrivilegedAccountSettings.CanDisplayDeletedDevicesInformation)
+                            if ((this.UserObject.Settings & User.UserSetting.ViewPasswordHistoryOfDeletedComputers) == User.UserSetting.ViewPasswordHistoryOfDeletedComputers)
                             {
                                 // User is allowed to view information about deleted computers
                                 Log.Write("The computer with GUID {0} no longer exists in AD, but the user has permission to view deleted device password information.", LogCat.View, this.ComputerGuid);
@@ -383,7 +383,7 @@ namespace zentenix.lapsui.service.Pages
                     return false;
                 }
             }
-            else if (this.Container.ContainerType == ADContainer.ContainerTypeValue.Device)
+            else if (this.Container.ContainerType == ADContainer.ContainerTypeValue.Virtual)
             {
                 // Orphaned computer entry - do not permit
                 return false;
@@ -413,7 +413,7 @@ namespace zentenix.lapsui.service.Pages
             // container permissions. The same order is used in Authorized().
             if (this.SelfServiceComputer != null)
             {
-                if ((this.SelfServiceComputer.Options & SelfService.SelfServiceOptions.RequirePasswordAuthorization) == SelfService.SelfServiceOptions.RequirePasswordAuthorization)
+                if ((this.SelfServiceComputer.Options & SelfService.SelfServiceOption.RequiresAuthorisation) == SelfService.SelfServiceOption.RequiresAuthorisation)
                 {
                     // Authorisation required for self-service computer password requests
                     reqType = AuthorisationRequest.RequestType.SelfServiceRequest;
@@ -426,7 +426,7 @@ namespace zentenix.lapsui.service.Pages
             }
             else if (this.ManagedByAccess)
             {
-                if ((this.UserObject.Settings & Security.PrivilegedUserAccount.PrivilegedAccountSettings.SelfServiceManagedByRequiresAuthorization) == Security.PrivilegedUserAccount.PrivilegedAccountSettings.SelfServiceManagedByRequiresAuthorization)
+                if ((this.UserObject.Settings & User.UserSetting.SelfServiceManagedByWithAuth) == User.UserSetting.SelfServiceManagedByWithAuth)
                 {
                     // Authorisation required for self-service access on computers that are managed by this account
                     reqType = AuthorisationRequest.RequestType.SelfServiceRequest;
@@ -478,7 +478,7 @@ namespace zentenix.lapsui.service.Pages
                     bool anyDenied = false;
                     foreach (AuthorisationResponse response in request.Responses)
                     {
-                        if (response.ResponseStatus != AuthorisationResponse.Status.Pending && response.ResponseStatus != AuthorisationResponse.Status.Cancelled)
+                        if (response.ResponseStatus != AuthorisationResponse.Status.Pending && response.ResponseStatus != AuthorisationResponse.Status.RequestSent)
                         {
                             // Check for denied or approved
                             if (response.ResponseStatus == AuthorisationResponse.Status.Approved)

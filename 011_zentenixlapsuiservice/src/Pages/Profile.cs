@@ -4,7 +4,6 @@ using System.Text;
 using zentenix.http.Components;
 using zentenix.http.Components.Bootstrap;
 using zentenix.http.Components.Forms;
-using zentenix.http.Components.HTML;
 using zentenix.http.Components.Icons;
 using zentenix.http.Components.Layout;
 using zentenix.http.Components.Table;
@@ -21,7 +20,6 @@ using Form = zentenix.http.Components.Forms.Form;
 using HeaderText = zentenix.http.Components.HeaderText;
 using Label = zentenix.http.Components.Forms.Label;
 using Paragraph = zentenix.http.Components.Paragraph;
-using Request = zentenix.http.Request;
 using Select = zentenix.http.Components.Forms.Select;
 using Table = zentenix.http.Components.Table.Table;
 

@@ -65,7 +65,7 @@ namespace zentenix.lapsui.service.Pages
 
         public override void BuildHTML()
         {
-            var html = new system.Text.StringBuilder();
+            var html = new System.Text.StringBuilder();
 
             try
             {

@@ -63,7 +63,7 @@ namespace zentenix.lapsui.service.Pages
                 {
                     // Looked up by ID alone; no email is passed here, unlike the email used later
                     // for the request itself.
-                    var idp = lapsconfig.SAML.GetIdentityProvider(IdPID, emailAddress: default, useProxyIfRequired: true);
+                    var idp = lapsconfig.SAML.GetIdentityProvider(IdPID, email: default);
 
                     // Without a metadata descriptor there are no endpoints to post to, so the page
                     // stops with a message instead.

@@ -2,7 +2,6 @@ using System.Text;
 using zentenix.http;
 using zentenix.http.Components;
 using zentenix.http.Components.Layout;
-using zentenix.http.Components.Modals;
 using zentenix.lapsui.service.Ajax.Computers.ComputerList;
 using zentenix.lapsui.service.SpecComponents;
 using zentenix.resourcemanager;

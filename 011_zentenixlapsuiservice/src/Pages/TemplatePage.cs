@@ -1,6 +1,7 @@
 using zentenix.http;
 using zentenix.http.DResource;
 using zentenix.lapsui.configuration;
+using WebHost = zentenix.lapsui.configuration.WebHost;
 using zentenix.log;
 using zentenix.resourcemanager;
 using System;
@@ -25,6 +26,11 @@ namespace zentenix.lapsui.service.Pages
         {
             SiteTitle = Customisation.ShortPageTitle;
             PageTitle = "";
+        }
+
+        public TemplatePage(string templateName) : this()
+        {
+            TemplateName = templateName;
         }
 
         public override void Initialize()

@@ -6,6 +6,7 @@ using zentenix.http.Components.Forms;
 using zentenix.http.Components.Icons;
 using zentenix.http.Components.Layout;
 using zentenix.lapsui.configuration;
+using SAMLEntities = zentenix.lapsui.configuration.SAMLEntities;
 using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
 using zentenix.lapsui.service.SpecComponents;
 using System.Collections.Generic;
@@ -179,7 +180,7 @@ namespace zentenix.lapsui.service.Pages
                                 }
 
                                 // Get domains via AD
-                                IReadOnlyList<DomainInfo> domains = DomainInfo.GetCachedDomains(ActiveDirectory.DomainUserQueryConfig(forUserLookup: true), ActiveDirectory.EnableMultiForestAuthentication, false);
+                                IReadOnlyList<DomainInfo> domains = DomainInfo.GetCachedDomains(ActiveDirectory.DomainUserQueryConfig(), ActiveDirectory.EnableMultiForestAuthentication, false);
 
                                 // Check if more than one
                                 if (domains.Count > 1)

@@ -3,15 +3,9 @@ using System.Net;
 using zentenix.http.Components;
 using zentenix.http.Request;
 using zentenix.lapsui.configuration;
-using zentenix.lapsui.configuration.Config;
-using zentenix.lapsui.connectors;
 using zentenix.system;
 
 using zentenix.lapsui.service.Ajax;
-using zentenix.lapsui.service.Ajax.Input;
-using zentenix.lapsui.service.Ajax.Output;
-using zentenix.lapsui.service.Query;
-using zentenix.lapsui.service.Query.Lists;
 using zentenix.lapsui.service.SpecComponents;
 using zentenix.resourcemanager;
 

@@ -51,7 +51,7 @@ namespace zentenix.lapsui.service.SessionProperties
             }
         }
 
-        public void Register(string containerGuid, string computerGuid, bool isExpirationRequest)
+        public void Register(string containerGuid, string computerGuid, bool isExpirationRequest = false)
         {
             ClearAgedEntries();
             int uniqueDeviceId = GetDeviceHash(containerGuid, computerGuid, isExpirationRequest);
@@ -59,7 +59,7 @@ namespace zentenix.lapsui.service.SessionProperties
             _cache.AddOrUpdate(uniqueDeviceId, DateTime.UtcNow, (key, oldvalue) => { return DateTime.UtcNow; });
         }
 
-        public bool IsRegistered(string containerGuid, string computerGuid, bool isExpirationRequest)
+        public bool IsRegistered(string containerGuid, string computerGuid, bool isExpirationRequest = false)
         {
             ClearAgedEntries();
             if (_cache.Count == 0) { return false; }

@@ -10,7 +10,6 @@ using zentenix.system.ExtensionMethods;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Icons = zentenix.http.Components.Icons;
 
 namespace zentenix.lapsui.service.SpecComponents
 {
@@ -89,7 +88,7 @@ namespace zentenix.lapsui.service.SpecComponents
 					this.ContainerName = SelectedContainerObj.GetDisplayName(this.Builder.Session.Language, true)?.HTMLEncode();
 					// An Entra security group or Entra domain switches the whole control to the
 					// Entra note below instead of the dropdown.
-					if((ADContainer.ContainerTypeValue)SelectedContainerObj.ContainerType == ADContainer.ContainerTypeValue.EntraSecurityGroup || (ADContainer.ContainerTypeValue)SelectedContainerObj.ContainerType == ADContainer.ContainerTypeValue.EntraDomain) {
+					if((ADContainer.ContainerTypeValue)SelectedContainerObj.ContainerType == ADContainer.ContainerTypeValue.EntraGroup || (ADContainer.ContainerTypeValue)SelectedContainerObj.ContainerType == ADContainer.ContainerTypeValue.Virtual) {
 						this.IsEntra = true;
 					}
 					// Users without the 0x00000008 settings bit, and with none of the 3493

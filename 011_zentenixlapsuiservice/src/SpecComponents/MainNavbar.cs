@@ -12,7 +12,6 @@ using System;
 using System.Linq;
 using System.Text;
 using lconfig = zentenix.lapsui.configuration;
-using Icons = zentenix.http.Components.Icons;
 
 namespace zentenix.lapsui.service.SpecComponents
 {

@@ -1,5 +1,4 @@
 using zentenix.http.Components;
-using zentenix.lapsui.service.Ajax.Users;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -293,7 +293,8 @@ namespace zentenix.lapsui.service.Utilities
             Entra = 0b1000,
             SelfServiceRequest = 0b1_0000,
             ManagedBy = 0b10_0000,
-            PasswordResetRequest = 0b100_0000
+            PasswordResetRequest = 0b100_0000,
+            AzureLAPS = Entra, MSLAPS = Entra, LoadEntra = Entra, PostedGUID_FromTenantID = Entra, ComputerGUID = ComputerGUIDOnly, ContainerGUID = ContainerGUID_ComputerGUID, SelfServiceList = SelfServiceRequest, PrefetchedPassword = ManagedBy // 011 Ajax spellings
         }
 
         public enum UserPasswordStatus

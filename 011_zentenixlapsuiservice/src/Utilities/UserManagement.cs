@@ -8,6 +8,7 @@ using zentenix.activedirectory.LDAP;
 using zentenix.activedirectory.Users;
 using zentenix.log;
 using zentenix.lapsui.configuration;
+using Configuration = zentenix.lapsui.configuration;
 using zentenix.lapsui.db;
 using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
 using zentenix.lapsui.db.LAPSDB.History;
@@ -188,12 +189,12 @@ namespace zentenix.lapsui.service.Utilities
                     Username = ud.Username,
                     DistinguishedName = ud.DistinguishedName,
                     GUID = ud.Guid,
-                    Settings = User.UserSetting.UserCreateOnSignIn
+                    Settings = User.UserSetting.Default
                 };
-                // These flag rules match addUser: an administrator also needs the admin token, and
+                // These flag rules match addUser: an administrator gets the Administrator flags, and
                 // a group marks its members as admins.
                 if (ud.Administrator == true)
-                    user.Settings |= User.UserSetting.Administrator | User.UserSetting.AdminTokenRequired;
+                    user.Settings |= User.UserSetting.Administrator;
                 if (ud.IsGroup == true)
                     user.Settings |= User.UserSetting.GroupMembersAreAdmins;
                 SendMessage($"Adding user {ud.Domain}\\{ud.Username}");
@@ -329,7 +330,7 @@ namespace zentenix.lapsui.service.Utilities
                 LdapPath ldapPath = new LdapPath(computerDn);
                 // The first element of the path must be a CN, because its name becomes the
                 // hostname that is stored and later matched when removing.
-                if (ldapPath.Path[0].Prefix != DistinguishedNameElementPrefix.Cn)
+                if (ldapPath.Path[0].Prefix != DistinguishedNameElementPrefix.CN)
                 {
                     Log.Write("Computer distinguished name {0} does not have a CN component.", LogCat.Failure, computerDn);
                     return false;
@@ -380,7 +381,7 @@ namespace zentenix.lapsui.service.Utilities
                 if (string.IsNullOrWhiteSpace(computerDn) == true)
                     return SelfService.DeleteForUser(user.UserID);
                 LdapPath ldapPath = new LdapPath(computerDn);
-                if (ldapPath.Path[0].Prefix != DistinguishedNameElementPrefix.Cn)
+                if (ldapPath.Path[0].Prefix != DistinguishedNameElementPrefix.CN)
                 {
                     Log.Write("Computer distinguished name {0} does not have a CN component.", LogCat.Failure, computerDn);
                     return false;
@@ -448,7 +449,7 @@ namespace zentenix.lapsui.service.Utilities
                 // running the process through Environment.UserName.
                 if (user.Delete() == true)
                 {
-                    HistoryLog.InsertWithNoUser(HistoryAction.UsersManage, string.Format(Language.GetSystemString("historyLog_Event_Cmd_RemoveUser"), domain, username, Environment.UserName));
+                    HistoryLog.InsertWithNoUser(HistoryAction.EditUser, string.Format(Language.GetSystemString("historyLog_Event_Cmd_RemoveUser"), domain, username, Environment.UserName));
                     return true;
                 }
                 return false;
@@ -473,7 +474,7 @@ namespace zentenix.lapsui.service.Utilities
                     throw new KeyNotFoundException(string.Format("The user with ID {0} could not be found in the database.", userId));
                 if (user.Delete() == true)
                 {
-                    HistoryLog.InsertWithNoUser(HistoryAction.UsersManage, string.Format(Language.GetSystemString("historyLog_Event_Cmd_RemoveUser"), user.Domain, user.Username, Environment.UserName));
+                    HistoryLog.InsertWithNoUser(HistoryAction.EditUser, string.Format(Language.GetSystemString("historyLog_Event_Cmd_RemoveUser"), user.Domain, user.Username, Environment.UserName));
                     return true;
                 }
                 return false;
@@ -517,11 +518,11 @@ namespace zentenix.lapsui.service.Utilities
                 user.Username = username;
                 user.GUID = guid;
                 user.DistinguishedName = distinguishedName;
-                user.Settings = User.UserSetting.UserCreateOnSignIn;
+                user.Settings = User.UserSetting.Default;
                 // The creation time is stored in UTC.
                 user.Created = DateTime.UtcNow;
                 if (administrator == true)
-                    user.Settings |= User.UserSetting.Administrator | User.UserSetting.AdminTokenRequired;
+                    user.Settings |= User.UserSetting.Administrator;
                 if (isGroup == true)
                     user.Settings |= User.UserSetting.GroupMembersAreAdmins;
                 // The history action differs by outcome: an insert logs UsersAdd and an update
@@ -529,9 +530,9 @@ namespace zentenix.lapsui.service.Utilities
                 if (user.Insert() == true)
                 {
                     if (isGroup == true)
-                        HistoryLog.InsertWithNoUser(HistoryAction.UsersAdd, string.Format(Language.GetSystemString("historyLog_Event_Cmd_AddGroup"), domain, username, Environment.UserName));
+                        HistoryLog.InsertWithNoUser(HistoryAction.AddUser, string.Format(Language.GetSystemString("historyLog_Event_Cmd_AddGroup"), domain, username, Environment.UserName));
                     else
-                        HistoryLog.InsertWithNoUser(HistoryAction.UsersAdd, string.Format(Language.GetSystemString("historyLog_Event_Cmd_AddUser"), domain, username, Environment.UserName));
+                        HistoryLog.InsertWithNoUser(HistoryAction.AddUser, string.Format(Language.GetSystemString("historyLog_Event_Cmd_AddUser"), domain, username, Environment.UserName));
                     return true;
                 }
                 Log.Write("Failed to insert new using with username {0}.", LogCat.Failure, username);
@@ -545,20 +546,16 @@ namespace zentenix.lapsui.service.Utilities
                     user.Username = username;
                 if (user.DistinguishedName != distinguishedName)
                     user.DistinguishedName = distinguishedName;
-                // A user that is being added again has its profile folder flag cleared, so it no
-                // longer records the profile folder as created.
-                if (user.Settings.HasFlag(User.UserSetting.UserProfileFolderCreated) == true)
-                    user.Settings &= ~User.UserSetting.UserProfileFolderCreated;
-                // Administrator and AdminTokenRequired are always set or cleared together.
+                // The Administrator flags are always set or cleared together.
                 // Re-adding an existing entry without administrator therefore revokes rights it
                 // already had.
                 if (administrator == true)
-                    user.Settings |= User.UserSetting.Administrator | User.UserSetting.AdminTokenRequired;
+                    user.Settings |= User.UserSetting.Administrator;
                 else
-                    user.Settings &= ~(User.UserSetting.Administrator | User.UserSetting.AdminTokenRequired);
+                    user.Settings &= ~(User.UserSetting.Administrator);
                 if (user.Update() == true)
                 {
-                    HistoryLog.InsertWithNoUser(HistoryAction.UsersModify, string.Format(Language.GetSystemString("historyLog_Event_Cmd_ModifyUser"), domain, username, Environment.UserName));
+                    HistoryLog.InsertWithNoUser(HistoryAction.EditUser, string.Format(Language.GetSystemString("historyLog_Event_Cmd_ModifyUser"), domain, username, Environment.UserName));
                     return true;
                 }
                 Log.Write("Failed to update details of user {0}.", LogCat.Failure, username);
@@ -655,7 +652,7 @@ namespace zentenix.lapsui.service.Utilities
                 user.TwoFactorKey = null;
                 if (user.ClearTwoFactorKey() == true)
                 {
-                    HistoryLog.InsertWithNoUser(HistoryAction.UsersManage, string.Format(Language.GetSystemString("historyLog_Event_Cmd_DisableTFA"), domain, username, Environment.UserName));
+                    HistoryLog.InsertWithNoUser(HistoryAction.EditUser, string.Format(Language.GetSystemString("historyLog_Event_Cmd_DisableTFA"), domain, username, Environment.UserName));
                     return true;
                 }
                 return false;
@@ -677,7 +674,7 @@ namespace zentenix.lapsui.service.Utilities
                 user.TwoFactorKey = null;
                 if (user.ClearTwoFactorKey() == true)
                 {
-                    HistoryLog.InsertWithNoUser(HistoryAction.UsersManage, string.Format(Language.GetSystemString("historyLog_Event_Cmd_DisableTFA"), user.Domain, user.Username, Environment.UserName));
+                    HistoryLog.InsertWithNoUser(HistoryAction.EditUser, string.Format(Language.GetSystemString("historyLog_Event_Cmd_DisableTFA"), user.Domain, user.Username, Environment.UserName));
                     return true;
                 }
                 return false;
@@ -700,15 +697,15 @@ namespace zentenix.lapsui.service.Utilities
                 User? user = User.FindUser(domain!, username, false, false, false);
                 if (user == null)
                     throw new KeyNotFoundException(string.Format("The username {0}/{1} could not be found in the database.", domain, username));
-                // The two admin flags are toggled together, and all other settings are kept
+                // The Administrator flags are toggled together, and all other settings are kept
                 // unchanged.
-                user.Settings = administrator ? (user.Settings | User.UserSetting.Administrator | User.UserSetting.AdminTokenRequired) : (user.Settings & ~(User.UserSetting.Administrator | User.UserSetting.AdminTokenRequired));
+                user.Settings = administrator ? (user.Settings | User.UserSetting.Administrator) : (user.Settings & ~(User.UserSetting.Administrator));
                 if (user.Update() == true)
                 {
                     if (administrator == true)
-                        HistoryLog.InsertWithNoUser(HistoryAction.UsersModify, string.Format(Language.GetSystemString("historyLog_Event_Cmd_AddAdmin"), domain, username, Environment.UserName));
+                        HistoryLog.InsertWithNoUser(HistoryAction.EditUser, string.Format(Language.GetSystemString("historyLog_Event_Cmd_AddAdmin"), domain, username, Environment.UserName));
                     else
-                        HistoryLog.InsertWithNoUser(HistoryAction.UsersModify, string.Format(Language.GetSystemString("historyLog_Event_Cmd_RemoveAdmin"), domain, username, Environment.UserName));
+                        HistoryLog.InsertWithNoUser(HistoryAction.EditUser, string.Format(Language.GetSystemString("historyLog_Event_Cmd_RemoveAdmin"), domain, username, Environment.UserName));
                     return true;
                 }
                 return false;

@@ -12,6 +12,7 @@ using zentenix.log;
 using zentenix.system.Localization;
 
 using zentenix.lapsui.configuration;
+using WebHost = zentenix.lapsui.configuration.WebHost;
 
 using zentenix.lapsui.db.LAPSDB.History;
 using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
@@ -57,9 +58,9 @@ namespace zentenix.lapsui.service.WebRequestHandler
                 SAML.ReturnUri = HostURL();
             }
 
-            if (string.IsNullOrWhiteSpace(Email.WebsiteURL))
+            if (string.IsNullOrWhiteSpace(configuration.Email.WebsiteURL))
             {
-                Email.WebsiteURL = HostURL();
+                configuration.Email.WebsiteURL = HostURL();
             }
 
             #endregion
@@ -307,7 +308,7 @@ namespace zentenix.lapsui.service.WebRequestHandler
                 {
                     Log.Write("User '{0}' logged out.", LogCat.UserName, Session.FullUsername);
 
-                    HistoryLog.Insert(HistoryAction.UserLoggedOut, Session.UserID, Language.GetSystemString("historyLog_Event_User_Logout"));
+                    HistoryLog.Insert(HistoryAction.Logout, Session.UserID, Language.GetSystemString("historyLog_Event_User_Logout"));
                 }
 
                 #region SAML logout request
@@ -574,7 +575,7 @@ namespace zentenix.lapsui.service.WebRequestHandler
 
                                     Log.Write("User '{0}' logged in.", LogCat.UserName, userInfo.Username);
 
-                                    HistoryLog.Insert(HistoryAction.UserLoggedIn, Session.UserID, Language.GetSystemString("historyLog_Event_User_Login"));
+                                    HistoryLog.Insert(HistoryAction.Login, Session.UserID, Language.GetSystemString("historyLog_Event_User_Login"));
 
                                     // Unhandled lets the same request go on to two-factor checks
                                     // and the requested resource now that the session is signed
@@ -649,7 +650,7 @@ namespace zentenix.lapsui.service.WebRequestHandler
 
                     Log.Write("User '{0}' logged in.", LogCat.UserName, userObj.Username);
 
-                    HistoryLog.Insert(HistoryAction.UserLoggedIn, Session.UserID, Language.GetSystemString("historyLog_Event_User_Login"));
+                    HistoryLog.Insert(HistoryAction.Login, Session.UserID, Language.GetSystemString("historyLog_Event_User_Login"));
 
                     // The login JSON endpoint expects a JSON result rather than the page content,
                     // so it is answered here; other URLs continue to be served as the signed-in
@@ -887,7 +888,8 @@ namespace zentenix.lapsui.service.WebRequestHandler
                 resource.InitializeBuilder(this.Session, this.RequestData);
                 resource.SetRequestHeaders(ListenerContext.Request.Headers);
 
-                WriteTextResponse(resource.StatusCode, resource.StatusMessage, mtType, resource.Build());
+                string content = resource.Build();
+                WriteTextResponse(resource.StatusCode, resource.StatusMessage, mtType, content);
 
                 return RequestHandlerStatus.Handled;
             }

@@ -24,6 +24,7 @@ namespace zentenix.activedirectory.Computers
         /// <summary>
         /// Windows LAPS and AD encryption enabled and the password was retrieved from Active Directory after decryption.
         /// </summary>
-        WindowsLAPSEncrypted
+        WindowsLAPSEncrypted,
+        NotAvailable = NotApplicable, Legacy = LegacyLAPS, WindowsLAPS_Encrypted = WindowsLAPSEncrypted // 011's spellings
     }
 }

@@ -101,6 +101,14 @@ namespace zentenix.activedirectory.Containers
         public class LAPSPropertyPermission
         {
             /// <summary>
+            /// The access values under the name 011's LAPS debug scan uses.
+            /// </summary>
+            public static class PropertyPermission
+            {
+                public const LAPSPropertyAccess None = LAPSPropertyAccess.None, Read = LAPSPropertyAccess.Read, Write = LAPSPropertyAccess.Write;
+            }
+
+            /// <summary>
             /// The identity the permission is set for (normally a group name).
             /// </summary>
             public string UserIdentity;

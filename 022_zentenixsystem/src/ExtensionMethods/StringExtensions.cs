@@ -69,6 +69,8 @@ namespace zentenix.system.ExtensionMethods
 
     public static class StringExtensions
     {
+        public static bool IsNullOrWhiteSpace(this string str) => string.IsNullOrWhiteSpace(str);
+
         /// <summary>
         /// HTML-encodes the text; with encodeBrackets the curly brackets are encoded too, so the
         /// result is safe to use as a format string.

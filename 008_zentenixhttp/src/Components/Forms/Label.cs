@@ -17,7 +17,7 @@ namespace zentenix.http.Components.Forms
 
         public override bool HasClosingTag => true;
 
-        public Label(StringBuilder stringBuilder, string forId, ComponentAttributes attributes = null) : base(stringBuilder, attributes)
+        public Label(StringBuilder stringBuilder, string forId = null, ComponentAttributes attributes = null) : base(stringBuilder, attributes)
         {
             if (!string.IsNullOrWhiteSpace(forId))
             {

@@ -111,7 +111,7 @@ namespace zentenix.http.Components.Layout
 		/// <seealso href="https://getbootstrap.com/docs/4.5/utilities/flex/#justify-content"/>
 		/// <seealso href="https://getbootstrap.com/docs/4.5/utilities/flex/#align-items"/>
 		/// <seealso href="https://getbootstrap.com/docs/4.5/utilities/flex/#direction"/>
-		public Flex(StringBuilder stringBuilder, FlexContentJustification justification, FlexItemAlignment alignment, ComponentAttributes attributes = null) : base(stringBuilder, attributes)
+		public Flex(StringBuilder stringBuilder, FlexContentJustification justification, FlexItemAlignment alignment = FlexItemAlignment.Start, ComponentAttributes attributes = null) : base(stringBuilder, attributes)
 		{
 			// Direction keeps its default value of Row.
 			Configuration.Justification = justification;

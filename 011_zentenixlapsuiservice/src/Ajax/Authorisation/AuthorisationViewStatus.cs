@@ -10,6 +10,8 @@ using zentenix.lapsui.db.LAPSDB.Links;
 using zentenix.lapsui.service.Utilities;
 using zentenix.log;
 using zentenix.lapsui.db.LAPSDB.UserSettings;
+using zentenix.resourcemanager;
+using Bootstrap = zentenix.http.Components.Bootstrap;
 
 namespace zentenix.lapsui.service.Ajax.Authorisation
 {

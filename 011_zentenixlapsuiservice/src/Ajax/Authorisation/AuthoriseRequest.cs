@@ -3,7 +3,7 @@ using zentenix.http.Components.Forms;
 using zentenix.http.Components.Icons;
 using zentenix.http.Components.Layout;
 using zentenix.http.Components.Table;
-using zentenix.http.DResource.DynamicBootstrapWindow;
+using DynamicBootstrapWindow = zentenix.http.DResource.DynamicBootstrapWindow;
 using zentenix.http.Request;
 using zentenix.log;
 using zentenix.lapsui.db.LAPSDB.Security;
@@ -15,7 +15,8 @@ using zentenix.resourcemanager;
 using zentenix.lapsui.configuration;
 using zentenix.lapsui.db.LAPSDB.UserSettings;
 using zentenix.http;
-using zentenix.system.ExtensionMethods.StringExtensions;
+using static zentenix.system.ExtensionMethods.StringExtensions;
+using zentenix.http.Components;
 
 namespace zentenix.lapsui.service.Ajax.Authorisation
 {

@@ -1,18 +1,16 @@
 using System;
 using zentenix.http.Components.Bootstrap;
-using zentenix.http.Components.ComboBoxes;
 using zentenix.http.Components.Forms;
 using zentenix.http.Components.Icons;
 using zentenix.http.Components.Layout;
-using zentenix.http.DResource.DynamicBootstrapWindow;
+using DynamicBootstrapWindow = zentenix.http.DResource.DynamicBootstrapWindow;
 using zentenix.resourcemanager;
 using zentenix.http.Components;
-using zentenix.system.Converters;
 using zentenix.lapsui.configuration;
 using zentenix.log;
 using zentenix.lapsui.db.LAPSDB.Security;
 using zentenix.lapsui.service.Utilities;
-using zentenix.system.ExtensionMethods.StringExtensions;
+using static zentenix.system.ExtensionMethods.StringExtensions;
 
 namespace zentenix.lapsui.service.Ajax.Authorisation
 {

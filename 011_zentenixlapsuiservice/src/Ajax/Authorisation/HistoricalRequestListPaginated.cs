@@ -10,6 +10,7 @@ using zentenix.http.Components;
 using zentenix.http.Components.Bootstrap;
 using zentenix.http.Components.Icons;
 using zentenix.http.Components.Table;
+using UserSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 
 namespace zentenix.lapsui.service.Ajax.Authorisation
@@ -43,7 +44,7 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
 
             // Users who are not super administrators must be an authoriser for standard requests
             // or for self-service requests, or they are refused.
-            return (AuthorisationRequest.UserIsAuthoriser(Builder.Session.UserID) || UserSettings.SelfService.UserIsAuthoriser(Builder.Session.UserID));
+            return (AuthorisationRequest.UserIsAuthoriser(Builder.Session.UserID) || LAPSDB.UserSettings.SelfService.UserIsAuthoriser(Builder.Session.UserID));
         }
 
         public override void ProcessPostAuthInputs()
@@ -132,7 +133,7 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
                 t.IncludeOverlay = true;
                 t.Responsive = true;
 
-                using (Table.Row header = t.AddHeader())
+                using (Row header = t.AddHeader())
                 {
                     // The name of each row checkbox is "cb-auth[]", so the select-all box and the
                     // cancel button act on all ticked rows as one posted array.
@@ -172,7 +173,7 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
                 {
                     foreach (AuthorisationRequestWithRequestor request in requests)
                     {
-                        using (Table.Row r = t.AddRow())
+                        using (Row r = t.AddRow())
                         {
                             r.AddCheckbox("cb-auth[]", request.RequestID.ToString());
                             r.AddCell(ConfigHelpers.ToFormattedDateTime(request.RequestTime, true));
@@ -188,7 +189,7 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
 
                             r.AddCell(request.RequestorDomain + "/" + request.RequestorUsername);
 
-                            using (Table.Cell c = r.InitialiseCell())
+                            using (Cell c = r.InitialiseCell())
                             {
                                 c.Initialise();
                                 // The hover help shows the directory path of the computer behind
@@ -206,7 +207,7 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
                             }
                             else
                             {
-                                using (Table.Cell c = r.InitialiseCell())
+                                using (Cell c = r.InitialiseCell())
                                 {
                                     c.Initialise();
                                     using (Anchor a = new Anchor(Builder.HTMLContent, new ComponentAttributes(htmlClass: new string[] { "auth-req-justification" })))
@@ -222,7 +223,7 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
                                 }
                             }
 
-                            using (Table.Cell c = r.InitialiseCell())
+                            using (Cell c = r.InitialiseCell())
                             {
                                 c.Initialise();
                                 using (Anchor a = new Anchor(Builder.HTMLContent))

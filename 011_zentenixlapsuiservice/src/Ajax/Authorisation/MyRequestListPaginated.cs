@@ -102,7 +102,7 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
                 t.IncludeOverlay = true;
                 t.Responsive = true;
 
-                using (Table.Row header = t.AddHeader())
+                using (Row header = t.AddHeader())
                 {
                     // Row checkboxes share the name "cb-auth[]", so the cancel action receives
                     // every ticked request ID together.
@@ -140,7 +140,7 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
                 {
                     foreach (AuthorisationRequestWithRequestor request in requests)
                     {
-                        using (Table.Row r = t.AddRow())
+                        using (Row r = t.AddRow())
                         {
                             r.AddCheckbox("cb-auth[]", request.RequestID.ToString());
                             r.AddCell(ConfigHelpers.ToFormattedDateTime(request.RequestTime, true));
@@ -152,7 +152,7 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
                             else
                                 r.AddIconCell(LineAwesomeIcon.UserEdit, BootstrapColour.Secondary, Builder.GetLanguageString("authorisationRequestList_ResetPassword"), true);
 
-                            using (Table.Cell c = r.InitialiseCell())
+                            using (Cell c = r.InitialiseCell())
                             {
                                 c.Initialise();
 
@@ -201,7 +201,7 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
                                 }
                             }
 
-                            using (Table.Cell c = r.InitialiseCell())
+                            using (Cell c = r.InitialiseCell())
                             {
                                 c.Initialise();
                                 using (Anchor a = new Anchor(Builder.HTMLContent))

@@ -6,6 +6,7 @@ using zentenix.lapsui.db.LAPSDB.Links;
 using zentenix.lapsui.service.Utilities;
 using System;
 using System.Linq;
+using zentenix.resourcemanager;
 
 namespace zentenix.lapsui.service.Ajax.Authorisation
 {

@@ -5,6 +5,7 @@ using zentenix.http.Components.Forms;
 using zentenix.lapsui.configuration;
 using zentenix.lapsui.db.LAPSDB.Links;
 using zentenix.lapsui.service.Utilities;
+using zentenix.resourcemanager;
 
 namespace zentenix.lapsui.service.Ajax.Authorisation
 {

@@ -52,7 +52,7 @@ namespace zentenix.lapsui.service.Ajax.Containers
             {
                 this.CurrentContainerID = Builder.RequestData.GetInt64("c", 0, Request.PostDataType.Unknown);
             }
-            else if ((this.UserObject.Settings & db.LAPSDB.ActiveDirectory.User.UserSettings.RestoreLastContainer) == db.LAPSDB.ActiveDirectory.User.UserSettings.RestoreLastContainer && this.UserObject.LastContainerID > 0)
+            else if ((this.UserObject.Settings & db.LAPSDB.ActiveDirectory.User.UserSetting.RestoreLastContainer) == db.LAPSDB.ActiveDirectory.User.UserSetting.RestoreLastContainer && this.UserObject.LastContainerID > 0)
             {
                 this.CurrentContainerID = this.UserObject.LastContainerID;
             }
@@ -96,7 +96,7 @@ namespace zentenix.lapsui.service.Ajax.Containers
                 // Administrators load with user id 0 and non-administrators with their own id, so
                 // their tree holds only containers they are allowed to see. Two levels are loaded,
                 // with the current container passed so its path can be expanded.
-                if ((this.UserObject.Settings & User.UserSettings.Administrator) == User.UserSettings.Administrator)
+                if ((this.UserObject.Settings & User.UserSetting.Administrator) == User.UserSetting.Administrator)
                 {
                     rootContainers = ADContainerTree.LoadTreeForUser(0, 2, this.CurrentContainerID);
                 }

@@ -38,7 +38,7 @@ namespace zentenix.lapsui.service.Ajax.Containers
             IReadOnlyList<ADContainerTree> rootContainers;
             // Same user scoping as the modal: id 0 for administrators, otherwise the user's own
             // id, one level deep.
-            if ((this.UserObject.Settings & User.UserSettings.Administrator) == User.UserSettings.Administrator)
+            if ((this.UserObject.Settings & User.UserSetting.Administrator) == User.UserSetting.Administrator)
             {
                 rootContainers = ADContainerTree.LoadTreeForUser(0, 1, 0, this.EntryPoint);
             }

@@ -1,10 +1,7 @@
-using zentenix.http.Ajax;
 using zentenix.http.Components.Bootstrap;
 using zentenix.http.Components.Icons;
 using zentenix.http.DResource;
-using zentenix.http.Pages;
 using zentenix.http.Request;
-using zentenix.lapsui.config;
 using zentenix.lapsui.db;
 using zentenix.resourcemanager;
 using zentenix.system;

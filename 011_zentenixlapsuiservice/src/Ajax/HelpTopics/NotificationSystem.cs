@@ -1,4 +1,3 @@
-using zentenix.http.Ajax;
 using zentenix.http.Components;
 using zentenix.http.Components.Icons;
 using zentenix.http.Components.Layout;

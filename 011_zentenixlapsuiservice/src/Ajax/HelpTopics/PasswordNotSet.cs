@@ -1,4 +1,3 @@
-using zentenix.http.Ajax;
 using zentenix.http.Components.Icons;
 using zentenix.lapsui.db;
 using zentenix.lapsui.db.LAPSDB;

@@ -4,12 +4,14 @@ using zentenix.http.Components;
 using zentenix.http.Components.Forms;
 using zentenix.http.Components.Icons;
 using zentenix.http.DResource;
-using zentenix.http.DResource.DynamicBootstrapWindow;
+using DynamicBootstrapWindow = zentenix.http.DResource.DynamicBootstrapWindow;
 using zentenix.lapsui.configuration;
 using zentenix.lapsui.db.LAPSDB.Links;
 using zentenix.lapsui.db.LAPSDB.UserSettings;
-using zentenix.lapsui.language.Enums;
 using zentenix.resourcemanager;
+using zentenix.system.ExtensionMethods;
+using Icon = zentenix.http.Components.Icons.LineAwesomeIcon;
+using UserRole = zentenix.lapsui.db.LAPSDB.Links.ContainerPermission;
 
 namespace zentenix.lapsui.service.Ajax.Notifications
 {
@@ -19,7 +21,7 @@ namespace zentenix.lapsui.service.Ajax.Notifications
     /// Dialog for one user's e-mail alerts on one container. The container ID comes in as request
     /// parameter "c" and is posted back through the hidden "container" field.
     /// </summary>
-    [DResourceAttr(AttrResourceName, MinimumRequired.None, StringParams.None)]
+    [DResourceAttr(AttrResourceName, 1, 1)]
     internal class ManageNotificationModal : DynamicBootstrapWindowEx
     {
         private const string AttrResourceName = "manage-notification.html";
@@ -75,7 +77,7 @@ namespace zentenix.lapsui.service.Ajax.Notifications
             if (!base.Authorized())
                 return false;
 
-            if (UserObject.Settings.HasFlag(UserObject.UserSettings.SystemAdministrator)) return true;
+            if (UserObject.Settings.HasFlag(LAPSDB.ActiveDirectory.User.UserSetting.SystemAdministrator)) return true;
 
             // containerID is already filled in here because ProcessPreAuthInputs runs before
             // authorization. If "c" is missing it stays 0 and the check is made against container
@@ -83,7 +85,7 @@ namespace zentenix.lapsui.service.Ajax.Notifications
             if (!UserContainer.GetUserPermissionsByContainer(Builder.Session.UserID, containerID).HasAnyFlag(UserRole.Delegation)) return false;
 
             // if we have history view required for notifications to function and the user has no history view permissions, send notification.
-            if (Security.ViewHistoryRequiredForNotifications && !UserObject.Settings.HasFlag(UserObject.UserSettings.ViewHistorical)) return false;
+            if (Security.ViewHistoryRequiredForNotifications && !UserObject.Settings.HasFlag(LAPSDB.ActiveDirectory.User.UserSetting.ViewHistorical)) return false;
 
             return true;
         }

@@ -2,21 +2,20 @@ using System;
 using System.DirectoryServices;
 using System.Management;
 using zentenix.http;
-using zentenix.http.Collections;
 using zentenix.http.Components.Forms;
 using zentenix.http.Components.Icons;
 using zentenix.lapsui.db;
 using zentenix.lapsui.configuration;
-using zentenix.lapsui.service.Ajax.Main;
 using zentenix.lapsui.service.Utilities;
 using zentenix.log;
 using zentenix.resourcemanager;
 
 using Button = zentenix.http.Components.Forms.Button;
+using UserObjectSetting = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 namespace zentenix.lapsui.service.Ajax.Passwords
 {
-    [DResourceAttr("computer-reset.html", DResourceAttr.ResourceType.embedded, DResourceAttr.ResourceCategory.html)]
+    [DResourceAttr("computer-reset.html", 1, 1)]
     class ComputerExpireLAPSPassword : DynamicBootstrapWindowEx
     {
         #region Members

@@ -11,7 +11,7 @@ using zentenix.http.Components.Bootstrap;
 using zentenix.http.Components.Bootstrap.Tabs;
 using zentenix.http.Components.Table;
 using zentenix.http.Components.Forms;
-using zentenix.http.DResource.DynamicBootstrapWindow;
+using DynamicBootstrapWindow = zentenix.http.DResource.DynamicBootstrapWindow;
 using zentenix.http.Components.Icons;
 using zentenix.log;
 
@@ -134,8 +134,8 @@ namespace zentenix.lapsui.service.Ajax.Passwords
 
             // The expire button is offered only when the user has the ManageLocalAdmin or the
             // Owner permission on the container.
-            if (((long)computerInfo.UserContainerPermission & (long)ContainerAccess.Permission.ManageLocalAdmin) != (long)ContainerAccess.Permission.ManageLocalAdmin
-                && ((long)computerInfo.UserContainerPermission & (long)ContainerAccess.Permission.Owner) != (long)ContainerAccess.Permission.Owner)
+            if (((long)computerInfo.UserContainerPermission & (long)LAPSDB.Links.ContainerPermission.ExpirePasswords) != (long)LAPSDB.Links.ContainerPermission.ExpirePasswords
+                && ((long)computerInfo.UserContainerPermission & (long)LAPSDB.Links.ContainerPermission.ExpirePasswordWithAuthorisation) != (long)LAPSDB.Links.ContainerPermission.ExpirePasswordWithAuthorisation)
             {
                 return;
             }
@@ -145,7 +145,7 @@ namespace zentenix.lapsui.service.Ajax.Passwords
 
             // The "-dt" button id is used when expiry-time selection is allowed, either globally
             // or by this user's settings flag.
-            if (ActiveDirectory.GlobalAllowExpiryTime || ((UserObject.Settings & ((int)UserObject.UserSettingsFlags.AllowExpiryTime)) == (int)UserObject.UserSettingsFlags.AllowExpiryTime))
+            if (ActiveDirectory.GlobalAllowExpiryTime || ((UserObject.Settings & User.UserSetting.AllowExpiryTime) == User.UserSetting.AllowExpiryTime))
             {
                 resetPasswordId = "btn-reset-pw-dt";
                 resetPasswordText = Builder.GetLanguageString("button_ExpirePassword");
@@ -413,11 +413,11 @@ namespace zentenix.lapsui.service.Ajax.Passwords
                 // one history entry. Reads that fail never reach this point.
                 if ((computerInfo.Mode & ComputerPostInfo.RequestFlags.Entra) == ComputerPostInfo.RequestFlags.Entra)
                 {
-                    HistoryLog.Insert(HistoryAction.Access, Builder.Session.UserID, Language.GetSystemString("historyLog_Event_ReadPassword"), Hostname, ENTRA_SELF_SERVICE_VIRTUAL_CONTAINER_NAME);
+                    HistoryLog.Insert(HistoryAction.Read, Builder.Session.UserID, Language.GetSystemString("historyLog_Event_ReadPassword"), Hostname, ENTRA_SELF_SERVICE_VIRTUAL_CONTAINER_NAME);
                 }
                 else
                 {
-                    HistoryLog.Insert(HistoryAction.Access, Builder.Session.UserID, Language.GetSystemString("historyLog_Event_ReadPassword"), Hostname, container.DistinguishedNameToPath());
+                    HistoryLog.Insert(HistoryAction.Read, Builder.Session.UserID, Language.GetSystemString("historyLog_Event_ReadPassword"), Hostname, container.DistinguishedNameToPath());
 
                     // Notifications need a real container row. A GUID-only request has ContainerID
                     // 0 and is skipped.

@@ -79,7 +79,7 @@ namespace zentenix.lapsui.service.Ajax.Reports
             }
 
             // Report pages need the Reporting flag on top of whatever the base check requires.
-            if ((UserObject.Settings & DBLAPSUIUser.UserSettings.Reporting) != DBLAPSUIUser.UserSettings.Reporting)
+            if ((UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.Reporting) != LAPSDB.ActiveDirectory.User.UserSetting.Reporting)
             {
                 return false;
             }

@@ -4,14 +4,14 @@ using zentenix.lapsui.db;
 using zentenix.log;
 using zentenix.resourcemanager;
 using zentenix.system.ExtensionMethods;
-using static zentenix.lapsui.db.DBLAPSUIUser;
+using UserSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 namespace zentenix.lapsui.service.Ajax.Reports
 {
     /// <summary>
     /// Window that loads the report named in the request and embeds its HTML in this response.
     /// </summary>
-    [DResourceAttr("report-loader.html", DResourceAccessType.AccessDynamically, DResourceDataType.Window)]
+    [DResourceAttr("report-loader.html", 1, 1)]
     internal class ReportLoader : AjaxResource
     {
         private string CurrentReport = null;

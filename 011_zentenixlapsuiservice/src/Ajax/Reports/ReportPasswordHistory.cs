@@ -1,18 +1,17 @@
-using zentenix.http.Ajax;
 using zentenix.http.Components;
 using zentenix.http.Components.Forms;
-using zentenix.http.Components.Forms.Button;
-using zentenix.http.Components.Forms.Input;
+using Button = zentenix.http.Components.Forms.Button;
+using Input = zentenix.http.Components.Forms.Input;
 using zentenix.http.Components.Icons;
 using zentenix.http.Components.Layout;
 using zentenix.http.Components.Table;
-using zentenix.lapsui.config;
 using zentenix.lapsui.db.LAPSDB;
 using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
 using zentenix.system;
 using zentenix.system.ExtensionMethods;
 using System.Collections.Generic;
 using System.Linq;
+using UserSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 namespace zentenix.lapsui.service.Ajax.Reports
 {

@@ -1,13 +1,11 @@
 using zentenix.http.Components;
 using zentenix.http.Components.Forms;
-using zentenix.http.Components.Forms.Button;
-using zentenix.http.Components.Forms.Input;
+using static zentenix.http.Components.Forms.Button;
+using static zentenix.http.Components.Forms.Input;
 using zentenix.http.Components.Icons;
 using zentenix.http.Components.Table;
-using zentenix.lapsui.config;
 using zentenix.lapsui.db.LAPSDB;
 using zentenix.lapsui.db.LAPSDB.History.Actions;
-using zentenix.lapsui.db.LAPSDB.LDAP;
 using zentenix.system;
 using zentenix.system.ExtensionMethods;
 using System;

@@ -80,7 +80,7 @@ namespace zentenix.lapsui.service.Config.Licencing
             return json;
         }
 
-        public bool RefreshLicence(string crn, string installKey, DateTime? currentLicCreated)
+        public bool RefreshLicence(string crn, string installKey, DateTime? currentLicCreated = null)
         {
             string configDir = Common.GetConfigurationDirectory();
             Licence4 licence = new Licence4();

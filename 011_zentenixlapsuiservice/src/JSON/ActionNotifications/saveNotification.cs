@@ -138,13 +138,13 @@ namespace zentenix.lapsui.service.JSON.ActionNotifications
                 return;
             }
 
-            if ((UserObject.Settings & LAPSDB.UserSettings.UserSettingFlag.ComputerManagement) != LAPSDB.UserSettings.UserSettingFlag.ComputerManagement) // Not administrator
+            if ((UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.EditSettings) != LAPSDB.ActiveDirectory.User.UserSetting.EditSettings) // Not administrator
             {
-                ADContainer.DirectPermissions sufPerm = UserContainer.GetUserPermissionsByContainer(Builder.Session.UserID, this._containerID);
+                ContainerPermission sufPerm = UserContainer.GetUserPermissionsByContainer(Builder.Session.UserID, this._containerID);
 
                 // Non-admins need at least one of Read or StoreLocked on the container; either one
                 // is enough.
-                if ((sufPerm & (ADContainer.DirectPermissions.Read | ADContainer.DirectPermissions.StoreLocked)) == 0)
+                if ((sufPerm & ContainerPermission.Read) == 0)
                 {
                     Message = Builder.GetLanguageString("label_PermissionDenied");
                     return;
@@ -152,7 +152,7 @@ namespace zentenix.lapsui.service.JSON.ActionNotifications
 
                 // When the configuration asks for it, non-admins must also hold the HistoryView
                 // setting.
-                if (configuration.Security.ViewHistoryRequiredForNotifications && (UserObject.Settings & LAPSDB.UserSettings.UserSettingFlag.HistoryView) != LAPSDB.UserSettings.UserSettingFlag.HistoryView)
+                if (configuration.Security.ViewHistoryRequiredForNotifications && (UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.ViewHistory) != LAPSDB.ActiveDirectory.User.UserSetting.ViewHistory)
                 {
                     Message = Builder.GetLanguageString("label_PermissionDenied");
                     return;
@@ -216,7 +216,7 @@ namespace zentenix.lapsui.service.JSON.ActionNotifications
             }
             else
             {
-                string address = Email.AuthorisedRecipientDomains;
+                string address = configuration.Email.AuthorisedRecipientDomains;
                 string[] addressBookItems = null;
 
                 if (!string.IsNullOrWhiteSpace(address))
@@ -244,7 +244,7 @@ namespace zentenix.lapsui.service.JSON.ActionNotifications
             {
                 // Admins use a separate call to apply to children; others go through
                 // AddNotificationWithChildren.
-                if ((UserObject.Settings & LAPSDB.UserSettings.UserSettingFlag.ComputerManagement) == LAPSDB.UserSettings.UserSettingFlag.ComputerManagement)
+                if ((UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.EditSettings) == LAPSDB.ActiveDirectory.User.UserSetting.EditSettings)
                 {
                     // Administrator
                     if (Notifications.AddNotificationWithChildrenForAdmin(Builder.Session.UserID, this._containerID, ns, frequency, ccAddr))

@@ -7,6 +7,7 @@ using zentenix.resourcemanager;
 using zentenix.lapsui.language;
 using zentenix.log;
 using System.Runtime.Serialization;
+using UserSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 namespace zentenix.lapsui.service.JSON.Authorisation
 {

@@ -13,6 +13,7 @@ using System;
 using System.Runtime.Serialization;
 using static zentenix.lapsui.db.LAPSDB.Security.AuthorisationRequest;
 using static zentenix.lapsui.db.LAPSDB.Security.AuthorisationResponse;
+using UserSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 namespace zentenix.lapsui.service.JSON.Authorisation
 {
@@ -58,7 +59,7 @@ namespace zentenix.lapsui.service.JSON.Authorisation
                 }
 
                 // Update the request to the new status.
-                if (AuthorisationRequest.AuthoriseOrDeny(requestID, Builder.Session.UserID, requestStatus))
+                if (AuthorisationRequest.AuthoriseOrDeny(requestID, Builder.Session.UserID, requestStatus, false, false))
                 {
                     // Tell the user they have some updates
                     if (!AuthorisationRequest.AddFlag(requestID, RequestFlags.NotificationPending))
@@ -73,9 +74,9 @@ namespace zentenix.lapsui.service.JSON.Authorisation
                         // action, with the last argument marking the script variant; every other
                         // request type is logged as a reset action.
                         if (request.Type == RequestType.RequestAuthorisation || request.Type == RequestType.RequestAuthorisationForScript)
-                            new HLAuthorisationAction(HistoryAction.AuthorisationApproved, Builder.Session.UserID, request.RequestorDomain, request.RequestorUsername, request.DistinguishedNameToPath(true), request.Hostname, justification, request.Type == RequestType.RequestAuthorisationForScript).Insert();
+                            new HLAuthorisationAction(HistoryAction.AuthoriseRead, Builder.Session.UserID, request.RequestorDomain, request.RequestorUsername, request.DistinguishedNameToPath(true), request.Hostname, justification, request.Type == RequestType.RequestAuthorisationForScript).Insert();
                         else
-                            new HLAuthorisationAction(HistoryAction.ResetAuthorisationApproved, Builder.Session.UserID, request.RequestorDomain, request.RequestorUsername, request.DistinguishedNameToPath(true), request.Hostname, justification).Insert();
+                            new HLAuthorisationAction(HistoryAction.AuthoriseReset, Builder.Session.UserID, request.RequestorDomain, request.RequestorUsername, request.DistinguishedNameToPath(true), request.Hostname, justification).Insert();
                     }
                     else if (requestStatus == RequestStatus.Denied)
                     {
@@ -83,9 +84,9 @@ namespace zentenix.lapsui.service.JSON.Authorisation
                         AuthorisationRequest.UpdateExpiry(requestID, 1440);
 
                         if (request.Type == RequestType.RequestAuthorisation || request.Type == RequestType.RequestAuthorisationForScript)
-                            new HLAuthorisationAction(HistoryAction.AuthorisationRejected, Builder.Session.UserID, request.RequestorDomain, request.RequestorUsername, request.DistinguishedNameToPath(true), request.Hostname, justification, request.Type == RequestType.RequestAuthorisationForScript).Insert();
+                            new HLAuthorisationAction(HistoryAction.DenyRead, Builder.Session.UserID, request.RequestorDomain, request.RequestorUsername, request.DistinguishedNameToPath(true), request.Hostname, justification, request.Type == RequestType.RequestAuthorisationForScript).Insert();
                         else 
-                            new HLAuthorisationAction(HistoryAction.ResetAuthorisationRejected, Builder.Session.UserID, request.RequestorDomain, request.RequestorUsername, request.DistinguishedNameToPath(true), request.Hostname, justification).Insert();
+                            new HLAuthorisationAction(HistoryAction.DenyReset, Builder.Session.UserID, request.RequestorDomain, request.RequestorUsername, request.DistinguishedNameToPath(true), request.Hostname, justification).Insert();
                     }
 
                     requestsProcessed++;
@@ -145,7 +146,7 @@ namespace zentenix.lapsui.service.JSON.Authorisation
                 }
 
                 // Update the request to the new status.
-                if (AuthorisationRequest.AuthoriseOrDenyByAdmin(requestID, Builder.Session.UserID, requestStatus))
+                if (AuthorisationRequest.AuthoriseOrDenyByAdmin(requestID, Builder.Session.UserID, requestStatus, true, true))
                 {
                     // Tell the user they have some updates
                     if (!AuthorisationRequest.AddFlag(requestID, RequestFlags.NotificationPending))
@@ -159,9 +160,9 @@ namespace zentenix.lapsui.service.JSON.Authorisation
                         // Same history choice as the responder path: authorisation types, with the
                         // script flag, otherwise reset.
                         if(request.Type == RequestType.RequestAuthorisation || request.Type == RequestType.RequestAuthorisationForScript)
-                            new HLAuthorisationAction(HistoryAction.AuthorisationApproved, Builder.Session.UserID, request.RequestorDomain, request.RequestorUsername, request.DistinguishedNameToPath(true), request.Hostname, justification, request.Type == RequestType.RequestAuthorisationForScript).Insert();
+                            new HLAuthorisationAction(HistoryAction.AuthoriseRead, Builder.Session.UserID, request.RequestorDomain, request.RequestorUsername, request.DistinguishedNameToPath(true), request.Hostname, justification, request.Type == RequestType.RequestAuthorisationForScript).Insert();
                         else 
-                            new HLAuthorisationAction(HistoryAction.ResetAuthorisationApproved, Builder.Session.UserID, request.RequestorDomain, request.RequestorUsername, request.DistinguishedNameToPath(true), request.Hostname, justification).Insert();
+                            new HLAuthorisationAction(HistoryAction.AuthoriseReset, Builder.Session.UserID, request.RequestorDomain, request.RequestorUsername, request.DistinguishedNameToPath(true), request.Hostname, justification).Insert();
                     }
                     else if (requestStatus == RequestStatus.Denied)
                     {
@@ -169,9 +170,9 @@ namespace zentenix.lapsui.service.JSON.Authorisation
                         AuthorisationRequest.UpdateExpiry(requestID, 1440);
 
                         if (request.Type == RequestType.RequestAuthorisation || request.Type == RequestType.RequestAuthorisationForScript)
-                            new HLAuthorisationAction(HistoryAction.AuthorisationRejected, Builder.Session.UserID, request.RequestorDomain, request.RequestorUsername, request.DistinguishedNameToPath(true), request.Hostname, justification, request.Type == RequestType.RequestAuthorisationForScript).Insert();
+                            new HLAuthorisationAction(HistoryAction.DenyRead, Builder.Session.UserID, request.RequestorDomain, request.RequestorUsername, request.DistinguishedNameToPath(true), request.Hostname, justification, request.Type == RequestType.RequestAuthorisationForScript).Insert();
                         else 
-                            new HLAuthorisationAction(HistoryAction.ResetAuthorisationRejected, Builder.Session.UserID, request.RequestorDomain, request.RequestorUsername, request.DistinguishedNameToPath(true), request.Hostname, justification).Insert();
+                            new HLAuthorisationAction(HistoryAction.DenyReset, Builder.Session.UserID, request.RequestorDomain, request.RequestorUsername, request.DistinguishedNameToPath(true), request.Hostname, justification).Insert();
                     }
 
                     requestsProcessed++;

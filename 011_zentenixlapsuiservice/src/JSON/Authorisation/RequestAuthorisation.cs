@@ -25,7 +25,7 @@ namespace zentenix.lapsui.service.JSON.Authorisation
     /// Introduced for v2.1, based on JSON_RequestRecordAccess. 
     /// Did not integrate with RequestRecordAccess so that legacy clients can still function.
     /// </remarks>
-    [DResourceAttr("request-auth.json", ResourceType.JSON, ResourceAccess.Guest)]
+    [DResourceAttr("request-auth.json", 2, 1)]
     [System.Runtime.Serialization.DataContract]
     class RequestAuthorisation : DynamicJSONResourceEx
     {        
@@ -251,7 +251,7 @@ namespace zentenix.lapsui.service.JSON.Authorisation
                                 // With NotifyGroupMembership set, the authoriser is treated as a
                                 // group and all its members are notified instead of the
                                 // authoriser.
-                                if ((authoriserUser.Settings & User.UserSettingEnum.NotifyGroupMembership) == User.UserSettingEnum.NotifyGroupMembership)
+                                if ((authoriserUser.Settings & User.UserSetting.IsGroup) == User.UserSetting.IsGroup)
                                 {
                                     var authoriserGroupMembers = User.AllGroupMembers(authoriserUser.UserID);
                                     authorisors.AddRange(authoriserGroupMembers.Select(a => a.UserID).Distinct());
@@ -281,7 +281,7 @@ namespace zentenix.lapsui.service.JSON.Authorisation
                         User authoriserUser = new User();
                         if (authoriserUser.LoadByID(selfServiceAuth))
                         {
-                            if ((authoriserUser.Settings & User.UserSettingEnum.NotifyGroupMembership) == User.UserSettingEnum.NotifyGroupMembership)
+                            if ((authoriserUser.Settings & User.UserSetting.IsGroup) == User.UserSetting.IsGroup)
                             {
                                 var authoriserGroupMembers = User.AllGroupMembers(authoriserUser.UserID);
                                 authorisors.AddRange(authoriserGroupMembers.Select(a => a.UserID).Distinct());
@@ -349,12 +349,12 @@ namespace zentenix.lapsui.service.JSON.Authorisation
                 {
                     // The history line is chosen by the posted type; any type other than the two
                     // read types is logged as a reset request.
-                    new History.Actions.HLAuthorisationAction(History.HistoryAction.AuthorisationRead_Request, Builder.Session.UserID,
+                    new LAPSDB.History.Actions.HLAuthorisationAction(LAPSDB.History.HistoryAction.ReadRequest, Builder.Session.UserID,
                     container.DistinguishedNameToPath(), ci.Hostname, req.Justification, RequestType == AuthorisationRequest.RequestType.SelfServiceReadPassword).Insert();
                 }
                 else
                 {
-                    new History.Actions.HLAuthorisationAction(History.HistoryAction.AuthorisationReset_Request, Builder.Session.UserID,
+                    new LAPSDB.History.Actions.HLAuthorisationAction(LAPSDB.History.HistoryAction.ResetRequest, Builder.Session.UserID,
                         container.DistinguishedNameToPath(), ci.Hostname, req.Justification).Insert();
                 }
                 // Dedupe the auth list, in case we have location, parent, group and setting or exceptions duplicated for a single authoriser

@@ -125,9 +125,9 @@ namespace zentenix.lapsui.service.JSON.ComputerManagement
 
             // Only non-admins are checked against the container: they must hold every bit of the
             // task's RequiredPermission, not just one of them.
-            if ((UserObject.Settings & LAPSDB.UserSettings.UserSettingFlag.ComputerManagement) != LAPSDB.UserSettings.UserSettingFlag.ComputerManagement)
+            if ((UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.EditSettings) != LAPSDB.ActiveDirectory.User.UserSetting.EditSettings)
             {
-                LAPSDB.ActiveDirectory.ADContainer.DirectPermissions permsHeld = LAPSDB.Links.UserContainer.GetUserPermissionsByContainer(UserObject.UserID, container.ContainerID);
+                LAPSDB.Links.ContainerPermission permsHeld = LAPSDB.Links.UserContainer.GetUserPermissionsByContainer(UserObject.UserID, container.ContainerID);
 
                 if ((permsHeld & taskToRun.RequiredPermission) != taskToRun.RequiredPermission)
                 {
@@ -176,7 +176,7 @@ namespace zentenix.lapsui.service.JSON.ComputerManagement
             }
 
             // The history entry is written only when the task was actually queued.
-            HistoryLog.Insert(HistoryAction.ComputerManagementTask, Builder.Session.UserID, Builder.GetLanguageString("historyLog_Event_CMQueued"), Builder.GetLanguageString(taskToRun.NameString), this.computerHostname, container.DistinguishedNameToPath());
+            HistoryLog.Insert(HistoryAction.ComputerManagement, Builder.Session.UserID, Builder.GetLanguageString("historyLog_Event_CMQueued"), Builder.GetLanguageString(taskToRun.NameString), this.computerHostname, container.DistinguishedNameToPath());
         }
     }
 }

@@ -14,6 +14,7 @@ using zentenix.system.ExtensionMethods;
 using zentenix.resourcemanager;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using UserSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 #endregion
 
@@ -92,7 +93,7 @@ internal class GetBitlockerRecoveryKey : DynamicJSONResourceEx
             return true;
 
         if ((UserContainer.GetUserPermissionsByContainerGuid(UserObject.UserID, containerGuid) &
-             UserPermissions.ReadBitlocker) == UserPermissions.ReadBitlocker)
+             ContainerPermission.ReadComputerInfo) == ContainerPermission.ReadComputerInfo)
 
             return true;
 
@@ -232,7 +233,7 @@ internal class GetBitlockerRecoveryKey : DynamicJSONResourceEx
             Message = "OK";
 
             //Record history that we are retrieving an action
-            HistoryLog.Insert(HistoryAction.ReadBitlocker, UserObject.UserID,
+            HistoryLog.Insert(HistoryAction.ReadBitlockerRecoveryKey, UserObject.UserID,
                 Builder.GetLanguageString("historyLog_Event_ReadBitlocker"),
                 computerDN);
         }

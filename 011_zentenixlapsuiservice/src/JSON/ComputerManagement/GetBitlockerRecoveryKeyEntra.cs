@@ -14,6 +14,7 @@ using zentenix.system.ExtensionMethods;
 using zentenix.resourcemanager;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using UserSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 #endregion
 
@@ -95,7 +96,7 @@ internal class GetBitlockerRecoveryKeyEntra : DynamicJSONResourceEx
 
         // Non-admins need the ReadBitlocker permission on this exact container.
         if ((UserContainer.GetUserPermissionsByContainerGuid(UserObject.UserID, containerGuid) &
-             UserPermissions.ReadBitlocker) == UserPermissions.ReadBitlocker)
+             ContainerPermission.ReadComputerInfo) == ContainerPermission.ReadComputerInfo)
 
             return true;
 
@@ -207,7 +208,7 @@ internal class GetBitlockerRecoveryKeyEntra : DynamicJSONResourceEx
                 Message = "OK";
 
                 //Record history that we are retrieving an action
-                HistoryLog.Insert(HistoryAction.ReadBitlocker, UserObject.UserID,
+                HistoryLog.Insert(HistoryAction.ReadBitlockerRecoveryKey, UserObject.UserID,
                     Builder.GetLanguageString("historyLog_Event_ReadBitlocker"),
                     computerGuid);
             }

@@ -67,7 +67,7 @@ namespace zentenix.lapsui.service.JSON.ComputerManagement
 
             // Users with the ComputerManagement setting flag see every user's completed tasks;
             // everyone else sees only tasks recorded against their own user ID.
-            if ((UserObject.Settings & LAPSDB.UserSettings.UserSettingFlag.ComputerManagement) > 0)
+            if ((UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.EditSettings) > 0)
             {
                 // Fetch admin models
                 mdRecords = ComputerManagementData.GetForAdmin(ComputerManagementData.ComputerManagementTaskStatus.Completed, this.TaskTypeID, this.ComputerGuids);

@@ -55,7 +55,7 @@ namespace zentenix.lapsui.service.JSON.ComputerManagement
             }
 
             // Admins skip the container permission lookup entirely.
-            if ((UserObject.Settings & LAPSDB.UserSettings.UserSettingFlag.ComputerManagement) == LAPSDB.UserSettings.UserSettingFlag.ComputerManagement)
+            if ((UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.EditSettings) == LAPSDB.ActiveDirectory.User.UserSetting.EditSettings)
             {
                 return true;
             }
@@ -64,7 +64,7 @@ namespace zentenix.lapsui.service.JSON.ComputerManagement
                 int dirPri = (int)LAPSDB.Links.UserContainer.GetUserPermissionsByContainerGuid(UserObject.UserID, this.containerGuid);
                 // Edit must be fully present in the user's container permissions; other bits held
                 // do not count.
-                bool sufficient = (dirPri & (int)ADContainer.DirectPermissions.Edit) == (int)ADContainer.DirectPermissions.Edit;
+                bool sufficient = (dirPri & (int)LAPSDB.Links.ContainerPermission.WriteComputerInfo) == (int)LAPSDB.Links.ContainerPermission.WriteComputerInfo;
 
                 if (sufficient == true)
                 {
@@ -137,7 +137,7 @@ namespace zentenix.lapsui.service.JSON.ComputerManagement
                 {
                     this.Result = true;
                     this.Message = Builder.GetLanguageString("saveComputerInfo_Success");
-                    HistoryLog.Insert(HistoryAction.ComputerManagementInfoEdit, this.UserObject.UserID, Builder.GetLanguageString("historyLog_Event_EditComputer"), domainComputer.DistinguishedName);
+                    HistoryLog.Insert(HistoryAction.SaveComputerInfo, this.UserObject.UserID, Builder.GetLanguageString("historyLog_Event_EditComputer"), domainComputer.DistinguishedName);
                 }
                 else
                 {

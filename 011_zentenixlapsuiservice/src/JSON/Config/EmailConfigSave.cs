@@ -8,9 +8,10 @@ using EM = zentenix.system.ExtensionMethods;
 
 namespace zentenix.lapsui.service.JSON.Config
 {
+    using Email = zentenix.lapsui.configuration.Email;
     // Get /api/v1/config/save-email-config.json
 
-    [DResourceAttr("save-email-config.json", DResourceAttr.AuthLevel.AUTH_LOGIN)]
+    [DResourceAttr("save-email-config.json", 2, 1)]
     [DataContract]
     internal class EmailConfigSave: DynamicJSONResourceEx
     {
@@ -23,7 +24,7 @@ namespace zentenix.lapsui.service.JSON.Config
             if (!base.Authorized())
                 return false;
 
-            if ((base.UserObject.Settings & zentenix.lapsui.db.LAPSDB.User.SettingsFlag.Administration) != zentenix.lapsui.db.LAPSDB.User.SettingsFlag.Administration)
+            if ((base.UserObject.Settings & zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.Administrator) != zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.Administrator)
                 return false;
 
             return true;

@@ -5,7 +5,6 @@ using System.ServiceProcess;
 using System.Runtime.Serialization;
 using zentenix.system;
 using zentenix.resourcemanager;
-using zentenix.configurationmanager;
 using zentenix.http;
 
 using zentenix.lapsui.configuration;
@@ -37,7 +36,7 @@ namespace zentenix.lapsui.service.JSON.Config
             if (!base.Authorized())
                 return false;
 
-            if ((UserObject.Settings & Resource.Group.GroupRight.AdminHostSettings) != Resource.Group.GroupRight.AdminHostSettings)
+            if ((UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.SettingsHost) != LAPSDB.ActiveDirectory.User.UserSetting.SettingsHost)
                 return false;
 
             return true;

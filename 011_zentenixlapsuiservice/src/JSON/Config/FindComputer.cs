@@ -18,7 +18,7 @@ namespace zentenix.lapsui.service.JSON.Config
 {
     // Get /api/v1/config/findcomputer.json
 
-    [DResourceAttr("findcomputer.json", DResourceAttr.AuthLevel.AUTH_LOGIN)]
+    [DResourceAttr("findcomputer.json", 2, 1)]
     [DataContract]
     class FindComputer : DynamicJSONResourceEx
     {
@@ -57,7 +57,7 @@ namespace zentenix.lapsui.service.JSON.Config
 
             // Helpdesk users may search computers too; the request is refused only when neither
             // flag is set.
-            if ( ( (base.UserObject.Settings & User.SettingsFlag.Administration) != User.SettingsFlag.Administration ) && ((base.UserObject.Settings & User.SettingsFlag.Helpdesk) != User.SettingsFlag.Helpdesk) )
+            if ( ( (base.UserObject.Settings & User.UserSetting.Administrator) != User.UserSetting.Administrator ) && ((base.UserObject.Settings & User.UserSetting.EditSelfService) != User.UserSetting.EditSelfService) )
             {
                 return false;
             }

@@ -17,7 +17,7 @@ namespace zentenix.lapsui.service.JSON.Config
 {
     // Get /api/v1/config/finduser.json
 
-    [DResourceAttr("finduser.json", DResourceAttr.AuthLevel.AUTH_LOGIN)]
+    [DResourceAttr("finduser.json", 2, 1)]
     [DataContract]
     class FindUser : DynamicJSONResourceEx
     {
@@ -57,7 +57,7 @@ namespace zentenix.lapsui.service.JSON.Config
             if (!base.Authorized())
                 return false;
 
-            if ((base.UserObject.Settings & User.SettingsFlag.Administration) != User.SettingsFlag.Administration)
+            if ((base.UserObject.Settings & User.UserSetting.Administrator) != User.UserSetting.Administrator)
             {
                 return false;
             }
@@ -83,7 +83,7 @@ namespace zentenix.lapsui.service.JSON.Config
                 foreach (var u in searchResults)
                 {
                     // Names and domains come from the Safe properties of the record.
-                    this.Users.Add(new SearchResult() { UserID = u.UserID, Name = u.SafeUsername, Domain = u.SafeDomain, IsGroup = (u.Settings & User.SettingsFlag.UserRepresentsGroup) == User.SettingsFlag.UserRepresentsGroup });
+                    this.Users.Add(new SearchResult() { UserID = u.UserID, Name = u.SafeUsername, Domain = u.SafeDomain, IsGroup = (u.Settings & User.UserSetting.IsGroup) == User.UserSetting.IsGroup });
                 }
             }
             catch (Exception ex)

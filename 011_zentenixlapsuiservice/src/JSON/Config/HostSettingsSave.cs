@@ -6,7 +6,6 @@ using System.Threading;
 using System.Runtime.Serialization;
 using zentenix.system;
 using zentenix.resourcemanager;
-using zentenix.configurationmanager;
 using zentenix.http;
 
 using dbhistory = zentenix.lapsui.db.LAPSDB.History;
@@ -29,7 +28,7 @@ namespace zentenix.lapsui.service.JSON.Config
             if (!base.Authorized())
                 return false;
 
-            if ((UserObject.Settings & Resource.Group.GroupRight.AdminHostSettings) != Resource.Group.GroupRight.AdminHostSettings)
+            if ((UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.SettingsHost) != LAPSDB.ActiveDirectory.User.UserSetting.SettingsHost)
                 return false;
 
             return true;
@@ -46,7 +45,7 @@ namespace zentenix.lapsui.service.JSON.Config
 
             bool HTTP = (Builder.RequestData.GetInt32("wh-http", 0) == 1);
             bool HTTPS = (Builder.RequestData.GetInt32("wh-https", 0) == 1);
-            string IPAddress = Builder.RequestData.GetString("wh-ipaddress", filter: ExtensionMethods.FilterType.IPAddress);
+            string IPAddress = Builder.RequestData.GetString("wh-ipaddress", ExtensionMethods.FilterType.IPAddress);
             int HTTPPort = Builder.RequestData.GetInt32("wh-http-port", 80);
             int HTTPSPort = Builder.RequestData.GetInt32("wh-https-port", 443);
             int WhThreadLimit = Builder.RequestData.GetInt32("wh-threads", 64);

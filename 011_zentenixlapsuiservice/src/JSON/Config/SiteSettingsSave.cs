@@ -8,7 +8,6 @@ using zentenix.lapsui.configuration;
 using zentenix.lapsui.db.LAPSDB;
 using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
 using zentenix.lapsui.db.LAPSDB.History;
-using zentenix.lapsui.service.Executor;
 using zentenix.lapsui.service.Management;
 using zentenix.lapsui.service.Management.ComputerManagement;
 using zentenix.lapsui.service.Management.Workers;
@@ -23,7 +22,7 @@ namespace zentenix.lapsui.service.JSON.Config
     /// Class SiteSettingsSave. Implements the <see cref="DynamicJSONResourceEx" />
     /// </summary>
     /// <seealso cref="DynamicJSONResourceEx" />
-    [DResourceAttr("save-site-config.json", DResourceFlags.DResourceFlags_Access_All, DResourceFlags.DResourceFlags_Process_All)]
+    [DResourceAttr("save-site-config.json", 2, 1)]
     [DataContract]
     internal class SiteSettingsSave : DynamicJSONResourceEx
     {
@@ -38,7 +37,7 @@ namespace zentenix.lapsui.service.JSON.Config
             // Beyond the base checks, the user's settings must contain the Access_ModifyConfig
             // flag; every other flag the user holds is ignored here.
             if (!base.Authorized()) return false;
-            if ((UserObject.Settings & UserSettings.Flags.Access_ModifyConfig) != UserSettings.Flags.Access_ModifyConfig) return false;
+            if ((UserObject.Settings & User.UserSetting.EditSettings) != User.UserSetting.EditSettings) return false;
 
             return true;
         }
@@ -446,7 +445,7 @@ namespace zentenix.lapsui.service.JSON.Config
             // Each posted number is treated as a HistoryAction flag and OR-ed together; for
             // example 1, 2 and 4 combine to the mask 7.
             long[] winEvtLogArray = Builder.RequestData.GetIntArray("ss-winevt", Request.PostDataType.PostData, true);
-            HistoryAction winEvtLogSelections = HistoryAction.NONE;
+            HistoryAction winEvtLogSelections = HistoryAction.None;
 
             if (winEvtLogArray != null && winEvtLogArray.Length > 0)
             {
@@ -484,15 +483,15 @@ namespace zentenix.lapsui.service.JSON.Config
 
             // Turning the event log off needs no event source, so it is applied directly to both
             // the setting and the live history log.
-            if (winEvtLogSelections == HistoryAction.NONE &&
-                lapsui.configuration.LogSettings.LogActionsToWindowsEventLog != HistoryAction.NONE)
+            if (winEvtLogSelections == HistoryAction.None &&
+                lapsui.configuration.LogSettings.LogActionsToWindowsEventLog != HistoryAction.None)
             {
                 lapsui.configuration.LogSettings.LogActionsToWindowsEventLog = winEvtLogSelections;
                 HistoryLog.LogToWindowsEventLog = winEvtLogSelections;
                 changesMade = true;
                 Log.Write("Writing History Logs to the Windows Event Log has been disabled.", LogCat.Information);
             }
-            else if (winEvtLogSelections != HistoryAction.NONE &&
+            else if (winEvtLogSelections != HistoryAction.None &&
                 lapsui.configuration.LogSettings.LogActionsToWindowsEventLog != winEvtLogSelections)
             {
                 // A new selection is applied only after an event source exists; if the source
@@ -960,7 +959,7 @@ namespace zentenix.lapsui.service.JSON.Config
             bool changesMade = false;
             int maxThreads = Builder.RequestData.GetInt32("ss-cmg-maxthreads", 16, Request.PostDataType.PostData);
             // Thread counts outside 1 to 63 are ignored; the stored count is kept.
-            if (maxThreads > 0 && maxThreads < 64 && ComputerManagement.MaxThreads != maxThreads)
+            if (maxThreads > 0 && maxThreads < 64 && configuration.ComputerManagement.MaxThreads != maxThreads)
             {
                 configuration.ComputerManagement.MaxThreads = maxThreads;
                 changesMade = true;

@@ -13,7 +13,7 @@ namespace zentenix.lapsui.service.JSON.Config
 {
     // Get /api/v1/config/trigger-password-cache.json
 
-    [DResourceAttr("trigger-password-cache.json", DResourceAttr.AuthLevel.AUTH_LOGIN)]
+    [DResourceAttr("trigger-password-cache.json", 2, 1)]
     [DataContract]
     internal class TriggerPasswordCache : DynamicJSONResourceEx
     {
@@ -25,7 +25,7 @@ namespace zentenix.lapsui.service.JSON.Config
             if (!base.Authorized())
                 return false;
 
-            if ((base.UserObject.Settings & zentenix.lapsui.db.LAPSDB.User.SettingsFlag.Administration) != zentenix.lapsui.db.LAPSDB.User.SettingsFlag.Administration)
+            if ((base.UserObject.Settings & zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.Administrator) != zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.Administrator)
                 return false;
 
             return true;

@@ -3,7 +3,6 @@ using System.Runtime.Serialization;
 using zentenix.http;
 using zentenix.log;
 using zentenix.system;
-using zentenix.system.Interop;
 using zentenix.system.ExtensionMethods;
 using zentenix.resourcemanager;
 
@@ -11,7 +10,7 @@ namespace zentenix.lapsui.service.JSON.Localization
 {
     using zentenix.lapsui.service.Ajax.Passwords;
 
-    [DResourceAttr( "get-language-string.json", ResourceFlags.Authorise | DynamicResource.ResourceFlags.SecureConnection )]
+    [DResourceAttr("get-language-string.json", 2, 1)]
     [DataContract]
     internal class GetLanguageString : DynamicJSONResourceEx
     {
@@ -21,7 +20,7 @@ namespace zentenix.lapsui.service.JSON.Localization
         {
             base.ProcessPostAuthInputs();
 
-            this.resourceName = Builder.RequestData.GetString( "r", filters: FilterType.Anything, flags: FilterFlags.ForLanguage );
+            this.resourceName = Builder.RequestData.GetString( "r", stringFilterType: FilterType.Anything, flags: FilterFlags.ForLanguage );
         }
 
         protected override void LoadData()

@@ -1,7 +1,6 @@
 using zentenix.lapsui.configuration;
 using zentenix.lapsui.db.LAPSDB;
 using zentenix.lapsui.db.LAPSDB.History;
-using zentenix.lapsui.db.LAPSDB.Users;
 using zentenix.lapsui.language;
 using zentenix.log;
 using zentenix.resourcemanager;

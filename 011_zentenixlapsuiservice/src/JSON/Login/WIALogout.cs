@@ -18,7 +18,7 @@ namespace zentenix.lapsui.service.JSON.Login
             Log.Write("Throwing exception to terminate session for WIA logout.");
             // The session is ended by throwing TerminateSessionException. Authorized never returns
             // normally, so LoadData is never reached.
-            throw new Http.TerminateSessionException(Builder.GetLanguageString("label_PermissionDenied"));
+            throw new zentenix.http.Http.TerminateSessionException(Builder.GetLanguageString("label_PermissionDenied"));
         }
 
         protected override bool AccessDenied()

@@ -11,7 +11,6 @@ using zentenix.lapsui.db.LAPSDB.UserSettings;
 using zentenix.lapsui.db.LAPSDB.Links;
 using zentenix.lapsui.service.Utilities;
 using zentenix.lapsui.service.Ajax.Passwords;
-using zentenix.system.Interop;
 using zentenix.lapsui.db.LAPSDB;
 using zentenix.lapsui.db.LAPSDB.History;
 using zentenix.system.Localization;
@@ -20,7 +19,7 @@ using System.Collections.Generic;
 
 namespace zentenix.lapsui.service.JSON.Passwords
 {
-    [DResourceAttr( "getpassword.json", ResourceFlags.Authorise | DynamicResource.ResourceFlags.SecureConnection )]
+    [DResourceAttr("getpassword.json", 2, 1)]
     [DataContract]
     internal class GetComputerPassword : DynamicJSONResourceEx
     {
@@ -96,7 +95,7 @@ namespace zentenix.lapsui.service.JSON.Passwords
 
             // Administrative user can always read it.
 
-            if ( ( UserObject.Settings & ActiveDirectoryRoles.UserSettings.Administrator ) == ActiveDirectoryRoles.UserSettings.Administrator )
+            if ( ( UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.Administrator ) == LAPSDB.ActiveDirectory.User.UserSetting.Administrator )
                 return true;
 
             // Query for user permissions
@@ -208,7 +207,7 @@ namespace zentenix.lapsui.service.JSON.Passwords
 
             this.Result = true;
             this.Password = Builder.GetLanguageString( "passwordRead_Trial", false );
-            this.Expiry = expiry.ToFormattedDateTime( forDisplay:true );
+            this.Expiry = expiry.ToFormattedDateTime( true );
 
             if ( expiry < DateTime.UtcNow )
                 this.Expired = true;
@@ -217,7 +216,7 @@ namespace zentenix.lapsui.service.JSON.Passwords
             // Log access
             //
 
-            HistoryLog.Insert( HistoryAction.ReadPassword, Builder.Session.UserID, Language.GetSystemString( "historyLog_Event_ReadPassword" ), hostname, container.DistinguishedNameToPath() );
+            HistoryLog.Insert( HistoryAction.Read, Builder.Session.UserID, Language.GetSystemString( "historyLog_Event_ReadPassword" ), hostname, container.DistinguishedNameToPath() );
             NotificationAction.Read( Builder.Session.UserID, container.ContainerID, hostname );
 
             //

@@ -21,7 +21,7 @@ using System.Runtime.Serialization;
 
 namespace zentenix.lapsui.service.JSON.Passwords
 {
-    [DResourceAttr("getucstat.json", DResourceAttr.DResourceType.JSON)]
+    [DResourceAttr("getucstat.json", 2, 1)]
     [DataContract]
     class GetUserContainerStatus : JSON.DynamicJSONResourceEx
     {
@@ -138,7 +138,7 @@ namespace zentenix.lapsui.service.JSON.Passwords
             }
             else
             {
-                computerInfo = ComputerPostInfoCache.GetByPostIds(Builder.RequestData, ComputerPostInfo.UserPasswordStatus.NotSpecified, Builder.Session.UserID, isUCSCheck: true);
+                computerInfo = ComputerPostInfoCache.GetByPostIds(Builder.RequestData, ComputerPostInfo.UserPasswordStatus.NotSpecified, Builder.Session.UserID);
             }
         }
         #endregion
@@ -165,7 +165,7 @@ namespace zentenix.lapsui.service.JSON.Passwords
             title = null;
             message = null;
             var wait = TimeSpan.Zero;
-            if (RateLimitRegister.Register(Builder.Session.UserID, RateLimit.RateLimitType.GetPassword, ref wait) == RateLimitRegister.RegisterReturn.RateLimitExceeded)
+            if (RateLimitRegister.Register(Builder.Session.UserID, RateLimit.RateLimitType.GetPassword, out wait) == RateLimitRegister.RegisterReturn.RateLimitExceeded)
             {
                 title = Builder.GetLanguageString("passwordRead_JSON_RateLimit_Exceeded");
                 message = Builder.GetLanguageString("passwordRead_RateLimit_Exceeded");
@@ -370,13 +370,13 @@ namespace zentenix.lapsui.service.JSON.Passwords
                 computer.TenantID = ssuser.TenantID;
 
                 // Check if the self-service user requires authorisation
-                if ((ssuser.Options & SelfService.AccessOptions.RequireAuthorisation) == SelfService.AccessOptions.RequireAuthorisation)
+                if ((ssuser.Options & SelfService.SelfServiceOption.RequiresAuthorisation) == SelfService.SelfServiceOption.RequiresAuthorisation)
                 {
                     Log.Write("Self-Service user requires authorisation.", LogCat.SECURITY);
                     GetAuthorisationStatus(computer);
                 }
                 // Check if the self-service user requires justification
-                else if ((ssuser.Options & SelfService.AccessOptions.RequireJustification) == SelfService.AccessOptions.RequireJustification)
+                else if ((ssuser.Options & SelfService.SelfServiceOption.RequiresJustification) == SelfService.SelfServiceOption.RequiresJustification)
                 {
                     var jc = Builder.Session.GetSessionProperty<JustificationCache>("justification-cache");
                     // If there's no justification cache, set the status to JustificationRequired
@@ -411,12 +411,12 @@ namespace zentenix.lapsui.service.JSON.Passwords
                     return;
                 }
                 // If the user has "Self Service Required Authorisation" setting, get the authorisation status for the Entra device
-                if ((UserObject.Settings & User.Options.SelfServiceEntraRequireAuthorisation) == User.Options.SelfServiceEntraRequireAuthorisation)
+                if ((UserObject.Settings & User.UserSetting.SelfServiceEntraOwnedWithAuth) == User.UserSetting.SelfServiceEntraOwnedWithAuth)
                 {
                     GetAuthorisationStatus(computer);
                 }
                 // If the user has "Self Service Required Justification" setting, check the justification cache
-                else if ((UserObject.Settings & User.Options.SelfServiceEntraRequireJustification) == User.Options.SelfServiceEntraRequireJustification)
+                else if ((UserObject.Settings & User.UserSetting.SelfServiceEntraOwnedWithJustification) == User.UserSetting.SelfServiceEntraOwnedWithJustification)
                 {
                     var jc = Builder.Session.GetSessionProperty<JustificationCache>("justification-cache");
                     // If there's no justification cache, set the status to JustificationRequired
@@ -434,7 +434,7 @@ namespace zentenix.lapsui.service.JSON.Passwords
                     }
                 }
                 // If the user has "Self Service Respect Managed By" setting, grant access to the owned device
-                else if ((UserObject.Settings & User.Options.SelfServiceEntraRespectManagedBy) == User.Options.SelfServiceEntraRespectManagedBy)
+                else if ((UserObject.Settings & User.UserSetting.SelfServiceEntraOwned) == User.UserSetting.SelfServiceEntraOwned)
                 {
                     computer.UPStatus = ComputerPostInfo.UserPasswordStatus.AccessGranted;
                 }
@@ -484,13 +484,13 @@ namespace zentenix.lapsui.service.JSON.Passwords
                     // approval lookup uses the SelfService request type rather than UserRead.
                     computer.Mode |= ComputerPostInfo.RequestFlags.SelfServiceRequest;
                     // Check if the self-service user requires authorisation
-                    if ((ssuser.Options & SelfService.AccessOptions.RequireAuthorisation) == SelfService.AccessOptions.RequireAuthorisation)
+                    if ((ssuser.Options & SelfService.SelfServiceOption.RequiresAuthorisation) == SelfService.SelfServiceOption.RequiresAuthorisation)
                     {
                         Log.Write("Self-Service user requires authorisation.", LogCat.SECURITY);
                         GetAuthorisationStatus(computer);
                     }
                     // Check if the self-service user requires justification
-                    else if ((ssuser.Options & SelfService.AccessOptions.RequireJustification) == SelfService.AccessOptions.RequireJustification)
+                    else if ((ssuser.Options & SelfService.SelfServiceOption.RequiresJustification) == SelfService.SelfServiceOption.RequiresJustification)
                     {
                         var jc = Builder.Session.GetSessionProperty<JustificationCache>("justification-cache");
                         // If there's no justification cache, set the status to JustificationRequired
@@ -513,20 +513,20 @@ namespace zentenix.lapsui.service.JSON.Passwords
                     }
                 }
                 // If no specific permission or self-service registration is found, check if managed by
-                else if ((UserObject.Settings & User.Options.SelfServiceRespectManagedBy) == User.Options.SelfServiceRespectManagedBy
+                else if ((UserObject.Settings & User.UserSetting.SelfServiceManagedBy) == User.UserSetting.SelfServiceManagedBy
                     && DomainComputer.IsComputerManagedByUser(computer.ComputerGUID, UserObject.DistinguishedName, ActiveDirectory.DomainComputerQueryConfig(true)))
                 {
                     Log.Write("User is the registered ManagedBy user for this computer and has Self Service Managed By enabled.", LogCat.SECURITY);
                     computer.Mode |= ComputerPostInfo.RequestFlags.SelfServiceRequest;
                     computer.Mode |= ComputerPostInfo.RequestFlags.ManagedBy;
                     // Check if the Managed By account requires authorisation
-                    if ((UserObject.Settings & User.Options.SelfServiceManagedByRequireAuthorisation) == User.Options.SelfServiceManagedByRequireAuthorisation)
+                    if ((UserObject.Settings & User.UserSetting.SelfServiceManagedByWithAuth) == User.UserSetting.SelfServiceManagedByWithAuth)
                     {
                         Log.Write("Self-Service user requires authorisation.", LogCat.SECURITY);
                         GetAuthorisationStatus(computer);
                     }
                     // Check if the Managed By account requires justification
-                    else if ((UserObject.Settings & User.Options.SelfServiceManagedByRequireJustification) == User.Options.SelfServiceManagedByRequireJustification)
+                    else if ((UserObject.Settings & User.UserSetting.SelfServiceManagedByJustification) == User.UserSetting.SelfServiceManagedByJustification)
                     {
                         var jc = Builder.Session.GetSessionProperty<JustificationCache>("justification-cache");
                         // If there's no justification cache, set the status to JustificationRequired
@@ -604,7 +604,7 @@ namespace zentenix.lapsui.service.JSON.Passwords
             {
                 computer.UPStatus = ComputerPostInfo.UserPasswordStatus.AccessGranted;
                 // Set the container permission for the admin user
-                computer.UserContainerPermission = ContainerPermission.ViewComputers | ContainerPermission.ReadPassword | ContainerPermission.ResetPassword | ContainerPermission.ReadBitLockerKeys | ContainerPermission.RemoveJustReauth;
+                computer.UserContainerPermission = ContainerPermission.ReadComputerInfo | ContainerPermission.ReadPassword | ContainerPermission.ResetPassword;
                 return;
             }
             // Non-admins start with no container rights; permissions are then loaded only when a

@@ -8,7 +8,6 @@ using zentenix.lapsui.service.Utilities;
 using zentenix.lapsui.db.LAPSDB.UserSettings;
 using zentenix.lapsui.db.LAPSDB.Links;
 using zentenix.lapsui.db.LAPSDB.Security;
-using zentenix.system.Interop;
 using zentenix.system.ExtensionMethods;
 using zentenix.lapsui.configuration;
 
@@ -203,7 +202,7 @@ namespace zentenix.lapsui.service.JSON.Passwords
 
             // If the user is in an administrative role, access is always granted.
 
-            if ( ( UserObject.Settings & ActiveDirectoryRoles.UserSettings.Administrator ) == ActiveDirectoryRoles.UserSettings.Administrator )
+            if ( ( UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.Administrator ) == LAPSDB.ActiveDirectory.User.UserSetting.Administrator )
                 return UserPasswordStatus.AccessGranted;
 
             // if the rate limiter has been exceeded don't bother going through the custom security access check.
@@ -290,14 +289,14 @@ namespace zentenix.lapsui.service.JSON.Passwords
                 }
                 else
                 {
-                    if ( ( UserObject.Settings & ActiveDirectoryRoles.UserSettings.SelfServiceManagedBy ) == ActiveDirectoryRoles.UserSettings.SelfServiceManagedBy &&
+                    if ( ( UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.SelfServiceManagedBy ) == LAPSDB.ActiveDirectory.User.UserSetting.SelfServiceManagedBy &&
                          DomainComputer.IsComputerManagedByUser( computerGuid, UserObject.DistinguishedName, ActiveDirectory.DomainComputerQueryConfig( true ) ) )
                     {
                         Log.Write( "User is the registered ManagedBy user for this computer and has Self Service Managed By enabled.", LogCat.Trace );
 
                         IsSelfService = true;
 
-                        if ( ( UserObject.Settings & ActiveDirectoryRoles.UserSettings.SelfServiceManagedByAuthorisation ) == ActiveDirectoryRoles.UserSettings.SelfServiceManagedByAuthorisation )
+                        if ( ( UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.SelfServiceManagedByWithAuth ) == LAPSDB.ActiveDirectory.User.UserSetting.SelfServiceManagedByWithAuth )
                         {
                             Log.Write( "Self-Service user requires authorisation.", LogCat.Trace );
 

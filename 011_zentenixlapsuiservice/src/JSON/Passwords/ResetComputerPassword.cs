@@ -5,7 +5,6 @@ using System.Text.Json;
 using zentenix.log;
 using zentenix.http;
 using zentenix.system;
-using zentenix.system.Interop;
 using zentenix.system.ExtensionMethods;
 using zentenix.activedirectory;
 using zentenix.activedirectory.Computers;
@@ -22,7 +21,7 @@ using zentenix.lapsui.service.Ajax.Passwords;
 
 namespace zentenix.lapsui.service.JSON.Passwords
 {
-    [DResourceAttr( "expirepassword.json", ResourceFlags.Authorise | DynamicResource.ResourceFlags.SecureConnection )]
+    [DResourceAttr("expirepassword.json", 2, 1)]
     [DataContract]
     internal class ResetComputerPassword : DynamicJSONResourceEx
     {
@@ -57,7 +56,7 @@ namespace zentenix.lapsui.service.JSON.Passwords
             if ( this.computerInfo == null )
                 return false;
 
-            if ( ( UserObject.Settings & ActiveDirectoryRoles.UserSettings.Administrator ) == ActiveDirectoryRoles.UserSettings.Administrator )
+            if ( ( UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.Administrator ) == LAPSDB.ActiveDirectory.User.UserSetting.Administrator )
                 return true;
 
             return true;
@@ -70,12 +69,12 @@ namespace zentenix.lapsui.service.JSON.Passwords
             // If the user has a persmission setting to allow for time/data expiry setting the get the date if it is passed in 
 
             if ( ActiveDirectory.GlobalAllowExpiryTime || 
-                 ( UserObject.Settings & ActiveDirectoryRoles.UserSettings.AllowExpiryTime ) == ActiveDirectoryRoles.UserSettings.AllowExpiryTime )
+                 ( UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.AllowExpiryTime ) == LAPSDB.ActiveDirectory.User.UserSetting.AllowExpiryTime )
             {
                 if ( Builder.RequestData.ContainsKey( "datetime" ) )
                 {
                     Int32 timezoneOffsetMinutes = Builder.RequestData.GetInt32( "timezone", 0 );
-                    String isoDateTime = Builder.RequestData.GetString( "datetime", filters: FilterType.Anything );
+                    String isoDateTime = Builder.RequestData.GetString( "datetime", FilterType.Anything );
 
                     if ( String.IsNullOrWhiteSpace( isoDateTime ) == false )
                     {
@@ -171,7 +170,7 @@ namespace zentenix.lapsui.service.JSON.Passwords
 
             if ( this.Result )
             {
-                HistoryLog.Insert( HistoryAction.ExpirePassword, Builder.Session.UserID, Language.GetSystemString( "historyLog_Event_ResetPassword" ), this.computerInfo.Hostname, container.DistinguishedNameToPath() );
+                HistoryLog.Insert( HistoryAction.Reset, Builder.Session.UserID, Language.GetSystemString( "historyLog_Event_ResetPassword" ), this.computerInfo.Hostname, container.DistinguishedNameToPath() );
                 NotificationAction.Reset( Builder.Session.UserID, container.ContainerID, this.computerInfo.Hostname );
 
                 if ( this.expiryDate != null )

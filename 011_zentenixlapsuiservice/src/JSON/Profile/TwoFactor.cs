@@ -3,7 +3,6 @@ using zentenix.lapsui.configuration;
 using zentenix.lapsui.db.LAPSDB;
 using zentenix.lapsui.db.LAPSDB.History;
 using zentenix.lapsui.db.LAPSDB.Security;
-using zentenix.lapsui.db.LAPSDB.Users;
 using zentenix.lapsui.service.TwoFactor;
 using zentenix.log;
 using zentenix.resourcemanager;

@@ -1,6 +1,5 @@
 using zentenix.http;
 using zentenix.lapsui.db.LAPSDB.Security;
-using zentenix.lapsui.db.LAPSDB.Users;
 using zentenix.lapsui.service.TwoFactor;
 using zentenix.log;
 using zentenix.resourcemanager;

@@ -5,7 +5,6 @@ using zentenix.http.Components.Forms;
 using zentenix.http.Components.Icons;
 using zentenix.http.DResource;
 using zentenix.http.Request;
-using zentenix.http.Response;
 using zentenix.lapsui.configuration;
 using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
 using zentenix.lapsui.db.LAPSDB.History;
@@ -84,7 +83,7 @@ namespace zentenix.lapsui.service.Management.ComputerManagement
 		{
 			get
 			{
-				return ContainerPermission.ReadAndWrite;
+				return ContainerPermission.RestartComputers;
 			}
 		}
 
@@ -187,10 +186,10 @@ namespace zentenix.lapsui.service.Management.ComputerManagement
             base.ProcessFormInputs(builder);
 
             Comment = builder.RequestData.GetString("cmt-restart-comment", filterType: FilterType.Sanitise, filterFlags: FilterFlags.HTML);
-            Timeout = builder.RequestData.GetInt32("cmt-restart-timeout", defaultValue: 30, checkValueInput: true);
+            Timeout = builder.RequestData.GetInt32("cmt-restart-timeout", defaultValue: 30, strict: true);
             // The checkbox arrives as an integer. Only a value of 1 turns on Force; a missing
             // value or any other value leaves it off.
-            Force = builder.RequestData.GetInt32("cmt-restart-force", defaultValue: 0, checkValueInput: true) == 1;
+            Force = builder.RequestData.GetInt32("cmt-restart-force", defaultValue: 0, strict: true) == 1;
 
             if (string.IsNullOrWhiteSpace(Comment))
             {
@@ -358,8 +357,8 @@ namespace zentenix.lapsui.service.Management.ComputerManagement
         {
             get
             {
-                // Needs Script permission, unlike Restart, which needs ReadAndWrite.
-                return ContainerPermission.Script;
+                // Needs GPUpdate permission, unlike Restart, which needs RestartComputers.
+                return ContainerPermission.GPUpdate;
             }
         }
 
@@ -564,7 +563,7 @@ namespace zentenix.lapsui.service.Management.ComputerManagement
 		{
 			get
 			{
-				return ContainerPermission.Computers;
+				return ContainerPermission.Ping;
 			}
 		}
 

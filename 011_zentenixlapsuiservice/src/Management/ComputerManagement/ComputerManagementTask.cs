@@ -233,10 +233,7 @@ namespace zentenix.lapsui.service.Management.ComputerManagement
         {
             return GetAllEnabledTasksForUser
             (
-                ContainerPermission.ViewItems | ContainerPermission.View | ContainerPermission.ChangeContainer |
-                ContainerPermission.ChangeComputers | ContainerPermission.ChangePermissions |
-                ContainerPermission.ManageTasks | ContainerPermission.Restart | ContainerPermission.Shutdown |
-                ContainerPermission.AddSubContainer
+                ContainerPermission.Ping | ContainerPermission.GPUpdate | ContainerPermission.Restart | ContainerPermission.Shutdown
             );
         }
 

@@ -1,6 +1,7 @@
 using zentenix.lapsui;
 using zentenix.lapsui.db.LAPSDB;
 using zentenix.lapsui.db.LAPSDB.Security;
+using UserSettings = zentenix.lapsui.db.LAPSDB.UserSettings;
 using zentenix.lapsui.service.Management;
 using zentenix.log;
 using System;

@@ -62,8 +62,8 @@ namespace zentenix.lapsui.service.Management.Workers
                                 // The two flags are toggled rather than set, so running this twice
                                 // on the same request would turn them back on.
                                 AuthorisationRequest.ToggleFlags(i.RequestID,
-                                    AuthorisationRequest.RequestFlags.ResponseTimeoutPending,
-                                    AuthorisationRequest.RequestFlags.FinalResponseMailPending);
+                                    AuthorisationRequest.RequestFlags.AuthorisationNotificationPending,
+                                    AuthorisationRequest.RequestFlags.AuthorisationNotificationSent);
                             }
                         }
                         else

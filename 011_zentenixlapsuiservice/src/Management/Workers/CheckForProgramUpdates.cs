@@ -38,7 +38,7 @@ namespace zentenix.lapsui.service.Management.Workers
             {
                 // MaxValue means the worker never comes due while update checks are disabled.
                 NextUpdate = DateTime.MaxValue;
-                Settings |= WorkerScheduling.WorkerSettingsValue.WorkerDisabled;
+                Settings |= WorkerScheduling.WorkerSettingsValue.Disabled;
                 updateCheckEnabled = false;
                 WorkerLog("Application update check is disabled.", LogCat.Internal);
             }
@@ -47,7 +47,7 @@ namespace zentenix.lapsui.service.Management.Workers
                 // A LastUpdate of MinValue gives a time in the past, so the first check runs as
                 // soon as the start-up delay allows.
                 NextUpdate = ProgramUpdate.LastUpdate.AddDays(ProgramUpdate.UpdateCheckFrequencyDays);
-                Settings &= ~WorkerScheduling.WorkerSettingsValue.WorkerDisabled;
+                Settings &= ~WorkerScheduling.WorkerSettingsValue.Disabled;
                 updateCheckEnabled = true;
                 WorkerLog("Application update check is enabled.", LogCat.Internal);
             }

@@ -9,8 +9,6 @@ using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
 using zentenix.lapsui.db.LAPSDB.Entra;
 using zentenix.lapsui.db.Management.Users;
 using zentenix.lapsui.entra;
-using zentenix.lapsui.entra.Entities;
-using zentenix.lapsui.entra.Security;
 using zentenix.log;
 
 namespace zentenix.lapsui.service.Management.Workers
@@ -180,7 +178,7 @@ namespace zentenix.lapsui.service.Management.Workers
 
                 // Create containers in DB.
 
-                EntraGroup.RefreshGroups(entraTenant.TID, (entraTenant.Settings & EntraTenant.EntraTenantSettings.ManualGroupApprove) == EntraTenant.EntraTenantSettings.ManualGroupApprove ? ADContainer.ContainerState.Unapproved : ADContainer.ContainerState.Active, containers);
+                EntraGroup.RefreshGroups(entraTenant.TID, (entraTenant.Settings & EntraTenant.TenantFlags.DisableNewGroupsByDefault) == EntraTenant.TenantFlags.DisableNewGroupsByDefault ? ADContainer.ContainerState.Disabled : ADContainer.ContainerState.Normal, containers);
 
                 // Resetting the id after the first tenant makes later loop passes, and
                 // IsScheduledRun, behave as they do for a scheduled run.

@@ -52,7 +52,7 @@ namespace zentenix.lapsui.service.Management.Workers
 			{
 				// The snapshot uses local time (DateTime.Now), not UTC. The true argument marks it
 				// as automatic, so the age cleanup below can find it.
-				if (LAPSUIDB.Links.UserContainerSnapshot.CreateSnapshot(SystemLanguageString("permissionSnapshots_Name_Default"), DateTime.Now, true, ConfigAD.SnapshotContainerDisplayNames))
+				if (LAPSUIDB.Management.UserContainerSnapshot.CreateSnapshot(SystemLanguageString("permissionSnapshots_Name_Default"), DateTime.Now, true, ConfigAD.SnapshotContainerDisplayNames))
 				{
 					WorkerLog("Automatic permissions snapshot completed successfully.", LogCat.Information);
 				}
@@ -69,7 +69,7 @@ namespace zentenix.lapsui.service.Management.Workers
 			// clean up old ones
 			try
 			{
-				if (ConfigAD.AutomaticSnapshotMaxAgeDays > 0 && LAPSUIDB.Links.UserContainerSnapshot.DeleteAutomaticSnapshots(new TimeSpan(ConfigAD.AutomaticSnapshotMaxAgeDays, 0, 0, 0)) == true)
+				if (ConfigAD.AutomaticSnapshotMaxAgeDays > 0 && LAPSUIDB.Management.UserContainerSnapshot.DeleteAutomaticSnapshots(new TimeSpan(ConfigAD.AutomaticSnapshotMaxAgeDays, 0, 0, 0)) == true)
 				{
 					WorkerLog("Cleaned up automatic snapshots older than {0} days.", LogCat.Information, ConfigAD.AutomaticSnapshotMaxAgeDays);
 				}

@@ -65,7 +65,7 @@ namespace zentenix.lapsui.service.Management.Workers
 					// Group entries are flagged in Settings. For groups, only the name and
 					// distinguished name are synced. Email and display name are synced for users
 					// only.
-					if ((users[i].Settings & LAPSUIDB.ActiveDirectory.User.UserSettings.Group) == LAPSUIDB.ActiveDirectory.User.UserSettings.Group)
+					if ((users[i].Settings & LAPSUIDB.ActiveDirectory.User.UserSetting.IsGroup) == LAPSUIDB.ActiveDirectory.User.UserSetting.IsGroup)
 					{
 						var domainGroup = DomainGroup.FindGroupByGUID(users[i].Domain, users[i].GUID, LAPSUIConfig.DomainGroupQueryConfig(true));
 

@@ -45,8 +45,8 @@ namespace zentenix.lapsui.service.Management.Workers
 		{
 			try
 			{
-				if((configuration.Worker.ReportEmailReports & configuration.Worker.ReportEmailReportType.ExpiredLAPS) ==
-					configuration.Worker.ReportEmailReportType.ExpiredLAPS)
+				if((configuration.Worker.ReportEmailReports & configuration.Worker.ReportEmailerReportSelect.ExpiredLAPS) ==
+					configuration.Worker.ReportEmailerReportSelect.ExpiredLAPS)
 				{
 					// Minutes from configuration become the proximity window passed to the expired
 					// password query, e.g. 90 gives 1 hour 30 minutes.
@@ -107,8 +107,8 @@ namespace zentenix.lapsui.service.Management.Workers
 		{
 			try
 			{
-				if((configuration.Worker.ReportEmailReports & configuration.Worker.ReportEmailReportType.NoLAPS) ==
-					configuration.Worker.ReportEmailReportType.NoLAPS)
+				if((configuration.Worker.ReportEmailReports & configuration.Worker.ReportEmailerReportSelect.NoLAPS) ==
+					configuration.Worker.ReportEmailerReportSelect.NoLAPS)
 				{
 					// Uses the same entry point, non-Windows exclusion and result cap as the
 					// expired report, but with no proximity window.
@@ -161,8 +161,8 @@ namespace zentenix.lapsui.service.Management.Workers
 		{
 			try
 			{
-				if((configuration.Worker.ReportEmailReports & configuration.Worker.ReportEmailReportType.Justifications) ==
-					configuration.Worker.ReportEmailReportType.Justifications)
+				if((configuration.Worker.ReportEmailReports & configuration.Worker.ReportEmailerReportSelect.Justifications) ==
+					configuration.Worker.ReportEmailerReportSelect.Justifications)
 				{
 					// The count and the page are read separately from the last check time with no
 					// upper bound, so the logged total can differ from the rows fetched if records
@@ -225,8 +225,8 @@ namespace zentenix.lapsui.service.Management.Workers
 		{
 			try
 			{
-				if((configuration.Worker.ReportEmailReports & configuration.Worker.ReportEmailReportType.AuthorisationSystem) ==
-					configuration.Worker.ReportEmailReportType.AuthorisationSystem)
+				if((configuration.Worker.ReportEmailReports & configuration.Worker.ReportEmailerReportSelect.AuthorisationSystem) ==
+					configuration.Worker.ReportEmailerReportSelect.AuthorisationSystem)
 				{
 					// Same windowing as the justification report: every event since the last
 					// report run, capped at ReportEmailMaxResults.

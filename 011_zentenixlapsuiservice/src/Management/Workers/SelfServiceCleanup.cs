@@ -9,7 +9,6 @@ using zentenix.lapsui.configuration;
 using zentenix.http;
 using zentenix.activedirectory;
 using zentenix.activedirectory.Computers;
-using zentenix.lapsui.db.LAPSDB.Authorisation;
 using zentenix.lapsui.db.LAPSDB.History.Actions;
 
 namespace zentenix.lapsui.service.Management.Workers

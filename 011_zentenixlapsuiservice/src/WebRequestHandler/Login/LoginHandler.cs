@@ -14,6 +14,7 @@ using zentenix.system.ExtensionMethods;
 using zentenix.activedirectory;
 using zentenix.lapsui.configuration;
 using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
+using UserWithGroups = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserWithGroups;
 using zentenix.activedirectory.Groups;
 using zentenix.lapsui.db.LAPSDB.Links;
 using zentenix.lapsui.service.Management;
@@ -240,7 +241,7 @@ namespace zentenix.lapsui.service.WebRequestHandler.Login
 
 					// Starting settings for a group-admitted user before group settings are added
 					// on top.
-					userObj.Settings = User.UserSetting.ExportViewable | User.UserSetting.ExportMyLAPS;
+					userObj.Settings = User.UserSetting.AddedFromGroup | User.UserSetting.Default;
 
 					if (!userObj.Insert())
 					{
@@ -366,7 +367,7 @@ namespace zentenix.lapsui.service.WebRequestHandler.Login
 
 			try
 			{
-				userObj = User.FindUser(domain, username);
+				userObj = User.FindUser(domain, username, false);
 				if (userObj == null)
 				{
 					return false;

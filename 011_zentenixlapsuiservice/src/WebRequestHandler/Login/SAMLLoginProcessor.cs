@@ -2,7 +2,6 @@ using zentenix.http;
 using zentenix.http.Http;
 using zentenix.http.Request;
 using zentenix.lapsui.configuration;
-using zentenix.lapsui.configuration.Entra;
 using zentenix.lapsui.configuration.SAMLEntities;
 using zentenix.lapsui.entra;
 using zentenix.lapsui.service.Ajax.Settings.SAML;

@@ -15,6 +15,7 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using Table = zentenix.http.Components.Table;
 
 namespace zentenix.lapsui.service.Ajax.Computers.ComputerInfo
 {
@@ -23,7 +24,7 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerInfo
     /// directory details, looked up by the container GUID "c" and computer GUID "d" posted with the
     /// request.
     /// </summary>
-    [DResourceAttr("computer-info.html", (ResourceAccess.Ajax | ResourceAccess.Authenticated), 1)]
+    [DResourceAttr("computer-info.html", 1, 1)]
     internal class ComputerInfoModal : DynamicBootstrapWindowEx
     {
         /// <summary>
@@ -169,8 +170,8 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerInfo
             }
 
             // Add hidden inputs for container and computer GUIDs
-            AddHiddenInput("c", ContainerGuid, inputId: "clinfo-c");
-            AddHiddenInput("d", ComputerGuid, inputId: "clinfo-d");
+            AddHiddenInput("c", ContainerGuid, id: "clinfo-c");
+            AddHiddenInput("d", ComputerGuid, id: "clinfo-d");
 
             bool canEditDescription = UserObject.UserIsAdmin() || (UserPermission & LAPSDB.Links.ContainerPermission.EditComputerInfo) == LAPSDB.Links.ContainerPermission.EditComputerInfo;
 

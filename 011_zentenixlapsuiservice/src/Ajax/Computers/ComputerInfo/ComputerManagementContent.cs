@@ -11,6 +11,7 @@ using zentenix.system.ExtensionMethods;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using Table = zentenix.http.Components.Table;
 
 namespace zentenix.lapsui.service.Ajax.Computers.ComputerInfo
 {
@@ -18,7 +19,7 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerInfo
     /// Lists computer management tasks in pages. Admins see all users' tasks and can filter by
     /// user; other users see only their own tasks. Both can search.
     /// </summary>
-    [DResourceAttr("computers-management.html", (ResourceAccess.Ajax | ResourceAccess.Authenticated), 1)]
+    [DResourceAttr("computers-management.html", 1, 1)]
     internal class ComputerManagementContent : AjaxResource
     {
         /// <summary>
@@ -44,7 +45,7 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerInfo
             }
 
             // Admins always pass. Other users need the right to run at least one computer task.
-            if ((UserObject.Settings & LAPSDB.Auth.EuserSetting.IsAdmin) != LAPSDB.Auth.EuserSetting.IsAdmin && !UserObject.CanRunComputerTasks())
+            if ((UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.IsAdmin) != LAPSDB.ActiveDirectory.User.UserSetting.IsAdmin && !UserObject.CanRunComputerTasks())
             {
                 zentenix.log.Log.Write("Attempt by {0} to access Computer Management page, but user does not have permission to any management tasks.", zentenix.log.LogCat.Info, UserObject.Username);
                 return false;
@@ -133,7 +134,7 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerInfo
                 }
             }
 
-            bool isAdmin = (UserObject.Settings & LAPSDB.Auth.EuserSetting.IsAdmin) == LAPSDB.Auth.EuserSetting.IsAdmin;
+            bool isAdmin = (UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.IsAdmin) == LAPSDB.ActiveDirectory.User.UserSetting.IsAdmin;
 
             // The count is taken first. The list query runs only when records exist, so
             // managementData stays null whenever numRecords is 0.

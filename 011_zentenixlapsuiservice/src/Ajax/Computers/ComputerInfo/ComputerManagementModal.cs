@@ -5,6 +5,7 @@ using zentenix.lapsui.service.Management.ComputerManagement;
 using System;
 using System.Linq;
 using System.Text;
+using zentenix.resourcemanager;
 
 namespace zentenix.lapsui.service.Ajax.Computers.ComputerInfo
 {

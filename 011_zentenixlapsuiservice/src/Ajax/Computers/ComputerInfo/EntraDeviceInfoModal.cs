@@ -43,8 +43,8 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerInfo
         {
             // "c" is the container GUID and "d" is the device GUID. They are read before
             // authorization because Authorized depends on both.
-            this.ContainerGuid = Builder.RequestData.GetString("c", FilterType: FilterType.Guid);
-            this.ComputerGuid = Builder.RequestData.GetString("d", FilterType: FilterType.Guid);
+            this.ContainerGuid = Builder.RequestData.GetString("c", filterType: FilterType.Guid);
+            this.ComputerGuid = Builder.RequestData.GetString("d", filterType: FilterType.Guid);
         }
 
         public override bool Authorized()
@@ -113,7 +113,7 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerInfo
             // The history entry is written only after the device has been found, so views of
             // missing devices are not logged.
             Log.Write($"EntraDeviceInfoModal: bitlockerKeyCount: {totalBitlockerKeyCount}", LogCat.Debug);
-            HistoryLog.Insert(HistoryAction.ComputerInfo, Builder.Session.UserID, Language.GetSystemString("historyLog_Event_ReadComputerInfo"), ComputerInfo.DisplayName);
+            HistoryLog.Insert(HistoryAction.ReadComputerInfo, Builder.Session.UserID, Language.GetSystemString("historyLog_Event_ReadComputerInfo"), ComputerInfo.DisplayName);
         }
 
         protected override void WriteBody()
@@ -214,7 +214,7 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerInfo
                 else
                 {
                     // user has permission to read all keys
-                    if ((UserObject.Settings & UserSettings.ReadBitlockerRecoveryKeys) == UserSettings.ReadBitlockerRecoveryKeys)
+                    if ((UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.ReadBitlockerRecoveryKeys) == LAPSDB.ActiveDirectory.User.UserSetting.ReadBitlockerRecoveryKeys)
                     {
                         showBitlockerKeys = true;
                     }

@@ -44,7 +44,7 @@ internal class ComputerListController : AjaxResource
             containerID = Builder.RequestData.GetInt64("c", 0, PostDataType.Post);
             updateLastContainer = true;
         }
-        else if ((UserObject.Settings & service.SystemSettings.OpenLastContainer) == service.SystemSettings.OpenLastContainer && UserObject.LastContainerID > 0)
+        else if ((UserObject.Settings & User.UserSetting.OpenLastContainer) == User.UserSetting.OpenLastContainer && UserObject.LastContainerID > 0)
         {
             containerID = UserObject.LastContainerID;
         }
@@ -53,7 +53,7 @@ internal class ComputerListController : AjaxResource
 
         // This setting overrides both the posted and the remembered container and forces search
         // mode, so with it set, no container is loaded here.
-        if ((UserObject.Settings & service.SystemSettings.DisableDefaultContainerMostRecent) == service.SystemSettings.DisableDefaultContainerMostRecent)
+        if ((UserObject.Settings & User.UserSetting.DisableDefaultContainerMostRecent) == User.UserSetting.DisableDefaultContainerMostRecent)
         {
             containerID = 0;
             ForceSearch = true;
@@ -65,7 +65,7 @@ internal class ComputerListController : AjaxResource
             // A container ID that fails to load is treated as if none were given.
             if (Container.LoadByID(containerID, false, false) == true)
             {
-                if (updateLastContainer == true && (UserObject.Settings & service.SystemSettings.OpenLastContainer) == service.SystemSettings.OpenLastContainer)
+                if (updateLastContainer == true && (UserObject.Settings & User.UserSetting.OpenLastContainer) == User.UserSetting.OpenLastContainer)
                 {
                     UserObject.UpdateLastContainer(containerID);
                 }
@@ -134,7 +134,7 @@ internal class ComputerListController : AjaxResource
             // With no search and no container, fall back to the root container, which is chosen
             // differently for admins and for other users. If none loads, Container stays null.
             Container = new ADContainer();
-            if ((UserObject.Settings & service.SystemSettings.IsAdmin) == service.SystemSettings.IsAdmin)
+            if ((UserObject.Settings & User.UserSetting.IsAdmin) == User.UserSetting.IsAdmin)
             {
                 if (Container.LoadRootForAdmin() == false)
                 {
@@ -155,7 +155,7 @@ internal class ComputerListController : AjaxResource
             return false;
         }
 
-        if ((UserObject.Settings & service.SystemSettings.IsAdmin) == service.SystemSettings.IsAdmin)
+        if ((UserObject.Settings & User.UserSetting.IsAdmin) == User.UserSetting.IsAdmin)
         {
             // Admins get every permission flag and skip the per-container lookup.
             UserPermission = ContainerPermission.Configure | ContainerPermission.ComputerManage

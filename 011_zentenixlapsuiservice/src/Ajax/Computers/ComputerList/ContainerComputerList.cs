@@ -8,7 +8,6 @@ using zentenix.http.Components;
 using zentenix.http.Components.Bootstrap;
 using zentenix.http.Components.Forms;
 using zentenix.http.Components.Icons;
-using zentenix.http.Components.JavaScript;
 using zentenix.http.Components.Layout;
 using zentenix.http.Components.Table;
 
@@ -25,7 +24,6 @@ using zentenix.lapsui.service.Utilities;
 using zentenix.log;
 
 using zentenix.system;
-using zentenix.system.Environment;
 using zentenix.system.ExtensionMethods;
 
 
@@ -131,7 +129,7 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerList
                     if ((UserPermission & ContainerPermission.Alert) > 0)
                     {
                         if ((zentenix.lapsui.configuration.Security.ViewHistoryRequiredForNotifications == false) ||
-                            ((UserObject.Settings & zentenix.lapsui.db.LAPSDB.UserSettings.Settings.ViewPasswordHistory) > 0))
+                            ((UserObject.Settings & User.UserSetting.ViewPasswordHistory) > 0))
                         {
                             ShowNotificationsButton = true;
                         }
@@ -156,13 +154,13 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerList
 
             // Description / Info button
             #region Description / Inof
-            bool descInfoPermission = (UserSettings.GetSetting(UserObject.Settings, Settings.Super)) ||
-                                     (UserSettings.GetSetting(UserObject.Settings, Settings.PermittedSelectionsOnly)) ||
-                                     (UserSettings.GetSetting(UserObject.Settings, Settings.ShowAllComputersInContainer)) ||
+            bool descInfoPermission = (UserObject.Settings.HasFlag(User.UserSetting.Super)) ||
+                                     (UserObject.Settings.HasFlag(User.UserSetting.PermittedSelectionsOnly)) ||
+                                     (UserObject.Settings.HasFlag(User.UserSetting.ShowAllComputersInContainer)) ||
                                      (UserPermission & ContainerPermission.Alert) != 0;
             // PermittedSelectionsOnly grants deep links even without View permission on this
             // container. Without either, names render as plain text.
-            bool viewPermission = (UserSettings.GetSetting(UserObject.Settings, Settings.PermittedSelectionsOnly) == true) || (UserPermission & ContainerPermission.View) != 0;
+            bool viewPermission = (UserObject.Settings.HasFlag(User.UserSetting.PermittedSelectionsOnly) == true) || (UserPermission & ContainerPermission.View) != 0;
             #endregion
 
             using (Table computerList = new Table(Builder.HTMLContent, new ComponentAttributes(null, null, "computer-list")))

@@ -9,7 +9,6 @@ using zentenix.lapsui.db.LAPSDB.Links;
 using zentenix.lapsui.db;
 using zentenix.lapsui.service;
 using zentenix.lapsui.service.Management.ComputerManagement;
-using zentenix.lapsui.service.Management.GroupManagement;
 using zentenix.log;
 using zentenix.system.ExtensionMethods;
 using System.Collections.Generic;
@@ -119,7 +118,7 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerList
                         }
                     }
                     // add child collections on end node
-                    var cCont = ADContainerTree.LoadChildren(Container.ContainerID, Builder.Session.UserID, (UserObject.Settings & user.UserSettings.AdminPanelVisible) == user.UserSettings.AdminPanelVisible);
+                    var cCont = ADContainerTree.LoadChildren(Container.ContainerID, Builder.Session.UserID, (UserObject.Settings & User.UserSetting.AdminPanelVisible) == User.UserSetting.AdminPanelVisible);
                     // LoadChildren can return null or an empty list, and ADContainersToDropdown
                     // can filter every child out. Both cases fall back to a plain link on the end
                     // node.
@@ -155,7 +154,7 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerList
             // Users with the admin panel visible get every enabled admin task regardless of
             // containerPermissions. Everyone else gets tasks filtered by the container permissions
             // passed in.
-            if ((UserObject.Settings & user.UserSettings.AdminPanelVisible) == user.UserSettings.AdminPanelVisible)
+            if ((UserObject.Settings & User.UserSetting.AdminPanelVisible) == User.UserSetting.AdminPanelVisible)
             {
                 taskList = GetAllEnabledTasksForAdmin();
             }

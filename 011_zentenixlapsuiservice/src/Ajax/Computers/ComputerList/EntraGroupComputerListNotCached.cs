@@ -103,7 +103,7 @@ internal class EntraGroupComputerListNotCached : ContainerComputerListBase
                 // Notifications need email enabled, a user email address and HistoryNotify. When
                 // ViewHistoryRequiredForNotifications is set, the user's setup must also be
                 // complete.
-                if (Security.ViewHistoryRequiredForNotifications == false || (UserObject.Settings & Service.SystemSettings.SetupComplete) == Service.SystemSettings.SetupComplete)
+                if (Security.ViewHistoryRequiredForNotifications == false || (UserObject.Settings & User.UserSetting.SetupComplete) == User.UserSetting.SetupComplete)
                 {
                     ShowNotificationsButton = true;
                 }
@@ -123,8 +123,8 @@ internal class EntraGroupComputerListNotCached : ContainerComputerListBase
 
         // History needs the full History flag, while password read needs any PasswordRead bit.
         // Admins get both whatever their container permissions.
-        bool canViewHistory = (UserObject.Settings & Service.SystemSettings.IsAdmin) == Service.SystemSettings.IsAdmin || (ContainerPermission.History & UserPermission) == ContainerPermission.History;
-        bool canViewPassword = (UserObject.Settings & Service.SystemSettings.IsAdmin) == Service.SystemSettings.IsAdmin || (ContainerPermission.PasswordRead & UserPermission) != 0;
+        bool canViewHistory = (UserObject.Settings & User.UserSetting.IsAdmin) == User.UserSetting.IsAdmin || (ContainerPermission.History & UserPermission) == ContainerPermission.History;
+        bool canViewPassword = (UserObject.Settings & User.UserSetting.IsAdmin) == User.UserSetting.IsAdmin || (ContainerPermission.PasswordRead & UserPermission) != 0;
 
         using (Table t = new Table(Builder.HTMLContent, new ComponentAttributes(null, null, new string[] { "computer-list" })))
         {
@@ -180,7 +180,7 @@ internal class EntraGroupComputerListNotCached : ContainerComputerListBase
                         EntraGroupsConnector? entraGroups = EntraConnector.GetConnector<EntraGroupsConnector>(groupTenantDbId) as EntraGroupsConnector;
                         // _newNextPageUrl is filled by ref with the next page from Entra; it stays
                         // null on the last page, which hides the next-page link.
-                        EntraDevices = entraGroups!.GetGroupDevices(Container.GUID, _filter, GlobalEntraSettings.OnlyShowWindowsDevices, _limit, _nextPageUrl, ref _newNextPageUrl);
+                        EntraDevices = entraGroups!.GetGroupDevices(Container.GUID, _filter, GlobalEntraSettings.OnlyShowWindowsDevices, _limit, _nextPageUrl, out _newNextPageUrl);
                     }
                     catch (Exception e)
                     {

@@ -20,6 +20,7 @@ using zentenix.activedirectory;
 using zentenix.activedirectory.Computers;
 using zentenix.lapsui.entra;
 using zentenix.log;
+using UserObjectSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 namespace zentenix.lapsui.service.Ajax.Computers.ComputerList
 {
@@ -311,7 +312,7 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerList
                                 headerRow.AddCell(Builder.GetLanguageString("page_Home_Password"), "pwd-col");
                                 headerRow.AddCell(Builder.GetLanguageString("page_Home_Expiry"), "pwd-exp-col");
                                 headerRow.AddCell(Builder.GetLanguageString("label_Description"), "cde-col");
-                                headerRow.AddIconCell();
+                                headerRow.AddIconCellHeader();
                             }
 
 
@@ -427,7 +428,7 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerList
                 else
                 {
                     table.DisplayOverlay = true;
-                    table.AddEmptyRows(4);
+                    table.AddEmptyRows(4, 7);
 
                     using (new Div(table.OverlayBuilder, "text-center"))
                     {
@@ -486,7 +487,7 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerList
                 {
                     long containerId = 0;
                     string containerDisplayName = null;
-                    ADContainer.GetContainerIDAndNameFromGUID(key, ref containerId, ref containerDisplayName);
+                    ADContainer.GetContainerIDAndNameFromGUID(key, out containerId, out containerDisplayName);
                     array[key].Container.ContainerID = containerId;
                     array[key].Container.DisplayName = containerDisplayName;
                 }
@@ -495,7 +496,7 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerList
                     long containerId = 0;
                     ContainerPermission containerPermission = 0;
                     string containerDisplayName = null;
-                    UserContainer.GetUserPermissionsAndIDByContainerGuid(Builder.Session.UserID, key, ref containerPermission, ref containerId, ref containerDisplayName);
+                    UserContainer.GetUserPermissionsAndIDByContainerGuid(Builder.Session.UserID, key, out containerPermission, out containerId, out containerDisplayName);
                     // A containerId of zero means no matching container was found for this user,
                     // so the group is dropped even if some permission bits came back.
                     if (containerId > 0 && (containerPermission & (ContainerPermission.View | ContainerPermission.ViewPasswordHistory | ContainerPermission.ViewRetrieveHistory | ContainerPermission.ViewRetrieveEvent | ContainerPermission.ViewLogs | ContainerPermission.ViewBitLocker | ContainerPermission.ViewLAPS | ContainerPermission.ListLAPS | ContainerPermission.RetrieveLAPS | ContainerPermission.AllLaps | ContainerPermission.RetrieveBitLocker | ContainerPermission.BitLockerRecoveryKeys)) != 0)
@@ -565,7 +566,7 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerList
                 {
                     headerRow.AddCell("<input type=\"checkbox\" class=\"select-section\" title=\"" + Builder.GetLanguageString("label_SelectAllComputersInContainer") + "\" />");
                     headerRow.AddCell(Builder.GetLanguageString("label_ComputerName"), "chn-col");
-                    headerRow.AddIconCell();
+                    headerRow.AddIconCellHeader();
                 }
 
                 foreach (var rDev in devices)

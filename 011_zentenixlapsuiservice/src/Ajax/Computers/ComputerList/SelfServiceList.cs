@@ -74,7 +74,7 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerList
             IReadOnlyList<DomainComputer> activeDirectoryComputers = null;
             // The managed-by lookup runs only when the user's settings include the full
             // LocalAdminAccessToOwnedDevices flag.
-            if ((UserObject.Settings & zentenix.lapsui.db.LAPSDB.UserSettings.Settings.LocalAdminAccessToOwnedDevices) == zentenix.lapsui.db.LAPSDB.UserSettings.Settings.LocalAdminAccessToOwnedDevices)
+            if ((UserObject.Settings & zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.LocalAdminAccessToOwnedDevices) == zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.LocalAdminAccessToOwnedDevices)
             {
                 activeDirectoryComputers = activedirectory.Computers.DomainComputer.GetComputersManagedByUser(UserObject.DistinguishedName, zentenix.lapsui.configuration.ActiveDirectory.DomainComputerQueryConfig());
             }
@@ -82,7 +82,7 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerList
 
             #region Entra
             List<EntraDeviceItem> entraComputers = null;
-            if ((UserObject.Settings & zentenix.lapsui.db.LAPSDB.UserSettings.Settings.WindowsLAPSEntraSelfService) == zentenix.lapsui.db.LAPSDB.UserSettings.Settings.WindowsLAPSEntraSelfService)
+            if ((UserObject.Settings & zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.WindowsLAPSEntraSelfService) == zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.WindowsLAPSEntraSelfService)
             {
                 // Cant find device without email
                 if (String.IsNullOrWhiteSpace(UserObject.Email))

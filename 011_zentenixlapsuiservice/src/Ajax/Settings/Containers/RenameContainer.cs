@@ -1,25 +1,16 @@
 using zentenix.http;
 using zentenix.http.Components;
-using zentenix.http.Components.Exceptions;
 using zentenix.http.Components.Forms;
 using zentenix.http.Components.Icons;
-using zentenix.http.DResource.DynamicBootstrapWindow;
+using DynamicBootstrapWindow = zentenix.http.DResource.DynamicBootstrapWindow;
 using zentenix.http.Request;
-using zentenix.http.Request.API.Data.Forms;
-using zentenix.http.Request.API.Data.Forms.ValidationErrors;
-using zentenix.http.Request.API.Form;
 using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
 using zentenix.lapsui.db.LAPSDB.History;
 using zentenix.lapsui.db.LAPSDB.Settings;
-using zentenix.lapsui.db.LAPSDB.Templates.ComputerTemplate;
-using zentenix.lapsui.db.LAPSDB.Templates.DiscoveryTemplate;
-using zentenix.lapsui.db.LAPSDB.WebServer;
-using zentenix.lapsui.service.Ajax.Settings.Discoveries;
-using zentenix.lapsui.service.Ajax.Settings.Templates;
-using zentenix.lapsui.service.Web_Interface;
 using zentenix.resourcemanager;
 using System;
 using System.Linq;
+using FUserSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 namespace zentenix.lapsui.service.Ajax.Settings.Containers
 {

@@ -4,9 +4,9 @@ using zentenix.http.Components.Bootstrap;
 using zentenix.http.Components.Bootstrap.Tabs;
 using zentenix.http.Components.Forms;
 using zentenix.http.Components.Icons;
-using zentenix.http.Components.Layout.ScrollContainer;
+using ScrollContainer = zentenix.http.Components.Layout.ScrollContainer;
 using zentenix.http.Components.Table;
-using zentenix.http.DResource.DynamicBootstrapWindow;
+using DynamicBootstrapWindow = zentenix.http.DResource.DynamicBootstrapWindow;
 using zentenix.http.Request;
 using zentenix.lapsui.db.LAPSDB.Entra;
 using zentenix.log;
@@ -16,8 +16,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using ScrollConfig = zentenix.http.Components.Layout.ScrollContainer.ScrollConfig;
 
-using HttpResponse = zentenix.http.Components.HttpAsyncResponse;
 
 namespace zentenix.lapsui.service.Ajax.Settings.EntraSettings
 {
@@ -65,7 +65,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.EntraSettings
                 return false;
 
             // Admin only!
-            if ((UserObject.Settings & Models.UserSettings.ADMINISTRATOR) != Models.UserSettings.ADMINISTRATOR)
+            if ((UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.Administrator) != LAPSDB.ActiveDirectory.User.UserSetting.Administrator)
                 return false;
 
             return true;
@@ -344,7 +344,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.EntraSettings
                 chkGroups.Label = Builder.GetLanguageString("entraConfig_TenantConfig_DisableGroups");
                 chkGroups.Subtitle = Builder.GetLanguageString("entraConfig_TenantConfig_DisableGroups_Desc");
                 // Each checkbox is ticked only when its whole flag is set in tenant.Settings.
-                if (tenant != null && (tenant.Settings & EntraTenant.EntraTenantSettings.DISABLE_GROUPS) == EntraTenant.EntraTenantSettings.DISABLE_GROUPS)
+                if (tenant != null && (tenant.Settings & EntraTenant.TenantFlags.DisableNewGroupsByDefault) == EntraTenant.TenantFlags.DisableNewGroupsByDefault)
                 {
                     chkGroups.Checked = true;
                 }
@@ -356,7 +356,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.EntraSettings
                 chkCache.Disabled = true;
                 chkCache.Label = Builder.GetLanguageString("entraConfig_TenantConfig_EnableDeviceCache");
                 chkCache.Subtitle = Builder.GetLanguageString("entraConfig_TenantConfig_EnableDeviceCache_Desc");
-                if (tenant != null && (tenant.Settings & EntraTenant.EntraTenantSettings.DEVICE_CACHE) == EntraTenant.EntraTenantSettings.DEVICE_CACHE)
+                if (tenant != null && (tenant.Settings & EntraTenant.TenantFlags.EnableDeviceCache) == EntraTenant.TenantFlags.EnableDeviceCache)
                 {
                     chkCache.Checked = true;
                 }

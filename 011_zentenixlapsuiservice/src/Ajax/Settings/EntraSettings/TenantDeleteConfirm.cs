@@ -2,14 +2,13 @@ using zentenix.http;
 using zentenix.http.Components;
 using zentenix.http.Components.Forms;
 using zentenix.http.Components.Icons;
-using zentenix.http.DResource.DynamicBootstrapWindow;
+using DynamicBootstrapWindow = zentenix.http.DResource.DynamicBootstrapWindow;
 using zentenix.http.Request;
 using zentenix.lapsui.db.LAPSDB.Entra;
 using zentenix.resourcemanager;
 using System;
 using System.Linq;
 
-using HttpResponse = zentenix.http.Components.HttpAsyncResponse;
 
 namespace zentenix.lapsui.service.Ajax.Settings.EntraSettings
 {
@@ -52,7 +51,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.EntraSettings
                 return false;
 
             // Admin only!
-            if ((UserObject.Settings & Models.UserSettings.ADMINISTRATOR) != Models.UserSettings.ADMINISTRATOR)
+            if ((UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.Administrator) != LAPSDB.ActiveDirectory.User.UserSetting.Administrator)
                 return false;
 
             return true;

@@ -38,7 +38,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.EntraSettings
             {
                 return false;
             }
-            if ((UserObject.Settings & User.UserSettings.Administrator) != User.UserSettings.Administrator)
+            if ((UserObject.Settings & User.UserSetting.Administrator) != User.UserSetting.Administrator)
             {
                 return false;
             }
@@ -169,7 +169,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.EntraSettings
                         {
                             // The checkbox starts ticked unless the group carries the
                             // PendingDelete state flag.
-                            row.AddCheckbox("gid", group.ContainerID.ToString(), "entgrponoff", !((group.State & ADContainer.ADContainerState.PendingDelete) == ADContainer.ADContainerState.PendingDelete), false);
+                            row.AddCheckbox("gid", group.ContainerID.ToString(), "entgrponoff", !((group.State & ADContainer.ContainerState.Disabled) == ADContainer.ContainerState.Disabled), false);
                             // The group GUID is shown as the hover title of the name cell.
                             row.AddCell(group.DisplayName, new ComponentAttributes() { Title = group.GUID });
                         }

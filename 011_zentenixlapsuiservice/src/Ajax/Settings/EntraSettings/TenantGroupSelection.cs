@@ -40,7 +40,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.EntraSettings
                 return false;
             }
             // Same administrator-only rule as the list it embeds.
-            if ((UserObject.Settings & User.UserSettings.Administrator) != User.UserSettings.Administrator)
+            if ((UserObject.Settings & User.UserSetting.Administrator) != User.UserSetting.Administrator)
             {
                 return false;
             }

@@ -25,7 +25,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.EntraSettings
                 return false;
             }
             // Administrator-only, as with the other tenant settings pages.
-            if ((UserObject.Settings & User.UserSettings.Administrator) != User.UserSettings.Administrator)
+            if ((UserObject.Settings & User.UserSetting.Administrator) != User.UserSetting.Administrator)
             {
                 return false;
             }

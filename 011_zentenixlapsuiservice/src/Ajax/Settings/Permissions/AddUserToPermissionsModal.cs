@@ -86,7 +86,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Permissions
                 return false;
             // A user without REPORT is refused, and the attempt is written to the security history
             // log under their own id, domain and username.
-            if ((UserObject.Settings & User.UserObjectSettings.REPORT) != User.UserObjectSettings.REPORT)
+            if ((UserObject.Settings & User.UserSetting.REPORT) != User.UserSetting.REPORT)
             {
                 db.LAPSDB.History.HistoryLog.Security(UserObject.UserID,
                     Builder.GetLanguageString("historyLog_Security_AttemptAddUserToContainer", true),

@@ -4,7 +4,7 @@ using zentenix.http.Components.Forms;
 using zentenix.http.Components.Icons;
 using zentenix.http.Components.Layout;
 using zentenix.http.Components.Table;
-using zentenix.http.DResource.DynamicBootstrapWindow;
+using DynamicBootstrapWindow = zentenix.http.DResource.DynamicBootstrapWindow;
 using zentenix.lapsui.configuration;
 using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
 
@@ -137,7 +137,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Permissions
 
                                 // Bit 1 of a user's settings picks the cog icon, marking that user
                                 // apart from ordinary users in the list.
-                                if ((curUser.Settings & 1) == 1)
+                                if (((int)curUser.Settings & 1) == 1)
                                 {
                                     userAllow.Icon = LineAwesomeIcon.UserCog;
                                 }
@@ -293,9 +293,9 @@ namespace zentenix.lapsui.service.Ajax.Settings.Permissions
                     }
                 }
 
-                // The language key is built from the enum member name, so renaming a member needs
-                // a matching language string.
-                permRow.AddCell(Builder.GetLanguageString("containerUsers_Permission_" + permission.ToString()));
+                // The language key is the NameKey of the permission's attribute; the enum holds
+                // several names for one value, so the member name can't pick it.
+                permRow.AddCell(Builder.GetLanguageString(permission.NameKey()));
                 // A box is checked only if every bit of the permission is present in the user's
                 // flags; with permission None the check always passes.
                 permRow.AddCheckbox("cb-user-perm[]", ((long)permission).ToString(), null, ((permission & selectedUserPermission) == permission), permissionDisabled, true);

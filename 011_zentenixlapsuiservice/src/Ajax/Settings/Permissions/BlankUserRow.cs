@@ -14,12 +14,12 @@ using zentenix.http.Components.Layout;
 using zentenix.http.DResource;
 using zentenix.resourcemanager;
 using zentenix.system;
-using Icons = zentenix.http.Components.Icons;
 using Links = zentenix.lapsui.db.LAPSDB.Links;
 using Table = zentenix.http.Components.Table;
 
 namespace zentenix.lapsui.service.Ajax.Settings.Permissions
 {
+    using Email = zentenix.lapsui.configuration.Email;
     /// <summary>
     /// Builds one empty permission row for a newly added user or group, with cells in the same
     /// order as the header and rows in container-users.html.

@@ -17,12 +17,12 @@ using zentenix.system;
 using zentenix.activedirectory.LDAP;
 using zentenix.lapsui.db.LAPSDB.Links;
 using Form = zentenix.http.Components.Forms;
-using Icons = zentenix.http.Components.Icons;
 using Links = zentenix.lapsui.db.LAPSDB.Links;
 using Table = zentenix.http.Components.Table;
 
 namespace zentenix.lapsui.service.Ajax.Settings.Permissions
 {
+    using Email = zentenix.lapsui.configuration.Email;
     /// <summary>
     /// Renders the permission table for one container: a header row, one row per user or group with
     /// its permission flags, and the add, remove and save buttons.
@@ -63,7 +63,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Permissions
 
             // Only users with the REPORT setting may view this table. All other users are refused,
             // even when the base check passes.
-            if ((UserObject.Settings & User.UserObjectSettings.REPORT) != User.UserObjectSettings.REPORT)
+            if ((UserObject.Settings & User.UserSetting.REPORT) != User.UserSetting.REPORT)
                 return false;
 
             return true;
@@ -78,7 +78,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Permissions
             IReadOnlyList<User.UserWithPermissions> users = null;
             // With no container, users stays null and the body is drawn empty.
             if(Container != null)
-                users = UserContainer.GetUserPermissionsByContainer(Container.GUID);
+                users = UserContainer.GetUserPermissionsByContainer(Container.GUID, true, false);
 
             using (new Flex(Builder.HTMLContent, Flex.FlexContentJustification.Between,
                 Flex.FlexItemAlignment.Center))
@@ -88,7 +88,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Permissions
                     if (Container != null)
                     {
                         LdapPath path = new LdapPath(Container.DistinguishedName);
-                        curDiv.Append(path.Path.ToPath());
+                        curDiv.Append(path.Path.ToPath(false));
 
                         using (Input i = new Input(Builder.HTMLContent, Input.InputType.Hidden,
                             new ComponentAttributes("containerid", "c")))
@@ -225,8 +225,8 @@ namespace zentenix.lapsui.service.Ajax.Settings.Permissions
 
                                 // GROUP is a bit flag in Settings; a user or group with other bits
                                 // set still matches.
-                                if ((u.Settings & User.UserObjectSettings.GROUP) ==
-                                    User.UserObjectSettings.GROUP)
+                                if ((u.Settings & User.UserSetting.GROUP) ==
+                                    User.UserSetting.GROUP)
                                     tr.AddCell(Icons.LineAwesome.ToItalic(LineAwesomeIcon.UsersSolid, BootstrapColour.Muted));
                                 else
                                     tr.AddCell(Icons.LineAwesome.ToItalic(LineAwesomeIcon.UserSolid, BootstrapColour.Muted));

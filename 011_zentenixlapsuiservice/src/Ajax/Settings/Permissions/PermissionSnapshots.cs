@@ -1,31 +1,23 @@
 using ITfoxtec.Identity.Saml2.Schemas;
 using zentenix.http;
 using zentenix.http.Components;
-using zentenix.http.Components.Exceptions;
 using zentenix.http.Components.Forms;
 using zentenix.http.Components.Icons;
-using zentenix.http.Components.PagingComponents;
 using zentenix.http.Components.Table;
-using zentenix.http.DResource.DynamicBootstrapWindow;
+using DynamicBootstrapWindow = zentenix.http.DResource.DynamicBootstrapWindow;
 using zentenix.http.Request;
-using zentenix.http.Request.API.Data.Forms;
-using zentenix.http.Request.API.Data.Forms.PageBuilders;
-using zentenix.http.Request.API.Form;
 using zentenix.lapsui.db.LAPSDB;
 using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
-using zentenix.lapsui.db.LAPSDB.Certficiates;
 using zentenix.lapsui.db.LAPSDB.History;
 using zentenix.lapsui.db.LAPSDB.Links;
-using zentenix.lapsui.db.LAPSDB.Localisation;
 using zentenix.lapsui.db.LAPSDB.Settings;
-using zentenix.lapsui.db.LAPSDB.Users;
-using zentenix.lapsui.resources;
-using zentenix.lapsui.service.Ajax.User;
 using zentenix.log;
 using zentenix.resourcemanager;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using FUserSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
+using UserContainerSnapshot = zentenix.lapsui.db.LAPSDB.Management.UserContainerSnapshot;
 
 namespace zentenix.lapsui.service.Ajax.Settings.Permissions
 {

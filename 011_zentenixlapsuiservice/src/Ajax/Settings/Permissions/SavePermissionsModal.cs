@@ -1,27 +1,21 @@
 using zentenix.http;
 using zentenix.http.Components;
-using zentenix.http.Components.Exceptions;
 using zentenix.http.Components.Forms;
 using zentenix.http.Components.Icons;
-using zentenix.http.DResource.DynamicBootstrapWindow;
+using DynamicBootstrapWindow = zentenix.http.DResource.DynamicBootstrapWindow;
 using zentenix.http.Request;
-using zentenix.http.Request.API.Data.Forms;
-using zentenix.http.Request.API.Data.Forms.ValidationErrors;
-using zentenix.http.Request.API.Form;
 using zentenix.lapsui.db.LAPSDB;
 using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
 using zentenix.lapsui.db.LAPSDB.History;
 using zentenix.lapsui.db.LAPSDB.Links;
-using zentenix.lapsui.db.LAPSDB.Logs;
 using zentenix.lapsui.db.LAPSDB.Settings;
-using zentenix.lapsui.db.LAPSDB.Users;
-using zentenix.lapsui.resources;
 using zentenix.lapsui.service.Ajax.Settings.Containers;
-using zentenix.lapsui.service.Web_Interface;
 using zentenix.log;
 using zentenix.resourcemanager;
+using ApplyToChildren = zentenix.lapsui.service.JSON.Config.Permissions.SavePermissions.ApplyToChildrenMode;
 using System;
 using System.Linq;
+using FUserSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 namespace zentenix.lapsui.service.Ajax.Settings.Permissions
 {

@@ -3,17 +3,18 @@
 using zentenix.http.Components;
 using zentenix.http.Components.Forms;
 using zentenix.http.Components.Table;
-using zentenix.http.DResource.DynamicBootstrapWindow;
+using DynamicBootstrapWindow = zentenix.http.DResource.DynamicBootstrapWindow;
 using zentenix.lapsui.configuration;
 using zentenix.resourcemanager;
 using System;
 using System.Collections.Generic;
+using LapsUserRole = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 #endregion
 
 namespace zentenix.lapsui.service.Ajax.Settings.SAML
 {
-    [DResourceAttr("saml-idp-emailrules-modal.html", true, true)]
+    [DResourceAttr("saml-idp-emailrules-modal.html", 1, 1)]
     internal class IdentityProviderEmailRules : DynamicBootstrapWindowEx
     {
         public IdentityProviderEmailRules() : base("modal-saml-config-idp-email-conf", true) { }

@@ -13,7 +13,6 @@ using zentenix.lapsui.configuration.SAMLEntities;
 using zentenix.lapsui.service;
 using zentenix.resourcemanager;
 using System.Runtime.CompilerServices;
-using zentenix.resourcemanager.DAPI;
 using ITfoxtec.Identity.Saml2.Schemas;
 using ITfoxtec.Identity.Saml2.Schemas.Metadata;
 using zentenix.system;
@@ -24,7 +23,7 @@ using System.Security.Cryptography;
 
 namespace zentenix.lapsui.service.Ajax.Settings.SAML
 {
-    [DResourceAttr("saml-idp-list-control.html", (int)DPagePermission.ViewSettings, (int)DResourceZone.LocalAjaxResource)]
+    [DResourceAttr("saml-idp-list-control.html", 1, 1)]
     class IdentityProviderListControl : AjaxResource
     {
         private bool includeNewEmpty;
@@ -36,7 +35,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.SAML
         public override bool Authorized()
         {
             if (!base.Authorized()) { return false; }
-            if ((UserObject.Settings & zentenix.lapsui.service.Resources.SettingsPermission.SAML) != zentenix.lapsui.service.Resources.SettingsPermission.SAML) { return false; }
+            if ((UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.EditSettings) != LAPSDB.ActiveDirectory.User.UserSetting.EditSettings) { return false; }
 
             return true;
         }

@@ -46,7 +46,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.SAML
 				return false;
 			}
 
-			if (!UserObject.Settings.HasFlag(UserObject.SettingsFlag.SAMLConfigAccess))
+			if (!UserObject.Settings.HasFlag(LAPSDB.ActiveDirectory.User.UserSetting.EditSettings))
 			{
 				return false;
 			}

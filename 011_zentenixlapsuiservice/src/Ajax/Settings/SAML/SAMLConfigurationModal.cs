@@ -14,9 +14,11 @@ using zentenix.system.Security;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using WebHost = zentenix.lapsui.configuration.WebHost;
 
 namespace zentenix.lapsui.service.Ajax.Settings.SAML
 {
+	using Email = zentenix.lapsui.configuration.Email;
 	using SAML = zentenix.lapsui.configuration.SAML;
 
 	/// <summary>
@@ -55,7 +57,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.SAML
 				return false;
 			}
 
-			if (!UserObject.Settings.HasFlag(UserObject.SettingsFlag.SAMLConfigAccess))
+			if (!UserObject.Settings.HasFlag(LAPSDB.ActiveDirectory.User.UserSetting.EditSettings))
 			{
 				return false;
 			}

@@ -1,7 +1,7 @@
 using zentenix.http.Components;
 using zentenix.http.Components.Forms;
 using zentenix.http.Components.Icons;
-using zentenix.http.DResource.DynamicBootstrapWindow;
+using DynamicBootstrapWindow = zentenix.http.DResource.DynamicBootstrapWindow;
 using zentenix.lapsui.configuration;
 using zentenix.resourcemanager;
 using zentenix.system;
@@ -46,7 +46,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.SAML
 
             // Bit 8 of the user's settings must be set; any user without it is refused even after
             // passing the base checks.
-            if ((this.UserObject.Settings & 8) != 8) { return false; }
+            if (((int)this.UserObject.Settings & 8) != 8) { return false; }
 
             return true;
         }

@@ -1,6 +1,6 @@
 using zentenix.http.Components;
 using zentenix.http.Components.Forms;
-using zentenix.http.DResource.DynamicBootstrapWindow;
+using DynamicBootstrapWindow = zentenix.http.DResource.DynamicBootstrapWindow;
 using zentenix.lapsui.configuration;
 using zentenix.resourcemanager;
 

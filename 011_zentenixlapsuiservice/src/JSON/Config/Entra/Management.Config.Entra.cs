@@ -7,13 +7,14 @@ using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
 using zentenix.lapsui.db.LAPSDB.Entra;
 using zentenix.lapsui.service.Management;
 using zentenix.resourcemanager;
+using UserSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 namespace zentenix.lapsui.service.JSON.Config.Entra
 {
     /// <summary>
     /// Deletes a cloud directory tenant configuration by its database ID.
     /// </summary>
-    [DResourceAttr(@"delete-entra-tenant-config.json", DResourceAccess.ReadOnlyAccessible, DResourceType.Dynamic)]
+    [DResourceAttr(@"delete-entra-tenant-config.json", 2, 1)]
     [System.Runtime.Serialization.DataContract]
     internal class DeleteEntraTenant : DynamicJSONResourceEx
     {
@@ -61,7 +62,7 @@ namespace zentenix.lapsui.service.JSON.Config.Entra
     /// Starts a group refresh for one tenant or reports on one already running; with status set it
     /// only polls and never starts a refresh.
     /// </summary>
-    [DResourceAttr(@"entra-group-refresh.json", DResourceAccess.ReadOnlyAccessible, DResourceType.Dynamic)]
+    [DResourceAttr(@"entra-group-refresh.json", 2, 1)]
     [System.Runtime.Serialization.DataContract]
     internal class EntraGroupRefreshOperation : DynamicJSONResourceEx
     {

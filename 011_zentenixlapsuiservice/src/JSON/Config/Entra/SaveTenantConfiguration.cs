@@ -8,6 +8,7 @@ using zentenix.system;
 using zentenix.system.ExtensionMethods;
 using zentenix.resourcemanager;
 using System.Runtime.Serialization;
+using UserSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 #endregion
 
@@ -44,20 +45,20 @@ internal class SaveTenantConfiguration : DynamicJSONResourceEx
         // A missing tid falls back to -1, which routes the request to the add-new branch.
         long tid = Builder.RequestData.GetInt64("tid", -1);
         var displayName = Builder.RequestData.GetString("conf-tenant-display-name", string.Empty,
-            filterType: FilterType.WebSafe, filterFlags: FilterFlags.Trim);
+            stringFilterType: FilterType.WebSafe, flags: FilterFlags.Trim);
         var graphEndpoint = Builder.RequestData.GetString("conf-tenant-graph-endpoint", string.Empty,
-            filterType: FilterType.URI);
+            stringFilterType: FilterType.URI);
         var tenantId = Builder.RequestData.GetString("conf-tenant-id", string.Empty,
-            filterType: FilterType.GUID);
+            stringFilterType: FilterType.GUID);
         var clientId = Builder.RequestData.GetString("conf-tenant-client-id", string.Empty,
-            filterType: FilterType.GUID);
+            stringFilterType: FilterType.GUID);
         // The certificate value arrives as "thumbprint|store"; it is split below.
         var certThumbprint = Builder.RequestData.GetString("conf-tenant-cert", string.Empty,
-            filterType: FilterType.WebSafe, filterFlags: FilterFlags.ValueList);
+            stringFilterType: FilterType.WebSafe, flags: FilterFlags.ValueList);
         // Only filled when the certificate value carries a store part.
         var certStore = string.Empty;
         var clientSecret = Builder.RequestData.GetString("conf-tenant-secret", string.Empty,
-            filterType: FilterType.WebSafe);
+            stringFilterType: FilterType.WebSafe);
         var disableGroups = Builder.RequestData.GetBoolean("conf-tenant-dis-groups");
         var cacheGroups = Builder.RequestData.GetBoolean("conf-tenant-cache");
         // Group refresh interval in minutes, 240 when not supplied.

@@ -6,6 +6,7 @@ using zentenix.lapsui.db.LAPSDB.Entra;
 using zentenix.log;
 using zentenix.resourcemanager;
 using System.Runtime.Serialization;
+using UserSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 #endregion
 

@@ -11,6 +11,7 @@ using zentenix.resourcemanager;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
+using UserSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 #endregion
 
@@ -61,7 +62,7 @@ internal class SearchForEntraSelfServiceDevice : DynamicJSONResourceEx
         if (string.IsNullOrWhiteSpace(_displayNameSearch))
             return;
 
-        List<EntraTenant> tenants = EntraTenant.GetAllTenants();
+        IReadOnlyList<EntraTenant> tenants = EntraTenant.GetAllTenants();
 
         foreach (EntraTenant tenant in tenants)
         {

@@ -5,13 +5,11 @@ using zentenix.lapsui.db.LAPSDB;
 using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
 using zentenix.lapsui.db.LAPSDB.History;
 using zentenix.lapsui.db.LAPSDB.Links;
+using zentenix.lapsui.db.LAPSDB.Management;
 using zentenix.log;
 using zentenix.resourcemanager;
-using zentenix.resourcemanager.AdvancedJSONObjects;
 using zentenix.system;
 using zentenix.system.ExtensionMethods;
-using zentenix.system.Formatting;
-using zentenix.system.Web.JSON;
 using System;
 using System.Collections.Generic;
 using System.DirectoryServices.ActiveDirectory;
@@ -19,6 +17,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Security.Principal;
+using UserSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 namespace zentenix.lapsui.service.JSON.Config.Permissions
 {
@@ -134,7 +133,7 @@ namespace zentenix.lapsui.service.JSON.Config.Permissions
         {
             base.ProcessPreAuthInputs();
             // A missing or invalid value reads as Undefined.
-            _userContainerPermission = base.Builder.RequestData.GetEnumFromInt64("cb-user-perm", ContainerPermission.Undefined, Request.PostDataType.Multipart);
+            _userContainerPermission = base.Builder.RequestData.GetEnumFromInt64("cb-user-perm", ContainerPermission.None, Request.PostDataType.Multipart);
         }
 
         protected override void LoadData()
@@ -155,7 +154,7 @@ namespace zentenix.lapsui.service.JSON.Config.Permissions
     /// Restores user container permissions from a saved snapshot; the configuration decides whether
     /// display names are restored and whether that overwrites existing ones.
     /// </summary>
-    [DResourceAttr(@"restore-perm-snapshot.json", DResourceAccess.ReadOnlyAccessible, DResourceType.Dynamic)]
+    [DResourceAttr(@"restore-perm-snapshot.json", 2, 1)]
     [DataContract]
     internal class RestoreSnapshot : DynamicJSONResourceEx
     {
@@ -201,7 +200,7 @@ namespace zentenix.lapsui.service.JSON.Config.Permissions
                     base.Result = true;
                     base.Message = string.Format(Builder.GetLanguageString("permissionSnapshots_RestoreSuccess"), snapshotId);
 
-                    db.LAPSDB.History.HistoryLog.Insert(HistoryAction.Permissions, Builder.Session.UserID, Builder.GetLanguageString("historyLog_Event_RestoredSnapshot"));
+                    db.LAPSDB.History.HistoryLog.Insert(HistoryAction.SnapshotOperation, Builder.Session.UserID, Builder.GetLanguageString("historyLog_Event_RestoredSnapshot"));
                 }
                 else
                 {
@@ -222,7 +221,7 @@ namespace zentenix.lapsui.service.JSON.Config.Permissions
     /// <summary>
     /// Deletes a saved permission snapshot by ID and records the deletion in history.
     /// </summary>
-    [DResourceAttr(@"delete-perm-snapshot.json", DResourceAccess.ReadOnlyAccessible, DResourceType.Dynamic)]
+    [DResourceAttr(@"delete-perm-snapshot.json", 2, 1)]
     [DataContract]
     internal class DeleteSnapshot : DynamicJSONResourceEx
     {
@@ -266,7 +265,7 @@ namespace zentenix.lapsui.service.JSON.Config.Permissions
                     base.Result = true;
                     base.Message = string.Format(Builder.GetLanguageString("permissionSnapshots_DeleteSuccess"), snapshotId);
 
-                    db.LAPSDB.History.HistoryLog.Insert(HistoryAction.Permissions, Builder.Session.UserID, Builder.GetLanguageString("historyLog_Event_DeletedSnapshot"));
+                    db.LAPSDB.History.HistoryLog.Insert(HistoryAction.SnapshotOperation, Builder.Session.UserID, Builder.GetLanguageString("historyLog_Event_DeletedSnapshot"));
                 }
                 else
                 {
@@ -288,7 +287,7 @@ namespace zentenix.lapsui.service.JSON.Config.Permissions
     /// <summary>
     /// Creates a snapshot of the current container permissions under a given or generated name.
     /// </summary>
-    [DResourceAttr(@"create-perm-snapshot.json", DResourceAccess.ReadOnlyAccessible, DResourceType.Dynamic)]
+    [DResourceAttr(@"create-perm-snapshot.json", 2, 1)]
     [DataContract]
     internal class CreateSnapshot : DynamicJSONResourceEx
     {
@@ -344,7 +343,7 @@ namespace zentenix.lapsui.service.JSON.Config.Permissions
                     base.Result = true;
                     base.Message = string.Format(Builder.GetLanguageString("permissionSnapshots_CreateSuccess"), snapshotName);
 
-                    db.LAPSDB.History.HistoryLog.Insert(HistoryAction.Permissions, Builder.Session.UserID, Builder.GetLanguageString("historyLog_Event_CreatedSnapshot"), new object[] { snapshotName });
+                    db.LAPSDB.History.HistoryLog.Insert(HistoryAction.SnapshotOperation, Builder.Session.UserID, Builder.GetLanguageString("historyLog_Event_CreatedSnapshot"), new object[] { snapshotName });
                 }
                 else
                 {
@@ -366,7 +365,7 @@ namespace zentenix.lapsui.service.JSON.Config.Permissions
     /// <summary>
     /// Sets or clears the display name of a directory container.
     /// </summary>
-    [DResourceAttr(@"rename-container-save.json", DResourceAccess.ReadOnlyAccessible, DResourceType.Dynamic)]
+    [DResourceAttr(@"rename-container-save.json", 2, 1)]
     [DataContract]
     internal class SaveContainerDisplayName : DynamicJSONResourceEx
     {
@@ -431,7 +430,7 @@ namespace zentenix.lapsui.service.JSON.Config.Permissions
             container.DisplayName = _displayName.HTMLEncode();
             if (container.Update())
             {
-                HistoryLog.Insert(HistoryAction.Config, Builder.Session.UserID,
+                HistoryLog.Insert(HistoryAction.ModifyConfig, Builder.Session.UserID,
                     Builder.GetLanguageString("historyLog_Event_Config_SavedDisplayName"),
                     container.DistinguishedName, container.DisplayName ?? container.Name);
 
@@ -449,7 +448,7 @@ namespace zentenix.lapsui.service.JSON.Config.Permissions
     /// Saves container permissions from the posted form, with each permission type having its own
     /// list of user IDs.
     /// </summary>
-    [DResourceAttr(@"save-permissions.json", DResourceAccess.ReadOnlyAccessible, DResourceType.Dynamic)]
+    [DResourceAttr(@"save-permissions.json", 2, 1)]
     [DataContract]
     internal class SavePermissions : DynamicJSONResourceEx
     {
@@ -535,28 +534,28 @@ namespace zentenix.lapsui.service.JSON.Config.Permissions
                     // A granted permission and its counterpart cancel each other out: a later flag
                     // clears the counterpart bits already set for that user, in the order the
                     // dictionary is read.
-                    ContainerPermission deleteAntiOperation = ContainerPermission.Undefined;
+                    ContainerPermission deleteAntiOperation = ContainerPermission.None;
                     switch (userValuesArray.Key)
                     {
-                        case ContainerPermission.User:
-                            deleteAntiOperation = ContainerPermission.UserGranted;
+                        case ContainerPermission.ReadPasswords:
+                            deleteAntiOperation = ContainerPermission.ReadPasswordWithAuthorisation;
                             break;
 
-                        case ContainerPermission.Admin:
-                            deleteAntiOperation = ContainerPermission.AdminGranted;
+                        case ContainerPermission.ExpirePasswords:
+                            deleteAntiOperation = ContainerPermission.ExpirePasswordWithAuthorisation;
                             break;
 
-                        case ContainerPermission.UserGranted:
-                            deleteAntiOperation = ContainerPermission.User | ContainerPermission.AccessModify;
+                        case ContainerPermission.ReadPasswordWithAuthorisation:
+                            deleteAntiOperation = ContainerPermission.ReadPasswords | ContainerPermission.ReadPasswordWithJustification;
                             hasDelete = true;
                             break;
 
-                        case ContainerPermission.AdminGranted:
-                            deleteAntiOperation = ContainerPermission.Admin | ContainerPermission.AccessModifyGranted;
+                        case ContainerPermission.ExpirePasswordWithAuthorisation:
+                            deleteAntiOperation = ContainerPermission.ExpirePasswords | ContainerPermission.ExpirePasswordWithJustification;
                             hasDelete = true;
                             break;
 
-                        case ContainerPermission.SecurityPrincipal:
+                        case ContainerPermission.AuthoriseRequests:
                             hasDeleteForest = true;
                             break;
                     }
@@ -606,13 +605,13 @@ namespace zentenix.lapsui.service.JSON.Config.Permissions
         /// Merges one permission into a user's flags; the opposing bits are cleared only when the
         /// user already has an entry, so a user's first permission keeps no counterpart removal.
         /// </summary>
-        private void InsertOrUpdate(Dictionary<long, ContainerPermission> perArray, long userId, ContainerPermission permission, ContainerPermission antipermission = ContainerPermission.Undefined)
+        private void InsertOrUpdate(Dictionary<long, ContainerPermission> perArray, long userId, ContainerPermission permission, ContainerPermission antipermission = ContainerPermission.None)
         {
             if (perArray.ContainsKey(userId))
             {
                 perArray[userId] |= permission;
 
-                if (antipermission != ContainerPermission.Undefined)
+                if (antipermission != ContainerPermission.None)
                 {
                     perArray[userId] &= ~antipermission;
                 }

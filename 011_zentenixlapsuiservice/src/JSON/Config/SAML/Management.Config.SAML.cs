@@ -8,6 +8,7 @@ using zentenix.system;
 using zentenix.system.ExtensionMethods;
 using zentenix.system.Security;
 using System.Runtime.Serialization;
+using UserSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 namespace zentenix.lapsui.service.JSON.Config.SAML
 {
@@ -15,7 +16,7 @@ namespace zentenix.lapsui.service.JSON.Config.SAML
     /// Saves the single sign-on settings posted from the configuration form; only security
     /// administrators may call it.
     /// </summary>
-    [DResourceAttr(@"save-saml-settings.json", DResourceAccess.ReadOnlyAccessible, DResourceType.Dynamic)]
+    [DResourceAttr(@"save-saml-settings.json", 2, 1)]
     [DataContract]
     internal class SaveSAMLSettings : DynamicJSONResourceEx
     {
@@ -126,7 +127,7 @@ namespace zentenix.lapsui.service.JSON.Config.SAML
     /// Checks a pasted PEM public key and returns its normalized form, thumbprint and formatted
     /// expiry date for display.
     /// </summary>
-    [DResourceAttr("verify-public-key.json", DResourceAccess.ReadOnlyAccessible, DResourceType.Dynamic)]
+    [DResourceAttr("verify-public-key.json", 2, 1)]
     [DataContract]
     internal class VerifyPublicKeyString : DynamicJSONResourceEx
     {

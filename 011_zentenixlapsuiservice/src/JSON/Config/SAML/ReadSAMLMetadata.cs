@@ -18,7 +18,7 @@ namespace zentenix.lapsui.service.JSON.Config.SAML
     /// Admin-only endpoint that fetches a provider's SAML metadata from a URL, stores it on a new
     /// or existing identity provider and returns its endpoints and certificates as JSON.
     /// </summary>
-    [DResourceAttr("read-saml-metadata.json", DResourceAttr.ResourceType.JSONDynamic, DResourceAttr.PostDataFormats.JSON)]
+    [DResourceAttr("read-saml-metadata.json", 2, 1)]
     [DataContract]
     class ReadSAMLMetadata : DynamicJSONResourceEx
     {
@@ -117,7 +117,7 @@ namespace zentenix.lapsui.service.JSON.Config.SAML
             {
                 return false;
             }
-            if ((((int)this.UserObject.Settings) & (int)LAPSDB.LAPSDB.UserSettings.Admin) != (int)LAPSDB.LAPSDB.UserSettings.Admin)
+            if ((((int)this.UserObject.Settings) & (int)LAPSDB.ActiveDirectory.User.UserSetting.Admin) != (int)LAPSDB.ActiveDirectory.User.UserSetting.Admin)
             {
                 return false;
             }

@@ -19,7 +19,7 @@ namespace zentenix.lapsui.service.JSON.Config.SAML
     /// Admin-only endpoint that saves a provider's settings, either from hand-entered endpoints and
     /// certificates or, when a metadata URL is given, only which of its endpoints are enabled.
     /// </summary>
-    [DResourceAttr("save-saml-idp-changes.json", DResourceAttr.ResourceType.JSONDynamic, DResourceAttr.PostDataFormats.JSON)]
+    [DResourceAttr("save-saml-idp-changes.json", 2, 1)]
     [DataContract]
     class SaveIdPChanges : DynamicJSONResourceEx
     {
@@ -71,7 +71,7 @@ namespace zentenix.lapsui.service.JSON.Config.SAML
             {
                 return false;
             }
-            if ((((int)this.UserObject.Settings) & (int)LAPSDB.LAPSDB.UserSettings.Admin) != (int)LAPSDB.LAPSDB.UserSettings.Admin)
+            if ((((int)this.UserObject.Settings) & (int)LAPSDB.ActiveDirectory.User.UserSetting.Admin) != (int)LAPSDB.ActiveDirectory.User.UserSetting.Admin)
             {
                 return false;
             }

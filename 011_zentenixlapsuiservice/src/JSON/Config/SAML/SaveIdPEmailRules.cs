@@ -11,7 +11,7 @@ namespace zentenix.lapsui.service.JSON.Config.SAML
     /// Admin-only endpoint that saves the rules matching e-mail patterns to providers, sent as two
     /// parallel arrays.
     /// </summary>
-    [DResourceAttr("save-saml-idp-email-rules.json", DResourceAttr.ResourceType.JSONDynamic, DResourceAttr.PostDataFormats.JSON)]
+    [DResourceAttr("save-saml-idp-email-rules.json", 2, 1)]
     [DataContract]
     class SaveIdPEmailRules : DynamicJSONResourceEx
     {
@@ -24,7 +24,7 @@ namespace zentenix.lapsui.service.JSON.Config.SAML
             {
                 return false;
             }
-            if ((((int)this.UserObject.Settings) & (int)LAPSDB.UserSettings.Admin) != (int)LAPSDB.UserSettings.Admin)
+            if ((((int)this.UserObject.Settings) & (int)LAPSDB.ActiveDirectory.User.UserSetting.Admin) != (int)LAPSDB.ActiveDirectory.User.UserSetting.Admin)
             {
                 return false;
             }

@@ -16,7 +16,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users
 {
     // Get /api/v1/config/finddomainuser.json
 
-    [DResourceAttr("finddomainuser.json", DResourceAttr.AuthLevel.AUTH_LOGIN)]
+    [DResourceAttr("finddomainuser.json", 2, 1)]
     [DataContract]
     internal class FindDonainUser : DynamicJSONResourceEx
     {
@@ -64,7 +64,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users
             if (!base.Authorized())
                 return false;
 
-            if ((base.UserObject.Settings & zentenix.lapsui.db.LAPSDB.User.SettingsFlag.Administration) != zentenix.lapsui.db.LAPSDB.User.SettingsFlag.Administration)
+            if ((base.UserObject.Settings & zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.Administrator) != zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.Administrator)
             {
                 return false;
             }

@@ -12,7 +12,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users
 {
     // Get /api/v1/config/findentrauser.json
 
-    [DResourceAttr("findentrauser.json", DResourceAttr.AuthLevel.AUTH_LOGIN)]
+    [DResourceAttr("findentrauser.json", 2, 1)]
     [DataContract]
     internal class FindEntraUser : DynamicJSONResourceEx
     {
@@ -76,7 +76,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users
         public override bool Authorized()
         {
             if (!base.Authorized()) { return false; }
-            if ((base.UserObject.Settings & zentenix.lapsui.db.LAPSDB.User.SettingsFlag.Administration) != zentenix.lapsui.db.LAPSDB.User.SettingsFlag.Administration) { return false; }
+            if ((base.UserObject.Settings & zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.Administrator) != zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.Administrator) { return false; }
             return true;
         }
 
@@ -93,7 +93,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users
                 // while the others still return results.
                 try
                 {
-                    EntraUserConnector connector = EntraConnector.GetConnector<EntraUserConnector>(tenant.TID);
+                    EntraUserConnector connector = EntraConnector.GetConnector<EntraUserConnector>(tenant.TID) as EntraUserConnector;
                     // A tenant without a user connector is skipped silently.
                     if (connector == null) { continue; }
 

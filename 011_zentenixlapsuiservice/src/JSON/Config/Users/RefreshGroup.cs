@@ -15,7 +15,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users
 {
     // Get /api/v1/config/refreshgroups.json
 
-    [DResourceAttr("refreshgroups.json", DResourceAttr.AuthLevel.AUTH_LOGIN)]
+    [DResourceAttr("refreshgroups.json", 2, 1)]
     [DataContract]
     internal class RefreshGroup : DynamicJSONResourceEx
     {
@@ -50,7 +50,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users
             if (!base.Authorized())
                 return false;
 
-            if ((base.UserObject.Settings & zentenix.lapsui.db.LAPSDB.User.SettingsFlag.Administration) != zentenix.lapsui.db.LAPSDB.User.SettingsFlag.Administration)
+            if ((base.UserObject.Settings & zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.Administrator) != zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.Administrator)
                 return false;
 
             return true;
@@ -89,7 +89,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users
 
                     // The id must belong to a record flagged as a group; plain user ids are
                     // refused.
-                    if ((group.Settings & User.SettingsFlag.UserRepresentsGroup) != User.SettingsFlag.UserRepresentsGroup)
+                    if ((group.Settings & User.UserSetting.IsGroup) != User.UserSetting.IsGroup)
                     {
                         base.Message = base.Builder.GetLanguageString("settings_Users_JSON_RefreshGroup_IDNotAGroup");
                         return;

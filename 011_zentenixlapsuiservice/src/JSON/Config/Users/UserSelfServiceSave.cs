@@ -86,9 +86,9 @@ namespace zentenix.lapsui.service.JSON.Config.Users
 
                 // The flag is cleared and saved only when it was set and mode 0 was chosen. With
                 // mode 0 and the flag already clear, nothing is written.
-                if ((user.Settings & User.UserSetting.SelfService) == User.UserSetting.SelfService && includeManaged == 0)
+                if ((user.Settings & User.UserSetting.SelfServiceManagedBy) == User.UserSetting.SelfServiceManagedBy && includeManaged == 0)
                 {
-                    user.Settings &= ~User.UserSetting.SelfService;
+                    user.Settings &= ~User.UserSetting.SelfServiceManagedBy;
                     user.Settings &= ~User.UserSetting.SelfServiceValidateAuth;
                     user.Settings &= ~User.UserSetting.SelfServiceValidateJust;
 
@@ -97,7 +97,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users
                 }
                 else if (includeManaged > 0)
                 {
-                    user.Settings |= User.UserSetting.SelfService;
+                    user.Settings |= User.UserSetting.SelfServiceManagedBy;
                     // Both validation bits are cleared first, so the chosen mode replaces the
                     // previous one instead of being added to it.
                     user.Settings &= ~User.UserSetting.SelfServiceValidateAuth;
@@ -215,7 +215,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users
                                     {
                                         anySuccess = true;
 
-                                        HistoryLog.Insert(HistoryAction.ConfigEntryEdit,
+                                        HistoryLog.Insert(HistoryAction.ModifyConfig,
                                             Builder.Session.UserID,
                                             Language.GetSystemString("historyLog_Event_EditUser_SelfService"),
                                             user.Domain, user.Username, hostname);
@@ -308,7 +308,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users
                         {
                             anySuccess = true;
 
-                            HistoryLog.Insert(HistoryAction.ConfigEntryEdit,
+                            HistoryLog.Insert(HistoryAction.ModifyConfig,
                                 Builder.Session.UserID,
                                 Language.GetSystemString("historyLog_Event_EditUser_SelfService"),
                                 user.Domain, user.Username, hostname);
@@ -344,7 +344,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users
                         {
                             anySuccess = true;
 
-                            HistoryLog.Insert(HistoryAction.ConfigEntryEdit,
+                            HistoryLog.Insert(HistoryAction.ModifyConfig,
                                 Builder.Session.UserID,
                                 Language.GetSystemString("historyLog_Event_EditUser_SelfService_ManagedBy"),
                                 user.Domain, user.Username);

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using zentenix.lapsui.configuration.Users;
 using AD = zentenix.lapsui.db.LAPSDB.ActiveDirectory;
 using database = zentenix.lapsui.db.LAPSDB;
 using zentenix.system;
@@ -74,9 +73,9 @@ namespace zentenix.lapsui.service.JSON.Config.Users {
 					// The IsGroup flag is read from the loaded object after the delete, and it
 					// picks which history event text is written.
 					if((u.Settings & zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.IsGroup) == zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.IsGroup)
-						database.History.HistoryLog.Insert(zentenix.lapsui.db.LAPSDB.History.HistoryAction.Delete, this.Builder.Session.UserID, zentenix.system.Localization.Language.GetSystemString("historyLog_Event_RemoveGroup"), u.Domain, u.Username);
+						database.History.HistoryLog.Insert(zentenix.lapsui.db.LAPSDB.History.HistoryAction.RemoveUser, this.Builder.Session.UserID, zentenix.system.Localization.Language.GetSystemString("historyLog_Event_RemoveGroup"), u.Domain, u.Username);
 					else
-						database.History.HistoryLog.Insert(zentenix.lapsui.db.LAPSDB.History.HistoryAction.Delete, this.Builder.Session.UserID, zentenix.system.Localization.Language.GetSystemString("historyLog_Event_RemoveUser"), u.Domain, u.Username);
+						database.History.HistoryLog.Insert(zentenix.lapsui.db.LAPSDB.History.HistoryAction.RemoveUser, this.Builder.Session.UserID, zentenix.system.Localization.Language.GetSystemString("historyLog_Event_RemoveUser"), u.Domain, u.Username);
 				}
 
 			}
@@ -298,7 +297,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users {
 					if(!updateSuccess) {
 						changeSucceeded=false;
 					} else {
-						database.History.HistoryLog.Insert(database.History.HistoryAction.Permission_Set, this.Builder.Session.UserID, zentenix.system.Localization.Language.GetSystemString("historyLog_Event_EditUser_EditUserPermissions"), u.Domain, u.Username);
+						database.History.HistoryLog.Insert(database.History.HistoryAction.EditUser, this.Builder.Session.UserID, zentenix.system.Localization.Language.GetSystemString("historyLog_Event_EditUser_EditUserPermissions"), u.Domain, u.Username);
 					}
 					// This is set even when Update fails, so the message reports a partial failure
 					// rather than "no change".
@@ -434,7 +433,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users {
 						// Only the expire limit writes history. The read-password limit changes
 						// above are only logged.
 						if(rateLimit_Expire.Insert()) {
-							database.History.HistoryLog.Insert(database.History.HistoryAction.Permission_Set, this.Builder.Session.UserID, zentenix.system.Localization.Language.GetSystemString("historyLog_Event_EditUser_DisableRateLimit"), u.Domain, u.Username); 
+							database.History.HistoryLog.Insert(database.History.HistoryAction.EditUser, this.Builder.Session.UserID, zentenix.system.Localization.Language.GetSystemString("historyLog_Event_EditUser_DisableRateLimit"), u.Domain, u.Username); 
 						} else {
 							Log.Write("Failed to disable Expire Password Rate Limit for user {0}.", LogCat.Warn, u.UserID);
 						}
@@ -445,7 +444,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users {
 					rateLimit_Expire.PerValue = e_ratelimit_expireMaxRequestsVal;
 					rateLimit_Expire.PerUnit = e_ratelimit_expireUnit;
 					if(rateLimit_Expire.Insert()) {
-						database.History.HistoryLog.Insert(database.History.HistoryAction.Permission_Set, this.Builder.Session.UserID, zentenix.system.Localization.Language.GetSystemString("historyLog_Event_EditUser_ChangedRateLimit"), u.Domain, u.Username); 
+						database.History.HistoryLog.Insert(database.History.HistoryAction.EditUser, this.Builder.Session.UserID, zentenix.system.Localization.Language.GetSystemString("historyLog_Event_EditUser_ChangedRateLimit"), u.Domain, u.Username); 
 					} else {
 						Log.Write("Failed to enable Expire Password Rate Limit for user {0}.", LogCat.Warn, u.UserID);
 					}

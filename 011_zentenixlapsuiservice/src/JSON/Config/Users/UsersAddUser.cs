@@ -121,7 +121,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users
             // blank one leaves that split domain in place.
             if (Builder.RequestData.ContainsKey("num-domain"))
             {
-                string domainIn = Builder.RequestData.GetString("num-domain", filterFlags: FilterFlags.HTMLEncode);
+                string domainIn = Builder.RequestData.GetString("num-domain", flags: FilterFlags.HTMLEncode);
                 if (!string.IsNullOrWhiteSpace(domainIn))
                 {
                     domain = domainIn;
@@ -248,7 +248,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users
                             Log.Write("Added new group with name '{0}/{1}'.",
                                 LogCat.SchemaChange, ngUser.Domain, ngUser.Username);
 
-                            HistoryLog.Insert(HistoryAction.ConfigEntryAdd,
+                            HistoryLog.Insert(HistoryAction.ModifyConfig,
                                 Builder.Session.UserID,
                                 Language.GetSystemString("historyLog_Event_AddGroup"),
                                 ngUser.Domain, ngUser.Username);
@@ -294,7 +294,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users
                             Log.Write("Added new user with username '{0}/{1}'.",
                                 LogCat.SchemaChange, tUser.Domain, tUser.Username);
 
-                            HistoryLog.Insert(HistoryAction.ConfigEntryAdd,
+                            HistoryLog.Insert(HistoryAction.ModifyConfig,
                                 Builder.Session.UserID,
                                 Language.GetSystemString("historyLog_Event_AddUser"),
                                 tUser.Domain, tUser.Username);
@@ -316,7 +316,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users
                     tUser.DisplayName = user.DisplayName;
 
                     // Apply Settings..
-                    tUser.Settings &= ~User.UserSetting.Inactive;
+                    tUser.Settings &= ~User.UserSetting.AddedFromGroup;
                     tUser.Settings = ApplySettings(tUser.Settings);
 
                     if (tUser.Update())
@@ -324,7 +324,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users
                         Log.Write("Added an existing group member as an explicit user with username '{0}/{1}'.",
                             LogCat.SchemaChange, tUser.Domain, tUser.Username);
 
-                        HistoryLog.Insert(HistoryAction.ConfigEntryAdd,
+                        HistoryLog.Insert(HistoryAction.ModifyConfig,
                             Builder.Session.UserID,
                             Language.GetSystemString("historyLog_Event_AddUser"),
                             tUser.Domain, tUser.Username);
@@ -358,7 +358,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users
                         Log.Write("Added new Entra user with username '{0}/{1}'.",
                             LogCat.SchemaChange, user.Domain, user.Username);
 
-                        HistoryLog.Insert(HistoryAction.ConfigEntryAdd,
+                        HistoryLog.Insert(HistoryAction.ModifyConfig,
                             Builder.Session.UserID,
                             Language.GetSystemString("historyLog_Event_AddUser"),
                             user.Domain, user.Username);

@@ -8,6 +8,7 @@ using zentenix.http.Components.Icons;
 using zentenix.http.Components.Table;
 using zentenix.lapsui.configuration;
 using zentenix.resourcemanager;
+using Forms = zentenix.http.Components.Forms;
 using static zentenix.http.Components.Forms.Input;
 
 namespace zentenix.lapsui.service.Ajax.Settings.Sections.Diagnostics
@@ -17,7 +18,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Diagnostics
     /// and password, a scan button and an output area. The scan request is served by
     /// SectionLAPSDebug_Scan.
     /// </summary>
-    [DResourceAttr("config-lapsdebug.html", DResourceType.HtmlResource)]
+    [DResourceAttr("config-lapsdebug.html", 1, 1)]
     internal class SectionLAPSDebug : AjaxResource
     {
         public SectionLAPSDebug() : base()
@@ -36,8 +37,8 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Diagnostics
             if (!base.Authorized()) return false;
 
             // verify we can view settings
-            if ((UserObject.Settings & UserDetails.SettingsSet.ViewSettings) !=
-                UserDetails.SettingsSet.ViewSettings)
+            if ((UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.ViewSettings) !=
+                LAPSDB.ActiveDirectory.User.UserSetting.ViewSettings)
             {
                 // ViewSettings must be fully set in the user's flags; any other settings bits do
                 // not grant access to this page.

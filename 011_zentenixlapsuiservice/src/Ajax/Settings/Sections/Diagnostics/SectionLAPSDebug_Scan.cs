@@ -24,7 +24,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Diagnostics
     /// object, lists who may read or write each password attribute, and then tries to read the
     /// computer's password, expiry and source.
     /// </summary>
-    [DResourceAttr("config-lapsdebug-scan.html", DResourceType.HtmlResource)]
+    [DResourceAttr("config-lapsdebug-scan.html", 1, 1)]
     internal class SectionLAPSDebug_Scan : AjaxResource
     {
         private string distinguishedName = null;
@@ -47,8 +47,8 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Diagnostics
             if (!base.Authorized()) return false;
 
             // verify we can view settings
-            if ((UserObject.Settings & UserDetails.SettingsSet.ViewSettings) !=
-                UserDetails.SettingsSet.ViewSettings)
+            if ((UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.ViewSettings) !=
+                LAPSDB.ActiveDirectory.User.UserSetting.ViewSettings)
             {
                 return false; // no settings access
             }
@@ -357,13 +357,13 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Diagnostics
             {
                 // The password lookup takes the parent container path plus the object guid, not
                 // the object's own path.
-                string dn = distinguishedName.GetParentDistinguishedName();
+                string dn = DomainHelper.GetParentDistinguishedName(distinguishedName);
                 string username = null, objname = null, password = null;
                 DateTime expiry = default(DateTime);
                 PasswordSource source = default(PasswordSource);
                 
                 if (DomainComputer.GetComputerLAPSPasswordAndExpiryByPath(objectGuid, dn,
-                        ref username, ref objname, ref password, ref expiry, ref source, config))
+                        out username, out objname, out password, out expiry, out source, config))
                 {
                     using (var table = new Table(Builder.HTMLContent))
                     {

@@ -4,9 +4,7 @@ using zentenix.http;
 using zentenix.http.Components;
 using zentenix.http.Components.Bootstrap;
 using zentenix.http.Components.Forms;
-using zentenix.lapsui.languages;
 using zentenix.lapsui.configuration;
-using zentenix.lapsui.objects;
 using zentenix.resourcemanager;
 using zentenix.system;
 using Button = zentenix.http.Components.Forms.Button;
@@ -15,7 +13,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Email
 {
 	using Email = zentenix.lapsui.configuration.Email;
 
-	[DResourceAttr("config-email.html", DResource.ResourceTypes.AjaxResource, 1)]
+	[DResourceAttr("config-email.html", 1, 1)]
 	internal partial class SectionEmail : AjaxResource
 	{
 		/// <summary>
@@ -36,7 +34,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Email
             if (!base.Authorized()) return false;
             // Both the base check and the Settings flag are required; holding only some of the
             // bits in UserSettings.Settings is not enough.
-            if ((UserObject.Settings & UserSettings.Settings) != UserSettings.Settings) return false;
+            if ((UserObject.Settings & LAPSDB.ActiveDirectory.User.UserSetting.Settings) != LAPSDB.ActiveDirectory.User.UserSetting.Settings) return false;
             return true;
         }
         #endregion

@@ -6,7 +6,6 @@ using zentenix.http.Components.Icons;
 using zentenix.http.Components.Layout;
 using zentenix.lapsui.configuration;
 using zentenix.lapsui.email;
-using zentenix.lapsui.languages;
 using System;
 using System.Linq;
 using System.Net.Http;
@@ -175,7 +174,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Email
                 string password = "";
                 // The password is fetched only to learn whether one is set; its value is never
                 // written into the page.
-                EmailSMTP.GetSMTPCredentials(ref username, ref password);
+                EmailSMTP.GetSMTPCredentials(out username, out password);
                 using (FormGroup formGroup = new FormGroup(this.Builder.HTMLContent))
                 {
                     using (Label label = new Label(this.Builder.HTMLContent, "ems-smtp-u"))

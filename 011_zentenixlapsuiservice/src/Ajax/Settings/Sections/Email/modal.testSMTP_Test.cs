@@ -1,7 +1,6 @@
 using System;
 
 using zentenix.http.DResource;
-using zentenix.http.DResource.Static;
 using zentenix.http.Components;
 using zentenix.http.Components.Forms;
 using zentenix.http.Components.Icons;
@@ -9,6 +8,7 @@ using zentenix.lapsui.configuration;
 using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
 using zentenix.lapsui.db.LAPSDB.History;
 using zentenix.resourcemanager;
+using UserSettingsEnum = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 using static zentenix.http.DResource.DynamicBootstrapWindow;
 using static zentenix.http.Components.Forms.Input;
 

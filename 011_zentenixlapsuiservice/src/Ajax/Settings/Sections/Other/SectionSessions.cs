@@ -6,15 +6,15 @@ using zentenix.http.Components.Icons;
 using zentenix.http.Components.Layout;
 using zentenix.http.Components.Table;
 using zentenix.http.DResource;
-using zentenix.lapsui.language.Enums;
 using zentenix.resourcemanager;
+using Icon = zentenix.http.Components.Icons.LineAwesomeIcon;
 
 namespace zentenix.lapsui.service.Ajax.Settings.Sections.Other
 {
     /// <summary>
     /// Settings section listing every active session. Only system administrators may view it.
     /// </summary>
-    [DResourceAttr(AttrResourceName, MinimumRequired.None, StringParams.None)]
+    [DResourceAttr(AttrResourceName, 1, 1)]
     internal class SectionSessions : AjaxResource
     {
         private const string AttrResourceName = "config-sessions.html";
@@ -24,7 +24,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Other
         public override bool Authorized()
         {
             if (!base.Authorized()) return false;
-            if (!UserObject.Settings.HasFlag(UserObject.UserSettings.SystemAdministrator)) return false;
+            if (!UserObject.Settings.HasFlag(LAPSDB.ActiveDirectory.User.UserSetting.Administrator)) return false;
 
             return true;
         }

@@ -5,7 +5,6 @@ using zentenix.http.Components.Layout;
 using zentenix.http.Components.Treeview;
 using zentenix.http.DResource;
 using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
-using zentenix.lapsui.language.Enums;
 using zentenix.lapsui.service.Ajax.Settings.Permissions;
 using zentenix.resourcemanager;
 using System.Collections.Generic;
@@ -16,7 +15,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Permissions
     /// Permissions settings page: a container tree, the users of the selected container, and a
     /// button for permission snapshots. Only system administrators may view it.
     /// </summary>
-    [DResourceAttr(AttrResourceName, MinimumRequired.None, StringParams.None)]
+    [DResourceAttr(AttrResourceName, 1, 1)]
     internal class SectionPermissions : AjaxResource
     {
         private const string AttrResourceName = "config-permissions.html";
@@ -40,7 +39,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Permissions
         public override bool Authorized()
         {
             if (!base.Authorized()) return false;
-            if (!UserObject.Settings.HasFlag(UserObject.UserSettings.SystemAdministrator)) return false;
+            if (!UserObject.Settings.HasFlag(LAPSDB.ActiveDirectory.User.UserSetting.Administrator)) return false;
 
             return true;
         }
@@ -55,7 +54,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Permissions
 
             // Loads from root 0 the containers the user holds with FullControl, passing the
             // selected container so the tree can be built around it.
-            tree = ADContainerTree.LoadTreeForUser(0, UserRole.FullControl, selectedContainer); // get the containers that we have access to in a tree
+            tree = ADContainerTree.LoadTreeForUser(0, 2, selectedContainer); // get the containers that we have access to in a tree
             // An empty or null tree is reported as no Active Directory data, and the users list
             // and snapshots card are not rendered.
             if (tree == null || tree.Count == 0)

@@ -9,13 +9,14 @@ using zentenix.lapsui.configuration;
 using System.Collections.Generic;
 using System.Linq;
 using WebHost = zentenix.lapsui.configuration.WebHost;
+using UserSettingsFlag = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 namespace zentenix.lapsui.service.Ajax.Settings.Sections.Settings
 {
     /// <summary>
     /// A section containing the host (and web access) settings.
     /// </summary>
-    [DResourceAttr("config-hostsettings.html", DResourceType.Static, DAction.None)]
+    [DResourceAttr("config-hostsettings.html", 1, 1)]
     class SectionHostSettings : AjaxResource
     {
         /// <summary>

@@ -20,9 +20,11 @@ using zentenix.system.Localization;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AuthenticatorApps = zentenix.lapsui.configuration.Security.AuthenticatorApps;
 
 namespace zentenix.lapsui.service.Ajax.Settings.Sections.Settings
 {
+    using SAML = zentenix.lapsui.configuration.SAML;
     /// <summary>
     /// The page's markup is produced by this class when the resource named in the attribute is
     /// requested.
@@ -61,7 +63,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Settings
         {
             if (!base.Authorized())
                 return (false);
-            if ((UserObject.Settings & zentenix.lapsui.db.AdminCapabilities.EditSettings) != zentenix.lapsui.db.AdminCapabilities.EditSettings)
+            if ((UserObject.Settings & User.UserSetting.EditSettings) != User.UserSetting.EditSettings)
                 return (false);
             return (true);
         }
@@ -561,12 +563,12 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Settings
             {
                 using (Checkbox cb = new Checkbox(Builder.HTMLContent, new ComponentAttributes("ss-self-service-cleanup-moved", "ss-self-service-cleanup-moved")))
                 {
-                    cb.Checked = (UserSettings.SelfServiceCleanupMode & UserSettings.SelfServiceCleanupModeTypes.Moved) == UserSettings.SelfServiceCleanupModeTypes.Moved;
+                    cb.Checked = (UserSettings.SelfServiceCleanupMode & UserSettings.SelfServiceCleanupModeValue.Moved) == UserSettings.SelfServiceCleanupModeValue.Moved;
                     cb.Label = Builder.GetLanguageString("settings_SelfService_Cleanup_Moved");
                 }
                 using (Checkbox cb = new Checkbox(Builder.HTMLContent, new ComponentAttributes("ss-self-service-cleanup-renamed", "ss-self-service-cleanup-renamed")))
                 {
-                    cb.Checked = (UserSettings.SelfServiceCleanupMode & UserSettings.SelfServiceCleanupModeTypes.Renamed) == UserSettings.SelfServiceCleanupModeTypes.Renamed;
+                    cb.Checked = (UserSettings.SelfServiceCleanupMode & UserSettings.SelfServiceCleanupModeValue.Renamed) == UserSettings.SelfServiceCleanupModeValue.Renamed;
                     cb.Label = Builder.GetLanguageString("settings_SelfService_Cleanup_Renamed");
                 }
 
@@ -792,7 +794,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Settings
                         // wevtlog-* classes. They are not form fields.
                         dn.Append("<a href=\"#\" class=\"wevtlog-act wevtlog-all\">" + Builder.GetLanguageString("label_SelectAll") + "</a> | <a href=\"#\" class=\"wevtlog-act wevtlog-none\">" + Builder.GetLanguageString("label_SelectNone") + "</a>");
                     }
-                    Dictionary<HistoryActionCategory, List<HistoryAction>> categories = HistoryActionHelper.ByCategory(false);
+                    IReadOnlyDictionary<HistoryActionCategory, List<HistoryAction>> categories = HistoryActionHelper.ByCategory(false);
                     foreach (KeyValuePair<HistoryActionCategory, List<HistoryAction>> c in categories)
                     {
                         using (Div dl = new Div(Builder.HTMLContent, new ComponentAttributes(null, null, "winevt-list")))
@@ -1086,7 +1088,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Settings
                     if (ActiveDirectory.LDAPCredentialsSet())
                     {
                         cb.Checked = true;
-                        ActiveDirectory.GetLDAPCredentials(ref username, ref password);
+                        ActiveDirectory.GetLDAPCredentials(out username, out password);
                     }
                 }
                 using (FormGroup fg = new FormGroup(Builder.HTMLContent, username == null, new ComponentAttributes("fg-ad-lapsu")))
@@ -1760,26 +1762,26 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Settings
                 using (Checkbox cb = new Checkbox(Builder.HTMLContent, new ComponentAttributes("ss-report-selection-1", "ss-report-selection")))
                 {
                     cb.Label = Builder.GetLanguageString("settings_Site_ComputerManagement_Reporting_Selection_Expired");
-                    cb.Value = ((int)Worker.ReportingTypes.OnlyExpiredPasswords).ToString();
-                    cb.Checked = (Worker.ReportEmailReports & Worker.ReportingTypes.OnlyExpiredPasswords) == Worker.ReportingTypes.OnlyExpiredPasswords;
+                    cb.Value = ((int)Worker.ReportEmailerReportSelect.OnlyExpiredPasswords).ToString();
+                    cb.Checked = (Worker.ReportEmailReports & Worker.ReportEmailerReportSelect.OnlyExpiredPasswords) == Worker.ReportEmailerReportSelect.OnlyExpiredPasswords;
                 }
                 using (Checkbox cb = new Checkbox(Builder.HTMLContent, new ComponentAttributes("ss-report-selection-2", "ss-report-selection")))
                 {
                     cb.Label = Builder.GetLanguageString("settings_Site_ComputerManagement_Reporting_Selection_None");
-                    cb.Value = ((int)Worker.ReportingTypes.NoEmails).ToString();
-                    cb.Checked = (Worker.ReportEmailReports & Worker.ReportingTypes.NoEmails) == Worker.ReportingTypes.NoEmails;
+                    cb.Value = ((int)Worker.ReportEmailerReportSelect.NoEmails).ToString();
+                    cb.Checked = (Worker.ReportEmailReports & Worker.ReportEmailerReportSelect.NoEmails) == Worker.ReportEmailerReportSelect.NoEmails;
                 }
                 using (Checkbox cb = new Checkbox(Builder.HTMLContent, new ComponentAttributes("ss-report-selection-3", "ss-report-selection")))
                 {
                     cb.Label = Builder.GetLanguageString("report_ReadJustification_Name");
-                    cb.Value = ((int)Worker.ReportingTypes.UnreadJustifications).ToString();
-                    cb.Checked = (Worker.ReportEmailReports & Worker.ReportingTypes.UnreadJustifications) == Worker.ReportingTypes.UnreadJustifications;
+                    cb.Value = ((int)Worker.ReportEmailerReportSelect.UnreadJustifications).ToString();
+                    cb.Checked = (Worker.ReportEmailReports & Worker.ReportEmailerReportSelect.UnreadJustifications) == Worker.ReportEmailerReportSelect.UnreadJustifications;
                 }
                 using (Checkbox cb = new Checkbox(Builder.HTMLContent, new ComponentAttributes("ss-report-selection-4", "ss-report-selection")))
                 {
                     cb.Label = Builder.GetLanguageString("report_ReadAuthorisationRequests_Name");
-                    cb.Value = ((int)Worker.ReportingTypes.UnreadAuthorisationRequests).ToString();
-                    cb.Checked = (Worker.ReportEmailReports & Worker.ReportingTypes.UnreadAuthorisationRequests) == Worker.ReportingTypes.UnreadAuthorisationRequests;
+                    cb.Value = ((int)Worker.ReportEmailerReportSelect.UnreadAuthorisationRequests).ToString();
+                    cb.Checked = (Worker.ReportEmailReports & Worker.ReportEmailerReportSelect.UnreadAuthorisationRequests) == Worker.ReportEmailerReportSelect.UnreadAuthorisationRequests;
                 }
             }
             using (FormGroup fg = new FormGroup(Builder.HTMLContent))

@@ -3,7 +3,7 @@ using zentenix.http.Components;
 using zentenix.http.Components.Bootstrap.Tabs;
 using zentenix.http.Components.Forms;
 using zentenix.http.Components.Icons;
-using zentenix.http.DResource.DynamicBootstrapWindow;
+using DynamicBootstrapWindow = zentenix.http.DResource.DynamicBootstrapWindow;
 using zentenix.http.Request;
 using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
 using zentenix.lapsui.db.LAPSDB.History;
@@ -11,13 +11,14 @@ using zentenix.lapsui.db.LAPSDB.UserSettings;
 using zentenix.lapsui.service.SpecComponents;
 using zentenix.resourcemanager;
 using System.Collections.Generic;
+using UserSettingsSet = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
 {
     /// <summary>
     /// Modal for editing global user-level rate limits
     /// </summary>
-    [DResourceAttr("s-user-ratelimit.html", DResource.AccountType.User)]
+    [DResourceAttr("s-user-ratelimit.html", 1, 1)]
     class EditUserRateLimitModal : DynamicBootstrapWindowEx
     {
         private List<User> editUserList = new List<User>() { };
@@ -198,7 +199,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
                 // Each tab header's pane ID must match the pane IDs below ("pane-rl-request",
                 // "pane-rl-reset"), or the tabs will not switch. The request tab is the one active
                 // on open.
-                using (new Div(Builder.HTMLContent, new ComponentAttributes() { Class = "tab-card" }))
+                using (new Div(Builder.HTMLContent, new ComponentAttributes() { Class = { "tab-card" } }))
                 {
                     using (TabControl tabs = new TabControl(Builder.HTMLContent, new ComponentAttributes("tab-rate-limit")))
                     {
@@ -235,9 +236,9 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
                 enableCheckbox.Subtitle = Builder.GetLanguageString("rateLimit_EnableOnRequests_Desc");
             }
 
-            using (new Div(Builder.HTMLContent, new ComponentAttributes() { Class = "row" }))
+            using (new Div(Builder.HTMLContent, new ComponentAttributes() { Class = { "row" } }))
             {
-                using (new FormGroup(Builder.HTMLContent, new ComponentAttributes() { Class = "col" }))
+                using (new FormGroup(Builder.HTMLContent, new ComponentAttributes() { Class = { "col" } }))
                 {
                     using (Label l = new Label(Builder.HTMLContent, "erl-maxrequests"))
                     {
@@ -255,7 +256,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
                         if (!globalReqEnabled) iGroupName.Disabled();
                     }
                 }
-                using (new FormGroup(Builder.HTMLContent, new ComponentAttributes() { Class = "col" }))
+                using (new FormGroup(Builder.HTMLContent, new ComponentAttributes() { Class = { "col" } }))
                 {
                     using (Label l = new Label(Builder.HTMLContent, "erl-maxrequests-val"))
                     {
@@ -271,7 +272,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
                         if (!globalReqEnabled) iGroupName.Disabled();
                     }
                 }
-                using (new FormGroup(Builder.HTMLContent, new ComponentAttributes() { Class = "col" }))
+                using (new FormGroup(Builder.HTMLContent, new ComponentAttributes() { Class = { "col" } }))
                 {
                     using (Label l = new Label(Builder.HTMLContent, "erl-maxrequests-unit"))
                     {
@@ -320,9 +321,9 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
                 enableCheckbox.Subtitle = Builder.GetLanguageString("rateLimit_EnableOnResets_Desc");
             }
 
-            using (new Div(Builder.HTMLContent, new ComponentAttributes() { Class = "row" }))
+            using (new Div(Builder.HTMLContent, new ComponentAttributes() { Class = { "row" } }))
             {
-                using (new FormGroup(Builder.HTMLContent, new ComponentAttributes() { Class = "col" }))
+                using (new FormGroup(Builder.HTMLContent, new ComponentAttributes() { Class = { "col" } }))
                 {
                     using (Label l = new Label(Builder.HTMLContent, "erl-maxresets"))
                     {
@@ -338,7 +339,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
                         if (!globalResetEnabled) iGroupName.Disabled();
                     }
                 }
-                using (new FormGroup(Builder.HTMLContent, new ComponentAttributes() { Class = "col" }))
+                using (new FormGroup(Builder.HTMLContent, new ComponentAttributes() { Class = { "col" } }))
                 {
                     using (Label l = new Label(Builder.HTMLContent, "erl-maxresets-val"))
                     {
@@ -354,7 +355,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
                         if (!globalResetEnabled) iGroupName.Disabled();
                     }
                 }
-                using (new FormGroup(Builder.HTMLContent, new ComponentAttributes() { Class = "col" }))
+                using (new FormGroup(Builder.HTMLContent, new ComponentAttributes() { Class = { "col" } }))
                 {
                     using (Label l = new Label(Builder.HTMLContent, "erl-maxresets-unit"))
                     {

@@ -6,16 +6,15 @@ using zentenix.http.Components.Forms;
 using zentenix.http.Components.Icons;
 using zentenix.http.Components.Layout;
 using zentenix.http.Components.Table;
-using zentenix.http.DResource.DynamicBootstrapWindow;
+using DynamicBootstrapWindow = zentenix.http.DResource.DynamicBootstrapWindow;
 using zentenix.http.Request;
 using zentenix.lapsui.db;
-using zentenix.lapsui.service.AjaxEx;
 using zentenix.lapsui.service.SpecComponents;
 using zentenix.resourcemanager;
 using System.Collections.Generic;
 using System.Linq;
 using static zentenix.http.Components.Forms.Button;
-using static zentenix.http.DResource.DynamicBootstrapWindow.DynamicBootstrapWindow;
+using static zentenix.http.DResource.DynamicBootstrapWindow;
 using static zentenix.lapsui.configuration.Email;
 using static zentenix.lapsui.db.LAPSDB.ActiveDirectory.User;
 using static zentenix.lapsui.db.LAPSDB.History.HistoryLog;
@@ -26,9 +25,11 @@ using User = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User;
 using HistoryLog = zentenix.lapsui.db.LAPSDB.History.HistoryLog;
 using SelfService = zentenix.lapsui.db.LAPSDB.UserSettings.SelfService;
 using Email = zentenix.lapsui.configuration.Email;
+using UserObjectSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
 {
+    using Email = zentenix.lapsui.configuration.Email;
     [DResourceAttr("s-user-selfserv.html", 1, 1)]
     class EditUserSelfServiceModal : DynamicBootstrapWindowEx
     {
@@ -300,7 +301,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
                 int managedByExistingSettings = -1;
                 foreach (User u in editUserList)
                 {
-                    if (u.Settings.HasFlag(User.UserObjectSettings.N_SelfServiceManagedByComputers))
+                    if (u.Settings.HasFlag(User.UserSetting.N_SelfServiceManagedByComputers))
                     {
                         managedByExistingSettings = 2; // No need Authorisation
                     }
@@ -311,10 +312,10 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
                 {
                     foreach (User u in editUserList)
                     {
-                        if (u.Settings.HasFlag(User.UserObjectSettings.SelfServiceManagedByAuth) && managedByExistingSettings == 2)
+                        if (u.Settings.HasFlag(User.UserSetting.SelfServiceManagedByAuth) && managedByExistingSettings == 2)
                             managedByExistingSettings = 1; // Yes needs Authorisation
 
-                        if (u.Settings.HasFlag(User.UserObjectSettings.SelfServiceManagedByJustification) && managedByExistingSettings == 2)
+                        if (u.Settings.HasFlag(User.UserSetting.SelfServiceManagedByJustification) && managedByExistingSettings == 2)
                             managedByExistingSettings = 3; // Yes needs Justification
                     }
                 }
@@ -348,7 +349,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
                 int entraOwnedExistingSettings = -1;
                 foreach (User u in editUserList)
                 {
-                    if (u.Settings.HasFlag(User.UserObjectSettings.N_SelfServiceEntraOwnedComputers))
+                    if (u.Settings.HasFlag(User.UserSetting.N_SelfServiceEntraOwnedComputers))
                     {
                         entraOwnedExistingSettings = 2; // No need Authorisation
                     }
@@ -357,10 +358,10 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
                 {
                     foreach (User u in editUserList)
                     {
-                        if (u.Settings.HasFlag(User.UserObjectSettings.SelfServiceEntraOwnedAuth) && entraOwnedExistingSettings == 2)
+                        if (u.Settings.HasFlag(User.UserSetting.SelfServiceEntraOwnedAuth) && entraOwnedExistingSettings == 2)
                             entraOwnedExistingSettings = 1; // Yes needs Authorisation
 
-                        if (u.Settings.HasFlag(User.UserObjectSettings.SelfServiceEntraOwnedJustification) && entraOwnedExistingSettings == 2)
+                        if (u.Settings.HasFlag(User.UserSetting.SelfServiceEntraOwnedJustification) && entraOwnedExistingSettings == 2)
                             entraOwnedExistingSettings = 3; // Yes needs Justification
                     }
                 }

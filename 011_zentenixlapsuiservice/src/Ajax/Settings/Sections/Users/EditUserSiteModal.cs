@@ -9,6 +9,7 @@ using zentenix.lapsui.db.LAPSDB.History;
 using zentenix.resourcemanager;
 using zentenix.lapsui.service.SpecComponents;
 using System.Collections.Generic;
+using UserAccountSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
 {

@@ -7,6 +7,7 @@ using zentenix.http.DResource;
 using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
 using zentenix.lapsui.db.LAPSDB.History;
 using zentenix.resourcemanager;
+using UserAccountSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
 namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
 {

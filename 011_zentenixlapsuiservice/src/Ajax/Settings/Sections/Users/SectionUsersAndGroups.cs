@@ -12,17 +12,14 @@ using zentenix.http.Components.Table;
 using zentenix.lapsui.db.common;
 using zentenix.lapsui.db.LAPSDB;
 using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
-using zentenix.lapsui.db.LAPSDB.UserInterface;
 using zentenix.lapsui.db.LAPSDB.UserSettings;
-using zentenix.lapsui.db.OnDemandAuth;
-using zentenix.lapsui.db.Session;
-using zentenix.lapsui.events;
 using zentenix.lapsui.remote;
 using zentenix.lapsui.remote.common;
 using zentenix.log;
 using zentenix.resourcemanager;
 using zentenix.system;
-using zentenix.URI;
+using UserOptions = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
+using AnchorDropDown = zentenix.http.Components.Bootstrap.AnchorDropDown;
 
 namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
 {
@@ -110,14 +107,14 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
                     g.Value = _groupID.ToString();
                 }
 
-                using (_ = new Div(Builder.HTMLContent, "d-flex justify-content-between mb-2"))
+                using (_ = new Div(Builder.HTMLContent, new ComponentAttributes(null, null, "d-flex justify-content-between mb-2")))
                 {
                     using (HeaderText h = new HeaderText(Builder.HTMLContent, 4))
                     {
                         h.AppendFormat(Builder.GetLanguageString("settings_Users_MembersOfGroup"), group.SafeDomain, group.SafeUsername);
                     }
 
-                    using (Anchor backButton = new Anchor(Builder.HTMLContent, "config.html?section=users", null, "btn btn-outline-primary"))
+                    using (Anchor backButton = new Anchor(Builder.HTMLContent, "config.html?section=users", new ComponentAttributes(null, null, "btn btn-outline-primary")))
                     {
                         backButton.Icon = LineAwesomeIcon.ClockRotateLeftSolid;
                         backButton.Append(Builder.GetLanguageString("button_Back"));
@@ -140,7 +137,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
             // distinct.
             AddControlMenu(true);
 
-            using (Table userTable = new Table(Builder.HTMLContent, null, null, "table-hover user-list selectable"))
+            using (Table userTable = new Table(Builder.HTMLContent, new ComponentAttributes(null, null, "table-hover user-list selectable")))
             {
                 userTable.Responsive = true;
                 userTable.IncludeOverlay = true;
@@ -165,7 +162,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
                     // with the header.
                     userTable.AddEmptyRows(4, 6);
                     userTable.DisplayOverlay = true;
-                    using (Div noUserDiv = new Div(userTable.OverlayBuilder, "text-center"))
+                    using (Div noUserDiv = new Div(userTable.OverlayBuilder, new ComponentAttributes(null, null, "text-center")))
                     {
                         using (HeaderText noResTitle = new HeaderText(userTable.OverlayBuilder, 2))
                         {
@@ -364,7 +361,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
                     c.Initialise();
                     // The icons sit inside an anchor carrying the help-user-status class, which
                     // client-side code can hook to explain the icons.
-                    using (Anchor ss = new Anchor(Builder.HTMLContent, "#", null, "help-user-status"))
+                    using (Anchor ss = new Anchor(Builder.HTMLContent, "#", new ComponentAttributes(null, null, "help-user-status")))
                     {
                         ss.Append(special);
                     }
@@ -376,7 +373,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
         {
             bool isFromAdmin = (UserObject.Settings & UserOptions.CanEditSettings) == UserOptions.CanEditSettings;
 
-            using (Navbar userControls = new Navbar(Builder.HTMLContent, "px-0"))
+            using (Navbar userControls = new Navbar(Builder.HTMLContent, new ComponentAttributes(null, null, "px-0")))
             {
                 // The suffix keeps the top and bottom navbars from sharing a collapse id, so
                 // toggling one does not affect the other.

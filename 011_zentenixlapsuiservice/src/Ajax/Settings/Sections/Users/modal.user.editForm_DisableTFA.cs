@@ -3,11 +3,11 @@ using zentenix.http.Components;
 using zentenix.http.Components.Forms;
 using zentenix.http.Components.Icons;
 using zentenix.http.DResource;
-using zentenix.http.DResource.Static;
 using zentenix.http.Request;
 using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
 using zentenix.lapsui.db.LAPSDB.History;
 using zentenix.resourcemanager;
+using UserSettingsEnum = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 using static zentenix.http.DResource.DynamicBootstrapWindow;
 
 namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
