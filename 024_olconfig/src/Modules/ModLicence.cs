@@ -13,8 +13,8 @@ namespace olconfig.Modules
         public void AddCmdLineParams(CmdLine cmd)
         {
             cmd.AddParam("licence");
-            cmd.AddParam("/crn", "--crn");
-            cmd.AddParam("/key", "--key");
+            cmd.AddParam("/crn", altKey: "--crn");
+            cmd.AddParam("/key", altKey: "--key");
             cmd.AddSwitch("/s", "--silent");
         }
 
@@ -44,7 +44,7 @@ namespace olconfig.Modules
 
                     // Without the silent flag the user must confirm. Any key other than Y cancels
                     // with exit code 0, so scripts should pass the silent flag.
-                    if (!cmd["silent"].IsSet)
+                    if (!cmd["/s"].IsSet)
                     {
                         Console.WriteLine("Refresh your licence file with the below parameters?");
                         Console.WriteLine(" ");

@@ -26,8 +26,8 @@ namespace olconfig.Modules
         {
             cmd.AddSwitch("selfservice");
             cmd.AddSwitch("/add");
-            cmd.AddSwitch("/requireauth");
-            cmd.AddSwitch("/requirejust");
+            cmd.AddSwitch("/reqauth", "/requireauth");
+            cmd.AddSwitch("/reqjust", "/requirejust");
             cmd.AddSwitch("/managedby");
             cmd.AddSwitch("/managedbyauth");
             cmd.AddSwitch("/managedbyjust");
