@@ -24,7 +24,7 @@ if [ -f "$run/server.pid" ] && kill -0 "$(cat "$run/server.pid")" 2>/dev/null; t
 fi
 
 if [ ! -f "$run/server.crt" ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -sha256 -subj "/CN=Graph and Entra ID stand-in" \
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -sha256 -subj "/CN=Graph and Entra ID stand-in $(date +%s%N)" \
         -addext "subjectAltName=DNS:login.microsoftonline.com,DNS:graph.microsoft.com,DNS:localhost,IP:127.0.0.1" \
         -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,digitalSignature,keyEncipherment,keyCertSign" \
         -addext "extendedKeyUsage=serverAuth" -keyout "$run/server.key" -out "$run/server.crt" 2>/dev/null
@@ -37,7 +37,8 @@ if [ ! -f "$run/client.pfx" ]; then
         -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 2>/dev/null
 fi
 
-# trust the server certificate: system store (curl, python) and Mono's machine store
+# trust the server certificate: system store (curl, python) and Mono's machine store (each made certificate
+# has its own subject, since Mono picks an issuer from its store by subject name)
 if ! cmp -s "$run/server.crt" /usr/local/share/ca-certificates/graph-stand-in.crt; then
     cp "$run/server.crt" /usr/local/share/ca-certificates/graph-stand-in.crt
     update-ca-certificates >/dev/null 2>&1 || true
