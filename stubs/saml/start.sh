@@ -18,7 +18,7 @@ if [ -f "$run/idp.pid" ] && kill -0 "$(cat "$run/idp.pid")" 2>/dev/null; then
     echo "SAML IdP stand-in already running (pid $(cat "$run/idp.pid"))"; exit 0
 fi
 if [ ! -f "$run/idp.crt" ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -sha256 -subj "/CN=SAML identity provider stand-in" \
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -sha256 -subj "/CN=SAML identity provider stand-in $(date +%s%N)" \
         -keyout "$run/idp.key" -out "$run/idp.crt" 2>/dev/null
 fi
 certmgr -add -c -m Trust "$run/idp.crt" >/dev/null 2>&1 || true
