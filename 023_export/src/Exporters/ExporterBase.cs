@@ -235,7 +235,7 @@ namespace export.Exporters
             {
 				if (ExportTarget == ExportTargetType.XML)
 				{
-					data += "<" + Columns[i] + ">";
+					data += "<" + Columns[i].Replace(" ", "") + ">"; // element names hold no spaces
 				}
 				else if (ExportTarget == ExportTargetType.JSON)
 				{
@@ -246,7 +246,7 @@ namespace export.Exporters
 
 				if (ExportTarget == ExportTargetType.XML)
 				{
-					data += "</" + Columns[i] + ">";
+					data += "</" + Columns[i].Replace(" ", "") + ">";
 				}
 				else if (ExportTarget != ExportTargetType.XML)
                 {

@@ -43,9 +43,9 @@ namespace export.Exporters
                 arr_row.Add(user.Domain);
                 arr_row.Add(user.Username);
                 // Group is tested before member, so a user with both flags is reported as Group.
-                if ((user.Settings & zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.SETTINGS.IS_GROUP) == zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.SETTINGS.IS_GROUP)
+                if ((user.Settings & zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.IsGroup) == zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.IsGroup)
                     arr_row.Add("Group");
-                else if ((user.Settings & zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.SETTINGS.IS_MEMBER) == zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.SETTINGS.IS_MEMBER)
+                else if ((user.Settings & zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.AddedFromGroup) == zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.AddedFromGroup)
                     arr_row.Add("Member");
                 else
                     arr_row.Add("User");
@@ -53,20 +53,20 @@ namespace export.Exporters
                 arr_row.Add(aduserperm.DistinguishedName);
                 // A full read grant takes precedence over read-with-authorisation; neither flag
                 // gives No. Expire follows the same rule.
-                if ((aduserperm.UserPermission & ADPermission.LAPSPERMISSION.CAN_READ) == ADPermission.LAPSPERMISSION.CAN_READ)
+                if ((aduserperm.UserPermission & ContainerPermission.ReadPasswords) == ContainerPermission.ReadPasswords)
                     arr_row.Add("Yes");
-                else if ((aduserperm.UserPermission & ADPermission.LAPSPERMISSION.CAN_HAZ_READ) == ADPermission.LAPSPERMISSION.CAN_HAZ_READ)
+                else if ((aduserperm.UserPermission & ContainerPermission.ReadPasswordWithAuthorisation) == ContainerPermission.ReadPasswordWithAuthorisation)
                     arr_row.Add("With Authorisation");
                 else
                     arr_row.Add("No");
-                if ((aduserperm.UserPermission & ADPermission.LAPSPERMISSION.CAN_RESET) == ADPermission.LAPSPERMISSION.CAN_RESET)
+                if ((aduserperm.UserPermission & ContainerPermission.ExpirePasswords) == ContainerPermission.ExpirePasswords)
                     arr_row.Add("Yes");
-                else if ((aduserperm.UserPermission & ADPermission.LAPSPERMISSION.CAN_HAZ_RESET) == ADPermission.LAPSPERMISSION.CAN_HAZ_RESET)
+                else if ((aduserperm.UserPermission & ContainerPermission.ExpirePasswordWithAuthorisation) == ContainerPermission.ExpirePasswordWithAuthorisation)
                     arr_row.Add("With Authorisation");
                 else
                     arr_row.Add("No");
                 // Authorise has no intermediate state, only Yes or No.
-                if ((aduserperm.UserPermission & ADPermission.LAPSPERMISSION.CAN_AUTHORISE) == ADPermission.LAPSPERMISSION.CAN_AUTHORISE)
+                if ((aduserperm.UserPermission & ContainerPermission.AuthoriseRequests) == ContainerPermission.AuthoriseRequests)
                     arr_row.Add("Yes");
                 else
                     arr_row.Add("No");

@@ -30,7 +30,7 @@ namespace export.Exporters
             RootElementName = "SelfServiceUsers";
             ObjectName = "SelfServiceUser";
 
-            SelfService.ServiceServiceWithUser[] users = SelfService.GetSelfServiceUsers(false, false);
+            SelfService.ServiceServiceWithUser[] users = SelfService.GetSelfServiceUsers(false, false).ToArray();
             foreach (SelfService.ServiceServiceWithUser user in users)
             {
                 ExportUser(user);
@@ -47,9 +47,9 @@ namespace export.Exporters
             List<string> columns = new List<string>();
             columns.Add(user.Domain);
             columns.Add(user.Username);
-            // Any entry whose settings include ManagingGroupMembership is reported as "Group",
+            // Any entry whose settings include IsGroup is reported as "Group",
             // even with other flags set. All others are "User".
-            if ((user.UserSettings & SelfService.SelfServiceUserSettings.ManagingGroupMembership) == SelfService.SelfServiceUserSettings.ManagingGroupMembership)
+            if ((user.UserSettings & zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.IsGroup) == zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting.IsGroup)
             {
                 columns.Add("Group");
             }
