@@ -109,7 +109,7 @@ namespace zentenix.lapsui.configuration.Tests
         {
             Type t = setting.PropertyType;
             if (t == typeof(bool)) return !(bool)current;
-            if (t == typeof(string)) return setting.Name.EndsWith("IPAddress") ? "127.0.0.2" : "set-" + setting.Name;
+            if (t == typeof(string)) return setting.Name.EndsWith("IPAddress") ? "127.0.0.2" : setting.Name == "DateFormat" ? "yyyy-MM-dd" : "set-" + setting.Name;
             if (t == typeof(DateTime)) return new DateTime(2024, 5, 6, 7, 8, 9);
             if (t.IsEnum)
                 return Enum.GetValues(t).Cast<object>().First(v => Convert.ToInt64(v) != Convert.ToInt64(current) && Convert.ToInt64(v) != 0);
