@@ -112,7 +112,6 @@
         'modal-laps-new-just-req': 'record-justification.json',
         'modal-laps-req-auth': 'update-auth.json',
         'modal-laps-req-auth-canc': 'cancel-auth.json',
-        'modal-comp-man-results': 'compman-enqueue.json',
         'google-auth-qr': 'tfa-enable.json',
         'google-auth-disable': 'tfa-disable.json',
         'modal-user-new': 'save-user-add-user.json',
@@ -126,7 +125,6 @@
         'modal-smtp-test-email': 'email-send-test.json',
         'modal-entra-tenant-conf': 'save-entra-tenant-config.json',
         'modal-entra-tenant-del-conf': 'delete-entra-tenant-config.json',
-        'modal-entra-tenant-group-select-conf': 'save-entra-tenant-groups.json',
         'modal-save-permissions': 'save-permissions.json',
         'modal-permission-snapshots': 'create-perm-snapshot.json',
         'modal-permission-snapshot-conf': 'restore-perm-snapshot.json',
@@ -142,7 +140,10 @@
         'btn-notification-delete': 'cancel-notification.json'
     };
 
-    function modalTarget($modal, btn) { return (btn && buttonTargets[btn.id]) || modalTargets[$modal.attr('id')]; }
+    function modalTarget($modal, btn) {
+        if ($modal.attr('id') === 'modal-permission-snapshot-conf' && ($modal.data('params') || {}).mode) { return 'delete-perm-snapshot.json'; }
+        return (btn && buttonTargets[btn.id]) || modalTargets[$modal.attr('id')];
+    }
 
     var lastSubmitter = null;
     // Many confirm buttons are type="button": they submit their dialog's form when it has a target.
@@ -162,6 +163,12 @@
         if (!target) { return; } // plain forms (search, report) keep their own action
         e.preventDefault();
         var data = $form.serializeArray();
+        // Dialogs without their own request field act on the request(s) they were opened with.
+        var params = $modal.data('params') || {};
+        $.each(['request', 'requests'], function (i, k) {
+            if (params[k] === undefined || $form.find('[name="' + k + '"], [name="' + k + '[]"]').length) { return; }
+            $.each($.isArray(params[k]) ? params[k] : [params[k]], function (j, v) { data.push({ name: k, value: v }); });
+        });
         if (btn && btn.name) { data.push({ name: btn.name, value: '1' }); }
         if (btn && btn.id === 'btn-conf-auth-req') { data.push({ name: 'action', value: 'auth' }); }
         if (btn && btn.id === 'btn-conf-deny-req') { data.push({ name: 'action', value: 'deny' }); }
@@ -171,13 +178,23 @@
         }
         if (target === 'request-auth.json') {
             data.push({ name: 'j', value: $form.find('textarea').val() || '' });
-            data.push({ name: 't', value: $form.find('[name=m]').val() || '0' });
+            data.push({ name: 't', value: $modal.data('t') || $form.find('[name=m]').val() || '0' });
         }
         if (target === 'record-justification.json') { data.push({ name: 'j', value: $form.find('textarea').val() || '' }); }
+        // Permissions: the save dialog posts the container's ticks (uc-up-NNNN = user ids), its id
+        // (c) and the apply-to-children choice (perm-replace-child); snapshots post name or id.
+        if (target === 'save-permissions.json') {
+            data = $('#permissions-users').find('input').serializeArray().filter(function (p) { return p.name !== 'perm-replace-child' && p.name !== 'cb-select-user'; });
+            data.push({ name: 'perm-replace-child', value: $form.find('[name=rg-apply-to-children]:checked').val() || 0 });
+        }
+        if (target === 'create-perm-snapshot.json') { data.push({ name: 'name', value: $form.find('#snapshot-new-name').val() }); }
+        if (/-perm-snapshot\.json$/.test(target) && target !== 'create-perm-snapshot.json') { data.push({ name: 'id', value: ($modal.data('params') || {}).id }); }
+        // The "disable bypass" dialog (modal-user-enable-aeb) switches the bypass off with e=1.
+        if ($modal.attr('id') === 'modal-user-enable-aeb') { data.push({ name: 'e', value: 1 }); }
         postJSON(target, data).then(function (r) {
             if (!r.Result) { return; }
             $modal.modal('hide');
-            if (target === 'record-justification.json') { loadModal('computer-lpass.html', { request: $form.find('[name=request]').val() }); }
+            if (target === 'record-justification.json') { loadModal('computer-lpass.html', { request: $form.find('[name=request]').val() || params.request }); }
             else if (/^(save-|delete-|create-|restore-|change-|rename-|tfa-|cancel-|update-)/.test(target)) { refreshPage(); }
         });
     });
@@ -188,6 +205,22 @@
         if ($c.length && $c.data('src')) { loadInto($c, $c.data('src'), $c.data('params')); }
         else { location.reload(); }
     }
+
+    // The computer list reads its container ("c") and search ("s") from posted data only, so
+    // container links, the browse dialog and the search dialog post index.html.
+    function postPage(url, data) {
+        var $f = $('<form method="post" class="d-none"></form>').attr('action', url);
+        $.each(toPairs($.extend({}, data, { csrf: csrfToken })), function (i, p) { $('<input type="hidden">').attr('name', p.name).val(p.value).appendTo($f); });
+        $f.appendTo('body')[0].submit();
+    }
+    function openContainer(id) { postPage('/index.html', { c: id }); }
+
+    $(document).on('click', 'a[href^="?c="], a[href^="index.html?c="]', function (e) {
+        var m = /[?&]c=(\d+)/.exec($(this).attr('href'));
+        if (!m) { return; }
+        e.preventDefault();
+        openContainer(m[1]);
+    });
 
     // ---------------------------------------------------------------- sign-in, two-factor, sign-out
 
@@ -208,8 +241,10 @@
     $(document).on('submit', '#tfa-form, #tfa-qr-form', function (e) {
         e.preventDefault();
         var url = this.id === 'tfa-form' ? 'process-tfa.json' : 'tfa-enable-pl.json';
+        var $boxes = $(this).find('.tfa-group input');
         post(url, tfaData($(this)), 'json').then(function (r) {
-            if (r.Result) { location.href = '/index.html'; } else { showResult(r); }
+            // A refused code empties the boxes, so typing the next code into them is not read as a paste.
+            if (r.Result) { location.href = '/index.html'; } else { $boxes.val('').first().focus(); showResult(r); }
         }, failed);
     });
 
@@ -219,8 +254,9 @@
 
     // Six one-digit boxes: typing moves on, backspace moves back, a pasted code fills them all.
     $(document).on('input', '.tfa-group input', function () {
-        var $i = $(this), v = $i.val().replace(/\D/g, '');
+        var $i = $(this), v = $i.val().replace(/\D/g, ''), last = !$i.nextAll('input').length;
         if (v.length > 1) {
+            last = true;
             var $all = $i.closest('.tfa-group').find('input');
             $all.slice($all.index($i)).each(function (n) { $(this).val(v.charAt(n)); });
             v = v.charAt(0);
@@ -228,7 +264,8 @@
         $i.val(v);
         if (v) { $i.nextAll('input').first().focus(); }
         var $g = $i.closest('.tfa-group');
-        if ($g.find('input').filter(function () { return !this.value; }).length === 0) { $g.closest('form').submit(); }
+        // Only the last box (or a pasted code) submits, so mending one digit after a wrong code does not resend.
+        if (last && $g.find('input').filter(function () { return !this.value; }).length === 0) { $g.closest('form').submit(); }
     });
     $(document).on('keydown', '.tfa-group input', function (e) {
         if (e.key === 'Backspace' && !this.value) { $(this).prevAll('input').first().focus(); }
@@ -280,10 +317,11 @@
             if (!s) { showResult(r); return; }
             var req = { request: s.RequestId };
             switch (s.UPStatus) {
-                case STATUS.granted: loadModal(reset ? (reset === 'dt' ? 'computer-reset.html' : 'computer-req-reset.html') : 'computer-lpass.html', req); break;
-                case STATUS.authRequired: loadModal('computer-new-auth-req.html', req); break;
+                case STATUS.granted:
+                    if (reset === 'req') { postJSON('expirepassword.json', req); } else { loadModal(reset ? 'computer-reset.html' : 'computer-lpass.html', req); }
+                    break;
+                case STATUS.authRequired: loadModal('computer-new-auth-req.html', req).then(function ($m) { if (reset && $m) { $m.data('t', 1); } }); break;
                 case STATUS.justRequired: loadModal('computer-new-just-req.html', req); break;
-                case STATUS.authPending:
                 case STATUS.authDenied: loadModal('computer-req-auth-status.html', req); break;
                 default: showResult({ Result: false, Title: r.Title, Message: r.Message });
             }
@@ -304,13 +342,25 @@
         e.preventDefault();
         loadModal('edevice-info.html', { c: $(this).data('container'), d: $(this).data('computer') });
     });
-    $(document).on('click', '#btn-reveal-bitlocker, #btn-reveal-e-bitlocker', function (e) {
+    // The keys come back in RecoveryInformation with their column titles (Str...). The Entra
+    // answer gives one key unless asked with limit/count in the query string (data-total keys).
+    $(document).on('click', '#btn-reveal-bitlocker, #btn-reveal-e-bitlocker, .btn-bitlocker-more', function (e) {
         e.preventDefault();
-        var $b = $(this), url = this.id === 'btn-reveal-bitlocker' ? 'getbitlockerkey.json' : 'getbitlockerkey_entra.json';
+        var $b = $(this), entra = this.id === 'btn-reveal-e-bitlocker' || $b.hasClass('btn-bitlocker-more');
+        var url = entra ? 'getbitlockerkey_entra.json' : 'getbitlockerkey.json';
+        if ($b.hasClass('btn-bitlocker-more')) { url += '?limit=' + $b.data('total') + '&count=' + $b.data('total'); }
+        else if (entra && $b.data('total')) { url += '?count=' + $b.data('total'); }
         postJSON(url, { c: $b.data('c'), d: $b.data('d') }, true).then(function (r) {
             if (!r.Result) { return; }
-            var keys = r.Keys || r.RecoveryKeys || r.BitlockerKeys || r.Key || r.RecoveryKey;
-            $('#cell-bitlocker').text($.isArray(keys) ? keys.map(function (k) { return typeof k === 'string' ? k : (k.Key || k.RecoveryKey || JSON.stringify(k)); }).join('\n') : (keys || r.Message || ''));
+            var cols = $.grep(['RecoveryKey', 'RecoveryGuid', 'VolumeGuid', 'WhenCreated', 'WhenChanged'], function (k) { return r['Str' + k] !== undefined; });
+            var $t = $('<table class="table table-sm mb-0"><thead><tr></tr></thead><tbody></tbody></table>');
+            $.each(cols, function (i, k) { $('<th>').text(r['Str' + k]).appendTo($t.find('thead tr')); });
+            $.each(r.RecoveryInformation || [], function (i, info) {
+                var $tr = $('<tr>').appendTo($t.find('tbody'));
+                $.each(cols, function (j, k) { $('<td>').toggleClass('password-font', k === 'RecoveryKey').text(info[k] || '').appendTo($tr); });
+            });
+            $('#cell-bitlocker').empty().append($t);
+            if (r.More) { $('<a href="#" class="btn-bitlocker-more">').text(r.MoreText || r.StrMore || '').data({ c: $b.data('c'), d: $b.data('d'), total: $b.data('total') }).appendTo('#cell-bitlocker'); }
         });
     });
 
@@ -333,28 +383,82 @@
 
     $(document).on('click', '#nav-search, #btn-cl-search, .btn-cl-search', function (e) {
         e.preventDefault();
-        loadModal('computer-search.html', {});
+        loadModal('computer-search.html', $('#ccid').length ? { c: $('#ccid').val() } : {});
     });
+    $(document).on('click', '#nav-browse', function (e) {
+        e.preventDefault();
+        loadModal('container-browse.html', $('#ccid').length ? { c: $('#ccid').val() } : {});
+    });
+    // The search box has a random name (no browser autocomplete); its text goes as "s", with the
+    // description option ("sdesc"), the "limit to" container ("c") and the Entra flag.
+    $(document).on('submit', '#c-search-form', function (e) {
+        e.preventDefault();
+        var $f = $(this), data = { s: $.trim($f.find('#search').val()) };
+        if ($f.find('#search-inc-desc').is(':checked')) { data.sdesc = 1; }
+        var c = $f.find('input[name=c]').val();
+        if (c && c !== '0') { data.c = c; }
+        if ($f.find('input[name=search-entra]').val() === '1') { data.searchEntra = 1; }
+        postPage('/index.html', data);
+    });
+    $(document).on('click', '#c-search-form .autosuggest-item', function () { $('#search').val($(this).text()).closest('form').trigger('submit'); });
     $(document).on('click', '#btn-cl-mannot, .btn-cl-mannot', function (e) {
         e.preventDefault();
         loadModal('manage-notification.html', { c: $('#ccid').val() });
     });
+    // Computer management: the results dialog queues the task for each selected computer (after
+    // its confirmation form where the task has one), then polls for the results into its table.
     $(document).on('click', '.btn-cl-runtask:not(.disabled)', function (e) {
         e.preventDefault();
         var $rows = selectedRows($(this).closest('.computer-list-container, main, body'));
-        loadModal('computer-man-results.html', { type: this.id, c: $('#ccid').val(), computers: $rows.map(function () { return $(this).data('computer'); }).get() });
+        var computers = $rows.map(function () { return { guid: $(this).data('computer'), container: $(this).data('container'), hostname: $(this).data('hostname') }; }).get();
+        loadModal('computer-man-results.html', { type: this.id, c: $('#ccid').val(), computers: $.map(computers, function (c) { return c.guid; }) }).then(function ($modal) {
+            $modal.data('computers', computers);
+            if (!$modal.find('#cmr-addinp').length) { runComputerTask($modal, []); }
+        });
     });
+    $(document).on('submit', '#frm-compman-enq', function (e) {
+        e.preventDefault();
+        var $modal = $(this).closest('.modal');
+        var extra = $(this).find('#cmr-addinp :input').serializeArray();
+        $(this).find('#cmr-addinp').remove();
+        runComputerTask($modal, extra);
+    });
+    $(document).on('click', '#cmr-cancel', function () { $(this).closest('.modal').modal('hide'); });
+
+    function runComputerTask($modal, extra) {
+        var type = $modal.find('#cmr-type').val(), $body = $modal.find('#cmr-table tbody');
+        var computers = $modal.data('computers') || [], queued = [];
+        $.each(computers, function (i, c) {
+            var $status = $('<td class="cmr-status"></td>');
+            $('<tr></tr>').attr('data-computer', c.guid).append($('<td></td>').text(c.hostname), $status).appendTo($body);
+            post('compman-enqueue.json', extra.concat([{ name: 'type', value: type }, { name: 'container', value: c.container }, { name: 'guid', value: c.guid }]), 'json').then(function (q) {
+                $status.text(q.Title || '');
+                if (q.Result) { queued.push(c.guid); }
+            }, function () { $status.text('Error'); });
+        });
+        $modal.find('#cmr-table').removeClass('loading');
+        // The server answers with each computer's latest completed result of this task type.
+        var tries = 0, timer = setInterval(function () {
+            if (!$.contains(document, $modal[0]) || ++tries > 60) { clearInterval(timer); return; }
+            if (!queued.length) { return; }
+            post('compman-results.json', { type: type, computers: queued }, 'json').then(function (r) {
+                $.each(r.Items || [], function (i, item) {
+                    $body.find('tr[data-computer="' + item.GUID + '"] .cmr-status').text(item.Status).toggleClass('text-success', item.Result).toggleClass('text-danger', !item.Result);
+                });
+            });
+        }, 2000);
+    }
 
     // ---------------------------------------------------------------- selectable and sortable tables
 
     function selectedRows($scope) {
-        return $scope.find('table.selectable tbody tr').filter(function () {
+        return $scope.find('table.selectable tbody tr, table.computer-list tbody tr').filter(function () {
             return $(this).hasClass('selected') || $(this).find('td input[type=checkbox]:checked').length > 0;
         });
     }
 
     function updateSelection($scope) {
-        var any = $scope.find('table.selectable tbody input[type=checkbox]:checked, table.selectable tbody tr.selected').length > 0;
+        var any = $scope.find('table.selectable tbody input[type=checkbox]:checked, table.selectable tbody tr.selected, table.computer-list tbody input.computer-select:checked').length > 0;
         $scope.find('.req-selected-computer, .req-selected-user').toggleClass('disabled', !any).prop('disabled', !any);
     }
 
@@ -365,7 +469,7 @@
         updateSelection($t.closest('.modal, main, .page-container, body'));
     });
 
-    $(document).on('click', 'table.selectable tbody tr', function (e) {
+    $(document).on('click', 'table.selectable tbody tr, table.computer-list tbody tr', function (e) {
         if ($(e.target).closest('a, button, label, select, .dropdown').length) { return; }
         var $cb = $(this).find('td input[type=checkbox], td input[type=radio]').first();
         if (!$(e.target).is('input')) { $cb.prop('checked', !$cb.prop('checked')).trigger('change'); }
@@ -397,7 +501,10 @@
         var $a = $(this), href = $a.attr('href') || '#';
         var params = { start: $a.data('start'), limit: $a.closest('nav').data('limit') };
         var $src = $a.closest('.ajax-src');
-        if ($src.length && !$src.is('.modal')) {
+        if ($a.closest('#report-results').length) {
+            e.preventDefault();
+            loadReport(params.limit ? params : { start: params.start });
+        } else if ($src.length && !$src.is('.modal')) {
             e.preventDefault();
             loadInto($src, $src.data('src'), $.extend({}, $src.data('params'), params));
         } else if ($src.is('.modal')) {
@@ -406,7 +513,9 @@
             loadModal($src.data('src'), $.extend({}, $src.data('params'), params));
         } else if ($a.closest('#computer-list').length && href.charAt(0) === '#') {
             e.preventDefault();
-            loadInto($('#computer-list'), 'container-computers.html', $.extend({ c: $('#ccid').val() }, params));
+            // Search results page with the search they show (the refine form's fields).
+            var list = $('#srf-search').length ? { s: $('#srf-search').val(), sdesc: $('#srf-search-inc-desc').is(':checked') ? 1 : 0, c: $('.search-refine-form [name=c]').val() } : { c: $('#ccid').val() };
+            loadInto($('#computer-list'), 'container-computers.html', $.extend(list, params));
         } else if (href.charAt(0) === '#') {
             e.preventDefault();
             var q = new URLSearchParams(location.search);
@@ -447,18 +556,68 @@
         if ($tree.hasClass('submit-on-select')) { $a.closest('form').find(':submit').first().click(); }
     });
 
-    // The browse dialog opens the chosen container's computer list.
+    // The browse dialog opens the chosen container's computer list, or (select mode, m=1) writes
+    // its id and path into the fields a .launch-container-select button names.
+    var containerSelect = null;
+    $(document).on('click', '.launch-container-select', function (e) {
+        e.preventDefault();
+        containerSelect = { id: $(this).data('idtarget'), dn: $(this).data('dntarget') };
+        loadModal('container-browse.html', { c: $(this).data('c'), m: 1 }).then(function ($m) { $m.on('hidden.bs.modal', function () { containerSelect = null; }); });
+    });
+    $(document).on('click', '#ss-search-limit-clear', function (e) { e.preventDefault(); $('#ss-search-limit-id').val(0); $('#ss-search-limit').val(''); });
     $(document).on('click', '#ctv-submit', function (e) {
         e.preventDefault();
-        var $a = $('#ctvm-tree a.focus, #ctvm-tree a.active').last();
-        if ($a.length) { location.href = '/index.html?c=' + encodeURIComponent($a.data('id')); }
+        var $a = $('#ctvm-tree a.focus').last();
+        if (!$a.length) { $a = $('#ctvm-tree a.active').last(); }
+        if (!$a.length) { return; }
+        if (containerSelect) {
+            var sel = containerSelect;
+            $(sel.id).val($a.data('id'));
+            $(sel.dn).val($a.closest('[data-dn]').data('dn') || $a.attr('title') || $.trim($a.text()));
+            $a.closest('.modal').modal('hide');
+            if (sel.report) { loadReport({ did: $a.data('id'), start: 0 }); }
+            return;
+        }
+        openContainer($a.data('id'));
     });
     $(document).on('treeview:select', '#ctvm-tree', function () { $('#ctv-submit').click(); });
 
     // The permissions tree loads the users of the chosen container beside it.
-    $(document).on('treeview:focus treeview:select', '.treeview-container .treeview', function (e, $a) {
+    $(document).on('treeview:focus treeview:select', '.treeview-container .treeview, .treeview-container.treeview', function (e, $a) {
         var $users = $('.user-container').first();
         if ($users.length) { loadInto($users, 'container-users.html', { c: $a.data('id') }); }
+    });
+
+    // Permissions section: add and remove rows of the container's table, save, rename, snapshots.
+    $(document).on('click', '#btn-perm-add-user', function (e) { e.preventDefault(); loadModal('add-user-to-perm.html', {}); });
+    $(document).on('submit', '#frm-mautp', function (e) {
+        e.preventDefault();
+        var $f = $(this), id = $f.find('#add-user-perm-userid').val(), $body = $('#user-table-container table tbody').first();
+        if (!id) { showResult({ Result: false, Title: $f.data('sm-invalid-t'), Message: $f.data('sm-invalid-m') }); return; }
+        if ($body.find('tr[data-id="' + id + '"]').length) { showResult({ Result: false, Title: $f.data('sm-exists-t'), Message: $f.data('sm-exists-m') }); return; }
+        var group = String($f.find('#add-user-perm-isgroup').val()).toLowerCase() === 'true' ? 1 : 0;
+        post('add-blank-to-perm.html', { userid: id, username: $f.find('#add-user-perm-input').val(), group: group }, 'html').then(function (html) {
+            $body.find('tr.row-empty').remove();
+            $body.append(html);
+            $('#user-table-container .table-overlay').remove();
+            $f.closest('.modal').modal('hide');
+        }, failed);
+    });
+    $(document).on('change', '#user-table-container .select-user, #user-table-container .select-all', function () {
+        $('#btn-perm-remove-user').prop('disabled', !$('#user-table-container .select-user:checked').length);
+    });
+    $(document).on('click', '#btn-perm-remove-user', function (e) {
+        e.preventDefault();
+        $('#user-table-container .select-user:checked').closest('tr').remove();
+        $(this).prop('disabled', true);
+    });
+    $(document).on('click', '#btn-save-permissions', function (e) { e.preventDefault(); loadModal('save-permissions.html', {}); });
+    $(document).on('click', '#ou-rename:not(.disabled)', function (e) { e.preventDefault(); loadModal('rename-container.html', { c: $('#containerid').val() }); });
+    $(document).on('click', '#manage-perm-snapshots', function (e) { e.preventDefault(); loadModal('permission-snapshots.html', {}); });
+    $(document).on('click', '.snapshot-restore, .snapshot-delete', function (e) {
+        e.preventDefault();
+        $(this).closest('.modal').modal('hide');
+        loadModal('permission-snapshot-conf.html', { id: $(this).data('id'), mode: $(this).hasClass('snapshot-delete') ? 1 : 0 });
     });
 
     // ---------------------------------------------------------------- auto-suggest
@@ -486,7 +645,8 @@
     // Fields filled from the chosen item, by the id of the input it belongs to.
     var suggestFields = {
         'aas-unman': { 'num-username': 'Name', 'num-domain': 'Domain', 'num-guid': 'Guid', 'num-source': 'Source' },
-        'add-user-perm': { 'add-user-perm-userid': 'UserID', 'add-user-perm-isgroup': 'IsGroup' }
+        'add-user-perm': { 'add-user-perm-userid': 'UserID', 'add-user-perm-isgroup': 'IsGroup' },
+        'self-serv-auth': { 'self-serv-auth-userid': 'UserID' }
     };
 
     $(document).on('click', '.autosuggest-item', function () {
@@ -500,7 +660,7 @@
                 if (($in.attr('id') || '').indexOf(prefix) !== 0) { return; }
                 $.each(map, function (field, key) { if (it[key] !== undefined) { $form.find('#' + field + ', [name="' + field + '"]').val(String(it[key])); } });
             });
-            if (it.GUID) { $form.find('input[type=hidden][name$="-computer"], input[type=hidden][name$="-guid"]').val(it.GUID); }
+            if (it.GUID) { $form.find('input[type=hidden][name$="-computer"], input[type=hidden][name$="-guid"]').not('#self-serv-computer-table input').val(it.GUID); }
             $in.trigger('autosuggest:select', [it]);
         }
     });
@@ -532,7 +692,8 @@
         var source = $(this).data('source');
         if (source === 'lapsdebug') {
             e.preventDefault();
-            loadInto($('#settings-ajax-container'), 'config-lapsdebug-scan.html', $(this).serializeArray());
+            // SectionLAPSDebug_Scan reads ldebug-dn, -username and -password; its answer fills #ldbg-output.
+            loadInto($('#ldbg-output').removeClass('empty'), 'config-lapsdebug-scan.html', { 'ldebug-dn': $('#ldbg-dn').val(), 'ldebug-username': $('#ldbg-un').val(), 'ldebug-password': $('#ldbg-pw').val() });
             return;
         }
         if (!settingsTargets[source]) { return; }
@@ -542,6 +703,137 @@
 
     $(document).on('click', '#ems-test-email', function (e) { e.preventDefault(); loadModal('s-smtp-test-email.html', {}); });
     $(document).on('click', '#ss-pass-cache-now', function (e) { e.preventDefault(); postJSON('trigger-password-cache.json', {}); });
+    // The e-mail section switches its service when reloaded with "service" (SectionEmail).
+    $(document).on('change', '.tab-radio-control[name=ems-service]', function () {
+        loadInto($('#settings-ajax-container'), 'config-email.html', { service: this.value });
+    });
+    $(document).on('click', '#ems-clear', function (e) {
+        e.preventDefault();
+        postJSON('save-email-config.json', { emsclear: 1 }).then(function (r) { if (r.Result) { refreshPage(); } });
+    });
+    $(document).on('click', '#ldbg-submit', function (e) { e.preventDefault(); $(this).closest('form').trigger('submit'); });
+
+    // Entra tenants (site settings): each card's buttons carry the tenant id, -1 for a new one.
+    var entraModals = {
+        'ss-entra-config-new': 'entra-config-tenant-config-modal.html', 'ss-entra-config-edit': 'entra-config-tenant-config-modal.html',
+        'ss-entra-groups': 'entra-config-group-select-modal.html', 'ss-entra-delete': 'entra-config-tenant-delete-modal.html'
+    };
+    $.each(entraModals, function (cls, url) {
+        $(document).on('click', '.' + cls, function (e) { e.preventDefault(); loadModal(url, { tid: this.value }); });
+    });
+    // The group list reloads by the tenant's database id; saving names the groups by the tenant's
+    // virtual container id (EntraGroup.EnableGroups), ticked ones enabled, the others disabled.
+    function entraGroupList($m, extra) {
+        return loadInto($m.find('.modal-body-inner'), 'entra-config-group-select-list.html',
+            $.extend({ tid: $m.find('#tenant-db-id').val(), search: $m.find('#entra-group-search').val() || '' }, extra));
+    }
+    $(document).on('submit', '#frm-entra-conf-groups', function (e) { e.preventDefault(); entraGroupList($(this).closest('.modal'), { start: 0 }); });
+    $(document).on('change', '#frm-entra-conf-groups tbody input[type=checkbox], #frm-entra-conf-groups .select-all', function () {
+        $('#entgrp-save').prop('disabled', false).removeClass('disabled');
+    });
+    $(document).on('click', '#entgrp-save', function (e) {
+        e.preventDefault();
+        var $m = $(this).closest('.modal'), data = { tid: $m.find('#tenant-vc-id').val(), groupsenable: [], groupsdisable: [] };
+        $m.find('tbody input[type=checkbox]').each(function () { (this.checked ? data.groupsenable : data.groupsdisable).push(this.value); });
+        postJSON('save-entra-tenant-groups.json', data).then(function (r) { if (r.Result) { $m.modal('hide'); } });
+    });
+    // Refresh asks the tenant's groups from Graph, then polls with status=1 until done.
+    $(document).on('click', '#tenant-group-refresh', function (e) {
+        e.preventDefault();
+        var $m = $(this).closest('.modal'), tid = $m.find('#tenant-db-id').val();
+        $m.find('.modal-body-inner').addClass('loading');
+        (function poll(status) {
+            post('entra-group-refresh.json', { tid: tid, status: status }, 'json').then(function (r) {
+                if (!r.Result) { $m.find('.modal-body-inner').removeClass('loading'); showResult(r); return; }
+                if (r.Running && !r.Completed) { setTimeout(function () { poll(1); }, 1000); return; }
+                entraGroupList($m, { start: 0 });
+            }, failed);
+        }(0));
+    });
+
+    // SAML (site settings): the service's own settings, its identity providers and e-mail rules.
+    $(document).on('click', '#saml-conf-enable-saml', function (e) { e.preventDefault(); loadModal('saml-configuration.html', {}); });
+    $(document).on('click', '#saml-conf-idp-email', function (e) { e.preventDefault(); loadModal('saml-idp-emailrules-modal.html', {}); });
+    $(document).on('click', '#saml-conf-idp-config', function (e) {
+        e.preventDefault();
+        loadModal('saml-idp-list-modal.html', {}).then(function ($m) { idpList($m, {}); });
+    });
+    // The list of identity providers (saml-idp-list-control.html) fills #idplist; one opens again by its id.
+    function idpList($m, data, openId) {
+        return loadInto($m.find('#idplist'), 'saml-idp-list-control.html', data).then(function ($l) {
+            var $open = openId ? $l.find('input.idp-id').filter(function () { return this.value === openId; }).closest('.collapse') : $l.find('.collapse').last();
+            if (data.includenew || openId) { $open.addClass('show'); }
+        });
+    }
+    function idpItem(el) { return $(el).closest('.collapse'); }
+    function idpField($i, name) { return $i.find('[name="' + name + '"]').val() || ''; }
+    $(document).on('click', '#btn-insert-idp', function (e) { e.preventDefault(); idpList($(this).closest('.modal'), { includenew: 1 }); });
+    $(document).on('click', '.idp-metadata-refresh', function (e) {
+        e.preventDefault();
+        var $i = idpItem(this), $m = $i.closest('.modal');
+        postJSON('read-saml-metadata.json', { metadataurl: idpField($i, 'idp-metadata'), id: idpField($i, 'idp-id'), name: idpField($i, 'idp-name'), desc: idpField($i, 'idp-desc') }).then(function (r) {
+            if (r.Result) { idpList($m, {}, r.ID); }
+        });
+    });
+    $(document).on('click', '.idp-save', function (e) {
+        e.preventDefault();
+        var $i = idpItem(this), $m = $i.closest('.modal');
+        postJSON('save-saml-idp-changes.json', $i).then(function (r) { if (r.Result) { idpList($m, {}, idpField($i, 'idp-id')); } });
+    });
+    $(document).on('click', '.idp-remove', function (e) {
+        e.preventDefault();
+        var $i = idpItem(this), $m = $i.closest('.modal'), id = idpField($i, 'idp-id');
+        if (!id) { $i.closest('.idpitem').remove(); return; }
+        postJSON('delete-saml-idp.json', { idpid: id }).then(function (r) { if (r.Result) { idpList($m, {}); } });
+    });
+    // A certificate pasted by hand is checked by verify-public-key.json and listed as idp-cert[].
+    $(document).on('click', '.idp-certlist-newbtn', function (e) { e.preventDefault(); $(this).closest('.idp-certlist-add').find('.idp-certlist-atbc').toggleClass('show d-block'); });
+    $(document).on('click', '.idp-certlist-new-cancel', function (e) { e.preventDefault(); $(this).closest('.idp-certlist-atbc').removeClass('show d-block').find('textarea').val(''); });
+    $(document).on('click', '.idp-certlist-new-submit', function (e) {
+        e.preventDefault();
+        var $box = $(this).closest('.idp-certlist-atbc'), $list = $(this).closest('.collapse').find('.idp-certlist tbody').first();
+        postJSON('verify-public-key.json', { pem: $box.find('textarea').val() }, true).then(function (r) {
+            if (!r.Result) { return; }
+            var $r = $('<tr><td class="col-cert"><input type="hidden" name="idp-cert[]"><span></span></td><td class="col-expiry"></td><td class="col-remove"><button type="button" class="idp-cert-remove btn btn-link"><i class="la la-trash"></i></button></td></tr>');
+            $r.find('input').val(r.VerifiedPublicKey); $r.find('span').text(r.Thumbprint); $r.children().eq(1).text(r.ExpiryDate || '');
+            $list.find('tr.row-empty').remove(); $list.append($r);
+            $box.removeClass('show d-block').find('textarea').val('');
+        });
+    });
+    $(document).on('click', '.idp-cert-remove', function (e) { e.preventDefault(); $(this).closest('tr').remove(); });
+    // The service's signing certificate: chosen in saml-config-select-cert.html, then loaded by
+    // saml-configuration.html from saml-conf-cstore and saml-conf-tprint.
+    $(document).on('click', '#saml-conf-server-cert-browse', function (e) {
+        e.preventDefault();
+        loadModal('saml-config-select-cert.html', { selectedcert: $('#saml-conf-server-cert').data('thumbprint') || '' });
+    });
+    $(document).on('click', '#saml-cert-showall', function (e) {
+        e.preventDefault();
+        var $m = $(this).closest('.modal');
+        $m.modal('hide');
+        loadModal('saml-config-select-cert.html', { skipsncheck: 1 });
+    });
+    $(document).on('click', '#modal-saml-config-select-cert #btn-confirm-save-perm', function (e) {
+        e.preventDefault();
+        var $c = $(this).closest('.modal').find('input[name=saml-cert-select]:checked');
+        if (!$c.length) { return; }
+        $('.modal').modal('hide');
+        loadModal('saml-configuration.html', { 'saml-conf-cstore': $c.data('store'), 'saml-conf-tprint': $c.data('thumb') });
+    });
+    // E-mail rules: a new rule is a copy of the hidden template row with its fields enabled.
+    $(document).on('click', '#saml-conf-emt-add', function (e) {
+        e.preventDefault();
+        var $t = $('#saml-conf-emt-row-template');
+        $t.clone().removeAttr('id').removeClass('d-none').find('input, select').prop('disabled', false).end().appendTo($t.parent());
+    });
+    $(document).on('click', '.saml-conf-emt-del', function (e) { e.preventDefault(); $(this).closest('tr').remove(); });
+    // Choosing an identity provider at sign-in posts its id with the selector's form.
+    $(document).on('click', '.idpselector-item', function (e) {
+        e.preventDefault();
+        var $f = $(this).closest('form');
+        $('<input type="hidden" name="idpid">').val(this.value).appendTo($f);
+        $f[0].submit();
+    });
 
     // Users and groups: row menus act on their row, toolbar buttons on the ticked users.
     var userModals = {
@@ -557,6 +849,50 @@
             loadModal(url, { u: u });
         });
     });
+    // Self-service: a chosen computer becomes a row whose fields UserSelfServiceSave reads by the
+    // row's key (self-serv-id[] and self-serv-comps-KEY-guid/-container/-just/-auth).
+    var selfServNew = 0;
+    $(document).on('autosuggest:select', '#self-serv-aas-input', function (e, it) {
+        var key = 'n' + (++selfServNew), $t = $('#self-serv-computer-table tbody');
+        $t.find('tr.row-empty').remove();
+        var $r = $('<tr><td></td><td class="text-center"><input type="checkbox" value="1"></td><td class="text-center"><input type="checkbox" value="1"></td>' +
+            '<td class="text-right"><input type="hidden"><input type="hidden"><input type="hidden"><button type="button" class="btn btn-link btn-self-serv-remove-comp"><i class="la la-trash-alt"></i></button></td></tr>');
+        $r.children().eq(0).text(it.Name || '');
+        $r.find('input[type=checkbox]').eq(0).attr('name', 'self-serv-comps-' + key + '-just');
+        $r.find('input[type=checkbox]').eq(1).attr('name', 'self-serv-comps-' + key + '-auth');
+        var $h = $r.find('input[type=hidden]');
+        $h.eq(0).attr('name', 'self-serv-id[]').val(key);
+        $h.eq(1).attr('name', 'self-serv-comps-' + key + '-guid').val(it.GUID);
+        $h.eq(2).attr('name', 'self-serv-comps-' + key + '-container').val(it.Container);
+        $t.append($r);
+        $(this).val('');
+    });
+    $(document).on('click', '.btn-self-serv-remove-comp', function (e) { e.preventDefault(); $(this).closest('tr').remove(); });
+    $(document).on('click', '#self-serv-entra-device-sub', function (e) {
+        e.preventDefault();
+        postJSON('find-entra-self-service-device.json', { s: $('#self-serv-entra-device-search').val() }, true).then(function (r) {
+            var $t = $('#self-serv-entra-device-list tbody');
+            $.each(r.Devices || [], function (i, d) {
+                var v = d.TenantID + '|' + d.ID + '|' + d.DisplayName;
+                if ($t.find('input').filter(function () { return this.value === v; }).length) { return; }
+                var $r = $('<tr><td></td><td></td><td class="text-center"><input type="checkbox" name="self-serv-entra-device[]" checked></td>' +
+                    '<td class="text-center"><input type="checkbox" name="self-serv-entra-device-just[]"></td><td class="text-center"><input type="checkbox" name="self-serv-entra-device-auth[]"></td></tr>');
+                $r.children().eq(0).text(d.DisplayName); $r.children().eq(1).text(d.ID);
+                $r.find('input').val(v);
+                $t.append($r);
+            });
+        });
+    });
+
+    // Rate limits: a limit's fields are enabled only while its checkbox is ticked.
+    $(document).on('change', '#erl-maxrequests-enabled, #erl-maxresets-enabled', function () {
+        $(this).closest('.tab-pane').find('input, select').not(this).prop('disabled', !this.checked);
+    });
+    // The user list searches and pages through config-usersandgroups.html ("search").
+    function userSearch(term) { loadInto($('#settings-ajax-container'), 'config-usersandgroups.html', term ? { search: term } : {}); }
+    $(document).on('click', '#user-controls-search', function (e) { e.preventDefault(); userSearch($('#user-search').val()); });
+    $(document).on('click', '#user-controls-search-clear', function (e) { e.preventDefault(); userSearch(''); });
+    $(document).on('keydown', '#user-search', function (e) { if (e.key === 'Enter') { e.preventDefault(); userSearch($(this).val()); } });
     $(document).on('click', '.btn-del-user:not(.disabled), #btn-del-user', function (e) {
         e.preventDefault();
         loadModal('s-user-remove.html', { u: $('.user-select:checked').map(function () { return this.value; }).get() });
@@ -581,6 +917,62 @@
     $(document).on('click', '#btn-reqauth-cancel', function (e) {
         e.preventDefault();
         loadModal('computer-req-auth-canc.html', { requests: checkedValues($(this).closest('.tab-pane, main, body')) });
+    });
+    // The my / pending / history tabs load their list into #tabmain-authorisation; its filter
+    // form and page links reload the same list.
+    $(document).on('click', '#tabcon-authorisation a[id^="authr-tab-"]', function (e) {
+        e.preventDefault();
+        var section = this.id.replace('authr-tab-', '');
+        $('#tabcon-authorisation .nav-link').removeClass('active');
+        $(this).addClass('active');
+        loadInto($('#tabmain-authorisation').attr('data-section', section), 'auth-list-' + section + '.html', {});
+    });
+    $(document).on('submit', '#tabmain-authorisation form', function (e) {
+        e.preventDefault();
+        var $m = $('#tabmain-authorisation');
+        loadInto($m, 'auth-list-' + $m.attr('data-section') + '.html', { filter: $(this).find('[name=filter]').val() });
+    });
+    $(document).on('click', '.auth-view-status', function (e) { e.preventDefault(); loadModal('computer-req-auth-status.html', { requestid: $(this).data('id') }); });
+    $(document).on('click', '.auth-req-justification', function (e) { e.preventDefault(); loadModal('computer-req-auth-just.html', { request: $(this).data('id') }); });
+    $(document).on('click', '.auth-req-item', function (e) { e.preventDefault(); loadModal('computer-req-auth.html', { request: [$(this).data('id')] }); });
+
+    // ---------------------------------------------------------------- history and reports
+
+    // Action filter menus: ticking an entry keeps the menu open; "all" and "none" set every box.
+    $(document).on('click', '.dropdown-checkbox', function (e) {
+        e.stopPropagation();
+        if (!$(e.target).is('input')) { e.preventDefault(); var $c = $(this).find('input[type=checkbox]'); $c.prop('checked', !$c.prop('checked')); }
+    });
+    $(document).on('click', '.dropdown-checkbox-toggle', function (e) {
+        e.preventDefault();
+        e.stopPropagation();
+        $(this).closest('.dropdown-menu').find('input[type=checkbox]').prop('checked', $(this).hasClass('dd-all'));
+    });
+
+    // Reports: the menu form picks report, container ("did"), sort and paging; the results are
+    // loaded from report-loader.html into #report-results.
+    function reportData(extra) {
+        var $f = $('#frm-comprep-change-domain');
+        var data = $f.serializeArray();
+        data.push({ name: 'sort', value: $('#comprep-sort').val() || 0 });
+        data.push({ name: 'asc', value: $('#comprep-sort-asc').val() || 1 });
+        $.each(extra || {}, function (k, v) { data = $.grep(data, function (p) { return p.name !== k; }); data.push({ name: k, value: v }); });
+        return data;
+    }
+    function loadReport(extra) { return loadInto($('#report-results'), 'report-loader.html', reportData(extra)); }
+    $(document).on('click', '#report-results .comprep-submit', function (e) { e.preventDefault(); loadReport({ start: 0 }); });
+    $(document).on('submit', '#frm-comprep-change-domain', function (e) { e.preventDefault(); loadReport({ start: 0 }); });
+    $(document).on('click', '#comprep-report-type', function (e) { e.preventDefault(); loadModal('select-report.html', { report: $('#comprep-report-id').val() }); });
+    $(document).on('click', '#select-report-submit', function (e) {
+        e.preventDefault();
+        var id = $(this).closest('.modal').find('[name=select-report-id]:checked').val();
+        $(this).closest('.modal').modal('hide');
+        if (id) { loadReport({ report: id, start: 0 }); }
+    });
+    $(document).on('click', '#comprep-container-name', function (e) {
+        e.preventDefault();
+        containerSelect = { id: '#comprep-container-id', dn: '#comprep-container-dn', report: true };
+        loadModal('container-browse.html', { c: $('#comprep-container-id').val(), m: 1 }).then(function ($m) { $m.on('hidden.bs.modal', function () { containerSelect = null; }); });
     });
 
     // ---------------------------------------------------------------- widgets
@@ -619,6 +1011,8 @@
         if ($.fn.tooltip) { $s.find('[data-toggle=tooltip]').tooltip(); }
 
         $s.find('.screen-overlay.auto-launch').addBack('.screen-overlay.auto-launch').each(function () { openOverlay($(this)); });
+        // SAML hand-over pages post (or get) their form at once.
+        $s.find('form.autosubmit').addBack('form.autosubmit').first().each(function () { this.submit(); });
         $s.find('#clpw-tz').val(new Date().getTimezoneOffset());
 
         // Blocks that refresh themselves after data-start seconds from data-source.
