@@ -173,6 +173,17 @@ namespace zentenix.lapsui.service
                         zentenix.lapsui.remote.common.WebRequestHandler.ManagementRequestHandler.RequestHandlerConfiguration.IPWhitelist = ips.ToList();
                     }
 
+                    // The management exchange (019) signs and decrypts with this service's key
+                    // pair, made on first use, and answers under an ID of its own for this run.
+                    if (string.IsNullOrEmpty(RemoteManagementClient.ClientPrivateKey))
+                    {
+                        zentenix.system.Security.PublicKeyInfrastructure.GenerateKeyPair(out string privateKey, out string publicKey);
+                        RemoteManagementClient.SetClientKeys(privateKey, publicKey);
+                    }
+                    EndPoint.PrivateKey = RemoteManagementClient.ClientPrivateKey;
+                    EndPoint.PublicKey = RemoteManagementClient.ClientPublicKey;
+                    zentenix.lapsui.remote.common.DataTransfer.MessageChainHandler.InitialiseHost(zentenix.system.Security.Encryption.GenerateSalt(32));
+
                     // Port handlers must be registered before Start so the listener binds the
                     // management port too.
                     webHost.AddPortSpecificHandler(RemoteManagementClient.ManagementPort, typeof(zentenix.lapsui.remote.common.WebRequestHandler.ManagementRequestHandler));

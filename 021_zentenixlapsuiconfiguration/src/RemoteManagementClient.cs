@@ -23,8 +23,8 @@ namespace zentenix.lapsui.configuration
         private static StringConfigProperty _remoteUsername = new StringConfigProperty(null);
 
         /// <summary>
-        /// These key fields are never loaded from or saved to the database here, so they hold only
-        /// their defaults.
+        /// This service's key pair for the management exchange (the private key stored protected)
+        /// and the remote host's public key, each read once and cached.
         /// </summary>
         private static StringConfigProperty _clientPrivateKey = new StringConfigProperty(null);
         private static StringConfigProperty _clientPublicKey = new StringConfigProperty(null);
@@ -139,14 +139,28 @@ namespace zentenix.lapsui.configuration
             }
         }
 
-        /// <summary>
-        /// Returns the cached field with no database lookup.
-        /// </summary>
         public static string ClientPrivateKey
         {
             get
             {
+                if (!_clientPrivateKey.HasValue)
+                {
+                    string stored = db.common.Settings.SystemSettings.GetString("RemoteManagementClient", "ClientPrivateKey", _clientPrivateKey.DefaultValue);
+                    _clientPrivateKey.Value = string.IsNullOrEmpty(stored) ? stored : zentenix.system.Security.Encryption.UnProtect(stored);
+                }
                 return _clientPrivateKey.Value;
+            }
+        }
+
+        public static string ClientPublicKey
+        {
+            get
+            {
+                if (!_clientPublicKey.HasValue)
+                {
+                    _clientPublicKey.Value = db.common.Settings.SystemSettings.GetString("RemoteManagementClient", "ClientPublicKey", _clientPublicKey.DefaultValue);
+                }
+                return _clientPublicKey.Value;
             }
         }
 
@@ -154,8 +168,20 @@ namespace zentenix.lapsui.configuration
         {
             get
             {
+                if (!_hostPublicKey.HasValue)
+                {
+                    _hostPublicKey.Value = db.common.Settings.SystemSettings.GetString("RemoteManagementClient", "HostPublicKey", _hostPublicKey.DefaultValue);
+                }
                 return _hostPublicKey.Value;
             }
+        }
+
+        public static void SetClientKeys(string privateKey, string publicKey)
+        {
+            _clientPrivateKey.Value = privateKey;
+            _clientPublicKey.Value = publicKey;
+            db.common.Settings.SystemSettings.SetValue("RemoteManagementClient", "ClientPrivateKey", zentenix.system.Security.Encryption.Protect(privateKey));
+            db.common.Settings.SystemSettings.SetValue("RemoteManagementClient", "ClientPublicKey", _clientPublicKey.Value);
         }
 
 

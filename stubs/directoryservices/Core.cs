@@ -176,6 +176,7 @@ namespace stubs.directoryservices
             {
                 connection.SecureSocketLayer = ssl;
                 connection.Connect(session.Server, session.Port);
+                ReaderStream.Guard(connection);
                 session.Connection = connection;
                 if (!string.IsNullOrEmpty(user))
                 {
@@ -359,10 +360,83 @@ namespace stubs.directoryservices
         {
             if (Connection != null)
             {
-                lock (disconnectLock) { try { Connection.Disconnect(); } catch (Exception) { } }
+                lock (disconnectLock) { ReaderStream.StopReader(Connection); try { Connection.Disconnect(); } catch (Exception) { } }
                 Connection = null;
             }
         }
+    }
+
+    /// <summary>
+    /// Novell's reader thread ends quietly on an IOException, but not on the ObjectDisposedException
+    /// Mono's NetworkStream throws when Disconnect closes the stream between two reads: that one
+    /// ends the process (seen in the service when a worker's lookup closed its connection). The
+    /// connection's input stream is wrapped so the reader sees it as the IOException of a closed
+    /// connection and stops.
+    /// </summary>
+    internal sealed class ReaderStream : System.IO.Stream
+    {
+        private static readonly System.Reflection.FieldInfo connectionField = typeof(LdapConnection).GetField("conn", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        private readonly System.IO.Stream inner;
+
+        private ReaderStream(System.IO.Stream inner) { this.inner = inner; }
+
+        public static void Guard(LdapConnection connection)
+        {
+            object conn = connectionField?.GetValue(connection);
+            var input = conn?.GetType().GetField("in_Renamed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            if (input?.GetValue(conn) is System.IO.Stream stream && !(stream is ReaderStream))
+            {
+                input.SetValue(conn, new ReaderStream(stream));
+            }
+        }
+
+        /// <summary>
+        /// Disconnect aborts a reader thread that still runs, and Mono 6.8 at times fails that abort
+        /// with an assertion that ends the process. Shutting the socket first lets the reader meet the
+        /// end of the stream and stop by itself, so Disconnect finds the connection already closed.
+        /// </summary>
+        public static void StopReader(LdapConnection connection)
+        {
+            object conn = connectionField?.GetValue(connection);
+            if (conn == null)
+            {
+                return;
+            }
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var reader = conn.GetType().GetField("reader", flags)?.GetValue(conn) as System.Threading.Thread;
+            var socket = conn.GetType().GetField("sock", flags)?.GetValue(conn) as System.Net.Sockets.Socket
+                ?? (conn.GetType().GetField("socket", flags)?.GetValue(conn) as System.Net.Sockets.TcpClient)?.Client;
+            if (reader == null || socket == null)
+            {
+                return;
+            }
+            try { socket.Shutdown(System.Net.Sockets.SocketShutdown.Both); }
+            catch (Exception) { return; }
+            reader.Join(5000);
+        }
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            try { return inner.Read(buffer, offset, count); }
+            catch (ObjectDisposedException ex) { throw new System.IO.IOException("The connection was closed.", ex); }
+        }
+
+        public override int ReadByte()
+        {
+            try { return inner.ReadByte(); }
+            catch (ObjectDisposedException ex) { throw new System.IO.IOException("The connection was closed.", ex); }
+        }
+
+        public override bool CanRead => inner.CanRead;
+        public override bool CanSeek => false;
+        public override bool CanWrite => inner.CanWrite;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override void Flush() => inner.Flush();
+        public override long Seek(long offset, System.IO.SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count) => inner.Write(buffer, offset, count);
+        protected override void Dispose(bool disposing) { if (disposing) inner.Dispose(); base.Dispose(disposing); }
     }
 
     internal static class Bytes

@@ -198,7 +198,13 @@ class Handler(BaseHTTPRequestHandler):
         url = urlsplit(self.path)
         if self.command == "POST":
             length = int(self.headers.get("Content-Length") or 0)
-            return url.path, {k: v[0] for k, v in parse_qs(self.rfile.read(length).decode()).items()}, POST
+            form = {k: v[0] for k, v in parse_qs(self.rfile.read(length).decode()).items()}
+            query = {k: v[0] for k, v in parse_qs(url.query).items()}
+            # a redirect-binding message that arrives by POST (a 307 redirect repeats the service's
+            # own form post) still carries its message in the query
+            if "SAMLRequest" not in form and "SAMLResponse" not in form and ("SAMLRequest" in query or "SAMLResponse" in query):
+                return url.path, query, REDIRECT
+            return url.path, form, POST
         return url.path, {k: v[0] for k, v in parse_qs(url.query).items()}, REDIRECT
 
     def do_GET(self):

@@ -215,11 +215,12 @@
     }
     function openContainer(id) { postPage('/index.html', { c: id }); }
 
-    $(document).on('click', 'a[href^="?c="], a[href^="index.html?c="]', function (e) {
-        var m = /[?&]c=(\d+)/.exec($(this).attr('href'));
-        if (!m) { return; }
+    $(document).on('click', 'a[href^="?c="], a[href^="index.html?c="], a[href^="/index.html?c="]', function (e) {
+        var query = $(this).attr('href').split('?')[1], data = {};
+        if (!/(^|&)c=\d+/.test(query)) { return; }
         e.preventDefault();
-        openContainer(m[1]);
+        new URLSearchParams(query).forEach(function (v, k) { data[k] = v; });   // c, and the Entra list's "next" page
+        postPage('/index.html', data);
     });
 
     // ---------------------------------------------------------------- sign-in, two-factor, sign-out

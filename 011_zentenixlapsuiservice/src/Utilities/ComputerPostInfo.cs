@@ -294,7 +294,7 @@ namespace zentenix.lapsui.service.Utilities
             SelfServiceRequest = 0b1_0000,
             ManagedBy = 0b10_0000,
             PasswordResetRequest = 0b100_0000,
-            AzureLAPS = Entra, MSLAPS = Entra, LoadEntra = Entra, PostedGUID_FromTenantID = Entra, ComputerGUID = ComputerGUIDOnly, ContainerGUID = ContainerGUID_ComputerGUID, SelfServiceList = SelfServiceRequest, PrefetchedPassword = ManagedBy // 011 Ajax spellings
+            AzureLAPS = Entra, MSLAPS = Entra, LoadEntra = Entra | ContainerGUID_ComputerGUID, PostedGUID_FromTenantID = Entra, ComputerGUID = ComputerGUIDOnly, ContainerGUID = ContainerGUID_ComputerGUID, SelfServiceList = SelfServiceRequest, PrefetchedPassword = ManagedBy // 011 Ajax spellings
         }
 
         public enum UserPasswordStatus

@@ -95,7 +95,7 @@ namespace zentenix.lapsui.db.LAPSDB.Settings
                         // Column 4 holds the seconds written by Save or InsertDefaults. Only
                         // non-negative values are turned back into a time of day, otherwise
                         // DesiredStartTime stays null.
-                        int desiredEpoch = rdr.SafeGetInt32(4);
+                        int desiredEpoch = (int)(rdr.SafeGetNullableInt64("DesiredStartTime") ?? -1);
                         if (desiredEpoch >= 0)
                         {
                             result.DesiredStartTime = new TimeSpan(0, 0, desiredEpoch);

@@ -1272,8 +1272,10 @@ namespace zentenix.activedirectory.Computers
                         TimeLimit = new TimeSpan(0, config.TimeoutMinutes, 0),
                         SizeLimit = config.MaxResults
                     };
-                    // The VLV request control allows paging when searching.
-                    VlvRequestControl vlvControl = new VlvRequestControl(0, limit, start);
+                    // The VLV request control allows paging when searching. The directory takes VLV
+                    // only with a sort control, and its offset counts from 1.
+                    searchRequest.Controls.Add(new SortRequestControl("distinguishedName", false));
+                    VlvRequestControl vlvControl = new VlvRequestControl(0, limit - 1, start + 1);
                     searchRequest.Controls.Add(vlvControl);
 
                     SearchResponse response = null;
@@ -1364,8 +1366,10 @@ namespace zentenix.activedirectory.Computers
                         TimeLimit = new TimeSpan(0, config.TimeoutMinutes, 0),
                         SizeLimit = config.MaxResults
                     };
-                    // The VLV request control allows paging when searching.
-                    VlvRequestControl vlvControl = new VlvRequestControl(0, limit, start);
+                    // The VLV request control allows paging when searching. The directory takes VLV
+                    // only with a sort control, and its offset counts from 1.
+                    searchRequest.Controls.Add(new SortRequestControl("distinguishedName", false));
+                    VlvRequestControl vlvControl = new VlvRequestControl(0, limit - 1, start + 1);
                     searchRequest.Controls.Add(vlvControl);
                     
                     SearchResponse response = null;

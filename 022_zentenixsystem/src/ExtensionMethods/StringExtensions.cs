@@ -187,7 +187,8 @@ namespace zentenix.system.ExtensionMethods
         /// </summary>
         public static string SanitizeGUID(this string str)
         {
-            return Guid.TryParse(str?.Trim(), out Guid guid) ? guid.ToString("D") : null;
+            // 32 digits keep their form ("N", as the SAML identity provider ids are made), others become "D".
+            return Guid.TryParse(str?.Trim(), out Guid guid) ? guid.ToString(str.Trim().Length == 32 ? "N" : "D") : null;
         }
 
         /// <summary>

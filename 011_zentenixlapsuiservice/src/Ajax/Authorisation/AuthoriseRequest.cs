@@ -77,7 +77,7 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
                     {
                         if (r.LoadForAdmin(requestID))
                         {
-                            if (r.Status != AuthorisationRequest.RequestStatus.Pending)
+                            if (r.Status == AuthorisationRequest.RequestStatus.Pending)
                             {
                                 // We're an admin, so we can deal with it now.
                                 requests.Add(r);
@@ -93,7 +93,7 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
                     // may not see fails here and is only logged.
                     if (r.LoadForResponder(requestID, Builder.Session.UserID))
                     {
-                        if (r.Status != AuthorisationRequest.RequestStatus.Pending)
+                        if (r.Status == AuthorisationRequest.RequestStatus.Pending)
                         {
                             // A cached decision exists only after a container-wide grant or a
                             // container-wide refusal; a container seen only through per-user

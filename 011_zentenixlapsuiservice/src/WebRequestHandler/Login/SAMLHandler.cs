@@ -13,7 +13,7 @@ using zentenix.log;
 using System.Linq;
 using System.Security.Authentication;
 using System.Collections.Specialized;
-using System.IdentityModel.Tokens;
+using Microsoft.IdentityModel.Tokens.Saml2; // the WIF Saml2 types of ITfoxtec's netstandard2.1 build
 
 namespace zentenix.lapsui.service.WebRequestHandler.Login
 {

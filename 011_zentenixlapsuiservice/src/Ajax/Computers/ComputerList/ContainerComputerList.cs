@@ -158,9 +158,9 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerList
                                      (UserObject.Settings.HasFlag(User.UserSetting.PermittedSelectionsOnly)) ||
                                      (UserObject.Settings.HasFlag(User.UserSetting.ShowAllComputersInContainer)) ||
                                      (UserPermission & ContainerPermission.Alert) != 0;
-            // PermittedSelectionsOnly grants deep links even without View permission on this
+            // PermittedSelectionsOnly grants deep links even without a read permission on this
             // container. Without either, names render as plain text.
-            bool viewPermission = (UserObject.Settings.HasFlag(User.UserSetting.PermittedSelectionsOnly) == true) || (UserPermission & ContainerPermission.View) != 0;
+            bool viewPermission = (UserObject.Settings.HasFlag(User.UserSetting.PermittedSelectionsOnly) == true) || (UserPermission & ContainerPermission.Read) != 0;
             #endregion
 
             using (Table computerList = new Table(Builder.HTMLContent, new ComponentAttributes(null, null, "computer-list")))

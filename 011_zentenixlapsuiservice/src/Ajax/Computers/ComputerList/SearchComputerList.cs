@@ -274,7 +274,7 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerList
                             // check the same flag, so the column counts stay the same.
                             bool searchShowWarning = (UserObject.Settings & UserObjectSettings.AdminAccount) == UserObjectSettings.AdminAccount || (searchResultsFromCont.Value.Container.Permissions & ContainerPermission.ViewBitLocker) == ContainerPermission.ViewBitLocker;
                             table.StartNewBody();
-                            using (Row headerRow = table.AddRow("table-section h5"))
+                            using (Row headerRow = table.AddRow(attributes: "table-section h5"))
                             {
                                 using (Cell headerCell = headerRow.InitialiseCell("text-left"))
                                 {
@@ -301,17 +301,17 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerList
                                 }
                             }
 
-                            using (Row headerRow = table.AddRow("subheader"))
+                            using (Row headerRow = table.AddRow(attributes: "subheader"))
                             {
                                 headerRow.AddCell("<input type=\"checkbox\" class=\"select-section\" title=\"" + Builder.GetLanguageString("label_SelectAllComputersInContainer") + "\" />");
                                 if (searchShowWarning)
                                 {
                                     headerRow.AddIconCell(LineAwesomeIcon.ShieldVirusSolid, BootstrapColour.Danger, Builder.GetLanguageString("computerInfo_Title"), true);
                                 }
-                                headerRow.AddCell(Builder.GetLanguageString("label_ComputerName"), "chn-col");
-                                headerRow.AddCell(Builder.GetLanguageString("page_Home_Password"), "pwd-col");
-                                headerRow.AddCell(Builder.GetLanguageString("page_Home_Expiry"), "pwd-exp-col");
-                                headerRow.AddCell(Builder.GetLanguageString("label_Description"), "cde-col");
+                                headerRow.AddCell(Builder.GetLanguageString("label_ComputerName"), attributes: "chn-col");
+                                headerRow.AddCell(Builder.GetLanguageString("page_Home_Password"), attributes: "pwd-col");
+                                headerRow.AddCell(Builder.GetLanguageString("page_Home_Expiry"), attributes: "pwd-exp-col");
+                                headerRow.AddCell(Builder.GetLanguageString("label_Description"), attributes: "cde-col");
                                 headerRow.AddIconCellHeader();
                             }
 
@@ -389,9 +389,9 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerList
                                     }
                                     // The password and expiry cells are left blank here; the page
                                     // does not fill them in.
-                                    row.AddCell("&nbsp;", "pwd-col");
-                                    row.AddCell("&nbsp;", "pwd-exp-col");
-                                    row.AddCell(currentComp.Description.HTMLEncode(false), "cde-col");
+                                    row.AddCell("&nbsp;", attributes: "pwd-col");
+                                    row.AddCell("&nbsp;", attributes: "pwd-exp-col");
+                                    row.AddCell(currentComp.Description.HTMLEncode(false), attributes: "cde-col");
                                     computerCount++;
 
                                     using (Cell alert = row.InitialiseCell("comp-alert-cell text-right text-danger"))
@@ -562,10 +562,10 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerList
                 table.Responsive = true;
                 table.IncludeOverlay = true;
 
-                using (Row headerRow = table.AddRow("subheader"))
+                using (Row headerRow = table.AddRow(attributes: "subheader"))
                 {
                     headerRow.AddCell("<input type=\"checkbox\" class=\"select-section\" title=\"" + Builder.GetLanguageString("label_SelectAllComputersInContainer") + "\" />");
-                    headerRow.AddCell(Builder.GetLanguageString("label_ComputerName"), "chn-col");
+                    headerRow.AddCell(Builder.GetLanguageString("label_ComputerName"), attributes: "chn-col");
                     headerRow.AddIconCellHeader();
                 }
 
