@@ -202,7 +202,8 @@ class Handler(BaseHTTPRequestHandler):
             query = {k: v[0] for k, v in parse_qs(url.query).items()}
             # a redirect-binding message that arrives by POST (a 307 redirect repeats the service's
             # own form post) still carries its message in the query
-            if "SAMLRequest" not in form and "SAMLResponse" not in form and ("SAMLRequest" in query or "SAMLResponse" in query):
+            if ("SAMLRequest" in query and "SAMLRequest" not in form) or \
+                    ("SAMLResponse" in query and "SAMLResponse" not in form and "SAMLRequest" not in form):
                 return url.path, query, REDIRECT
             return url.path, form, POST
         return url.path, {k: v[0] for k, v in parse_qs(url.query).items()}, REDIRECT

@@ -22,6 +22,13 @@ if [ ! -f "$run/idp.crt" ]; then
         -keyout "$run/idp.key" -out "$run/idp.crt" 2>/dev/null
 fi
 certmgr -add -c -m Trust "$run/idp.crt" >/dev/null 2>&1 || true
+# The service trusts an identity provider by putting its metadata certificates into the machine's
+# TrustedPeople store (Mono lacks that store until it exists); ITfoxtec's netstandard build checks
+# peers in the current user's TrustedPeople, so this user's store is made the machine's.
+user_certs="${XDG_CONFIG_HOME:-$HOME/.config}/.mono/certs"
+mkdir -p /usr/share/.mono/certs/TrustedPeople "$user_certs"
+[ -L "$user_certs/TrustedPeople" ] || rmdir "$user_certs/TrustedPeople" 2>/dev/null || true
+[ -e "$user_certs/TrustedPeople" ] || ln -s /usr/share/.mono/certs/TrustedPeople "$user_certs/TrustedPeople"
 nohup /usr/bin/python3 "$dir/server.py" --port "$port" --config "$config" --cert "$run/idp.crt" --key "$run/idp.key" \
     >"$run/idp.log" 2>&1 &
 echo $! > "$run/idp.pid"

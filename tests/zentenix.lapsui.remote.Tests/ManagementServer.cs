@@ -36,7 +36,7 @@ namespace zentenix.lapsui.remote.Tests
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
             string cer = Path.Combine(dir, managementPort + ".cer"), pvk = Path.Combine(dir, managementPort + ".pvk"), pem = Path.Combine(dir, managementPort + ".pem");
             Directory.CreateDirectory(dir);
-            Openssl("req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1 -keyout \"" + pem + "\" -outform DER -out \"" + cer + "\"");
+            Openssl("req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1/O=" + Guid.NewGuid().ToString("N") + " -addext subjectAltName=IP:127.0.0.1 -keyout \"" + pem + "\" -outform DER -out \"" + cer + "\"");
             Openssl("rsa -in \"" + pem + "\" -outform PVK -pvk-none -out \"" + pvk + "\"");
 
             // The client trusts it, as an administrator would set it up: Mono's TLS reads trusted

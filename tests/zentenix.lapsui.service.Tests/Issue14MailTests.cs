@@ -1,0 +1,196 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using MimeKit;
+using Xunit;
+using zentenix.lapsui.db.LAPSDB.Security;
+using zentenix.lapsui.db.LAPSDB.UserSettings;
+using zentenix.lapsui.service.Management.Workers;
+using ADContainer = zentenix.lapsui.db.LAPSDB.ActiveDirectory.ADContainer;
+using EmailSettings = zentenix.lapsui.configuration.Email;
+using EmailSMTP = zentenix.lapsui.configuration.EmailSMTP;
+using HLAuthorisationAction = zentenix.lapsui.db.LAPSDB.History.Actions.HLAuthorisationAction;
+using HLJustificationAction = zentenix.lapsui.db.LAPSDB.History.Actions.HLJustificationAction;
+using HistoryAction = zentenix.lapsui.db.LAPSDB.History.HistoryAction;
+using WorkerSettings = zentenix.lapsui.configuration.Worker;
+
+namespace zentenix.lapsui.service.Tests
+{
+    /// <summary>
+    /// The SMTP stand-in (stubs/smtp/start.sh) on port 2541, and the service's e-mail settings
+    /// pointed at it for these tests; the settings are put back afterwards.
+    /// </summary>
+    public class Issue14Smtp : IDisposable
+    {
+        public const int Port = 2541;
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "issue14-mail-" + Guid.NewGuid().ToString("N"));
+        private readonly string script;
+        private readonly EmailSettings.EmailServiceType service;
+        private readonly string server, from, website;
+        private readonly int port;
+        private readonly EmailSMTP.EncryptionMethod encryption;
+
+        public Issue14Smtp()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "stubs", "smtp", "start.sh"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            script = Path.Combine(dir, "stubs", "smtp", "start.sh");
+            Run("\"" + script + "\" \"" + Folder + "\" " + Port);
+
+            service = EmailSettings.Service; server = EmailSMTP.SMTPServer; port = EmailSMTP.SMTPPort; encryption = EmailSMTP.ConnectionEncryption;
+            from = EmailSettings.FromEmail; website = EmailSettings.WebsiteURL;
+            EmailSettings.Service = EmailSettings.EmailServiceType.SMTP;
+            EmailSettings.FromEmail = "overlaps@test.lan";
+            EmailSettings.WebsiteURL = "http://127.0.0.1/";
+            EmailSMTP.SMTPServer = "127.0.0.1";
+            EmailSMTP.SMTPPort = Port;
+            EmailSMTP.ConnectionEncryption = EmailSMTP.EncryptionMethod.None;
+            // The administrator's address comes from the directory, as the renamed-user check keeps it.
+            Issue14WorkerTests.RunDue(new RenamedUserCheck());
+        }
+
+        private static void Run(string arguments)
+        {
+            using (Process p = Process.Start(new ProcessStartInfo("bash", arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+            }
+        }
+
+        /// <summary>The messages received since the last call.</summary>
+        public MimeMessage[] Take()
+        {
+            string[] files = Directory.GetFiles(Folder, "*.eml").OrderBy(f => f).ToArray();
+            MimeMessage[] messages = files.Select(f => MimeMessage.Load(f)).ToArray();
+            foreach (string f in files) File.Delete(f);
+            return messages;
+        }
+
+        public void Dispose()
+        {
+            EmailSettings.Service = service; EmailSMTP.SMTPServer = server; EmailSMTP.SMTPPort = port; EmailSMTP.ConnectionEncryption = encryption;
+            EmailSettings.FromEmail = from; EmailSettings.WebsiteURL = website;
+            Run("\"" + script + "\" stop " + Port);
+            Directory.Delete(Folder, true);
+        }
+    }
+
+    /// <summary>
+    /// Issue 14: the workers that send e-mail, built from the email/*.html templates and received
+    /// by the SMTP stand-in.
+    /// </summary>
+    [Collection("service")]
+    public class Issue14MailTests : IClassFixture<Issue14Smtp>
+    {
+        private readonly Issue14Smtp smtp;
+
+        public Issue14MailTests(ServiceFixture service, Issue14Smtp smtp)
+        {
+            this.smtp = smtp;
+        }
+
+        private static long FinanceId => ADContainer.GetContainerIDFromDistinguishedName(Issue14WorkerTests.FinanceDN);
+
+        private static string To(MimeMessage m) => string.Join(";", m.To.Mailboxes.Select(a => a.Address));
+
+        /// <summary>
+        /// A password read on a watched container is mailed to the watcher and the additional
+        /// recipient, once: the next run finds nothing new.
+        /// </summary>
+        [Fact]
+        public void NotificationSender_MailsWatchersOfAReadPasswordOnce()
+        {
+            long admin = Issue14WorkerTests.AdminId, finance = FinanceId;
+            smtp.Take();
+            Assert.True(Notifications.AddNotification(admin, finance, Notifications.NotificationSettings.OnRead | Notifications.NotificationSettings.OnReset, 0, "secops@test.lan"));
+            try
+            {
+                Assert.True(NotificationAction.Read(admin, finance, Issue14WorkerTests.WsFin01));
+                Issue14WorkerTests.RunDue(new NotificationSender());
+
+                MimeMessage[] mails = smtp.Take();
+                Assert.Equal(new[] { "secops@test.lan", "adminuser@test.lan" }.OrderBy(a => a), mails.Select(To).OrderBy(a => a));
+                Assert.All(mails, m => Assert.Contains(Issue14WorkerTests.WsFin01, m.HtmlBody));
+
+                Issue14WorkerTests.RunDue(new NotificationSender());
+                Assert.Empty(smtp.Take());
+            }
+            finally
+            {
+                Notifications.RemoveNotification(admin, finance);
+            }
+        }
+
+        /// <summary>
+        /// A pending request is mailed to its responder and marked sent; once answered, the
+        /// requestor is told, and the notification flag flips to sent.
+        /// </summary>
+        [Fact]
+        public void AuthorisationSenders_MailTheResponderThenTheRequestor()
+        {
+            long admin = Issue14WorkerTests.AdminId;
+            smtp.Take();
+            var request = AuthorisationRequest.Raise(AuthorisationRequest.RequestType.ReadPasswordRequest, admin, Issue14WorkerTests.WsFin01, "CN=WS-FIN01," + Issue14WorkerTests.FinanceDN, "issue14-mail", FinanceId, "issue14");
+            try
+            {
+                Assert.True(new AuthorisationResponse() { RequestID = request.RequestID, ResponderID = admin }.Insert());
+                Issue14WorkerTests.RunDue(new AuthorisationRequestSender());
+                Assert.Equal("adminuser@test.lan", To(Assert.Single(smtp.Take())));
+                Issue14WorkerTests.RunDue(new AuthorisationRequestSender());
+                Assert.Empty(smtp.Take());
+
+                Assert.True(AuthorisationRequest.AuthoriseOrDeny(request.RequestID, admin, AuthorisationRequest.RequestStatus.Authorised, false, false));
+                Assert.True(AuthorisationRequest.AddFlag(request.RequestID, AuthorisationRequest.RequestFlags.AuthorisationNotificationPending));
+                Issue14WorkerTests.RunDue(new AuthorisationResponseSender());
+                Assert.Equal("adminuser@test.lan", To(Assert.Single(smtp.Take())));
+                Assert.Equal((long)AuthorisationRequest.RequestFlags.AuthorisationNotificationSent,
+                    Issue14WorkerTests.Scalar("SELECT Flags FROM AuthorisationRequest WHERE RequestID = $p0", request.RequestID));
+            }
+            finally
+            {
+                AuthorisationRequest.Delete(request.RequestID);
+            }
+        }
+
+        /// <summary>
+        /// When due, the report sender mails the four reports (expired and missing passwords from the
+        /// directory, justifications and authorisation events from history) and is not due again.
+        /// </summary>
+        [Fact]
+        public void ReportSender_MailsTheReportsWhenDue()
+        {
+            smtp.Take();
+            int frequency = WorkerSettings.ReportEmailerCheckFrequencyMins;
+            string to = WorkerSettings.ReportEmailerToAddresses;
+            DateTime last = WorkerSettings.ReportEmailerLastCheck;
+            try
+            {
+                WorkerSettings.ReportEmailerCheckFrequencyMins = 60;
+                WorkerSettings.ReportEmailerToAddresses = "reports@test.lan";
+                WorkerSettings.ReportEmailerLastCheck = DateTime.UtcNow.AddHours(-2);
+                new HLJustificationAction(Issue14WorkerTests.AdminId, "Finance", Issue14WorkerTests.WsFin01, "issue14 report").Insert();
+                new HLAuthorisationAction(HistoryAction.AuthoriseRead, Issue14WorkerTests.AdminId, "Finance", Issue14WorkerTests.WsFin02, "issue14 report").Insert();
+
+                Issue14WorkerTests.RunDue(new ReportSender());
+                MimeMessage[] mails = smtp.Take();
+                Assert.Equal(4, mails.Length);
+                Assert.All(mails, m => Assert.Equal("reports@test.lan", To(m)));
+                Assert.Contains(mails, m => m.HtmlBody.Contains("CN=SRV-APP01,OU=Servers,DC=test,DC=lan"));
+                Assert.Contains(mails, m => m.HtmlBody.Contains("CN=SRV-NOLAPS01,OU=Servers,DC=test,DC=lan"));
+                Assert.Equal(2, mails.Count(m => m.HtmlBody.Contains("issue14 report")));
+
+                Issue14WorkerTests.RunDue(new ReportSender());
+                Assert.Empty(smtp.Take());
+            }
+            finally
+            {
+                WorkerSettings.ReportEmailerCheckFrequencyMins = frequency;
+                WorkerSettings.ReportEmailerToAddresses = to;
+                WorkerSettings.ReportEmailerLastCheck = last;
+                Issue14WorkerTests.Scalar("DELETE FROM HistoryLog WHERE Message LIKE '%issue14 report%'");
+            }
+        }
+    }
+}
