@@ -119,7 +119,7 @@ namespace olconfig_gui.Handlers
             spn = new zentenix.system.Network.ServicePrincipalName();
             bool enabledHTTP = false;
             bool enabledHTTPS = false;
-            spn.GetKerberosStatus( serviceAccount, hostname, ref enabledHTTP, ref enabledHTTPS );
+            spn.GetKerberosStatus( serviceAccount, hostname, out enabledHTTP, out enabledHTTPS );
 
             PublicHostSettings phs = new PublicHostSettings();
             bool isHTTPS_Supported = false;

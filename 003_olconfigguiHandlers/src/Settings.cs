@@ -63,7 +63,7 @@ namespace olconfig_gui.Handlers
             {
 
                 // Skip "Unknown".
-                if (setting.VarType == SystemSettings.SettingVarType.NotSet) { continue; }
+                if (setting.VarType == SystemSettings.SettingVarType.Undeclared) { continue; }
 
                 // Add to grid.
                 int idx = ConfigForm.dgvSettings.Rows.Add();
@@ -75,7 +75,7 @@ namespace olconfig_gui.Handlers
                 // Tag instead.
                 ConfigForm.dgvSettings.Rows[idx].Cells["colValue"].Tag = (short)setting.VarType;
 
-                if (setting.VarType == SystemSettings.SettingVarType.NVarChar || setting.VarType == SystemSettings.SettingVarType.File)
+                if (setting.VarType == SystemSettings.SettingVarType.String || setting.VarType == SystemSettings.SettingVarType.Array)
                 {
 
                     // String.
@@ -84,7 +84,7 @@ namespace olconfig_gui.Handlers
                     ConfigForm.dgvSettings.Rows[idx].Cells["colDefault"].Value = setting.StringDefault;
 
                 }
-                else if (setting.VarType == SystemSettings.SettingVarType.Binary)
+                else if (setting.VarType == SystemSettings.SettingVarType.ByteArray)
                 {
 
                     // Binary.
@@ -108,7 +108,7 @@ namespace olconfig_gui.Handlers
                     }
 
                 }
-                else if (setting.VarType == SystemSettings.SettingVarType.Bool)
+                else if (setting.VarType == SystemSettings.SettingVarType.Boolean)
                 {
 
                     // Boolean.
@@ -159,11 +159,12 @@ namespace olconfig_gui.Handlers
                     ConfigForm.dgvSettings.Rows[idx].Cells["colDefault"].Value = defaultDateTime.ToString(getSystemDateTimeFormat());
 
                 }
-                else if (setting.VarType == SystemSettings.SettingVarType.Float || setting.VarType == SystemSettings.SettingVarType.Int || setting.VarType == SystemSettings.SettingVarType.BigInt)
+                else if (setting.VarType == SystemSettings.SettingVarType.Int16 || setting.VarType == SystemSettings.SettingVarType.Int32 || setting.VarType == SystemSettings.SettingVarType.Int64)
                 {
 
-                    // Numeric.
-                    ConfigForm.dgvSettings.Rows[idx].Cells["colValue"].Value = setting.IntegerData;
+                    // Numeric. Held as text: Mono parses an edit into the cell's current value type,
+                    // and CellValueChanged reads the edit as a string.
+                    ConfigForm.dgvSettings.Rows[idx].Cells["colValue"].Value = setting.IntegerData?.ToString();
                     ConfigForm.dgvSettings.Rows[idx].Cells["colDefault"].Value = setting.IntegerDefault;
 
                 }
@@ -260,17 +261,17 @@ namespace olconfig_gui.Handlers
             if (valueStr == null) { valueStr = ""; }
 
             // Update in database
-            if (varType == SystemSettings.SettingVarType.NotSet || varType == SystemSettings.SettingVarType.Binary)
+            if (varType == SystemSettings.SettingVarType.Undeclared || varType == SystemSettings.SettingVarType.ByteArray)
             {
                 MessageBox.Show("This field cannot be edited.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
-            else if (varType == SystemSettings.SettingVarType.NVarChar || varType == SystemSettings.SettingVarType.File)
+            else if (varType == SystemSettings.SettingVarType.String || varType == SystemSettings.SettingVarType.Array)
             {
                 SystemSettings.SetValue(category, key, valueStr);
                 return;
             }
-            else if (varType == SystemSettings.SettingVarType.Bool)
+            else if (varType == SystemSettings.SettingVarType.Boolean)
             {
                 // Boolean - Dropdown
                 var valueBool = String.Compare(valueStr, "True", true) == 0;

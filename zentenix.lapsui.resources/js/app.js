@@ -704,6 +704,10 @@
 
     $(document).on('click', '#ems-test-email', function (e) { e.preventDefault(); loadModal('s-smtp-test-email.html', {}); });
     $(document).on('click', '#ss-pass-cache-now', function (e) { e.preventDefault(); postJSON('trigger-password-cache.json', {}); });
+    // Active Directory: the service's own LAPS account fields follow their "enable" checkbox.
+    $(document).on('change', '#ss-ad-lapsu-enabled', function () {
+        $('#fg-ad-lapsu, #fg-ad-lapsp').toggleClass('disabled', !this.checked).find('input').prop('disabled', !this.checked);
+    });
     // The e-mail section switches its service when reloaded with "service" (SectionEmail).
     $(document).on('change', '.tab-radio-control[name=ems-service]', function () {
         loadInto($('#settings-ajax-container'), 'config-email.html', { service: this.value });

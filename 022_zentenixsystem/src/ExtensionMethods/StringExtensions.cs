@@ -226,8 +226,16 @@ namespace zentenix.system.ExtensionMethods
             domain = null;
             username = str;
             if (string.IsNullOrEmpty(str)) return;
-            int i = str.IndexOf('\\');
-            if (i < 0) return;
+            int i = str.IndexOfAny(new[] { '\\', '/' });
+            if (i < 0)
+            {
+                // a principal name (user@domain, as SAML sign-ins name their user)
+                i = str.LastIndexOf('@');
+                if (i <= 0 || i == str.Length - 1) return;
+                domain = str.Substring(i + 1);
+                username = str.Substring(0, i);
+                return;
+            }
             domain = str.Substring(0, i);
             username = str.Substring(i + 1);
         }

@@ -1,0 +1,212 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+using zentenix.lapsui.service.Utilities;
+using User = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User;
+
+namespace zentenix.lapsui.service.Tests
+{
+    /// <summary>
+    /// Issue 13: a user's profile (language, theme, two-factor enrolment and its removal) and
+    /// signing in and out through a SAML identity provider (the stand-in in stubs/saml), through
+    /// the requests the pages make. nesteduser is added for the profile tests and removed again;
+    /// the SAML settings are put back to "disabled" with no identity provider.
+    /// </summary>
+    [Collection("service")]
+    public class Issue13ProfileSamlTests
+    {
+        private readonly ServiceFixture service;
+
+        public Issue13ProfileSamlTests(ServiceFixture service)
+        {
+            this.service = service;
+            zentenix.log.Log.Initialize(service.Folder, "overlaps.log");
+        }
+
+        private static string Str(string key) => Issue13Form.Str(key);
+        private static long UserId(string name) => new UserManagement().GetUserDetails().First(u => u.Username == name).UserID;
+
+        private ServiceClient SignIn(string user, string password)
+        {
+            ServiceClient client = service.Client();
+            Assert.Equal(HttpStatusCode.OK, client.SignIn(user, password).StatusCode);
+            client.Get("index.html");
+            return client;
+        }
+
+        private static string Code(byte[] key, int offset = 0) => new OtpNet.Totp(key).ComputeTotp(DateTime.UtcNow.AddSeconds(offset));
+
+        private static (string, string)[] Boxes(string code) => code.Select((c, i) => ("sitfa-" + (i + 1), c.ToString())).ToArray();
+
+        [Fact]
+        public void TheLanguageAndTheThemeAreChosen()
+        {
+            Assert.True(new UserManagement().AddUser(ServiceFixture.Domain + "\\nesteduser"));
+            try
+            {
+                using ServiceClient user = SignIn("nesteduser", "Nested#User2024");
+                user.Post("set-language.json", ("l", "xx-XX"));
+                Assert.Contains(Str("pages_Profile_InvalidLanguage"), user.LastBody);
+                user.Post("set-language.json", ("l", "en-GB"));
+                Assert.Contains("\"Result\":true", user.LastBody);
+
+                foreach (var (mode, css) in new[] { ("1", "overlaps_light.css"), ("2", "overlaps_dark.css"), ("3", "overlaps_highcontrast.css"), ("0", "overlaps.css") })
+                {
+                    user.Post("profile.html", ("cb-ui-mode", mode), ("sub-settings", "1"));
+                    Assert.Contains("href=\"/css/" + css + "\"", user.LastBody);
+                    Assert.Equal(HttpStatusCode.OK, user.Get("css/" + css).StatusCode);
+                }
+            }
+            finally { new UserManagement().RemoveUser(ServiceFixture.Domain + "\\nesteduser"); }
+        }
+
+        [Fact]
+        public void TwoFactorIsEnrolledConfirmedAndTakenAwayAgain()
+        {
+            Assert.True(new UserManagement().AddUser(ServiceFixture.Domain + "\\nesteduser"));
+            long id = UserId("nesteduser");
+            int delay = zentenix.lapsui.configuration.Security.TwoFactorNetworkDelayPrevious;
+            zentenix.lapsui.configuration.Security.TwoFactorNetworkDelayPrevious = 1;
+            try
+            {
+                using ServiceClient user = SignIn("nesteduser", "Nested#User2024");
+                user.Post("google-auth-qr.html");
+                Assert.Contains("data-key=\"otpauth://totp/", user.LastBody);
+                string newKey = WebUtility.HtmlDecode(Regex.Match(user.LastBody, "name=\"tfa-new-key\"[^>]*value=\"([^\"]+)\"").Groups[1].Value);
+                byte[] key = Convert.FromBase64String(newKey);
+                user.Post("tfa-enable.json", ("tfa-new-key", newKey));
+                Assert.Contains("\"Result\":true", user.LastBody);
+
+                // the next page asks for the code: a wrong one is refused, one made from the key passes
+                string wrong = ((int.Parse(Code(key)) + 500000) % 1000000).ToString("D6");
+                user.Post("process-tfa.json", Boxes(wrong).Append(("remember", "0")).ToArray());
+                Assert.Contains("\"Result\":false", user.LastBody);
+                user.Post("process-tfa.json", Boxes(Code(key)).Append(("remember", "0")).ToArray());
+                Assert.Contains("\"Result\":true", user.LastBody);
+
+                // the user turns it off with a code (google-auth-disable.html's six boxes)
+                // (a code is taken once: the one of the step before, which a network delay of one step lets through)
+                user.Post("tfa-disable.json", Boxes(wrong));
+                Assert.Contains("\"Result\":false", user.LastBody);
+                user.Post("tfa-disable.json", Boxes(Code(key, -30)));
+                Assert.Contains("\"Result\":true", user.LastBody);
+                var u = new User(); u.LoadByID(id);
+                Assert.Null(u.TwoFactorKey);
+
+                // enrolled again, an administrator takes it away (users and groups)
+                user.Post("google-auth-qr.html");
+                newKey = WebUtility.HtmlDecode(Regex.Match(user.LastBody, "name=\"tfa-new-key\"[^>]*value=\"([^\"]+)\"").Groups[1].Value);
+                user.Post("tfa-enable.json", ("tfa-new-key", newKey));
+                using ServiceClient admin = service.Admin();
+                admin.Post("save-user-disable-tfa.json", ("u", id.ToString()));
+                Assert.Contains(Str("settings_Users_JSON_TwoFactor_Disabled"), admin.LastBody);
+                admin.Post("save-user-disable-tfa.json", ("u", id.ToString()));
+                Assert.Contains(Str("settings_Users_JSON_TwoFactor_AlreadyDisabled"), admin.LastBody);
+            }
+            finally
+            {
+                zentenix.lapsui.configuration.Security.TwoFactorNetworkDelayPrevious = delay;
+                new UserManagement().RemoveUser(ServiceFixture.Domain + "\\nesteduser");
+            }
+        }
+
+        [Fact]
+        public void SamlSignInAndOutThroughTheIdentityProviderStandIn()
+        {
+            string root = Issue13Form.Root(), run = root + "/stubs/saml/run";
+            Issue13Form.Run("bash", root + "/stubs/saml/start.sh");   // certificates, trust, the service's signing certificate
+            int port = Issue13Form.FreePort();
+            string config = Path.Combine(service.Folder, "saml13.json"), idpBase = "http://127.0.0.1:" + port;
+            File.WriteAllText(config, "{\"defaultUser\": \"plain\", \"serviceProviders\": [{\"entityId\": \"" + service.BaseUrl + "\", \"acs\": \"" + service.BaseUrl + "saml-post.html\", \"slo\": \""
+                + service.BaseUrl + "saml-logout.html\"}], \"users\": {\"plain\": {\"nameId\": \"plainuser@test.lan\", \"attributes\": {\"http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress\": \"plainuser@test.lan\"}}}}");
+            Process idp = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"{root}/stubs/saml/server.py --port {port} --config {config} --cert {run}/idp.crt --key {run}/idp.key") { UseShellExecute = false, RedirectStandardError = true });
+            for (int i = 0; i < 50 && !Issue13Form.Listening(port); i++) Thread.Sleep(100);
+            string thumbprint = new X509Certificate2(run + "/sp.crt").Thumbprint;
+            using ServiceClient admin = service.Admin();
+            string idpId = null;
+            try
+            {
+                // the service: entity id and address, its signing certificate, sign-in optional
+                admin.Post("saml-configuration.html", ("saml-conf-cstore", "my"), ("saml-conf-tprint", thumbprint));
+                Assert.Contains("(" + thumbprint + ")", admin.LastBody);
+                admin.Post("save-saml-settings.json", ("saml-conf-entid", service.BaseUrl), ("saml-conf-surl", service.BaseUrl), ("saml-conf-opmode", "1"),
+                    ("saml-conf-forceauthn", "0"), ("saml-conf-idp-selection-mode", "priority"), ("saml-conf-enable-slo", "1"), ("saml-conf-debug-mode", "0"));
+                Assert.Contains("\"Result\":true", admin.LastBody);
+
+                // the identity provider from its metadata (an empty address first), then saved as listed
+                admin.Post("read-saml-metadata.json", ("metadataurl", ""), ("name", "IdP S13"));
+                Assert.Contains(Str("samlConfig_InvalidMetaDataURL"), admin.LastBody);
+                admin.Post("read-saml-metadata.json", ("metadataurl", idpBase + "/metadata"), ("name", "IdP S13"));
+                Assert.Contains("\"Result\":true", admin.LastBody);
+                idpId = Regex.Match(admin.LastBody, "\"ID\":\"([0-9a-f]{32})\"").Groups[1].Value;
+                admin.Post("saml-idp-list-control.html");
+                string item = Regex.Match(admin.LastBody, "<div id=\"idp-\\d+\" class=\"collapse\".*?value=\"" + idpId + "\".*?(?=<div class=\"idpitem\"|$)", RegexOptions.Singleline).Value;
+                Assert.True(item.Contains("idp-sso-location-0"), admin.LastBody);
+                admin.Post("save-saml-idp-changes.json", Issue13Form.Fields(item).ToArray());
+                Assert.Contains(Str("samlConfig_SaveIdP_Success"), admin.LastBody);
+
+                // e-mail rules: a pattern that does not compile is refused
+                admin.Post("save-saml-idp-email-rules.json", ("saml-conf-emt-rx[]", "(["), ("saml-conf-emt-idp[]", idpId));
+                Assert.Contains("\"Result\":false", admin.LastBody);
+                admin.Post("save-saml-idp-email-rules.json", ("saml-conf-emt-rx[]", ".*@test\\.lan$"), ("saml-conf-emt-idp[]", idpId));
+                Assert.Contains("\"Result\":true", admin.LastBody);
+
+                // plainuser is no user of the service yet: the IdP's answer is refused
+                Assert.DoesNotContain("plainuser", SamlSignIn().LastBody);
+                Assert.True(new UserManagement().AddUser(ServiceFixture.Domain + "\\plainuser"));
+                using ServiceClient user = SamlSignIn();
+                Assert.Contains("plainuser", user.LastBody);
+                Assert.DoesNotContain("id=\"si-saml\"", user.LastBody);
+
+                // signing out goes to the IdP and back to saml-logout.html
+                HttpResponseMessage res = user.Get("?logout=1");
+                string slo = res.Headers.Location.ToString();
+                Assert.StartsWith(idpBase + "/slo?SAMLRequest=", slo);
+                using (var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
+                {
+                    string back = http.GetAsync(slo).Result.Headers.Location.ToString();
+                    Assert.StartsWith(service.BaseUrl + "saml-logout.html?SAMLResponse=", back);
+                    user.Get(back.Substring(service.BaseUrl.Length));
+                }
+                user.Get("index.html");
+                Assert.Contains("id=\"si-saml\"", user.LastBody);
+            }
+            finally
+            {
+                new UserManagement().RemoveUser(ServiceFixture.Domain + "\\plainuser");
+                admin.Post("save-saml-idp-email-rules.json");
+                if (!string.IsNullOrEmpty(idpId)) admin.Post("delete-saml-idp.json", ("idpid", idpId));
+                admin.Post("save-saml-settings.json", ("saml-conf-opmode", "0"));
+                idp.Kill();
+                idp.Dispose();
+            }
+            Assert.Equal(zentenix.lapsui.configuration.SAML.SAMLOperatingMode.Disabled, zentenix.lapsui.configuration.SAML.OperatingMode);
+        }
+
+        /// <summary>
+        /// The sign-in page's SAML form (saml=1): the service redirects with 307, so the browser
+        /// posts again to the IdP, whose answer is posted to saml-post.html; then index.html.
+        /// </summary>
+        private ServiceClient SamlSignIn()
+        {
+            ServiceClient client = service.Client();
+            client.Get("");
+            HttpResponseMessage res = client.Post("index.html", ("saml", "1"));
+            Assert.True(res.StatusCode == (HttpStatusCode)307, client.LastBody.Substring(0, Math.Min(3000, client.LastBody.Length)));
+            using (var http = new HttpClient())
+            {
+                string form = http.PostAsync(res.Headers.Location, new FormUrlEncodedContent(new[] { new System.Collections.Generic.KeyValuePair<string, string>("saml", "1") })).Result.Content.ReadAsStringAsync().Result;
+                client.Post("saml-post.html", ("SAMLResponse", Regex.Match(form, "name=\"SAMLResponse\" value=\"([^\"]+)\"").Groups[1].Value));
+            }
+            client.Get("index.html");
+            return client;
+        }
+    }
+}
