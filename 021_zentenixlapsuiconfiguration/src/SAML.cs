@@ -757,6 +757,9 @@ namespace zentenix.lapsui.configuration
         {
             lock (_lockObject)
             {
+                if (_identityProviders == null)
+                    LoadIdentityProviders();
+
                 return _identityProviders;
             }
         }
