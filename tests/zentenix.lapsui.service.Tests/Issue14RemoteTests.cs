@@ -68,6 +68,12 @@ namespace zentenix.lapsui.service.Tests
             return port;
         }
 
+        private static string ReadShared(string path)
+        {
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
+        }
+
         private static string Run(string file, string arguments)
         {
             using (Process p = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
@@ -119,6 +125,9 @@ namespace zentenix.lapsui.service.Tests
             {
                 string hostUri = "https://127.0.0.1:" + managementPort + "/";
                 for (int i = 0; i < 120 && !Listening(managementPort); i++) Thread.Sleep(500);
+                // The port is bound before start-up has finished: wait for the service to say so.
+                string log = Path.Combine(data, "OVERLAPS", "overlaps.log");
+                for (int i = 0; i < 120 && !(File.Exists(log) && ReadShared(log).Contains("Service Startup Completed.")); i++) Thread.Sleep(500);
                 string hostPublicKey = folder.HostPublicKey();
                 Assert.False(string.IsNullOrEmpty(hostPublicKey));
 
