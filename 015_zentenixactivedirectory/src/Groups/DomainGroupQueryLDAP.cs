@@ -265,7 +265,7 @@ namespace zentenix.activedirectory.Groups {
     /// parentheses, NUL) as backslash plus two hex digits. For example, "a(b" becomes "a\28b". Null
     /// and empty input are returned unchanged.
     /// </summary>
-    private static string EscapeFilterValue(string value) {
+    internal static string EscapeFilterValue(string value) {
       if (string.IsNullOrEmpty(value)) {
         return value;
       }

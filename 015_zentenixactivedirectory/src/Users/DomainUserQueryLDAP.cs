@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.DirectoryServices.Protocols;
 using System.Linq;
-using System.Text;
 using zentenix.activedirectory.Groups;
 using zentenix.log;
 
@@ -68,7 +67,7 @@ namespace zentenix.activedirectory.Users {
 
     private static DomainUser FindByName(string domain, string sAMAccountName, DomainQueryConfig config) {
       // Wildcards are stripped so a lookup can only ever match one exact account name.
-      SearchResultEntry entry = FindEntry(domain, string.Format(USER_FILTER, "(sAMAccountName=" + EscapeFilterValue(sAMAccountName.Replace("*", "")) + ")"), config);
+      SearchResultEntry entry = FindEntry(domain, string.Format(USER_FILTER, "(sAMAccountName=" + DomainGroupQueryLDAP.EscapeFilterValue(sAMAccountName.Replace("*", "")) + ")"), config);
       return entry == null ? null : ToUser(entry, domain);
     }
 
@@ -104,7 +103,7 @@ namespace zentenix.activedirectory.Users {
       List<IDomainObject> results = new List<IDomainObject>();
       try {
         foreach (DomainInfo domainInfo in DomainInfo.GetCachedDomains(config, config.EnableMultiForestAuthentication)) {
-          string filter = "(&(|(&(objectCategory=person)(objectClass=user))(objectCategory=group))(sAMAccountName=*" + EscapeFilterValue(accountNameSearch) + "*))";
+          string filter = "(&(|(&(objectCategory=person)(objectClass=user))(objectCategory=group))(sAMAccountName=*" + DomainGroupQueryLDAP.EscapeFilterValue(accountNameSearch) + "*))";
           foreach (SearchResultEntry entry in Search(domainInfo.DistinguishedName, filter, config.MaxResults, config)) {
             if (config.MaxResults > 0 && results.Count >= config.MaxResults) {
               return results;
@@ -152,7 +151,7 @@ namespace zentenix.activedirectory.Users {
       }
       try {
         HashSet<Guid> groupSet = new HashSet<Guid>(groupInfo.Select(d => new Guid(d.GUID)));
-        string filter = "(&(objectCategory=group)(member:1.2.840.113556.1.4.1941:=" + EscapeFilterValue(userDistinguishedName) + "))";
+        string filter = "(&(objectCategory=group)(member:1.2.840.113556.1.4.1941:=" + DomainGroupQueryLDAP.EscapeFilterValue(userDistinguishedName) + "))";
         List<DomainGroup> results = new List<DomainGroup>();
         foreach (SearchResultEntry entry in Search(DomainHelper.GetRootDistinguishedName(userDistinguishedName), filter, 0, config)) {
           string guid = DomainPropertyReader.ReadGUID(entry.Attributes, "objectGUID");
@@ -175,7 +174,7 @@ namespace zentenix.activedirectory.Users {
     /// </summary>
     public override UserAuthenticationResult AuthenticateUser(string domain, string username, string password, DomainQueryConfig config) {
       try {
-        SearchResultEntry entry = FindEntry(domain, string.Format(USER_FILTER, "(sAMAccountName=" + EscapeFilterValue(username.Replace("*", "")) + ")"), config);
+        SearchResultEntry entry = FindEntry(domain, string.Format(USER_FILTER, "(sAMAccountName=" + DomainGroupQueryLDAP.EscapeFilterValue(username.Replace("*", "")) + ")"), config);
         if (entry == null) {
           Log.Write("Failed to find user {0}/{1} for authentication.", LogCat.Error, domain, username);
           return UserAuthenticationResult.UserNotFound;
@@ -209,28 +208,6 @@ namespace zentenix.activedirectory.Users {
         Log.WriteException("Exception authenticating user {0}/{1} with LDAP.", ex, domain, username);
         return UserAuthenticationResult.AuthenticationFailed;
       }
-    }
-
-    /// <summary>
-    /// Escapes the characters that are special in LDAP filter values as backslash plus two hex
-    /// digits, as DomainGroupQueryLDAP does.
-    /// </summary>
-    private static string EscapeFilterValue(string value) {
-      if (string.IsNullOrEmpty(value)) {
-        return value;
-      }
-      StringBuilder sb = new StringBuilder(value.Length);
-      foreach (char c in value) {
-        switch (c) {
-          case '\\': sb.Append("\\5c"); break;
-          case '*': sb.Append("\\2a"); break;
-          case '(': sb.Append("\\28"); break;
-          case ')': sb.Append("\\29"); break;
-          case '\0': sb.Append("\\00"); break;
-          default: sb.Append(c); break;
-        }
-      }
-      return sb.ToString();
     }
   }
 }
