@@ -25,8 +25,21 @@ trap 'stubs/graph/stop.sh >/dev/null 2>&1' EXIT
 
 export LD_LIBRARY_PATH="$root/stubs/ncrypt${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 log=$(mktemp)
-dotnet test Security.sln --no-build -nologo -m:1 2>&1 | tee "$log"
-rc=${PIPESTATUS[0]}
+rc=0
+# One test project at a time. Mono's runtime now and then aborts a test host outright ("Test Run
+# Aborted", no test failed); such a project runs once more. A failed test is never run again.
+for project in $(dotnet sln Security.sln list | grep '^tests/'); do
+  run=$(mktemp)
+  dotnet test "$project" --no-build -nologo 2>&1 | tee "$run"
+  prc=${PIPESTATUS[0]}
+  if [ $prc -ne 0 ] && grep -q "Test Run Aborted" "$run" && ! grep -q "\[FAIL\]" "$run"; then
+    echo "test host aborted; running $project once more"
+    dotnet test "$project" --no-build -nologo 2>&1 | tee "$run"
+    prc=${PIPESTATUS[0]}
+  fi
+  cat "$run" >> "$log"
+  [ $prc -eq 0 ] || rc=$prc
+done
 awk '/Failed: +[0-9]+, Passed: +[0-9]+/ { gsub(/,/, ""); for (i = 1; i < NF; i++) { if ($i == "Failed:") f += $(i+1); if ($i == "Passed:") p += $(i+1) } }
      END { printf "tests: %d passed, %d failed\n", p, f }' "$log"
 exit $rc
