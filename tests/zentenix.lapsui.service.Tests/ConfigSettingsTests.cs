@@ -18,7 +18,7 @@ namespace zentenix.lapsui.service.Tests
     /// The fields a section's form posts, read from its HTML as the page script's serializeArray
     /// reads them: enabled inputs (checked boxes only), the chosen option of each select, textareas.
     /// </summary>
-    internal static class Issue13Form
+    internal static class ConfigForm
     {
         private static string Attr(string tag, string name)
         {
@@ -96,16 +96,16 @@ namespace zentenix.lapsui.service.Tests
     }
 
     /// <summary>
-    /// Issue 13: the Config page sections (site, host, e-mail with a test mail, sessions, the LAPS
+    /// The Config page sections (site, host, e-mail with a test mail, sessions, the LAPS
     /// debug scan, Active Directory, Entra tenants) through the requests the page script makes.
     /// Each test puts back what it changes.
     /// </summary>
     [Collection("service")]
-    public class Issue13SettingsTests
+    public class ConfigSettingsTests
     {
         private readonly ServiceFixture service;
 
-        public Issue13SettingsTests(ServiceFixture service)
+        public ConfigSettingsTests(ServiceFixture service)
         {
             this.service = service;
             // Logging as the service sets it up at its start (the site settings change its level).
@@ -122,7 +122,7 @@ namespace zentenix.lapsui.service.Tests
         public void SiteSettingsSaveWhatTheFormPosts()
         {
             using ServiceClient admin = service.Admin();
-            var form = Issue13Form.Fields(Section(admin, "config-sitesettings.html"));
+            var form = ConfigForm.Fields(Section(admin, "config-sitesettings.html"));
             string title = Customisation.ShortPageTitle;
             admin.Post("save-site-config.json", form.With("ss-title", "Site S13"));
             Assert.Contains("\"Result\":true", admin.LastBody);
@@ -138,7 +138,7 @@ namespace zentenix.lapsui.service.Tests
         public void ActiveDirectorySettingsLimitTheComputerSearchToAContainer()
         {
             using ServiceClient admin = service.Admin();
-            var form = Issue13Form.Fields(Section(admin, "config-sitesettings.html"));
+            var form = ConfigForm.Fields(Section(admin, "config-sitesettings.html"));
             long workstations = zentenix.lapsui.db.LAPSDB.ActiveDirectory.ADContainer.GetContainerIDFromDistinguishedName("OU=Workstations,DC=test,DC=lan");
             admin.Post("save-site-config.json", form.With("ss-search-limit-id", workstations.ToString()));
             Assert.Contains("\"Result\":true", admin.LastBody);
@@ -152,10 +152,10 @@ namespace zentenix.lapsui.service.Tests
         public void HostSettingsSaveTheSessionTimeout()
         {
             using ServiceClient admin = service.Admin();
-            var form = Issue13Form.Fields(Section(admin, "config-hostsettings.html"));
+            var form = ConfigForm.Fields(Section(admin, "config-hostsettings.html"));
             int timeout = WebHost.SessionTimeoutMins;
             admin.Post("save-host-config.json", form.With("ss-sessiontimeout", "45"));
-            Assert.Contains(Issue13Form.Str("settings_Host_JSON_SavedWithoutRestart"), admin.LastBody);
+            Assert.Contains(ConfigForm.Str("settings_Host_JSON_SavedWithoutRestart"), admin.LastBody);
             Assert.Equal(45, WebHost.SessionTimeoutMins);
             // an empty timeout (a harmless mistake) falls back to the default of 30
             admin.Post("save-host-config.json", form.With("ss-sessiontimeout", ""));
@@ -167,21 +167,21 @@ namespace zentenix.lapsui.service.Tests
         [Fact]
         public void EmailSettingsSendATestMailToTheSmtpStandIn()
         {
-            string root = Issue13Form.Root(), mail = Path.Combine(service.Folder, "mail13");
-            int port = Issue13Form.FreePort();
-            Issue13Form.Run("bash", $"{root}/stubs/smtp/start.sh {mail} {port}");
+            string root = ConfigForm.Root(), mail = Path.Combine(service.Folder, "mail13");
+            int port = ConfigForm.FreePort();
+            ConfigForm.Run("bash", $"{root}/stubs/smtp/start.sh {mail} {port}");
             using ServiceClient admin = service.Admin();
             try
             {
                 // the section switches to SMTP when reloaded with "service" (the radio buttons)
                 admin.Post("config-email.html", ("service", "smtp"));
                 Assert.Contains("ems-host", admin.LastBody);
-                var form = Issue13Form.Fields(admin.LastBody);
+                var form = ConfigForm.Fields(admin.LastBody);
                 admin.Post("save-email-config.json", form.With("ems-host", "127.0.0.1").With("ems-port", port.ToString()).With("ems-from-email", "overlaps@test.lan").With("ems-from-name", "OVERLAPS").With("ems-service", "smtp"));
                 Assert.Contains("\"Result\":true", admin.LastBody);
 
                 admin.Post("email-send-test.json", ("inp-test-email", ""));
-                Assert.Contains(Issue13Form.Str("settings_Email_JSON_Test_InvalidEmail"), admin.LastBody);
+                Assert.Contains(ConfigForm.Str("settings_Email_JSON_Test_InvalidEmail"), admin.LastBody);
                 admin.Post("email-send-test.json", ("inp-test-email", "admin@test.lan"));
                 Assert.Contains("\"Result\":true", admin.LastBody);
                 string eml = Directory.GetFiles(mail, "*.eml").Single();
@@ -191,7 +191,7 @@ namespace zentenix.lapsui.service.Tests
             {
                 admin.Post("save-email-config.json", ("emsclear", "1"));
                 admin.Post("save-email-config.json", ("ems-service", "disabled"));
-                Issue13Form.Run("bash", $"{root}/stubs/smtp/stop.sh {port}");
+                ConfigForm.Run("bash", $"{root}/stubs/smtp/stop.sh {port}");
             }
             Assert.Equal(zentenix.lapsui.configuration.Email.EmailServiceType.Disabled, zentenix.lapsui.configuration.Email.Service);
         }
@@ -211,13 +211,13 @@ namespace zentenix.lapsui.service.Tests
             Assert.Contains("<td >computer</td>", admin.LastBody);
             Assert.Contains("Administrator@test.lan", admin.LastBody);
             admin.Post("config-lapsdebug-scan.html", ("ldebug-dn", "CN=NOPE01,DC=test,DC=lan"));
-            Assert.Contains(Issue13Form.Str("section_LAPSDebug_FailedReadObject"), admin.LastBody);
+            Assert.Contains(ConfigForm.Str("section_LAPSDebug_FailedReadObject"), admin.LastBody);
         }
 
         [Fact]
         public void EntraTenantsAreAddedEditedGivenGroupsAndDeleted()
         {
-            if (!Issue13Form.Listening(443)) Issue13Form.Run("bash", Issue13Form.Root() + "/stubs/graph/start.sh");
+            if (!ConfigForm.Listening(443)) ConfigForm.Run("bash", ConfigForm.Root() + "/stubs/graph/start.sh");
             using ServiceClient admin = service.Admin();
             var fields = new List<(string name, string value)>
             {
@@ -226,7 +226,7 @@ namespace zentenix.lapsui.service.Tests
                 ("conf-tenant-cert", "NONE"), ("conf-tenant-group-refresh", "240"), ("conf-tenant-group-page-size", "20")
             };
             admin.Post("save-entra-tenant-config.json", fields.ToArray());
-            Assert.Contains(Issue13Form.Str("entraConfig_TenantConfig_AuthenticationRequired"), admin.LastBody);
+            Assert.Contains(ConfigForm.Str("entraConfig_TenantConfig_AuthenticationRequired"), admin.LastBody);
             admin.Post("save-entra-tenant-config.json", fields.With("conf-tenant-secret", "Stand.In~Secret-0123456789abcdef"));
             Assert.Contains("\"Result\":true", admin.LastBody);
             EntraTenant tenant = EntraTenant.GetAllTenants().Single(t => t.DisplayName == "Tenant S13");

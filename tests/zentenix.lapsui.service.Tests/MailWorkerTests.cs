@@ -21,17 +21,17 @@ namespace zentenix.lapsui.service.Tests
     /// The SMTP stand-in (stubs/smtp/start.sh) on port 2541, and the service's e-mail settings
     /// pointed at it for these tests; the settings are put back afterwards.
     /// </summary>
-    public class Issue14Smtp : IDisposable
+    public class MailWorkerSmtp : IDisposable
     {
         public const int Port = 2541;
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), "issue14-mail-" + Guid.NewGuid().ToString("N"));
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "mail-workers-" + Guid.NewGuid().ToString("N"));
         private readonly string script;
         private readonly EmailSettings.EmailServiceType service;
         private readonly string server, from, website;
         private readonly int port;
         private readonly EmailSMTP.EncryptionMethod encryption;
 
-        public Issue14Smtp()
+        public MailWorkerSmtp()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "stubs", "smtp", "start.sh"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
@@ -47,7 +47,7 @@ namespace zentenix.lapsui.service.Tests
             EmailSMTP.SMTPPort = Port;
             EmailSMTP.ConnectionEncryption = EmailSMTP.EncryptionMethod.None;
             // The administrator's address comes from the directory, as the renamed-user check keeps it.
-            Issue14WorkerTests.RunDue(new RenamedUserCheck());
+            WorkerTests.RunDue(new RenamedUserCheck());
         }
 
         private static void Run(string arguments)
@@ -78,20 +78,20 @@ namespace zentenix.lapsui.service.Tests
     }
 
     /// <summary>
-    /// Issue 14: the workers that send e-mail, built from the email/*.html templates and received
+    /// The workers that send e-mail, built from the email/*.html templates and received
     /// by the SMTP stand-in.
     /// </summary>
     [Collection("service")]
-    public class Issue14MailTests : IClassFixture<Issue14Smtp>
+    public class MailWorkerTests : IClassFixture<MailWorkerSmtp>
     {
-        private readonly Issue14Smtp smtp;
+        private readonly MailWorkerSmtp smtp;
 
-        public Issue14MailTests(ServiceFixture service, Issue14Smtp smtp)
+        public MailWorkerTests(ServiceFixture service, MailWorkerSmtp smtp)
         {
             this.smtp = smtp;
         }
 
-        private static long FinanceId => ADContainer.GetContainerIDFromDistinguishedName(Issue14WorkerTests.FinanceDN);
+        private static long FinanceId => ADContainer.GetContainerIDFromDistinguishedName(WorkerTests.FinanceDN);
 
         private static string To(MimeMessage m) => string.Join(";", m.To.Mailboxes.Select(a => a.Address));
 
@@ -102,19 +102,19 @@ namespace zentenix.lapsui.service.Tests
         [Fact]
         public void NotificationSender_MailsWatchersOfAReadPasswordOnce()
         {
-            long admin = Issue14WorkerTests.AdminId, finance = FinanceId;
+            long admin = WorkerTests.AdminId, finance = FinanceId;
             smtp.Take();
             Assert.True(Notifications.AddNotification(admin, finance, Notifications.NotificationSettings.OnRead | Notifications.NotificationSettings.OnReset, 0, "secops@test.lan"));
             try
             {
-                Assert.True(NotificationAction.Read(admin, finance, Issue14WorkerTests.WsFin01));
-                Issue14WorkerTests.RunDue(new NotificationSender());
+                Assert.True(NotificationAction.Read(admin, finance, WorkerTests.WsFin01));
+                WorkerTests.RunDue(new NotificationSender());
 
                 MimeMessage[] mails = smtp.Take();
                 Assert.Equal(new[] { "secops@test.lan", "adminuser@test.lan" }.OrderBy(a => a), mails.Select(To).OrderBy(a => a));
-                Assert.All(mails, m => Assert.Contains(Issue14WorkerTests.WsFin01, m.HtmlBody));
+                Assert.All(mails, m => Assert.Contains(WorkerTests.WsFin01, m.HtmlBody));
 
-                Issue14WorkerTests.RunDue(new NotificationSender());
+                WorkerTests.RunDue(new NotificationSender());
                 Assert.Empty(smtp.Take());
             }
             finally
@@ -130,23 +130,23 @@ namespace zentenix.lapsui.service.Tests
         [Fact]
         public void AuthorisationSenders_MailTheResponderThenTheRequestor()
         {
-            long admin = Issue14WorkerTests.AdminId;
+            long admin = WorkerTests.AdminId;
             smtp.Take();
-            var request = AuthorisationRequest.Raise(AuthorisationRequest.RequestType.ReadPasswordRequest, admin, Issue14WorkerTests.WsFin01, "CN=WS-FIN01," + Issue14WorkerTests.FinanceDN, "issue14-mail", FinanceId, "issue14");
+            var request = AuthorisationRequest.Raise(AuthorisationRequest.RequestType.ReadPasswordRequest, admin, WorkerTests.WsFin01, "CN=WS-FIN01," + WorkerTests.FinanceDN, "workers-mail", FinanceId, "workers");
             try
             {
                 Assert.True(new AuthorisationResponse() { RequestID = request.RequestID, ResponderID = admin }.Insert());
-                Issue14WorkerTests.RunDue(new AuthorisationRequestSender());
+                WorkerTests.RunDue(new AuthorisationRequestSender());
                 Assert.Equal("adminuser@test.lan", To(Assert.Single(smtp.Take())));
-                Issue14WorkerTests.RunDue(new AuthorisationRequestSender());
+                WorkerTests.RunDue(new AuthorisationRequestSender());
                 Assert.Empty(smtp.Take());
 
                 Assert.True(AuthorisationRequest.AuthoriseOrDeny(request.RequestID, admin, AuthorisationRequest.RequestStatus.Authorised, false, false));
                 Assert.True(AuthorisationRequest.AddFlag(request.RequestID, AuthorisationRequest.RequestFlags.AuthorisationNotificationPending));
-                Issue14WorkerTests.RunDue(new AuthorisationResponseSender());
+                WorkerTests.RunDue(new AuthorisationResponseSender());
                 Assert.Equal("adminuser@test.lan", To(Assert.Single(smtp.Take())));
                 Assert.Equal((long)AuthorisationRequest.RequestFlags.AuthorisationNotificationSent,
-                    Issue14WorkerTests.Scalar("SELECT Flags FROM AuthorisationRequest WHERE RequestID = $p0", request.RequestID));
+                    WorkerTests.Scalar("SELECT Flags FROM AuthorisationRequest WHERE RequestID = $p0", request.RequestID));
             }
             finally
             {
@@ -170,18 +170,18 @@ namespace zentenix.lapsui.service.Tests
                 WorkerSettings.ReportEmailerCheckFrequencyMins = 60;
                 WorkerSettings.ReportEmailerToAddresses = "reports@test.lan";
                 WorkerSettings.ReportEmailerLastCheck = DateTime.UtcNow.AddHours(-2);
-                new HLJustificationAction(Issue14WorkerTests.AdminId, "Finance", Issue14WorkerTests.WsFin01, "issue14 report").Insert();
-                new HLAuthorisationAction(HistoryAction.AuthoriseRead, Issue14WorkerTests.AdminId, "Finance", Issue14WorkerTests.WsFin02, "issue14 report").Insert();
+                new HLJustificationAction(WorkerTests.AdminId, "Finance", WorkerTests.WsFin01, "workers report").Insert();
+                new HLAuthorisationAction(HistoryAction.AuthoriseRead, WorkerTests.AdminId, "Finance", WorkerTests.WsFin02, "workers report").Insert();
 
-                Issue14WorkerTests.RunDue(new ReportSender());
+                WorkerTests.RunDue(new ReportSender());
                 MimeMessage[] mails = smtp.Take();
                 Assert.Equal(4, mails.Length);
                 Assert.All(mails, m => Assert.Equal("reports@test.lan", To(m)));
                 Assert.Contains(mails, m => m.HtmlBody.Contains("CN=SRV-APP01,OU=Servers,DC=test,DC=lan"));
                 Assert.Contains(mails, m => m.HtmlBody.Contains("CN=SRV-NOLAPS01,OU=Servers,DC=test,DC=lan"));
-                Assert.Equal(2, mails.Count(m => m.HtmlBody.Contains("issue14 report")));
+                Assert.Equal(2, mails.Count(m => m.HtmlBody.Contains("workers report")));
 
-                Issue14WorkerTests.RunDue(new ReportSender());
+                WorkerTests.RunDue(new ReportSender());
                 Assert.Empty(smtp.Take());
             }
             finally
@@ -189,7 +189,7 @@ namespace zentenix.lapsui.service.Tests
                 WorkerSettings.ReportEmailerCheckFrequencyMins = frequency;
                 WorkerSettings.ReportEmailerToAddresses = to;
                 WorkerSettings.ReportEmailerLastCheck = last;
-                Issue14WorkerTests.Scalar("DELETE FROM HistoryLog WHERE Message LIKE '%issue14 report%'");
+                WorkerTests.Scalar("DELETE FROM HistoryLog WHERE Message LIKE '%workers report%'");
             }
         }
     }

@@ -8,18 +8,18 @@ using ComputerManagementSettings = zentenix.lapsui.configuration.ComputerManagem
 namespace zentenix.lapsui.service.Tests
 {
     /// <summary>
-    /// Issue 14: computer management tasks, queued through compman-enqueue.json, run by the
+    /// Computer management tasks, queued through compman-enqueue.json, run by the
     /// ComputerManagementWorker through WMI (the stand-in answers for this machine) and served by
     /// compman-results.json.
     /// </summary>
     [Collection("service")]
-    public class Issue14ComputerManagementTests
+    public class ComputerManagementTests
     {
         const string RestartTask = "{1DA1E258-2AD8-4351-B267-2F02325376C4}";
 
         private readonly ServiceFixture service;
 
-        public Issue14ComputerManagementTests(ServiceFixture service)
+        public ComputerManagementTests(ServiceFixture service)
         {
             this.service = service;
         }
@@ -34,14 +34,14 @@ namespace zentenix.lapsui.service.Tests
         {
             bool enabled = ComputerManagementSettings.TaskIsEnabled(RestartTask);
             ComputerManagementSettings.EnableTask(RestartTask);
-            string container = ADContainer.GetContainerGUIDFromDistinguishedName(Issue14WorkerTests.FinanceDN);
-            long containerId = ADContainer.GetContainerIDFromDistinguishedName(Issue14WorkerTests.FinanceDN);
-            string fin01 = Issue14WorkerTests.ComputerGuid(Issue14WorkerTests.WsFin01);
+            string container = ADContainer.GetContainerGUIDFromDistinguishedName(WorkerTests.FinanceDN);
+            long containerId = ADContainer.GetContainerIDFromDistinguishedName(WorkerTests.FinanceDN);
+            string fin01 = WorkerTests.ComputerGuid(WorkerTests.WsFin01);
             try
             {
                 using (ServiceClient admin = service.Admin())
                 {
-                    admin.Post("compman-enqueue.json", ("type", RestartTask), ("container", container), ("guid", fin01), ("cmt-restart-comment", "issue14"), ("cmt-restart-timeout", "0"));
+                    admin.Post("compman-enqueue.json", ("type", RestartTask), ("container", container), ("guid", fin01), ("cmt-restart-comment", "workers"), ("cmt-restart-timeout", "0"));
                     Assert.Contains("\"Result\":true", admin.LastBody);
 
                     // A task is taken once its start time (whole seconds) has passed.
@@ -62,10 +62,10 @@ namespace zentenix.lapsui.service.Tests
                     Assert.Contains("\"Result\":false,\"Status\":\"Failed: RPC Server is Unavailable\"", admin.LastBody);
                 }
 
-                var restart = new Restart("localhost", fin01, containerId, Issue14WorkerTests.AdminId);
+                var restart = new Restart("localhost", fin01, containerId, WorkerTests.AdminId);
                 restart.RunTask();
                 Assert.Equal(ComputerManagementTaskResult.Success, restart.Result);
-                var ping = new PingTask("localhost", fin01, containerId, Issue14WorkerTests.AdminId);
+                var ping = new PingTask("localhost", fin01, containerId, WorkerTests.AdminId);
                 ping.RunTask();
                 Assert.Equal(ComputerManagementTaskResult.Success, ping.Result);
                 Assert.Equal("127.0.0.1", ping.IPAddress);
@@ -73,7 +73,7 @@ namespace zentenix.lapsui.service.Tests
             finally
             {
                 if (!enabled) ComputerManagementSettings.DisableTask(RestartTask);
-                Issue14WorkerTests.Scalar("DELETE FROM ComputerManagementData");
+                WorkerTests.Scalar("DELETE FROM ComputerManagementData");
             }
         }
     }

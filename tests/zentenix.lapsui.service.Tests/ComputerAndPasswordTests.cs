@@ -20,10 +20,10 @@ using SecuritySettings = zentenix.lapsui.configuration.Security;
 namespace zentenix.lapsui.service.Tests
 {
     /// <summary>
-    /// Removes what Issue12Tests added to the shared database: the two directory accounts it signs
+    /// Removes what ComputerAndPasswordTests added to the shared database: the two directory accounts it signs
     /// in with (their permissions, requests and self-service rows go with them) and the settings.
     /// </summary>
-    public class Issue12Cleanup : IDisposable
+    public class ComputerAndPasswordCleanup : IDisposable
     {
         public void Dispose()
         {
@@ -34,18 +34,18 @@ namespace zentenix.lapsui.service.Tests
     }
 
     /// <summary>
-    /// Issue 12: the service's jobs on computers and passwords, through the web requests the page
+    /// The service's jobs on computers and passwords, through the web requests the page
     /// script makes, on the seeded test domain (stubs/ad) and the Graph stand-in (stubs/graph).
     /// </summary>
     [Collection("service")]
-    public class Issue12Tests : IClassFixture<Issue12Cleanup>
+    public class ComputerAndPasswordTests : IClassFixture<ComputerAndPasswordCleanup>
     {
         private const string Servers = "OU=Servers,DC=test,DC=lan", Workstations = "OU=Workstations,DC=test,DC=lan", Finance = "OU=Finance,OU=Workstations,DC=test,DC=lan";
         private static readonly object setupLock = new object();
         private static bool usersReady;
         private readonly ServiceFixture service;
 
-        public Issue12Tests(ServiceFixture service)
+        public ComputerAndPasswordTests(ServiceFixture service)
         {
             this.service = service;
         }
@@ -384,7 +384,7 @@ namespace zentenix.lapsui.service.Tests
         {
             if (!Listening(443)) Process.Start("bash", FindRoot() + "/stubs/graph/start.sh").WaitForExit();
             using ServiceClient admin = Admin();
-            admin.Post("save-entra-tenant-config.json", ("tid", "-1"), ("conf-tenant-display-name", "Issue 12"), ("conf-tenant-id", "7d1c2f0e-3b8a-4c6e-9f21-5a0b6c4d8e11"),
+            admin.Post("save-entra-tenant-config.json", ("tid", "-1"), ("conf-tenant-display-name", "Stand-in tenant"), ("conf-tenant-id", "7d1c2f0e-3b8a-4c6e-9f21-5a0b6c4d8e11"),
                 ("conf-tenant-client-id", "3f6a9c2e-1d4b-4e8f-a7c5-2b9d0e6f1a34"), ("conf-tenant-secret", "Stand.In~Secret-0123456789abcdef"));
             Assert.Contains("\"Result\":true", admin.LastBody);
             long tid = Count("SELECT MAX(TID) FROM EntraTenant WHERE TenantID = $v", "7d1c2f0e-3b8a-4c6e-9f21-5a0b6c4d8e11");

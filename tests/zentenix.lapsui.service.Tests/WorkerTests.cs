@@ -17,12 +17,12 @@ using UserSettings = zentenix.lapsui.configuration.UserSettings;
 namespace zentenix.lapsui.service.Tests
 {
     /// <summary>
-    /// Issue 14: the workers that run by themselves, each driven as the scheduler drives it
+    /// The workers that run by themselves, each driven as the scheduler drives it
     /// (RunOnDemandWorker once its WorkerScheduling row is due), on rows seeded in the fixture's
     /// database and put back afterwards.
     /// </summary>
     [Collection("service")]
-    public class Issue14WorkerTests
+    public class WorkerTests
     {
         // stubs/ad/seed.ldif
         internal const string FinanceDN = "OU=Finance,OU=Workstations,DC=test,DC=lan";
@@ -30,7 +30,7 @@ namespace zentenix.lapsui.service.Tests
 
         private readonly ServiceFixture service;
 
-        public Issue14WorkerTests(ServiceFixture service)
+        public WorkerTests(ServiceFixture service)
         {
             this.service = service;
         }
@@ -72,26 +72,26 @@ namespace zentenix.lapsui.service.Tests
         [Fact]
         public void Schedule_ClearAgedHistoryRunsOnlyWhenDue_DailyAndWeeklyRunsKeepTheirRhythm()
         {
-            Assert.True(HistoryLog.Insert(HistoryAction.ComputerManagement, AdminId, "issue14 aged entry"));
-            Assert.True(HistoryLog.Insert(HistoryAction.ComputerManagement, AdminId, "issue14 fresh entry"));
-            Scalar("UPDATE HistoryLog SET Timestamp = $p0 WHERE Message = 'issue14 aged entry'", DateTime.UtcNow.AddDays(-400).Ticks);
+            Assert.True(HistoryLog.Insert(HistoryAction.ComputerManagement, AdminId, "workers aged entry"));
+            Assert.True(HistoryLog.Insert(HistoryAction.ComputerManagement, AdminId, "workers fresh entry"));
+            Scalar("UPDATE HistoryLog SET Timestamp = $p0 WHERE Message = 'workers aged entry'", DateTime.UtcNow.AddDays(-400).Ticks);
             Func<string, long> count = message => Scalar("SELECT COUNT(*) FROM HistoryLog WHERE Message = $p0", message);
 
             var clear = new ClearAgedHistoryItems();
             clear.SaveDefaults();
             WorkerScheduling.UpdateNextRun(clear.Key, DateTime.Now.AddHours(1));
             clear.RunOnDemandWorker(CancellationToken.None);
-            Assert.Equal(1, count("issue14 aged entry"));
+            Assert.Equal(1, count("workers aged entry"));
 
             RunDue(clear);
-            Assert.Equal(0, count("issue14 aged entry"));
-            Assert.Equal(1, count("issue14 fresh entry"));
+            Assert.Equal(0, count("workers aged entry"));
+            Assert.Equal(1, count("workers fresh entry"));
             Assert.Equal(DateTime.Today.AddDays(1).AddHours(3), NextRun(clear.Key), TimeSpan.FromSeconds(1));
 
             var vacuum = new DatabaseVacuum();
             RunDue(vacuum);
             Assert.Equal(DateTime.Now.AddDays(7), NextRun(vacuum.Key), TimeSpan.FromMinutes(1));
-            Scalar("DELETE FROM HistoryLog WHERE Message = 'issue14 fresh entry'");
+            Scalar("DELETE FROM HistoryLog WHERE Message = 'workers fresh entry'");
         }
 
         /// <summary>
@@ -104,7 +104,7 @@ namespace zentenix.lapsui.service.Tests
             long admin = AdminId;
             Func<AuthorisationRequest.RequestStatus, long> raise = status =>
             {
-                var r = AuthorisationRequest.Raise(AuthorisationRequest.RequestType.ReadPasswordRequest, admin, WsFin01, "CN=" + WsFin01 + "," + FinanceDN, "issue14", 1, "issue14");
+                var r = AuthorisationRequest.Raise(AuthorisationRequest.RequestType.ReadPasswordRequest, admin, WsFin01, "CN=" + WsFin01 + "," + FinanceDN, "workers", 1, "workers");
                 Assert.True(new AuthorisationResponse() { RequestID = r.RequestID, ResponderID = admin }.Insert());
                 if (status != AuthorisationRequest.RequestStatus.Pending) Assert.True(AuthorisationRequest.AuthoriseOrDeny(r.RequestID, admin, status, true, true));
                 return r.RequestID;
@@ -123,7 +123,7 @@ namespace zentenix.lapsui.service.Tests
             }
             finally
             {
-                Scalar("DELETE FROM AuthorisationRequest WHERE Justification = 'issue14'");
+                Scalar("DELETE FROM AuthorisationRequest WHERE Justification = 'workers'");
             }
         }
 
@@ -213,7 +213,7 @@ namespace zentenix.lapsui.service.Tests
         {
             // stubs/graph/data.json
             const string tenantId = "7d1c2f0e-3b8a-4c6e-9f21-5a0b6c4d8e11";
-            long tid = zentenix.lapsui.db.LAPSDB.Entra.EntraTenant.AddTenantWithSecret(tenantId, null, "3f6a9c2e-1d4b-4e8f-a7c5-2b9d0e6f1a34", "Stand.In~Secret-0123456789abcdef", "Issue14", zentenix.lapsui.db.LAPSDB.Entra.EntraTenant.TenantFlags.None, 240, null, 20, null);
+            long tid = zentenix.lapsui.db.LAPSDB.Entra.EntraTenant.AddTenantWithSecret(tenantId, null, "3f6a9c2e-1d4b-4e8f-a7c5-2b9d0e6f1a34", "Stand.In~Secret-0123456789abcdef", "Stand-in tenant", zentenix.lapsui.db.LAPSDB.Entra.EntraTenant.TenantFlags.None, 240, null, 20, null);
             try
             {
                 RunDue(new EntraCollectionRefresh());

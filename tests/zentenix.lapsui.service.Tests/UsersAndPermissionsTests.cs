@@ -10,22 +10,22 @@ using User = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User;
 namespace zentenix.lapsui.service.Tests
 {
     /// <summary>
-    /// Issue 13: users and groups and the permissions of containers (with snapshots), through the
+    /// Users and groups and the permissions of containers (with snapshots), through the
     /// requests the Config page's script makes. Every account a test adds is removed again, with
     /// its permissions and self-service rows.
     /// </summary>
     [Collection("service")]
-    public class Issue13UsersTests
+    public class UsersAndPermissionsTests
     {
         private const string Workstations = "OU=Workstations,DC=test,DC=lan", Finance = "OU=Finance,OU=Workstations,DC=test,DC=lan";
         private readonly ServiceFixture service;
 
-        public Issue13UsersTests(ServiceFixture service)
+        public UsersAndPermissionsTests(ServiceFixture service)
         {
             this.service = service;
         }
 
-        private static string Str(string key) => Issue13Form.Str(key);
+        private static string Str(string key) => ConfigForm.Str(key);
         private static long Id(string dn) => ADContainer.GetContainerIDFromDistinguishedName(dn);
         private static User Load(long id) { var u = new User(); Assert.True(u.LoadByID(id)); return u; }
 
@@ -69,7 +69,7 @@ namespace zentenix.lapsui.service.Tests
         [Fact]
         public void AnEntraUserIsFoundAndAdded()
         {
-            if (!Issue13Form.Listening(443)) Issue13Form.Run("bash", Issue13Form.Root() + "/stubs/graph/start.sh");
+            if (!ConfigForm.Listening(443)) ConfigForm.Run("bash", ConfigForm.Root() + "/stubs/graph/start.sh");
             using ServiceClient admin = service.Admin();
             admin.Post("save-entra-tenant-config.json", ("conf-tenant-display-name", "Users S13"), ("conf-tenant-id", "7d1c2f0e-3b8a-4c6e-9f21-5a0b6c4d8e11"),
                 ("conf-tenant-client-id", "3f6a9c2e-1d4b-4e8f-a7c5-2b9d0e6f1a34"), ("conf-tenant-secret", "Stand.In~Secret-0123456789abcdef"));

@@ -14,23 +14,23 @@ using User = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User;
 namespace zentenix.lapsui.service.Tests
 {
     /// <summary>
-    /// Issue 13: a user's profile (language, theme, two-factor enrolment and its removal) and
+    /// A user's profile (language, theme, two-factor enrolment and its removal) and
     /// signing in and out through a SAML identity provider (the stand-in in stubs/saml), through
     /// the requests the pages make. nesteduser is added for the profile tests and removed again;
     /// the SAML settings are put back to "disabled" with no identity provider.
     /// </summary>
     [Collection("service")]
-    public class Issue13ProfileSamlTests
+    public class ProfileAndSamlTests
     {
         private readonly ServiceFixture service;
 
-        public Issue13ProfileSamlTests(ServiceFixture service)
+        public ProfileAndSamlTests(ServiceFixture service)
         {
             this.service = service;
             zentenix.log.Log.Initialize(service.Folder, "overlaps.log");
         }
 
-        private static string Str(string key) => Issue13Form.Str(key);
+        private static string Str(string key) => ConfigForm.Str(key);
         private static long UserId(string name) => new UserManagement().GetUserDetails().First(u => u.Username == name).UserID;
 
         private ServiceClient SignIn(string user, string password)
@@ -120,14 +120,14 @@ namespace zentenix.lapsui.service.Tests
         [Fact]
         public void SamlSignInAndOutThroughTheIdentityProviderStandIn()
         {
-            string root = Issue13Form.Root(), run = root + "/stubs/saml/run";
-            Issue13Form.Run("bash", root + "/stubs/saml/start.sh");   // certificates, trust, the service's signing certificate
-            int port = Issue13Form.FreePort();
+            string root = ConfigForm.Root(), run = root + "/stubs/saml/run";
+            ConfigForm.Run("bash", root + "/stubs/saml/start.sh");   // certificates, trust, the service's signing certificate
+            int port = ConfigForm.FreePort();
             string config = Path.Combine(service.Folder, "saml13.json"), idpBase = "http://127.0.0.1:" + port;
             File.WriteAllText(config, "{\"defaultUser\": \"plain\", \"serviceProviders\": [{\"entityId\": \"" + service.BaseUrl + "\", \"acs\": \"" + service.BaseUrl + "saml-post.html\", \"slo\": \""
                 + service.BaseUrl + "saml-logout.html\"}], \"users\": {\"plain\": {\"nameId\": \"plainuser@test.lan\", \"attributes\": {\"http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress\": \"plainuser@test.lan\"}}}}");
             Process idp = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"{root}/stubs/saml/server.py --port {port} --config {config} --cert {run}/idp.crt --key {run}/idp.key") { UseShellExecute = false, RedirectStandardError = true });
-            for (int i = 0; i < 50 && !Issue13Form.Listening(port); i++) Thread.Sleep(100);
+            for (int i = 0; i < 50 && !ConfigForm.Listening(port); i++) Thread.Sleep(100);
             string thumbprint = new X509Certificate2(run + "/sp.crt").Thumbprint;
             using ServiceClient admin = service.Admin();
             string idpId = null;
@@ -149,7 +149,7 @@ namespace zentenix.lapsui.service.Tests
                 admin.Post("saml-idp-list-control.html");
                 string item = Regex.Match(admin.LastBody, "<div id=\"idp-\\d+\" class=\"collapse\".*?value=\"" + idpId + "\".*?(?=<div class=\"idpitem\"|$)", RegexOptions.Singleline).Value;
                 Assert.True(item.Contains("idp-sso-location-0"), admin.LastBody);
-                admin.Post("save-saml-idp-changes.json", Issue13Form.Fields(item).ToArray());
+                admin.Post("save-saml-idp-changes.json", ConfigForm.Fields(item).ToArray());
                 Assert.Contains(Str("samlConfig_SaveIdP_Success"), admin.LastBody);
 
                 // e-mail rules: a pattern that does not compile is refused

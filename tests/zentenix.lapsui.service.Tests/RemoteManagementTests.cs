@@ -22,7 +22,7 @@ namespace zentenix.lapsui.service.Tests
     /// The settings of a data folder for a service started apart, written in an AppDomain of its
     /// own so the fixture's database stays this domain's.
     /// </summary>
-    public class Issue14DataFolder : MarshalByRefObject
+    public class RemoteDataFolder : MarshalByRefObject
     {
         public void Prepare(string folder, int httpPort, int managementPort)
         {
@@ -46,15 +46,15 @@ namespace zentenix.lapsui.service.Tests
     }
 
     /// <summary>
-    /// Issue 14: the remote management port ServiceHandler adds when enabled, answering a client of
+    /// The remote management port ServiceHandler adds when enabled, answering a client of
     /// 019's exchange (as tests/zentenix.lapsui.remote.Tests drives it).
     /// </summary>
     [Collection("service")]
-    public class Issue14RemoteTests
+    public class RemoteManagementTests
     {
         private readonly ServiceFixture service;
 
-        public Issue14RemoteTests(ServiceFixture service)
+        public RemoteManagementTests(ServiceFixture service)
         {
             this.service = service;
         }
@@ -99,8 +99,8 @@ namespace zentenix.lapsui.service.Tests
             string data = Path.Combine(service.Folder, "remote");
             int httpPort = FreePort(), managementPort = FreePort();
 
-            AppDomain domain = AppDomain.CreateDomain("issue14 data folder", null, AppDomain.CurrentDomain.SetupInformation);
-            var folder = (Issue14DataFolder)domain.CreateInstanceAndUnwrap(typeof(Issue14DataFolder).Assembly.FullName, typeof(Issue14DataFolder).FullName);
+            AppDomain domain = AppDomain.CreateDomain("remote data folder", null, AppDomain.CurrentDomain.SetupInformation);
+            var folder = (RemoteDataFolder)domain.CreateInstanceAndUnwrap(typeof(RemoteDataFolder).Assembly.FullName, typeof(RemoteDataFolder).FullName);
             folder.Prepare(Path.Combine(data, "OVERLAPS"), httpPort, managementPort);
 
             // Mono's HttpListener takes the management port's certificate from these files; the client trusts it.
@@ -135,7 +135,7 @@ namespace zentenix.lapsui.service.Tests
                 EndPoint.PrivateKey = privateKey;
                 EndPoint.PublicKey = publicKey;
                 var token = new RegistrationInformation() { HostPublicKey = hostPublicKey, HostURI = hostUri, OneTimePassword = Encryption.GenerateSalt(32) };
-                Assert.True(Task.Run(() => MessageChainHandler.InitialiseNewClient(Encryption.BytesToBase64String(token.Serialize("issue14")), "issue14", "https://127.0.0.1:1/")).Result);
+                Assert.True(Task.Run(() => MessageChainHandler.InitialiseNewClient(Encryption.BytesToBase64String(token.Serialize("workers")), "workers", "https://127.0.0.1:1/")).Result);
 
                 Assert.True(HandshakeRequest.IsHandshakeRequired(hostUri));
                 Assert.True(Task.Run(() => new HandshakeRequest(hostPublicKey, ClientConnectionInfo.UniqueID).Send(hostUri)).Result);

@@ -15,14 +15,14 @@ using WebHostSettings = zentenix.lapsui.configuration.WebHost;
 namespace zentenix.lapsui.service.Tests
 {
     /// <summary>
-    /// Issue 11: the service starts, signs users in and out, and serves its pages.
+    /// The service starts, signs users in and out, and serves its pages.
     /// </summary>
     [Collection("service")]
-    public class Issue11Tests
+    public class SignInAndPagesTests
     {
         private readonly ServiceFixture service;
 
-        public Issue11Tests(ServiceFixture service)
+        public SignInAndPagesTests(ServiceFixture service)
         {
             this.service = service;
         }
