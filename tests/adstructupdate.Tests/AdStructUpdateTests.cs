@@ -18,6 +18,8 @@ namespace adstructupdate.Tests
     {
         public AdStructUpdateTests()
         {
+            // The service's first start makes the data folder; on a new machine it does not exist yet.
+            Directory.CreateDirectory(Common.GetConfigurationDirectory());
             DatabaseSettings.SetDatabaseFilename(Path.Combine(Common.GetConfigurationDirectory(), "overlaps.sqlite"));
             Assert.True(DatabaseSettings.CheckDatabaseTables("zentenix.lapsui.db"));
         }
