@@ -193,8 +193,9 @@ namespace sslinfo
 
                         // Only the four extensions named above are printed; the match is on the
                         // OID friendly name, which Windows may give in the local language, so
-                        // other names are skipped.
-                        if (extensions.Contains(ext.Oid.FriendlyName))
+                        // other names are skipped. Extended Key Usage is matched by its OID, as
+                        // Mono names it differently.
+                        if (extensions.Contains(ext.Oid.FriendlyName) || ext.Oid.Value == "2.5.29.37")
                         {
                             Console.WriteLine("  {0}:", ext.Oid.FriendlyName);
                             // Format(true) gives multi-line text; splitting on line feed leaves
@@ -215,9 +216,10 @@ namespace sslinfo
                 {
                     try
                     {
-                        // Build is called again on the chain the framework passed in, so the
-                        // /nochain switch only skips printing and is not needed for the handshake
-                        // to succeed.
+                        // A new chain is built, as Mono cannot build the one it passed in again,
+                        // and without the revocation check the handshake skips too; the /nochain
+                        // switch only skips printing and is not needed for the handshake to succeed.
+                        chain = new X509Chain { ChainPolicy = { RevocationMode = X509RevocationMode.NoCheck } };
                         if (!chain.Build(cert))
                         {
                             Console.WriteLine("Failed to build certificate chain for validation.");

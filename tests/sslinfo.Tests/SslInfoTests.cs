@@ -23,13 +23,17 @@ namespace sslinfo.Tests
         {
             Directory.CreateDirectory(dir);
             Tool("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=localhost -addext subjectAltName=DNS:localhost -keyout server.key -out server.crt");
+            server = Serve("server", out port);
+        }
 
+        private Process Serve(string name, out int port)
+        {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            server = Process.Start(new ProcessStartInfo("openssl", $"s_server -accept 127.0.0.1:{port} -cert server.crt -key server.key -www -quiet")
+            var server = Process.Start(new ProcessStartInfo("openssl", $"s_server -accept 127.0.0.1:{port} -cert {name}.crt -key {name}.key -www -quiet")
             {
                 UseShellExecute = false,
                 WorkingDirectory = dir,
@@ -42,6 +46,7 @@ namespace sslinfo.Tests
                 try { using (new TcpClient("127.0.0.1", port)) break; }
                 catch (SocketException) { Thread.Sleep(50); }
             }
+            return server;
         }
 
         public void Dispose()
@@ -90,6 +95,23 @@ namespace sslinfo.Tests
             Assert.Contains("  Thumbprint: " + thumbprint, output);
             Assert.Contains("    DNS Name=localhost", output);
             Assert.Contains("HTTP Protocol Version: 1.0", output);
+        }
+
+        [Fact]
+        public void PrintsTheChainAndExtendedKeyUsageOfACaIssuedServer()
+        {
+            Tool("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=Test-CA -keyout ca.key -out ca.crt");
+            Tool("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=localhost -addext subjectAltName=DNS:localhost -addext basicConstraints=CA:FALSE -addext extendedKeyUsage=serverAuth -CA ca.crt -CAkey ca.key -keyout issued.key -out issued.crt");
+            Tool("cert-sync", "--user ca.crt");
+            Process issued = Serve("issued", out int issuedPort);
+
+            string output = SslInfo($"https://localhost:{issuedPort}/");
+            issued.Kill();
+
+            Assert.Contains("  Extended Key Usage:\n    Server Authentication (1.3.6.1.5.5.7.3.1)", output);
+            string leaf = new X509Certificate2(Path.Combine(dir, "issued.crt")).Thumbprint;
+            string ca = new X509Certificate2(Path.Combine(dir, "ca.crt")).Thumbprint;
+            Assert.Contains($"Certificate Chain Information:\n  CN=localhost ({leaf})\n  CN=Test-CA ({ca})\n", output);
         }
 
         [Fact]
