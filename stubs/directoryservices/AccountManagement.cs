@@ -130,7 +130,6 @@ namespace System.DirectoryServices.AccountManagement
             {
                 using (LdapSession session = LdapSession.Open(Server, Port, userName, password))
                 {
-                    LdapSession.RememberIdentity(userName, password);
                     DomainDN = session.DefaultNamingContext;
                     ConnectedServer = session.RootDseValue("dnsHostName") ?? Server;
                 }

@@ -100,7 +100,6 @@ namespace System.DirectoryServices.ActiveDirectory
             try
             {
                 LdapSession session = LdapSession.Open(server, port, UserName, Password);
-                LdapSession.RememberIdentity(UserName, Password);
                 return session;
             }
             catch (LdapException ex)

@@ -18,13 +18,6 @@ namespace stubs.directoryservices
         public const int GlobalCatalogPort = 3268;
         public const string DefaultServer = "localhost";
 
-        // The identity the process "runs as": Windows binds with the logged-on account when no
-        // credentials are given. Here it is the last explicit credential that bound successfully
-        // (the service's own directory account), else the account that LDAP_USER and LDAP_PASSWORD
-        // name (a tool's logged-on account), else anonymous.
-        private static string currentUser = Environment.GetEnvironmentVariable("LDAP_USER");
-        private static string currentPassword = Environment.GetEnvironmentVariable("LDAP_PASSWORD");
-
         public LdapConnection Connection { get; private set; }
         public string Server { get; private set; }
         public int Port { get; private set; }
@@ -32,15 +25,6 @@ namespace stubs.directoryservices
         public string Password { get; private set; }
 
         private LdapEntry rootDse;
-
-        public static void RememberIdentity(string user, string password)
-        {
-            if (!string.IsNullOrEmpty(user) && !string.IsNullOrEmpty(password))
-            {
-                currentUser = user;
-                currentPassword = password;
-            }
-        }
 
         /// <summary>
         /// Server for a serverless path: the DNS name held in the DN's DC= parts when it resolves,
@@ -153,16 +137,18 @@ namespace stubs.directoryservices
         }
 
         /// <summary>
-        /// Connects and binds simply. No credentials binds as the process' identity; a name with an
-        /// empty password is refused (an LDAP unauthenticated bind would otherwise pass).
+        /// Connects and binds simply. Credentials serve this connection only; no credentials binds as
+        /// the process' own account, as Windows does: the one LDAP_USER and LDAP_PASSWORD name, else
+        /// anonymous. A name with an empty password is refused (an LDAP unauthenticated bind would
+        /// otherwise pass).
         /// </summary>
         public static LdapSession Open(string server, int port, string user, string password, bool ssl)
         {
             bool explicitCredentials = !string.IsNullOrEmpty(user);
             if (!explicitCredentials)
             {
-                user = currentUser;
-                password = currentPassword;
+                user = Environment.GetEnvironmentVariable("LDAP_USER");
+                password = Environment.GetEnvironmentVariable("LDAP_PASSWORD");
             }
             var session = new LdapSession
             {

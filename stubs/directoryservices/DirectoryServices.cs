@@ -248,7 +248,6 @@ namespace System.DirectoryServices
                     try
                     {
                         session = LdapSession.Open(Server, Port, Username, Password, (AuthenticationType & AuthenticationTypes.SecureSocketsLayer) != 0 && Port == 636);
-                        LdapSession.RememberIdentity(Username, Password);
                     }
                     catch (Exception ex)
                     {

@@ -226,7 +226,6 @@ namespace System.DirectoryServices.Protocols
             try
             {
                 session = LdapSession.Open(server, Directory.PortNumber, user, credential?.Password, SessionOptions.SecureSocketLayer);
-                LdapSession.RememberIdentity(user, credential?.Password);
             }
             catch (NL.LdapException ex)
             {

@@ -122,6 +122,31 @@ namespace zentenix.activedirectory.Tests
         }
 
         [Fact]
+        public void ReadWithoutCredentials_RunsAsTheProcessAccountAfterAUserSignedIn()
+        {
+            // The process account (LDAP_USER) reads the confidential LAPS values; plainuser cannot.
+            Environment.SetEnvironmentVariable("LDAP_USER", "Administrator@test.lan");
+            Environment.SetEnvironmentVariable("LDAP_PASSWORD", "Test#Admin2024");
+            try
+            {
+                DomainComputer computer = FindComputer("WS-FIN01");
+                Assert.True(DomainUser.AuthenticateUser("test.lan", "plainuser", "Plain#User2024", Config(DomainFlags.UserDefault)));
+                DomainQueryConfig processAccount = Config(DomainFlags.ComputerDefault);
+                processAccount.Username = null;
+                processAccount.Password = null;
+
+                DomainComputer.GetComputerLAPSPasswordAndExpiryByPath(computer.GUID, computer.Container.DistinguishedName, out _, out _, out string lapsPassword, out DateTime _, out PasswordSource _, processAccount);
+
+                Assert.Equal("WinLaps#Pw01", lapsPassword);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("LDAP_USER", null);
+                Environment.SetEnvironmentVariable("LDAP_PASSWORD", null);
+            }
+        }
+
+        [Fact]
         public void UserGroups_IncludeNestedMembership()
         {
             DomainQueryConfig config = Config(DomainFlags.UserDefault);

@@ -48,6 +48,9 @@ namespace zentenix.lapsui.service.Tests
             Language.SetSystemLanguageCode(Customisation.Language);
 
             ActiveDirectory.SetLDAPCredentials("Administrator@" + Domain, "Test#Admin2024");
+            // The service's run-as account, which binds where no credentials are given (README's start).
+            Environment.SetEnvironmentVariable("LDAP_USER", "Administrator@" + Domain);
+            Environment.SetEnvironmentVariable("LDAP_PASSWORD", "Test#Admin2024");
 
             ServiceUtil.InitializeWebHostLimits();
             ActiveDirectory.PopulateNullDomains();
