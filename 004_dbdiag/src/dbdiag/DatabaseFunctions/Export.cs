@@ -8,8 +8,8 @@ using System.IO;
 namespace dbdiag.DatabaseFunctions
 {
 	/// <summary>
-	/// Writes the schema and data as SQL that Import runs one line per statement, so each statement
-	/// must stay on one line.
+	/// Writes the schema and data as SQL that Import runs one statement at a time, ending each at
+	/// the first line that ends with a semicolon.
 	/// </summary>
 	class Export : FunctionDefinitionBase
 	{
@@ -320,7 +320,7 @@ namespace dbdiag.DatabaseFunctions
 
 										// Line breaks are encoded as \r and \n markers and turned
 										// back by replace() at import, keeping the statement on
-										// one line, since Import runs each line separately.
+										// one line, since Import ends a statement at a line's semicolon.
 										if (quotedstring.Contains("\n"))
 										{
 											quotedstring = quotedstring.Replace("\r", "\\r");

@@ -5,8 +5,7 @@ using System.IO;
 namespace dbdiag.DatabaseFunctions
 {
 	/// <summary>
-	/// Rebuilds a database by running an exported SQL file one line at a time, so every statement
-	/// must fit on a single line.
+	/// Rebuilds a database by running an exported SQL file one statement at a time.
 	/// </summary>
 	class Import : FunctionDefinitionBase
 	{
@@ -95,12 +94,17 @@ namespace dbdiag.DatabaseFunctions
 					{
 						using (var cmd = connection.CreateCommand())
 						{
+							string statement = "";
 							foreach (var line in lines)
 							{
-								// Each line is run as one statement; an empty line is just an
-								// empty command.
-								cmd.CommandText = line;
+								// Lines are gathered until one ends the statement with a
+								// semicolon, since a table's CREATE text may span lines.
+								statement += line + Environment.NewLine;
+								if (!line.EndsWith(";"))
+									continue;
+								cmd.CommandText = statement;
 								cmd.ExecuteNonQuery();
+								statement = "";
 							}
 						}
 					}
