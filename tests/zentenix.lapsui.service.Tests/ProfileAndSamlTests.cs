@@ -191,6 +191,66 @@ namespace zentenix.lapsui.service.Tests
         }
 
         /// <summary>
+        /// Two identity providers, "user chooses" and "by e-mail address": the sign-in page's
+        /// idpmode names the dialog that the script (js/app.js) opens; the dialog's form, posted
+        /// with the second provider's id or an address its rule matches, is redirected to it.
+        /// </summary>
+        [Fact]
+        public void SamlSignInGoesToTheProviderChosenInTheDialog()
+        {
+            string root = ConfigForm.Root(), run = root + "/stubs/saml/run";
+            ConfigForm.Run("bash", root + "/stubs/saml/start.sh");
+            string thumbprint = new X509Certificate2(run + "/sp.crt").Thumbprint;
+            var idps = new System.Collections.Generic.List<(Process process, string url, string id)>();
+            using ServiceClient admin = service.Admin();
+            try
+            {
+                admin.Post("saml-configuration.html", ("saml-conf-cstore", "my"), ("saml-conf-tprint", thumbprint));
+                foreach (string name in new[] { "IdP A", "IdP B" })
+                {
+                    int port = ConfigForm.FreePort();
+                    Process idp = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"{root}/stubs/saml/server.py --port {port} --config {root}/stubs/saml/config.json --cert {run}/idp.crt --key {run}/idp.key") { UseShellExecute = false, RedirectStandardError = true });
+                    for (int i = 0; i < 50 && !ConfigForm.Listening(port); i++) Thread.Sleep(100);
+                    admin.Post("read-saml-metadata.json", ("metadataurl", "http://127.0.0.1:" + port + "/metadata"), ("name", name));
+                    string id = Regex.Match(admin.LastBody, "\"ID\":\"([0-9a-f]{32})\"").Groups[1].Value;
+                    idps.Add((idp, "http://127.0.0.1:" + port, id));
+                    admin.Post("saml-idp-list-control.html");
+                    admin.Post("save-saml-idp-changes.json", ConfigForm.Fields(Regex.Split(admin.LastBody, "(?=<div class=\"idpitem\")").First(item => item.Contains("value=\"" + id + "\""))).ToArray());
+                    Assert.Contains(Str("samlConfig_SaveIdP_Success"), admin.LastBody);
+                }
+                admin.Post("save-saml-idp-email-rules.json", ("saml-conf-emt-rx[]", "@b\\.test$"), ("saml-conf-emt-idp[]", idps[1].id));
+
+                foreach (var (mode, field, value) in new[] { ("select", "idpid", idps[1].id), ("email", "idpemail", "user@b.test") })
+                {
+                    admin.Post("save-saml-settings.json", ("saml-conf-entid", service.BaseUrl), ("saml-conf-surl", service.BaseUrl), ("saml-conf-opmode", "1"),
+                        ("saml-conf-forceauthn", "0"), ("saml-conf-idp-selection-mode", mode), ("saml-conf-enable-slo", "1"), ("saml-conf-debug-mode", "0"));
+                    using ServiceClient user = service.Client();
+                    string script = user.Get("js/app.js").Content.ReadAsStringAsync().Result;
+                    user.Get("");
+                    string idpmode = Regex.Match(user.LastBody, "name=\"idpmode\"[^>]*value=\"(\\d)\"").Groups[1].Value;
+                    string dialog = Regex.Match(script, "idpDialogs = \\{[^}]*" + idpmode + ": '([^']+)'").Groups[1].Value;
+                    Assert.True(dialog.Length > 0, "app.js opens no dialog for idpmode " + idpmode);
+                    user.Post(dialog);
+                    if (field == "idpid") Assert.Contains("name=\"idpid\" class=\"idpselector-item btn\" type=\"button\" value=\"" + value + "\"", user.LastBody);
+                    HttpResponseMessage res = user.Post("index.html", ConfigForm.Fields(user.LastBody).With(field, value));
+                    Assert.Equal((HttpStatusCode)307, res.StatusCode);
+                    Assert.StartsWith(idps[1].url + "/sso?SAMLRequest=", res.Headers.Location.ToString());
+                }
+            }
+            finally
+            {
+                admin.Post("save-saml-idp-email-rules.json");
+                foreach (var idp in idps)
+                {
+                    admin.Post("delete-saml-idp.json", ("idpid", idp.id));
+                    idp.process.Kill();
+                    idp.process.Dispose();
+                }
+                admin.Post("save-saml-settings.json", ("saml-conf-opmode", "0"));
+            }
+        }
+
+        /// <summary>
         /// The sign-in page's SAML form (saml=1): the service redirects with 307, so the browser
         /// posts again to the IdP, whose answer is posted to saml-post.html; then index.html.
         /// </summary>

@@ -832,6 +832,16 @@
         $t.clone().removeAttr('id').removeClass('d-none').find('input, select').prop('disabled', false).end().appendTo($t.parent());
     });
     $(document).on('click', '.saml-conf-emt-del', function (e) { e.preventDefault(); $(this).closest('tr').remove(); });
+    // With several identity providers the SAML sign-in form's idpmode names the dialog that picks
+    // one (1: the list, 2: an e-mail address); the dialog's form posts saml and idpmode again with
+    // idpid or idpemail.
+    var idpDialogs = { 1: 'saml-idp-select-modal.html', 2: 'saml-idp-email-modal.html' };
+    $(document).on('submit', '#si-saml', function (e) {
+        var url = idpDialogs[$(this).find('[name=idpmode]').val()];
+        if (!url) { return; }
+        e.preventDefault();
+        loadModal(url, {});
+    });
     // Choosing an identity provider at sign-in posts its id with the selector's form.
     $(document).on('click', '.idpselector-item', function (e) {
         e.preventDefault();
