@@ -72,6 +72,16 @@ namespace zentenix.lapsui.resources.Tests
         }
 
         [Fact]
+        public void ExpiryDatePickerTakesTheMaximumDateAsAnOffsetFromToday()
+        {
+            // computer-reset.html writes data-maxdate as the epoch plus MaximumExpiryDays
+            // (1970/01/31 for 30 days); jquery-datetimepicker reads a maxDate as an offset from
+            // today only with a leading '+', else as a date in 1970 that disables every day.
+            string script = ResourceManager.LoadTextResource("js/app.js");
+            Assert.Matches(@"maxDate = '\+' \+ \$i\.data\('maxdate'\)", script);
+        }
+
+        [Fact]
         public void EveryFileThePageLinksToIsServed()
         {
             // The request handler lower-cases the URL path, drops the leading slash and loads that

@@ -1006,7 +1006,8 @@
         if ($.fn.datetimepicker) {
             $s.find('input.dtpdatetime, input[data-maxdate]').each(function () {
                 var $i = $(this), opts = { format: 'Y/m/d H:i', step: 15, minDate: 0 };
-                if ($i.data('maxdate')) { opts.maxDate = $i.data('maxdate'); }
+                // data-maxdate is the epoch plus the allowed days: the picker's relative form, marked by a leading '+'.
+                if ($i.data('maxdate')) { opts.maxDate = '+' + $i.data('maxdate'); }
                 if ($i.hasClass('dtpdatetime')) { opts.format = 'Y-m-d\\TH:i'; delete opts.minDate; }
                 if ($i.data('lang')) { $.datetimepicker.setLocale(String($i.data('lang')).substr(0, 2)); }
                 $i.attr('type', 'text').datetimepicker(opts);

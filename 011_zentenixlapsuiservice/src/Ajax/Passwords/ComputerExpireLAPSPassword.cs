@@ -134,9 +134,9 @@ namespace zentenix.lapsui.service.Ajax.Passwords
                     // The pattern expects the same yyyy/MM/dd layout as data-maxdate, plus HH:mm.
                     timeInput.Attributes.AddCustomAttribute("pattern", "\\d{4}/\\d{2}/\\d{2} \\d{2}:\\d{2}");
 
-                    // The max date is the Unix epoch plus MaximumExpiryDays, so the setting is
-                    // read as an absolute day count since 1970, not an offset from today; for
-                    // example 20000 days gives 2024/10/04.
+                    // The max date is the Unix epoch plus MaximumExpiryDays, the date picker's
+                    // relative form (the page script adds its leading '+'): an offset from today,
+                    // for example 30 days gives 1970/01/31.
                     DateTime dt = new DateTime(1970, 1, 1);
                     dt = dt.AddDays(ActiveDirectory.MaximumExpiryDays);
                     timeInput.Attributes.AddCustomAttribute("data-maxdate", dt.ToString("yyyy/MM/dd"));
