@@ -1455,9 +1455,12 @@ namespace zentenix.activedirectory.Computers
             Name = "description",
             Operation = DirectoryAttributeOperation.Replace
           };
-          // A null Description is written as an empty string, so the description attribute is
-          // replaced, never left unchanged, when saving a computer with no description.
-          attr.Add(Description ?? "");
+          // A null Description replaces the attribute with no value, which clears it (the
+          // directory takes no empty string), so it is never left unchanged.
+          if (Description != null)
+          {
+            attr.Add(Description);
+          }
           request.Modifications.Add(attr);
           // The response is read into a variable but not inspected, so the method returns true
           // whenever no exception is raised.
