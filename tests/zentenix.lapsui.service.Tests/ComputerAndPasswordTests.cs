@@ -190,6 +190,37 @@ namespace zentenix.lapsui.service.Tests
         }
 
         [Fact]
+        public void ComputerDialogSavesTheDescriptionInTheDirectory()
+        {
+            string c = Guid(Workstations), d = ComputerGuid("WS-LEGACY01"), dn = "CN=WS-LEGACY01," + Workstations;
+            using ServiceClient admin = Admin();
+            admin.Post("computer-info.html", ("c", c), ("d", d));
+            string modal = Regex.Match(admin.LastBody, "<div id=\"([^\"]+)\" class=\"modal").Groups[1].Value;
+            Assert.Contains("name=\"cinfo-desc\"", admin.LastBody);
+            // "Save changes" posts the dialog's form where the page script's modalTargets sends it.
+            admin.Get("js/app.js");
+            string target = Regex.Match(admin.LastBody, "'" + modal + "': '([^']+)'").Groups[1].Value;
+            Assert.NotEmpty(target);
+            using var ldap = new LdapConnection(new LdapDirectoryIdentifier("127.0.0.1", 389), new NetworkCredential("Administrator@test.lan", "Test#Admin2024"), AuthType.Basic);
+            try
+            {
+                admin.Post(target, ("c", c), ("d", d), ("cinfo-desc", "Reception PC, front desk"), ("btn-confirm-edit-comp-info", "1"));
+                Assert.Contains("\"Result\":true", admin.LastBody);
+                var found = (SearchResponse)ldap.SendRequest(new SearchRequest(dn, "(objectClass=computer)", SearchScope.Base, "description"));
+                Assert.Equal("Reception PC, front desk", found.Entries[0].Attributes["description"].GetValues(typeof(string))[0]);
+                // A blank description clears it.
+                admin.Post(target, ("c", c), ("d", d), ("cinfo-desc", ""), ("btn-confirm-edit-comp-info", "1"));
+                found = (SearchResponse)ldap.SendRequest(new SearchRequest(dn, "(objectClass=computer)", SearchScope.Base, "description"));
+                Assert.False(found.Entries[0].Attributes.Contains("description"));
+            }
+            finally
+            {
+                // Back to the seed (stubs/ad/seed.ldif).
+                ldap.SendRequest(new ModifyRequest(dn, DirectoryAttributeOperation.Replace, "description", "Reception PC"));
+            }
+        }
+
+        [Fact]
         public void ReadLegacyAndWindowsLapsPasswordsShowsTheTrialTextLogsAndCounts()
         {
             using ServiceClient admin = Admin();

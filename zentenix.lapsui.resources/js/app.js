@@ -112,6 +112,7 @@
         'modal-laps-new-just-req': 'record-justification.json',
         'modal-laps-req-auth': 'update-auth.json',
         'modal-laps-req-auth-canc': 'cancel-auth.json',
+        'modal-comp-info': 'savecompinfo.json',
         'google-auth-qr': 'tfa-enable.json',
         'google-auth-disable': 'tfa-disable.json',
         'modal-user-new': 'save-user-add-user.json',
