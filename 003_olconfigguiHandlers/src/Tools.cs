@@ -147,7 +147,7 @@ namespace olconfig_gui.Handlers
             var path = Path.Combine(Common.GetConfigurationDirectory(), "dbupgrade.log");
             if (!File.Exists(path))
             {
-                MessageBox.Show("n database upgrade log file has not been created yet.", "File not found", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("A database upgrade log file has not been created yet.", "File not found", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
 
