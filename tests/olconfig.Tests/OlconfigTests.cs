@@ -249,7 +249,7 @@ namespace olconfig.Tests
                     store.Open(OpenFlags.ReadWrite);
                     foreach (var c in store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false)) store.Remove(c);
                 }
-                var container = new System.Security.Cryptography.CspParameters { KeyContainerName = thumbprint, Flags = System.Security.Cryptography.CspProviderFlags.UseMachineKeyStore };
+                var container = new System.Security.Cryptography.CspParameters { KeyContainerName = Mono.Security.Cryptography.CryptoConvert.ToHex(new Mono.Security.X509.X509Certificate(new X509Certificate2(pfx, "Pfx#Pass1").RawData).Hash), Flags = System.Security.Cryptography.CspProviderFlags.UseMachineKeyStore };
                 using (var key = new System.Security.Cryptography.RSACryptoServiceProvider(container)) key.PersistKeyInCsp = false;
                 Directory.Delete(dir, true);
             }
