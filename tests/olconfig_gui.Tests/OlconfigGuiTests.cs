@@ -140,6 +140,12 @@ namespace olconfig_gui.Tests
             }
         }
 
+        /// <summary>
+        /// The name Mono's machine store gives the private key of the certificate in a test PFX.
+        /// </summary>
+        private static string MonoKeyContainer(string pfx) =>
+            Mono.Security.Cryptography.CryptoConvert.ToHex(new Mono.Security.X509.X509Certificate(new X509Certificate2(pfx, "Pfx#Pass1").RawData).Hash);
+
         private static string HostConfig => Path.Combine(Common.GetConfigurationDirectory(), "host.config");
 
         [Fact]
@@ -238,7 +244,7 @@ namespace olconfig_gui.Tests
                     store.Open(OpenFlags.ReadWrite);
                     foreach (var c in store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false)) store.Remove(c);
                 }
-                var container = new System.Security.Cryptography.CspParameters { KeyContainerName = thumbprint, Flags = System.Security.Cryptography.CspProviderFlags.UseMachineKeyStore };
+                var container = new System.Security.Cryptography.CspParameters { KeyContainerName = MonoKeyContainer(pfx), Flags = System.Security.Cryptography.CspProviderFlags.UseMachineKeyStore };
                 using (var key = new System.Security.Cryptography.RSACryptoServiceProvider(container)) key.PersistKeyInCsp = false;
                 Directory.Delete(dir, true);
             }
@@ -270,6 +276,48 @@ namespace olconfig_gui.Tests
             Show(form, form.tpSAML);
             Assert.StartsWith("https://", form.lnkSAMLDocs.Text);
             Assert.Equal(SAML.ServerSigningCertificateInfo != null, form.rbSAMLEnabled.Enabled);
+        }
+
+        [Fact]
+        public void Saml_ChoosesAPastedCertificateInTheList_AndSwitchesSamlOnWithIt()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "olconfig_gui.tests." + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string pfx = Path.Combine(dir, "t.pfx");
+            Process.Start(new ProcessStartInfo("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=saml.test.lan -keyout " + dir + "/k.pem -out " + dir + "/c.pem") { UseShellExecute = false, RedirectStandardError = true }).WaitForExit();
+            Process.Start(new ProcessStartInfo("openssl", "pkcs12 -export -in " + dir + "/c.pem -inkey " + dir + "/k.pem -out " + pfx + " -passout pass:Pfx#Pass1 -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1") { UseShellExecute = false }).WaitForExit();
+            string thumbprint = new X509Certificate2(pfx, "Pfx#Pass1").Thumbprint;
+            var saved = SAML.ServerSigningCertificateInfo;
+            var mode = SAML.OperatingMode;
+            try
+            {
+                Show(form, form.tpSAML);
+                Clipboard.SetText(Convert.ToBase64String(File.ReadAllBytes(pfx)));
+                var seen = Answer(DialogResult.OK, () => form.btnSAMLCertPaste.PerformClick(), f =>
+                {
+                    var dialog = (frmCertPassword)f;
+                    dialog.BeginInvoke((Action)(() => { dialog.tbPassword.Text = "Pfx#Pass1"; dialog.btnOK.PerformClick(); }));
+                });
+                Assert.Empty(seen);
+                Assert.Equal(thumbprint, SAML.ServerSigningCertificateInfo.CertificateIdentifier);
+                Assert.Equal("saml.test.lan (" + thumbprint + ")", form.cbSAMLSelectCert.SelectedItem);
+                Assert.True(form.rbSAMLEnabled.Enabled);
+                form.rbSAMLEnabled.PerformClick();
+                Assert.Equal(SAML.SAMLOperatingMode.Optional, SAML.OperatingMode);
+            }
+            finally
+            {
+                SAML.OperatingMode = mode;
+                SAML.ServerSigningCertificateInfo = saved;
+                using (var store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+                {
+                    store.Open(OpenFlags.ReadWrite);
+                    foreach (var c in store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false)) store.Remove(c);
+                }
+                var container = new System.Security.Cryptography.CspParameters { KeyContainerName = MonoKeyContainer(pfx), Flags = System.Security.Cryptography.CspProviderFlags.UseMachineKeyStore };
+                using (var key = new System.Security.Cryptography.RSACryptoServiceProvider(container)) key.PersistKeyInCsp = false;
+                Directory.Delete(dir, true);
+            }
         }
 
         [Fact]
