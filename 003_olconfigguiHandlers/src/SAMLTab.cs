@@ -194,7 +194,7 @@ namespace olconfig_gui.Handlers
         private void BtnSAMLLoadIdpMetadata_Click(object sender, EventArgs e)
         {
             if (_refreshInProgress) return;
-            string address = Interaction.InputBox("Address or file of the identity provider's SAML metadata:", "Load IdP Metadata");
+            string address = Interaction.InputBox("Metadata address or file:", "Load IdP Metadata");
             if (string.IsNullOrWhiteSpace(address)) return;
             try
             {
