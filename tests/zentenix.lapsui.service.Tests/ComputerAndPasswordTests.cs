@@ -21,7 +21,7 @@ namespace zentenix.lapsui.service.Tests
 {
     /// <summary>
     /// Removes what ComputerAndPasswordTests added to the shared database: the two directory accounts it signs
-    /// in with (their permissions, requests and self-service rows go with them) and the settings.
+    /// in with (their permissions, requests and self-service rows go with them) and the settings; it stops the on-demand workers.
     /// </summary>
     public class ComputerAndPasswordCleanup : IDisposable
     {
@@ -30,6 +30,7 @@ namespace zentenix.lapsui.service.Tests
             foreach (string user in new[] { "plainuser", "nesteduser", "LAPS-Readers" }) new UserManagement().RemoveUser(ServiceFixture.Domain + "\\" + user);
             ADSettings.AllowUsersToReadBitlockerRecoveryKey = false;
             SecuritySettings.AuthorisationRequestMinChars = 0;
+            if (ComputerAndPasswordTests.workersStarted) ComputerAndPasswordTests.Workers.GetMethod("Stop").Invoke(null, null);
         }
     }
 
@@ -43,6 +44,8 @@ namespace zentenix.lapsui.service.Tests
         private const string Servers = "OU=Servers,DC=test,DC=lan", Workstations = "OU=Workstations,DC=test,DC=lan", Finance = "OU=Finance,OU=Workstations,DC=test,DC=lan";
         private static readonly object setupLock = new object();
         private static bool usersReady;
+        internal static bool workersStarted;
+        internal static readonly Type Workers = typeof(ServiceHandler).Assembly.GetType("zentenix.lapsui.service.Management.OnDemandWorkerManager", true);
         private readonly ServiceFixture service;
 
         public ComputerAndPasswordTests(ServiceFixture service)
@@ -410,8 +413,11 @@ namespace zentenix.lapsui.service.Tests
             Assert.DoesNotContain("id=\"ph-start\"", plain.LastBody);
         }
 
-        [Fact]
-        public void EntraDevicePasswordAndBitLockerKeys()
+        /// <summary>
+        /// Adds the Graph stand-in's tenant, refreshes its groups and hands WS-ALPHA's list row
+        /// (container, computer, mode) to the job; the tenant is deleted after.
+        /// </summary>
+        private void WithEntraDevice(Action<ServiceClient, Match> job)
         {
             if (!Listening(443)) Process.Start("bash", FindRoot() + "/stubs/graph/start.sh").WaitForExit();
             using ServiceClient admin = Admin();
@@ -420,9 +426,8 @@ namespace zentenix.lapsui.service.Tests
             Assert.Contains("\"Result\":true", admin.LastBody);
             long tid = Count("SELECT MAX(TID) FROM EntraTenant WHERE TenantID = $v", "7d1c2f0e-3b8a-4c6e-9f21-5a0b6c4d8e11");
             ADSettings.AllowUsersToReadBitlockerRecoveryKey = true;
-            // The group refresh runs as an on-demand task, as ServiceHandler starts them.
-            Type workers = typeof(ServiceHandler).Assembly.GetType("zentenix.lapsui.service.Management.OnDemandWorkerManager", true);
-            workers.GetMethod("Start").Invoke(null, null);
+            // The group refresh runs as an on-demand task, as ServiceHandler starts them (once: a stopped manager stays stopped).
+            lock (setupLock) if (!workersStarted) { Workers.GetMethod("Start").Invoke(null, null); workersStarted = true; }
             try
             {
                 admin.Post("entra-group-refresh.json", ("tid", tid.ToString()));
@@ -435,19 +440,40 @@ namespace zentenix.lapsui.service.Tests
                 admin.Post("index.html", ("c", group.ToString()));
                 Match row = Regex.Match(admin.LastBody, "data-container=\"([^\"]+)\" data-computer=\"([^\"]+)\" data-hostname=\"WS-ALPHA\" data-mode=\"(\\d+)\"");
                 Assert.True(row.Success, "WS-ALPHA in the group's list");
+                job(admin, row);
+            }
+            finally
+            {
+                ADSettings.AllowUsersToReadBitlockerRecoveryKey = false;
+                admin.Post("delete-entra-tenant-config.json", ("tid", tid.ToString()));
+            }
+        }
+
+        [Fact]
+        public void EntraDevicePasswordAndBitLockerKeys()
+        {
+            WithEntraDevice((admin, row) =>
+            {
                 string body = ReadPassword(admin, row.Groups[1].Value, row.Groups[2].Value, "WS-ALPHA", int.Parse(row.Groups[3].Value));
                 Assert.Contains(Str("passwordRead_Trial"), body);
                 Assert.DoesNotContain("Alpha#Pass-2025", body);
                 admin.Post("getbitlockerkey_entra.json?count=2&limit=2", ("c", row.Groups[1].Value), ("d", "e1000001-aaaa-4bbb-8ccc-000000000001"));
                 Assert.Contains("123456-234567-345678-456789-567890-678901-789012-890123", admin.LastBody);
                 Assert.Contains("111111-222222-333333-444444-555555-666666-777777-888888", admin.LastBody);
-            }
-            finally
+            });
+        }
+
+        [Fact]
+        public void DisplayPasswordsOfAnEntraDeviceGivesTheTrialText()
+        {
+            WithEntraDevice((admin, row) =>
             {
-                workers.GetMethod("Stop").Invoke(null, null);
-                ADSettings.AllowUsersToReadBitlockerRecoveryKey = false;
-                admin.Post("delete-entra-tenant-config.json", ("tid", tid.ToString()));
-            }
+                var (_, request) = Status(admin, row.Groups[1].Value, row.Groups[2].Value, "WS-ALPHA", int.Parse(row.Groups[3].Value));
+                admin.Post("getpassword.json", ("request", request));
+                Assert.Contains("\"Result\":true", admin.LastBody);
+                Assert.Contains("\"Password\":\"" + Str("passwordRead_Trial") + "\"", admin.LastBody);
+                Assert.DoesNotContain("Alpha#Pass-2025", admin.LastBody);
+            });
         }
 
         private static bool Listening(int port)

@@ -172,7 +172,7 @@ namespace zentenix.lapsui.service.JSON.Passwords
                     if ( credentials != null &&
                          credentials.Count > 0 )
                     {
-                         this.Password = credentials[ 0 ].ReadPassword( GlobalEntraSettings.PasswordCharacterEncoding );
+                         password = credentials[ 0 ].ReadPassword( GlobalEntraSettings.PasswordCharacterEncoding );
                          expiry = backupDateTime.HasValue ? backupDateTime.Value : credentials[ 0 ].BackupDateTime;
                     }
                 }
