@@ -476,6 +476,18 @@ namespace zentenix.lapsui.service.Tests
             });
         }
 
+        [Fact]
+        public void JustificationReportShowsTodaysJustificationWhenFirstOpened()
+        {
+            Users();
+            using ServiceClient plain = SignIn("plainuser", "Plain#User2024");
+            var (_, request) = Status(plain, Guid(Workstations), ComputerGuid("WS-LEGACY01"), "WS-LEGACY01");
+            plain.Post("record-justification.json", ("request", request), ("j", "Front desk lost its login"));
+            using ServiceClient admin = Admin();
+            admin.Post("report-loader.html", ("report", "readjustification"));
+            Assert.Contains("<td >Front desk lost its login</td>", admin.LastBody);
+        }
+
         private static bool Listening(int port)
         {
             try { using var probe = new TcpClient("127.0.0.1", port); return true; }

@@ -37,9 +37,9 @@ namespace zentenix.lapsui.service.Ajax.Reports
         public override void ProcessPostAuthInputs()
         {
             base.ProcessPostAuthInputs();
-            // When no startdate is given, the fallback is now rather than the 30-day default. A
-            // value later than now is ignored and leaves the default in place.
-            DateTime? startDateP = Builder.RequestData.GetISODateTime("startdate", DateTime.UtcNow, true);
+            // When no startdate is given, the 30-day default stays. A value later than now is
+            // ignored and leaves the default in place.
+            DateTime? startDateP = Builder.RequestData.GetISODateTime("startdate", startDate, true);
             if (startDateP != null && startDateP <= DateTime.UtcNow) { startDate = startDateP.Value; }
 
         }
