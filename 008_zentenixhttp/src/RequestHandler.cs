@@ -256,6 +256,9 @@ namespace zentenix.http
           case global::zentenix.system.GlobalValues.CookieSameSitePolicy.None:
             expireSetting += "path=/;HttpOnly;SameSite=None;";
             break;
+          case global::zentenix.system.GlobalValues.CookieSameSitePolicy.Disabled:
+            expireSetting += "path=/;HttpOnly;";
+            break;
         }
       }
       else if (isFirefoxMobile)

@@ -167,8 +167,8 @@ namespace zentenix.http.Tests
             {
                 var first = WebHostTests.Send(client, HttpMethod.Get, "page.html");
                 string setCookie = first.Headers.GetValues("Set-Cookie").Single();
-                Assert.Matches("^sessionid=[0-9a-zA-Z-]{24,32};expires=[A-Z][a-z]{2}, \\d\\d [A-Z][a-z]{2} \\d{4} \\d\\d:\\d\\d:\\d\\d GMT;$", setCookie);
-                DateTime expires = DateTime.Parse(setCookie.Split(new[] { "expires=" }, StringSplitOptions.None)[1].TrimEnd(';'), System.Globalization.CultureInfo.InvariantCulture).ToUniversalTime();
+                Assert.Matches("^sessionid=[0-9a-zA-Z-]{24,32};expires=[A-Z][a-z]{2}, \\d\\d [A-Z][a-z]{2} \\d{4} \\d\\d:\\d\\d:\\d\\d GMT;path=/;HttpOnly;$", setCookie);
+                DateTime expires = DateTime.Parse(setCookie.Split(new[] { "expires=" }, StringSplitOptions.None)[1].Split(';')[0], System.Globalization.CultureInfo.InvariantCulture).ToUniversalTime();
                 Assert.InRange(expires, DateTime.UtcNow.AddMinutes(WebHost.SessionTimeoutMinutes - 1), DateTime.UtcNow.AddMinutes(WebHost.SessionTimeoutMinutes + 1));
                 string cookie = WebHostTests.SessionCookie(first);
                 string token = Csrf(WebHostTests.Body(first));

@@ -55,9 +55,6 @@ namespace zentenix.lapsui.remote.Tests
             ManagementRequestHandler.RequestHandlerConfiguration.ManagementPort = managementPort;
             ManagementRequestHandler.RequestHandlerConfiguration.IPWhitelist = new List<string> { "127.0.0.1" };
             ResourceManager.RefreshDynamicCache();
-            // A site policy (021's WebHost.SameSitePolicy) also gives the session cookie path=/,
-            // so the client's cookie store offers it to every resource of the host.
-            RequestHandler.SameSitePolicy = GlobalValues.CookieSameSitePolicy.Strict;
 
             var config = new WebHostConfig(new List<string> { "127.0.0.1" }) { HTTPPort = httpPort, HostIPAddress = "127.0.0.1" };
             config.ValidateValues();

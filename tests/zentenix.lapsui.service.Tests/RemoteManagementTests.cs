@@ -33,8 +33,6 @@ namespace zentenix.lapsui.service.Tests
             ActiveDirectory.SetLDAPCredentials("Administrator@" + ServiceFixture.Domain, "Test#Admin2024");
             WebHost.HostIPAddress = "127.0.0.1";
             WebHost.HTTPPort = httpPort;
-            // With a site policy the session cookie gets path=/, so the client's cookie store offers it to every resource.
-            WebHost.SameSitePolicy = GlobalValues.CookieSameSitePolicy.Strict;
             RemoteManagementClient.RemoteManagementEnabled = true;
             RemoteManagementClient.ManagementPort = managementPort;
             RemoteManagementClient.RemoteServerIPs = "127.0.0.1";
