@@ -75,7 +75,7 @@ namespace zentenix.system.Tests
                     Assert.Contains("DNS:lapsui.test.lan", text);
                     Assert.Contains("IP Address:127.0.0.1", text);
                     Assert.Contains("CN = lapsui.test.lan", text);
-                    Assert.Contains("Public-Key: (4096 bit)", text);
+                    Assert.Contains("Public-Key: (2048 bit)", text);
                 }
             }
             finally

@@ -41,11 +41,10 @@ namespace zentenix.system.Security
             ReportProgress(string.Format(message, p));
         }
 
-        public AsymmetricCipherKeyPair GenerateIssuerKey()
+        public AsymmetricCipherKeyPair GenerateIssuerKey(int keyStrength)
         {
             ReportProgress("Generating an Issuer Key (this may take some time)...");
 
-            var keyStrength = 4096;
             var keyGenerationParameters = new KeyGenerationParameters(new SecureRandom(new CryptoApiRandomGenerator()), keyStrength);
             var keyPairGenerator = new RsaKeyPairGenerator();
             keyPairGenerator.Init(keyGenerationParameters);
@@ -65,7 +64,7 @@ namespace zentenix.system.Security
             int keyStrength = 2048,
             int certLifetimeMonths = 24)
         {
-            AsymmetricCipherKeyPair issuerkeyPair = GenerateIssuerKey();
+            AsymmetricCipherKeyPair issuerkeyPair = GenerateIssuerKey(keyStrength);
             return GenerateSelfSignedCertificate(commonName,
                 organization,
                 country,
