@@ -65,7 +65,7 @@ namespace zentenix.system.Security
             int certLifetimeMonths = 24)
         {
             AsymmetricCipherKeyPair issuerkeyPair = GenerateIssuerKey(keyStrength);
-            return GenerateSelfSignedCertificate(commonName,
+            X509Certificate2 certificate = GenerateSelfSignedCertificate(commonName,
                 organization,
                 country,
                 issuerCommonName,
@@ -73,6 +73,10 @@ namespace zentenix.system.Security
                 issuerkeyPair,
                 keyStrength,
                 certLifetimeMonths);
+            // Under Mono about one RSA key in twenty does not stay with the certificate, here or when read
+            // back from a store (Mono hands BoringSSL the key with a number led by a needless zero byte, which
+            // it refuses): then a new key is made.
+            return certificate.HasPrivateKey ? certificate : GenerateSelfSignedCertificate(commonName, organization, country, issuerCommonName, subjectAltNames, keyStrength, certLifetimeMonths);
         }
 
         /// <summary>
