@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using zentenix.system.Security;
 using Xunit;
@@ -81,6 +82,29 @@ namespace zentenix.system.Tests
             finally
             {
                 File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void SelfSignedCertificateComesBackFromTheLocalMachineStoreWithItsPrivateKey()
+        {
+            X509Certificate2 cert = new SelfSignedCertificateGenerator().GenerateSelfSignedCertificate(
+                "store.test.lan", "", "", "store.test.lan", null, 2048, 1);
+            try
+            {
+                Assert.True(PublicKeyInfrastructure.AddCertificateToStore(cert, StoreName.My));
+                Assert.NotNull(PublicKeyInfrastructure.GetCertificateFromStore(cert.Thumbprint, StoreName.My));
+            }
+            finally
+            {
+                using (var store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+                {
+                    store.Open(OpenFlags.ReadWrite);
+                    store.Remove(cert);
+                }
+                string name = Mono.Security.Cryptography.CryptoConvert.ToHex(new Mono.Security.X509.X509Certificate(cert.RawData).Hash);
+                var container = new CspParameters { KeyContainerName = name, Flags = CspProviderFlags.UseMachineKeyStore };
+                using (var key = new RSACryptoServiceProvider(container)) key.PersistKeyInCsp = false;
             }
         }
     }

@@ -385,6 +385,17 @@ namespace zentenix.system.Security
             try
             {
                 localMachineStore.Add(certificate);
+                // Mono's X509Store keeps only the certificate, and gives one read back the private key kept
+                // in the machine key store under the certificate's hash (of its signed part) in hex.
+                if (certificate.HasPrivateKey && certificate.PrivateKey is RSA rsa)
+                {
+                    string container = Mono.Security.Cryptography.CryptoConvert.ToHex(new Mono.Security.X509.X509Certificate(certificate.RawData).Hash);
+                    using (var csp = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = container, Flags = CspProviderFlags.UseMachineKeyStore }))
+                    {
+                        csp.ImportParameters(rsa.ExportParameters(true));
+                        csp.PersistKeyInCsp = true;
+                    }
+                }
                 return true;
             }
             catch (Exception ex)
