@@ -108,19 +108,9 @@ namespace zentenix.http.Security
                     // a failed add leaves the old certificate removed.
                     store.Add(certificate);
 
-                    // Mono's X509Store keeps only the certificate, so its private key is kept in the
-                    // machine key store under the name Mono's own store import gives it (the hex of
-                    // the certificate's hash by its signature algorithm, where the store looks for
-                    // it), as Windows keeps the key with an imported certificate.
-                    if (certificate.HasPrivateKey && certificate.PrivateKey is System.Security.Cryptography.RSA rsa)
-                    {
-                        string container = Mono.Security.Cryptography.CryptoConvert.ToHex(new Mono.Security.X509.X509Certificate(certificate.RawData).Hash);
-                        using (var csp = new System.Security.Cryptography.RSACryptoServiceProvider(new System.Security.Cryptography.CspParameters { KeyContainerName = container, Flags = System.Security.Cryptography.CspProviderFlags.UseMachineKeyStore }))
-                        {
-                            csp.ImportParameters(rsa.ExportParameters(true));
-                            csp.PersistKeyInCsp = true;
-                        }
-                    }
+                    // Mono's X509Store keeps only the certificate; its private key is kept where
+                    // Mono's store looks for it, as Windows keeps the key with an imported certificate.
+                    zentenix.system.Security.PublicKeyInfrastructure.KeepPrivateKeyForLocalMachineStore(certificate);
                 }
                 catch (ArgumentException) { throw; }
                 catch (Exception ex)

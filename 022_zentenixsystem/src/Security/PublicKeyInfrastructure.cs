@@ -385,23 +385,31 @@ namespace zentenix.system.Security
             try
             {
                 localMachineStore.Add(certificate);
-                // Mono's X509Store keeps only the certificate, and gives one read back the private key kept
-                // in the machine key store under the certificate's hash (of its signed part) in hex.
-                if (certificate.HasPrivateKey && certificate.PrivateKey is RSA rsa)
-                {
-                    string container = Mono.Security.Cryptography.CryptoConvert.ToHex(new Mono.Security.X509.X509Certificate(certificate.RawData).Hash);
-                    using (var csp = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = container, Flags = CspProviderFlags.UseMachineKeyStore }))
-                    {
-                        csp.ImportParameters(rsa.ExportParameters(true));
-                        csp.PersistKeyInCsp = true;
-                    }
-                }
+                KeepPrivateKeyForLocalMachineStore(certificate);
                 return true;
             }
             catch (Exception ex)
             {
                 log.Log.WriteException($"Exception adding certificate with thumbprint {certificate.Thumbprint} to store {storeName}.", ex);
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// Mono's X509Store keeps only the certificate, and gives one read back the private key kept
+        /// in the machine key store under the certificate's hash (of its signed part) in hex, so the
+        /// key is kept there, as Windows keeps the key with a certificate added to a Local Computer store.
+        /// </summary>
+        public static void KeepPrivateKeyForLocalMachineStore(X509Certificate2 certificate)
+        {
+            if (certificate.HasPrivateKey && certificate.PrivateKey is RSA rsa)
+            {
+                string container = Mono.Security.Cryptography.CryptoConvert.ToHex(new Mono.Security.X509.X509Certificate(certificate.RawData).Hash);
+                using (var csp = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = container, Flags = CspProviderFlags.UseMachineKeyStore }))
+                {
+                    csp.ImportParameters(rsa.ExportParameters(true));
+                    csp.PersistKeyInCsp = true;
+                }
             }
         }
     }
