@@ -431,14 +431,16 @@ namespace zentenix.lapsui.service.Tests
             try
             {
                 admin.Post("entra-group-refresh.json", ("tid", tid.ToString()));
-                for (int i = 0; i < 60 && !admin.LastBody.Contains("\"Completed\":true") && admin.LastBody.Contains("\"Running\":true"); i++)
+                // A status poll between the task's queueing and its start already reads "Completed",
+                // so the group's list is read until the refresh has stored WS-ALPHA in it.
+                Match row = Match.Empty;
+                for (int i = 0; i < 60 && !row.Success; i++)
                 {
                     Thread.Sleep(500);
-                    admin.Post("entra-group-refresh.json", ("tid", tid.ToString()), ("status", "1"));
+                    long group = Count("SELECT IFNULL(MAX(ContainerID), 0) FROM ADContainer WHERE GUID = $v", "a1f0c3d2-0001-4b5e-8c7d-111111111111");
+                    admin.Post("index.html", ("c", group.ToString()));
+                    row = Regex.Match(admin.LastBody, "data-container=\"([^\"]+)\" data-computer=\"([^\"]+)\" data-hostname=\"WS-ALPHA\" data-mode=\"(\\d+)\"");
                 }
-                long group = Count("SELECT MAX(ContainerID) FROM ADContainer WHERE GUID = $v", "a1f0c3d2-0001-4b5e-8c7d-111111111111");
-                admin.Post("index.html", ("c", group.ToString()));
-                Match row = Regex.Match(admin.LastBody, "data-container=\"([^\"]+)\" data-computer=\"([^\"]+)\" data-hostname=\"WS-ALPHA\" data-mode=\"(\\d+)\"");
                 Assert.True(row.Success, "WS-ALPHA in the group's list");
                 job(admin, row);
             }
