@@ -143,8 +143,18 @@ namespace olconfig_gui.Tests
         /// <summary>
         /// The name Mono's machine store gives the private key of the certificate in a test PFX.
         /// </summary>
-        private static string MonoKeyContainer(string pfx) =>
-            Mono.Security.Cryptography.CryptoConvert.ToHex(new Mono.Security.X509.X509Certificate(new X509Certificate2(pfx, "Pfx#Pass1").RawData).Hash);
+        /// <summary>Removes a test certificate from the machine's Personal store, and its key from where Mono keeps it.</summary>
+        private static void RemoveFromMachineStore(string thumbprint, string pfx)
+        {
+            using (var store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                foreach (var c in store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false)) store.Remove(c);
+            }
+            string name = Mono.Security.Cryptography.CryptoConvert.ToHex(new Mono.Security.X509.X509Certificate(new X509Certificate2(pfx, "Pfx#Pass1").RawData).Hash);
+            var container = new System.Security.Cryptography.CspParameters { KeyContainerName = name, Flags = System.Security.Cryptography.CspProviderFlags.UseMachineKeyStore };
+            using (var key = new System.Security.Cryptography.RSACryptoServiceProvider(container)) key.PersistKeyInCsp = false;
+        }
 
         private static string HostConfig => Path.Combine(Common.GetConfigurationDirectory(), "host.config");
 
@@ -239,13 +249,7 @@ namespace olconfig_gui.Tests
             {
                 if (hostList == null) File.Delete(HostConfig); else File.WriteAllText(HostConfig, hostList);
                 try { ServerNameIndication.DeleteCertificateBinding("gui.test.lan", port); } catch (System.ComponentModel.Win32Exception) { }
-                using (var store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
-                {
-                    store.Open(OpenFlags.ReadWrite);
-                    foreach (var c in store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false)) store.Remove(c);
-                }
-                var container = new System.Security.Cryptography.CspParameters { KeyContainerName = MonoKeyContainer(pfx), Flags = System.Security.Cryptography.CspProviderFlags.UseMachineKeyStore };
-                using (var key = new System.Security.Cryptography.RSACryptoServiceProvider(container)) key.PersistKeyInCsp = false;
+                RemoveFromMachineStore(thumbprint, pfx);
                 Directory.Delete(dir, true);
             }
         }
@@ -309,13 +313,7 @@ namespace olconfig_gui.Tests
             {
                 SAML.OperatingMode = mode;
                 SAML.ServerSigningCertificateInfo = saved;
-                using (var store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
-                {
-                    store.Open(OpenFlags.ReadWrite);
-                    foreach (var c in store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false)) store.Remove(c);
-                }
-                var container = new System.Security.Cryptography.CspParameters { KeyContainerName = MonoKeyContainer(pfx), Flags = System.Security.Cryptography.CspProviderFlags.UseMachineKeyStore };
-                using (var key = new System.Security.Cryptography.RSACryptoServiceProvider(container)) key.PersistKeyInCsp = false;
+                RemoveFromMachineStore(thumbprint, pfx);
                 Directory.Delete(dir, true);
             }
         }
