@@ -5,7 +5,7 @@ set -uo pipefail
 cd "$(dirname "$0")"
 root=$(pwd)
 
-packages=(mono-complete mono-4.0-service xvfb xdg-utils libsqlite3-0 openssl ca-certificates-mono gcc make curl iproute2
+packages=(mono-complete mono-4.0-service xvfb libsqlite3-0 openssl ca-certificates-mono gcc make curl iproute2
           python3-cryptography python3-aiosmtpd python3-lxml python3-xmlsec)
 missing=()
 for p in "${packages[@]}"; do dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p"); done
