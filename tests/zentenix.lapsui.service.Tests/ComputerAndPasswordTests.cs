@@ -204,6 +204,9 @@ namespace zentenix.lapsui.service.Tests
             admin.Get("js/app.js");
             string target = Regex.Match(admin.LastBody, "'" + modal + "': '([^']+)'").Groups[1].Value;
             Assert.NotEmpty(target);
+            // After it answers success the script refreshes the page, so the list behind shows the new description.
+            string refresh = Regex.Match(admin.LastBody, @"if \(/(.+)/\.test\(target\)\) \{ refreshPage\(\); \}").Groups[1].Value;
+            Assert.True(refresh.Length > 0 && Regex.IsMatch(target, refresh), "app.js does not refresh the page after " + target);
             using var ldap = new LdapConnection(new LdapDirectoryIdentifier("127.0.0.1", 389), new NetworkCredential("Administrator@test.lan", "Test#Admin2024"), AuthType.Basic);
             try
             {

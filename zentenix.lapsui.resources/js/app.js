@@ -196,7 +196,7 @@
             if (!r.Result) { return; }
             $modal.modal('hide');
             if (target === 'record-justification.json') { loadModal('computer-lpass.html', { request: $form.find('[name=request]').val() || params.request }); }
-            else if (/^(save-|delete-|create-|restore-|change-|rename-|tfa-|cancel-|update-)/.test(target)) { refreshPage(); }
+            else if (/^(save-|delete-|create-|restore-|change-|rename-|tfa-|cancel-|update-|savecompinfo\.json$)/.test(target)) { refreshPage(); }
         });
     });
 
