@@ -158,6 +158,10 @@ namespace stubs.directoryservices
                 Password = password
             };
             var connection = new LdapConnection();
+            // Novell's finalizer disconnects while the reader thread may still run, and its race with
+            // that thread throws on the finalizer thread, which ends the process. The session closes
+            // the connection instead, in Dispose or in its own finalizer.
+            GC.SuppressFinalize(connection);
             try
             {
                 connection.SecureSocketLayer = ssl;
@@ -341,6 +345,12 @@ namespace stubs.directoryservices
         // Connections close one at a time: Mono 6.8 sometimes aborts the process when several
         // Novell reader threads are torn down at once (seen with impsscsv's parallel lookups).
         private static readonly object disconnectLock = new object();
+
+        /// <summary>A session its owner leaves to the collector closes as Dispose does, as on Windows.</summary>
+        ~LdapSession()
+        {
+            Dispose();
+        }
 
         public void Dispose()
         {
