@@ -73,15 +73,6 @@ namespace zentenix.lapsui.service.Tests
             try { using (var c = new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { return false; }
         }
 
-        public static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
         public static string Run(string file, string arguments)
         {
             using (Process p = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
@@ -168,7 +159,7 @@ namespace zentenix.lapsui.service.Tests
         public void EmailSettingsSendATestMailToTheSmtpStandIn()
         {
             string root = ConfigForm.Root(), mail = Path.Combine(service.Folder, "mail13");
-            int port = ConfigForm.FreePort();
+            int port = ServiceFixture.FreePort();
             ConfigForm.Run("bash", $"{root}/stubs/smtp/start.sh {mail} {port}");
             using ServiceClient admin = service.Admin();
             try

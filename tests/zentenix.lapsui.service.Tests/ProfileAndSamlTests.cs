@@ -122,7 +122,7 @@ namespace zentenix.lapsui.service.Tests
         {
             string root = ConfigForm.Root(), run = root + "/stubs/saml/run";
             ConfigForm.Run("bash", root + "/stubs/saml/start.sh");   // certificates, trust, the service's signing certificate
-            int port = ConfigForm.FreePort();
+            int port = ServiceFixture.FreePort();
             string config = Path.Combine(service.Folder, "saml13.json"), idpBase = "http://127.0.0.1:" + port;
             File.WriteAllText(config, "{\"defaultUser\": \"plain\", \"serviceProviders\": [{\"entityId\": \"" + service.BaseUrl + "\", \"acs\": \"" + service.BaseUrl + "saml-post.html\", \"slo\": \""
                 + service.BaseUrl + "saml-logout.html\"}], \"users\": {\"plain\": {\"nameId\": \"plainuser@test.lan\", \"attributes\": {\"http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress\": \"plainuser@test.lan\"}}}}");
@@ -208,7 +208,7 @@ namespace zentenix.lapsui.service.Tests
                 admin.Post("saml-configuration.html", ("saml-conf-cstore", "my"), ("saml-conf-tprint", thumbprint));
                 foreach (string name in new[] { "IdP A", "IdP B" })
                 {
-                    int port = ConfigForm.FreePort();
+                    int port = ServiceFixture.FreePort();
                     Process idp = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"{root}/stubs/saml/server.py --port {port} --config {root}/stubs/saml/config.json --cert {run}/idp.crt --key {run}/idp.key") { UseShellExecute = false, RedirectStandardError = true });
                     for (int i = 0; i < 50 && !ConfigForm.Listening(port); i++) Thread.Sleep(100);
                     admin.Post("read-saml-metadata.json", ("metadataurl", "http://127.0.0.1:" + port + "/metadata"), ("name", name));

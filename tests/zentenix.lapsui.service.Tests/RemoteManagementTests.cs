@@ -57,15 +57,6 @@ namespace zentenix.lapsui.service.Tests
             this.service = service;
         }
 
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
         private static string ReadShared(string path)
         {
             using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
@@ -95,7 +86,7 @@ namespace zentenix.lapsui.service.Tests
             while (!Directory.Exists(Path.Combine(root, "stubs", "bin"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
             string bin = Path.Combine(root, "011_zentenixlapsuiservice", "bin", "Debug", "net48");
             string data = Path.Combine(service.Folder, "remote");
-            int httpPort = FreePort(), managementPort = FreePort();
+            int httpPort = ServiceFixture.FreePort(), managementPort = ServiceFixture.FreePort();
 
             AppDomain domain = AppDomain.CreateDomain("remote data folder", null, AppDomain.CurrentDomain.SetupInformation);
             var folder = (RemoteDataFolder)domain.CreateInstanceAndUnwrap(typeof(RemoteDataFolder).Assembly.FullName, typeof(RemoteDataFolder).FullName);

@@ -81,7 +81,7 @@ namespace zentenix.lapsui.service.Tests
             BaseUrl = "http://127.0.0.1:" + port + "/";
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
