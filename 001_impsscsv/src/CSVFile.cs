@@ -36,7 +36,17 @@ namespace impsscsv
             MaximumColumnCount = 0;
             List<CSVRow> rows = new List<CSVRow>();
             int bytesReadSoFar = 0;
-            using (FileStream fs = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
+            FileStream fs;
+            try
+            {
+                fs = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
+            }
+            catch (Exception ex)
+            {
+                LastError = ex;
+                return false;
+            }
+            using (fs)
             {
                 using (TextReader tr = new System.IO.StreamReader(fs))
                 {
