@@ -93,8 +93,7 @@ namespace zentenix.log
             // signature lines at Verbose get written; SetLogLevel narrows it later.
             LogLevel = LogCat.Verbose;
             // Setup always builds the unbuffered appender; EnableLogBuffering rebuilds it
-            // afterwards, although the handler's own Buffered flag decides which appender is
-            // actually used.
+            // afterwards with the buffering one.
             Log4NetHandler.Setup(_filename, DateFormat, MaxLogFileSizeMegabytes, Log4NetHandler.LogCatToLevel(LogLevel));
             // A failure while writing the signature is logged and then swallowed, so Initialize
             // does not throw from here; the flush still runs either way.

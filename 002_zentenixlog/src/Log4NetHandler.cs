@@ -26,11 +26,6 @@ namespace zentenix.log
 
         private static readonly ILog _log = LogManager.GetLogger(@"LoggerName");
 
-        /// <summary>
-        /// Always true, so Initialize installs the buffering appender whatever value its buffered
-        /// argument has.
-        /// </summary>
-        private static readonly bool Buffered = true;
         private static string _logFilename = null;
         private static string _dateFormat = null;
         private static int _maxLogSizeMb = 0;
@@ -75,7 +70,7 @@ namespace zentenix.log
             roller.Name = @"RollingFileAppender";
             roller.ActivateOptions();
 
-            if (Buffered)
+            if (buffered)
             {
                 TimedBufferingForwardingAppender bufferedForwardingAppender = new TimedBufferingForwardingAppender();
                 bufferedForwardingAppender.BufferSize = BUFFER_SIZE;
@@ -188,7 +183,7 @@ namespace zentenix.log
                 case LogCat.Process: return Level.Trace;
                 case LogCat.Information: return Level.Info;
                 case LogCat.Warning: return Level.Warn;
-                case LogCat.Error: return Level.Severe;
+                case LogCat.Error: return Level.Error;
                 case LogCat.Critical: return Level.Critical;
             }
 

@@ -57,10 +57,16 @@ namespace zentenix.log.Tests
                 Log.Write("dropped after patch window", LogCat.Info);
                 Log.Write("warning still written", LogCat.WARN);
 
+                Log.SetLogLevel(LogCat.Error);
+                Log.Write("warning dropped at error level", LogCat.WARN);
+                Log.Write("error written at error level", LogCat.ERROR);
+
                 string text = ReadLog(file);
                 Assert.Contains("kept while patch is new", text);
                 Assert.DoesNotContain("dropped after patch window", text);
                 Assert.Contains("warning still written", text);
+                Assert.DoesNotContain("warning dropped at error level", text);
+                Assert.Contains("error written at error level", text);
                 Assert.False(File.Exists(marker));
             }
             finally
