@@ -201,7 +201,7 @@ namespace olconfig_gui.Handlers
             try
             {
 
-                if (ConfigForm.dgvSettings.IsCurrentCellDirty)
+                if (ConfigForm.dgvSettings.IsCurrentCellDirty && ConfigForm.dgvSettings.CurrentCell is DataGridViewComboBoxCell)
                 {
                     ConfigForm.dgvSettings.CommitEdit(DataGridViewDataErrorContexts.Commit);
                 }
