@@ -223,6 +223,10 @@ namespace olconfig_gui.Handlers
 
         private void BtnDisableTFA_Click(object sender, EventArgs e)
         {
+            if (this.selectedUser == null)
+            {
+                return;
+            }
             if (!this.userManager.DisableTwoFactor(this.selectedUser.UserID))
             {
                 MessageBox.Show("Failed to disable Two Factor Authentication on the selected user account.", "Failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
