@@ -94,8 +94,10 @@ namespace dbdiag.DatabaseFunctions
 				}
 
 				// AUTOINCREMENT counters are restored after all inserts so they hold the source
-				// values instead of values raised by the inserted rows.
-				sb.AppendLine("DELETE FROM sqlite_sequence;");
+				// values instead of values raised by the inserted rows. A database with no
+				// AUTOINCREMENT table has no sqlite_sequence, and the import would fail on it.
+				if (SequenceTableExists(connection))
+					sb.AppendLine("DELETE FROM sqlite_sequence;");
 				foreach (var item in tables)
 				{
 					// Sequence is -1 for tables with no sqlite_sequence row, and those are
@@ -133,6 +135,15 @@ namespace dbdiag.DatabaseFunctions
 			}
 		}
 
+		private static bool SequenceTableExists(SQLiteConnection connection)
+		{
+			using (SQLiteCommand cmd = connection.CreateCommand())
+			{
+				cmd.CommandText = "SELECT count(*) FROM sqlite_schema WHERE type = 'table' AND name = 'sqlite_sequence';";
+				return Convert.ToInt64(cmd.ExecuteScalar()) > 0;
+			}
+		}
+
 		struct DatabaseSchema
 		{
 			public string Name;
@@ -167,10 +178,10 @@ namespace dbdiag.DatabaseFunctions
 			{
 				// The boolean ORDER BY term sorts rows for sqlite_sequence last, and rowid keeps
 				// creation order for the rest.
-				if (type == DatabaseSchema.EntryType.Table)
+				if ((type == DatabaseSchema.EntryType.Table) && SequenceTableExists(connection))
 					cmd.CommandText = "SELECT s.name, s.type, s.sql, o.seq FROM sqlite_schema AS s LEFT JOIN sqlite_sequence AS o ON o.name = s.name WHERE s.type = $schematype AND s.sql NOT NULL ORDER BY tbl_name='sqlite_sequence', s.rowid";
 				else
-					cmd.CommandText = "SELECT name, type, sql FROM sqlite_schema WHERE type = $schematype AND sql NOT NULL ORDER BY tbl_name='sqlite_sequence', rowid";
+					cmd.CommandText = "SELECT name, type, sql, NULL FROM sqlite_schema WHERE type = $schematype AND sql NOT NULL ORDER BY tbl_name='sqlite_sequence', rowid";
 				switch (type)
 				{
 					case DatabaseSchema.EntryType.Table:
