@@ -126,6 +126,7 @@ namespace dbdiag.DatabaseFunctions
 				Console.WriteLine("Exception importing data: {0}", ex.Message);
 				if (File.Exists(destinationFile))
 					File.Delete(destinationFile);
+				return -6;
 			}
 
 			return 0;
