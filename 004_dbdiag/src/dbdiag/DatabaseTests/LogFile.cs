@@ -36,7 +36,16 @@ namespace dbdiag.DatabaseTests
 				return TestResult.Failed;
 			}
 
-			int numLines = SearchForKeyPhrases(logFile, "Database is locked");
+			int numLines;
+			try
+			{
+				numLines = SearchForKeyPhrases(logFile, "Database is locked");
+			}
+			catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+			{
+				Console.WriteLine("Unable to read log file {0}: {1}", logFile, ex.Message);
+				return TestResult.Error;
+			}
 
 			if (numLines == 0)
 			{
@@ -58,7 +67,7 @@ namespace dbdiag.DatabaseTests
 		{
 			int occurrences = 0;
 
-			using (StreamReader reader = new StreamReader(filePath))
+			using (StreamReader reader = new StreamReader(new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
 			{
 				string line;
 				while ((line = reader.ReadLine()) != null)
