@@ -384,7 +384,7 @@ namespace zentenix.lapsui.entra
         /// <returns></returns>
         public EntraDeviceCredentials GetDeviceCredentials(string id, string deviceId)
         {
-            string? useId = deviceId;
+            string? useId = id;
             if (zentenix.lapsui.configuration.GlobalEntraSettings.UseDeviceIdForLocalCreds)
             {
                 useId = deviceId;
