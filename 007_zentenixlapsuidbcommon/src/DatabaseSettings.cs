@@ -420,7 +420,7 @@ namespace zentenix.lapsui.db.common
                 return DateTime.MinValue;
             }
 
-            const string dateRegex = @"(\d{4})-(\d{2})-(\d{2}) (\d{2}):(\d{2}):(\d{2})(\.(\d{3}))?";
+            const string dateRegex = @"(\d{4})-(\d{2})-(\d{2}) (\d{2}):(\d{2}):(\d{2})(\.(\d{1,3}))?";
             if (Regex.IsMatch(str, dateRegex))
             {
                 Match matches = Regex.Match(str, dateRegex);
@@ -433,14 +433,12 @@ namespace zentenix.lapsui.db.common
                 int millisecond = 0;
                 if (matches.Groups[8].Success)
                 {
-                    // Only three digits are taken, so ".5" written as "500" and ".05" stays as
-                    // given; the writer's FFF trims zeros, so "12:00:00.5" parses as 5 ms, not
-                    // 500.
-                    millisecond = Convert.ToInt32(matches.Groups[8].Value);
+                    // Up to three digits are taken and padded on the right, since the writer's
+                    // FFF trims zeros, so "12:00:00.5" parses as 500 ms.
+                    millisecond = Convert.ToInt32(matches.Groups[8].Value.PadRight(3, '0'));
                 }
-                // Returned with Unspecified kind although stored values are UTC;
-                // DBStringToDateTimeNull marks them Utc instead.
-                return new DateTime(year, month, day, hour, minute, second, millisecond);
+                // Stored values are UTC, so the result is marked Utc like DBStringToDateTimeNull.
+                return new DateTime(year, month, day, hour, minute, second, millisecond, DateTimeKind.Utc);
             }
             
 
@@ -453,7 +451,7 @@ namespace zentenix.lapsui.db.common
             {
                 return null;
             }
-            const string dateRegex = @"(\d{4})-(\d{2})-(\d{2}) (\d{2}):(\d{2}):(\d{2})(\.(\d{3}))?";
+            const string dateRegex = @"(\d{4})-(\d{2})-(\d{2}) (\d{2}):(\d{2}):(\d{2})(\.(\d{1,3}))?";
             if (Regex.IsMatch(str, dateRegex))
             {
                 Match matches = Regex.Match(str, dateRegex);
@@ -466,7 +464,7 @@ namespace zentenix.lapsui.db.common
                 int millisecond = 0;
                 if (matches.Groups[8].Success)
                 {
-                    millisecond = Convert.ToInt32(matches.Groups[8].Value);
+                    millisecond = Convert.ToInt32(matches.Groups[8].Value.PadRight(3, '0'));
                 }
                 return new DateTime(year, month, day, hour, minute, second, millisecond, DateTimeKind.Utc);
             }

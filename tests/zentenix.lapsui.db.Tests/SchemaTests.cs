@@ -45,5 +45,13 @@ namespace zentenix.lapsui.db.Tests
             // A second check on an up-to-date database changes nothing and succeeds.
             Assert.True(DatabaseSettings.CheckDatabaseTables(DatabaseFixture.DatabaseAssembly));
         }
+
+        [Fact]
+        public void StoredTimesReadBackWithTheirMilliseconds()
+        {
+            DateTime when = new DateTime(2024, 5, 6, 7, 8, 9, 120, DateTimeKind.Utc);
+            Assert.Equal(when, DatabaseSettings.DBStringToDateTime(DatabaseSettings.DateTimeToDBString(when)));
+            Assert.Equal(when, DatabaseSettings.DBStringToDateTimeNull(DatabaseSettings.DateTimeToDBString(when)));
+        }
     }
 }
