@@ -359,12 +359,13 @@ namespace zentenix.lapsui.db.common.Settings
                 using (var clearValueCommand = new SQLiteCommand(connection))
                 {
                     // we don't do upsert here because we want delete to fail on non existent values
-                    clearValueCommand.CommandText = "DELETE FROM SystemSettings WHERE Key LIKE $key AND Category = $category AND BackupDate = -1";
+                    clearValueCommand.CommandText = "DELETE FROM SystemSettings WHERE Key LIKE $key AND Category = $category AND VarType = $vartype AND BackupDate = -1";
 
                     // LIKE treats % and _ inside the key as wildcards.
                     var finalKeyValue = $"{key}%";
                     clearValueCommand.Parameters.AddWithValue("$key", finalKeyValue);
                     clearValueCommand.Parameters.AddWithValue("$category", category);
+                    clearValueCommand.Parameters.AddWithValue("$vartype", (long)SettingVarType.Array);
                     long count = clearValueCommand.ExecuteNonQuery();
 
                     // False when nothing matched, so a first-time array write reports false here
