@@ -149,9 +149,13 @@ namespace zentenix.http.Components.Bootstrap.Dropdowns
                 HREF = href,
                 Icon = icon
             };
-            // An empty classes string is passed through as it is. The id argument is not used by
-            // this overload.
+            // An empty classes string is passed through as it is. A non-empty id is set on the
+            // anchor.
             menuItem.Attributes.AddClass(classes);
+            if (!String.IsNullOrEmpty(id))
+            {
+                menuItem.Attributes.ID = id;
+            }
 
             this.Items.Add(menuItem);
 
