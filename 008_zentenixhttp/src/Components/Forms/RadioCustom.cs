@@ -54,10 +54,10 @@ namespace zentenix.http.Components.Forms
 			Attributes.AddClass("radio");
 
 			// Name and id move to the inner input, so the wrapping label carries neither.
-			RadioName = Attributes.Name;
+			RadioName = Attributes.Name ?? RadioName;
 			Attributes.Name = null;
 
-			RadioID = Attributes.ID;
+			RadioID = Attributes.ID ?? RadioID;
 			Attributes.ID = null;
 
 			// Normal adds no extra class.
