@@ -44,10 +44,10 @@ namespace zentenix.http.Components.Forms
 			
 			Attributes.AddClass("slider");
 
-			CheckboxName = Attributes.Name;
+			CheckboxName = Attributes.Name ?? CheckboxName;
 			Attributes.Name = null;
 
-			CheckboxID = Attributes.ID;
+			CheckboxID = Attributes.ID ?? CheckboxID;
 			Attributes.ID = null;
 		}
 
