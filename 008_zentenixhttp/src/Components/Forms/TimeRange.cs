@@ -89,11 +89,15 @@ namespace zentenix.http.Components.Forms
 				range.Attributes.AddCustomAttribute("max", Maximum.ToString());
 				range.Attributes.AddCustomAttribute("steps", Steps.ToString());
 				range.Attributes.AddCustomAttribute("lang", Language);
+				if (Disabled)
+					range.Attributes.AddCustomAttribute("disabled", "disabled");
 				range.Value = InputValue;
 			}
 
 			using (var hidden = new Input(internalStringBuilder, Input.InputType.Hidden, new ComponentAttributes(InputID, InputName, new[] { "time-minutes" })))
 			{
+				if (Disabled)
+					hidden.Attributes.AddCustomAttribute("disabled", "disabled");
 				hidden.Value = InputValue;
 			}
 			// The fixed id "time-value" repeats if more than one TimeRange is on a page.
