@@ -21,6 +21,8 @@ namespace zentenix.http.Components.Layout
 
         #endregion
 
+        private readonly int _headerSize;
+
         #region Constructor
 
         /// <summary>
@@ -35,9 +37,18 @@ namespace zentenix.http.Components.Layout
         {
             Header = header;
             Message = message;
+            _headerSize = headerSize;
+
+            Initialise();
         }
 
         #endregion
+
+        /// <summary>
+        /// Initialisation waits for the constructor, so the header, its size and the message are
+        /// set when PostInitialise writes them.
+        /// </summary>
+        protected override bool DeferredInit => true;
 
         #region Overridden Methods
 
@@ -48,7 +59,7 @@ namespace zentenix.http.Components.Layout
         {
             base.PostInitialise();
 
-            using (HeaderText headerText = new HeaderText(internalStringBuilder, 2))
+            using (HeaderText headerText = new HeaderText(internalStringBuilder, _headerSize))
             {
                 headerText.Append(Header);
             }
