@@ -92,6 +92,7 @@ namespace zentenix.http.Components.Table
 					}
 					// In a sortable table the content goes inside the sort anchor, not straight
 					// into the cell.
+					c.Initialise();
 					using (Anchor sortAnchor = new Anchor(internalStringBuilder, "#", new ComponentAttributes(null, null, new string[] { "sort-header" })))
 					{
 						sortAnchor.Attributes.AddCustomAttribute("data-index", this.Parent.CurrentHeaderIndex.ToString());
