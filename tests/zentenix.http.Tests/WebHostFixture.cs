@@ -156,6 +156,12 @@ namespace zentenix.http.Tests
                         }
                     }
                     break;
+                case "emptyrows":
+                    using (var table = new Table(sb))
+                    {
+                        table.AddEmptyRows(2, 2);
+                    }
+                    break;
                 case "form":
                     using (var form = new Form(sb, new FormAttributes("frm-user")))
                     {

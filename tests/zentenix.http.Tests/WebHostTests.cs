@@ -381,6 +381,13 @@ namespace zentenix.http.Tests
         }
 
         [Fact]
+        public void EmptyRows_AreClosedOneByOne()
+        {
+            Assert.Equal("<table class=\"table\" ><tbody><tr class=\"row-empty\" ><td >&nbsp;</td><td >&nbsp;</td></tr>"
+                + "<tr class=\"row-empty\" ><td >&nbsp;</td><td >&nbsp;</td></tr></tbody></table>", Render("emptyrows"));
+        }
+
+        [Fact]
         public void Forms()
         {
             string html = Render("form");

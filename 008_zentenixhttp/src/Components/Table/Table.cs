@@ -368,13 +368,13 @@ namespace zentenix.http.Components.Table
 			checkBodyStarted();
 			for (int i = 0; i < rowCount; i++)
 			{
-				// Each row is disposed only when the table closes; its cells are appended straight
-				// away, so the output stays in order.
+				// Each row is disposed once its cells are appended, so the output stays in order.
 				var row = this.AddRow(new ComponentAttributes(null, null, new string[] { "row-empty" }));
 				for (int j = 0; j < colCount; j++)
 				{
 					row.AddCell("&nbsp;");
 				}
+				row.Dispose();
 			}
 		}
 
