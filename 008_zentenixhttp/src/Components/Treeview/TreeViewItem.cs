@@ -102,9 +102,11 @@ namespace zentenix.http.Components.Treeview
 					node.Attributes.AddClass("active");
 					node.Attributes.AddClass("focus");
 				}
-				// RootTree is read here without a null check; an item built without a root fails
-				// at this point.
-				node.Attributes.AddCustomAttribute("data-cto", RootTree.ClickToOpenMessage);
+				// RootTree is null for an item built without a root; the attribute is then omitted.
+				if (RootTree != null)
+				{
+					node.Attributes.AddCustomAttribute("data-cto", RootTree.ClickToOpenMessage);
+				}
 				if (!string.IsNullOrWhiteSpace(HoverText))
 				{
 					// HoverText is HTML-encoded, but Title is appended below as raw markup.
