@@ -93,7 +93,7 @@ namespace zentenix.http.DResource
             // A missing token fails, as does one the session rejects.
             if (!this.Builder.RequestData.ContainsKey("csrf")) { return false; }
             string csrf = this.Builder.RequestData.GetString("csrf", "");
-            if (!this.Builder.Session.VerifyCSRFToken(csrf)) { return false; }
+            if (this.Builder.Session == null || !this.Builder.Session.VerifyCSRFToken(csrf)) { return false; }
             return true;
         }
 
