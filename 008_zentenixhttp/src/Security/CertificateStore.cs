@@ -37,9 +37,10 @@ namespace zentenix.http.Security
             }
             catch (System.Security.Cryptography.CryptographicException ex)
             {
-                // Detection depends on the exception message containing "password"; any other load
-                // failure, such as a missing file, reports false.
-                if (ex.Message.Contains("password")) { return true; }
+                // Detection depends on the invalid password error code (ERROR_INVALID_PASSWORD), or
+                // the exception message containing "password"; any other load failure, such as a
+                // missing file, reports false.
+                if (ex.HResult == unchecked((int)0x80070056) || ex.Message.Contains("password")) { return true; }
             }
 
             return false;
