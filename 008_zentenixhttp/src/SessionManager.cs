@@ -41,14 +41,17 @@ namespace zentenix.http
         /// <returns>IP address of the requestor (if found).</returns>
         public static string GetClientIPAddress(HttpListenerRequest request)
         {
-            // Return the real IP address if the request is being forwarded or return the original IP address.
-            foreach ( string headerKey in HTTP_IP_FORWARDING_HEADERS )
+            // Return the real IP address if the request is being forwarded by a local proxy or return the original IP address.
+            if ( IPAddress.IsLoopback( request.RemoteEndPoint.Address ) )
             {
-                string? fwdHeader = request.Headers[headerKey];
-
-                if ( !string.IsNullOrWhiteSpace( fwdHeader ) )
+                foreach ( string headerKey in HTTP_IP_FORWARDING_HEADERS )
                 {
-                    return fwdHeader;
+                    string? fwdHeader = request.Headers[headerKey];
+
+                    if ( !string.IsNullOrWhiteSpace( fwdHeader ) )
+                    {
+                        return fwdHeader;
+                    }
                 }
             }
 
