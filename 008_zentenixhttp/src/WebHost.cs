@@ -461,11 +461,12 @@ namespace zentenix.http
 
         private void startRequestManager()
         {
-            // The request manager starts only once per host, so the UnhandledException handler is
-            // attached once.
-            if (_requestManager != null) return;
+            // A request manager that is still running is reused. After Stop a new one starts, and
+            // the UnhandledException handler is attached only once.
+            if (_requestManager != null && _cancellationToken != null && !_cancellationToken.IsCancellationRequested) return;
 
             _cancellationToken = new CancellationTokenSource();
+            CancellationToken managerToken = _cancellationToken.Token;
 
             // LongRunning gives the manager loop a dedicated thread instead of tying up a pool
             // thread.
@@ -481,12 +482,13 @@ namespace zentenix.http
                 Log.Write("Request Manager launched...", (LogCat)2);
 
                 //record any unhandled exceptions (should only be reported during debug mode)
+                AppDomain.CurrentDomain.UnhandledException -= new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
                 AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
 
                 int checkPass = 0;
 
                 //keep listening until canceled.
-                while (!_cancellationToken.IsCancellationRequested)
+                while (!managerToken.IsCancellationRequested)
                 {
                     if (!_listener.IsListening)
                     {
@@ -564,7 +566,7 @@ namespace zentenix.http
                                     //see if we need to send this to a local request handler.
                                     //Special request handlers are used for things like OAuth2
                                     //access tokens.
-                                    if (PortSpecificRequestHandlerTypes.ContainsKey(port))
+                                    if (PortSpecificRequestHandlerTypes.ContainsKey(port) && port != Configuration.HTTPPort && port != Configuration.HTTPSPort)
                                     {
                                         Log.Write("Specific request handler request encountered on port {0}.", LogCat.Debug, port);
 

@@ -123,6 +123,32 @@ namespace zentenix.http.Tests
             }
         }
 
+        [Fact]
+        public void MainPort_IsServedNormally_WithAPortHandlerOnItAndAfterARestart()
+        {
+            int port = WebHostFixture.FreePort();
+            var config = new WebHostConfig(new List<string> { "127.0.0.1" }) { HTTPPort = port, HostIPAddress = "127.0.0.1" };
+            config.ValidateValues();
+            var host = new WebHost(config, typeof(TestRequestHandler));
+            // A handler on the main port is ignored, so plain requests there keep normal handling.
+            host.AddPortSpecificHandler(port, typeof(TestRequestHandler));
+            using (var client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port + "/"), Timeout = TimeSpan.FromSeconds(10) })
+            {
+                host.Start();
+                try
+                {
+                    Assert.Equal(HttpStatusCode.OK, client.GetAsync("css/site.css").Result.StatusCode);
+                    host.Stop();
+                    host.Start();
+                    Assert.Equal("body { margin: 0; }\n", Body(client.GetAsync("css/site.css").Result));
+                }
+                finally
+                {
+                    host.Stop();
+                }
+            }
+        }
+
         private static void Openssl(string arguments)
         {
             using (var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("openssl", arguments) { UseShellExecute = false, RedirectStandardError = true }))
