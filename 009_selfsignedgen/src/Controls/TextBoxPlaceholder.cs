@@ -80,6 +80,16 @@ namespace selfsignedgen.Controls
 					updatePlaceholderSize();
 				};
 
+				this.ParentChanged += (object sender, EventArgs e) =>
+				{
+					if (this.Parent != null)
+					{
+						this.Parent.Controls.Add(_placeholderLabel);
+						_placeholderLabel.BringToFront();
+						updatePlaceholderSize();
+					}
+				};
+
 				// The label is already assigned, so the nested InitialisePlaceholder call returns
 				// at once.
 				updatePlaceholderSize();
