@@ -170,7 +170,7 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
                             {
                                 trRequest.AddIconCell(LineAwesomeIcon.ERASER, BootstrapColour.INFO, Builder.GetLanguageString("authorisationRequestList_ResetPassword"));
                             }
-                            trRequest.AddCell($"{authReq.RequestorDomain}/{authReq.RequestorUsername}");
+                            trRequest.AddCell($"{authReq.RequestorDomain}/{authReq.RequestorUsername}".HTMLEncode());
 
                             using (Cell cellHostname = trRequest.InitialiseCell())
                             {
