@@ -340,7 +340,7 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerInfo
                     spn = "";
                     foreach (string sp in ComputerInfo.ServicePrincipalNames)
                     {
-                        spn += sp + "<br />";
+                        spn += sp.HTMLEncode() + "<br />";
                     }
                 }
                 tbl.AddRow(Builder.GetLanguageString("computerInfo_Row_ServicePrincipalNames"), spn);
