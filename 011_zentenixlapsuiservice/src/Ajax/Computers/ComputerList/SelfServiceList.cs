@@ -93,11 +93,11 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerList
                 {
                     entraComputers = new List<EntraDeviceItem>();
 
-                    // A cache younger than the configured period is reused. Note that entries are
-                    // then read with a fixed 60 instead of that configured period.
+                    // A cache younger than the configured period is reused. Entries are then read
+                    // with that same configured period.
                     if (ForceRefresh == false && EntraSelfServiceCache.Exists(UserObject.UserID, zentenix.lapsui.configuration.GlobalEntraSettings.SelfServiceCachePeriodInMins) == true)
                     {
-                        foreach (EntraSelfServiceCache item in EntraSelfServiceCache.Get(UserObject.UserID, 60))
+                        foreach (EntraSelfServiceCache item in EntraSelfServiceCache.Get(UserObject.UserID, zentenix.lapsui.configuration.GlobalEntraSettings.SelfServiceCachePeriodInMins))
                         {
                             entraComputers.Add(new EntraDeviceItem()
                             {
