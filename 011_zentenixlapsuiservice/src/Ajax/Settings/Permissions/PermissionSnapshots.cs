@@ -106,7 +106,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Permissions
                                     using (Cell cell = row.InitialiseCell())
                                     {
                                         cell.Initialise();
-                                        cell.Append(snapshot.SnapshotName);
+                                        cell.Append(System.Net.WebUtility.HtmlEncode(snapshot.SnapshotName));
 
                                         //Add detail
                                         using (SmallNote note = new SmallNote(Builder.HTMLContent, new ComponentAttributes(classes: "d-block")))
