@@ -287,7 +287,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.SAML
                         using (Cell cellName = row.InitialiseCell())
                         {
                             cellName.Initialise();
-                            using (Input input = new Input(Builder.HTMLContent, Input.InputType.Hidden, new ComponentAttributes(null, "dp-sso-enabled-0", "idp-sso-item idp-sso-enabled"))) { input.Value = "1"; }
+                            using (Input input = new Input(Builder.HTMLContent, Input.InputType.Hidden, new ComponentAttributes(null, "idp-sso-enabled-0", "idp-sso-item idp-sso-enabled"))) { input.Value = "1"; }
                             using (Input input = new Input(Builder.HTMLContent, Input.InputType.Text, new ComponentAttributes(null, "idp-sso-location-0", "idp-sso-item idp-sso-location")))
                             {
                                 input.Value = "";
@@ -358,7 +358,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.SAML
                         using (Cell cellName = row.InitialiseCell())
                         {
                             cellName.Initialise();
-                            using (Input input = new Input(Builder.HTMLContent, Input.InputType.Hidden, new ComponentAttributes(null, "dp-slo-enabled-0", "idp-sso-item idp-sso-enabled"))) { input.Value = "1"; }
+                            using (Input input = new Input(Builder.HTMLContent, Input.InputType.Hidden, new ComponentAttributes(null, "idp-slo-enabled-0", "idp-sso-item idp-slo-enabled"))) { input.Value = "1"; }
                             using (Input input = new Input(Builder.HTMLContent, Input.InputType.Text, new ComponentAttributes(null, "idp-slo-location-0", "idp-sso-item idp-slo-location")))
                             {
                                 input.Value = "";
