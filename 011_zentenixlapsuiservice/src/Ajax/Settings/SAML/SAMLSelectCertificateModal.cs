@@ -155,6 +155,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.SAML
                 // Defaults to row 0, so when no thumbprint is posted or none matches, the first
                 // certificate is checked.
                 int selIndex = 0;
+                bool found = false;
                 if(!string.IsNullOrWhiteSpace(_selectedCertThumb))
                 {
                     foreach (HostCertificates certset in certs)
@@ -166,14 +167,14 @@ namespace zentenix.lapsui.service.Ajax.Settings.SAML
                             if(string.Equals(cert.Certificate.Thumbprint, _selectedCertThumb, StringComparison.InvariantCultureIgnoreCase))
                             {
                                 selIndex = i;
-                                // This break leaves only the inner loop; the outer loop carries
-                                // on, and i is not advanced further for the matched row. If a
-                                // later set holds the same thumbprint, selIndex is overwritten
-                                // with a later count.
+                                found = true;
+                                // This break leaves the inner loop; the outer loop then stops
+                                // too, so the first match is the one kept.
                                 break;
                             }
                             else { i++; }
                         }
+                        if (found) { break; }
                     }
                 }
                 // Reset so the row numbering below starts again from 0 and lines up with the
