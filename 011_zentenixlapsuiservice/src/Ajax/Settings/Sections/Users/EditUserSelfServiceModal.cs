@@ -434,12 +434,12 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
                                     // All three checkbox sets use the same value so that posted
                                     // selections can be matched per device.
                                     row.AddCheckbox("self-serv-entra-device[]", ss.TenantID.ToString() + "|" + ss.GUID + "|" + ss.Hostname, "self-serv-entra-device-select", true, false, true);
-                                    // This is an equality test, not HasFlag, so the box is ticked
-                                    // only when JustificationRequired is the sole option set.
-                                    row.AddCheckbox("self-serv-entra-device-just[]", ss.TenantID.ToString() + "|" + ss.GUID + "|" + ss.Hostname, "self-serv-entra-device-just", ss.Options == SelfServiceOption.JustificationRequired, false, true);
-                                    // This is an equality test, not HasFlag, so the box is ticked
-                                    // only when AuthRequired is the sole option set.
-                                    row.AddCheckbox("self-serv-entra-device-auth[]", ss.TenantID.ToString() + "|" + ss.GUID + "|" + ss.Hostname, "self-serv-entra-device-auth", ss.Options == SelfServiceOption.AuthRequired, false, true);
+                                    // This is a HasFlag test, so the box is ticked whenever
+                                    // JustificationRequired is among the options set.
+                                    row.AddCheckbox("self-serv-entra-device-just[]", ss.TenantID.ToString() + "|" + ss.GUID + "|" + ss.Hostname, "self-serv-entra-device-just", ss.Options.HasFlag(SelfServiceOption.JustificationRequired), false, true);
+                                    // This is a HasFlag test, so the box is ticked whenever
+                                    // AuthRequired is among the options set.
+                                    row.AddCheckbox("self-serv-entra-device-auth[]", ss.TenantID.ToString() + "|" + ss.GUID + "|" + ss.Hostname, "self-serv-entra-device-auth", ss.Options.HasFlag(SelfServiceOption.AuthRequired), false, true);
                                 }
                             }
                         }
