@@ -303,7 +303,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Users
 
                 // A non-breaking space keeps the cell from collapsing when there is no display
                 // name.
-                r.AddCell(usr.DisplayName ?? "&nbsp;");
+                r.AddCell(usr.DisplayName != null ? System.Net.WebUtility.HtmlEncode(usr.DisplayName) : "&nbsp;");
                 r.AddCell(usr.Domain ?? Builder.GetLanguageString("settings_Users_DomainNotSpecified"));
 
                 // The default keeps the cell non-empty when no special flags apply. With several
