@@ -91,12 +91,18 @@ namespace zentenix.lapsui.service.Config {
                     // A path with only DC= parts yields just the first domain label, for example
                     // "DC=corp,DC=local" gives "corp". reverseDirection has no effect here.
                     domainEnd = this.Path.IndexOf(",", domainStart);
+                    if (domainEnd < 0) {
+                        domainEnd = this.Path.Length;
+                    }
                     return new List<string>(new string[] { this.Path.Substring(domainStart + 3, domainEnd - domainStart - 3) });
                 }
             }
             // Cuts the path at the comma after the first DC=, so the name runs from the first OU=
             // or CN= through the first domain label.
             domainEnd = this.Path.IndexOf(",", domainEnd);
+            if (domainEnd < 0) {
+                domainEnd = this.Path.Length;
+            }
             string domainName = this.Path.Substring(domainStart, domainEnd - domainStart);
             string commaToken = "[LDAPEXCOMMA]";
             //those pesky escaped commas!
@@ -154,7 +160,7 @@ namespace zentenix.lapsui.service.Config {
                 List<DirectoryObject> childrenList;
                 Dictionary<string, int> childrenCrosswalk;
                 if (Children != null) {
-                    childrenList = Children.ToList();
+                    childrenList = new List<DirectoryObject>();
                     childrenCrosswalk = Children.Select((x, i) => new { Item = x, Index = i })
                                               .ToDictionary(x => x.Item.GUID, x => x.Index);
                 } else {
@@ -294,8 +300,8 @@ namespace zentenix.lapsui.service.Config {
                 }
                 rootDirectoryObject.Children = rootChildObjects.ToArray();
                 this.Root = rootDirectoryObject;
-                // Without an argument this refreshes Global.Root and not this instance's Root.
-                RefreshParentReferences();
+                // Links each child under this instance's Root to its parent.
+                RefreshParentReferences(this.Root);
             }
             catch (Exception e) {
                 Log.WriteException("Exception updating directory structure.", e);
