@@ -127,7 +127,7 @@ namespace zentenix.lapsui.service.Email
                 // The time placeholder is replaced for every row, but the single-column row has no
                 // {TIME}, so that replacement changes nothing there. An entry without a date shows
                 // the localized "unknown" label.
-                string entryString = listEntryTemplate.Replace(PLACEHOLDER_LIST_DN, entry.DistinguishedName)
+                string entryString = listEntryTemplate.Replace(PLACEHOLDER_LIST_DN, System.Net.WebUtility.HtmlEncode(entry.DistinguishedName))
                     .Replace(PLACEHOLDER_LIST_TIME, (entry.DateTime.HasValue ? ConfigHelpers.ToFormattedDateTime(entry.DateTime.Value) : CurrentLanguage.GetString("label_Unknown")));
 
                 listEntriesBuilder.Append(entryString);
