@@ -82,8 +82,8 @@ namespace zentenix.lapsui.service.JSON.Config
 
                     // Set SMTP specific options
                     string ems_host = base.Builder.RequestData.GetString("ems-host", null, httpserver.Request.PostDataType.FORM_URLENCODED, EM.FilterType.ALPHA_NUMERIC_STD);
-                    // Port 463 is used only when the request has no ems-port value.
-                    int ems_port = base.Builder.RequestData.GetInt32("ems-port", 463);
+                    // The stored port is kept when the request has no ems-port value.
+                    int ems_port = base.Builder.RequestData.GetInt32("ems-port", EmailSMTP.SMTPPort);
                     string ems_ssl = base.Builder.RequestData.GetString("ems-ssl", "auto", httpserver.Request.PostDataType.FORM_URLENCODED, EM.FilterType.ALPHA_NUMERIC_STD, EM.FilterFlags.RESULT_LOWERCASE);
                     string ems_smtp_u = base.Builder.RequestData.GetString("ems-smtp-u", null, httpserver.Request.PostDataType.FORM_URLENCODED, EM.FilterType.ALPHA_NUMERIC_STD);
                     string ems_smtp_p = base.Builder.RequestData.GetString("ems-smtp-p", null, httpserver.Request.PostDataType.FORM_URLENCODED, EM.FilterType.ALPHA_NUMERIC_STD);
