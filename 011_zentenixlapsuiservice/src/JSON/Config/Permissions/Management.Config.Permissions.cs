@@ -94,6 +94,7 @@ namespace zentenix.lapsui.service.JSON.Config.Permissions
                     UserPermissions.Add(powerTwo.ToString().ToUpperInvariant());
                 }
             }
+            Result = true;
         }
     }
 
@@ -141,7 +142,7 @@ namespace zentenix.lapsui.service.JSON.Config.Permissions
             base.Result = false;
 
             // exclude child containers.
-            db.LAPSDB.Links.UserContainer.UpdatePermissions(_containerId, false, false, new Dictionary<long, ContainerPermission> {
+            base.Result = db.LAPSDB.Links.UserContainer.UpdatePermissions(_containerId, false, false, new Dictionary<long, ContainerPermission> {
                 {
                     _userId, _userContainerPermission
                 }
