@@ -151,6 +151,12 @@ namespace zentenix.lapsui.service.Tests
                 Assert.True(item.Contains("idp-sso-location-0"), admin.LastBody);
                 admin.Post("save-saml-idp-changes.json", ConfigForm.Fields(item).ToArray());
                 Assert.Contains(Str("samlConfig_SaveIdP_Success"), admin.LastBody);
+                // the refresh frequency is in hours, as the form shows it, with 24 when it is left out
+                foreach (string hours in new[] { "24", null })
+                {
+                    admin.Post("save-saml-idp-changes.json", ConfigForm.Fields(item).With("idp-autoupdate", "1").With("idp-aufreq", hours));
+                    Assert.Equal(TimeSpan.FromHours(24), zentenix.lapsui.configuration.SAML.GetIdentityProvider(idpId, null, false, true, false).AutoUpdateFrequency);
+                }
 
                 // e-mail rules: a pattern that does not compile is refused
                 admin.Post("save-saml-idp-email-rules.json", ("saml-conf-emt-rx[]", "(["), ("saml-conf-emt-idp[]", idpId));

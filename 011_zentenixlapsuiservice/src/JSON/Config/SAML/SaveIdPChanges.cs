@@ -93,11 +93,11 @@ namespace zentenix.lapsui.service.JSON.Config.SAML
             this.AuthnContx = Builder.RequestData.GetStringList("idp-context", Request.PostDataType.URL, ExtensionMethods.FilterType.Regex, ExtensionMethods.FilterFlags.AllowPeriods);
 
             this.IdPEntityID = Builder.RequestData.GetString("idp-entityid", null);
-            // Defaults when absent: display order 10, refresh frequency 86400.
+            // Defaults when absent: display order 10, refresh frequency 24 hours.
             this.DisplayOrder = Builder.RequestData.GetInt32("idp-order", 10, Request.PostDataType.URL, true);
             this.MetaDataURL = Builder.RequestData.GetString("idp-metadata");
             this.AutoUpdate = Builder.RequestData.GetBoolean("idp-autoupdate", false, Request.PostDataType.URL);
-            this.AutoUpdateFrequency = Builder.RequestData.GetInt32("idp-aufreq", 86400, Request.PostDataType.URL, true);
+            this.AutoUpdateFrequency = Builder.RequestData.GetInt32("idp-aufreq", 24, Request.PostDataType.URL, true);
 
             this.SsoDataList = new List<SsoData>();
             this.SloDataList = new List<SsoData>();
@@ -221,8 +221,8 @@ namespace zentenix.lapsui.service.JSON.Config.SAML
                 idp.Name = this.Name;
                 idp.Description = this.Description;
                 idp.DisplayOrder = this.DisplayOrder;
-                // The frequency is passed as the hours argument of TimeSpan, so the default 86400
-                // gives 86400 hours. Auto-update off stores a zero span.
+                // The frequency is in hours, as the list control shows it, so the default 24 gives
+                // one day. Auto-update off stores a zero span.
                 idp.AutoUpdateFrequency = this.AutoUpdate ? new TimeSpan(this.AutoUpdateFrequency, 0, 0) : new TimeSpan(0);
 
                 idp.AuthnContextClassComparisonType = this.AuthnContxCompType;
@@ -344,10 +344,11 @@ namespace zentenix.lapsui.service.JSON.Config.SAML
                 }
 
                 // Only new providers are added to the register; a failed add is logged and the
-                // save still runs.
+                // save is not run.
                 if(string.IsNullOrWhiteSpace(this.IdPID) && !configuration.SAML.AddIdentityProvider(idp, false))
                 {
                     Log.Write("Failed to add the IdP to the register.", LogCat.Info);
+                    throw new Exception("Failed to add the IdP to the register.");
                 }
                 configuration.SAML.SaveIdentityProviders();
 
