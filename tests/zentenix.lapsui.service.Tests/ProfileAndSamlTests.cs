@@ -163,6 +163,10 @@ namespace zentenix.lapsui.service.Tests
                 Assert.Contains("\"Result\":false", admin.LastBody);
                 admin.Post("save-saml-idp-email-rules.json", ("saml-conf-emt-rx[]", ".*@test\\.lan$"), ("saml-conf-emt-idp[]", idpId));
                 Assert.Contains("\"Result\":true", admin.LastBody);
+                // lists of different lengths (a provider the GUID filter drops) are refused and the rules kept
+                admin.Post("save-saml-idp-email-rules.json", ("saml-conf-emt-rx[]", ".*@test\\.lan$"), ("saml-conf-emt-rx[]", "@b\\.test$"), ("saml-conf-emt-idp[]", idpId), ("saml-conf-emt-idp[]", "b"));
+                Assert.Contains("\"Result\":false", admin.LastBody);
+                Assert.True(zentenix.lapsui.configuration.SAML.GetIdPMatchingRules().ContainsKey(".*@test\\.lan$"));
 
                 // plainuser is no user of the service yet: the IdP's answer is refused
                 Assert.DoesNotContain("plainuser", SamlSignIn().LastBody);

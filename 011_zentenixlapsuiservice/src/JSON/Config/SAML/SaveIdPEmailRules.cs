@@ -72,6 +72,13 @@ namespace zentenix.lapsui.service.JSON.Config.SAML
             this.Result = false;
             base.Title = this.Builder.GetLanguageString("samlConfig_SaveEmailRulesResult");
 
+            if (!_validData)
+            {
+                base.Result = false;
+                base.Message = this.Builder.GetLanguageString("samlConfig_SaveIdPEmail_IdPError", false);
+                return;
+            }
+
             try
             {
                 configuration.SAML.SaveIdPMatchingRules(this._rules);
