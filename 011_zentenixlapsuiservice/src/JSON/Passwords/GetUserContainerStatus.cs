@@ -271,6 +271,9 @@ namespace zentenix.lapsui.service.JSON.Passwords
                     // If access was approved, set status to Authorised
                     else if (approved)
                         authStatus = AuthRequestStatus.Authorised;
+                    // If every response is neutral or not yet processed, the request is still pending
+                    else
+                        authStatus = AuthRequestStatus.Pending;
                 }
                 // If there are no responses, set the status to Pending
                 else
