@@ -20,7 +20,7 @@ namespace zentenix.lapsui.service.JSON.Profile
     {
         public override void ProcessPostAuthInputs()
         {
-            base.ProcessPreAuthInputs();
+            base.ProcessPostAuthInputs();
         }
 
         public override bool Authorized()
