@@ -182,6 +182,8 @@ namespace zentenix.lapsui.service.Management
                     };
 
                     // Iterate all queued tasks
+                    try
+                    {
                     Parallel.ForEach(queued, parallelOptions, t =>
                     {
                         try
@@ -223,14 +225,17 @@ namespace zentenix.lapsui.service.Management
                         {
                             Log.WriteException("Exception in Computer Management Task: {0}", ex, t.CMDID);
                             // Rethrowing makes Parallel.ForEach end with an AggregateException,
-                            // which skips the return-to-queue step and is logged by the outer
-                            // catch.
+                            // after which the return-to-queue step still runs and the exception
+                            // is logged by the outer catch.
                             throw;
                         }
                     });
-
-                    // Return any items that haven't been completed to the pool
-                    LAPSDB.Management.ComputerManagementData.ReturnRemainingToQueue(batchID);
+                    }
+                    finally
+                    {
+                        // Return any items that haven't been completed to the pool, also when the loop is cancelled or fails
+                        LAPSDB.Management.ComputerManagementData.ReturnRemainingToQueue(batchID);
+                    }
                 }
 
                 // Last step, check if we need to remove any aged queue items
