@@ -143,6 +143,7 @@ namespace zentenix.lapsui.service.Management
                                 {
                                     Log.Write("Immediate initialisation of Entra Group Refresh requested on group {0}.", LogCat.Debug, _entraTenantGroupsRefreshRequired);
                                     ((workerTask as EntraCollectionRefresh).TenantDBID) = _entraTenantGroupsRefreshRequired;
+                                    _entraTenantGroupsRefreshRequired = -1;
 
                                     workerTask.ForceRun();
                                 }
