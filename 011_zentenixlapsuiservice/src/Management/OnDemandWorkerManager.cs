@@ -288,7 +288,14 @@ namespace zentenix.lapsui.service.Management
                     // Check for scheduled tasks
                     if (!_taskRunning)
                     {
-                        CheckForScheduledTasks();
+                        try
+                        {
+                            CheckForScheduledTasks();
+                        }
+                        catch (Exception exCheck)
+                        {
+                            Log.WriteException("Exception checking for scheduled tasks.", exCheck);
+                        }
                     }
                     // The period comes from Worker.SchedulerTaskCheckFrequencySeconds. For
                     // example, 60 gives a 60 000 ms wait.
