@@ -197,7 +197,7 @@ namespace zentenix.lapsui.service.Management.Workers
                 {
                     // Always runs at the same time no matter how long the task takes.
                     DateTime next = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, DesiredStartTime.Value.Hours, DesiredStartTime.Value.Minutes, DesiredStartTime.Value.Seconds);
-                    next = next.AddDays(1);
+                    next = next.AddDays(Math.Max(1, ExecuteFrequencyMins / 1440));
                     return next;
                 }
             }
