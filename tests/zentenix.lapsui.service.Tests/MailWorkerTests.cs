@@ -124,6 +124,32 @@ namespace zentenix.lapsui.service.Tests
         }
 
         /// <summary>
+        /// With recipient domains set, only addresses in one of them are mailed: not one on a
+        /// domain whose name merely ends with it, nor others through a ';' at the end of the list;
+        /// a space after a ';' is not part of the domain.
+        /// </summary>
+        [Fact]
+        public void NotificationSender_MailsOnlyTheAuthorisedRecipientDomains()
+        {
+            long admin = WorkerTests.AdminId, finance = FinanceId;
+            string domains = EmailSettings.AuthorisedRecipientDomains;
+            smtp.Take();
+            EmailSettings.AuthorisedRecipientDomains = "other.lan; test.lan;";
+            Assert.True(Notifications.AddNotification(admin, finance, Notifications.NotificationSettings.OnRead, 0, "secops@test.lan;spy@badtest.lan;audit@elsewhere.lan"));
+            try
+            {
+                Assert.True(NotificationAction.Read(admin, finance, WorkerTests.WsFin01));
+                WorkerTests.RunDue(new NotificationSender());
+                Assert.Equal(new[] { "adminuser@test.lan", "secops@test.lan" }, smtp.Take().Select(To).OrderBy(a => a));
+            }
+            finally
+            {
+                Notifications.RemoveNotification(admin, finance);
+                EmailSettings.AuthorisedRecipientDomains = domains;
+            }
+        }
+
+        /// <summary>
         /// A pending request is mailed to its responder and marked sent; once answered, the
         /// requestor is told, and the notification flag flips to sent.
         /// </summary>

@@ -44,7 +44,7 @@ namespace zentenix.lapsui.service.Management.Workers
 
 		/// <summary>
 		/// A null domain list means no restriction, and every address passes. Matching is a
-		/// case-insensitive suffix test, so "example.com" also matches "badexample.com".
+		/// case-insensitive suffix test on a whole domain label, so "example.com" does not match "badexample.com".
 		/// </summary>
 		private bool isValidAddress(string email, string[] requiredDomainList)
 		{
@@ -55,7 +55,11 @@ namespace zentenix.lapsui.service.Management.Workers
 				{
 					if (email.EndsWith(domain, StringComparison.OrdinalIgnoreCase))
 					{
-						matchesDomain = true;
+						var idx = email.Length - domain.Length - 1;
+						if (domain.StartsWith("@") || domain.StartsWith(".") || (idx >= 0 && (email[idx] == '@' || email[idx] == '.')))
+						{
+							matchesDomain = true;
+						}
 					}
 				}
 
@@ -188,9 +192,9 @@ namespace zentenix.lapsui.service.Management.Workers
 
 				if (! string.IsNullOrWhiteSpace(requiredDomains))
 				{
-					// The configured list is separated by semicolons. Entries are not trimmed, so
-					// a space after a semicolon becomes part of the suffix.
-					safeDomains = requiredDomains.Split(';');
+					// The configured list is separated by semicolons. Entries are trimmed and
+					// empty entries are dropped.
+					safeDomains = requiredDomains.Split(';').Select(d => d.Trim()).Where(d => d.Length > 0).ToArray();
 				}
 
 				if (notifications == null || notifications.Count == 0)
