@@ -30,7 +30,7 @@ namespace zentenix.lapsui.service.Management.Workers
 		/// </summary>
 		private List<string> _hostAddressList = new List<string>();
 		/// <summary>
-		/// Never reset when a check passes, so failures count up across runs.
+		/// Reset when a check passes, so only failed runs in a row are counted.
 		/// </summary>
 		private int _failCount;
 
@@ -105,6 +105,11 @@ namespace zentenix.lapsui.service.Management.Workers
 
 					// One working address on either protocol passes the run; a threshold of 0
 					// turns off failure counting and restart.
+					if(passedConnectionTest)
+					{
+						this._failCount = 0;
+					}
+
 					if(!passedConnectionTest && WebHost.AutomaticRestartOnXHealthCheckFails > 0)
 					{
 						this._failCount++;
