@@ -417,6 +417,26 @@ namespace zentenix.lapsui.service.Tests
         }
 
         /// <summary>
+        /// A reader who must give a justification (plainuser on Workstations) gets its form, and
+        /// the history once the form is sent as the page gives it (action and method).
+        /// </summary>
+        [Fact]
+        public void PasswordHistoryAsksForAJustificationThenShowsTheHistory()
+        {
+            Users();
+            string c = Guid(Workstations), d = ComputerGuid("WS-LEGACY01");
+            using ServiceClient plain = SignIn("plainuser", "Plain#User2024");
+            plain.Get("passwordhistory.html?c=" + c + "&d=" + d);
+            string form = Regex.Match(plain.LastBody, "<form[^>]*id=\"passhist-justification-form\"[^>]*>").Value;
+            Assert.NotEmpty(form);
+            string action = Regex.Match(form, "action=\"([^\"]*)\"").Groups[1].Value;
+            var fields = new[] { ("c", c), ("d", d), ("m", "0"), ("clpw-cjr-j", "Checking the last rotations") };
+            if (form.Contains("method=\"post\"")) plain.Post(action, fields);
+            else plain.Get(action + "?" + string.Join("&", fields.Select(f => f.Item1 + "=" + Uri.EscapeDataString(f.Item2))));
+            Assert.Contains("id=\"ph-start\"", plain.LastBody);
+        }
+
+        /// <summary>
         /// Adds the Graph stand-in's tenant, refreshes its groups and hands WS-ALPHA's list row
         /// (container, computer, mode) to the job; the tenant is deleted after.
         /// </summary>

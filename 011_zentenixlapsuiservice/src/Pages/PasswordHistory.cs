@@ -166,7 +166,7 @@ namespace zentenix.lapsui.service.Pages
             if ((this.UserPermission & ContainerPermission.ReadPasswords) == ContainerPermission.ReadPasswords)
                 return true;
             // ReadAuthorisedPasswords alone grants access here. authorisationRequired() then
-            // reports NotRequired for it.
+            // requires authorisation for it.
             if ((this.UserPermission & ContainerPermission.ReadAuthorisedPasswords) == ContainerPermission.ReadAuthorisedPasswords)
                 return true;
 
@@ -440,12 +440,12 @@ namespace zentenix.lapsui.service.Pages
             else
             {
                 // Not self-service (i.e. regular permissions)
-                if ((this.UserPermission & ContainerPermission.ReadAuthorisedPasswords) == ContainerPermission.ReadAuthorisedPasswords)
+                if ((this.UserPermission & ContainerPermission.ReadPasswords) == ContainerPermission.ReadPasswords)
                 {
                     // Authorisation not required
                     return AuthorisationStatus.NotRequired;
                 }
-                else if ((this.UserPermission & ContainerPermission.ReadPasswords) != ContainerPermission.ReadPasswords)
+                else if ((this.UserPermission & ContainerPermission.ReadAuthorisedPasswords) != ContainerPermission.ReadAuthorisedPasswords)
                 {
                     Log.Write("User does not have permission to access the computer resource: {0}", LogCat.Error, this.ComputerGuid);
                     throw new System.AccessViolationException("Permission denied to computer resource.");
@@ -597,9 +597,9 @@ namespace zentenix.lapsui.service.Pages
         /// </summary>
         private void ShowJustificationForm(StringBuilder htmlBuilder)
         {
-            using (Form form = new Form(htmlBuilder, new FormAttributes("passhist-justification-form", null, "reports.html")))
+            using (Form form = new Form(htmlBuilder, new FormAttributes("passhist-justification-form", null, "passwordhistory.html")))
             {
-                form.Method = Form.PostMethod.Get;
+                form.Method = Form.PostMethod.Post;
                 form.Initialise();
                 Input.Hidden(htmlBuilder, "c", "", this.ContainerGuid);
                 Input.Hidden(htmlBuilder, "d", "", this.ComputerGuid);
