@@ -39,16 +39,16 @@ namespace zentenix.lapsui.service.TwoFactor
         }
 
         /// <summary>
-        /// The argument is ignored; the choice comes only from the global
-        /// Security.TwoFactorAlgorithm, so per-user algorithm values have no effect here.
+        /// The argument is read as a Security.TwoFactoryAlgorithmType value, so either the global
+        /// setting or a per-user algorithm value can be passed in.
         /// </summary>
         private static OtpHashMode GetHashMode(int hashMode)
         {
-            if (Security.TwoFactorAlgorithm == Security.TwoFactoryAlgorithmType.SHA1)
+            if ((Security.TwoFactoryAlgorithmType)hashMode == Security.TwoFactoryAlgorithmType.SHA1)
                 return OtpHashMode.Sha1;
-            else if (Security.TwoFactorAlgorithm == Security.TwoFactoryAlgorithmType.SHA256)
+            else if ((Security.TwoFactoryAlgorithmType)hashMode == Security.TwoFactoryAlgorithmType.SHA256)
                 return OtpHashMode.Sha256;
-            else if (Security.TwoFactorAlgorithm == Security.TwoFactoryAlgorithmType.SHA512)
+            else if ((Security.TwoFactoryAlgorithmType)hashMode == Security.TwoFactoryAlgorithmType.SHA512)
                 return OtpHashMode.Sha512;
 
             Log.Write("Invalid TwoFactorAlgorithm configuration value, defaulting to SHA1.", LogCat.Warning);
