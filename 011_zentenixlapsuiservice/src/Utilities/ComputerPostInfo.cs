@@ -237,8 +237,8 @@ namespace zentenix.lapsui.service.Utilities
                 string[] keyValue = pair.Split('=');
                 if (keyValue.Length == 2)
                 {
-                    string key = keyValue[0];
-                    string value = keyValue[1];
+                    string key = System.Net.WebUtility.UrlDecode(keyValue[0]);
+                    string value = System.Net.WebUtility.UrlDecode(keyValue[1]);
                     switch (key)
                     {
                         case "userid":
@@ -331,12 +331,12 @@ namespace zentenix.lapsui.service.Utilities
 
         public static ComputerPostInfo GetById(string uniqueId)
         {
+            Cleanup();
+
             if (!cache.ContainsKey(uniqueId))
             {
                 return null;
             }
-
-            Cleanup();
 
             ComputerPostInfo cpi = cache[uniqueId];
             if (cpi.HasExpired())
@@ -422,7 +422,7 @@ namespace zentenix.lapsui.service.Utilities
         public static ComputerPostInfo New(long userid, string uniqueId = null)
         {
             ComputerPostInfo rv = new ComputerPostInfo(userid, uniqueId);
-            cache.Add(rv.UniqueId, rv);
+            cache[rv.UniqueId] = rv;
 
             Cleanup();
             return rv;
