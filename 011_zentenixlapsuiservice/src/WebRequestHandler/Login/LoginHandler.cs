@@ -57,8 +57,13 @@ namespace zentenix.lapsui.service.WebRequestHandler.Login
 					LapsSuiConfiguration.ActiveDirectory.EnableMultiForestAuthentication,
 					LapsSuiConfiguration.ActiveDirectory.DomainUserQueryConfig()))
 				{
-					// A domain that cannot be expanded is cleared, so the default domain is chosen
-					// later in UserIsExplicitOrImplicit.
+					// A named domain that cannot be expanded is refused; only a missing domain falls
+					// back to the default domain later in UserIsExplicitOrImplicit.
+					if (!string.IsNullOrWhiteSpace(domain))
+					{
+						Log.Write("User '{0}' [WIA] domain '{1}' could not be resolved.", LogCat.INFORMATION, username, domain);
+						return false;
+					}
 					domain = null;
 				}
 				else
