@@ -512,9 +512,9 @@ namespace zentenix.lapsui.service.WebRequestHandler.Login
 
             // The replay check runs only after every status, signature and context check has
             // passed, so a rejected response never enters the assertion cache. It keys on the
-            // response ID, so the first use of an ID is recorded and any later response with the
-            // same ID throws.
-            SAMLAssertionReplayAttackCheck(saml2AuthnResponse.IdAsString);
+            // assertion ID (the response ID only when no assertion is present), so the first use
+            // of an ID is recorded and any later response carrying the same ID throws.
+            SAMLAssertionReplayAttackCheck(saml2AuthnResponse.Saml2SecurityToken?.Assertion?.Id?.Value ?? saml2AuthnResponse.IdAsString);
 
             ret.UserLoggedIn = true;
             ret.Username = claimsIdentity.Name;
