@@ -45,9 +45,9 @@ namespace zentenix.lapsui.service.WebRequestHandler
 
             #region Initialisation
 
-            // These settings are filled from the first request's host when left blank. Because
-            // HostURL caches its value for the life of the process, whichever host name the first
-            // visitor used becomes the issuer, return address and e-mail link for everyone after.
+            // These settings are filled from this server's own host name when left blank. Because
+            // HostURL caches its value for the life of the process, that value becomes the issuer,
+            // return address and e-mail link for everyone after.
             if (string.IsNullOrWhiteSpace(SAML.Issuer))
             {
                 SAML.Issuer = HostURL();
@@ -143,7 +143,8 @@ namespace zentenix.lapsui.service.WebRequestHandler
                 }
 
                 string scheme = ListenerContext.Request.IsSecureConnection ? "https" : "http";
-                string domain = ListenerContext.Request.Url.Host;
+                // The name the listener binds to; the address the request came in on when it has none.
+                string domain = zentenix.http.WebHost.GetHostName() ?? ListenerContext.Request.LocalEndPoint.Address.ToString();
                 int port = ListenerContext.Request.LocalEndPoint.Port;
 
                 string strPort = "";
