@@ -489,7 +489,11 @@ public class ADContainer : IDatabaseTable, IDatabaseCommon
         command.Parameters.AddNullableInt64("$updateSetId", UpdateSetID);
         command.Parameters.AddWithValue("$stateNormal", 0);
         command.ExecuteNonQuery();
-        ContainerID = GetContainerIDFromGUID(GUID);
+        using SQLiteCommand idCommand = new SQLiteCommand(conn);
+        idCommand.CommandText = @"SELECT ContainerID FROM ADContainer WHERE GUID = $guid";
+        idCommand.Parameters.AddWithValue("$guid", GUID);
+        object idValue = idCommand.ExecuteScalar();
+        ContainerID = idValue == null || idValue == DBNull.Value ? 0 : Convert.ToInt64(idValue);
         if (ContainerID > 0)
         {
             return true;
