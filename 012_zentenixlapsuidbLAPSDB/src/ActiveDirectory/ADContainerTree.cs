@@ -396,7 +396,7 @@ namespace zentenix.lapsui.db.LAPSDB.ActiveDirectory
             AND root.ContainerType <> $typeEntraSS
     UNION ALL
     SELECT DISTINCT 
-            c.ContainerID, c.ParentID, c.Name, c.DistinguishedName, c.DisplayName, c.GUID, cte.ContainerType, cte.Level + 1 AS Level
+            c.ContainerID, c.ParentID, c.Name, c.DistinguishedName, c.DisplayName, c.GUID, c.ContainerType, cte.Level + 1 AS Level
         FROM 
             ADContainer c
             INNER JOIN cte ON cte.parentid = c.ContainerID 
