@@ -11,10 +11,12 @@ namespace zentenix.lapsui.db.LAPSDB.ActiveDirectory {
 	/// </summary>
 	public class ADContainerUpdateNT {
 		/// <summary>
-		/// This is a plain static flag with no lock, so two threads that check it at the same
-		/// moment can both start a pass.
+		/// This static flag is checked and set under a lock, so only one thread can start a pass
+		/// at a time.
 		/// </summary>
 		public static bool UpdateRunning { get; private set; } = false;
+
+		private static readonly object updateLock = new object();
 
 		/// <summary>
 		/// Flags every directory container as to-be-removed (bit 1) and keeps its other state bits.
@@ -75,12 +77,14 @@ namespace zentenix.lapsui.db.LAPSDB.ActiveDirectory {
 		/// merged.
 		/// </summary>
 		public static bool UpdateStructure( activedirectory.Containers.DomainContainer domainContainer, CancellationToken cancellationToken ) {
-			if( UpdateRunning ) {
-				Log.Write( "Directory update operation already in progress.", LogCat.Warning );
-				return false;
-			}
+			lock( updateLock ) {
+				if( UpdateRunning ) {
+					Log.Write( "Directory update operation already in progress.", LogCat.Warning );
+					return false;
+				}
 
-			UpdateRunning = true;
+				UpdateRunning = true;
+			}
 			try {
 				// Must run before the walk, because the walk clears the flag on each container it
 				// finds. Anything still flagged afterwards counts as removed.
