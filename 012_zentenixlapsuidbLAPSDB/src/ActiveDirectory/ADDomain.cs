@@ -241,7 +241,7 @@ namespace zentenix.lapsui.db.LAPSDB.ActiveDirectory {
 					long domainId = GetDomainID( domain.DistinguishedName );
 					if( domainId > 0 ) {
 						domain.DomainID = domainId;
-						// Only name, forest and the Updating bit are refreshed. User-set status
+						// Only name, forest and the Updating and NotFound bits are refreshed. User-set status
 						// flags, connector and ports are kept.
 						domain.RefreshUpdateExistingDomain();
 					} else {
@@ -279,11 +279,12 @@ namespace zentenix.lapsui.db.LAPSDB.ActiveDirectory {
 		private bool RefreshUpdateExistingDomain() {
 			using( var connection = DatabaseSettings.GetConnection( allowTotalUpdates: false ) ) {
 				using( var command = new SQLiteCommand( connection ) ) {
-					command.CommandText = "UPDATE ADDomain SET DomainName = $name, Forest = $forest, Status = (Status & ~$updating), LastUpdate = DATETIME('now') WHERE DistinguishedName = $distinguishedName";
+					command.CommandText = "UPDATE ADDomain SET DomainName = $name, Forest = $forest, Status = (Status & ~($updating | $notfound)), LastUpdate = DATETIME('now') WHERE DistinguishedName = $distinguishedName";
 					command.Parameters.AddWithValue( "$name", DomainName );
 					command.Parameters.AddWithValue( "$distinguishedName", DistinguishedName );
 					command.Parameters.AddWithValue( "$forest", Forest );
 					command.Parameters.AddWithValue( "$updating", (int) DomainStatus.Updating );
+					command.Parameters.AddWithValue( "$notfound", (int) DomainStatus.NotFound );
 					return command.ExecuteNonQuery() > 0;
 				}
 			}
