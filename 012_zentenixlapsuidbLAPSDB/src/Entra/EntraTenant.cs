@@ -418,7 +418,7 @@ namespace zentenix.lapsui.db.LAPSDB.Entra
                 using(var command = new SQLiteCommand(connection))
                 {
                     // update entry
-                    command.CommandText = "UPDATE EntraTenant SET EntraGraphUri = $entra, TenantID = $tenantid, ClientID = $clientid, CertificateThumbprint = $thumbprint, CertificateStore = $store, SecretValue = $secret, Settings = $settings, GroupRefreshIntervalMins = $grouprefresh, GroupFilter = $filter, GroupPageSize = $gpsize, WebProxyAddress = $proxy, ProxyUsername = $proxyun, ProxyPassword = $proxypw WHERE TID = $tid";
+                    command.CommandText = "UPDATE EntraTenant SET EntraGraphUri = $entra, TenantID = $tenantid, ClientID = $clientid, CertificateThumbprint = $thumbprint, CertificateStore = $store, SecretValue = $secret, Settings = $settings, GroupRefreshIntervalMins = $grouprefresh, GroupFilter = $filter, GroupPageSize = $gpsize, WebProxyAddress = $proxy, BypassProxyOnLocal = $bypass, ProxyUsername = $proxyun, ProxyPassword = $proxypw WHERE TID = $tid";
                     command.Parameters.AddWithValue("$tid", TID);
                     command.Parameters.AddWithValue("$entra", this.EntraGraphUri);
                     command.Parameters.AddWithValue("$tenantid", this.TenantID);
@@ -431,6 +431,7 @@ namespace zentenix.lapsui.db.LAPSDB.Entra
                     command.Parameters.AddWithValue("$filter", this.GroupFilter);
                     command.Parameters.AddWithValue("$gpsize", this.GroupPageSize);
                     command.Parameters.AddWithValue("$proxy", this.WebProxyAddress);                    
+                    command.Parameters.AddWithValue("$bypass", this.BypassProxyOnLocal ? 1 : 0);
                     command.Parameters.AddWithValue("$proxyun", this.ProxyUsername);                    
                     command.Parameters.AddWithValue("$proxypw", proxypassEnc);
 
