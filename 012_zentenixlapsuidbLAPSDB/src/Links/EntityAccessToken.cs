@@ -27,12 +27,12 @@ namespace zentenix.lapsui.db.LAPSDB.Links
         [ContainerPermissionAttribute("permissionCategory_Bitlocker", 6, "", ContainerPermissionAttribute.PermissionFlags.None)]
         Bitlocker,
         /// <summary>
-        /// This member is explicitly set to 6, which is the same underlying value Bitlocker gets
-        /// implicitly. Code that converts the integer 6 back to a group can therefore get either
-        /// name.
+        /// This member is explicitly set to 7, one above the underlying value Bitlocker gets
+        /// implicitly. Code that converts the integer 6 back to a group therefore gets only the
+        /// Bitlocker name.
         /// </summary>
         [ContainerPermissionAttribute("permissionCategory_Other", 7, "", ContainerPermissionAttribute.PermissionFlags.None)]
-        Other = 6,
+        Other = 7,
     }
 
 
@@ -59,7 +59,7 @@ namespace zentenix.lapsui.db.LAPSDB.Links
         [GroupedContainerPermission("containerUsers_Permission_ReadPasswordWithAuth", PermissionGroup.ReadPasswords, 2, "la-eye", ContainerPermissionAttribute.PermissionFlags.RequiresAuthorisation)]
         ReadPasswordWithAuthorisation   = 1 << 2,
         /// <summary>
-        /// This is bit 12. It is not part of AnyReadPasswordPermission or ContainerOpenPermissions.
+        /// This is bit 12. It is part of AnyReadPasswordPermission but not ContainerOpenPermissions.
         /// </summary>
         [GroupedContainerPermission("containerUsers_Permission_ReadPasswordWithJustification", PermissionGroup.ReadPasswords, 3, "la-eye", ContainerPermissionAttribute.PermissionFlags.RequiresJustification)]
         ReadPasswordWithJustification   = 1 << 12,
@@ -129,10 +129,10 @@ namespace zentenix.lapsui.db.LAPSDB.Links
         ContainerOpenPermissions        = ReadPasswords | ReadPasswordWithAuthorisation | ReadComputerInfo | Ping | GPUpdate | RestartComputers | ShutdownComputers,
 
         /// <summary>
-        /// Worked value: 1|4 = 5. Testing for any read right means checking (value &amp;
-        /// AnyReadPasswordPermission) != 0; HasFlag would require both bits.
+        /// Worked value: 1|4|4096 = 4101. Testing for any read right means checking (value &amp;
+        /// AnyReadPasswordPermission) != 0; HasFlag would require all three bits.
         /// </summary>
-        AnyReadPasswordPermission       = ReadPasswordWithAuthorisation | ReadPasswords,
+        AnyReadPasswordPermission       = ReadPasswordWithAuthorisation | ReadPasswords | ReadPasswordWithJustification,
 
         // 011's spellings
         PERM_READ = ReadPasswords, PERM_READ_WITHAUTH = ReadPasswordWithAuthorisation, PERM_READ_JUSTIFICATION = ReadPasswordWithJustification,
