@@ -68,6 +68,19 @@ namespace zentenix.lapsui.db.Tests
         }
 
         [Fact]
+        public void AnApprovedResetWithTwoRespondersReachesTheWorkersOnce()
+        {
+            User second = NewUser("approver2");
+            AuthorisationRequest request = AuthorisationRequest.Raise(AuthorisationRequest.RequestType.ResetPasswordRequest, _user.UserID, "PC2", "CN=PC2,OU=Data,DC=data,DC=lan", "data-pc-" + Guid.NewGuid().ToString("N"), _container.ContainerID, "needed");
+            Assert.True(new AuthorisationResponse { RequestID = request.RequestID, ResponderID = _authoriser.UserID }.Insert());
+            Assert.True(new AuthorisationResponse { RequestID = request.RequestID, ResponderID = second.UserID }.Insert());
+            Assert.True(AuthorisationRequest.AuthoriseOrDeny(request.RequestID, _authoriser.UserID, AuthorisationRequest.RequestStatus.Authorised, false, false));
+
+            // Each responder has a response row, yet the request is handed over once.
+            Assert.Single(AuthorisationRequestWithRequestor.GetPendingResetOperationsForWorker(), r => r.RequestID == request.RequestID);
+        }
+
+        [Fact]
         public void SelfServiceComputersAreListedForTheirUser()
         {
             SelfService entry = new SelfService { UserID = _user.UserID, Hostname = "SS1", ContainerDistinguishedName = _container.DistinguishedName, GUID = "data-ss1", AuthoriserID = _authoriser.UserID };

@@ -404,8 +404,8 @@ namespace zentenix.lapsui.db.LAPSDB.Security
         }
 
         /// <summary>
-        /// Admin count across all users and responders. It still goes through
-        /// AuthorisationResponse, so only requests with at least one response are counted.
+        /// Admin count across all users and responders. It reads AuthorisationRequest directly with
+        /// the same joins as the admin page, so requests without responses are counted too.
         /// </summary>
         private static long CountRequestsByStatusForAdmin(RequestStatus validStatus, string filter = null)
         {
@@ -415,8 +415,8 @@ namespace zentenix.lapsui.db.LAPSDB.Security
                 using (SQLiteCommand cmd = new SQLiteCommand(conn))
                 {
                     cmd.CommandText = "SELECT COUNT(DISTINCT req.RequestID) " +
-                                    "FROM AuthorisationResponse AS resp " +
-                                    "JOIN AuthorisationRequest AS req ON req.RequestID = resp.RequestID " +
+                                    "FROM AuthorisationRequest AS req " +
+                                    "JOIN ADContainer ON ADContainer.ContainerID = req.ContainerID " +
                                     "JOIN User AS requestor ON requestor.UserID = req.RequestorID " +
                                     "WHERE (req.Status & $validStatus) > 0 " +
                                     "AND ( $filter IS NULL OR requestor.Username LIKE $filter OR req.DistinguishedName LIKE $filter )";
@@ -503,7 +503,7 @@ namespace zentenix.lapsui.db.LAPSDB.Security
         }
 
         /// <summary>
-        /// The admin page reads from AuthorisationRequest directly. Unlike
+        /// The admin page reads from AuthorisationRequest directly. As in
         /// CountRequestsByStatusForAdmin, requests without responses are included here. The
         /// container and requestor joins are still inner joins.
         /// </summary>
@@ -630,7 +630,7 @@ namespace zentenix.lapsui.db.LAPSDB.Security
         /// <summary>
         /// Approved Reset requests with no ExpiryTime set, oldest first. An unset ExpiryTime
         /// appears to mark a reset that has not yet been carried out. The query goes through
-        /// AuthorisationResponse without DISTINCT, so a request appears once per response row, and
+        /// AuthorisationResponse with DISTINCT, so a request appears once, and
         /// requests with no response row do not appear.
         /// </summary>
         public static IReadOnlyList<AuthorisationRequestWithRequestor> GetPendingResetOperationsForWorker()
@@ -639,7 +639,7 @@ namespace zentenix.lapsui.db.LAPSDB.Security
             {
                 using (SQLiteCommand cmd = new SQLiteCommand(conn))
                 {
-                    cmd.CommandText = "SELECT req.RequestID, req.RequestType, req.RequestorID, User.Domain, User.Username, req.RequestTime, req.Hostname, req.DistinguishedName, req.GUID, req.ContainerID, req.Status, req.Flags, req.Justification " +
+                    cmd.CommandText = "SELECT DISTINCT req.RequestID, req.RequestType, req.RequestorID, User.Domain, User.Username, req.RequestTime, req.Hostname, req.DistinguishedName, req.GUID, req.ContainerID, req.Status, req.Flags, req.Justification " +
                                     "FROM AuthorisationResponse AS resp " +
                                     "JOIN AuthorisationRequest AS req ON req.RequestID = resp.RequestID " +
                                     "JOIN User ON User.UserID = req.RequestorID " +
