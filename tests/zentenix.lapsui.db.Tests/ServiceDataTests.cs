@@ -75,9 +75,11 @@ namespace zentenix.lapsui.db.Tests
             Assert.True(new AuthorisationResponse { RequestID = request.RequestID, ResponderID = _authoriser.UserID }.Insert());
             Assert.True(new AuthorisationResponse { RequestID = request.RequestID, ResponderID = second.UserID }.Insert());
             Assert.True(AuthorisationRequest.AuthoriseOrDeny(request.RequestID, _authoriser.UserID, AuthorisationRequest.RequestStatus.Authorised, false, false));
+            Assert.True(AuthorisationRequest.AddFlag(request.RequestID, AuthorisationRequest.RequestFlags.Pending));
 
             // Each responder has a response row, yet the request is handed over once.
             Assert.Single(AuthorisationRequestWithRequestor.GetPendingResetOperationsForWorker(), r => r.RequestID == request.RequestID);
+            Assert.Single(AuthorisationResponse.GetPendingNotificationsForWorker(), r => r.RequestID == request.RequestID);
         }
 
         [Fact]

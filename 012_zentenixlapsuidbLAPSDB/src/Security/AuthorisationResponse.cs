@@ -387,11 +387,10 @@ ORDER BY userreq.Username ASC, resp.ResponseTime ASC";
             using (SQLiteConnection connection = DatabaseSettings.GetConnection(false))
             using (SQLiteCommand command = new SQLiteCommand(connection))
             {
-                // The join goes through AuthorisationResponse, so each request produces one row
-                // per response it has. For example, a request with three responses gives three
-                // entries. Only requests that are finally Authorised or Denied, have no ExpiryTime
-                // and have the Pending flag set are returned.
-                command.CommandText = @"SELECT req.RequestID, 
+                // The join goes through AuthorisationResponse, so DISTINCT keeps each request to a
+                // single row even when it has several responses. Only requests that are finally
+                // Authorised or Denied, have no ExpiryTime and have the Pending flag set are returned.
+                command.CommandText = @"SELECT DISTINCT req.RequestID, 
 req.RequestType, 
 req.RequestorID, 
 req.RequestTime,
@@ -532,6 +531,7 @@ ORDER BY req.RequestTime ASC";
                 }
                 catch (Exception ex)
                 {
+                    retVal = false;
                     zentenix.log.Log.WriteException("Exception updating Authorisation Responses. Attempting to roll back changes.", ex);
                     sqlTransaction.Rollback();
                 }
@@ -639,6 +639,7 @@ ORDER BY req.RequestTime ASC";
                 }
                 catch (Exception ex)
                 {
+                    retVal = false;
                     zentenix.log.Log.WriteException("Exception updating Authorisation Responses. Attempting to roll back changes.", ex);
                     sqlTransaction.Rollback();
                 }
