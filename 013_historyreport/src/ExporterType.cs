@@ -65,9 +65,9 @@ namespace historyreport
             }
             if ((options & FormattingOption.WrapList) == FormattingOption.WrapList)
             {
-                // A value without a comma is left unquoted even when quotes were doubled, so He
-                // said "hi" becomes He said ""hi"" with no outer quotes.
-                if (message.Contains(","))
+                // A value with a comma, a quote or a line break is wrapped in outer quotes, so He
+                // said "hi" becomes "He said ""hi""".
+                if (message.Contains(",") || message.Contains("\"") || message.Contains("\n") || message.Contains("\r"))
                 {
                     //Wrap comma separated lists in quotes for CSV (after the quote replacement)
                     message = "\"" + message + "\"";

@@ -76,12 +76,14 @@ namespace historyreport.Tests
         public void Csv_OneEscapedLinePerEntry()
         {
             string file = Path.Combine(dir, "history.csv");
+            Insert(HistoryAction.Read, "plainuser", "10.0.0.16", $"Read \"WS-FIN02\" {mark}");
             Assert.Equal(0, Run("csv", file).ExitCode);
 
             string[] lines = File.ReadAllLines(file);
             Assert.Equal("Time,Action,User,IP Address,Message", lines[0]);
             Assert.Contains(lines, l => l.EndsWith($",plainuser,10.0.0.15,Read the password for WS-FIN01 in Finance/Workstations {mark}"));
             Assert.Contains(lines, l => l.EndsWith($",Unknown,192.168.100.200,\"Reset \"\"SRV-APP01\"\", then read it {mark}\""));
+            Assert.Contains(lines, l => l.EndsWith($",plainuser,10.0.0.16,\"Read \"\"WS-FIN02\"\" {mark}\""));
         }
 
         [Fact]
