@@ -98,7 +98,7 @@ namespace historyreport
             table.Borders.Width = 0.25;
             // Width between the margins in points; on A4 portrait, 595 - 2 x 42.5 gives about 510,
             // so the message column gets about 255.
-            float pageWidth = (float)(pageSection.PageSetup.PageWidth - pageSection.PageSetup.LeftMargin - pageSection.PageSetup.RightMargin);
+            float pageWidth = (float)((pageSection.PageSetup.Orientation == Orientation.Landscape ? pageSection.PageSetup.PageHeight : pageSection.PageSetup.PageWidth) - pageSection.PageSetup.LeftMargin - pageSection.PageSetup.RightMargin);
 
             //Column widhts
             table.AddColumn().Width = pageWidth * COLUMNSIZES[COLIND_TIME];
