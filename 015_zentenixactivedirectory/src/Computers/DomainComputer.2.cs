@@ -338,8 +338,8 @@ namespace zentenix.activedirectory.Computers
         }
 
         // Once a fallback method exists, its result is returned even when empty. The caller gets
-        // the fallback's list rather than a fresh empty one.
-        return results!;
+        // the fallback's list, or a fresh empty one when the fallback produced none.
+        return results ?? new List<DomainComputer>();
       }
 
       // With no fallback configured, an empty list is returned, not null, even if the primary
@@ -1462,9 +1462,13 @@ namespace zentenix.activedirectory.Computers
             attr.Add(Description);
           }
           request.Modifications.Add(attr);
-          // The response is read into a variable but not inspected, so the method returns true
-          // whenever no exception is raised.
+          // A non-success result code is logged and reported as false.
           DirectoryResponse response = ldap.SendRequest(request);
+          if (response.ResultCode != ResultCode.Success)
+          {
+            Log.Write("Save computer properties result code: {0} - {1}.", LogCat.Error, response.ResultCode.ToString(), response.ErrorMessage ?? "No Error");
+            return false;
+          }
         }
 
         if (config.MeasurePerformance && stopWatch != null)
