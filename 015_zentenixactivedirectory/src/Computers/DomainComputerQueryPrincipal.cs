@@ -104,7 +104,7 @@ namespace zentenix.activedirectory.Computers
                                         if (containerObj == null)
                                         {
                                             Log.Write("Failed to find principal container object {0} for computer {1}.", LogCat.DEBUG, containerDN, cptr.DistinguishedName);
-                                            return;
+                                            continue;
                                         }
 
                                         cptr.Container = new DomainContainer();
@@ -707,7 +707,7 @@ namespace zentenix.activedirectory.Computers
                                         if (containerObj == null)
                                         {
                                             Log.Write("Failed to find principal container object {0} for computer {1}.", LogCat.DEBUG, containerDN, cptr.DistinguishedName);
-                                            return;
+                                            continue;
                                         }
 
                                         cptr.Container = new DomainContainer();
