@@ -362,11 +362,9 @@ namespace zentenix.activedirectory.Connections
             {
                 if (!string.IsNullOrWhiteSpace(Username) && !string.IsNullOrWhiteSpace(Password))
                 {
-                    // Username is overwritten with the user part, so the domain has to come from
-                    // the split or from the computer's domain.
+                    // Username is left whole, so the domain comes from the split or from the
+                    // computer's domain.
                     Username.SplitUsername(out string domain, out string user);
-
-                    Username = user;
 
                     if (string.IsNullOrWhiteSpace(domain))
                     {
@@ -377,14 +375,14 @@ namespace zentenix.activedirectory.Connections
                         }
                     }
 
-                    credential = new NetworkCredential(Username, Password, domain);
+                    credential = new NetworkCredential(user, Password, domain);
                 }
 
                 Log.Write("Connecting to LDAP server {0}:{1} as {2}\\{3} (NTLM Fallback: {4}, Writable: {5}, ChaseAllReferrals: {6}, SSL: {7})", LogCat.Debug,
                     string.IsNullOrWhiteSpace(Server) ? "." : Server,
                     Port,
                     credential == null ? "." : string.IsNullOrWhiteSpace(credential.Domain) ? "." : credential.Domain,
-                    string.IsNullOrWhiteSpace(Username) ? "." : Username,
+                    credential != null ? credential.UserName : string.IsNullOrWhiteSpace(Username) ? "." : Username,
                     NTLMFallback,
                     Writable,
                     ChaseAllReferrals,
