@@ -61,6 +61,12 @@ namespace zentenix.activedirectory.Tests
         }
 
         [Fact]
+        public void ContainerPath_IsMadeForADomainOfOneLabel()
+        {
+            Assert.Equal("lan/Sales", DomainContainer.DistiguishedNameToPath("OU=Sales,DC=lan"));
+        }
+
+        [Fact]
         public void ComputerSearch_SortsByNameAndPages()
         {
             var search = new ComputerSearchConfig { SearchTerm = "WS-FIN", Sort = ComputerSearchSortColumn.Name, Start = 1, Limit = 1 };

@@ -471,9 +471,9 @@ namespace zentenix.activedirectory.Containers
             // "OU=B,OU=A,DC=example,DC=local" keeps "OU=B,OU=A,DC=example".
             var iDomainCompBegins = dn.IndexOf("DC=");
 
-            var iDomainCompEnds = dn.IndexOf(",", iDomainCompBegins);
+            var iDomainCompEnds = iDomainCompBegins < 0 ? -1 : dn.IndexOf(",", iDomainCompBegins);
 
-            var domainInfo = dn.Substring(0, iDomainCompEnds);
+            var domainInfo = iDomainCompEnds < 0 ? dn : dn.Substring(0, iDomainCompEnds);
 
             // Make sure the first comp is seen (won't be prefixed with a comma).
             domainInfo = "," + domainInfo;
