@@ -802,7 +802,7 @@ namespace zentenix.activedirectory
             if (matches == null || matches.Count == 0)
                 return null;
 
-            return matches.Cast<Match>().Select(m => m.Value.Substring(3)).FirstOrDefault();
+            return matches.Cast<Match>().Select(m => m.Value.Substring(m.Groups[1].Length)).FirstOrDefault();
         }
 
         /// <summary>
