@@ -77,9 +77,11 @@ namespace zentenix.activedirectory
         /// <param name="config"></param>
         public static void RefreshCache(DomainQueryConfig config)
         {
-            // Replaces the list but leaves the two counts alone, so CountDomains keeps returning
-            // the old numbers after a refresh.
+            // Replaces the list and clears the two counts, so CountDomains counts again after a
+            // refresh.
             _domainCache = GetDomains(config);
+            _forestDomainCount = -1;
+            _totalDomainCount = -1;
         }
 
         /// <summary>
@@ -92,7 +94,7 @@ namespace zentenix.activedirectory
         {
             // return cached value
             if (includeTrustedForests && _totalDomainCount >= 0) return _totalDomainCount;
-            // Once either count is cached, later calls ignore config and never rescan.
+            // Once either count is cached, later calls ignore config until RefreshCache clears it.
             if (!includeTrustedForests && _forestDomainCount >= 0) return _forestDomainCount;
 
             // refresh cache
@@ -104,10 +106,10 @@ namespace zentenix.activedirectory
             // failed to get domains
             if (_domainCache == null || _domainCache.Count == 0)
             {
-                // A failed scan caches zero, so later counts stay zero until the counts are reset,
-                // even if the directory becomes reachable.
-                _forestDomainCount = 0;
-                _totalDomainCount = 0;
+                // A failed scan leaves the counts uncached, so a later call scans again once the
+                // directory becomes reachable.
+                _forestDomainCount = -1;
+                _totalDomainCount = -1;
                 return 0;
             }
 
