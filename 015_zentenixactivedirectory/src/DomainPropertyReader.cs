@@ -1231,7 +1231,7 @@ namespace zentenix.activedirectory
 					// HighPart is shifted into the upper 32 bits. For HighPart 1 and LowPart 5 the
 					// result is 4294967296 + 5 = 4294967301.
 					long num = Convert.ToInt64(property.GetType().InvokeMember("HighPart", BindingFlags.GetProperty, null, property, null)) << 32;
-					long num2 = Convert.ToInt64(value);
+					long num2 = (long)unchecked((uint)Convert.ToInt32(value));
 					// The recursive call gets a boxed long, so it returns from the first type
 					// check.
 					return DomainPropertyReader.parseInt64FromObject(num + num2, true);
