@@ -185,6 +185,7 @@ namespace zentenix.activedirectory
             }
 
             UseLDAPForNetBIOSUnshortening = baseConfig.UseLDAPForNetBIOSUnshortening;
+            ThrowExceptions = baseConfig.ThrowExceptions;
             UseSlowGroupRecursion = baseConfig.UseSlowGroupRecursion;
             UseVLVForDeviceLookup = baseConfig.UseVLVForDeviceLookup;
             ReferralChasingToHost = baseConfig.ReferralChasingToHost;
