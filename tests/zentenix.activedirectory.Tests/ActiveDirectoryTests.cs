@@ -67,6 +67,12 @@ namespace zentenix.activedirectory.Tests
         }
 
         [Fact]
+        public void ParentDN_KeepsAHexEscapedCommaEscaped()
+        {
+            Assert.Equal(@"OU=Sales\, East,DC=test,DC=lan", DomainHelper.GetParentDistinguishedName(@"CN=WS-01,OU=Sales\2C East,DC=test,DC=lan"));
+        }
+
+        [Fact]
         public void ComputerSearch_SortsByNameAndPages()
         {
             var search = new ComputerSearchConfig { SearchTerm = "WS-FIN", Sort = ComputerSearchSortColumn.Name, Start = 1, Limit = 1 };

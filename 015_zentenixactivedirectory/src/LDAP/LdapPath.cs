@@ -153,9 +153,9 @@ namespace zentenix.activedirectory.LDAP {
         /// <returns>Hash code</returns>
         public override int GetHashCode()
         {
-            // Hashes the server with its exact case, while Equals ignores case, so two equal paths
-            // differing only in server case can hash differently.
-            return Tuple.Create(Protocol, DomainOrServer, Port, Path).GetHashCode();
+            // Hashes the server in upper case, as Equals ignores case, so paths differing only in
+            // server case hash alike.
+            return Tuple.Create(Protocol, DomainOrServer?.ToUpperInvariant(), Port, Path).GetHashCode();
         }
 
         /// <summary>
@@ -385,18 +385,18 @@ namespace zentenix.activedirectory.LDAP {
         {
             StringBuilder sb = new StringBuilder(path);
 
-            // Hex escapes are decoded before the backslash-character escapes, and "\5C" comes
-            // first, so "\5C2C" becomes "\2C" and is then decoded again to ",".
+            // Hex escapes of separators are rewritten as backslash-character escapes before those
+            // are handled, and "\5C" comes first, so "\5C2C" becomes "\2C" and then "\,".
             sb = sb.Replace("\\5C", "\\")
-                   .Replace("\\2C", ",")
-                   .Replace("\\23", "#")
-                   .Replace("\\2B", "+")
-                   .Replace("\\3C", "<")
-                   .Replace("\\3E", ">")
-                   .Replace("\\3D", "=")
-                   .Replace("\\3B", ";")
-                   .Replace("\\22", "\"")
-                   .Replace("\\2F", "/")
+                   .Replace("\\2C", "\\,")
+                   .Replace("\\23", "\\#")
+                   .Replace("\\2B", "\\+")
+                   .Replace("\\3C", "\\<")
+                   .Replace("\\3E", "\\>")
+                   .Replace("\\3D", "\\=")
+                   .Replace("\\3B", "\\;")
+                   .Replace("\\22", "\\\"")
+                   .Replace("\\2F", "\\/")
                    .Replace("\\20", " ")
                    .Replace("\\0D", "\n")
                    .Replace("\\\\", "\\")                   
