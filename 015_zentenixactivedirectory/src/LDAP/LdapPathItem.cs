@@ -113,8 +113,7 @@ namespace zentenix.activedirectory.LDAP {
                 return false;
             }
 
-            // Names compare case-insensitively while GetHashCode uses the exact name, so equal
-            // items can hash differently.
+            // Names compare case-insensitively, and GetHashCode ignores name case as well.
             return (Prefix == other.Prefix) && (String.Compare(Name, other.Name, true) == 0);
         }
 
@@ -124,7 +123,7 @@ namespace zentenix.activedirectory.LDAP {
         /// <returns>Hash code</returns>
         public override int GetHashCode()
         {
-            return Tuple.Create((int)this.Prefix, this.Name).GetHashCode();
+            return Tuple.Create((int)this.Prefix, this.Name == null ? 0 : StringComparer.CurrentCultureIgnoreCase.GetHashCode(this.Name)).GetHashCode();
         }
 
         /// <summary>
@@ -393,11 +392,28 @@ namespace zentenix.activedirectory.LDAP {
                 return name;
             }
 
-            StringBuilder path = new StringBuilder(name);
+            StringBuilder path = new StringBuilder(name.Length);
 
-            // Every backslash is removed, but hex escapes such as "\2C" keep their digits, giving
-            // "2C".
-            return path.Replace("\\", "").ToString();
+            // Hex escapes such as "\2C" become their character; any other backslash is dropped.
+            for (int i = 0; i < name.Length; i++)
+            {
+                if (name[i] != '\\')
+                {
+                    path.Append(name[i]);
+                }
+                else if ((i + 2 < name.Length) && Uri.IsHexDigit(name[i + 1]) && Uri.IsHexDigit(name[i + 2]))
+                {
+                    path.Append((char)Convert.ToInt32(name.Substring(i + 1, 2), 16));
+                    i += 2;
+                }
+                else if (i + 1 < name.Length)
+                {
+                    path.Append(name[i + 1]);
+                    i++;
+                }
+            }
+
+            return path.ToString();
         }
     }
 
