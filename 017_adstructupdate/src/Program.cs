@@ -85,10 +85,11 @@ namespace adstructupdate
             _worker.WorkerReportsProgress = true;
             _worker.ProgressChanged += _worker_ProgressChanged;
             _worker.DoWork += _worker_DoWork;
+            SynchronizationContext.SetSynchronizationContext(new InlineSynchronizationContext());
             _worker.RunWorkerAsync();
 
-            // Polling keeps Main alive until DoWork returns. A console app has no synchronization
-            // context, so ProgressChanged runs on a pool thread and can overlap these dots.
+            // Polling keeps Main alive until DoWork returns. The inline synchronization context
+            // runs ProgressChanged on the worker thread, so it can overlap these dots.
             while (_worker.IsBusy)
             {
                 Console.Write(".");
@@ -202,6 +203,14 @@ namespace adstructupdate
             // Runs after both success and database failure, but not after the early returns above.
             zentenix.lapsui.configuration.ActiveDirectory.LastUpdate = DateTime.Now;
             Log.Write("Finished manual refresh of the Active Directory structure.", LogCat.WARNING);
+        }
+
+        private sealed class InlineSynchronizationContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                d(state);
+            }
         }
 
         private static bool ShowConfirmation()
