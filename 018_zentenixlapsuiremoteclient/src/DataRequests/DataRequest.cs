@@ -95,7 +95,15 @@ namespace zentenix.lapsui.remote.client.DataRequests
                 if (!string.IsNullOrWhiteSpace(sessionId)) request.Headers.Add("sessionid", sessionId);
 
                 request.Content = httpContent;
-                responseMessage = await httpClient.SendAsync(request);
+                try
+                {
+                    responseMessage = await httpClient.SendAsync(request);
+                }
+                catch (Exception ex) when (ex is HttpRequestException || ex is OperationCanceledException)
+                {
+                    Log.Write("{0}", LogCat.ERROR, ex.Message);
+                    return;
+                }
             }
             
             if (responseMessage == null || responseMessage.StatusCode != HttpStatusCode.OK)
