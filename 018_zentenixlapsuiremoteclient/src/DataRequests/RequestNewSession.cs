@@ -70,7 +70,7 @@ namespace zentenix.lapsui.remote.client.DataRequests
             {
                 var remote = ClientManager.GetRemoteEndpointByPublicKey(PublicKey);
                 if (!PublicKeyInfrastructure.VerifySignature(
-                    PublicKeyInfrastructure.DecryptKey(SharedSecret, LocalEndpoint.PrivateKey),
+                    SharedSecret,
                     SharedSecretSignature,
                     remote.PublicKey))
                 {
