@@ -148,7 +148,7 @@ namespace zentenix.lapsui.remote.client.ServerRequest
         {
             using (var ms = new MemoryStream())
             {
-                var ser = new System.Runtime.Serialization.DataContractSerializer(typeof(DataPackageHandler));
+                var ser = new System.Runtime.Serialization.DataContractSerializer(this.GetType());
                 ser.WriteObject(ms, this);
                 ms.Seek(0, SeekOrigin.Begin);
 
@@ -165,7 +165,7 @@ namespace zentenix.lapsui.remote.client.ServerRequest
             {
                 ms.Seek(0, SeekOrigin.Begin);
 
-                var ser = new System.Runtime.Serialization.DataContractSerializer(typeof(DataPackageHandler));
+                var ser = new System.Runtime.Serialization.DataContractSerializer(this.GetType());
                 return ser.ReadObject(ms) as DataPackageHandler;
             }
         }
