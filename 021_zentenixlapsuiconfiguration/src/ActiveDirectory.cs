@@ -1194,7 +1194,7 @@ namespace zentenix.lapsui.configuration
 
         /// <summary>
         /// Stores blobs that are already encrypted, along with their extra data, exactly as given.
-        /// The cached SecureStrings are not touched here.
+        /// The cached SecureStrings are cleared, so the next read decrypts the new blobs.
         /// </summary>
         public static void SetLDAPCredentials(byte[] encryptedUsername, byte[] entropy1, byte[] encryptedPassword, byte[] entropy2)
         {
@@ -1202,6 +1202,8 @@ namespace zentenix.lapsui.configuration
             _encryptedLAPSPassword = encryptedPassword;
             _additionalData1 = entropy1;
             _additionalData2 = entropy2;
+            _lapsUsernameCache = null;
+            _lapsPasswordCache = null;
             SystemSettings.SetValue("ActiveDirectory", "Username", _encryptedLAPSUsername);
             SystemSettings.SetValue("ActiveDirectory", "Password", _encryptedLAPSPassword);
             SystemSettings.SetValue("ActiveDirectory", "Entropy1", _additionalData1);

@@ -170,5 +170,28 @@ namespace zentenix.lapsui.configuration.Tests
             Assert.True(checkedCount > 40, "limits checked: " + checkedCount);
             Assert.True(failures.Count == 0, string.Join("\n", failures));
         }
+
+        [Fact]
+        public void CredentialsStoredAsEncryptedBlobsReplaceTheOnesReadBefore()
+        {
+            ActiveDirectory.SetLDAPCredentials("first@test.lan", "First#Pass1");
+            ActiveDirectory.GetLDAPCredentials(out string username, out string password);
+            Assert.Equal(("first@test.lan", "First#Pass1"), (username, password));
+
+            byte[] user = null, entropy1 = null, pass = null, entropy2 = null;
+            System.Security.SecureString copy = null;
+            zentenix.system.Security.Encryption.SecureString("second@test.lan", ref user, ref entropy1, ref copy);
+            zentenix.system.Security.Encryption.SecureString("Second#Pass2", ref pass, ref entropy2, ref copy);
+            try
+            {
+                ActiveDirectory.SetLDAPCredentials(user, entropy1, pass, entropy2);
+                ActiveDirectory.GetLDAPCredentials(out username, out password);
+                Assert.Equal(("second@test.lan", "Second#Pass2"), (username, password));
+            }
+            finally
+            {
+                ActiveDirectory.ClearLAPSUsernameAndPassword();
+            }
+        }
     }
 }
