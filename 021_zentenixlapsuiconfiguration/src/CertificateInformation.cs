@@ -279,16 +279,16 @@ namespace zentenix.lapsui.configuration
                         if (found)
                         {
                             // Validity is checked against local time; a matching certificate
-                            // outside its dates returns null instead of searching on for another.
+                            // outside its dates is skipped and the search goes on for another.
                             if (cert.NotBefore > DateTime.Now)
                             {
                                 Log.Write($"Certificate with thumbprint {cert.Thumbprint} is invalid as it is not valid until {cert.NotBefore:yyyy-MM-dd HH:mm:ss}.", LogCat.Warning);
-                                return null;
+                                continue;
                             }
                             else if (cert.NotAfter < DateTime.Now)
                             {
                                 Log.Write($"Certificate with thumbprint {cert.Thumbprint} is invalid as it expired on {cert.NotAfter:yyyy-MM-dd HH:mm:ss}.", LogCat.Warning);
-                                return null;
+                                continue;
                             }
                             else if (string.IsNullOrWhiteSpace(certificatePassword))
                             {
