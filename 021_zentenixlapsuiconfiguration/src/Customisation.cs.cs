@@ -442,10 +442,10 @@ namespace zentenix.lapsui.configuration
             try
             {
                 // Round-trip test: the current time is formatted and then parsed back with the
-                // invariant culture. A null or empty format uses the general pattern and may still
+                // current culture. A null or empty format uses the general pattern and may still
                 // pass. Formats that drop fields, such as "dd/MM", can still parse. Any exception
                 // marks the format invalid.
-                DateTime.ParseExact(DateTime.Now.ToString(dateFormat), dateFormat, CultureInfo.InvariantCulture);
+                DateTime.ParseExact(DateTime.Now.ToString(dateFormat, CultureInfo.CurrentCulture), dateFormat, CultureInfo.CurrentCulture);
                 return true;
             }
             catch (Exception)

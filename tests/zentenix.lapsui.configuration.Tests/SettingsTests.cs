@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Xunit;
 using zentenix.lapsui.configuration;
 using zentenix.lapsui.db.common;
@@ -191,6 +193,26 @@ namespace zentenix.lapsui.configuration.Tests
             finally
             {
                 ActiveDirectory.ClearLAPSUsernameAndPassword();
+            }
+        }
+
+        [Fact]
+        public void DateFormatWithSlashesOrMonthNamesIsKeptUnderTheServersCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                foreach (string format in new[] { "dd/MM/yyyy", "dd MMMM yyyy" })
+                {
+                    Customisation.DateFormat = format;
+                    Forget(typeof(Customisation));
+                    Assert.Equal(format, Customisation.DateFormat);
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
     }
