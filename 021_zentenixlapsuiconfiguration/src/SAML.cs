@@ -802,7 +802,7 @@ namespace zentenix.lapsui.configuration
                     if (idPId == null || string.Compare(idPId, idp.ID, true) == 0)
                     {
                         EntityDescriptor dsc = idp.GetEntityDescriptor();
-                        if (dsc.IdPSsoDescriptor.SigningCertificates != null &&
+                        if (dsc != null && dsc.IdPSsoDescriptor.SigningCertificates != null &&
                             dsc.IdPSsoDescriptor.SigningCertificates.Count() > 0)
                         {
                             certificates.AddRange(dsc.IdPSsoDescriptor.SigningCertificates);
@@ -1181,7 +1181,7 @@ namespace zentenix.lapsui.configuration
             }
 
             // Sign the request
-            X509Certificate2 signingCert = ServerSigningCertificateInfo.LoadAsPrivateKey();
+            X509Certificate2 signingCert = ServerSigningCertificateInfo?.LoadAsPrivateKey();
             // The request is signed only when the server key can be loaded with its private key.
             // Otherwise it is sent unsigned.
             if (signingCert != null)
@@ -1251,7 +1251,7 @@ namespace zentenix.lapsui.configuration
             }
 
             // Load the server's private key so we can decrypt the response
-            X509Certificate2 decryptionCert = ServerSigningCertificateInfo.LoadAsPrivateKey();
+            X509Certificate2 decryptionCert = ServerSigningCertificateInfo?.LoadAsPrivateKey();
             if (decryptionCert != null)
                 config.DecryptionCertificates = new List<X509Certificate2>() { decryptionCert };
 
@@ -1302,7 +1302,7 @@ namespace zentenix.lapsui.configuration
             }
 
             // Sign the request
-            X509Certificate2 signingCert = ServerSigningCertificateInfo.LoadAsPrivateKey();
+            X509Certificate2 signingCert = ServerSigningCertificateInfo?.LoadAsPrivateKey();
             if (signingCert != null)
             {
                 config.SignAuthnRequest = true;
@@ -1369,7 +1369,7 @@ namespace zentenix.lapsui.configuration
             }
 
             // Load the server's private key so we can decrypt the response
-            X509Certificate2 decryptionCert = ServerSigningCertificateInfo.LoadAsPrivateKey();
+            X509Certificate2 decryptionCert = ServerSigningCertificateInfo?.LoadAsPrivateKey();
             if (decryptionCert != null)
                 config.DecryptionCertificates = new List<X509Certificate2>() { decryptionCert };
 
