@@ -1,6 +1,7 @@
 using zentenix.lapsui.configuration;
 using olconfig_gui.Modals;
 using System;
+using System.Collections.Generic;
 using System.Windows.Forms;
 
 namespace olconfig_gui.Handlers
@@ -49,7 +50,7 @@ namespace olconfig_gui.Handlers
             // stored list rather than earlier edits.
             ConfigForm.dgvHostAddresses.Rows.Clear();
 
-            foreach(var host in hosts)
+            foreach(var host in hosts ?? new Dictionary<string, bool>())
             {
                 var row = ConfigForm.dgvHostAddresses.Rows.Add();
                 ConfigForm.dgvHostAddresses.Rows[row].Cells["colURI"].Value = host.Key;

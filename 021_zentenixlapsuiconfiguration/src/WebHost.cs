@@ -405,7 +405,8 @@ namespace zentenix.lapsui.configuration
 
         /// <summary>
         /// Returns every entry mapped to its enabled flag. '#' entries come back as false, and so
-        /// do '%' entries that still do not parse, which are kept here instead of dropped.
+        /// do '%' entries that still do not parse, which are kept here instead of dropped. A read
+        /// error gives null, so a caller that rewrites the file does not drop its entries.
         /// </summary>
         public static Dictionary<string, bool> ReadHostAddressListIncludingDisabled()
         {
@@ -484,7 +485,7 @@ namespace zentenix.lapsui.configuration
             {
                 Log.WriteException("Exception loading host.config file.", ex);
 
-                return new Dictionary<string, bool>();
+                return null;
             }
         }
 
@@ -508,7 +509,7 @@ namespace zentenix.lapsui.configuration
             var existingList = ReadHostAddressListIncludingDisabled();
             if (existingList == null)
             {
-                existingList = new Dictionary<string, bool>();
+                return;
             }
             if (existingList.ContainsKey(newAddress))
             {

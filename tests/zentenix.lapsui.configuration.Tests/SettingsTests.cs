@@ -215,5 +215,25 @@ namespace zentenix.lapsui.configuration.Tests
                 Thread.CurrentThread.CurrentCulture = culture;
             }
         }
+
+        [Fact]
+        public void AddingAHostAddressWhileHostConfigCannotBeReadKeepsItsEntries()
+        {
+            string file = Path.Combine(Common.GetConfigurationDirectory(), "host.config");
+            string saved = File.Exists(file) ? File.ReadAllText(file) : null;
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "a.test.lan\n#b.test.lan\n");
+            try
+            {
+                // Held open by another reader that lets others write but not read.
+                using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Write))
+                    WebHost.AppendHostAddressList("c.test.lan");
+                Assert.Equal(new[] { "a.test.lan", "#b.test.lan" }, File.ReadAllLines(file));
+            }
+            finally
+            {
+                if (saved == null) File.Delete(file); else File.WriteAllText(file, saved);
+            }
+        }
     }
 }
