@@ -90,9 +90,14 @@ namespace zentenix.system.Data
 
                 using (var decompressor = new GZipStream(sourceStream, CompressionMode.Decompress))
                 {
-                    // A single Read call fills the buffer; the result depends on the stream
-                    // returning all bytes in one call.
-                    decompressor.Read(raw, 0, raw.Length);
+                    // Read repeatedly until the buffer is filled, since one call may return
+                    // fewer bytes than requested.
+                    int offset = 0;
+                    int read;
+                    while (offset < raw.Length && (read = decompressor.Read(raw, offset, raw.Length - offset)) > 0)
+                    {
+                        offset += read;
+                    }
                 }
 
                 return encoding.GetString(raw);
