@@ -175,9 +175,8 @@ namespace zentenix.system.Data
                 return;
             }
 
-            // Only Environment.NewLine separates lines, so on Windows a file with bare '\n'
-            // endings is read as one line.
-            var entries = data.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            // CRLF, bare LF and bare CR all separate lines, whatever the platform newline is.
+            var entries = data.Split(new string[] { "\r\n", "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries);
             InitializationFileSection currentSection = null;
 
             foreach (var entry in entries)
