@@ -217,8 +217,8 @@ namespace zentenix.system.Data
         {
             lock (accessorLock)
             {
-                // Add throws on an existing key, including one that has expired but not yet been
-                // purged; the purge runs after the add.
+                // Add throws on an existing key; expired entries are purged before the add.
+                ExpireItems();
                 innerDictionary.Add(key, value);
                 expirationRegister.Add(key, DateTime.UtcNow + DefaultTimeout);
 
@@ -236,6 +236,7 @@ namespace zentenix.system.Data
         {
             lock (accessorLock)
             {
+                ExpireItems();
                 innerDictionary.Add(key, value);
                 expirationRegister.Add(key, DateTime.UtcNow + timeout);
 
@@ -345,9 +346,12 @@ namespace zentenix.system.Data
 
         public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator()
         {
-            // Enumeration happens outside the lock, so a change made while iterating throws.
-            ExpireItems();
-            return innerDictionary.GetEnumerator();
+            // Enumeration runs over a snapshot taken under the lock.
+            lock (accessorLock)
+            {
+                ExpireItems();
+                return innerDictionary.ToList().GetEnumerator();
+            }
         }
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
