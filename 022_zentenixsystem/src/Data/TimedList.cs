@@ -162,10 +162,13 @@ namespace zentenix.system.Data
         #region IEnumerable
         public IEnumerator<TValue> GetEnumerator()
         {
-            // Only the expiry runs under the lock; the list is then enumerated without it, so a
-            // change made during enumeration throws.
-            ExpireItems();
-            return innerList.GetEnumerator();
+            // Expiry and a copy of the list are taken under the lock, so enumeration runs over a
+            // snapshot that later changes do not affect.
+            lock (accessorLock)
+            {
+                ExpireItems();
+                return innerList.ToList().GetEnumerator();
+            }
         }
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
