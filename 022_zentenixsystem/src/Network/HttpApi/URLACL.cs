@@ -230,11 +230,12 @@ namespace zentenix.system.Network.HttpApi
                         srvConfigSetInfoPtr, configSetLength, IntPtr.Zero);
                     if (result == 0)
                     {
-                        // The result of the second set is not checked before returning.
+                        // A failed second set falls through to the exception below.
                         result = HttpApiNative.HttpSetServiceConfiguration(IntPtr.Zero,
                             HttpApiNative.HTTP_SERVICE_CONFIG_ID.HttpServiceConfigUrlAclInfo, 
                             srvConfigSetInfoPtr, configSetLength, IntPtr.Zero);
-                        return;
+                        if (result == 0)
+                            return;
                     }
                     throw new Win32Exception(Convert.ToInt32(result));
                 }
