@@ -58,8 +58,11 @@ namespace zentenix.system.Network
                 ipAddress = System.Text.RegularExpressions.Regex.Replace(ipAddress, "([^a-fA-F0-9.:\\[\\]%]+)", String.Empty);
                 arguments = string.Format(CL_SHOW_SSLCERT_IP, ipAddress, port);
             }
-            // If neither a hostname nor an IP is given, arguments stays null and netsh runs with
-            // no show command.
+            else
+            {
+                arguments = @"http show sslcert";
+            }
+            // If neither a hostname nor an IP is given, netsh lists all bindings.
             CLIOutput output = RunCommandLine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "netsh.exe"),
                     arguments);
             if (output.Result != CLIResult.Success)
