@@ -17,18 +17,19 @@ namespace zentenix.system.Network
         {
             try
             {
-                // The default headers are shared, so concurrent calls using different keys can
-                // send each other's token.
-                httpClient.DefaultRequestHeaders.Remove("Bearer");
+                // The key is set on this request alone, so concurrent calls using different keys
+                // stay separate.
+                HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, url);
                 if (!string.IsNullOrWhiteSpace(apiKey))
                 {
-                    httpClient.DefaultRequestHeaders.Add("Bearer", "token " + apiKey);
+                    request.Headers.Add("Bearer", "token " + apiKey);
                 }
                 // An empty body is sent as "{}", so the request is always a POST that carries
                 // JSON.
                 if (string.IsNullOrWhiteSpace(postDataJson)) postDataJson = "{}";
-                using (StringContent content = new StringContent(postDataJson, Encoding.UTF8, "application/json"))
-                using (HttpResponseMessage response = await httpClient.PostAsync(url, content))
+                using (request)
+                using (request.Content = new StringContent(postDataJson, Encoding.UTF8, "application/json"))
+                using (HttpResponseMessage response = await httpClient.SendAsync(request))
                 {
                     // A non-success status throws, and the catch turns it into null, the same as a
                     // parse failure.
