@@ -182,7 +182,7 @@ namespace zentenix.system.Security
             // the given name.
             var rsaCsp = new RSACryptoServiceProvider(new CspParameters()
             {
-                KeyContainerName = "KeyContainer"
+                KeyContainerName = Guid.NewGuid().ToString()
             });
 
             // The private parameters must be included, or the certificate gets only a public key.
