@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Globalization;
 
 namespace export.Exporters
 {
@@ -158,7 +159,14 @@ namespace export.Exporters
 			if (value == null)
 				return FormatToString("");
 
-			StringBuilder sb = new StringBuilder(value.ToString());
+			string text = value.ToString();
+			TypeCode code = Type.GetTypeCode(value.GetType());
+			if (code >= TypeCode.SByte && code <= TypeCode.Decimal)
+				text = ((IFormattable)value).ToString(null, CultureInfo.InvariantCulture);
+			else if (value is bool && ExportTarget == ExportTargetType.JSON)
+				text = text.ToLowerInvariant();
+
+			StringBuilder sb = new StringBuilder(text);
 
 			if (ExportTarget == ExportTargetType.CSV)
 			{
@@ -172,6 +180,9 @@ namespace export.Exporters
 					.Replace("\\","\\\\")
 					.Replace("<DOUBLEBACKSLASH>", "\\\\\\\\")
 					.Replace("\"", "\\\"");
+
+				for (int c = 0; c < 0x20; c++)
+					sb.Replace(((char)c).ToString(), "\\u" + c.ToString("x4"));
             }
 			else if (ExportTarget == ExportTargetType.XML)
             {
@@ -250,9 +261,8 @@ namespace export.Exporters
 				}
 				else if (ExportTarget != ExportTargetType.XML)
                 {
-					// Values are separated by commas up to Columns.Length - 1, so every row is
-					// expected to have exactly as many values as there are columns.
-					if(i < Columns.Length-1)
+					// Values are separated by commas up to values.Length - 1.
+					if(i < values.Length-1)
 						data += ",";
                 }
 			}
