@@ -280,6 +280,7 @@ namespace olconfig.Modules
             catch (Exception ex)
             {
                 Console.WriteLine($"Exception adding user: {ex.Message}");
+                returnValue = false;
             }
 
             return returnValue;
