@@ -323,7 +323,7 @@ namespace sslinfo
         static void GetCertificate(string url, bool showResponseHeaders = false)
         {
             ServicePointManager.Expect100Continue = true;
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             // The callback prints the certificate during the handshake, so its output appears
             // before the HTTP version line; returning false from it makes GetResponse throw.
             ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
@@ -367,8 +367,8 @@ namespace sslinfo
         {
             ServicePointManager.Expect100Continue = true;
             // These settings are process-wide and repeat those in GetCertificate so this method
-            // gives the same result when called on its own; only TLS 1.2 is offered.
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            // gives the same result when called on its own; every protocol version listed is offered.
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
             var request = WebRequest.CreateHttp(url);
             request.Timeout = 1500;
