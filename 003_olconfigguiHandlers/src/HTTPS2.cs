@@ -118,7 +118,7 @@ namespace olconfig_gui.Handlers
                     // AppId is compared without regard to case, the same as in
                     // getExistingBindings, so a lower- or upper-case form of the legacy GUID is
                     // still marked. Current bindings leave the cell empty.
-                    if ( string.Compare( binding.AppId, "{7c492133-379e-4918-82c3-1d8d2f9bee3a}", ignoreCase:true ) == 0 )
+                    if ( string.Compare( binding.AppId, "7c492133-379e-4918-82c3-1d8d2f9bee3a", ignoreCase:true ) == 0 )
                     {
                         base.ConfigForm.dgvHTTPBindings.Rows[ rIdx ].Cells[ "colLegacy" ].Value = "Y";
                     }
