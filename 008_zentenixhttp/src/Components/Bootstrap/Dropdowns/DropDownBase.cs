@@ -184,6 +184,10 @@ namespace zentenix.http.Components.Bootstrap.Dropdowns
                 Brand = icon
             };
             menuItem.Attributes.AddClass(classes);
+            if (!String.IsNullOrEmpty(id))
+            {
+                menuItem.Attributes.ID = id;
+            }
 
             this.Items.Add(menuItem);
 
