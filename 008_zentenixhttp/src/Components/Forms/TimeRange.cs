@@ -58,10 +58,10 @@ namespace zentenix.http.Components.Forms
 
 			// The caller's name and id go to the hidden input; the slider gets the id plus
 			// "_range", so a null id yields "_range".
-			InputName = Attributes.Name;
+			InputName = Attributes.Name ?? InputName;
 			Attributes.Name = null;
 
-			InputID = Attributes.ID;
+			InputID = Attributes.ID ?? InputID;
 			Attributes.ID = null;
 		}
 
