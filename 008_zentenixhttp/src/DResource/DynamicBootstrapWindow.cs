@@ -251,7 +251,7 @@ namespace zentenix.http.DResource
                             formBodyOuter.Initialise();
                             // The token goes out as "csrf", the field ValidateCSRF reads on the
                             // next request. Only form-wrapped windows send it.
-                            AddHiddenInput("csrf", Builder.Session.GetCSRFToken());
+                            AddHiddenInput("csrf", Builder.Session == null ? null : Builder.Session.GetCSRFToken());
                         }
                         else
                         {
