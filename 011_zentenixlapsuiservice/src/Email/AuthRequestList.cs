@@ -123,9 +123,8 @@ namespace zentenix.lapsui.service.Email
                         sb.Append(LIST_TABLE_END);
                         sb.Append(TABLE_LIST_END);
                     }
-                    // The requestor name is inserted into the HTML as is; only the justification
-                    // is sanitised.
-                    sb.Append(SECTION_USERNAME.Replace("{USERNAME}", r.RequestorUsername));
+                    // The requestor name is encoded before it goes into the HTML.
+                    sb.Append(SECTION_USERNAME.Replace("{USERNAME}", r.RequestorUsername.HTMLEncode()));
                     sb.Append(TABLE_LIST_START);
                     sb.Append(LIST_TABLE_START2);
                     UserName = r.RequestorUsername;

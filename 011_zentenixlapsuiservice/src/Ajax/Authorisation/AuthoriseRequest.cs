@@ -274,7 +274,7 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
                 {
                     using (SmallNote sn = new SmallNote(Builder.HTMLContent))
                     {
-                        sn.AppendFormat(Builder.GetLanguageString("authorisationRequest_NoJustification"), _requests[0].RequestorUsername);
+                        sn.AppendFormat(Builder.GetLanguageString("authorisationRequest_NoJustification"), _requests[0].RequestorUsername.HTMLEncode());
                     }
                 }
                 else
@@ -282,8 +282,8 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
                     using (SmallNote sn = new SmallNote(Builder.HTMLContent))
                     {
                         // The requestor's username fills the placeholder in the language string;
-                        // the justification below is encoded separately.
-                        sn.AppendFormat("<strong>" + Builder.GetLanguageString("authorisationRequest_ProvidedJustification") + "</strong><br />", _requests[0].RequestorUsername);
+                        // it and the justification below are encoded.
+                        sn.AppendFormat("<strong>" + Builder.GetLanguageString("authorisationRequest_ProvidedJustification") + "</strong><br />", _requests[0].RequestorUsername.HTMLEncode());
                         sn.Append(_requests[0].Justification.HTMLEncode());
                     }
                 }
@@ -342,7 +342,7 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
                                 continue;
                             }
                             tr.AddCell(reqType);
-                            tr.AddCell(r.RequestorDomain + "/" + r.RequestorUsername);
+                            tr.AddCell((r.RequestorDomain + "/" + r.RequestorUsername).HTMLEncode());
                             // The hidden input carries the request ID with each row so all listed
                             // requests are posted together.
                             tr.AddCell(string.Format("<input type=\"hidden\" name=\"requests[]\" value=\"{0}\">{1}", r.RequestID, (r.Hostname ?? "").HTMLEncode()));

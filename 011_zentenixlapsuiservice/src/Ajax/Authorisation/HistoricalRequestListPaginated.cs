@@ -187,7 +187,7 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
                             else
                                 r.AddIconCell(LineAwesomeIcon.UserEdit, BootstrapColour.Secondary, Builder.GetLanguageString("authorisationRequestList_ResetPassword"), true);
 
-                            r.AddCell(request.RequestorDomain + "/" + request.RequestorUsername);
+                            r.AddCell((request.RequestorDomain + "/" + request.RequestorUsername).HTMLEncode());
 
                             using (Cell c = r.InitialiseCell())
                             {
