@@ -139,7 +139,7 @@ namespace zentenix.lapsui.db.LAPSDB.Links
         PERM_WRITE = ExpirePasswords, PERM_WRITE_WITHAUTH = ExpirePasswordWithAuthorisation, PERM_WRITE_JUSTIFICATION = ExpirePasswordWithJustification,
         PERM_AUTH = AuthoriseRequests, PERM_AUTHSELFSERVICE = AuthoriseSelfServiceRequests, PERM_READINFO = ReadComputerInfo, PERM_WRITEINFO = WriteComputerInfo,
         ReadPassword = ReadPasswords, PasswordRead = ReadPasswords, ViewPassword = ReadPasswords, ViewPasswords = ReadPasswords, ResetPassword = ExpirePasswords, MarkExpire = ExpirePasswords,
-        PasswordReadWithAuthorisation = ReadPasswordWithAuthorisation, ReadAuthorisedPasswords = ReadPasswords, SubmitAuthRequest = ReadPasswordWithAuthorisation,
+        PasswordReadWithAuthorisation = ReadPasswordWithAuthorisation, ReadAuthorisedPasswords = ReadPasswordWithAuthorisation, SubmitAuthRequest = ReadPasswordWithAuthorisation,
         AuthorisationForceReadPassword = ReadPasswordWithAuthorisation, AuthorisationForceResetPassword = ExpirePasswordWithAuthorisation,
         Justification = ReadPasswordWithJustification, RequirePrivilegedJustification = ReadPasswordWithJustification,
         JustificationForceReadPassword = ReadPasswordWithJustification, JustificationForceResetPassword = ExpirePasswordWithJustification,
