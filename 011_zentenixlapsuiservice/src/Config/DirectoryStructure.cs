@@ -99,7 +99,7 @@ namespace zentenix.lapsui.service.Config {
             }
             // Cuts the path at the comma after the first DC=, so the name runs from the first OU=
             // or CN= through the first domain label.
-            domainEnd = this.Path.IndexOf(",", domainEnd);
+            domainEnd = domainEnd < 0 ? -1 : this.Path.IndexOf(",", domainEnd);
             if (domainEnd < 0) {
                 domainEnd = this.Path.Length;
             }
