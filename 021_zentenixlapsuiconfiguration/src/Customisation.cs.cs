@@ -381,9 +381,8 @@ namespace zentenix.lapsui.configuration
                 return;
             }
 
-            // Lines are split on Environment.NewLine, which is CRLF on Windows, so a file with
-            // LF-only line endings arrives as a single line and yields no entries.
-            string[] lines = alphabetData.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            // CRLF, bare LF and bare CR all separate lines, whatever the platform newline is.
+            string[] lines = alphabetData.Split(new string[] { "\r\n", "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries);
 
             Dictionary<char, string> newPhoneticAlphabet = new Dictionary<char, string>();
             foreach (string line in lines)
