@@ -10,7 +10,7 @@ using EndPoint = zentenix.lapsui.remote.common.EndPoint;
 namespace remoteclient
 {
     /// <summary>
-    /// Example caller of 019's client classes: registers with the service's remote-management port
+    /// Example caller of zentenix.lapsui.remote.common's client classes: registers with the service's remote-management port
     /// under a one-time password, shakes hands and sends one message in the session, printing each answer.
     /// Usage: remoteclient.exe https://host:port/ host-public-key.pem [client-uri]
     /// </summary>

@@ -1,5 +1,5 @@
 // Stand-in for the Windows Firewall COM type library (hnetcfg.dll's NetFwTypeLib interop assembly),
-// declaring only the interfaces and values 022's Network/Firewall.cs uses. There is no COM and no
+// declaring only the interfaces and values zentenix.system's Network/Firewall.cs uses. There is no COM and no
 // "HNetCfg.*" ProgID on this machine, so Firewall's Activator.CreateInstance fails and its own error
 // path answers (firewall not enabled / Error), as on a Windows host without the firewall service.
 using System.Collections;

@@ -5,7 +5,7 @@ ROOT=$(cd "$(dirname "${BASH_SOURCE[0]}")/../.." && pwd)
 # The service's proper name and program; nothing for a name that isn't installed (or not built).
 service_lookup() {
     case "${1,,}" in
-        overlapsprotrial) name=OVERLAPSProTrial; exe=$ROOT/011_zentenixlapsuiservice/bin/Debug/net48/zentenix.lapsui.service.exe ;;
+        overlapsprotrial) name=OVERLAPSProTrial; exe=$ROOT/zentenix.lapsui.service/bin/Debug/net48/zentenix.lapsui.service.exe ;;
         *) return 1 ;;
     esac
     [ -f "$exe" ]

@@ -1,13 +1,13 @@
 /*
  * Stand-in for Windows' httpapi.dll (the http.sys configuration API), for Mono on Linux. It is NOT
- * http.sys. Only the functions 022's zentenix.system.Network.HttpApi calls are exported, and only
+ * http.sys. Only the functions zentenix.system.Network.HttpApi calls are exported, and only
  * the SSL certificate bindings (HttpServiceConfigSSLCertInfo by ip:port, HttpServiceConfigSslSniCertInfo
  * by host:port); other configuration ids return ERROR_INVALID_PARAMETER.
  *
  * Bindings are kept where http.sys keeps them on Windows, HKLM\SYSTEM\CurrentControlSet\Services\HTTP\
  * Parameters\SslBindingInfo and SslSniBindingInfo, here in Mono's file-backed registry
  * ($MONO_REGISTRY_PATH or /etc/mono/registry, LocalMachine, one values.xml per key), so that the
- * registry code in 022's CertificateBindingUtilities and stubs/bin/netsh.exe see the same bindings.
+ * registry code in zentenix.system's CertificateBindingUtilities and stubs/bin/netsh.exe see the same bindings.
  *
  * A binding is then what Mono's HttpListener serves: it reads the certificate and key for a port from
  * ~/.config/.mono/httplistener/<port>.cer (DER) and <port>.pvk. On a set, the certificate is looked up

@@ -1,5 +1,5 @@
 // Stand-in for Windows Management Instrumentation (System.Management), which Mono does not implement.
-// Holds only the types and members 011's WMIHelper calls. A scope connects when its host resolves to
+// Holds only the types and members zentenix.lapsui.service's WMIHelper calls. A scope connects when its host resolves to
 // this machine (any other host answers as a computer without a reachable WMI service: "RPC server is
 // unavailable"), and the classes answer for this machine: Win32_OperatingSystem.Win32ShutdownTracker
 // checks its parameters and reports success without shutting anything down; Win32_Process.Create

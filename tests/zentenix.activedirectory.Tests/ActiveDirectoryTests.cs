@@ -14,7 +14,7 @@ namespace zentenix.activedirectory.Tests
     /// <summary>
     /// The jobs of the directory library against the seeded test domain (stubs/ad/testdomain.sh:
     /// test.lan on 127.0.0.1, libncrypt.so from stubs/ncrypt on LD_LIBRARY_PATH). One class, so
-    /// the tests run one after another and share 015's static domain cache.
+    /// the tests run one after another and share zentenix.activedirectory's static domain cache.
     /// </summary>
     public class ActiveDirectoryTests
     {

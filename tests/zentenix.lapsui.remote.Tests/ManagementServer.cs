@@ -18,7 +18,7 @@ namespace zentenix.lapsui.remote.Tests
 {
     /// <summary>
     /// The host end, in an AppDomain of its own so its static stores and keys are apart from the
-    /// client's: the real WebHost with 019's handler on the management port, as ServiceHandler adds it.
+    /// client's: the real WebHost with zentenix.lapsui.remote.common's handler on the management port, as ServiceHandler adds it.
     /// </summary>
     public class ManagementServer : MarshalByRefObject
     {

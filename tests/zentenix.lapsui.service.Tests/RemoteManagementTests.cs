@@ -45,7 +45,7 @@ namespace zentenix.lapsui.service.Tests
 
     /// <summary>
     /// The remote management port ServiceHandler adds when enabled, answering a client of
-    /// 019's exchange (as tests/zentenix.lapsui.remote.Tests drives it).
+    /// zentenix.lapsui.remote.common's exchange (as tests/zentenix.lapsui.remote.Tests drives it).
     /// </summary>
     [Collection("service")]
     public class RemoteManagementTests
@@ -84,7 +84,7 @@ namespace zentenix.lapsui.service.Tests
         {
             string root = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(root, "stubs", "bin"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
-            string bin = Path.Combine(root, "011_zentenixlapsuiservice", "bin", "Debug", "net48");
+            string bin = Path.Combine(root, "zentenix.lapsui.service", "bin", "Debug", "net48");
             string data = Path.Combine(service.Folder, "remote");
             int httpPort = ServiceFixture.FreePort(), managementPort = ServiceFixture.FreePort();
 

@@ -22,7 +22,7 @@ namespace zentenix.lapsui.service.Tests
     /// initialised as ServiceHandler.OnStart does, the directory account of the test domain
     /// (stubs/ad), test.lan\adminuser added as administrator (as olconfig user /add /admin does), the
     /// directory structure stored as the structure worker stores it, and
-    /// the http WebHost with 011's WebRequestHandler on a free port of 127.0.0.1.
+    /// the http WebHost with zentenix.lapsui.service's WebRequestHandler on a free port of 127.0.0.1.
     /// Tests that use it join the collection "service" (they run one after another).
     /// </summary>
     public class ServiceFixture : IDisposable

@@ -40,7 +40,7 @@ namespace zentenix.lapsui.service.Tests
         {
             string root = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(root, "stubs", "bin"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
-            string bin = Path.Combine(root, "011_zentenixlapsuiservice", "bin", "Debug", "net48");
+            string bin = Path.Combine(root, "zentenix.lapsui.service", "bin", "Debug", "net48");
             string data = Path.Combine(service.Folder, "start");
             Directory.CreateDirectory(data);
             Directory.CreateDirectory("/usr/share/Fabrikam Works");
