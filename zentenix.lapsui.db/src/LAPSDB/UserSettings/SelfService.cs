@@ -316,10 +316,10 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
     public bool LoadByID(long rowId)
     {
       // Obtain connection
-      using (SQLiteConnection voltaConnection = DatabaseSettings.GetConnection())
+      using (SQLiteConnection connection = DatabaseSettings.GetConnection())
       {
         // SELECT
-        using (SQLiteCommand cmd = new SQLiteCommand(voltaConnection))
+        using (SQLiteCommand cmd = new SQLiteCommand(connection))
         {
           // Rows whose Status equals Deleted are reported as not found. The object is then left
           // unchanged and false is returned.
@@ -359,10 +359,10 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
     private bool RefreshID()
     {
       // Obtain connection
-      using (SQLiteConnection voltaConnection = DatabaseSettings.GetConnection())
+      using (SQLiteConnection connection = DatabaseSettings.GetConnection())
       {
         // SELECT
-        using (SQLiteCommand cmd = new SQLiteCommand(voltaConnection))
+        using (SQLiteCommand cmd = new SQLiteCommand(connection))
         {
           // The lookup goes through the unique (UserID, GUID) pair, because after the upsert that
           // pair identifies the row whether it was newly inserted or updated.
@@ -535,10 +535,10 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
     public bool Delete()
     {
       // Obtain connection
-      using (SQLiteConnection voltaConnection = DatabaseSettings.GetConnection())
+      using (SQLiteConnection connection = DatabaseSettings.GetConnection())
       {
         // DELETE
-        using (SQLiteCommand cmd = new SQLiteCommand(voltaConnection))
+        using (SQLiteCommand cmd = new SQLiteCommand(connection))
         {
           // This is a soft delete. The Deleted bit is ORed in so any other status bits survive.
           // LastUpdated is not touched, so DeletePending measures the grace period from the
@@ -564,9 +564,9 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
     /// </returns>
     public static int DeletePending(int pendingPeriodDays = 30)
     {
-      using (SQLiteConnection voltaConnection = DatabaseSettings.GetConnection())
+      using (SQLiteConnection connection = DatabaseSettings.GetConnection())
       {
-        using (SQLiteCommand cmd = new SQLiteCommand(voltaConnection))
+        using (SQLiteCommand cmd = new SQLiteCommand(connection))
         {
           // This is the only physical delete. It removes rows that have the Deleted bit set and
           // whose LastUpdated is before the cutoff. Rows with a NULL LastUpdated fail the
@@ -600,10 +600,10 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
     public static bool UserIsAuthoriser(long userId, string computerGuid = null)
     {
       // Obtain connection
-      using (SQLiteConnection voltaConnection = DatabaseSettings.GetConnection())
+      using (SQLiteConnection connection = DatabaseSettings.GetConnection())
       {
         // Get
-        using (SQLiteCommand cmd = new SQLiteCommand(voltaConnection))
+        using (SQLiteCommand cmd = new SQLiteCommand(connection))
         {
           // The LEFT JOIN matches when AuthoriserID is a group that contains the user, as well as
           // when it is the user directly. A NULL $guid checks all computers. LIMIT 0,1 reduces the
@@ -641,10 +641,10 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
     public static bool AuthorisationMenuVisible(long userId)
     {
       // Obtain connection
-      using (SQLiteConnection voltaConnection = DatabaseSettings.GetConnection())
+      using (SQLiteConnection connection = DatabaseSettings.GetConnection())
       {
         // Get
-        using (SQLiteCommand cmd = new SQLiteCommand(voltaConnection))
+        using (SQLiteCommand cmd = new SQLiteCommand(connection))
         {
           // Two separate UserGroup joins resolve group membership independently. One covers the
           // authoriser side; the other covers the requester side, where only RequiresAuthorisation
@@ -685,9 +685,9 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
     public static bool UserHasManagedBySelfServiceRightsWithAuthorisation(long userId)
     {
       // Obtain connection
-      using (SQLiteConnection voltaConnection = DatabaseSettings.GetConnection())
+      using (SQLiteConnection connection = DatabaseSettings.GetConnection())
       {
-        using (SQLiteCommand cmda = new SQLiteCommand(voltaConnection))
+        using (SQLiteCommand cmda = new SQLiteCommand(connection))
         {
           // The join lets a group's setting count for its members. The value bound to $sswithauth
           // is tested as a mask: every bit in it must be set in User.Settings.
@@ -724,10 +724,10 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
     public static bool UserIsAuthoriserToUser(long authoriserUserId, long clientUserId)
     {
       // Obtain connection
-      using (SQLiteConnection voltaConnection = DatabaseSettings.GetConnection())
+      using (SQLiteConnection connection = DatabaseSettings.GetConnection())
       {
         // Get
-        using (SQLiteCommand cmd = new SQLiteCommand(voltaConnection))
+        using (SQLiteCommand cmd = new SQLiteCommand(connection))
         {
           // Both sides allow either a direct match or group membership, and the two conditions
           // must hold on the same entry. An authoriser of one user's entry has no rights over a
@@ -765,10 +765,10 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
     public static long Count(long userId, bool includeExpired = false)
     {
       // Obtain connection
-      using (SQLiteConnection voltaConnection = DatabaseSettings.GetConnection())
+      using (SQLiteConnection connection = DatabaseSettings.GetConnection())
       {
         // Get
-        using (SQLiteCommand cmd = new SQLiteCommand(voltaConnection))
+        using (SQLiteCommand cmd = new SQLiteCommand(connection))
         {
           // DISTINCT is needed because the group join repeats an entry once for each matching
           // member row. Managed-by placeholder rows are not counted. Expiry is compared with the
@@ -805,10 +805,10 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
     public static bool DeleteForUser(long userId)
     {
       // Obtain connection
-      using (SQLiteConnection voltaConnection = DatabaseSettings.GetConnection())
+      using (SQLiteConnection connection = DatabaseSettings.GetConnection())
       {
         // DELETE
-        using (SQLiteCommand cmd = new SQLiteCommand(voltaConnection))
+        using (SQLiteCommand cmd = new SQLiteCommand(connection))
         {
           // Only entries owned directly by userId are marked. Entries held through a group that
           // the user belongs to are left alone.
@@ -836,10 +836,10 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
     public static bool Delete(long userId, string hostname)
     {
       // Obtain connection
-      using (SQLiteConnection voltaConnection = DatabaseSettings.GetConnection())
+      using (SQLiteConnection connection = DatabaseSettings.GetConnection())
       {
         // DELETE
-        using (SQLiteCommand cmd = new SQLiteCommand(voltaConnection))
+        using (SQLiteCommand cmd = new SQLiteCommand(connection))
         {
           // The match is on Hostname, not GUID, so every entry this user has for that hostname is
           // marked.
@@ -862,10 +862,10 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
     public static int DeleteExpired()
     {
       // Obtain connection
-      using (SQLiteConnection voltaConnection = DatabaseSettings.GetConnection())
+      using (SQLiteConnection connection = DatabaseSettings.GetConnection())
       {
         // DELETE
-        using (SQLiteCommand cmd = new SQLiteCommand(voltaConnection))
+        using (SQLiteCommand cmd = new SQLiteCommand(connection))
         {
           // Rows that are already deleted also match. The returned count can therefore include
           // rows that were flagged before this call.
@@ -892,10 +892,10 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
     public static IReadOnlyList<SelfService> GetSelfServiceComputersForUser(long userId, GetSelfServiceComputerOptions options = GetSelfServiceComputerOptions.IncludeADComputers)
     {
       // Obtain connection
-      using (SQLiteConnection voltaConnection = DatabaseSettings.GetConnection())
+      using (SQLiteConnection connection = DatabaseSettings.GetConnection())
       {
         // Get
-        using (SQLiteCommand cmd = new SQLiteCommand(voltaConnection))
+        using (SQLiteCommand cmd = new SQLiteCommand(connection))
         {
           // The container filters interact. Clearing IncludeADComputers keeps only rows with the
           // Entra placeholder container. Clearing IncludeEntraNamedDevices drops those rows.
@@ -958,10 +958,10 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
     public static long GetAuthorisorForSelfServiceUser(long userId)
     {
       // Obtain connection
-      using (SQLiteConnection voltaConnection = DatabaseSettings.GetConnection())
+      using (SQLiteConnection connection = DatabaseSettings.GetConnection())
       {
         // Get
-        using (SQLiteCommand cmd = new SQLiteCommand(voltaConnection))
+        using (SQLiteCommand cmd = new SQLiteCommand(connection))
         {
           // Group membership counts here too. With LIMIT 1 and no ORDER BY, the authoriser
           // returned when several differ is whichever row SQLite yields first. Expiry is ignored,
@@ -1005,10 +1005,10 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
     public static SelfService GetSelfServiceComputerForUser(long userId, string guid, string containerDistinguishedName, bool includeExpired = false)
     {
       // Obtain connection
-      using (SQLiteConnection voltaConnection = DatabaseSettings.GetConnection())
+      using (SQLiteConnection connection = DatabaseSettings.GetConnection())
       {
         // Get
-        using (SQLiteCommand cmd = new SQLiteCommand(voltaConnection))
+        using (SQLiteCommand cmd = new SQLiteCommand(connection))
         {
           // GUID and container DN must both match. Expiry and LastUpdated are not selected, so
           // they are left null on the returned object.
@@ -1065,10 +1065,10 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
     public static SelfService GetSelfServiceComputerForUserWithContainerGUID(long userId, string guid, string containerGuid, bool includeExpired = false)
     {
       // Obtain connection
-      using (SQLiteConnection voltaConnection = DatabaseSettings.GetConnection())
+      using (SQLiteConnection connection = DatabaseSettings.GetConnection())
       {
         // Get
-        using (SQLiteCommand cmd = new SQLiteCommand(voltaConnection))
+        using (SQLiteCommand cmd = new SQLiteCommand(connection))
         {
           // When the container GUID equals the Entra placeholder, the ADContainer match is
           // skipped. ORDER BY Options ASC picks the least restrictive entry when the user has
@@ -1141,10 +1141,10 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
     public static IReadOnlyList<SelfService.ServiceServiceWithUser> GetSelfServiceUsers(bool includeExpired = false, bool includedDeleted = false)
     {
       // Obtain connection
-      using (SQLiteConnection voltaConnection = DatabaseSettings.GetConnection())
+      using (SQLiteConnection connection = DatabaseSettings.GetConnection())
       {
         // Get
-        using (SQLiteCommand cmd = new SQLiteCommand(voltaConnection))
+        using (SQLiteCommand cmd = new SQLiteCommand(connection))
         {
           // The LEFT JOIN keeps entries whose user row is missing; their Domain, Username and
           // Settings come back empty. No group expansion is done here, so group-owned entries are
