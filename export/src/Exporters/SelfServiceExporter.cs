@@ -30,14 +30,14 @@ namespace export.Exporters
             RootElementName = "SelfServiceUsers";
             ObjectName = "SelfServiceUser";
 
-            SelfService.ServiceServiceWithUser[] users = SelfService.GetSelfServiceUsers(false, false).ToArray();
-            foreach (SelfService.ServiceServiceWithUser user in users)
+            SelfService.SelfServiceWithUser[] users = SelfService.GetSelfServiceUsers(false, false).ToArray();
+            foreach (SelfService.SelfServiceWithUser user in users)
             {
                 ExportUser(user);
             }
         }
 
-        private void ExportUser(SelfService.ServiceServiceWithUser user)
+        private void ExportUser(SelfService.SelfServiceWithUser user)
         {
             // Null entries in the array are skipped, so they produce no row.
             if (user == null)

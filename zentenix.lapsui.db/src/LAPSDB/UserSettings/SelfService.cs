@@ -1110,7 +1110,7 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
     /// <summary>
     /// SelfService extends with user (for Admin console management)
     /// </summary>
-    public class ServiceServiceWithUser : SelfService
+    public class SelfServiceWithUser : SelfService
     {
       /// <summary>
       /// Domain
@@ -1138,7 +1138,7 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
     /// <returns>
     /// List of self service users for admin
     /// </returns>
-    public static IReadOnlyList<SelfService.ServiceServiceWithUser> GetSelfServiceUsers(bool includeExpired = false, bool includedDeleted = false)
+    public static IReadOnlyList<SelfService.SelfServiceWithUser> GetSelfServiceUsers(bool includeExpired = false, bool includedDeleted = false)
     {
       // Obtain connection
       using (SQLiteConnection connection = DatabaseSettings.GetConnection())
@@ -1159,11 +1159,11 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
 
           using (SQLiteDataReader reader = cmd.ExecuteReader())
           {
-            List<SelfService.ServiceServiceWithUser> selfServiceComputers = new List<ServiceServiceWithUser>();
+            List<SelfService.SelfServiceWithUser> selfServiceComputers = new List<SelfServiceWithUser>();
             // Loop result set
             while (reader.Read())
             {
-              SelfService.ServiceServiceWithUser ssComputer = new SelfService.ServiceServiceWithUser()
+              SelfService.SelfServiceWithUser ssComputer = new SelfService.SelfServiceWithUser()
               {
                 SelfServiceID = DatabaseHelpers.SafeGetInt64(reader, 0),
                 UserID = DatabaseHelpers.SafeGetInt64(reader, 1),

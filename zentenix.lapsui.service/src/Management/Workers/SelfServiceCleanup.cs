@@ -60,7 +60,7 @@ namespace zentenix.lapsui.service.Management.Workers
 
                 // Placeholder records are skipped by fixed marker values because they have no AD
                 // computer to look up by GUID and container.
-                foreach(SelfService.ServiceServiceWithUser selfServiceWithUser in SelfService.GetSelfServiceUsers(true, true))
+                foreach(SelfService.SelfServiceWithUser selfServiceWithUser in SelfService.GetSelfServiceUsers(true, true))
                 {
                     // NOTE skip entra GUIDS
                     if(selfServiceWithUser.ContainerDistinguishedName.Equals("entra-self-service-device-placeholder-record", StringComparison.OrdinalIgnoreCase))
