@@ -373,9 +373,9 @@ namespace olconfig_gui.Handlers
                 if (!tag.Contains("|")) { return; }
 
                 // Splits at the first '|', so any later '|' stays in the key.
-                var foo = tag.IndexOf("|");
-                var category = tag.Substring(0, foo);
-                var key = tag.Substring(foo + 1);
+                var separatorIndex = tag.IndexOf("|");
+                var category = tag.Substring(0, separatorIndex);
+                var key = tag.Substring(separatorIndex + 1);
 
                 if (SystemSettings.ClearValue(category, key))
                 {
