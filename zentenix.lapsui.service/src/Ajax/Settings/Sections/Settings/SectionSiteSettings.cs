@@ -1036,11 +1036,11 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Settings
                     }
                     using (Table t = new Table(Builder.HTMLContent))
                     {
-                        foreach (DomainInfo f1 in dg)
+                        foreach (DomainInfo domain in dg)
                         {
                             using (Row r = t.AddRow())
                             {
-                                r.AddCell(f1.Name + (f1.IsRoot ? " (Root)" : ""));
+                                r.AddCell(domain.Name + (domain.IsRoot ? " (Root)" : ""));
                                 using (Cell c = r.InitialiseCell(new ComponentAttributes(null, null, "w-50")))
                                 {
                                     // The cell is opened explicitly so the select below is written
@@ -1053,13 +1053,13 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Settings
                                     {
                                         // The root domain's select is read-only, because the root
                                         // cannot be switched off here.
-                                        if (f1.IsRoot)
+                                        if (domain.IsRoot)
                                             s.Attributes.ReadOnly();
                                         // A null EnabledDomains list means no restriction has been
                                         // saved, so every domain shows as enabled.
-                                        bool enabled = (enabledDomains == null || enabledDomains.Contains(f1.GUID));
-                                        s.AddItem(f1.GUID + "-1", Builder.GetLanguageString("label_Enabled"), enabled);
-                                        s.AddItem(f1.GUID + "-0", Builder.GetLanguageString("label_Disabled"), !enabled);
+                                        bool enabled = (enabledDomains == null || enabledDomains.Contains(domain.GUID));
+                                        s.AddItem(domain.GUID + "-1", Builder.GetLanguageString("label_Enabled"), enabled);
+                                        s.AddItem(domain.GUID + "-0", Builder.GetLanguageString("label_Disabled"), !enabled);
                                     }
                                 }
                             }
@@ -1135,7 +1135,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Settings
             }
             // Each connector setting is one flag set. It holds a first-choice bit and a failover
             // bit, and both selects for an object type read from the same set.
-            DomainFlags aa = ActiveDirectory.UserFlags, bb = ActiveDirectory.GroupFlags, cc = ActiveDirectory.ComputerFlags;
+            DomainFlags userFlags = ActiveDirectory.UserFlags, groupFlags = ActiveDirectory.GroupFlags, computerFlags = ActiveDirectory.ComputerFlags;
             using (HeaderText ht = new HeaderText(Builder.HTMLContent, 6, new ComponentAttributes(null, null, "pl-4")))
             {
                 ht.Append("<i class=\"la la-user text-primary\"></i> " + Builder.GetLanguageString("settings_Site_ActDir_Connectors_Users"));
@@ -1158,9 +1158,9 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Settings
                         using (Select s = new Select(Builder.HTMLContent, new ComponentAttributes("ss-ad-conn-user-first", "ss-ad-conn-user-first")))
                         {
                             s.Required();
-                            s.AddItem((int)DomainFlags.UseLDAP, Builder.GetLanguageString("settings_Site_ActDir_Connectors_1_LDAP"), (aa & DomainFlags.UseLDAP) == DomainFlags.UseLDAP);
-                            s.AddItem((int)DomainFlags.UseDirectorySearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_1_DirectorySearcher"), (aa & DomainFlags.UseDirectorySearcher) == DomainFlags.UseDirectorySearcher);
-                            s.AddItem((int)DomainFlags.UsePrincipalSearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_1_Principals"), (aa & DomainFlags.UsePrincipalSearcher) == DomainFlags.UsePrincipalSearcher);
+                            s.AddItem((int)DomainFlags.UseLDAP, Builder.GetLanguageString("settings_Site_ActDir_Connectors_1_LDAP"), (userFlags & DomainFlags.UseLDAP) == DomainFlags.UseLDAP);
+                            s.AddItem((int)DomainFlags.UseDirectorySearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_1_DirectorySearcher"), (userFlags & DomainFlags.UseDirectorySearcher) == DomainFlags.UseDirectorySearcher);
+                            s.AddItem((int)DomainFlags.UsePrincipalSearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_1_Principals"), (userFlags & DomainFlags.UsePrincipalSearcher) == DomainFlags.UsePrincipalSearcher);
                         }
                     }
                 }
@@ -1179,10 +1179,10 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Settings
                             // Whether the "none" entry is selected depends on what value
                             // DomainFlags.Null has. If another failover bit is also set, more than
                             // one option may be marked selected.
-                            s.AddItem((int)DomainFlags.Null, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_None"), (aa & DomainFlags.Null) == DomainFlags.Null);
-                            s.AddItem((int)DomainFlags.FailUseLDAP, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_LDAP"), (aa & DomainFlags.FailUseLDAP) == DomainFlags.FailUseLDAP);
-                            s.AddItem((int)DomainFlags.FailUseDirectorySearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_DirectorySearcher"), (aa & DomainFlags.FailUseDirectorySearcher) == DomainFlags.FailUseDirectorySearcher);
-                            s.AddItem((int)DomainFlags.FailUsePrincipalSearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_Principals"), (aa & DomainFlags.FailUsePrincipalSearcher) == DomainFlags.FailUsePrincipalSearcher);
+                            s.AddItem((int)DomainFlags.Null, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_None"), (userFlags & DomainFlags.Null) == DomainFlags.Null);
+                            s.AddItem((int)DomainFlags.FailUseLDAP, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_LDAP"), (userFlags & DomainFlags.FailUseLDAP) == DomainFlags.FailUseLDAP);
+                            s.AddItem((int)DomainFlags.FailUseDirectorySearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_DirectorySearcher"), (userFlags & DomainFlags.FailUseDirectorySearcher) == DomainFlags.FailUseDirectorySearcher);
+                            s.AddItem((int)DomainFlags.FailUsePrincipalSearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_Principals"), (userFlags & DomainFlags.FailUsePrincipalSearcher) == DomainFlags.FailUsePrincipalSearcher);
                         }
                     }
                 }
@@ -1209,9 +1209,9 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Settings
                         using (Select s = new Select(Builder.HTMLContent, new ComponentAttributes("ss-ad-conn-group-first", "ss-ad-conn-group-first")))
                         {
                             s.Required();
-                            s.AddItem((int)DomainFlags.UseLDAP, Builder.GetLanguageString("settings_Site_ActDir_Connectors_1_LDAP"), (bb & DomainFlags.UseLDAP) == DomainFlags.UseLDAP);
-                            s.AddItem((int)DomainFlags.UseDirectorySearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_1_DirectorySearcher"), (bb & DomainFlags.UseDirectorySearcher) == DomainFlags.UseDirectorySearcher);
-                            s.AddItem((int)DomainFlags.UsePrincipalSearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_1_Principals"), (bb & DomainFlags.UsePrincipalSearcher) == DomainFlags.UsePrincipalSearcher);
+                            s.AddItem((int)DomainFlags.UseLDAP, Builder.GetLanguageString("settings_Site_ActDir_Connectors_1_LDAP"), (groupFlags & DomainFlags.UseLDAP) == DomainFlags.UseLDAP);
+                            s.AddItem((int)DomainFlags.UseDirectorySearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_1_DirectorySearcher"), (groupFlags & DomainFlags.UseDirectorySearcher) == DomainFlags.UseDirectorySearcher);
+                            s.AddItem((int)DomainFlags.UsePrincipalSearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_1_Principals"), (groupFlags & DomainFlags.UsePrincipalSearcher) == DomainFlags.UsePrincipalSearcher);
                         }
                     }
                 }
@@ -1227,10 +1227,10 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Settings
                         using (Select s = new Select(Builder.HTMLContent, new ComponentAttributes("ss-ad-conn-group-backup", "ss-ad-conn-group-backup")))
                         {
                             s.Required();
-                            s.AddItem((int)DomainFlags.Null, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_None"), (bb & DomainFlags.Null) == DomainFlags.Null);
-                            s.AddItem((int)DomainFlags.FailUseLDAP, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_LDAP"), (bb & DomainFlags.FailUseLDAP) == DomainFlags.FailUseLDAP);
-                            s.AddItem((int)DomainFlags.FailUseDirectorySearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_DirectorySearcher"), (bb & DomainFlags.FailUseDirectorySearcher) == DomainFlags.FailUseDirectorySearcher);
-                            s.AddItem((int)DomainFlags.FailUsePrincipalSearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_Principals"), (bb & DomainFlags.FailUsePrincipalSearcher) == DomainFlags.FailUsePrincipalSearcher);
+                            s.AddItem((int)DomainFlags.Null, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_None"), (groupFlags & DomainFlags.Null) == DomainFlags.Null);
+                            s.AddItem((int)DomainFlags.FailUseLDAP, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_LDAP"), (groupFlags & DomainFlags.FailUseLDAP) == DomainFlags.FailUseLDAP);
+                            s.AddItem((int)DomainFlags.FailUseDirectorySearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_DirectorySearcher"), (groupFlags & DomainFlags.FailUseDirectorySearcher) == DomainFlags.FailUseDirectorySearcher);
+                            s.AddItem((int)DomainFlags.FailUsePrincipalSearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_Principals"), (groupFlags & DomainFlags.FailUsePrincipalSearcher) == DomainFlags.FailUsePrincipalSearcher);
                         }
                     }
                 }
@@ -1257,9 +1257,9 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Settings
                         using (Select s = new Select(Builder.HTMLContent, new ComponentAttributes("ss-ad-conn-computer-first", "ss-ad-conn-computer-first")))
                         {
                             s.Required();
-                            s.AddItem((int)DomainFlags.UseLDAP, Builder.GetLanguageString("settings_Site_ActDir_Connectors_1_LDAP"), (cc & DomainFlags.UseLDAP) == DomainFlags.UseLDAP);
-                            s.AddItem((int)DomainFlags.UseDirectorySearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_1_DirectorySearcher"), (cc & DomainFlags.UseDirectorySearcher) == DomainFlags.UseDirectorySearcher);
-                            s.AddItem((int)DomainFlags.UsePrincipalSearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_1_Principals"), (cc & DomainFlags.UsePrincipalSearcher) == DomainFlags.UsePrincipalSearcher);
+                            s.AddItem((int)DomainFlags.UseLDAP, Builder.GetLanguageString("settings_Site_ActDir_Connectors_1_LDAP"), (computerFlags & DomainFlags.UseLDAP) == DomainFlags.UseLDAP);
+                            s.AddItem((int)DomainFlags.UseDirectorySearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_1_DirectorySearcher"), (computerFlags & DomainFlags.UseDirectorySearcher) == DomainFlags.UseDirectorySearcher);
+                            s.AddItem((int)DomainFlags.UsePrincipalSearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_1_Principals"), (computerFlags & DomainFlags.UsePrincipalSearcher) == DomainFlags.UsePrincipalSearcher);
                         }
                     }
                 }
@@ -1275,10 +1275,10 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Settings
                         using (Select s = new Select(Builder.HTMLContent, new ComponentAttributes("ss-ad-conn-computer-backup", "ss-ad-conn-computer-backup")))
                         {
                             s.Required();
-                            s.AddItem((int)DomainFlags.Null, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_None"), (cc & DomainFlags.Null) == DomainFlags.Null);
-                            s.AddItem((int)DomainFlags.FailUseLDAP, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_LDAP"), (cc & DomainFlags.FailUseLDAP) == DomainFlags.FailUseLDAP);
-                            s.AddItem((int)DomainFlags.FailUseDirectorySearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_DirectorySearcher"), (cc & DomainFlags.FailUseDirectorySearcher) == DomainFlags.FailUseDirectorySearcher);
-                            s.AddItem((int)DomainFlags.FailUsePrincipalSearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_Principals"), (cc & DomainFlags.FailUsePrincipalSearcher) == DomainFlags.FailUsePrincipalSearcher);
+                            s.AddItem((int)DomainFlags.Null, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_None"), (computerFlags & DomainFlags.Null) == DomainFlags.Null);
+                            s.AddItem((int)DomainFlags.FailUseLDAP, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_LDAP"), (computerFlags & DomainFlags.FailUseLDAP) == DomainFlags.FailUseLDAP);
+                            s.AddItem((int)DomainFlags.FailUseDirectorySearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_DirectorySearcher"), (computerFlags & DomainFlags.FailUseDirectorySearcher) == DomainFlags.FailUseDirectorySearcher);
+                            s.AddItem((int)DomainFlags.FailUsePrincipalSearcher, Builder.GetLanguageString("settings_Site_ActDir_Connectors_2_Principals"), (computerFlags & DomainFlags.FailUsePrincipalSearcher) == DomainFlags.FailUsePrincipalSearcher);
                         }
                     }
                 }
@@ -1597,13 +1597,13 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Settings
                 {
                     string select_format = Customisation.DateFormat;
                     bool selected_installed = false;
-                    IReadOnlyList<string> bidf = Customisation.GetBuiltInDateFormats();
-                    foreach (string skey in bidf)
+                    IReadOnlyList<string> dateFormats = Customisation.GetBuiltInDateFormats();
+                    foreach (string dateFormat in dateFormats)
                     {
                         // Each built-in format is previewed with the server's current time.
-                        string example = DateTime.Now.ToString(skey);
-                        s.AddItem(skey, skey + " (" + Builder.GetLanguageString("settings_Site_Customisation_DateTime_Example") + " " + example + ")", Customisation.DateFormat == skey);
-                        if (Customisation.DateFormat == skey)
+                        string example = DateTime.Now.ToString(dateFormat);
+                        s.AddItem(dateFormat, dateFormat + " (" + Builder.GetLanguageString("settings_Site_Customisation_DateTime_Example") + " " + example + ")", Customisation.DateFormat == dateFormat);
+                        if (Customisation.DateFormat == dateFormat)
                             selected_installed = true;
                     }
                     // A stored format that is not built in is kept as a selected "custom" entry.
