@@ -176,26 +176,26 @@ namespace zentenix.lapsui.service.Ajax.Settings.SAML
 			}
 
 			// Host addresses may lack a scheme.
-			List<string> beh = WebHost.ReadHostAddressList();
-			for(int i = 0; i < beh.Count; i++)
+			List<string> hostAddresses = WebHost.ReadHostAddressList();
+			for(int i = 0; i < hostAddresses.Count; i++)
 			{
 				// "http" also matches "https", so addresses that already have either scheme are
 				// left alone.
-				if (!beh[i].StartsWith("http", StringComparison.OrdinalIgnoreCase))
+				if (!hostAddresses[i].StartsWith("http", StringComparison.OrdinalIgnoreCase))
 				{
 					if(WebHost.HTTPSEnabled)
 					{
-						beh[i] = "https://" + beh[i];
+						hostAddresses[i] = "https://" + hostAddresses[i];
 					}
 					else
 					{
-						beh[i] = "http://" + beh[i];
+						hostAddresses[i] = "http://" + hostAddresses[i];
 					}
 				}
 
-				if(!ls.Contains(beh[i], StringComparer.OrdinalIgnoreCase))
+				if(!ls.Contains(hostAddresses[i], StringComparer.OrdinalIgnoreCase))
 				{
-					ls.Add(beh[i]);
+					ls.Add(hostAddresses[i]);
 				}
 			}
 
