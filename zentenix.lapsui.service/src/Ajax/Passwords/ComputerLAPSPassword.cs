@@ -579,10 +579,10 @@ namespace zentenix.lapsui.service.Ajax.Passwords
                                     // both exist.
                                     if (entraDeviceCreds.Count > 0)
                                     {
-                                        foreach(EntraDeviceCredentialsItem copn in entraDeviceCreds)
+                                        foreach(EntraDeviceCredentialsItem credential in entraDeviceCreds)
                                         {
                                             Row tableRow = table.AddRow();
-                                            tableRow.AddCell(ConfigHelpers.ToFormattedDateTime(copn.BackupDateTime.ToLocalTime(), true));
+                                            tableRow.AddCell(ConfigHelpers.ToFormattedDateTime(credential.BackupDateTime.ToLocalTime(), true));
                                             tableRow.AddCell(passwordTrialString, new ComponentAttributes(null, null, "password-font"));
                                         }
                                     }
