@@ -60,14 +60,14 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
 
         protected override void InitButtons()
         {
-            Button reqo = new Button(Builder.HTMLContent, new ComponentAttributes("btn-reqauth"));
-            reqo.Type = Button.ButtonType.Submit;
-            reqo.Attributes.Name = "btn-reqauth";
-            reqo.Text = Builder.GetLanguageString("button_RequestAuthorisation");
-            reqo.Icon = Icons.LineAwesomeIcon.Check_Solid;
-            reqo.Style = Button.ButtonStyle.Primary;
+            Button requestButton = new Button(Builder.HTMLContent, new ComponentAttributes("btn-reqauth"));
+            requestButton.Type = Button.ButtonType.Submit;
+            requestButton.Attributes.Name = "btn-reqauth";
+            requestButton.Text = Builder.GetLanguageString("button_RequestAuthorisation");
+            requestButton.Icon = Icons.LineAwesomeIcon.Check_Solid;
+            requestButton.Style = Button.ButtonStyle.Primary;
 
-            SetButton(ButtonSlot.Slot1, reqo);
+            SetButton(ButtonSlot.Slot1, requestButton);
         }
 
         protected override void WriteBody()
