@@ -51,8 +51,8 @@ namespace zentenix.lapsui.service.WebRequestHandler.Login
                     /// the direct login option in which case the URL will match a pre-configured Idp.
                     /// The error in this case on failed lookup of an Idp by ID or email would indicate tampering with the HTML
                     /// code prior to form submission.
-                    IdPSelectionMethodValue ismval = RequestData.GetEnumFromInt<IdPSelectionMethodValue>("idpmode", IdPSelectionMethodValue.DirectLink);
-                    if (ismval == IdPSelectionMethodValue.ListSelection)
+                    IdPSelectionMethodValue selectionMethod = RequestData.GetEnumFromInt<IdPSelectionMethodValue>("idpmode", IdPSelectionMethodValue.DirectLink);
+                    if (selectionMethod == IdPSelectionMethodValue.ListSelection)
                     {
                         string selectedIdpId = RequestData.GetString("idpid", null, PostDataType.POST, FilterType.None, FilterFlags.None);
                         IdentityProvider selectedIdp = SAML.GetIdentityProvider(selectedIdpId, null);
@@ -62,7 +62,7 @@ namespace zentenix.lapsui.service.WebRequestHandler.Login
                             directBinding = selectedIdp.SupportsHttpRedirectForLogin();
                         }
                     }
-                    else if (ismval == IdPSelectionMethodValue.EmailAddress)
+                    else if (selectionMethod == IdPSelectionMethodValue.EmailAddress)
                     {
                         dynamicIdpEmail = RequestData.GetString("idpemail", null, PostDataType.POST, FilterType.AlphaNumericExtended, FilterFlags.None);
                         IdentityProvider selectedIdp = SAML.GetIdentityProvider(email: dynamicIdpEmail);
