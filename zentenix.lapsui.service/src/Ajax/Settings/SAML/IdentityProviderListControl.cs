@@ -594,13 +594,13 @@ namespace zentenix.lapsui.service.Ajax.Settings.SAML
                 FlexConfiguration flexConfiguration = new FlexConfiguration { Justification = FlexContentJustification.Flex_Justify_Center, Alignment = FlexItemAlignment.Flex_Align_Center, Direction = FlexDirection.Flex_Column };
                 using (Flex flex = new Flex(Builder.HTMLContent, flexConfiguration))
                 {
-                    using (HeaderText text3 = new HeaderText(Builder.HTMLContent, 3))
+                    using (HeaderText heading = new HeaderText(Builder.HTMLContent, 3))
                     {
-                        text3.Append(Builder.GetLanguageString("samlConfig_IdPList_NoIdPsDefined"));
+                        heading.Append(Builder.GetLanguageString("samlConfig_IdPList_NoIdPsDefined"));
                     }
-                    using (HeaderText text5 = new HeaderText(Builder.HTMLContent, 5))
+                    using (HeaderText subheading = new HeaderText(Builder.HTMLContent, 5))
                     {
-                        text5.Append(Builder.GetLanguageString("samlConfig_IdPList_NoIdPsDefined_Desc"));
+                        subheading.Append(Builder.GetLanguageString("samlConfig_IdPList_NoIdPsDefined_Desc"));
                     }
                 }
             }
