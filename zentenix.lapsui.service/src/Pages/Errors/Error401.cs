@@ -65,9 +65,9 @@ namespace zentenix.lapsui.service.Pages.Errors
                     // translation of error_401_Content must keep that placeholder.
                     alert.AppendParagraph(string.Format(Builder.GetLanguageString("error_401_Content", false), _requestedURL));
 
-                    using (var achor = new Anchor(html, "/", new ComponentAttributes(cssclasses: "btn btn-outline-primary")))
+                    using (var anchor = new Anchor(html, "/", new ComponentAttributes(cssclasses: "btn btn-outline-primary")))
                     {
-                        achor.Append(Builder.GetLanguageString("error_ReturnToHomepage", false));
+                        anchor.Append(Builder.GetLanguageString("error_ReturnToHomepage", false));
                     }
                 }
             }

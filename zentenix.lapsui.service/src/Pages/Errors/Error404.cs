@@ -68,9 +68,9 @@ namespace zentenix.lapsui.service.Pages.Errors
 
                     // The link points to the site root, which needs no knowledge of the failed
                     // path.
-                    using (var achor = new Anchor(html, "/", new ComponentAttributes(cssclasses: "btn btn-outline-primary")))
+                    using (var anchor = new Anchor(html, "/", new ComponentAttributes(cssclasses: "btn btn-outline-primary")))
                     {
-                        achor.Append(Builder.GetLanguageString("error_ReturnToHomepage", false));
+                        anchor.Append(Builder.GetLanguageString("error_ReturnToHomepage", false));
                     }
                 }
             }

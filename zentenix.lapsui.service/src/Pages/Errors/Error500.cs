@@ -79,9 +79,9 @@ namespace zentenix.lapsui.service.Pages.Errors
                         alert.AppendParagraph(string.Format(Builder.GetLanguageString("error_500_Error", false), ErrorMessage));
                     }
 
-                    using (var achor = new Anchor(html, "/", new ComponentAttributes(cssclasses: "btn btn-outline-primary")))
+                    using (var anchor = new Anchor(html, "/", new ComponentAttributes(cssclasses: "btn btn-outline-primary")))
                     {
-                        achor.Append(Builder.GetLanguageString("error_ReturnToHomepage", false));
+                        anchor.Append(Builder.GetLanguageString("error_ReturnToHomepage", false));
                     }
                 }
             }
