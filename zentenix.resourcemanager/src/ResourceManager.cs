@@ -100,12 +100,12 @@ namespace zentenix.resourcemanager
               }
 
               // create the wrapper
-              DynResource newCommand = new DynResource()
+              DynResource newResource = new DynResource()
               {
                 ObjectType = type,
                 ResourceType = dres.Type,
               };
-              dynamicResourceCache.TryAdd(filename, newCommand);
+              dynamicResourceCache.TryAdd(filename, newResource);
             }
             catch (Exception ex)
             {
