@@ -887,18 +887,18 @@ namespace zentenix.http.Request
 
             if (!string.IsNullOrWhiteSpace(postDataStr))
             {
-                var strArray = splitQueryString(postDataStr, MaxInputVariablesEach, true);
-                foreach (var data in strArray)
+                var pairs = splitQueryString(postDataStr, MaxInputVariablesEach, true);
+                foreach (var data in pairs)
                 {
                     // Pairs without exactly one '=' are skipped, and so are blank names or values,
                     // so "a=", "=b" and "a=b=c" are all ignored.
-                    string[] strArray2 = data.Split(new [] { '=' });
-                    if (strArray2.Length == 2 && !string.IsNullOrWhiteSpace(strArray2[0]) && !string.IsNullOrWhiteSpace(strArray2[1]))
+                    string[] nameAndValue = data.Split(new [] { '=' });
+                    if (nameAndValue.Length == 2 && !string.IsNullOrWhiteSpace(nameAndValue[0]) && !string.IsNullOrWhiteSpace(nameAndValue[1]))
                     {
                         // Decoding before stripping "[]" means an encoded "%5B%5D" is also
                         // removed; all occurrences go, not only a trailing one.
-                        var key = ConvertFromHTML(strArray2[0]).Replace("[]", string.Empty).Trim();
-                        var value = ConvertFromHTML(strArray2[1]).Trim();
+                        var key = ConvertFromHTML(nameAndValue[0]).Replace("[]", string.Empty).Trim();
+                        var value = ConvertFromHTML(nameAndValue[1]).Trim();
 
                         addPostDataItem(key, value, true);
                     }
@@ -916,16 +916,16 @@ namespace zentenix.http.Request
 
             if (!string.IsNullOrEmpty(getDataStr))
             {
-                var strArray = splitQueryString(getDataStr, MaxInputVariablesEach, true);
-                foreach (string str in strArray)
+                var pairs = splitQueryString(getDataStr, MaxInputVariablesEach, true);
+                foreach (string str in pairs)
                 {
-                    string[] strArray2 = str.Split(new [] { '=' });
-                    if (strArray2.Length == 2 && !string.IsNullOrWhiteSpace(strArray2[0]) && !string.IsNullOrWhiteSpace(strArray2[1]))
+                    string[] nameAndValue = str.Split(new [] { '=' });
+                    if (nameAndValue.Length == 2 && !string.IsNullOrWhiteSpace(nameAndValue[0]) && !string.IsNullOrWhiteSpace(nameAndValue[1]))
                     {
                         // Unlike POST, "[]" here is only stripped at the end of the key, inside
                         // addPostDataItem.
-                        var key = ConvertFromHTML(strArray2[0]).Trim();
-                        var value = ConvertFromHTML(strArray2[1]).Trim();
+                        var key = ConvertFromHTML(nameAndValue[0]).Trim();
+                        var value = ConvertFromHTML(nameAndValue[1]).Trim();
 
                         addPostDataItem(key, value, false);
                     }
