@@ -172,17 +172,17 @@ namespace impsscsv
             });
 
             // Match up the hosts to their respective rows
-            foreach (SelfServiceUser sus in selfServiceUsers)
+            foreach (SelfServiceUser selfServiceUser in selfServiceUsers)
             {
                 foreach (SelfServiceUser computer in computers)
                 {
                     // Copies data only from computers whose lookup filled hostname, GUID and
                     // container, matching names without regard to case.
-                    if (!string.IsNullOrWhiteSpace(computer.ComputerHostname) && !string.IsNullOrWhiteSpace(computer.ComputerGUID) && !string.IsNullOrWhiteSpace(computer.ComputerContainerDN) && String.Compare(sus.Computer, computer.Computer, true) == 0)
+                    if (!string.IsNullOrWhiteSpace(computer.ComputerHostname) && !string.IsNullOrWhiteSpace(computer.ComputerGUID) && !string.IsNullOrWhiteSpace(computer.ComputerContainerDN) && String.Compare(selfServiceUser.Computer, computer.Computer, true) == 0)
                     {
-                        sus.ComputerContainerDN = computer.ComputerContainerDN;
-                        sus.ComputerGUID = computer.ComputerGUID;
-                        sus.ComputerHostname = computer.ComputerHostname;
+                        selfServiceUser.ComputerContainerDN = computer.ComputerContainerDN;
+                        selfServiceUser.ComputerGUID = computer.ComputerGUID;
+                        selfServiceUser.ComputerHostname = computer.ComputerHostname;
                     }
                 }
             }
