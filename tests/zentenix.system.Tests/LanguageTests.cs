@@ -30,17 +30,17 @@ namespace zentenix.system.Tests
             Language language = new Language(code);
             Assert.Equal("en-GB", language.CurrentLanguage);
             Assert.Equal("Delete", language.GetString("button_Delete"));
-            Assert.Equal(string.Empty, Language.IsAvailableLanguage(code));
+            Assert.Equal(string.Empty, Language.GetAvailableLanguageCode(code));
             Assert.Equal("en-GB", Language.GetFirstLanguageFromTwoLetterName("xx"));
         }
 
         [Fact]
         public void AvailableLanguageIsMatchedIgnoringCase()
         {
-            Assert.Equal("en-GB", Language.IsAvailableLanguage("EN-gb"));
+            Assert.Equal("en-GB", Language.GetAvailableLanguageCode("EN-gb"));
             Assert.Contains(Language.AvailableLanguages(), l => l.Code == "en-GB");
             // Languages without a resource of their own are not offered.
-            Assert.Equal(string.Empty, Language.IsAvailableLanguage("de-DE"));
+            Assert.Equal(string.Empty, Language.GetAvailableLanguageCode("de-DE"));
         }
 
         [Fact]

@@ -43,7 +43,7 @@ namespace zentenix.system.Localization
         /// </summary>
         public void SetLanguage(string code)
         {
-            string match = IsAvailableLanguage(code);
+            string match = GetAvailableLanguageCode(code);
             CurrentLanguage = string.IsNullOrWhiteSpace(match) ? DefaultLanguage : match;
             _culture = new CultureInfo(CurrentLanguage);
         }
@@ -79,7 +79,7 @@ namespace zentenix.system.Localization
 
         public static void SetSystemLanguageCode(string code)
         {
-            string match = IsAvailableLanguage(code);
+            string match = GetAvailableLanguageCode(code);
             _systemLanguageCode = string.IsNullOrWhiteSpace(match) ? DefaultLanguage : match;
         }
 
@@ -97,7 +97,7 @@ namespace zentenix.system.Localization
         /// Returns the available language code matching the code given (ignoring case), or an
         /// empty string when it is not available.
         /// </summary>
-        public static string IsAvailableLanguage(string code)
+        public static string GetAvailableLanguageCode(string code)
         {
             if (string.IsNullOrWhiteSpace(code)) return string.Empty;
             LanguageInfo match = AvailableLanguages().FirstOrDefault(x => string.Equals(x.Code, code.Trim(), StringComparison.OrdinalIgnoreCase));

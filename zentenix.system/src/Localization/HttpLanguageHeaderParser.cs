@@ -211,7 +211,7 @@ namespace zentenix.system.Localization
             {
                 // The first candidate that the Language class reports as available wins; otherwise
                 // the loop moves on to the next preference.
-                var match = Language.IsAvailableLanguage(language);
+                var match = Language.GetAvailableLanguageCode(language);
                 if (!string.IsNullOrWhiteSpace(match))
                     return match;
             }

@@ -33,9 +33,9 @@ namespace zentenix.lapsui.service.JSON.Profile
         protected override void LoadData()
         {
             string language = Builder.RequestData.GetString("l", null, Request.PostDataType.Standard, ExtensionMethods.FilterType.TrimAll|ExtensionMethods.FilterType.StripHTML, ExtensionMethods.FilterFlags.SQL);
-            // IsAvailableLanguage returns the accepted code, or an empty value for unsupported
+            // GetAvailableLanguageCode returns the accepted code, or an empty value for unsupported
             // input, which is rejected below.
-            language = Language.IsAvailableLanguage(language);
+            language = Language.GetAvailableLanguageCode(language);
 
             if (string.IsNullOrWhiteSpace(language))
             {
