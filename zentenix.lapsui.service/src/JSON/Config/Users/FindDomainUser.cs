@@ -18,7 +18,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users
 
     [DResourceAttr("finddomainuser.json", 2, 1)]
     [DataContract]
-    internal class FindDonainUser : DynamicJSONResourceEx
+    internal class FindDomainUser : DynamicJSONResourceEx
     {
         /// <summary>
         /// Null when "s" is missing; passed to the directory search unchanged.
@@ -38,7 +38,7 @@ namespace zentenix.lapsui.service.JSON.Config.Users
         private int maxResults = DEFAULT_MAX_RESULTS;
         const int DEFAULT_MAX_RESULTS = 30;
 
-        public FindDonainUser()
+        public FindDomainUser()
         {
         }
 
