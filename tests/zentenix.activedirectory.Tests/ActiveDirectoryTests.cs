@@ -63,7 +63,7 @@ namespace zentenix.activedirectory.Tests
         [Fact]
         public void ContainerPath_IsMadeForADomainOfOneLabel()
         {
-            Assert.Equal("lan/Sales", DomainContainer.DistiguishedNameToPath("OU=Sales,DC=lan"));
+            Assert.Equal("lan/Sales", DomainContainer.DistinguishedNameToPath("OU=Sales,DC=lan"));
         }
 
         [Fact]

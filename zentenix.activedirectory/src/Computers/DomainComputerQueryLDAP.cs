@@ -125,7 +125,7 @@ namespace zentenix.activedirectory.Computers
                     }
                     container.GUID = DomainPropertyReader.ReadGUID(response.Entries[0].Attributes, "objectGUID");
                     container.DistinguishedName = DomainPropertyReader.ReadString(response.Entries[0].Attributes, "distinguishedName");
-                    container.Path = DomainContainer.DistiguishedNameToPath(container.DistinguishedName);
+                    container.Path = DomainContainer.DistinguishedNameToPath(container.DistinguishedName);
                     return container;
                 }
             }
@@ -270,7 +270,7 @@ namespace zentenix.activedirectory.Computers
                                 computer.Container.DistinguishedName = DomainHelper.GetParentDistinguishedName(computer.DistinguishedName);
                                 computer.Container.Name = DomainHelper.GetNameFromDistinguishedName(computer.Container.DistinguishedName);
                                 computer.Container.GUID = DomainPropertyReader.ReadGUID(result.Attributes, "parentGUID");
-                                computer.Container.Path = DomainContainer.DistiguishedNameToPath(computer.Container.DistinguishedName);
+                                computer.Container.Path = DomainContainer.DistinguishedNameToPath(computer.Container.DistinguishedName);
 
                                 if (includeLAPSStatus)
                                 {

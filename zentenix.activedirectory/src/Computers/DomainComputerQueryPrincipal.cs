@@ -111,7 +111,7 @@ namespace zentenix.activedirectory.Computers
                                         cptr.Container.Name = containerObj.Name;
                                         cptr.Container.GUID = containerObj.Guid.ToString();;
                                         cptr.Container.DistinguishedName = containerObj.DistinguishedName;
-                                        cptr.Container.Path = DomainContainer.DistiguishedNameToPath(cptr.Container.DistinguishedName);
+                                        cptr.Container.Path = DomainContainer.DistinguishedNameToPath(cptr.Container.DistinguishedName);
                                     }
 
                                     cptr.PasswordSet = false;
@@ -191,7 +191,7 @@ namespace zentenix.activedirectory.Computers
                         domainContainer.Name = objp.Name;
                         domainContainer.GUID = objp.Guid.ToString();
                         domainContainer.DistinguishedName = objp.DistinguishedName;
-                        domainContainer.Path = DomainContainer.DistiguishedNameToPath(domainContainer.DistinguishedName);
+                        domainContainer.Path = DomainContainer.DistinguishedNameToPath(domainContainer.DistinguishedName);
                     }
 
                     using (var computer = new ComputerPrincipalEx(con.Context))
@@ -714,7 +714,7 @@ namespace zentenix.activedirectory.Computers
                                         cptr.Container.Name = containerObj.Name;
                                         cptr.Container.GUID = containerObj.Guid.ToString();;
                                         cptr.Container.DistinguishedName = containerObj.DistinguishedName;
-                                        cptr.Container.Path = DomainContainer.DistiguishedNameToPath(cptr.Container.DistinguishedName);
+                                        cptr.Container.Path = DomainContainer.DistinguishedNameToPath(cptr.Container.DistinguishedName);
                                     }
 
                                     // Here a missing expiry counts as not expired, unlike the

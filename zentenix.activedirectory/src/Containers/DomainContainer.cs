@@ -438,7 +438,7 @@ namespace zentenix.activedirectory.Containers
         /// <summary>
         /// Convert a Distinguished Name to a Path with / characters separating containers.
         /// </summary>
-        public static string DistiguishedNameToPath(string dn)
+        public static string DistinguishedNameToPath(string dn)
         {
             // Path components come back with the domain first, so the result runs from the domain
             // down to the deepest container.
@@ -459,7 +459,7 @@ namespace zentenix.activedirectory.Containers
         /// </summary>
         public static IReadOnlyList<string> DistinguishedNameToPathComps(string dn)
         {
-            // Blank input gives an empty list, never null. DistiguishedNameToPath maps that empty
+            // Blank input gives an empty list, never null. DistinguishedNameToPath maps that empty
             // list to null.
             if (string.IsNullOrWhiteSpace(dn))
             {
