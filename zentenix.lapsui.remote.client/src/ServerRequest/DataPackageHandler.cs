@@ -60,7 +60,7 @@ namespace zentenix.lapsui.remote.client.ServerRequest
 
         protected abstract void PostDeserialization(DataPackageHandler requestData, string privateKey);
 
-        protected abstract void PrepareReponse(out EncryptedJSONResource response, string privateKey);
+        protected abstract void PrepareResponse(out EncryptedJSONResource response, string privateKey);
 
         protected virtual Dictionary<string, string> GetAdditionalPostVariables()
         {
@@ -134,7 +134,7 @@ namespace zentenix.lapsui.remote.client.ServerRequest
 
             // Set the response.
             EncryptedJSONResource response = null;
-            PrepareReponse(out response, privateKey);
+            PrepareResponse(out response, privateKey);
 
             var serializedResponse = new SerializedDataPackage(response.Build());
             return serializedResponse.SerializeAndEncrypt(sharedKey);

@@ -101,7 +101,7 @@ namespace zentenix.lapsui.remote.client.ServerRequest
             Session.SetSessionProperty("clientkey", remote.PublicKey);
         }
 
-        protected override void PrepareReponse(out EncryptedJSONResource response, string privateKey)
+        protected override void PrepareResponse(out EncryptedJSONResource response, string privateKey)
         {
             response = new InitiateSessionResponse();
         }
