@@ -79,7 +79,7 @@ namespace zentenix.lapsui.entra
         /// </summary>
         /// <param name="search"></param>
         /// <returns></returns>
-        protected string EscapeSeach(string search)
+        protected string EscapeSearch(string search)
         {
             // Backslashes are doubled before quotes are escaped. In the reverse order, the
             // backslash added in front of each quote would be doubled again. For example, a"b
