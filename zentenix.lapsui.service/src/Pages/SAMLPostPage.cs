@@ -147,7 +147,7 @@ namespace zentenix.lapsui.service.Pages
                         {
                             // The logout XML is not checked; if empty, an empty SAMLRequest value
                             // is posted.
-                            samlXml = SAMLHandler.GetSAMLLogouttXmlForPOST(IdPID, Email);
+                            samlXml = SAMLHandler.GetSAMLLogoutXmlForPOST(IdPID, Email);
                         }
 
                         using (var hidInput = new Input(html, Input.InputType.hidden, new ComponentAttributes(default, "SAMLRequest")))

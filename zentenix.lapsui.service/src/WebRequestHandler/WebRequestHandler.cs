@@ -334,7 +334,7 @@ namespace zentenix.lapsui.service.WebRequestHandler
                             // return trip to saml-logout.html can still be checked against it.
                             if (idp.SupportsHttpRedirectForLogout())
                             {
-                                string url = SAMLHandler.GetSAMLLogouttURLForRedirect(Session.AuthenticationIdPID, nameId);
+                                string url = SAMLHandler.GetSAMLLogoutURLForRedirect(Session.AuthenticationIdPID, nameId);
                                 if (!string.IsNullOrWhiteSpace(url))
                                 {
                                     throw new RedirectException(url);

@@ -656,7 +656,7 @@ namespace zentenix.lapsui.service.WebRequestHandler.Login
         /// <param name="idpId">IdP ID</param>
         /// <param name="nameId">Name ID</param>
         /// <returns>URL to direct the user to.</returns>
-        public static string GetSAMLLogouttURLForRedirect(string idpId, string nameId)
+        public static string GetSAMLLogoutURLForRedirect(string idpId, string nameId)
         {
             // Whitespace-only input is also rejected, even though the exception type names only
             // null.
@@ -704,7 +704,7 @@ namespace zentenix.lapsui.service.WebRequestHandler.Login
         /// <param name="idpId">IdP ID</param>
         /// <param name="nameId">Name ID</param>
         /// <returns>XML to be transmitted.</returns>
-        public static string GetSAMLLogouttXmlForPOST(string idpId, string nameId)
+        public static string GetSAMLLogoutXmlForPOST(string idpId, string nameId)
         {
             if (string.IsNullOrWhiteSpace(nameId))
                 throw new ArgumentNullException("nameId");
