@@ -69,9 +69,9 @@ namespace zentenix.http
             session = null;
             if ( _sessions.ContainsKey( sessionHandle ) )
             {
-                IReadOnlyDictionary<string, string> ancilliaryIdentifiers = getAncillaryIdenfiers( request.Headers );
+                IReadOnlyDictionary<string, string> ancillaryIdentifiers = getAncillaryIdentifiers( request.Headers );
 
-                if ( _sessions[sessionHandle].Validate( GetClientIPAddress( request ), ancilliaryIdentifiers ) )
+                if ( _sessions[sessionHandle].Validate( GetClientIPAddress( request ), ancillaryIdentifiers ) )
                 {
                     session = _sessions[sessionHandle];
                     return;
@@ -160,13 +160,13 @@ namespace zentenix.http
         /// </summary>
         /// <param name="headers">HTTP request headers.</param>
         /// <returns>Dictionary of ancilliary identifiers and associated values.</returns>
-        private static IReadOnlyDictionary<string,string> getAncillaryIdenfiers( System.Collections.Specialized.NameValueCollection headers )
+        private static IReadOnlyDictionary<string,string> getAncillaryIdentifiers( System.Collections.Specialized.NameValueCollection headers )
         {
-            SortedDictionary<string, string> ancilliaryIdentifiers = new SortedDictionary<string, string>();
+            SortedDictionary<string, string> ancillaryIdentifiers = new SortedDictionary<string, string>();
 
             if ( headers == null || headers.Count == 0 || !headers.HasKeys() )
             {
-                return ancilliaryIdentifiers;
+                return ancillaryIdentifiers;
             }
 
             foreach ( string? key in headers.AllKeys )
@@ -183,7 +183,7 @@ namespace zentenix.http
                         continue;
                     }
 
-                    ancilliaryIdentifiers.Add( key, headers[key] ?? "NULL" );
+                    ancillaryIdentifiers.Add( key, headers[key] ?? "NULL" );
                 }
                 catch ( Exception ex )
                 {
@@ -191,7 +191,7 @@ namespace zentenix.http
                 }
             }
 
-            return ancilliaryIdentifiers;
+            return ancillaryIdentifiers;
         }
 
         /// <summary>
@@ -203,9 +203,9 @@ namespace zentenix.http
         public static void StartSession( HttpListenerRequest request, out UserSession session, out string sessionHandle )
         {
             sessionHandle = generateSessionHandle();
-            IReadOnlyDictionary<string,string> ancilliaryIdentifiers = getAncillaryIdenfiers( request.Headers );
+            IReadOnlyDictionary<string,string> ancillaryIdentifiers = getAncillaryIdentifiers( request.Headers );
 
-            session = new UserSession( sessionHandle, GetClientIPAddress( request ), ancilliaryIdentifiers );
+            session = new UserSession( sessionHandle, GetClientIPAddress( request ), ancillaryIdentifiers );
 
             if ( !_sessions.TryAdd( sessionHandle, session ) )
             {
