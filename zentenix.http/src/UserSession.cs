@@ -210,14 +210,14 @@ namespace zentenix.http
         /// Generate a unique signature for this user based on the ancilliary identifiers.
         /// </summary>
         /// <param name="userIPAddress">IP address of user.</param>
-        /// <param name="ancilliaryIdentifiers">Ancilliary identifiers (HTTP request headers).</param>
-        private string GenerateUserIdentifier( string userIPAddress, IReadOnlyDictionary<string,string>? ancilliaryIdentifiers )
+        /// <param name="ancillaryIdentifiers">Ancilliary identifiers (HTTP request headers).</param>
+        private string GenerateUserIdentifier( string userIPAddress, IReadOnlyDictionary<string,string>? ancillaryIdentifiers )
         {
             string identifier = "";
 
-            if ( ancilliaryIdentifiers != null && ancilliaryIdentifiers.Count > 0 )
+            if ( ancillaryIdentifiers != null && ancillaryIdentifiers.Count > 0 )
             {
-                foreach ( KeyValuePair<string,string> pair in ancilliaryIdentifiers )
+                foreach ( KeyValuePair<string,string> pair in ancillaryIdentifiers )
                 {
                     identifier = identifier + pair.Value;
                 }
@@ -239,17 +239,17 @@ namespace zentenix.http
         /// Validate some of the session information from the client.
         /// </summary>
         /// <param name="userIPAddress">User IP Address.</param>
-        /// <param name="ancilloryIdentifiers">Ancilliary identifiers (HTTP request headers).</param>
+        /// <param name="ancillaryIdentifiers">Ancilliary identifiers (HTTP request headers).</param>
         /// <returns>True if validation successful.</returns>
-        public bool Validate( string userIPAddress, IReadOnlyDictionary<string,string>? ancilloryIdentifiers )
+        public bool Validate( string userIPAddress, IReadOnlyDictionary<string,string>? ancillaryIdentifiers )
         {
             LastRequest = DateTime.UtcNow;
 
             // Calculate the user identifier signature
             string userAgent = "Unidentified";
-            if ( ancilloryIdentifiers != null && ancilloryIdentifiers.Count > 0 )
+            if ( ancillaryIdentifiers != null && ancillaryIdentifiers.Count > 0 )
             {
-                foreach ( KeyValuePair<string, string> identifier in ancilloryIdentifiers )
+                foreach ( KeyValuePair<string, string> identifier in ancillaryIdentifiers )
                 {
                     if ( identifier.Key.Equals( "User-Agent", StringComparison.InvariantCultureIgnoreCase ) )
                     {
@@ -264,7 +264,7 @@ namespace zentenix.http
                 }
             }
 
-            string signature = GenerateUserIdentifier( userIPAddress, ancilloryIdentifiers );
+            string signature = GenerateUserIdentifier( userIPAddress, ancillaryIdentifiers );
             int thisSignature = GetDeterministicHashCode( signature );
 
             // This is all the explicit user identifying info we have:
