@@ -29,7 +29,7 @@ namespace zentenix.lapsui.db.Management.Users {
         /// otherwise all groups are checked here in parallel, and the caller blocks for up to 60
         /// seconds waiting for the lock.
         /// </summary>
-        public void UpdateGroupMembershipsFromActiveDirectory(DomainQueryConfig groupQueryConfig, CancellationToken cancellationToken, int maxDegressOfParallelism) {
+        public void UpdateGroupMembershipsFromActiveDirectory(DomainQueryConfig groupQueryConfig, CancellationToken cancellationToken, int maxDegreeOfParallelism) {
             if (groupQueryConfig.QueuedGroupMembersCheckEnabled) {
                 foreach (User group in User.AllGroups()) {
                     DBGroupMembershipUpdaterAsync.Enqueue(group);
@@ -71,7 +71,7 @@ namespace zentenix.lapsui.db.Management.Users {
                     }
 
                     ParallelOptions parallelOptions = new ParallelOptions() {
-                        MaxDegreeOfParallelism = maxDegressOfParallelism,
+                        MaxDegreeOfParallelism = maxDegreeOfParallelism,
                         CancellationToken = cancellationToken
                     };
 

@@ -36,16 +36,16 @@ namespace zentenix.lapsui.db.Management.Users {
         /// Fire and forget: the task is not awaited, so exceptions outside Run's own handlers go
         /// unobserved.
         /// </summary>
-        public static void RunAndDontWait(DomainQueryConfig groupQueryConfig, int maxGroupsToDequeue = 10, int maxDegressOfParallelism = 10) {
-            RunAsync(groupQueryConfig, maxGroupsToDequeue, maxDegressOfParallelism).ConfigureAwait(false);
+        public static void RunAndDontWait(DomainQueryConfig groupQueryConfig, int maxGroupsToDequeue = 10, int maxDegreeOfParallelism = 10) {
+            RunAsync(groupQueryConfig, maxGroupsToDequeue, maxDegreeOfParallelism).ConfigureAwait(false);
         }
 
-        public static int Run(DomainQueryConfig groupQueryConfig, int maxGroupsToDequeue = 10, int maxDegressOfParallelism = 10) {
-            return Run(groupQueryConfig, maxGroupsToDequeue, 0, maxDegressOfParallelism);
+        public static int Run(DomainQueryConfig groupQueryConfig, int maxGroupsToDequeue = 10, int maxDegreeOfParallelism = 10) {
+            return Run(groupQueryConfig, maxGroupsToDequeue, 0, maxDegreeOfParallelism);
         }
 
-        public static async Task RunAsync(DomainQueryConfig groupQueryConfig, int maxGroupsToDequeue = 10, int maxDegressOfParallelism = 10) {
-            await Task.Run(() => Run(groupQueryConfig, maxGroupsToDequeue, 0, maxDegressOfParallelism));
+        public static async Task RunAsync(DomainQueryConfig groupQueryConfig, int maxGroupsToDequeue = 10, int maxDegreeOfParallelism = 10) {
+            await Task.Run(() => Run(groupQueryConfig, maxGroupsToDequeue, 0, maxDegreeOfParallelism));
         }
 
         /// <summary>
@@ -53,8 +53,8 @@ namespace zentenix.lapsui.db.Management.Users {
         /// already-running check. At most MAX_ITERATIONS + 1 passes happen per call, for example 4
         /// passes of 10 groups each, which is 40 groups.
         /// </summary>
-        public static int Run(DomainQueryConfig groupQueryConfig, int maxGroupsToDequeue, int iterations, int maxDegressOfParallelism) {
-            Log.Write($"Starting Group Membership Updater (Max Dequeue: {maxGroupsToDequeue}, Iteration: {iterations}, Max Parallelism: {maxDegressOfParallelism})...", LogCat.Verbose);
+        public static int Run(DomainQueryConfig groupQueryConfig, int maxGroupsToDequeue, int iterations, int maxDegreeOfParallelism) {
+            Log.Write($"Starting Group Membership Updater (Max Dequeue: {maxGroupsToDequeue}, Iteration: {iterations}, Max Parallelism: {maxDegreeOfParallelism})...", LogCat.Verbose);
 
             if (Running && iterations == 0) {
                 Log.Write("Group Membership Updater is already running, skipping this request.", LogCat.Verbose);
@@ -86,7 +86,7 @@ namespace zentenix.lapsui.db.Management.Users {
                 var groupMemberCollection = new ConcurrentDictionary<User, IReadOnlyList<DomainUser>>();
 
                 ParallelOptions parallelOptions = new ParallelOptions() {
-                    MaxDegreeOfParallelism = maxDegressOfParallelism,
+                    MaxDegreeOfParallelism = maxDegreeOfParallelism,
                     CancellationToken = ThreadCancellationTokenSource.Token
                 };
 
@@ -154,7 +154,7 @@ namespace zentenix.lapsui.db.Management.Users {
                 // the follow-up pass.
                 if (Count() > 0 && iterations < MAX_ITERATIONS) {
                     if (maxGroupsToDequeue > 0) {
-                        updatedCount += Run(groupQueryConfig, maxGroupsToDequeue, iterations + 1, maxDegressOfParallelism);
+                        updatedCount += Run(groupQueryConfig, maxGroupsToDequeue, iterations + 1, maxDegreeOfParallelism);
                     }
                 }
             } catch (Exception ex) {
