@@ -346,29 +346,29 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerInfo
                 tbl.AddRow(Builder.GetLanguageString("computerInfo_Row_ServicePrincipalNames"), spn);
                 tbl.AddRow(Builder.GetLanguageString("computerInfo_Row_WhenCreated"), ComputerInfo.WhenCreated == null ? notSetValue : ComputerInfo.WhenCreated.Value.ToFormattedDateTime(true));
                 tbl.AddRow(Builder.GetLanguageString("computerInfo_Row_WhenChanged"), ComputerInfo.WhenChanged == null ? notSetValue : ComputerInfo.WhenChanged.Value.ToFormattedDateTime(true));
-                string lapsStaus = "";
+                string lapsStatus = "";
                 // The expiry suffix is added only when an expiry date exists. PasswordExpired
                 // decides whether it reads as "expired at" or "expires at".
                 if (ComputerInfo.PasswordSet)
                 {
-                    lapsStaus = Builder.GetLanguageString("computerInfo_LAPSSet");
+                    lapsStatus = Builder.GetLanguageString("computerInfo_LAPSSet");
                     if (ComputerInfo.PasswordExpiryDate.HasValue)
                     {
                         if (ComputerInfo.PasswordExpired)
                         {
-                            lapsStaus += $" ({Builder.GetLanguageString("computerInfo_LAPSExpiredAt")} {ComputerInfo.PasswordExpiryDate.Value.ToFormattedDateTime(true)})";
+                            lapsStatus += $" ({Builder.GetLanguageString("computerInfo_LAPSExpiredAt")} {ComputerInfo.PasswordExpiryDate.Value.ToFormattedDateTime(true)})";
                         }
                         else
                         {
-                            lapsStaus += $" ({Builder.GetLanguageString("computerInfo_LAPSExpiresAt")} {ComputerInfo.PasswordExpiryDate.Value.ToFormattedDateTime(true)})";
+                            lapsStatus += $" ({Builder.GetLanguageString("computerInfo_LAPSExpiresAt")} {ComputerInfo.PasswordExpiryDate.Value.ToFormattedDateTime(true)})";
                         }
                     }
                 }
                 else
                 {
-                    lapsStaus = LineAwesome.ToItalic(LineAwesomeIcon.BanSolid, zentenix.http.Components.Bootstrap.BootstrapColour.Red) + " " + Builder.GetLanguageString("computerInfo_LAPSNotSet");
+                    lapsStatus = LineAwesome.ToItalic(LineAwesomeIcon.BanSolid, zentenix.http.Components.Bootstrap.BootstrapColour.Red) + " " + Builder.GetLanguageString("computerInfo_LAPSNotSet");
                 }
-                tbl.AddRow(Builder.GetLanguageString("computerInfo_Row_LAPSStatus"), lapsStaus);
+                tbl.AddRow(Builder.GetLanguageString("computerInfo_Row_LAPSStatus"), lapsStatus);
 
                 // The reveal link needs both the global configuration switch and ReadComputerInfo.
                 // Admins pass the flag check because they hold All.
