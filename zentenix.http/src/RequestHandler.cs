@@ -305,13 +305,13 @@ namespace zentenix.http
       return allWritten;
     }
 
-    private string TrimCookieValue(string value, int desiredLengthInByes)
+    private string TrimCookieValue(string value, int desiredLengthInBytes)
     {
       // Returns the longest prefix whose UTF-8 size fits, so a multi-byte character is never half
       // kept. A budget of zero or less returns an empty string.
       for (int i = value.Length - 1; i >= 0; i--)
       {
-        if (Encoding.UTF8.GetByteCount(value.Substring(0, i + 1)) <= desiredLengthInByes)
+        if (Encoding.UTF8.GetByteCount(value.Substring(0, i + 1)) <= desiredLengthInBytes)
           return value.Substring(0, i + 1);
       }
 
