@@ -23,18 +23,18 @@ namespace zentenix.system.ExtensionMethods
                 query = queryUrlPair.Length > 1 ? queryUrlPair[1] : string.Empty;
             }
 
-            var paramerterCollection = HttpUtility.ParseQueryString(query);
+            var parameterCollection = HttpUtility.ParseQueryString(query);
             // Add keeps existing values under the same name, so a repeated name ends up with
             // several values.
-            paramerterCollection.Add(paramName, paramValue);
+            parameterCollection.Add(paramName, paramValue);
 
             var uriKind = url.IsAbsoluteUri ? UriKind.Absolute : UriKind.Relative;
 
 
             // The Count check is always false after the Add or set above, so the query branch is
             // the one taken.
-            return paramerterCollection.Count == 0 ? new Uri(fullQuery, uriKind)
-            : new Uri(string.Format("{0}?{1}", fullQuery, paramerterCollection), uriKind);
+            return parameterCollection.Count == 0 ? new Uri(fullQuery, uriKind)
+            : new Uri(string.Format("{0}?{1}", fullQuery, parameterCollection), uriKind);
         }
 
         public static Uri SetParameter(this Uri url, string paramName, string paramValue)
@@ -50,15 +50,15 @@ namespace zentenix.system.ExtensionMethods
                 query = queryUrlPair.Length > 1 ? queryUrlPair[1] : string.Empty;
             }
                       
-            var paramerterCollection = HttpUtility.ParseQueryString(query);
+            var parameterCollection = HttpUtility.ParseQueryString(query);
             // The indexer replaces every existing value for the name, unlike AddParameter.
-            paramerterCollection[paramName] = paramValue;
+            parameterCollection[paramName] = paramValue;
 
             var uriKind = url.IsAbsoluteUri ? UriKind.Absolute : UriKind.Relative;
             
 
-            return paramerterCollection.Count == 0 ? new Uri(fullQuery, uriKind)
-                : new Uri(string.Format("{0}?{1}", fullQuery, paramerterCollection), uriKind);
+            return parameterCollection.Count == 0 ? new Uri(fullQuery, uriKind)
+                : new Uri(string.Format("{0}?{1}", fullQuery, parameterCollection), uriKind);
         }
     }
 }
