@@ -15,7 +15,7 @@ namespace dbdiag.DatabaseTests
 
 		public override string CmdLine => "transact";
 
-		public override string Help => "This test will search for \"elitqs_*\" files in common locations which can build up if a database is experiencing locking issues." + Environment.NewLine + Environment.NewLine + "Usage:" + Environment.NewLine + "dbdiag.exe transact";
+		public override string Help => "This test will search for \"etilqs_*\" files in common locations which can build up if a database is experiencing locking issues." + Environment.NewLine + Environment.NewLine + "Usage:" + Environment.NewLine + "dbdiag.exe transact";
 
 		public override void ParseArgs(string[] args)
 		{
