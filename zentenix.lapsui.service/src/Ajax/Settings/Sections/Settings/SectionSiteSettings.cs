@@ -1018,7 +1018,7 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Settings
             {
                 // Domains are grouped by forest name, with the forests in alphabetical order. Each
                 // forest gets its own heading and table.
-                var f = domains.OrderBy(k => k.ForestName).GroupBy(k => k.ForestName);
+                var forests = domains.OrderBy(k => k.ForestName).GroupBy(k => k.ForestName);
                 List<string> enabledDomains = ActiveDirectory.EnabledDomains;
                 using (HeaderText ht = new HeaderText(Builder.HTMLContent, 5))
                 {
@@ -1028,15 +1028,15 @@ namespace zentenix.lapsui.service.Ajax.Settings.Sections.Settings
                 {
                     sn.Append(Builder.GetLanguageString("settings_Site_ActDir_Domains_Desc"));
                 }
-                foreach (var dg in f)
+                foreach (var forest in forests)
                 {
                     using (HeaderText ht = new HeaderText(Builder.HTMLContent, 5))
                     {
-                        ht.Append(Builder.GetLanguageString("settings_Site_ActDir_Domains_Forest") + " " + dg.Key);
+                        ht.Append(Builder.GetLanguageString("settings_Site_ActDir_Domains_Forest") + " " + forest.Key);
                     }
                     using (Table t = new Table(Builder.HTMLContent))
                     {
-                        foreach (DomainInfo domain in dg)
+                        foreach (DomainInfo domain in forest)
                         {
                             using (Row r = t.AddRow())
                             {
