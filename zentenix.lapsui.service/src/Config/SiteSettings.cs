@@ -228,8 +228,8 @@ namespace zentenix.lapsui.service.Config
 			GroupUpdateFrequencyInSeconds = DEFAULT_GROUP_UPDATE_FREQUENCY_SECS;
 			HeaderTitle = null;
 			HeaderTitleLong = null;
-			MaxInputStreamSizeBytes = 5*1024*1024; // 5mb
-			MaxInputVarsPerRequest = MAX_HISTORY_FILE_AGE;
+			MaxInputStreamSizeBytes = zentenix.http.Request.RequestData.MAX_STREAM_SIZE_DEFAULT; // 5mb
+			MaxInputVarsPerRequest = zentenix.http.Request.RequestData.MAX_INPUT_VARS_DEFAULT;
 			DateFormat = null;
 			AutoResetAfterAccess = -1;
 			AutoResetAfterAccessSelfService = -1;
@@ -243,8 +243,8 @@ namespace zentenix.lapsui.service.Config
 			HistoryFileMaxAgeDays = DEFAULT_HISTORY_FILE_MAX_AGE;
 			UpdateFrequencyInSeconds = DEFAULT_UPDATE_FREQUENCY_SECS;
 			GroupUpdateFrequencyInSeconds = DEFAULT_GROUP_UPDATE_FREQUENCY_SECS;
-			MaxInputStreamSizeBytes = 5*1024*1024; // 5mb
-			MaxInputVarsPerRequest = MAX_HISTORY_FILE_AGE;
+			MaxInputStreamSizeBytes = zentenix.http.Request.RequestData.MAX_STREAM_SIZE_DEFAULT; // 5mb
+			MaxInputVarsPerRequest = zentenix.http.Request.RequestData.MAX_INPUT_VARS_DEFAULT;
 			// Request limits are applied immediately, so defaults take effect even before any
 			// load.
 			zentenix.http.Request.RequestData.SetLimits(MaxInputStreamSizeBytes, MaxInputVarsPerRequest);
@@ -271,10 +271,10 @@ namespace zentenix.lapsui.service.Config
 			// Out-of-range arguments are silently replaced by the defaults rather than rejected.
 			MaxInputStreamSizeBytes = maxInputStreamSize;
 			MaxInputVarsPerRequest = maxInputVarsPerRequest;
-			if (MaxInputStreamSizeBytes < 1024 || MaxInputStreamSizeBytes > 134217728)
-				MaxInputStreamSizeBytes = 5*1024*1024;
-			if (MaxInputVarsPerRequest < 500 || MaxInputVarsPerRequest > 10000)
-				MaxInputVarsPerRequest = MAX_HISTORY_FILE_AGE;
+			if (MaxInputStreamSizeBytes < zentenix.http.Request.RequestData.MAX_STREAM_SIZE_MIN || MaxInputStreamSizeBytes > zentenix.http.Request.RequestData.MAX_STREAM_SIZE_MAX)
+				MaxInputStreamSizeBytes = zentenix.http.Request.RequestData.MAX_STREAM_SIZE_DEFAULT;
+			if (MaxInputVarsPerRequest < zentenix.http.Request.RequestData.MAX_INPUT_VARS_MIN || MaxInputVarsPerRequest > zentenix.http.Request.RequestData.MAX_INPUT_VARS_MAX)
+				MaxInputVarsPerRequest = zentenix.http.Request.RequestData.MAX_INPUT_VARS_DEFAULT;
 			zentenix.http.Request.RequestData.SetLimits(MaxInputStreamSizeBytes, MaxInputVarsPerRequest);
 		}
 
@@ -355,15 +355,15 @@ namespace zentenix.lapsui.service.Config
 
 			// Allowed stream size is 1,024 to 134,217,728 bytes (128 MiB). Anything outside falls
 			// back to 5,242,880 bytes (5 MiB).
-			if (MaxInputStreamSizeBytes < 1024 || MaxInputStreamSizeBytes > 134217728)
+			if (MaxInputStreamSizeBytes < zentenix.http.Request.RequestData.MAX_STREAM_SIZE_MIN || MaxInputStreamSizeBytes > zentenix.http.Request.RequestData.MAX_STREAM_SIZE_MAX)
 			{
-				MaxInputStreamSizeBytes = 5*1024*1024;
+				MaxInputStreamSizeBytes = zentenix.http.Request.RequestData.MAX_STREAM_SIZE_DEFAULT;
 				ChangedAfterLoad = true;
 			}
 
-			if (MaxInputVarsPerRequest < 500 || MaxInputVarsPerRequest > 10000)
+			if (MaxInputVarsPerRequest < zentenix.http.Request.RequestData.MAX_INPUT_VARS_MIN || MaxInputVarsPerRequest > zentenix.http.Request.RequestData.MAX_INPUT_VARS_MAX)
 			{
-				MaxInputVarsPerRequest = MAX_HISTORY_FILE_AGE;
+				MaxInputVarsPerRequest = zentenix.http.Request.RequestData.MAX_INPUT_VARS_DEFAULT;
 				ChangedAfterLoad = true;
 			}
 
