@@ -415,13 +415,13 @@ namespace zentenix.lapsui.service.Config
 				ChangedAfterLoad = true;
 			}
 
-			if ((int)ComputerFlags == 0)
+			if (ComputerFlags == DomainFlags.None)
 			{
 				ComputerFlags = DomainFlags.GC;
 				ChangedAfterLoad = true;
 			}
 
-			if ((int)GroupFlags == 0)
+			if (GroupFlags == DomainFlags.None)
 			{
 				GroupFlags = DomainFlags.GC;
 
@@ -447,7 +447,7 @@ namespace zentenix.lapsui.service.Config
 				ChangedAfterLoad = true;
 			}
 
-			if ((int)UserFlags == 0)
+			if (UserFlags == DomainFlags.None)
 			{
 				UserFlags = DomainFlags.GC;
 				ChangedAfterLoad = true;
@@ -512,7 +512,7 @@ namespace zentenix.lapsui.service.Config
 		{
 			newValue = flags;
 			bool changed = false;
-			if ((int)newValue == 0)
+			if (newValue == DomainFlags.None)
 			{
 				newValue = defaultValue;
 				changed = true;
