@@ -574,7 +574,7 @@ namespace zentenix.lapsui.db.LAPSDB.History
         public static bool DeleteHiddenStatusEntries(long userId, HistoryAction includeActions)
         {
             includeActions = HistoryActionHelper.OnlyHiddenItems(includeActions);
-            if ((long)includeActions == 0)
+            if (includeActions == HistoryAction.None)
                 return true; // nothing to delete :)
 
             using (SQLiteConnection connection = DatabaseSettings.GetConnection())
