@@ -541,7 +541,7 @@ namespace zentenix.lapsui.service.JSON.Config
 
             // 1441 is one minute more than a full day and is used as the marker for overnight-only
             // updates; it must be read before the conversion to seconds below.
-            bool onlyOvernight = updateTimerInMins == 1441;
+            bool onlyOvernight = updateTimerInMins == Ajax.Settings.Sections.Settings.SectionSiteSettings.AD_UPDATE_INTERVAL_24_OVERNIGHT;
             bool structUpdateDisabled = updateTimerInMins == 0;
             // For example 30 minutes becomes 1800 seconds and the 1441 marker becomes 86460
             // seconds.
