@@ -220,7 +220,7 @@ namespace zentenix.lapsui.service.Management.ComputerManagement
                 Dictionary<string, object> ipDict = new Dictionary<string, object> {
                     { nameof(Timeout), (uint)this.Timeout },
                     { nameof(Comment), this.Comment },
-                    { "ReasonCode", (uint)WMIHelper.SHTDN_REASON_FLAG_PLANNED },
+                    { "ReasonCode", WMIHelper.SHTDN_REASON_FLAG_PLANNED },
                     { "Flags", this.Force ? (int)WMIHelper.Win32ShutdownFlags.Forced | (int)WMIHelper.Win32ShutdownFlags.Reboot : (int)WMIHelper.Win32ShutdownFlags.Reboot }
                 };
                 List<string> opList = new List<string>() { "ReturnValue" };
