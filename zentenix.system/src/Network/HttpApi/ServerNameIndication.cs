@@ -114,7 +114,7 @@ namespace zentenix.system.Network.HttpApi
                                                   IntPtr.Zero);
 
                     // If the URL already exists, remove and recreate it with the new reservation.
-                    if (result == 183) // ERROR_ALREADY_EXISTS
+                    if (result == HttpApiNative.ERROR_ALREADY_EXISTS)
                     {
                         // The same buffer serves as the delete key; delete only reads KeyDesc, so
                         // the full set structure can be passed.
@@ -200,7 +200,7 @@ namespace zentenix.system.Network.HttpApi
                     result = HttpApiNative.HttpQueryServiceConfiguration(IntPtr.Zero, httpConfigId, pSrvConfigQuery, pQueryLength, pSettings, settingsLength, out settingsLength, IntPtr.Zero);
                     // A missing binding is an expected result here rather than an error, so null
                     // is returned instead of throwing.
-                    if (result == 2) // ERROR_FILE_NOT_FOUND
+                    if (result == HttpApiNative.ERROR_FILE_NOT_FOUND)
                     {
                         Log.Write("SNI binding for hostname {0} on port {1} could not be found.", LogCat.Status, hostname, port);
                         return null;
@@ -208,7 +208,7 @@ namespace zentenix.system.Network.HttpApi
 
                     // Any status other than 2 or 122, including an unexpected 0, ends up in the
                     // Win32Exception at the else branch.
-                    if (result == 122) // ERROR_INSUFFICIENT_BUFFER
+                    if (result == HttpApiNative.ERROR_INSUFFICIENT_BUFFER)
                     {
                         pSettings = Marshal.AllocCoTaskMem(settingsLength);
                         try
@@ -300,11 +300,11 @@ namespace zentenix.system.Network.HttpApi
                             IntPtr.Zero);
 
                         // If result code is ERROR_NO_MORE_ITEMS there are no further entries.
-                        if (currentStatus == 259)
+                        if (currentStatus == HttpApiNative.ERROR_NO_MORE_ITEMS)
                             break;
 
                         // If result code is ERROR_INSUFFICIENT_BUFFER continue after resizing the buffer.
-                        if (currentStatus == 122)
+                        if (currentStatus == HttpApiNative.ERROR_INSUFFICIENT_BUFFER)
                         {
                             // A fresh buffer is allocated for each entry at the size HTTP.sys
                             // reported for that entry.
@@ -398,7 +398,7 @@ namespace zentenix.system.Network.HttpApi
                                                   IntPtr.Zero);
 
                     // Throw new exception if we get an error, other than entry not found.
-                    if (result == 2) // ERROR_FILE_NOT_FOUND
+                    if (result == HttpApiNative.ERROR_FILE_NOT_FOUND)
                         return;
 
                     // Deleting a binding that does not exist is a no-op rather than an error.

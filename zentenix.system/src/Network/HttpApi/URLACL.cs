@@ -92,12 +92,12 @@ namespace zentenix.system.Network.HttpApi
                             IntPtr.Zero);
 
                         // If result code is ERROR_NO_MORE_ITEMS there are no further entries.
-                        if (currentStatus == 259)
+                        if (currentStatus == HttpApiNative.ERROR_NO_MORE_ITEMS)
                             break;
 
                         // If result code is ERROR_INSUFFICIENT_BUFFER continue after resizing
                         // the buffer.
-                        if (currentStatus == 122)
+                        if (currentStatus == HttpApiNative.ERROR_INSUFFICIENT_BUFFER)
                         {
                             // After a 122 status this holds the required size reported by the
                             // probe.
@@ -222,7 +222,7 @@ namespace zentenix.system.Network.HttpApi
                 }
                 // 183 means the prefix is already reserved; the old entry is replaced with the new
                 // descriptor.
-                if (result == 183)
+                if (result == HttpApiNative.ERROR_ALREADY_EXISTS)
                 {
                     // Delete existing reservation and try again.
                     result = HttpApiNative.HttpDeleteServiceConfiguration(IntPtr.Zero, 
