@@ -209,7 +209,7 @@ namespace zentenix.system.Network.HttpApi
             using (var httpApiRequest = new HttpApiRequest())
             {
                 var httpApiBindings = new List<SslCertificateInfo>();
-                uint result = (uint)HttpApiNative.ERROR_SUCCESS;
+                uint result = HttpApiNative.ERROR_SUCCESS;
                 uint index = 0;
 
                 // list all bindings (detect with the index of the structure when no bindings objects can be acquired)
