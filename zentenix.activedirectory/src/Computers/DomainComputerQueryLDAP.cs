@@ -184,7 +184,7 @@ namespace zentenix.activedirectory.Computers
             // limits how many simultaneous connections go to the directory.
             ParallelOptions options = new ParallelOptions()
             {
-                MaxDegreeOfParallelism = 4
+                MaxDegreeOfParallelism = DomainComputer.MAX_PARALLELISM
             };
             // Each entry point gets its own try/catch so that one failing domain only logs an
             // error and the remaining domains still contribute results.

@@ -53,7 +53,7 @@ namespace zentenix.activedirectory.Computers
 
             // Parallel limited to 4 at a time - Better performance than unlimited or non-parallel.
             ParallelOptions popts = new ParallelOptions();
-            popts.MaxDegreeOfParallelism = 4;
+            popts.MaxDegreeOfParallelism = DomainComputer.MAX_PARALLELISM;
 
             // Each domain gets its own connection inside the loop body, so no directory context is
             // shared between threads.
@@ -664,7 +664,7 @@ namespace zentenix.activedirectory.Computers
 
             // Parallel limited to 4 at a time - Better performance than unlimited or non-parallel.
             ParallelOptions popts = new ParallelOptions();
-            popts.MaxDegreeOfParallelism = 4;
+            popts.MaxDegreeOfParallelism = DomainComputer.MAX_PARALLELISM;
 
             Parallel.ForEach(dinfo, popts, (domainInfo) =>
             {

@@ -134,7 +134,7 @@ namespace zentenix.activedirectory.Users
 
             // At most four domains are queried at once, which bounds the number of directory
             // connections open at the same time.
-            var parallelOptions = new ParallelOptions {MaxDegreeOfParallelism = 4};
+            var parallelOptions = new ParallelOptions {MaxDegreeOfParallelism = DomainUser.MAX_PARALLELISM};
 
             Parallel.ForEach(idc_domain, parallelOptions, domainInfo =>
             {
