@@ -49,13 +49,11 @@ namespace zentenix.system.Network
         {
             try
             {
-                JsonElement tmp;
                 using (JsonDocument document = JsonDocument.Parse(jsonString))
                 {
-                    tmp = document.RootElement;
                     // Clone copies the element so it stays valid after the JsonDocument is
                     // disposed.
-                    return tmp.Clone();
+                    return document.RootElement.Clone();
                 }
             }
             catch (Exception ex)
