@@ -477,8 +477,7 @@ namespace zentenix.system.Security
             using (var hmac = new HMACSHA256(key))
             {
                 var valueBytes = Encoding.UTF8.GetBytes(value);
-                var hash = hmac.ComputeHash(valueBytes);
-                return hash;
+                return hmac.ComputeHash(valueBytes);
             }
         }
 
@@ -589,8 +588,7 @@ namespace zentenix.system.Security
 
             using (var pbkdf2 = new Rfc2898DeriveBytes(preMasterSecret, combinedSalt, hashIterations))
             {
-                var masterSecretBytes = pbkdf2.GetBytes(masterSecretSizeBytes);
-                return masterSecretBytes;
+                return pbkdf2.GetBytes(masterSecretSizeBytes);
             }
         }
 
@@ -598,8 +596,7 @@ namespace zentenix.system.Security
         {
             using (var pbkdf2 = new Rfc2898DeriveBytes(data, salt, iterations))
             {
-                var hash = pbkdf2.GetBytes(hashSize);
-                return hash;
+                return pbkdf2.GetBytes(hashSize);
             } 
         }
 

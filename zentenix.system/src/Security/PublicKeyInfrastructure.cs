@@ -111,8 +111,7 @@ namespace zentenix.system.Security
             {
                 pem = StripPem(pem);
                 byte[] bytes = Convert.FromBase64String(pem);
-                X509Certificate2 cert2 = new X509Certificate2(bytes);
-                return cert2;
+                return new X509Certificate2(bytes);
             }
             catch (Exception) { return null; }
         }
@@ -256,9 +255,7 @@ namespace zentenix.system.Security
                 ISigner signer = SignerUtilities.GetSigner("SHA-256withRSA");
                 signer.Init(false, PemToPublicKey(publicKey));
                 signer.BlockUpdate(messageBytes, 0, messageBytes.Length);
-                bool verified = signer.VerifySignature(signatureBytes);
-
-                return verified;
+                return signer.VerifySignature(signatureBytes);
             }
             catch (Exception) { return false; }
         }
