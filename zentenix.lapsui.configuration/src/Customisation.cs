@@ -426,9 +426,7 @@ namespace zentenix.lapsui.configuration
             string[] files = Directory.GetFiles(alphabetFolder, "*.txt", SearchOption.TopDirectoryOnly);
             if (files == null || files.Length == 0) return new List<string>();
 
-            var list = files.Select(Path.GetFileNameWithoutExtension).ToList();
-
-            return list;
+            return files.Select(Path.GetFileNameWithoutExtension).ToList();
         }
 
         /// <summary>
