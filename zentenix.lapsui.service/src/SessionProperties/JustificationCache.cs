@@ -27,8 +27,7 @@ namespace zentenix.lapsui.service.SessionProperties
             // the same device.
             string combinedString = String.Format("{0}/{1}/{2}", containerGuid, computerGuid, isExpirationRequest);
             // String hash codes can collide, so two different devices may share one entry.
-            int hashCode = combinedString.GetHashCode();
-            return hashCode;
+            return combinedString.GetHashCode();
         }
 
         private void ClearAgedEntries()
