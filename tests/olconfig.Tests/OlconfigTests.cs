@@ -177,6 +177,8 @@ namespace olconfig.Tests
                 var noComputer = Run("selfservice", "/add", "/user", "test.lan\\nesteduser");
                 Assert.Equal(42, noComputer.code);
                 Assert.Contains("No computers specified.", noComputer.output);
+                // A computer missing from the directory throws.
+                Assert.Equal(42, Run("selfservice", "/add", "/user", "test.lan\\nesteduser", "/computer", "CN=WS-NONE,OU=Finance,OU=Workstations,DC=test,DC=lan").code);
                 Assert.Equal(40, Run("selfservice").code);
             }
             finally

@@ -89,7 +89,7 @@ namespace olconfig.Modules
 
         /// <summary>
         /// Returns false before any change when the user or the computer list is empty. Otherwise
-        /// it tries every computer and returns false if any link call returns false.
+        /// it tries every computer and returns false if any link call returns false or throws.
         /// </summary>
         private bool processAddSelfService(CmdLine cmd)
         {
@@ -125,7 +125,8 @@ namespace olconfig.Modules
 
             bool success = true;
             // Each computer is handled on its own, so one failure or exception does not stop the
-            // rest. An exception only prints its message and the loop moves to the next computer.
+            // rest. An exception prints its message, counts as a failure, and the loop moves to the
+            // next computer.
             foreach(string computer in computers)
             {
                 try
@@ -141,6 +142,7 @@ namespace olconfig.Modules
                 }
                 catch (Exception ex)
                 {
+                    success = false;
                     Console.WriteLine("Exception linking user {0} to computer {1}: {2}", username, computer, ex.Message);
                 }
             }
