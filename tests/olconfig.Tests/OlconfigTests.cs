@@ -177,8 +177,9 @@ namespace olconfig.Tests
                 var noComputer = Run("selfservice", "/add", "/user", "test.lan\\nesteduser");
                 Assert.Equal(42, noComputer.code);
                 Assert.Contains("No computers specified.", noComputer.output);
-                // A computer missing from the directory throws.
+                // A computer missing from the directory, or given by its name instead of its DN, throws.
                 Assert.Equal(42, Run("selfservice", "/add", "/user", "test.lan\\nesteduser", "/computer", "CN=WS-NONE,OU=Finance,OU=Workstations,DC=test,DC=lan").code);
+                Assert.Equal(42, Run("selfservice", "/remove", "/user", "test.lan\\nesteduser", "/computer", "WS-FIN01").code);
                 Assert.Equal(40, Run("selfservice").code);
             }
             finally

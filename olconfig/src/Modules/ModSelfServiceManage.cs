@@ -191,6 +191,7 @@ namespace olconfig.Modules
                 }
                 catch (Exception ex)
                 {
+                    success = false;
                     Console.WriteLine("Exception unlinking user {0} from computer {1}: {2}", username, computer, ex.Message);
                 }
             }
