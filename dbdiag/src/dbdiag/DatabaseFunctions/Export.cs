@@ -254,7 +254,7 @@ namespace dbdiag.DatabaseFunctions
 							output.Add(new TableColumnInfo()
 							{
 								Name = reader.GetString(1),
-								Type = reader.GetString(2),
+								Type = reader.GetString(2).ToUpperInvariant(),
 								NotNull = reader.GetBoolean(3),
 								PrimaryKey = reader.GetBoolean(5)
 							});
@@ -321,9 +321,9 @@ namespace dbdiag.DatabaseFunctions
 
 									if (reader.IsDBNull(i))
 										sb.Append("NULL");
-									else if (((columnInfo[i].Type == "INTEGER") || (columnInfo[i].Type == "INT")) || (columnInfo[i].Type == "TINYINT") || (columnInfo[i].Type == "SMALLINT"))
+									else if (columnInfo[i].Type.Contains("INT"))
 										sb.Append(reader.GetInt64(i));
-									else if (columnInfo[i].Type.StartsWith("VARCHAR") || columnInfo[i].Type.StartsWith("CHAR"))
+									else if (columnInfo[i].Type.Contains("CHAR") || columnInfo[i].Type.Contains("CLOB") || columnInfo[i].Type.Contains("TEXT"))
 									{
 										string quotedstring = reader.GetString(i);
 										if (quotedstring.Contains("'"))
@@ -345,6 +345,8 @@ namespace dbdiag.DatabaseFunctions
 									}
 									else if (columnInfo[i].Type == "DATETIME")
 										sb.Append("'" + reader.GetDateTime(i).ToString("yyyy-MM-dd HH:mm:ss") + "'");
+									else if (columnInfo[i].Type.Contains("REAL") || columnInfo[i].Type.Contains("FLOA") || columnInfo[i].Type.Contains("DOUB"))
+										sb.Append(reader.GetDouble(i).ToString("R", System.Globalization.CultureInfo.InvariantCulture));
 									else
 									{
 										Console.WriteLine("Unhandled type: {0} at {1}:{2}", columnInfo[i].Type, tableName, columnInfo[i].Name);
