@@ -98,7 +98,7 @@ namespace olconfig_gui.Handlers
         }
         /// <summary>
         /// Every button is disabled first and only the ones that fit the read state are switched
-        /// back on. A throw from the status calls leaves them all disabled, Refresh included.
+        /// back on. A throw from the SPN lookup is shown and leaves only Refresh enabled.
         /// </summary>
         public override void Refresh()
         {
@@ -119,7 +119,16 @@ namespace olconfig_gui.Handlers
             spn = new zentenix.system.Network.ServicePrincipalName();
             bool enabledHTTP = false;
             bool enabledHTTPS = false;
-            spn.GetKerberosStatus( serviceAccount, hostname, out enabledHTTP, out enabledHTTPS );
+            try
+            {
+                spn.GetKerberosStatus( serviceAccount, hostname, out enabledHTTP, out enabledHTTPS );
+            }
+            catch ( Exception ex )
+            {
+                ConfigForm.btnKerberosRefresh.Enabled = true;
+                System.Windows.Forms.MessageBox.Show( "An error occurred: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error );
+                return;
+            }
 
             PublicHostSettings phs = new PublicHostSettings();
             bool isHTTPS_Supported = false;
