@@ -165,6 +165,30 @@ namespace zentenix.lapsui.service.Tests
         }
 
         [Fact]
+        public void AReportingUserNeitherSeesNorAddsToTheContainerPermissions()
+        {
+            using ServiceClient admin = service.Admin();
+            long id = AddDomainAccount(admin, "nested", "nesteduser");
+            try
+            {
+                admin.Post("save-user-access-level.json", ("eum-u[]", id.ToString()), ("eum-reports", "2"));
+                Assert.True(Load(id).Settings.HasFlag(User.UserSetting.ViewReports));
+                using ServiceClient reporter = service.Client();
+                reporter.SignIn("nesteduser", "Nested#User2024");
+                reporter.Get("index.html");
+                admin.Post("container-users.html", ("c", Id(Workstations).ToString()));
+                Assert.Contains("id=\"ou-rename\"", admin.LastBody);
+                reporter.Post("container-users.html", ("c", Id(Workstations).ToString()));
+                Assert.DoesNotContain("id=\"ou-rename\"", reporter.LastBody);
+                admin.Post("add-user-to-perm.html");
+                Assert.DoesNotContain(Str("label_PermissionDenied_NoAccessToResource"), admin.LastBody);
+                reporter.Post("add-user-to-perm.html");
+                Assert.Contains(Str("label_PermissionDenied_NoAccessToResource"), reporter.LastBody);
+            }
+            finally { Remove(admin, id); }
+        }
+
+        [Fact]
         public void ASnapshotRestoresTheEarlierPermissions()
         {
             using ServiceClient admin = service.Admin();

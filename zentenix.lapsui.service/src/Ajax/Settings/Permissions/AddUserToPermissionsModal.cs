@@ -84,9 +84,9 @@ namespace zentenix.lapsui.service.Ajax.Settings.Permissions
         {
             if (!base.Authorized())
                 return false;
-            // A user without REPORT is refused, and the attempt is written to the security history
+            // A non-administrator is refused, and the attempt is written to the security history
             // log under their own id, domain and username.
-            if ((UserObject.Settings & User.UserSetting.REPORT) != User.UserSetting.REPORT)
+            if ((UserObject.Settings & User.UserSetting.Admin) != User.UserSetting.Admin)
             {
                 db.LAPSDB.History.HistoryLog.Security(UserObject.UserID,
                     Builder.GetLanguageString("historyLog_Security_AttemptAddUserToContainer", true),

@@ -61,9 +61,9 @@ namespace zentenix.lapsui.service.Ajax.Settings.Permissions
             if (!base.Authorized())
                 return false;
 
-            // Only users with the REPORT setting may view this table. All other users are refused,
+            // Only administrators may view this table. All other users are refused,
             // even when the base check passes.
-            if ((UserObject.Settings & User.UserSetting.REPORT) != User.UserSetting.REPORT)
+            if ((UserObject.Settings & User.UserSetting.Admin) != User.UserSetting.Admin)
                 return false;
 
             return true;
