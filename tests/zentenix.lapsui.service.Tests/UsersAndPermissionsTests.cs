@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 using zentenix.lapsui.db.LAPSDB.Entra;
+using zentenix.lapsui.db.LAPSDB.Security;
 using zentenix.lapsui.service.Utilities;
 using ADContainer = zentenix.lapsui.db.LAPSDB.ActiveDirectory.ADContainer;
 using User = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User;
@@ -186,6 +187,34 @@ namespace zentenix.lapsui.service.Tests
                 Assert.Contains(Str("label_PermissionDenied_NoAccessToResource"), reporter.LastBody);
             }
             finally { Remove(admin, id); }
+        }
+
+        [Fact]
+        public void TheSelfServiceGrantAuthorisesNoPasswordRequestOfTheSameContainer()
+        {
+            const string Servers = "OU=Servers,DC=test,DC=lan";
+            using ServiceClient admin = service.Admin();
+            long id = AddDomainAccount(admin, "nested", "nesteduser");
+            long requestor = new UserManagement().GetUserDetails().First(u => u.Username == ServiceFixture.AdminUser).UserID;
+            var raised = new[] { AuthorisationRequest.RequestType.SelfServiceRequest, AuthorisationRequest.RequestType.ReadPasswordRequest }
+                .Select((type, i) => AuthorisationRequest.Raise(type, requestor, "SRV-S13-" + i, "CN=SRV-S13-" + i + "," + Servers, System.Guid.NewGuid().ToString(), Id(Servers), "needed")).ToArray();
+            try
+            {
+                admin.Post("save-permissions.json", ("c", Id(Servers).ToString()), ("uc-up-0512", id.ToString()));
+                Assert.Contains("\"Result\":true", admin.LastBody);
+                foreach (var r in raised) Assert.True(new AuthorisationResponse { RequestID = r.RequestID, ResponderID = id }.Insert());
+                using ServiceClient responder = service.Client();
+                responder.SignIn("nesteduser", "Nested#User2024");
+                responder.Get("index.html");
+                responder.Post("computer-req-auth.html", ("request[]", raised[0].RequestID.ToString()), ("request[]", raised[1].RequestID.ToString()));
+                Assert.Contains("SRV-S13-0", responder.LastBody);
+                Assert.DoesNotContain("SRV-S13-1", responder.LastBody);
+            }
+            finally
+            {
+                foreach (var r in raised) AuthorisationRequest.Delete(r.RequestID);
+                Remove(admin, id);
+            }
         }
 
         [Fact]

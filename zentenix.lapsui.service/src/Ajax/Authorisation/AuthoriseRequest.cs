@@ -65,9 +65,10 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
             if (requestIDs != null && requestIDs.Length > 0)
             {
                 List<AuthorisationRequestWithRequestor> requests = new List<AuthorisationRequestWithRequestor>();
-                // Caches the container-level decision per container ID, so the permission lookup
-                // runs once per container even when many requests share one.
-                Dictionary<long, bool> containerAuthorisation = new Dictionary<long, bool>();
+                // Caches the container-level decision per container ID and request type, so the
+                // permission lookup runs once per container and type even when many requests
+                // share one.
+                Dictionary<(long, AuthorisationRequest.RequestType), bool> containerAuthorisation = new Dictionary<(long, AuthorisationRequest.RequestType), bool>();
                 foreach (long requestID in requestIDs)
                 {
                     AuthorisationRequestWithRequestor r = new AuthorisationRequestWithRequestor();
@@ -98,7 +99,7 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
                             // A cached decision exists only after a container-wide grant or a
                             // container-wide refusal; a container seen only through per-user
                             // self-service grants is looked up again for each request.
-                            if (!containerAuthorisation.ContainsKey(r.ContainerID))
+                            if (!containerAuthorisation.ContainsKey((r.ContainerID, r.Type)))
                             {
                                 ContainerPermission cp = UserContainer.GetUserPermissionsByContainer(Builder.Session.UserID, r.ContainerID);
                                 // Self-service requests can be allowed three ways: the container
@@ -112,7 +113,7 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
                                     // not be reused for other requests in the same container.
                                     if ((cp & ContainerPermission.Self_Service_Authorise) == ContainerPermission.Self_Service_Authorise)
                                     {
-                                        containerAuthorisation.Add(r.ContainerID, true);
+                                        containerAuthorisation.Add((r.ContainerID, r.Type), true);
                                         requests.Add(r);
                                     }
                                     else if (zentenix.lapsui.db.LAPSDB.UserSettings.SelfService.UserIsAuthoriser(Builder.Session.UserID, r.GUID))
@@ -140,18 +141,18 @@ namespace zentenix.lapsui.service.Ajax.Authorisation
                                 }
                                 else if ((cp & ContainerPermission.Authorise_Password) == ContainerPermission.Authorise_Password)
                                 {
-                                    containerAuthorisation.Add(r.ContainerID, true);
+                                    containerAuthorisation.Add((r.ContainerID, r.Type), true);
                                     requests.Add(r);
                                 }
                                 else
                                 {
                                     Log.Write("Permission denied to container {0} for authorisation request {1}.", LogCat.DEBUG, r.ContainerID, r.RequestID);
-                                    // Cache the refusal so later requests in the same container
-                                    // are dropped without another lookup.
-                                    containerAuthorisation.Add(r.ContainerID, false);
+                                    // Cache the refusal so later requests of the same type in the
+                                    // same container are dropped without another lookup.
+                                    containerAuthorisation.Add((r.ContainerID, r.Type), false);
                                 }
                             }
-                            else if (containerAuthorisation[r.ContainerID])
+                            else if (containerAuthorisation[(r.ContainerID, r.Type)])
                             {
                                 requests.Add(r);
                             }
