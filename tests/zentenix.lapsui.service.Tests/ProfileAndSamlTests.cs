@@ -168,6 +168,18 @@ namespace zentenix.lapsui.service.Tests
                 Assert.Contains("\"Result\":false", admin.LastBody);
                 Assert.True(zentenix.lapsui.configuration.SAML.GetIdPMatchingRules().ContainsKey(".*@test\\.lan$"));
 
+                // an editor of settings who is no security administrator may not remove the provider
+                Assert.True(new UserManagement().AddUser(ServiceFixture.Domain + "\\nesteduser"));
+                try
+                {
+                    admin.Post("save-user-access-level.json", ("eum-u[]", UserId("nesteduser").ToString()), ("eum-admin", "2"));
+                    using ServiceClient editor = SignIn("nesteduser", "Nested#User2024");
+                    editor.Post("delete-saml-idp.json", ("idpid", idpId));
+                    Assert.DoesNotContain("\"Result\":true", editor.LastBody);
+                    Assert.NotNull(zentenix.lapsui.configuration.SAML.GetIdentityProvider(idpId, null, false, true, false));
+                }
+                finally { new UserManagement().RemoveUser(ServiceFixture.Domain + "\\nesteduser"); }
+
                 // plainuser is no user of the service yet: the IdP's answer is refused
                 Assert.DoesNotContain("plainuser", SamlSignIn().LastBody);
                 Assert.True(new UserManagement().AddUser(ServiceFixture.Domain + "\\plainuser"));

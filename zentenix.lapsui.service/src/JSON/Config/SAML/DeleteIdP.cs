@@ -19,8 +19,8 @@ namespace zentenix.lapsui.service.JSON.Config.SAML
             if (!base.Authorized())
                 return false;
 
-            // Only callers with EditSettings may remove an identity provider.
-            if ((UserObject.Settings & db.LAPSDB.ActiveDirectory.User.UserSetting.EditSettings) != db.LAPSDB.ActiveDirectory.User.UserSetting.EditSettings)
+            // Only security administrators may remove an identity provider.
+            if ((UserObject.Settings & db.LAPSDB.ActiveDirectory.User.UserSetting.SecurityAdministrator) != db.LAPSDB.ActiveDirectory.User.UserSetting.SecurityAdministrator)
                 return false;
 
             return true;
