@@ -118,6 +118,7 @@ namespace zentenix.lapsui.db.Tests
             Assert.Equal(RateLimitRegister.RegisterReturn.NotRateLimited, RateLimitRegister.Register(_authoriser.UserID, RateLimit.RateLimitType.PasswordRequest, out release));
             Assert.Equal(RateLimitRegister.RegisterReturn.NotRateLimited, RateLimitRegister.Register(_user.UserID, RateLimit.RateLimitType.PasswordReset, out release));
             Assert.Equal(RateLimitRegister.RegisterReturn.LimitNotExceeded, RateLimitRegister.Register(_user.UserID, RateLimit.RateLimitType.PasswordRequest, out release));
+            Assert.Equal(RateLimitRegister.RegisterReturn.LimitNotExceeded, RateLimitRegister.Register(_user.UserID, RateLimit.RateLimitType.PasswordRequest, out release));
             Assert.Equal(RateLimitRegister.RegisterReturn.LimitExceeded, RateLimitRegister.Register(_user.UserID, RateLimit.RateLimitType.PasswordRequest, out release));
             Assert.True(release > TimeSpan.Zero && release <= TimeSpan.FromMinutes(10));
             Assert.True(limit.Delete());

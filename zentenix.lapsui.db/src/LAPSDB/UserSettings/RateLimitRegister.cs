@@ -174,10 +174,10 @@ namespace zentenix.lapsui.db.LAPSDB.UserSettings
                     {
                         if (rdr.Read())
                         {
-                            // >= is used because the current request is already counted. With a
-                            // maximum of 20, the 20th request in the window is reported as
-                            // exceeding the limit.
-                            if (DatabaseHelpers.SafeGetInt64(rdr, 0) >= rateLimit.MaxRequests)
+                            // > is used because the current request is already counted. With a
+                            // maximum of 20, the 20th request in the window is allowed and the
+                            // 21st is reported as exceeding the limit.
+                            if (DatabaseHelpers.SafeGetInt64(rdr, 0) > rateLimit.MaxRequests)
                             {
                                 // The wait ends when the oldest registration in the window leaves
                                 // it. For example, oldest 12:03, window 10 minutes, now 12:08
