@@ -444,5 +444,18 @@ namespace zentenix.http.Tests
             Assert.EndsWith("<ul ><li class=\"open\" ><span class=\"opener\" ></span><input name=\"c\" type=\"checkbox\" value=\"1\"  /><a data-id=\"1\" data-cto=\"(click again to open)\" href=\"#\" >Domain</a>"
                 + "<ul ><li ><span class=\"opener\" ></span><input name=\"c\" type=\"checkbox\" value=\"2\"  /><a class=\"active focus\" data-id=\"2\" data-cto=\"(click again to open)\" href=\"#\" >Computers</a></li></ul></li></ul></div>", html);
         }
+
+        [Fact]
+        public void SortedDropDown_MarksTheItemAddedAsActive()
+        {
+            var sb = new StringBuilder();
+            using (var dropDown = new zentenix.http.Components.Bootstrap.Dropdowns.AnchorDropDown(sb, "Index") { Sorted = true })
+            {
+                dropDown.AddMenuItem("Users", "#users", zentenix.http.Components.Icons.LineAwesomeIcon.none);
+                dropDown.AddMenuItem("Email", "#email", zentenix.http.Components.Icons.LineAwesomeIcon.none, true);
+            }
+            Assert.Contains("ddi-anchor active\" href=\"#email\"", sb.ToString());
+            Assert.Contains("ddi-anchor\" href=\"#users\"", sb.ToString());
+        }
     }
 }

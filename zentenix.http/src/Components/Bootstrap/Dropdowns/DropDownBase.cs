@@ -55,8 +55,8 @@ namespace zentenix.http.Components.Bootstrap.Dropdowns
         public bool Sorted { get; set; }
 
         /// <summary>
-        /// Index into Items of the entry rendered as active; -1 means none. It is positional, so it
-        /// refers to the position after any sorting.
+        /// Index into Items of the entry rendered as active; -1 means none. When Sorted, it follows
+        /// that entry to its sorted position.
         /// </summary>
         public int SelectedIndex { get; set; } = -1;
 
@@ -254,12 +254,13 @@ namespace zentenix.http.Components.Bootstrap.Dropdowns
         {
             base.PreClose();
 
-            // Sorting uses each item's ToString, and happens after SelectedIndex was set. Example:
-            // if the active item is added third but sorts first, index 2 now marks a different
-            // item.
+            // Sorting uses each item's ToString, and happens after SelectedIndex was set, so the
+            // index is moved to where the active item lands.
             if (this.Sorted)
             {
+                DropDownItem selected = this.Items.ElementAtOrDefault(this.SelectedIndex);
                 this.Items = this.Items.OrderBy(o => o.ToString()).ToList();
+                this.SelectedIndex = this.Items.IndexOf(selected);
             }
 
             // Only the item whose position equals SelectedIndex is passed true. Dividers and
