@@ -193,5 +193,39 @@ namespace zentenix.activedirectory.Tests
             Assert.Equal("111111-222222-333333-444444-555555-666666-010010-121121", key.RecoveryPassword);
             Assert.Equal("6a3c7e1b-2d4f-4a8b-9c0d-1e2f3a4b5c6d", key.RecoveryGuid.Trim('{', '}').ToLowerInvariant());
         }
+
+        [Fact]
+        public void BitlockerKey_IsTheMostRecentOfSeveral()
+        {
+            DomainComputer computer = FindComputer("WS-FIN02");
+            var ldap = new Novell.Directory.Ldap.LdapConnection();
+            ldap.Connect("127.0.0.1", 389);
+            ldap.Bind(3, "Administrator@test.lan", "Test#Admin2024");
+            var added = new List<string>();
+            try
+            {
+                // Two recovery entries, the second a few seconds newer; removed again below.
+                foreach (string password in new[] { "100100-200200-300300-400400-500500-600600-700700-800800", "900900-100100-200200-300300-400400-500500-600600-700700" })
+                {
+                    Guid guid = Guid.NewGuid();
+                    var attributes = new Novell.Directory.Ldap.LdapAttributeSet();
+                    attributes.Add(new Novell.Directory.Ldap.LdapAttribute("objectClass", "msFVE-RecoveryInformation"));
+                    attributes.Add(new Novell.Directory.Ldap.LdapAttribute("msFVE-RecoveryGuid", Array.ConvertAll(guid.ToByteArray(), b => unchecked((sbyte)b))));
+                    attributes.Add(new Novell.Directory.Ldap.LdapAttribute("msFVE-RecoveryPassword", password));
+                    string dn = "CN=2024-01-0" + (added.Count + 1) + "T00:00:00-00:00{" + guid.ToString().ToUpperInvariant() + "}," + computer.DistinguishedName;
+                    if (added.Count > 0) Thread.Sleep(2000);
+                    ldap.Add(new Novell.Directory.Ldap.LdapEntry(dn, attributes));
+                    added.Add(dn);
+                }
+
+                Assert.True(DomainComputer.GetComputerBitlockerRecoveryKeyByPath(computer.GUID, computer.Container.DistinguishedName, out string recoveryKey, Config(DomainFlags.ComputerDefault)));
+                Assert.Equal("900900-100100-200200-300300-400400-500500-600600-700700", recoveryKey);
+            }
+            finally
+            {
+                foreach (string dn in added) ldap.Delete(dn);
+                ldap.Disconnect();
+            }
+        }
     }
 }

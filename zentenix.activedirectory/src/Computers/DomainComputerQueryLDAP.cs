@@ -751,11 +751,12 @@ namespace zentenix.activedirectory.Computers
                         SearchScope.OneLevel,                                           // Non-Recursive
                         new[] { "msFVE-RecoveryPassword" })
                     {
-                        // With SizeLimit 1 and no sort control, the entry returned is whichever
-                        // one the server sends first, not necessarily the newest.
+                        // With SizeLimit 1 the sort control below makes the entry returned the
+                        // most recently changed one.
                         SizeLimit = 1, // optimization
                         TimeLimit = new TimeSpan(0, config.TimeoutMinutes, 0)
                     };
+                    searchRequest.Controls.Add(new SortRequestControl("whenChanged", true));
                     SearchResponse response = null;
                     try
                     {
