@@ -235,5 +235,18 @@ namespace zentenix.lapsui.configuration.Tests
                 if (saved == null) File.Delete(file); else File.WriteAllText(file, saved);
             }
         }
+
+        [Fact]
+        public void MatchingRulesForAStoredProviderAreSavedBeforeTheProvidersAreRead()
+        {
+            const string id = "0a1b2c3d4e5f60718293a4b5c6d7e8f9";
+            SystemSettings.SetValue("SAML", "IdentityProvider", new[] { "<IdentityProvider ID=\"" + id + "\" Name=\"IdP A\" />" });
+            // As in a process that has not read the providers yet.
+            typeof(SAML).GetProperty("_identityProviders", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+
+            SAML.SaveIdPMatchingRules(new Dictionary<string, string> { { "@a\\.test$", id } });
+
+            Assert.Equal(id, SAML.GetIdPMatchingRules()["@a\\.test$"]);
+        }
     }
 }

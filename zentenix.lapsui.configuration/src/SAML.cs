@@ -688,6 +688,9 @@ namespace zentenix.lapsui.configuration
         {
             lock (_lockObject)
             {
+                if (_identityProviders == null)
+                    LoadIdentityProviders();
+
                 if (_identityProviders == null || _identityProviders.Count == 0)
                     return false;
 
@@ -729,13 +732,16 @@ namespace zentenix.lapsui.configuration
         }
 
         /// <summary>
-        /// Lists only providers that have an entity descriptor. It expects the provider list to be
-        /// loaded already.
+        /// Lists only providers that have an entity descriptor, loading the provider list first if
+        /// needed.
         /// </summary>
         public static IReadOnlyList<IdentityProviderInfo> GetAvailableIdentityProviders()
         {
             lock (_lockObject)
             {
+                if (_identityProviders == null)
+                    LoadIdentityProviders();
+
                 List<IdentityProviderInfo> internals = new List<IdentityProviderInfo>();
 
                 for (int i = 0; i < _identityProviders.Count; i++)
@@ -921,11 +927,11 @@ namespace zentenix.lapsui.configuration
         #region IdP Matching Rules
 
         /// <summary>
-        /// Looks in the in-memory list only. Returns null for an unknown ID.
+        /// Looks in the in-memory list, loading it first if needed. Returns null for an unknown ID.
         /// </summary>
         public static string GetIdPName(string id)
         {
-            IdentityProvider idp = _identityProviders
+            IdentityProvider idp = GetAllIdentityProviders()
                                         .Where(x => string.Equals(x.ID, id, StringComparison.OrdinalIgnoreCase))
                                         .FirstOrDefault();
 
@@ -979,8 +985,9 @@ namespace zentenix.lapsui.configuration
 
         /// <summary>
         /// Every pattern is test-compiled against a sample address, and its IdP ID must name a
-        /// loaded provider. Any failure is rethrown as an ArgumentException carrying the pattern. A
-        /// null or empty input stores an empty rule set, which removes all rules.
+        /// stored provider, the list being loaded first if needed. Any failure is rethrown as an
+        /// ArgumentException carrying the pattern. A null or empty input stores an empty rule set,
+        /// which removes all rules.
         /// </summary>
         public static void SaveIdPMatchingRules(Dictionary<string, string> rules)
         {
@@ -991,7 +998,7 @@ namespace zentenix.lapsui.configuration
                     try
                     {
                         Regex.IsMatch("example@contoso.com", rule.Key);
-                        if (!_identityProviders.Any(x => string.Equals(x.ID, rule.Value, StringComparison.OrdinalIgnoreCase)))
+                        if (!GetAllIdentityProviders().Any(x => string.Equals(x.ID, rule.Value, StringComparison.OrdinalIgnoreCase)))
                             throw new IndexOutOfRangeException(rule.Key);
                     }
                     catch (Exception)
