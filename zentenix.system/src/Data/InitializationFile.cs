@@ -137,8 +137,10 @@ namespace zentenix.system.Data
             }
             catch (Exception ex)
             {
-                // Read and parse errors are logged and swallowed; callers see no exception.
+                // Read and parse errors are logged and passed on, so the caller knows the data is
+                // empty or partial.
                 Log.WriteException("Exception reading INI File {0}.", ex, new object[] { filename });
+                throw;
             }
         }
 
