@@ -16,5 +16,19 @@ namespace zentenix.system.Tests
             Assert.Throws<FileNotFoundException>(() => ini.Load(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".ini")));
         }
 
+        [Fact]
+        public void TimedDictionaryKeysAndValuesStayAsReadWhileItChanges()
+        {
+            var dictionary = new TimedDictionary<int, string>();
+            dictionary.Add(1, "one");
+            dictionary.Add(2, "two");
+
+            foreach (int key in dictionary.Keys)
+                dictionary.TryAdd(key + 10, "more");
+            foreach (string value in dictionary.Values)
+                dictionary.Remove(1);
+
+            Assert.Equal(new[] { 2, 11, 12 }, System.Linq.Enumerable.OrderBy(dictionary.Keys, k => k));
+        }
     }
 }

@@ -61,11 +61,14 @@ namespace zentenix.system.Data
         {
             get
             {
-                // The live key collection is returned, so later changes show through it and it is
-                // read outside the lock.
-                ExpireItems();
+                // A snapshot taken under the lock is returned, so later changes do not show
+                // through it.
+                lock (accessorLock)
+                {
+                    ExpireItems();
 
-                return innerDictionary.Keys;
+                    return new Dictionary<TKey, TValue>(innerDictionary).Keys;
+                }
             }
         }
 
@@ -76,9 +79,12 @@ namespace zentenix.system.Data
         {
             get
             {
-                ExpireItems();
+                lock (accessorLock)
+                {
+                    ExpireItems();
 
-                return innerDictionary.Values;
+                    return new Dictionary<TKey, TValue>(innerDictionary).Values;
+                }
             }
         }
 
