@@ -8,12 +8,13 @@ namespace zentenix.system.Tests
     public class DataTests
     {
         [Fact]
-        public void InitializationFileLoadOfAMissingFileThrows()
+        public void InitializationFileLoadOfAMissingFileAndSaveIntoAMissingFolderThrow()
         {
             var ini = new InitializationFile();
             ini.AddValue("main", "name", "kept");
 
             Assert.Throws<FileNotFoundException>(() => ini.Load(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".ini")));
+            Assert.Throws<DirectoryNotFoundException>(() => ini.Save(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "settings.ini")));
         }
 
         [Fact]

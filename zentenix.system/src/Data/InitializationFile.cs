@@ -157,8 +157,9 @@ namespace zentenix.system.Data
             }
             catch (Exception ex)
             {
-                // Write errors are logged and not thrown.
+                // Write errors are logged and passed on, so the caller knows nothing was saved.
                 Log.WriteException("Exception writing INI File {0}.", ex, new object[] { filename });
+                throw;
             }
         }
 
