@@ -199,6 +199,14 @@ namespace zentenix.lapsui.service.Tests
                 }
                 user.Get("index.html");
                 Assert.Contains("id=\"si-saml\"", user.LastBody);
+
+                // a provider with no sign-on endpoint enabled, refreshed by hand, is updated in place and keeps its display order
+                admin.Post("saml-idp-list-control.html");
+                item = Regex.Match(admin.LastBody, "<div id=\"idp-\\d+\" class=\"collapse\".*?value=\"" + idpId + "\".*?(?=<div class=\"idpitem\"|$)", RegexOptions.Singleline).Value;
+                admin.Post("save-saml-idp-changes.json", ConfigForm.Fields(item).Where(f => !f.name.StartsWith("idp-sso-enabled")).With("idp-order", "3"));
+                admin.Post("read-saml-metadata.json", ("metadataurl", idpBase + "/metadata"), ("id", idpId), ("name", "IdP S13"));
+                Assert.Contains("\"ID\":\"" + idpId + "\"", admin.LastBody);
+                Assert.Equal(3, Assert.Single(zentenix.lapsui.configuration.SAML.GetAllIdentityProviders(), p => p.Name == "IdP S13").DisplayOrder);
             }
             finally
             {

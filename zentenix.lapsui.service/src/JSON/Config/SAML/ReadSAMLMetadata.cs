@@ -201,7 +201,7 @@ namespace zentenix.lapsui.service.JSON.Config.SAML
                 // failing.
                 if(!string.IsNullOrWhiteSpace(this.IdPID))
                 {
-                    idp = configuration.SAML.GetIdentityProvider(this.IdPID, null, true, false, false);
+                    idp = configuration.SAML.GetIdentityProvider(this.IdPID, null, false, true, false);
                 }
 
                 if(idp == null)

@@ -194,7 +194,7 @@ namespace zentenix.lapsui.service.JSON.Config.SAML
                 IdentityProvider idp = null;
                 if(!string.IsNullOrWhiteSpace(this.IdPID))
                 {
-                    // Looked up with different flags from ReadSAMLMetadata; the result is checked
+                    // Looked up by ID alone, as ReadSAMLMetadata does; the result is checked
                     // against the ID just below.
                     idp = configuration.SAML.GetIdentityProvider(this.IdPID, null, false, true, false);
                     if(idp == null)
