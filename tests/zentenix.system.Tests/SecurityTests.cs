@@ -52,6 +52,22 @@ namespace zentenix.system.Tests
         }
 
         [Fact]
+        public void AesDecryptRefusesAChangedIV()
+        {
+            byte[] key = Encryption.StringToBytes("blob password");
+            byte[] plain = Encryption.StringToBytes("first block of the stored message");
+            byte[] blob = AESLib.Encrypt(plain, key);
+            Assert.Equal(plain, AESLib.Decrypt(blob, key));
+
+            var ibo = new zentenix.system.Data.IndexedBinaryObject();
+            ibo.UnPack(blob);
+            byte[] iv = ibo.GetDataAtIndex(1);
+            iv[0] ^= 0x01;
+            ibo.AddDataAtIndex(1, iv);
+            Assert.Null(AESLib.Decrypt(ibo.Pack(), key));
+        }
+
+        [Fact]
         public void SelfSignedCertificateCarriesTheSubjectAltNames()
         {
             X509Certificate2 cert = new SelfSignedCertificateGenerator().GenerateSelfSignedCertificate(

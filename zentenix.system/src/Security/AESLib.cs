@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 
 using zentenix.system.Data;
@@ -139,9 +140,9 @@ namespace zentenix.system.Security
                     ibo.AddDataAtIndex(3, @"APP");
                     if (includeHmac)
                     {
-                        // The HMAC covers the ciphertext and uses the derived key, so it is
-                        // checked before any decryption.
-                        byte[] hmac = HashData(result, key);
+                        // The HMAC covers the IV and the ciphertext and uses the derived key, so
+                        // it is checked before any decryption.
+                        byte[] hmac = HashData(alg.IV.Concat(result).ToArray(), key);
                         ibo.AddDataAtIndex(4, hmac);
                     }
 
@@ -172,14 +173,14 @@ namespace zentenix.system.Security
                     return null;
                 }
 
-                // Verification runs before decryption, so altered ciphertext never reaches the
-                // decryptor.
+                // Verification runs before decryption, so an altered IV or ciphertext never
+                // reaches the decryptor.
                 if (verifyHmac)
                 {
                     try
                     {
                         byte[] hmac = ibo.GetDataAtIndex(4);
-                        if (!VerifyHash(secureText, hmac, key))
+                        if (!VerifyHash(iv.Concat(secureText).ToArray(), hmac, key))
                         {
                             Log("Signature could not be verified.");
                             return null;
