@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -6,6 +7,9 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
+using zentenix.lapsui.configuration;
+using zentenix.lapsui.db.common;
+using zentenix.lapsui.remote.client.ServerRequest;
 using zentenix.lapsui.remote.common;
 using zentenix.lapsui.remote.common.DataTransfer;
 using zentenix.lapsui.remote.common.DataTransfer.ClientRegistration;
@@ -124,6 +128,36 @@ namespace zentenix.lapsui.remote.Tests
                 Assert.Contains("\"Message\":\"Request could not be validated.\"", response.Content.ReadAsStringAsync().Result);
             }
             Assert.Null(Server.ClientMasterKey(clientId));
+        }
+
+        [Fact]
+        public void RemoteClientInitiateSession_PostsToItsTargetResource()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "remoteclient-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            DatabaseSettings.SetDatabaseFilename(Path.Combine(folder, "overlaps.sqlite"));
+            Assert.True(DatabaseSettings.CheckDatabaseTables("zentenix.lapsui.db"));
+            PublicKeyInfrastructure.GenerateKeyPair(out string privateKey, out string publicKey);
+            RemoteManagementClient.SetClientKeys(privateKey, publicKey);
+            zentenix.lapsui.db.common.Settings.SystemSettings.SetValue("RemoteManagementClient", "HostPublicKey", Server.HostPublicKey);
+            var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            RemoteManagementClient.RemoteURI = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
+            port.Stop();
+
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add(RemoteManagementClient.RemoteURI);
+                listener.Start();
+                Task<HttpListenerContext> received = listener.GetContextAsync();
+                Task sent = Task.Run(() => new InitiateSession(new zentenix.http.UserSession("remote", "127.0.0.1", null)).SendRequest(privateKey));
+                Assert.Same(received, Task.WhenAny(received, sent).Result);
+                HttpListenerContext context = received.Result;
+                string path = context.Request.Url.AbsolutePath;
+                context.Response.Close();
+                sent.Wait();
+                Assert.Equal("/init-sessions.json", path);
+            }
         }
     }
 }

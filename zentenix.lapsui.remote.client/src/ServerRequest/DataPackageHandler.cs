@@ -77,7 +77,7 @@ namespace zentenix.lapsui.remote.client.ServerRequest
             var encryptedPackage = signedPackage.SerializeAndEncrypt(sharedKey);
 
             // Create the request to send to the remote host.
-            var request = (HttpWebRequest)HttpWebRequest.Create(RemoteManagementClient.RemoteURI);
+            var request = (HttpWebRequest)HttpWebRequest.Create(RemoteManagementClient.RemoteURI.TrimEnd('/') + "/" + TargetResource);
             request.Method = "POST";
             request.AllowAutoRedirect = true;
             request.UserAgent = "OVERLAPS Remote Management Client";
