@@ -89,6 +89,7 @@ namespace zentenix.lapsui.remote.client.ServerRequest
 
             var sharedKey = Encryption.Base64StringToBytes(PublicKeyInfrastructure.DecryptKey(encryptedSharedKey, privateKey));
             Session.SetSessionProperty("sharedkey", sharedKey);
+            _sharedKeySignature = Encryption.Base64StringToBytes(sharedKeySignature);
         }
 
         protected override void PostDeserialization(DataPackageHandler requestData, string privateKey)
@@ -98,6 +99,13 @@ namespace zentenix.lapsui.remote.client.ServerRequest
 
             // Only accept the public key of a known client.
             var remote = ClientManager.GetRemoteEndpointByPublicKey(initiatorRequest.ClientPublicKey);
+
+            // Only accept a shared key signed by that client.
+            if (!PublicKeyInfrastructure.VerifySignature(Session.GetSessionProperty<byte[]>("sharedkey"), _sharedKeySignature, remote.PublicKey))
+            {
+                Session.ClearSessionProperty("sharedkey");
+                throw new InvalidOperationException("Shared key signature could not be verified.");
+            }
             Session.SetSessionProperty("clientkey", remote.PublicKey);
         }
 
