@@ -87,7 +87,7 @@ namespace zentenix.lapsui.remote.client.ServerRequest
             if (string.IsNullOrWhiteSpace(encryptedSharedKey)) throw new NullReferenceException("encryptedSharedKey");
             if (string.IsNullOrWhiteSpace(sharedKeySignature)) throw new NullReferenceException("sharedKeySignature");
 
-            var sharedKey = Encryption.Base64StringToBytes(PublicKeyInfrastructure.DecryptKey(encryptedSharedKey, privateKey));
+            var sharedKey = PublicKeyInfrastructure.DecryptKey(Encryption.Base64StringToBytes(encryptedSharedKey), privateKey);
             Session.SetSessionProperty("sharedkey", sharedKey);
             _sharedKeySignature = Encryption.Base64StringToBytes(sharedKeySignature);
         }
