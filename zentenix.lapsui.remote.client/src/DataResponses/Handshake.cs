@@ -47,8 +47,14 @@ namespace zentenix.lapsui.remote.client.DataResponses
                 return;
             }
 
-            // Handle the response from the remote endpoint.
+            // Handle the response from the remote endpoint, in this request's session; its status is the response's.
+            encapsulatedRequest.Builder = Builder;
+            encapsulatedRequest.StatusCode = StatusCode;
             encapsulatedRequest.CreateResponseForRemoteEndpoint();
+            StatusCode = encapsulatedRequest.StatusCode;
+            StatusMessage = encapsulatedRequest.StatusMessage;
+            Result = encapsulatedRequest.Result;
+            Message = encapsulatedRequest.Message;
         }
     }
 }
