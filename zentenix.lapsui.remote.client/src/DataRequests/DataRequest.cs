@@ -76,7 +76,7 @@ namespace zentenix.lapsui.remote.client.DataRequests
             var serializedData = this.Build();
             var serializedDataBytes = Encoding.ASCII.GetBytes(serializedData);
 
-            var httpContent = new StringContent(string.Format("d={0}", Convert.ToBase64String(serializedDataBytes)));
+            var httpContent = new StringContent(string.Format("d={0}", Uri.EscapeDataString(Convert.ToBase64String(serializedDataBytes))));
 
             string targetURI = "";
             if (!string.IsNullOrWhiteSpace(RemoteEndpoint.URI))

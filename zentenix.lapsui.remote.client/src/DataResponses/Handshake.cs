@@ -10,6 +10,7 @@ using System.Linq;
 using System.Net;
 using System.Security;
 using System.Runtime.Serialization;
+using System.Text;
 
 namespace zentenix.lapsui.remote.client.DataResponses
 {
@@ -38,7 +39,7 @@ namespace zentenix.lapsui.remote.client.DataResponses
             }
 
             // De-serialize the encapsulated request object.
-            var encapsulatedData = Builder.RequestData.GetString("d");
+            var encapsulatedData = Encoding.ASCII.GetString(Convert.FromBase64String(Builder.RequestData.GetString("d")));
             var encapsulatedRequest = EncryptedJSONResource.Deserialize(encapsulatedData) as RequestNewSession;
             if (encapsulatedRequest == null)
             {

@@ -82,7 +82,7 @@ namespace zentenix.lapsui.remote.client.ServerRequest
             request.AllowAutoRedirect = true;
             request.UserAgent = "OVERLAPS Remote Management Client";
 
-            var postString = string.Format("msg={0}", encryptedPackage);
+            var postString = string.Format("msg={0}", Uri.EscapeDataString(encryptedPackage));
 
             // Add any additional post variables.
             var additionalPostVariables = GetAdditionalPostVariables();
@@ -90,7 +90,7 @@ namespace zentenix.lapsui.remote.client.ServerRequest
             {
                 foreach (var item in additionalPostVariables)
                 {
-                    postString += string.Format("&{0}={1}", item.Key, item.Value);
+                    postString += string.Format("&{0}={1}", item.Key, Uri.EscapeDataString(item.Value));
                 }
             }
 
