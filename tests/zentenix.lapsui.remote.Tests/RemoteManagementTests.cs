@@ -139,7 +139,8 @@ namespace zentenix.lapsui.remote.Tests
             Assert.True(DatabaseSettings.CheckDatabaseTables("zentenix.lapsui.db"));
             PublicKeyInfrastructure.GenerateKeyPair(out string privateKey, out string publicKey);
             RemoteManagementClient.SetClientKeys(privateKey, publicKey);
-            zentenix.lapsui.db.common.Settings.SystemSettings.SetValue("RemoteManagementClient", "HostPublicKey", Server.HostPublicKey);
+            PublicKeyInfrastructure.GenerateKeyPair(out string hostPrivateKey, out string hostPublicKey);
+            zentenix.lapsui.db.common.Settings.SystemSettings.SetValue("RemoteManagementClient", "HostPublicKey", hostPublicKey);
             var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
             port.Start();
             RemoteManagementClient.RemoteURI = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
@@ -150,10 +151,16 @@ namespace zentenix.lapsui.remote.Tests
                 listener.Prefixes.Add(RemoteManagementClient.RemoteURI);
                 listener.Start();
                 Task<HttpListenerContext> received = listener.GetContextAsync();
-                Task sent = Task.Run(() => new InitiateSession(new zentenix.http.UserSession("remote", "127.0.0.1", null)).SendRequest(privateKey));
+                var clientSession = new zentenix.http.UserSession("remote", "127.0.0.1", null);
+                Task sent = Task.Run(() => new InitiateSession(clientSession).SendRequest(privateKey));
                 Assert.Same(received, Task.WhenAny(received, sent).Result);
                 HttpListenerContext context = received.Result;
                 string path = context.Request.Url.AbsolutePath;
+
+                // The host end reads the shared key and the message under it; only the client lookup fails, as no client is known here.
+                var hostSession = new zentenix.http.UserSession("host", "127.0.0.1", null);
+                Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => new InitiateSession(hostSession, context.Request).ProcessRequestAndGetResponse(hostPrivateKey));
+                Assert.Equal(clientSession.GetSessionProperty<byte[]>("sharedkey"), hostSession.GetSessionProperty<byte[]>("sharedkey"));
                 context.Response.Close();
                 sent.Wait();
                 Assert.Equal("/init-sessions.json", path);

@@ -79,6 +79,7 @@ namespace zentenix.lapsui.remote.client.ServerRequest
             // Create the request to send to the remote host.
             var request = (HttpWebRequest)HttpWebRequest.Create(RemoteManagementClient.RemoteURI.TrimEnd('/') + "/" + TargetResource);
             request.Method = "POST";
+            request.ContentType = "application/x-www-form-urlencoded";
             request.AllowAutoRedirect = true;
             request.UserAgent = "OVERLAPS Remote Management Client";
 
