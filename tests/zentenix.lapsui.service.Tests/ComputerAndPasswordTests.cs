@@ -489,6 +489,24 @@ namespace zentenix.lapsui.service.Tests
         }
 
         [Fact]
+        public void EntraBitLockerKeysNeedReadRightOnTheDevicesOwnGroup()
+        {
+            Users();
+            WithEntraDevice((admin, row) =>
+            {
+                long plain = new UserManagement().GetUserDetails().First(u => u.Username == "plainuser").UserID;
+                long servers = Count("SELECT IFNULL(MAX(ContainerID), 0) FROM ADContainer WHERE GUID = $v", "a1f0c3d2-0002-4b5e-8c7d-222222222222");
+                admin.Post("save-permissions.json", ("c", servers.ToString()), ("uc-up-0032[]", plain.ToString()));
+                Assert.Contains("\"Result\":true", admin.LastBody);
+                // plainuser reads computer information on LAPS Servers; WS-ALPHA is a member of LAPS Workstations only.
+                using ServiceClient user = SignIn("plainuser", "Plain#User2024");
+                user.Post("getbitlockerkey_entra.json?count=2&limit=2", ("c", "a1f0c3d2-0002-4b5e-8c7d-222222222222"), ("d", "e1000001-aaaa-4bbb-8ccc-000000000001"));
+                Assert.Contains("\"Result\":false", user.LastBody);
+                Assert.DoesNotContain("123456-234567-345678-456789-567890-678901-789012-890123", user.LastBody);
+            });
+        }
+
+        [Fact]
         public void DisplayPasswordsOfAnEntraDeviceGivesTheTrialText()
         {
             WithEntraDevice((admin, row) =>

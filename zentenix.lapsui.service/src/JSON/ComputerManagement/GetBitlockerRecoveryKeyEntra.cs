@@ -13,6 +13,7 @@ using zentenix.system;
 using zentenix.system.ExtensionMethods;
 using zentenix.resourcemanager;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.Serialization;
 using UserSettings = zentenix.lapsui.db.LAPSDB.ActiveDirectory.User.UserSetting;
 
@@ -172,6 +173,11 @@ internal class GetBitlockerRecoveryKeyEntra : DynamicJSONResourceEx
             if (tId > 0)
             {
                 EntraConnector cb = (EntraConnector.GetConnector<EntraConnector>(tId)!);
+
+                // The device (by its device ID) must be a member of the posted group.
+                if (!((EntraGroupsConnector)EntraConnector.GetConnector<EntraGroupsConnector>(tId)!).GetGroupDevices(containerGuid, null, false)
+                        .Any(m => string.Equals(m.DeviceId, computerGuid, StringComparison.InvariantCultureIgnoreCase)))
+                    return;
 
                 // The device GUID is passed for both ID arguments.
                 List<EntraBitlockerKeyItem> r =
