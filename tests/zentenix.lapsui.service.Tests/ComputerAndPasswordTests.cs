@@ -503,6 +503,11 @@ namespace zentenix.lapsui.service.Tests
                 user.Post("getbitlockerkey_entra.json?count=2&limit=2", ("c", "a1f0c3d2-0002-4b5e-8c7d-222222222222"), ("d", "e1000001-aaaa-4bbb-8ccc-000000000001"));
                 Assert.Contains("\"Result\":false", user.LastBody);
                 Assert.DoesNotContain("123456-234567-345678-456789-567890-678901-789012-890123", user.LastBody);
+                user.Post("edevice-info.html", ("c", "a1f0c3d2-0002-4b5e-8c7d-222222222222"), ("d", "d0000001-0000-4000-8000-000000000001"));
+                Assert.Contains(Str("computerInfo_ComputerNotFound"), user.LastBody);
+                Assert.DoesNotContain("Contoso Hardware", user.LastBody);
+                admin.Post("edevice-info.html", ("c", row.Groups[1].Value), ("d", "d0000001-0000-4000-8000-000000000001"));
+                Assert.Contains("Contoso Hardware", admin.LastBody);
             });
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text;
 using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
 using zentenix.lapsui.db.LAPSDB.History;
@@ -95,6 +96,11 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerInfo
             // container. Zero or a negative id means no tenant, and the device is never queried.
             long tenantId = zentenix.lapsui.db.LAPSDB.Entra.EntraTenant.GetIdByVirtualContainerId(Container.ParentID);
             if (tenantId <= 0)
+                return;
+
+            // The device must be a member of this group, by object ID or device ID as the group's list gives it.
+            if (!((EntraGroupsConnector)EntraConnector.GetConnector<EntraGroupsConnector>(tenantId)).GetGroupDevices(Container.GUID, null, false)
+                    .Any(m => ComputerGuid.Equals(m.ID, StringComparison.InvariantCultureIgnoreCase) || ComputerGuid.Equals(m.DeviceId, StringComparison.InvariantCultureIgnoreCase)))
                 return;
 
             // The "as" cast yields null if GetConnector returns some other connector type, and the
