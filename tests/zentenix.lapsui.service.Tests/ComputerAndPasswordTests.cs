@@ -344,6 +344,25 @@ namespace zentenix.lapsui.service.Tests
             int mode = int.Parse(Regex.Match(user.LastBody, "data-hostname=\"WS-FIN02\"[^>]*data-mode=\"(\\d+)\"").Groups[1].Value);
             Assert.Contains(Str("passwordRead_Trial"), ReadPassword(user, Finance, ComputerGuid("WS-FIN02"), "WS-FIN02", mode));
             Assert.Equal(1, Status(user, Finance, ComputerGuid("WS-FIN01"), "WS-FIN01", mode).status);   // not assigned: refused
+
+            // The owner's read schedules the reset after the self-service offset (the general one is off):
+            // WS-FIN02's expired password then shows as expiring.
+            SecuritySettings.AutoResetAfterAccessSelfService = 30;
+            try
+            {
+                string body = ReadPassword(user, Finance, ComputerGuid("WS-FIN02"), "WS-FIN02", mode);
+                Assert.Contains("password-expiry", body);
+                Assert.DoesNotContain("password-expiry expired", body);
+            }
+            finally
+            {
+                SecuritySettings.AutoResetAfterAccessSelfService = 0;
+                // Back to the seed (stubs/ad/seed.ldif): the 2019 expiry, no Windows LAPS expiry.
+                using var ldap = new LdapConnection(new LdapDirectoryIdentifier("127.0.0.1", 389), new NetworkCredential("Administrator@test.lan", "Test#Admin2024"), AuthType.Basic);
+                ldap.SendRequest(new ModifyRequest("CN=WS-FIN02," + Finance, DirectoryAttributeOperation.Replace, "ms-Mcs-AdmPwdExpirationTime", "132223104000000000"));
+                try { ldap.SendRequest(new ModifyRequest("CN=WS-FIN02," + Finance, DirectoryAttributeOperation.Delete, "msLAPS-PasswordExpirationTime")); }
+                catch (DirectoryOperationException) { }
+            }
         }
 
         [Fact]

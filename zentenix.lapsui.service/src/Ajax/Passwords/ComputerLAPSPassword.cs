@@ -438,6 +438,11 @@ namespace zentenix.lapsui.service.Ajax.Passwords
                 // devices skip this block, and their Expiry stays as read from the tenant.
                 if ((computerInfo.Mode & ComputerPostInfo.RequestFlags.Entra) != ComputerPostInfo.RequestFlags.Entra)
                 {
+                    // A self-service owner's read takes the self-service offset.
+                    if ((computerInfo.Mode & ComputerPostInfo.RequestFlags.SelfServiceRequest) == ComputerPostInfo.RequestFlags.SelfServiceRequest)
+                    {
+                        SelfServiceComputer = db.LAPSDB.UserSettings.SelfService.GetSelfServiceComputerForUserWithContainerGUID(Builder.Session.UserID, computerInfo.ComputerGUID, container.GUID);
+                    }
                     // The offset is in minutes, and zero or less turns scheduling off. A value of
                     // 30 sets Expiry to the current UTC time plus 30 minutes, but only if the
                     // directory accepted the change.
