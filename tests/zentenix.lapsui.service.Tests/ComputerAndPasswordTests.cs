@@ -531,6 +531,31 @@ namespace zentenix.lapsui.service.Tests
         }
 
         [Fact]
+        public void EntraPasswordNeedsReadRightOnTheDevicesOwnGroup()
+        {
+            Users();
+            WithEntraDevice((admin, row) =>
+            {
+                long plain = new UserManagement().GetUserDetails().First(u => u.Username == "plainuser").UserID;
+                long servers = Count("SELECT IFNULL(MAX(ContainerID), 0) FROM ADContainer WHERE GUID = $v", "a1f0c3d2-0002-4b5e-8c7d-222222222222");
+                admin.Post("save-permissions.json", ("c", servers.ToString()), ("uc-up-0001[]", plain.ToString()));
+                Assert.Contains("\"Result\":true", admin.LastBody);
+                // plainuser reads passwords on LAPS Servers; WS-ALPHA is a member of LAPS Workstations only.
+                using ServiceClient user = SignIn("plainuser", "Plain#User2024");
+                var (status, request) = Status(user, "a1f0c3d2-0002-4b5e-8c7d-222222222222", row.Groups[2].Value, "WS-ALPHA", int.Parse(row.Groups[3].Value));
+                if (status == 2)
+                {
+                    user.Post("computer-lpass.html", ("request", request));
+                    Assert.DoesNotContain(Str("passwordRead_Trial"), user.LastBody);
+                    (_, request) = Status(user, "a1f0c3d2-0002-4b5e-8c7d-222222222222", row.Groups[2].Value, "WS-ALPHA", int.Parse(row.Groups[3].Value));
+                    user.Post("getpassword.json", ("request", request));
+                    Assert.Contains("\"Result\":false", user.LastBody);
+                    Assert.DoesNotContain(Str("passwordRead_Trial"), user.LastBody);
+                }
+            });
+        }
+
+        [Fact]
         public void DisplayPasswordsOfAnEntraDeviceGivesTheTrialText()
         {
             WithEntraDevice((admin, row) =>

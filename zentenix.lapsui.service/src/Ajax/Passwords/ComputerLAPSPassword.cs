@@ -279,6 +279,12 @@ namespace zentenix.lapsui.service.Ajax.Passwords
                     return false;
                 }
 
+                // A device outside the posted group is not read.
+                if (!DeviceInContainer(entraTenantDbId, container, deviceId))
+                {
+                    return false;
+                }
+
                 return GetPasswordFromEntra(entraTenantDbId, deviceId, out hostname, out nextExpiry, out credentials);
             }
             catch (Exception ex)
@@ -286,6 +292,17 @@ namespace zentenix.lapsui.service.Ajax.Passwords
                 Log.WriteException("Exception getting Entra Device credentials.", ex);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// True unless the container is an Entra group of which the device (by object ID or device
+        /// ID, as the group's list gives it) is not a member.
+        /// </summary>
+        internal static bool DeviceInContainer(long tenantDbId, ADContainer container, string deviceId)
+        {
+            return container.ContainerType != ADContainer.ContainerTypeValue.EntraGroup ||
+                ((EntraGroupsConnector)EntraConnector.GetConnector<EntraGroupsConnector>(tenantDbId)).GetGroupDevices(container.GUID, null, false)
+                    .Any(m => deviceId.Equals(m.ID, StringComparison.InvariantCultureIgnoreCase) || deviceId.Equals(m.DeviceId, StringComparison.InvariantCultureIgnoreCase));
         }
 
         /// <summary>
@@ -371,6 +388,12 @@ namespace zentenix.lapsui.service.Ajax.Passwords
                             Log.Write($"Entra Tenant not found for Self-Service owned device.", LogCat.ERROR);
                             throw new LanguageException("passwordRead_EntraTenantNotFound", "Self-Service");
                         }
+                    }
+
+                    // A device outside the posted group is not read.
+                    if (!DeviceInContainer(computerInfo.TenantID, container, computerInfo.ComputerGUID))
+                    {
+                        throw new LanguageException("passwordRead_ComputerNotFound");
                     }
 
                     DateTime? nextExpiry = null;
