@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Text;
 using zentenix.lapsui.db.LAPSDB.ActiveDirectory;
 using zentenix.lapsui.db.LAPSDB.History;
@@ -98,9 +97,8 @@ namespace zentenix.lapsui.service.Ajax.Computers.ComputerInfo
             if (tenantId <= 0)
                 return;
 
-            // The device must be a member of this group, by object ID or device ID as the group's list gives it.
-            if (!((EntraGroupsConnector)EntraConnector.GetConnector<EntraGroupsConnector>(tenantId)).GetGroupDevices(Container.GUID, null, false)
-                    .Any(m => ComputerGuid.Equals(m.ID, StringComparison.InvariantCultureIgnoreCase) || ComputerGuid.Equals(m.DeviceId, StringComparison.InvariantCultureIgnoreCase)))
+            // The device must be a member of this group.
+            if (!Passwords.ComputerLAPSPassword.DeviceInContainer(tenantId, Container, ComputerGuid))
                 return;
 
             // The "as" cast yields null if GetConnector returns some other connector type, and the
