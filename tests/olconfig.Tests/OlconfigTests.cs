@@ -65,6 +65,13 @@ namespace olconfig.Tests
             return run.output;
         }
 
+        /// <summary>
+        /// Mono's TLS turns down a key whose stored CRT values or private exponent begin with a zero
+        /// byte (about one key in sixty); such a key is made again. These are the ends of P, Q, DP, DQ,
+        /// InverseQ and D in a 2048-bit PVK file.
+        /// </summary>
+        private static bool MonoTlsTakesKey(byte[] pvk) => new[] { 428, 556, 684, 812, 940, 1196 }.All(end => pvk[end - 1] != 0);
+
         private static string Tool(string file, string arguments)
         {
             var psi = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
@@ -196,7 +203,13 @@ namespace olconfig.Tests
             string dir = Path.Combine(Path.GetTempPath(), "olconfig.tests." + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             string pfx = Path.Combine(dir, "t.pfx");
-            Tool("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=olconfig.test.lan -keyout " + dir + "/k.pem -out " + dir + "/c.pem");
+            // The stand-in hands the key to Mono's HttpListener as a PVK file.
+            do
+            {
+                Tool("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=olconfig.test.lan -keyout " + dir + "/k.pem -out " + dir + "/c.pem");
+                Tool("openssl", "rsa -in " + dir + "/k.pem -outform PVK -pvk-none -out " + dir + "/k.pvk");
+            }
+            while (!MonoTlsTakesKey(File.ReadAllBytes(dir + "/k.pvk")));
             Tool("openssl", "pkcs12 -export -in " + dir + "/c.pem -inkey " + dir + "/k.pem -out " + pfx + " -passout pass:Pfx#Pass1 -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
             string thumbprint = new X509Certificate2(pfx, "Pfx#Pass1").Thumbprint;
             // Binding enables HTTPS and lists the address in host.config: both are put back after.

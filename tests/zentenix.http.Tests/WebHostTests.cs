@@ -95,8 +95,12 @@ namespace zentenix.http.Tests
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
             string cert = Path.Combine(dir, httpsPort + ".cer"), key = Path.Combine(dir, httpsPort + ".pvk"), pem = Path.Combine(dir, httpsPort + ".pem");
             Directory.CreateDirectory(dir);
-            Openssl("req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1 -keyout \"" + pem + "\" -outform DER -out \"" + cert + "\"");
-            Openssl("rsa -in \"" + pem + "\" -outform PVK -pvk-none -out \"" + key + "\"");
+            do
+            {
+                Openssl("req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1 -keyout \"" + pem + "\" -outform DER -out \"" + cert + "\"");
+                Openssl("rsa -in \"" + pem + "\" -outform PVK -pvk-none -out \"" + key + "\"");
+            }
+            while (!MonoTlsTakesKey(File.ReadAllBytes(key)));
 
             var config = new WebHostConfig(new List<string> { "127.0.0.1" }) { HTTPPort = httpPort, HTTPSPort = httpsPort, HTTPEnabled = true, HTTPSEnabled = true, HostIPAddress = "127.0.0.1" };
             config.ValidateValues();
@@ -148,6 +152,13 @@ namespace zentenix.http.Tests
                 }
             }
         }
+
+        /// <summary>
+        /// Mono's TLS turns down a key whose stored CRT values or private exponent begin with a zero
+        /// byte (about one key in sixty); such a key is made again. These are the ends of P, Q, DP, DQ,
+        /// InverseQ and D in a 2048-bit PVK file.
+        /// </summary>
+        private static bool MonoTlsTakesKey(byte[] pvk) => new[] { 428, 556, 684, 812, 940, 1196 }.All(end => pvk[end - 1] != 0);
 
         private static void Openssl(string arguments)
         {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using zentenix.http;
@@ -36,8 +37,12 @@ namespace zentenix.lapsui.remote.Tests
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
             string cer = Path.Combine(dir, managementPort + ".cer"), pvk = Path.Combine(dir, managementPort + ".pvk"), pem = Path.Combine(dir, managementPort + ".pem");
             Directory.CreateDirectory(dir);
-            Openssl("req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1/O=" + Guid.NewGuid().ToString("N") + " -addext subjectAltName=IP:127.0.0.1 -keyout \"" + pem + "\" -outform DER -out \"" + cer + "\"");
-            Openssl("rsa -in \"" + pem + "\" -outform PVK -pvk-none -out \"" + pvk + "\"");
+            do
+            {
+                Openssl("req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1/O=" + Guid.NewGuid().ToString("N") + " -addext subjectAltName=IP:127.0.0.1 -keyout \"" + pem + "\" -outform DER -out \"" + cer + "\"");
+                Openssl("rsa -in \"" + pem + "\" -outform PVK -pvk-none -out \"" + pvk + "\"");
+            }
+            while (!MonoTlsTakesKey(File.ReadAllBytes(pvk)));
 
             // The client trusts it, as an administrator would set it up: Mono's TLS reads trusted
             // roots from this folder, one PEM file per subject hash.
@@ -104,6 +109,13 @@ namespace zentenix.lapsui.remote.Tests
             probe.Stop();
             return port;
         }
+
+        /// <summary>
+        /// Mono's TLS turns down a key whose stored CRT values or private exponent begin with a zero
+        /// byte (about one key in sixty); such a key is made again. These are the ends of P, Q, DP, DQ,
+        /// InverseQ and D in a 2048-bit PVK file.
+        /// </summary>
+        private static bool MonoTlsTakesKey(byte[] pvk) => new[] { 428, 556, 684, 812, 940, 1196 }.All(end => pvk[end - 1] != 0);
 
         private static string Openssl(string arguments)
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -63,6 +64,13 @@ namespace zentenix.lapsui.service.Tests
                 return reader.ReadToEnd();
         }
 
+        /// <summary>
+        /// Mono's TLS turns down a key whose stored CRT values or private exponent begin with a zero
+        /// byte (about one key in sixty); such a key is made again. These are the ends of P, Q, DP, DQ,
+        /// InverseQ and D in a 2048-bit PVK file.
+        /// </summary>
+        private static bool MonoTlsTakesKey(byte[] pvk) => new[] { 428, 556, 684, 812, 940, 1196 }.All(end => pvk[end - 1] != 0);
+
         private static string Run(string file, string arguments)
         {
             using (Process p = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
@@ -97,8 +105,12 @@ namespace zentenix.lapsui.service.Tests
             string cer = Path.Combine(mono, "httplistener", managementPort + ".cer"), pvk = Path.Combine(mono, "httplistener", managementPort + ".pvk"), pem = Path.Combine(data, "key.pem");
             Directory.CreateDirectory(Path.GetDirectoryName(cer));
             Directory.CreateDirectory(Path.Combine(mono, "new-certs", "Trust"));
-            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1/O=" + Guid.NewGuid().ToString("N") + " -addext subjectAltName=IP:127.0.0.1 -keyout \"" + pem + "\" -outform DER -out \"" + cer + "\"");
-            Run("openssl", "rsa -in \"" + pem + "\" -outform PVK -pvk-none -out \"" + pvk + "\"");
+            do
+            {
+                Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1/O=" + Guid.NewGuid().ToString("N") + " -addext subjectAltName=IP:127.0.0.1 -keyout \"" + pem + "\" -outform DER -out \"" + cer + "\"");
+                Run("openssl", "rsa -in \"" + pem + "\" -outform PVK -pvk-none -out \"" + pvk + "\"");
+            }
+            while (!MonoTlsTakesKey(File.ReadAllBytes(pvk)));
             string trusted = Path.Combine(mono, "new-certs", "Trust", Run("openssl", "x509 -inform DER -in \"" + cer + "\" -noout -hash").Trim() + ".0");
             Run("openssl", "x509 -inform DER -in \"" + cer + "\" -out \"" + trusted + "\"");
 
